@@ -1,0 +1,26 @@
+using System;
+
+using DMF.Config;
+
+using ZvitShared.AutomaticProcessing.Settings;
+using ZvitShared.Helpers;
+
+namespace ZvitShared.Mechanics.AutomaticProcessing.Settings
+{
+    public class AutoImportFromOptimaSetting : AutoProcItemSettBase
+    {
+        private enum FieldAutoImportOprima
+        {
+            ImpDirName = 0,
+        }
+
+        public AutoImportFromOptimaSetting(Ctx context) : base(typeof(FieldAutoImportOprima), context) { }
+
+        public string ImpDirName
+        {
+            get { return GetStringValue(FieldAutoImportOprima.ImpDirName) ?? String.Empty; }
+            set { SetPropValue(FieldAutoImportOprima.ImpDirName, value);  }
+        }
+    }
+
+}
