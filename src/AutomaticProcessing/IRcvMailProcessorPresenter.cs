@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ZvitData;
 using ZvitInterface;
-using ZvitInterface.Logger;
 using ZvitShared.MailFiltering;
 
 namespace ZvitShared.AutomaticProcessing

@@ -13,10 +13,10 @@ using System.Drawing;
 using System.Linq;
 using ZvitInterface;
 using ZvitInterface.Doc;
-using ZvitInterface.ObjHelper;
+using static ZvitInterface.ObjHelper;
 using ZvitInterface.RTFDoc;
 using ZvitShared.Helpers;
-using ZvitShared.RTFDocEngine;
+using DMF.Report.Info;
 
 /*===============================================================================================================
  * *
@@ -325,7 +325,7 @@ namespace ZvitShared.DocumentEngine
             }
             foreach (PropertyInfo p in _VDoc.Properties)
             {
-                if (p.Type == TypeProperty.tpTable)
+                if (p.Type == TypeProperty.DocumentTableType)
                 {
                     PropertyInfo pInfo = _VDoc.GetTable(p.Name).GetPropertyByName(propertyName);
                     if (pInfo != null)
@@ -358,7 +358,7 @@ namespace ZvitShared.DocumentEngine
                     // Doubles are rounded before storing, using the field's own digits when
                     // positive and otherwise the document's um_digit. With 2 digits, 2.345 becomes
                     // 2.35 because midpoints round away from zero.
-                    if (((value != null) && !string.IsNullOrEmpty(value.ToString())) && (propertyInfo.PXInfo.Type == TypeProperty.tpDouble))
+                    if (((value != null) && !string.IsNullOrEmpty(value.ToString())) && (propertyInfo.PXInfo.Type == TypeProperty.Double))
                     {
                         int digit;
                         double d = Convert.ToDouble(value);
@@ -490,8 +490,8 @@ namespace ZvitShared.DocumentEngine
             }
             catch { }
             // Array fields are judged by their element type. Integer dictionaries are marked LONG.
-            var dicType = _DictField.Type == TypeProperty.tpArray ? _DictField.DicType : _DictField.Type;
-            arg.DicCellInfo = new CellInfo() { FieldName = _DictField.Name, DicType = dicType == TypeProperty.tpInteger ? "LONG" : null };
+            var dicType = _DictField.Type == TypeProperty.DocumentTableType ? _DictField.DicType : _DictField.Type;
+            arg.DicCellInfo = new CellInfo() { FieldName = _DictField.Name, DicType = dicType == TypeProperty.Integer ? "LONG" : null };
         }
         public void CallFieldChanged(string fld, int tab, int row)
         {

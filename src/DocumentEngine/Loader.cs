@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using ZvitInterface.DocumentEngine;
 using DMF.Config;
 using DMF.Report;
 using DMF.Document;
@@ -9,7 +8,7 @@ using DMF.Document.Data;
 using DMF.Document.MetaInfo;
 using DMF.Report.Control;
 using ZvitInterface;
-using ZvitInterface.ObjHelper;
+using static ZvitInterface.ObjHelper;
 using DMF.DocEngine;
 
 namespace ZvitShared.DocumentEngine

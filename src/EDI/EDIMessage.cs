@@ -6,7 +6,6 @@ using System.IO;
 
 using ZvitData;
 using ZvitInterface.UniCrypt;
-using ZvitInterface.Providers;
 using ZvitInterface.Mail;
 
 

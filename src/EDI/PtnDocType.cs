@@ -1,12 +1,8 @@
 using ZvitInterface;
-using ZvitDBF;
 using ZvitData;
 
 using ZvitShared.Const;
 using ZvitShared.Helpers;
-using ZvitShared.Repository;
-using ZvitShared.Settings;
-using ZvitShared.UserSettings;
 using ZvitShared.MailFiltering.Filters;
 
 namespace ZvitShared.EDI

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Windows.Forms; // MethodInvoker
 using ZvitInterface;
-using ZvitInterface.Enums;
 using ZvitShared.AutomaticProcessing;
 using ZvitShared.AutomaticProcessing.Processors;
 

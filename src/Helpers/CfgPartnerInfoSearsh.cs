@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using ZvitInterface;
-using ZvitData.CfgPartnerDS;
 using DMF.Config;
 
 namespace ZvitShared.Helpers

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using ZvitInterface;
 using ZvitInterface.UniCrypt;
 using ZvitInterface.Mail;
-using ZvitInterface.Cert;
 using DMF.Config;
-using ZvitInterface.Bank.Signatures;
 
 namespace ZvitShared.Helpers
 {
@@ -57,7 +55,7 @@ namespace ZvitShared.Helpers
         }
 
 
-        public static void CheckUpdatePartner(Ctx lx, ZvitInterface.Mail.MailHeader header, UAExtCertInfo certInfo, Byte[] certBuf, string IPN, string codeNDS)
+        public static void CheckUpdatePartner(Ctx lx, ZvitInterface.Mail.MailHeader header, UAExtCertInfo certInfo, Byte[] certBuf, string IPN = null, string codeNDS = null)
         {
             string SND_DEPT = string.Empty;
             if (header != null && header.ContainsKey("SND_DEPT"))

@@ -4,24 +4,17 @@ using System.Data;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Collections.Concurrent;
-using DMF.Data;
 using DMF.Report;
 using ZvitInterface;
 using ZvitInterface.DocFlow;
 using DMF.Config;
 using DMF.Client;
-using IDM = ZvitInterface.DocFlow.IDocManager;
 using ZvitData;
-using ZvitShared.Mechanics.PrinterData;
 using Infragistics.Win.UltraWinEditors;
 using DMF.Client.Sink;
-using DMF.Sink;
 using NPOI.HSSF.Record;
 using ZvitShared.Mechanics;
 using System.Threading;
-using ZvitDS1;
-using ZvitShared.Dialogs;
-using DMF.Common;
 
 namespace ZvitShared.Helpers
 {
@@ -32,7 +25,7 @@ namespace ZvitShared.Helpers
     /// and record wrappers throw instead.
     /// </summary>
     [Serializable]
-    public abstract class Ctx : CtxBase
+    public abstract partial class Ctx : CtxBase
     {
         /// <summary>
         /// Список документів, що готові до накладання підпису
@@ -605,7 +598,7 @@ namespace ZvitShared.Helpers
             return null;
         }
 
-        public object ShowProgress(string text, int maxVal, int curVal)
+        public object ShowProgress(string text, int maxVal, int curVal = 0)
         {
             if (ShowProgressHandler != null)
             {
@@ -679,7 +672,7 @@ namespace ZvitShared.Helpers
             bool retVal = false;
             // Values are passed in a tuple so the handler can change printDoc and pdai; they are
             // copied back even when no handler ran, which leaves them unchanged.
-            ZvitDS1.Tuple4<bool, bool, PrintDocAddInfo, bool> t4 = new ZvitDS1.Tuple4<bool, bool, PrintDocAddInfo, bool>();
+            Tuple4<bool, bool, PrintDocAddInfo, bool> t4 = new Tuple4<bool, bool, PrintDocAddInfo, bool>();
             t4.Val1 = Kvt2;
             t4.Val2 = printDoc;
             t4.Val3 = pdai;
@@ -708,7 +701,7 @@ namespace ZvitShared.Helpers
             else if(!DMFEnvironment.IsClient && IsUnifiedAutoProc)
             {
                 var apControl = ObjHelper.APControl;
-                if (apControl.State == AutoProcState.Running)
+                if (apControl.State == AutoProcState.Work)
                 {
                    apControl.PrepareToRestart(); // выставляем только признак ожидания
                 }
@@ -766,7 +759,7 @@ namespace ZvitShared.Helpers
                 UpdateWaitCaptionHandler(progress, caption);
             }
         }
-        public void UpdateProgress(object progress, int progressMax, int progressCur, string newText)
+        public void UpdateProgress(object progress, int progressMax, int progressCur, string newText = null)
         {
             if (UpdateProgressHandler != null)
             {

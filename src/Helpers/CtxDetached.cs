@@ -7,7 +7,6 @@ using DMF.Config;
 using ZvitInterface;
 using DMF.Transport;
 using System.Reflection;
-using DMF.Common;
 using ZvitInterface.MessageParsingData;
 using ZvitInterface.DocFlow;
 using ZvitShared.Client;

@@ -273,7 +273,7 @@ namespace ZvitShared.Helpers
         /// Without document data the change goes through the card record; with it, only documents
         /// in edition state are written.
         /// </summary>
-        public void UpdateDocument(PartnerInfo pi, ZvitInterface.ZDocumentImplData docData)
+        public void UpdateDocument(PartnerInfo pi, ZvitInterface.ZDocumentImplData docData = null)
         {
             if (docData == null)
             {

@@ -96,18 +96,18 @@ namespace ZvitShared.Helpers
             }
             TypeProperty type = pInfo.Type;
             // Dictionary fields are formatted by their underlying type.
-            if (type == TypeProperty.DICTIONARY)
+            if (type == TypeProperty.Dictionary)
             {
                 type = pInfo.DicType;
             }
 
-            if (pInfo.IsCheckBoxType != null && pInfo.IsCheckBoxType.Value && (type == TypeProperty.BOOL || type == TypeProperty.INT))
+            if (pInfo.IsCheckBoxType != null && pInfo.IsCheckBoxType.Value && (type == TypeProperty.Bool || type == TypeProperty.Integer))
             {
                 return FormatCheckBox(val);
             }
             switch (type)
             {
-                case TypeProperty.FLOAT:
+                case TypeProperty.Double:
                     {
                         // Throws if _UmDigit is not an integer string, even for paths that do not
                         // use it.
@@ -207,7 +207,7 @@ namespace ZvitShared.Helpers
                             return GetFloatFormatedValue(GetNullFormatedValue(pInfo.NullFormatVal), glob_digit, pInfo, val, true);
                         }
                     }
-                case TypeProperty.INT:
+                case TypeProperty.Integer:
                     {
                         long lval;
                         // Writes the integer in words only when intstr is set and the value
@@ -238,9 +238,9 @@ namespace ZvitShared.Helpers
                         // Empty integer values fall through to the all-null placeholder.
                         break;
                     }
-                case TypeProperty.DATE:
-                case TypeProperty.TIME:
-                case TypeProperty.DATETIME:
+                case TypeProperty.Date:
+                case TypeProperty.Time:
+                case TypeProperty.DateTime:
                     {
                         
                         DateTime d_val;
@@ -512,7 +512,7 @@ namespace ZvitShared.Helpers
         /// becomes "12.5" and "12.000" becomes "12". Values without the separator are returned
         /// unchanged.
         /// </summary>
-        public string TrimFloatValue(string value, char c_sep)
+        public string TrimFloatValue(string value, char c_sep = '.')
         {
             string ret = value;
             int min = value.Length - 1;

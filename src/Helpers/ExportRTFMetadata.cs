@@ -3,9 +3,6 @@ using DMF.Document;
 using DMF.Document.Data;
 using DMF.Document.MetaInfo;
 using DMF.Document.Script;
-using DMF.Document.Tools;
-using DMF.Document.Util;
-using DMF.Report.Toolkit.Editor.TXTextControl;
 using NPOI.HSSF.UserModel;
 using NPOI.SS.UserModel;
 using System;
@@ -17,6 +14,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
 using TXTextControl;
+using Table = TXTextControl.Table;
 using ZvitInterface;
 using ZvitInterface.RTFDoc;
 using ZvitShared.TextControl;
@@ -726,21 +724,21 @@ namespace ZvitShared.Helpers
         {
             switch (prop.Type)
             {
-                case TypeProperty.ReferenceType:
+                case TypeProperty.Dictionary:
                 case TypeProperty.FirmType:
                     return "Довідник";
-                case TypeProperty.DoubleType:
+                case TypeProperty.Double:
                     return "Дробове число";
-                case TypeProperty.IntType:
+                case TypeProperty.Integer:
                     return "Ціле число";
-                case TypeProperty.StringType:
+                case TypeProperty.String:
                     // A MaxLength of 0 or less means there is no limit, so no length is shown. For
                     // example, 50 gives "Cтрока(50)".
                     return "Cтрока" + (prop.MaxLength > 0 ? "(" + prop.MaxLength.ToString() + ")" : string.Empty);
-                case TypeProperty.DateType:
-                case TypeProperty.DateTimeType:
+                case TypeProperty.Date:
+                case TypeProperty.DateTime:
                     return "Дата " + prop.CustomDateFormat;
-                case TypeProperty.TimeType:
+                case TypeProperty.Time:
                     return "Час " + prop.CustomDateFormat;
                 default:
                     return string.Empty;
@@ -751,7 +749,7 @@ namespace ZvitShared.Helpers
         {
             // The note is used as the reference book name for reference and firm types, or
             // whenever a Dictionary is set.
-            if ((prop.Type == TypeProperty.ReferenceType || prop.Type == TypeProperty.FirmType || !string.IsNullOrEmpty(prop.Dictionary)))
+            if ((prop.Type == TypeProperty.Dictionary || prop.Type == TypeProperty.FirmType || !string.IsNullOrEmpty(prop.Dictionary)))
             {
                 return prop.Note;
             }

@@ -6,31 +6,16 @@ using System.Windows.Forms;
 
 using ZvitInterface;
 using ZvitInterface.Mail;
-using ZvitInterface.Passports;
-using ZvitInterface.DocCaption;
-using ZvitInterface.ObjHelper;
+using static ZvitInterface.ObjHelper;
 using ZvitInterface.RTFDoc;
 using ZvitInterface.UniCrypt;
-using ZvitData.CardJournalDS;
-using ZvitData.DocENodesDS;
-using ZvitData.DocReqDS;
-using ZvitData.DocRoutesDS;
-using ZvitData.NaklFilterDS;
-using ZvitData.NaklFilterDS.NaklFilterRow;
 using ICSharpCode.SharpZipLib.Zip;
 using System.IO;
-using ZvitData.DocMemosDS;
 using ZvitShared.MessageParsing;
 using ZvitShared.Helpers;
-using Declar.Xml;
 using ZvitShared.GUIDispatchers;
-using DMF.Common;
-using ZvitBank.XmlBindings.EvidenceDecision;
-using ZvitData.MailAddrBookDS;
-using ZvitData.MailPasswordsDS;
+using static ZvitData.MailAddrBookDS;
 using DMF.Config;
-using ZvitInterface.Client;
-using ZvitInterface.SQL;
 
 namespace ZvitShared.Helpers
 {

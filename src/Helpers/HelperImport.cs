@@ -6,8 +6,8 @@ using System.IO;
 using System.Text;
 using ZvitInterface;
 using ZvitInterface.CustomImport;
-using ZvitInterface.CustomImport.Quavilor;
 using ZvitInterface.Extension;
+using ZvitInterface.CustomImport.Quavilor;
 using ZvitInterface.RTFDoc;
 
 namespace ZvitShared.Helpers
@@ -384,7 +384,7 @@ namespace ZvitShared.Helpers
 		{
 			switch (type) 
 			{
-				case DMF.Document.MetaInfo.TypeProperty.Int:
+				case DMF.Document.MetaInfo.TypeProperty.Integer:
 				case DMF.Document.MetaInfo.TypeProperty.Double:
 					if (DMFEnvironment.AppCulture.NumberFormat.CurrencyDecimalSeparator == "," &&
 						value.Contains("."))

@@ -1,4 +1,4 @@
-using ZvitData.CertDS;
+using static ZvitData.CertDS;
 using ZvitInterface;
 
 namespace ZvitShared.Helpers

@@ -5,28 +5,14 @@ using System.Text;
 using System.Windows.Forms;
 using System.Xml;
 using DMF.Config;
-using DMF.Sink.Client;
 using ZvitInterface;
-using ZvitInterface.Data;
 using ZvitInterface.UniCrypt;
-using ZvitShared.BindingControls;
 using ZvitShared.GUIDispatchers;
-using ZvitShared.ControlHelpers;
-using ZvitShared.Forms;
 using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
 using ZvitShared.Resource;
-using ZvitShared.WaitServices;
 using ZvitData;
-using ZvitData.CertDSTableAdapters;
-using ZvitData.DSTableAdapters;
-using ZvitData.RptDSTableAdapters;
-using ZvitData.RSTDSTableAdapters;
 using ZvitInterface.Mail;
-using ZvitInterface.Orgs;
-using ZvitData.SObjects;
-using ZvitInterface.Reports.Misc;
-using ZvitInterface.View;
 
 namespace ZvitShared.Helpers
 {

@@ -1070,7 +1070,7 @@ namespace ZvitShared.Helpers
             }
             // If the form is read-only for this user and Open is not shown, all save, export,
             // print and delete items are hidden.
-            if (!showOpenAction && propDocData != null && AccessChecksHelper.IsFormReadOnly(((ZRTFTemplateImplData)propDocData.FTmpl).TmplDS.RDCARD[0]["CHARCODE"].ToString(), context.IdUser.Value, false))
+            if (!showOpenAction && propDocData != null && AccessChecksHelper.IsFormReadOnly(((ZRTFTemplateImplData)propDocData.FTmpl).TmplDS.RDCARD[0]["CHARCODE"].ToString(), (int)context.IdUser, false))
             {
                 RTFDocMenusShared.HideMenu(context, new string[] { "save", "save_crypt_doc", "copy", "exportPDF", "exportAll", "export", "print", "print_doc", "sendDPA", "NaklOp_5", "del", "copy" });
             }

@@ -152,7 +152,7 @@ namespace ZvitShared.Helpers {
             try {
                // On success the server reply overwrites resultDataBlockMade, which is parsed
                // below.
-               res = so.TransBlock(_Ctx.IdUser, gc.SDOAddr, so.MakeUserId(_Ctx.FirmEDRPOU, _Ctx.FirmDept), realBlockData, ref resultDataBlockMade );
+               res = so.TransBlock(_Ctx.IdUser, gc.SDOAddr, so.MakeUserId(_Ctx.FirmEDRPOU, _Ctx.FirmDept), realBlockData, out resultDataBlockMade );
             }
             catch {
                // Any exception from the transport becomes a plain false with Status left

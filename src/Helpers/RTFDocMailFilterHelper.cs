@@ -5,7 +5,7 @@ using System.Windows.Forms;
 
 using ZvitInterface;
 using ZvitInterface.RTFDoc;
-using ZvitData.CertDS;
+using static ZvitData.CertDS;
 using DMF.Document.Data;
 using DMF.Config;
 using System.Linq;
@@ -15,8 +15,6 @@ using ZvitShared.GUIDispatchers;
 using ZvitInterface.Mail;
 using ZvitInterface.Utl;
 using ZvitShared.Services;
-using ZvitInterface.RTFDoc.AccessibleDocs;
-using ZvitInterface.JSON.WebDirect;
 
 namespace ZvitShared.Helpers
 {
@@ -59,7 +57,7 @@ namespace ZvitShared.Helpers
         /// Returns null when the card's DATA field is null or DBNull; only a stored blob is turned
         /// into a template.
         /// </summary>
-        public static RTFTemplate GetTemplateByCode(long cardCode, string guid)
+        public static RTFTemplate GetTemplateByCode(long cardCode, string guid = null)
         {
 
             RTFTemplate template = null;

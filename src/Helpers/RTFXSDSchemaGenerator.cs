@@ -7,7 +7,6 @@ using System.Xml;
 using DMF.Config;
 using DMF.Document;
 using DMF.Document.Data;
-using DMF.Document.Env;
 using DMF.Document.MetaInfo;
 using TXTextControl;
 using ZvitInterface.RTFDoc;
@@ -45,7 +44,7 @@ namespace ZvitShared.Helpers
         private static readonly Dictionary<string, XSDType> baseSchemaSysFields = new Dictionary<string, XSDType>();
         private static readonly Dictionary<string, XSDType> baseSchemaSysTypes = new Dictionary<string, XSDType>();
 
-        private TextControl tc;
+        private TXTextControl.TextControl tc;
         private List<string> mandatoryFields = new List<string>();
         /// <summary>
         /// These fields are skipped during generation even when they appear in the template.
@@ -60,7 +59,7 @@ namespace ZvitShared.Helpers
         /// </summary>
         /// <param name="_rtfTemplate">данные о шаблоне в rtf формате</param>
         /// <param name="_tc">элемент визуализации, открытый в rtf-документом типа</param>
-        public RTFXSDSchemaGenerator(ZRTFTemplateImplData _rtfTemplate, TextControl _tc)
+        public RTFXSDSchemaGenerator(ZRTFTemplateImplData _rtfTemplate, TXTextControl.TextControl _tc)
         {
             tc = _tc;
             rtfTemplate = _rtfTemplate;
@@ -227,7 +226,7 @@ namespace ZvitShared.Helpers
         private bool CheckIfPropComplex(TypeProperty typeProperty, PropertyXInfo prop)
         {
 
-            if ((typeProperty == TypeProperty.Decimal && prop.Digits > 0) || //задано количество знаков после запятой
+            if ((typeProperty == TypeProperty.Double && prop.Digits > 0) || //задано количество знаков после запятой
                (typeProperty == TypeProperty.String && prop.MaxLength > 0)) //задан тип строка с максимальной шириной
                 return true;
 
@@ -322,13 +321,13 @@ namespace ZvitShared.Helpers
             string propType = string.Empty;
             switch (typeProperty)
             {
-                case TypeProperty.Long:
+                case TypeProperty.Integer:
                     propType = XSINTEGER;  //medintType – от –999999999 до 999999999 - байт (9)
                     break;
                 case TypeProperty.String:
                     propType = XSSTRING;
                     break;
-                case TypeProperty.Decimal:
+                case TypeProperty.Double:
                     propType = XSDECIMAL;
                     break;
                 case TypeProperty.Bool:
@@ -337,7 +336,7 @@ namespace ZvitShared.Helpers
                 case TypeProperty.Date:
                     propType = XSDATE;  //med:DOCDATE
                     break;
-                case TypeProperty.Moment:
+                case TypeProperty.DateTime:
                 case TypeProperty.Timestamp:
                     propType = XSDATETIME;
                     break;

@@ -553,8 +553,8 @@ namespace ZvitShared.Helpers
         {
             switch (Type)
             {
-                // NonShow records nothing beyond the common steps in ReadyForCryptDoc.Complete.
-                case ContinualtionType.NonShow:
+                // None records nothing beyond the common steps in ReadyForCryptDoc.Complete.
+                case ContinualtionType.None:
                     break;
                 case ContinualtionType.SendDPA:
                     {

@@ -7,13 +7,13 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using DMF.Config;
-using DMF.Report.Client;
 using ICSharpCode.SharpZipLib.Core;
 using ICSharpCode.SharpZipLib.Zip;
 using ZvitData;
 using static ZvitData.RepDS;
 using static ZvitData.RTFTmplDS;
 using ZvitInterface;
+using MessageParsingData = ZvitInterface.MessageParsingData;
 using ZvitInterface.Mail;
 using ZvitInterface.RTFDoc;
 using ZvitInterface.UniCrypt;
@@ -21,7 +21,6 @@ using ZvitShared.GUIDispatchers;
 using ZvitShared.Mechanics;
 using ZvitShared.Properties;
 using static ZvitInterface.DocSignState;
-using ZvitInterface.UniCrypt.UniCrypt5;
 using ZvitInterface.Utl;
 using ZvitShared.MessageParsing;
 
@@ -43,7 +42,7 @@ namespace ZvitShared.Helpers
             byte[] SKBuf, UADongleId token, byte[] CertBuf,
             string Pwd, bool ignoreTSPError, ZFormPart part, 
             bool ignoreTSP, bool isCertReq, long idOrg, SubSystems subSys, 
-            bool isFreeForm, bool useCadesSign, bool forResponse, bool isBackground, bool forceTSP, StringBuilder protoBuilder)
+            bool isFreeForm = false, bool useCadesSign = false, bool forResponse = false, bool isBackground = false, bool forceTSP = false, StringBuilder protoBuilder = null)
         {
             MakeSignParams prms = new MakeSignParams();
             prms.InBuf = InBuf;

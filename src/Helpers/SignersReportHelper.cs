@@ -2,6 +2,7 @@ namespace ZvitShared.Helpers {
     using System;
     using System.Collections.Generic;
     using ZvitInterface;
+    using MessageParsingData = ZvitInterface.MessageParsingData;
     using ZvitData;
     using DMF.Document;
     using DMF.Document.Data;

@@ -2,7 +2,7 @@ using ZvitInterface.RTFDoc;
 using ZvitShared.Services;
 using ZvitInterface;
 using ZvitInterface.Mail;
-using ZvitData.CertDS;
+using static ZvitData.CertDS;
 using ZvitShared.GUIDispatchers;
 using System.Windows.Forms;
 using DMF.Document;

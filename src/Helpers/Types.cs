@@ -2,12 +2,10 @@ using System;
 
 using ZvitInterface;
 using ZvitShared.MailFiltering;
-using ZvitShared.Regs;
 using ZvitData;
 using ZvitShared.Mechanics;
 using System.Windows.Forms;
 using ZvitShared.Mechanics.AutomaticProcessing.Services;
-using ZvitShared.ExciseDecode;
 using ZvitShared.MailFiltering.Filters;
 
 namespace ZvitShared.Helpers

@@ -1,6 +1,6 @@
 using System;
 using ZvitInterface;
-using ZvitData.DocJournalDS;
+using static ZvitData.DocJournalDS;
 using DMF.Config;
 
 namespace ZvitShared.Helpers

@@ -19,7 +19,6 @@ using ZvitShared.GUIDispatchers;
 using ZvitShared.Resource;
 using ZvitShared.Mechanics.AutomaticProcessing;
 using ZvitShared.AutomaticProcessing;
-using ZvitShared.Mechanics.Keys;
 using ZvitShared.Client;
 
 namespace ZvitShared.Mechanics
@@ -1473,8 +1472,8 @@ namespace ZvitShared.Mechanics
 
         public UADonglesTokenInfo? FindToken(byte[] certData)
         {
-            UAExtCertInfo certInfo;
-            if (UniCryptWrapper.UCL_Cert_GetExtStructB(certData, out certInfo) != 0)
+            UAExtCertInfo certInfo = default;
+            if (UniCryptWrapper.UCL_Cert_GetExtStructB(certData, ref certInfo) != 0)
             {
                 return null;
             }
@@ -1494,8 +1493,8 @@ namespace ZvitShared.Mechanics
                     }
                     else
                     {
-                        UADonglesKeyInfo[] keysInfo;
-                        if(UniCryptWrapper.Dongles_EnumTokenKeys(donglId, out keysInfo) == 0 && keysInfo != null)
+                        UADonglesKeyInfo[] keysInfo = null;
+                        if(UniCryptWrapper.Dongles_EnumTokenKeys(donglId, ref keysInfo) == 0 && keysInfo != null)
                         {
                             foreach(UADonglesKeyInfo keyInfo in keysInfo)
                             {

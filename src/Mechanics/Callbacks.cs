@@ -4,6 +4,7 @@ using System.Data;
 using System.Windows.Forms;
 using ZvitData;
 using ZvitInterface;
+using RTFDoc = ZvitInterface.RTFDoc;
 using ZvitInterface.Utl;
 using ZvitShared.Helpers;
 

@@ -5,25 +5,20 @@ using System.Linq;
 using System.Text;
 using DMF.Config;
 using Newtonsoft.Json;
-using ZvitData.DocJournalDS;
-using ZvitData.DocExportDS;
-using ZvitData.PersonDS;
-using ZvitData.RepDS;
+using static ZvitData.DocJournalDS;
+using static ZvitData.PersonDS;
+using static ZvitData.RepDS;
 using ZvitInterface;
-using ZvitInterface.Anl;
 using ZvitInterface.Doc;
 using ZvitInterface.Mail;
 using ZvitInterface.RTFDoc;
-using ZvitInterface.RTFDoc.Emul;
 using ZvitInterface.UniCrypt;
 using ZvitShared.EDI;
-using ZvitShared.Web;
-using ZvitData.CertDS;
+using static ZvitData.CertDS;
 using ZvitInterface.Utl;
 using ZvitShared.Helpers;
 using static ZvitShared.EDI.EDIMessage;
-using static ZvitShared.EDI.CertRequest;
-using ZvitInterface.ObjHelper;
+using static ZvitInterface.ObjHelper;
 
 namespace ZvitShared.Mechanics
 {
@@ -1177,7 +1172,7 @@ namespace ZvitShared.Mechanics
         /// the signing matrix has no e-mail, the physical person record fills in the name, e-mail
         /// and phone, but only with values that are not blank.
         /// </summary>
-        public static (String, String, String) GetPersonContacts(String edrpou, String drfo)
+        public static (String name, String email, String phone) GetPersonContacts(String edrpou, String drfo)
         {
             var result = (string.Empty, string.Empty, string.Empty);
 

@@ -306,7 +306,7 @@ namespace ZvitShared.Mechanics
     [Serializable]
     public class DocHrefActionApprove : DocHrefActionSignDrfoMatrix
     {
-        public DocHrefActionApprove() : base(ZvitInterface.DocHrefActionType.Approve) { }
+        public DocHrefActionApprove() : base(DocHrefActionType.Approve) { }
 
         public bool Approve { get; set; }
 
@@ -342,7 +342,7 @@ namespace ZvitShared.Mechanics
     [Serializable]
     public class DocHrefActionSign : DocHrefActionSignDrfoMatrix
     {
-        public DocHrefActionSign() : base(ZvitInterface.DocHrefActionType.Sign) { }
+        public DocHrefActionSign() : base(DocHrefActionType.Sign) { }
 
         public void LoadFromXml(XmlNode root)
         {
@@ -429,7 +429,7 @@ namespace ZvitShared.Mechanics
     {
         public DocHrefActionSign Signer { get; set; }
 
-        public DocHrefActionSend() : base(ZvitInterface.DocHrefActionType.Send)
+        public DocHrefActionSend() : base(DocHrefActionType.Send)
         {
             // Runs before any property is set, so the copied company and receiver fields are null
             // at this point.

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
-using DMF.Common.Data;
 using DMF.Config;
-using DMF.Data;
 using DMF.Document;
 using DMF.Document.Data;
 using DMF.Document.MetaInfo;
@@ -12,7 +10,6 @@ using DMF.DocEngine;
 using DMF.Report;
 using ZvitInterface;
 using ZvitShared.Helpers;
-using ZvitShared.Mediators;
 
 namespace ZvitShared.Mechanics
 {
@@ -245,7 +242,7 @@ namespace ZvitShared.Mechanics
                 return 0;
             foreach (DMF.Document.MetaInfo.PropertyInfo pi in _RtfDoc.Properties)
             {
-                if (pi.Type == DMF.Document.MetaInfo.TypeProperty.TABLE)
+                if (pi.Type == DMF.Document.MetaInfo.TypeProperty.DocumentTableType)
                     if (_RtfDoc.GetTable(pi.Name).GetPropertyByName(propertyName) != null)
                         return int.Parse(pi.Name.Substring(3));
             }
@@ -272,7 +269,7 @@ namespace ZvitShared.Mechanics
                     _RtfDoc.SetTableField(TabNum == 0 ? "MAIN" : "TAB" + TabNum.ToString(), RowIndex, propertyInfo.PXInfo.Name, value == null ? null : value.ToString());
                 else
                 {
-                    if (value != null && !string.IsNullOrEmpty(value.ToString()) && propertyInfo.PXInfo.Type == TypeProperty.NUMERIC)
+                    if (value != null && !string.IsNullOrEmpty(value.ToString()) && propertyInfo.PXInfo.Type == TypeProperty.Double)
                     {
                         double obj = System.Convert.ToDouble(value);
                         // Numeric values are rounded to the field's own Digits, or to the

@@ -436,7 +436,7 @@ namespace ZvitShared.Mechanics
                         signer.OCSPStatus = ocsp.certStatus;
                         // The revocation time is only meaningful for REVOKED. For any other status
                         // it is set to MinValue so that a value from the OCSP answer is not shown.
-                        if (ocsp.certStatus == UcsOCSPStatus.REVOKED)
+                        if (ocsp.certStatus == (int)UcsOCSPStatus.REVOKED)
                             signer.OCSPRevokeTime = ocsp.GetRevocationDate;
                         else
                             signer.OCSPRevokeTime = DateTime.MinValue;
@@ -876,23 +876,23 @@ namespace ZvitShared.Mechanics
                     value = value.Trim();
                 }
                 //в обычных номерах документов ТАБ5 также может присутствовать перенос строк
-                if (p_info.Type == TypeProperty.Объектная || p_info.Type == TypeProperty.Числовая || (p_info.Type == TypeProperty.Словарная && p_info.DicType == TypeProperty.Числовая))
+                if (p_info.Type == TypeProperty.Объектная || p_info.Type == TypeProperty.Double || (p_info.Type == TypeProperty.Dictionary && p_info.DicType == TypeProperty.Double))
                 {
                     // Line breaks are removed from numeric and object values before parsing, since
                     // some document numbers arrive split across lines.
                     value = value.Replace("\n", "").Replace("\r", "").Trim();
                 }
-                if (p_info.Type == TypeProperty.Числовая || (p_info.Type == TypeProperty.Словарная && p_info.DicType == TypeProperty.Числовая))
+                if (p_info.Type == TypeProperty.Double || (p_info.Type == TypeProperty.Dictionary && p_info.DicType == TypeProperty.Double))
                 {
                     // Dictionary values with a numeric key may use a comma as the decimal mark.
                     // Plain numeric values are parsed only with a dot under the invariant culture.
-                    if (p_info.Type == TypeProperty.Словарная && value != null)
+                    if (p_info.Type == TypeProperty.Dictionary && value != null)
                         value = value.Replace(",", ".");
                     return Convert.ToDouble(value, CultureInfo.InvariantCulture);
                 }
-                else if (p_info.Type == TypeProperty.Дата ||
-                        p_info.Type == TypeProperty.ДатаВремя ||
-                        p_info.Type == TypeProperty.ДатаВремяМиллисекунды)
+                else if (p_info.Type == TypeProperty.Date ||
+                        p_info.Type == TypeProperty.DateTime ||
+                        p_info.Type == TypeProperty.Timestamp)
                 {
                     // A value with a dot is read as a text date, using the first format that fits.
                     // When no format fits, DateTime.MinValue is returned, not null.

@@ -8,7 +8,6 @@ using ZvitInterface.RTFDoc;
 using ZvitInterface.UniCrypt;
 using ZvitInterface.Mail;
 using ZvitData;
-using ZvitInterface.FrameWork.Attributes;
 
 namespace ZvitShared.Mechanics
 {

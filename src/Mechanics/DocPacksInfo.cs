@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 
-using ZvitData.RepDS;
+using static ZvitData.RepDS;
 
 namespace ZvitShared.Mechanics
 {

@@ -3,14 +3,12 @@ using ZvitInterface;
 using ZvitInterface.Mail;
 using ZvitInterface.UniCrypt;
 using ZvitShared.Resource;
-using ZvitShared.Collections.Specialized;
 
 namespace ZvitShared.Mechanics
 {
     using ZvitShared.Helpers;
     using DMF.Config;
-    using ZvitShared.MailFiltering.IsolatedProcessing;
-    using ZvitShared.Result;
+    using static ZvitShared.MailFiltering.IsolatedProcessing;
     using ZvitShared.MailFiltering;
     using ZvitShared.Services;
     using Newtonsoft.Json;

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 
 using DMF.Config;
-using DMF.Storage.SQLKeeper;
 using ZvitData;
 using ZvitInterface;
 using ZvitInterface.Mail;
@@ -14,11 +13,9 @@ using ZvitInterface.UniCrypt;
 using ZvitInterface.ExeCryptor;
 
 using ZvitShared.Helpers;
-using ZvitShared.Presenter;
-using ZvitShared.StaticResWrapper;
 using ZvitShared.EDI;
 using ZvitShared.MailFiltering;
-using ZvitShared.MailFiltering.IsolatedProcessing;
+using static ZvitShared.MailFiltering.IsolatedProcessing;
 using ZvitShared.GUIDispatchers;
 using Infragistics.Win;
 

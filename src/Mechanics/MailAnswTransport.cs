@@ -8,10 +8,8 @@ using ZvitData;
 using ZvitInterface;
 using ZvitInterface.Mail;
 using ZvitInterface.UniCrypt;
-using ZvitShared.Collections.Specialized;
 using ZvitShared.Config;
 using ZvitShared.Helpers;
-using ZvitShared.Result;
 using ZvitShared.Resource;
 using ZvitShared.Services;
 using ZvitShared.GUIDispatchers;
@@ -20,7 +18,7 @@ namespace ZvitShared.Mechanics
 {
     using DMF.Config;
     using MailFiltering;
-    using MailFiltering.IsolatedProcessing;
+    using static MailFiltering.IsolatedProcessing;
 
     /// <summary>
     /// Builds and delivers the reply or receipt to one incoming message, through the operator

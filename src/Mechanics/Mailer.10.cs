@@ -448,7 +448,8 @@ namespace ZvitShared.Mechanics
         {
             // The returned value is the error code of the parse; bufType is meaningful only as
             // filled by the wrapper.
-            return UniCryptWrapper.Buffer_GetTypeEx(buf, out bufType);
+            bufType = default;
+            return UniCryptWrapper.Buffer_GetTypeEx(buf, ref bufType);
         }
         #endregion
         #endregion

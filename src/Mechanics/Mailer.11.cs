@@ -5,16 +5,15 @@ using System.IO;
 using System.Text;
 using DMF.Config;
 using ZvitInterface;
+using UniCrypt = ZvitInterface.UniCrypt;
 using ZvitInterface.Mail;
-using ZvitInterface.MessageTargetEntities.Dialogs;
-using ZvitInterface.MessageTargetEntities.UsersLogs;
 using ZvitInterface.RTFDoc;
 using ZvitInterface.Utl;
 using ZvitShared.EDI;
 using ZvitShared.GUIDispatchers;
 using ZvitShared.Helpers;
 using ZvitShared.MailFiltering;
-using ZvitShared.MailFiltering.IsolatedProcessing;
+using static ZvitShared.MailFiltering.IsolatedProcessing;
 using ZvitShared.Properties;
 using ZvitShared.Services;
 
@@ -736,7 +735,7 @@ namespace ZvitShared.Mechanics
                                     {
                                         pHd.SDO_EDRPOU = radInfo;
                                     }
-                                    l = SpecOpLikeHandler.MakeBlock(_Ctx.IdUser,
+                                    l = (int)SpecOpLikeHandler.MakeBlock(_Ctx.IdUser,
                                         _Ctx.DemoMode, _Ctx.ProcPtaxMessages,
                                         pHd,
                                         orgCertSk?.Cert, orgCertSk?.Sk, orgCertSk?.Token,

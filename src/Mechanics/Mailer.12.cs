@@ -13,11 +13,9 @@ using ZvitData;
 using ZvitInterface;
 using ZvitInterface.Mail;
 using ZvitInterface.UniCrypt;
-using ZvitShared.Common;
 using ZvitShared.GUIDispatchers;
 using ZvitShared.Helpers;
 using ZvitShared.MailFiltering;
-using ZvitShared.MailSmthFound;
 using ZvitShared.MessageParsing;
 using ZvitShared.Resource;
 
@@ -205,7 +203,7 @@ namespace ZvitShared.Mechanics
                             if (certs.Count > 0)
                             {
                                 CertSk = CertSk.CreateAsCryptKey(certs[0].Cert, certs[0].Sk, certs[0].Token, certs[0].Pwd);
-                                if (UniCryptWrapper.Buffer_GetType(bufIn) == CryptTypes.ESP_CaDES)
+                                if (UniCryptWrapper.Buffer_GetType(bufIn) == USCBuffType.UAKI_BT_CADES_ENV_ENCRYPTED)
                                 {
                                     ret = UniCryptWrapper.CadesDecrypt(_Ctx.IdUser, bufIn, ref bufOut, ref lastSignerCert, CertSk.Sk, CertSk.Token, CertSk.Pwd, CertSk.Cert);
                                 }
@@ -513,7 +511,7 @@ namespace ZvitShared.Mechanics
             UACertInfo extCert = default(UACertInfo);
             // CAdES packages carry the signer certificate out through lastSignerCert. Other
             // formats take it in as the expected signer.
-            if (UniCryptWrapper.Buffer_GetType(bufIn) == CryptTypes.ESP_CaDES)
+            if (UniCryptWrapper.Buffer_GetType(bufIn) == USCBuffType.UAKI_BT_CADES_ENV_ENCRYPTED)
             {
                 ret = UniCryptWrapper.CadesDecrypt(_Ctx.IdUser, bufIn, ref bufOut, ref lastSignerCert, CertSk.Sk, CertSk.Token, CertSk.Pwd, CertSk.Cert);
                 // If the certificate is missing, the decryption is retried once with the database
@@ -677,7 +675,7 @@ namespace ZvitShared.Mechanics
             UATSInfo TSInfo = default(UATSInfo);         // информация о первом найденном штампе времени
             List<UAOCSPCertInfo> ACertInfoLst = null; //информация о сертификате аутентификации
 
-            ret = UniCryptWrapper.CadesCheckSign(bufIn, true, ref signerCerts, ref TSInfo, ref TSInfoLst, ref ACertInfoLst, ref bufOut);
+            ret = UniCryptWrapper.CadesCheckSign(bufIn, true, out signerCerts, out TSInfo, out TSInfoLst, out ACertInfoLst, out bufOut);
             #endregion
 
             if (ret != (int)CryptErrors.OK)

@@ -17,20 +17,11 @@ using ZvitShared.EDI;
 
 using ZvitShared.GUIDispatchers;
 using ZvitShared.Helpers;
-using ZvitShared.Presenter;
 using ZvitShared.Resource;
 using System.Linq;
 using System.Text;
-using ZvitInterface.DirectRequestNeedsSides;
 
-using ZvitInterface.MailWithOptionalDocument;
-using DMF.RegistryStorage;
-using DMF.Storage.SQLKeeper;
-using DMF.Client.BLL;
-using DMF.Client.Tools;
-using ZvitShared.StaticResWrapper;
 using System.Drawing.Imaging;
-using System.Windows;
 
 namespace ZvitShared.Mechanics
 {

@@ -5,7 +5,6 @@ using System.Windows.Forms;
 using DMF.Config;
 using ZvitData;
 using ZvitInterface;
-using ZvitInterface.Files;
 using ZvitInterface.Mail;
 using ZvitShared.GUIDispatchers;
 using ZvitShared.Helpers;
@@ -145,7 +144,7 @@ namespace ZvitShared.Mechanics
 
                             // For a TTN file the user-read state does not count as unsigned.
                             if (!messageSignedByUser && // При передачі додаткової інформації при передачі ТТН не беремо до уваги статус підписання вкладу
-                                !docData[0].IsFILETYPENull() && docData[0].FILETYPE == (decimal)FileType.TTN)
+                                !docData[0].IsFILETYPENull() && docData[0].FILETYPE == (decimal)DOCSIGNRow.FileType.TTN)
                             {
                                 messageSignedByUser = true;
                             }
@@ -542,7 +541,7 @@ namespace ZvitShared.Mechanics
                                 // do not see these values.
                                 if (result[sr.DocSignId] == SendResult.SendOk && par.SendOkDetailedList)
                                 {
-                                    result[sr.DocSignId] = recipientSpecOpUse == SpecOpUse.YesUseDirect ? SendResult.SendOkByDirect : SendResult.SendOkByEmail;
+                                    result[sr.DocSignId] = recipientSpecOpUse == SpecOpUse.YesUseDirect ? SendResult.SendOKSODirect : SendResult.SendOKMail;
                                 }
 
                                 if (par.Counters != null) par.Counters.Inc();

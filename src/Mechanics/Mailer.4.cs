@@ -2,25 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Threading;
-using DMF.DocFlow.ServerDataTransferFile.Client;
-using DMF.Export;
-using DMF.Export.SendMailReg;
-using DMF.Logging;
 using DMF.Config;
 using ZvitInterface;
-using DMF.Data;
-using DMF.Library;
 using ZvitData;
-using ZvitInterface.Auto;
-using ZvitInterface.Extensions;
 using ZvitInterface.Mail;
 using ZvitShared.Helpers;
 using ZvitShared.Resource;
-using DMF.Exceptions;
-using DMF.ModuleFramework.BusinessLogic.Core;
-using DMF.Sink.Common.Enumerations;
 using ZvitShared.GUIDispatchers;
-using DMF.Config.Messages;
 
 namespace ZvitShared.Mechanics
 {

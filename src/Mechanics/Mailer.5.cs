@@ -99,7 +99,7 @@ namespace ZvitShared.Mechanics
 
             byte[] message; //тут будет наше сообщение
             if (!MakeBlockForSend(sendParams, SpecOpUse.YesUseDirect, partnHdr, docSign[0].FILENAME, null, pInfo.EDRPOU, pInfo.Dept, certs, data, false, false, out message, ZFormPart.Envelope, docSign[0].FILENAME,
-                 false, docInfo.CharCode, onlyHref: docInfo.OnlyHref, cardCode: docInfo.Code))
+                 false, docInfo.CharCode, multisided: docInfo.Multisided, onlyHref: docInfo.OnlyHref, cardCode: docInfo.Code))
             {
                 throw new System.Exception("Couldn't create binary message for send document: " + docSign[0].FILENAME);
             }

@@ -98,7 +98,7 @@ namespace ZvitShared.Mechanics
             fileName, specOpFileName, answerID,
             usePostamt, sendContext.AddrType, sendContext.UseCadesCrypt, isFinalAnsw,
             sendRecipient, multisidedWayOfExchange, newSendAddress, sendRecipient.OnlyHref,
-            sendRecipient is SendBlockRecipient sbr ? sbr.PartnerCheckResult : PartnerCheckDocResult.NoCheck,
+            sendRecipient is SendBlockRecipient sbr ? (PartnerCheckDocResult)sbr.PartnerCheckResult : PartnerCheckDocResult.NoCheck,
             webContacts );
           return SendResult.SendOk;
         }
@@ -140,7 +140,7 @@ namespace ZvitShared.Mechanics
 
         // The special-operator route and the postal server always use the configured operator
         // mailbox instead of the partner's address.
-        if (!usePostamt && specOpUse == SpecOpUse.NoUseSpecOp)
+        if (!usePostamt && specOpUse == SpecOpUse.NoUseMail)
           msgOpToAddr = msgToAddr;
         else
           msgOpToAddr = conf.SDOEMail; //для ДФС адреса без значення
@@ -209,7 +209,7 @@ namespace ZvitShared.Mechanics
               // branch below handles the fallback. Without guaranteed delivery it is marked as a
               // direct-link error instead.
               specOpUse = UseGuaranteedDelivery()
-                ? SpecOpUse.NoUseDirect
+                ? SpecOpUse.YesUseMail
                 : SpecOpUse.SendDirectErr;
             }
             else if (rc == DataReceiveError.GovServiceTimeoutOut)
@@ -357,7 +357,7 @@ namespace ZvitShared.Mechanics
       if (msgBlock == null)
         return false;
 
-      if (!usePostamt && specOpUse != SpecOpUse.NoUseSpecOp)
+      if (!usePostamt && specOpUse != SpecOpUse.NoUseMail)
       {
         // The operator envelope is skipped only for the plain SpecOpHandler when the direct route
         // is configured.
@@ -431,7 +431,7 @@ namespace ZvitShared.Mechanics
         out sdoDocVer,
         out pDocUrl);
 
-      if (rc == DataReceiveError.SendResultErrOldVersion)
+      if (rc == (long)DataReceiveError.SendResultErrOldVersion)
       {
         warnMessage = errMessage = RTFDocRes.RTFRplResErrOldVer;
       }

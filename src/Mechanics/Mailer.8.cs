@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
-using DMF.Common;
 using DMF.Config;
 using DMF.Document;
 using TXTextControl;
@@ -16,18 +15,13 @@ using ZvitInterface.RTFDoc;
 using ZvitInterface.UniCrypt;
 using ZvitInterface.Utl;
 using ZvitShared.Helpers;
-using ZvitShared.MailAddressBook;
 using ZvitShared.MailFiltering;
 using ZvitShared.MailFiltering.Filters;
 using ZvitShared.Properties;
 using ZvitShared.Services;
-using ZvitShared.Services.Helpers;
-using ZvitShared.Utils;
 using ZvitShared.Resource;
-using ZvitShared.UniCrypt;
 using SpecOpLikeHandler = ZvitShared.Services.SpecOpLikeHandler;
 using SendOrgCardRes = ZvitShared.Helpers.SendOrgCardRes;
-using DMF.Sink.Client;
 
 namespace ZvitShared.Mechanics {
   /// <summary>

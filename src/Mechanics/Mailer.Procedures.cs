@@ -11,21 +11,11 @@ using ZvitInterface;
 using ZvitInterface.ExeCryptor;
 using ZvitInterface.UniCrypt;
 using ZvitShared.Client;
-using ZvitShared.CommonB;
-using ZvitShared.EncryptionDecryption;
-using ZvitShared.Extensions;
 using ZvitShared.GUIDispatchers;
 using ZvitShared.Helpers;
-using ZvitShared.Helpers.FileHelper;
-using ZvitShared.Helpers.Zip;
 using ZvitShared.MailFiltering;
-using ZvitShared.MailFiltering.Models;
-using ZvitShared.Protection;
-using ZvitShared.Reporting;
 using ZvitShared.Resource;
 using ZvitShared.Services;
-using ZvitShared.Struct;
-using ZvitShared.UniCrypt;
 
 namespace ZvitShared.Mechanics
 {
@@ -777,7 +767,7 @@ namespace ZvitShared.Mechanics
 							"Обробка повідомлень прийнятих раніше..." :
 							"Обробка повідомлень прийнятих раніше",
 						data.Progress,
-						isNoCryptProc: true,
+						processReceived: true,
 						rejectedCertificates,
 						MessageTargetSubsystem.Script,
 						data.ThreadSyncEvent);

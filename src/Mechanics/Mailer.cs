@@ -3,38 +3,23 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using DMF.Client;
-using DMF.Common;
 using DMF.Document;
 using DMF.Config;
-using DMF.Sink.Client;
-using DMF.Document.Reader;
-using DMF.Document.Writer;
 using Infragistics.Win;
 using Infragistics.Win.UltraWinEditors;
 using DMF.Report;
-using DMF.Report.Interface;
-using DMF.Report.Interface.Model;
-using DMF.Report.Interface.Model.Report;
-using DMF.Report.Interface.Model.Common;
-using ZvitData.Sink;
 using ZvitInterface;
 using ZvitShared.Helpers;
 using ZvitShared.Resource;
-using ZvitShared.Utils;
 using ZvitData;
-using ZvitData.Local;
 using TXTextControl;
 using System.Security.Cryptography.X509Certificates;
-using DMF.Config.Certificate;
-using DMF.Common.Model.Config;
 using System.Data;
-using DMF.Common.IdGeneration;
 using ZipLib = ICSharpCode.SharpZipLib;
-using TXTextControl.DocumentServer.Conversion.Pdf;
 
 
 namespace ZvitShared.Mechanics {
-	public partial class Mailer {
+	public partial class Mailer : IDisposable {
 		#region Ở REFACT
 		public static bool IgnoreCurrentFiles { get; private set; }
         private static DateTime WebGtLastSendError;

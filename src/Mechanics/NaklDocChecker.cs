@@ -7,7 +7,6 @@ using System.Text;
 
 using ZvitInterface;
 using ZvitInterface.RTFDoc;
-using ZvitShared.ExportImport;
 using ZvitShared.Helpers;
 using ZvitShared.Resource;
 
@@ -422,7 +421,7 @@ namespace ZvitShared.Mechanics
             if (pInfoList.Count == 0 || !ctx.EDKChecksEnabled || ObjHelper.GetGlobalConfig.InteropMode == PrgInteropMode.ReadOnly)
                 return PartnerCheckDocResult.Successful;
 
-            DocEDKCheckHelper checkHelper = new DocEDKCheckHelper(ctx, canUpdateOnlyMismatchByActualRefBook: true);
+            DocEDKCheckHelper checkHelper = new DocEDKCheckHelper(ctx, createAddrBookRec: true);
 
             // This snapshot of each card's DocCheckResult is taken before CheckPartner runs, so
             // the condition below compares against the pre-check state. Only the first PartnerInfo

@@ -10,6 +10,7 @@ using DMF.Config;
 using DMF.Document;
 
 using ZvitInterface;
+using RTFDoc = ZvitInterface.RTFDoc;
 using ZvitInterface.DocFlow;
 using ZvitInterface.Properties;
 using ZvitInterface.RTFDoc;
@@ -17,7 +18,6 @@ using ZvitInterface.Utl;
 using ZvitData;
 using ZvitInterface.Mail;
 using ZvitInterface.UniCrypt;
-using ZvitInterface.GAUF;
 using static ZvitData.RepDS;
 using static ZvitData.MailAddrBookDS;
 
@@ -29,13 +29,11 @@ using ZvitShared.EDI;
 using ZvitShared.GUIDispatchers;
 using ZvitShared.Helpers;
 using ZvitShared.Resource;
-using ZvitShared.GAUF;
-using ZvitShared.Print;
 
 using Infragistics.Win;
-using Infragistics.Win.UltraWinGrid;
 
 using ZvitInterface.ExeCryptor;
+using ExeCryptor = ZvitInterface.ExeCryptor;
 using DMF.Transport;
 
 namespace ZvitShared.Mechanics
@@ -1116,7 +1114,7 @@ namespace ZvitShared.Mechanics
         {
           foreach (long naklID in d2Ids)
           {
-            repsIface.SetDocumentToSigningReestrEx(naklID, false, ref expItems, ref docSignTableSrc, ref showException, ref validationExceptions);
+            repsIface.SetDocumentToSigningReestrEx(naklID, false, out expItems, out docSignTableSrc, out showException, out validationExceptions);
             if (validationExceptions != null && validationExceptions.Count > 0)
             {
               if (SafeShowValidationErrors(validationExceptions) == false)

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using ZvitData;
-using ZvitData.UnsignEntityAdapters;
 using ZvitInterface;
-using ZvitInterface.ClassForTest;
 using ZvitShared.AutomaticProcessing;
 using ZvitShared.Helpers;
 

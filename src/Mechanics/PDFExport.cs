@@ -6,10 +6,10 @@ using System.Drawing;
 using System.Text;
 using System.Data;
 using DMF.DocEngine;
-using DMF.Report.ObjectModel;
 using DMF.Document;
 using DMF.Report;
 using ZvitInterface;
+using MessageParsingData = ZvitInterface.MessageParsingData;
 using ZvitInterface.RTFDoc;
 using ZvitInterface.Doc;
 using ZvitShared.Helpers;
@@ -506,7 +506,7 @@ namespace ZvitShared.Mechanics
       priDocInfo.ExpKind = PrimaryDocKind.None;
      priDocInfo.FormCode = formCode;
      priDocInfo.CardCode = cardCode;
-     exportItem.XmlData = ObjHelper.GetReps.ExportPortableXML(new List<PrimaryDocInfoMin> {priDocInfo}, _Ctx.FirmCode, _Ctx.IdUser);
+     exportItem.XmlData = ObjHelper.Progress.ReadTempFileStream(ObjHelper.GetReps.ExportPortableXML(new List<PrimaryDocInfoMin> {priDocInfo}, _Ctx.FirmCode, _Ctx.IdUser));
     }
     if (isEnabled != 2)
     {
@@ -769,7 +769,7 @@ namespace ZvitShared.Mechanics
   /// Exports one document received through the mail filter when auto-export is on for its kind.
   /// Documents with form code 0 or invoice forms are treated as InvoiceForm.
   /// </summary>
-  public static void ExportDocumentFromMailFilter(Ctx context, long cardCode, long formCode, bool willBePrintedTwice = false)
+  public static void ExportDocumentFromMailFilter(Ctx context, long cardCode, long formCode = 0, bool willBePrintedTwice = false)
   {
    var repsInstance = ObjHelper.GetReps;
    try

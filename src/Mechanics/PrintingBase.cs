@@ -291,7 +291,7 @@ namespace ZvitShared.Mechanics
                     foreach (long docCode in dpi.DocCardCodes)
                     {
                         bool isHistory = false;
-                        if (ObjHelper.GetRDHistory.IsCardHistory(docCode, ref isHistory))
+                        if (ObjHelper.GetRDHistory.IsCardHistory(docCode, out isHistory))
                         {
                             if (isHistory)
                             {
@@ -1949,7 +1949,7 @@ namespace ZvitShared.Mechanics
                 byte[] signBuff = b;
 
                 // For EDI containers, the nested tax or document XML body carries the signatures.
-                if (ZvitInterface.UniCrypt.UniCryptWrapper.Buffer_GetType(b) == ZvitInterface.UniCrypt.TypeOfSignature.EDI)
+                if (ZvitInterface.UniCrypt.UniCryptWrapper.Buffer_GetType(b) == ZvitInterface.UniCrypt.USCBuffType.EDIFACT_UNB)
                 {
                     EDIMessage edim = new EDIMessage(b);
                     foreach (EDIMessage.MsgItem mi in edim.MessageRoot.NestedItems)

@@ -5,8 +5,7 @@ using System.IO;
 using DMF.Config;
 using DMF.Document;
 
-using ZvitData.BaseDS;
-using ZvitData.RepDS;
+using static ZvitData.RepDS;
 
 using ZvitInterface;
 using ZvitInterface.Mail;
@@ -165,7 +164,7 @@ namespace ZvitShared.Mechanics
       {
         // Every result key must be a sign row code collected above, or this lookup throws.
         ZDocumentImplData zData = doc[kv.Key];
-        if (kv.Value == Mailer.SendResult.SendOK || kv.Value == Mailer.SendResult.SendOKMail || kv.Value == Mailer.SendResult.SendOKPostamt || kv.Value == Mailer.SendResult.SendOKSODirect)
+        if (kv.Value == Mailer.SendResult.SendOk || kv.Value == Mailer.SendResult.SendOKMail || kv.Value == Mailer.SendResult.SendOKPostamt || kv.Value == Mailer.SendResult.SendOKSODirect)
         {
           zData.FDocSendStt = DocSendStt.DocSended;
           switch (formPart)

@@ -1,16 +1,8 @@
 using System;
 using System.Windows.Forms;
 using ZvitInterface;
-using ZvitInterface.Xml;
 using ZvitShared.Helpers;
 using ZvitData;
-using ZvitData.XmlData;
-using ZvitInterface.Data;
-using ZvitShared.Repository;
-using ZvitShared.Forms.Nivelir.Core;
-using ZvitShared.Forms.Main;
-using ZvitShared.Constants;
-using ZvitShared.UserSettings;
 using ZvitShared.MailFiltering.Filters;
 
 namespace ZvitShared.Mechanics

@@ -7,7 +7,6 @@ using ZvitData;
 using ZvitShared.Helpers;
 using ZvitInterface;
 using DMF.Config;
-using ZvitShared.GUIDispatchers.MsgBoxOption;
 using ZvitShared.Resource;
 using ZvitShared.Services;
 
@@ -169,7 +168,7 @@ namespace ZvitShared.Mechanics
 
         public object WaitObject{get { return _WaitObject; }}
 
-        public virtual bool Init(object wait, MailAddrType addrType, bool soEnabled, bool hideMsgBoxes, bool realCheckSDO)
+        public virtual bool Init(object wait, MailAddrType addrType, bool soEnabled, bool hideMsgBoxes = false, bool realCheckSDO = false)
         {
             Mailer.SendResult sendResult;
             return Init(wait, addrType, soEnabled, hideMsgBoxes, realCheckSDO, null, out sendResult);

@@ -184,7 +184,7 @@ namespace ZvitShared.Mechanics
             return null;
         }
 
-        public CertSk Get(string serial, CertAppointment app)
+        public CertSk Get(string serial, CertAppointment app = CertAppointment.Undefined)
         {
             List<CertSk> certList = FilterCertBySerial(_Cache, serial);
 

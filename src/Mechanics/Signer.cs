@@ -13,9 +13,9 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using ZvitData.CertDS;
-using ZvitData.PersonDS;
-using ZvitData.RepDS;
+using static ZvitData.CertDS;
+using static ZvitData.PersonDS;
+using static ZvitData.RepDS;
 using ZvitInterface;
 using ZvitInterface.Doc;
 using ZvitInterface.ExeCryptor;
@@ -978,7 +978,7 @@ namespace ZvitShared.Mechanics {
 
             lastDepositoryError = UniCryptDepository.LastErrorStr;
 
-            var errorItem = parameters.FirstOrDefault(i => (i.Result != (int)CryptErrors.CRYPT_OK));
+            var errorItem = parameters.FirstOrDefault(i => (i.Result != (int)CryptErrors.OK));
             if (errorItem != null) {
                 ShowError(errorItem, useCadesSign, lastDepositoryError, signProtoBuilder, isBackground);
                 return (CryptErrors)errorItem.Result;
@@ -996,7 +996,7 @@ namespace ZvitShared.Mechanics {
 
             }
 
-            return CryptErrors.CRYPT_OK;
+            return CryptErrors.OK;
         }
 
         /// <summary>

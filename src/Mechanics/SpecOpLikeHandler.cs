@@ -3,15 +3,13 @@ using ZvitInterface;
 using ZvitInterface.Mail;
 using ZvitInterface.UniCrypt;
 using ZvitShared.Resource;
-using ZvitShared.Collections.Specialized;
 using System.Collections.Generic;
 
 namespace ZvitShared.Mechanics
 {
     using ZvitShared.Helpers;
     using DMF.Config;
-    using ZvitShared.MailFiltering.IsolatedProcessing;
-    using ZvitShared.Result;
+    using static ZvitShared.MailFiltering.IsolatedProcessing;
     using ZvitShared.MailFiltering;
     using ZvitShared.Services;
     using Newtonsoft.Json;

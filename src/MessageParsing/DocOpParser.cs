@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using ZvitDko.ZvitShared;
 using ZvitInterface;
 using ZvitInterface.MessageParsingData;
 using ZvitInterface.Mail;
@@ -12,9 +11,6 @@ using static System.Collections.Specialized.BitVector32;
 using static ZvitShared.EDI.EDIMessage;
 using ZvitInterface.Doc;
 using System.Runtime.Remoting;
-using ZvitInterface.SignersLockProt;
-using ZvitInterface.Interfaces;
-using ZvitShared.Repository;
 using ZvitShared.EDI;
 using System.Xml;
 using ZvitShared.Resource;
@@ -320,7 +316,7 @@ public class DocOpParser
 				case USCBuffType.BUF_ADR_BOX:
 					// An address box supplies the certificate for the next decryption. It only
 					// replaces cContCert when one is found.
-					err = UniCryptWrapper.GetCryptCert(ref bufIn, out cADRCert);
+					err = UniCryptWrapper.GetCryptCert(ref bufIn, ref cADRCert);
 					if (err == 0 && cADRCert != null)
 					{
 						cContCert = cADRCert;

@@ -164,7 +164,7 @@ namespace ZvitShared.MessageParsing
 
             if (bufType == USCBuffType.ucCADES)
             {
-                int retCAdES = UniCryptWrapper.CadesCheckSign(buf, false, ref certBufs, ref tsInfo, ref gtmList, ref ocspList, ref insSignBuf);
+                int retCAdES = UniCryptWrapper.CadesCheckSign(buf, false, out certBufs, out tsInfo, out gtmList, out ocspList, out insSignBuf);
 
                 if (retCAdES != (int)CryptErrors.OK)
                 {

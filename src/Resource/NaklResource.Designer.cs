@@ -1556,5 +1556,23 @@ namespace ZvitShared.Resource {
                 return ResourceManager.GetString("WrongXmlStruct", resourceCulture);
             }
         }
+        
+        public static string ErrorSendViaGNAU {
+            get {
+                return ResourceManager.GetString("ErrorSendViaGNAU", resourceCulture);
+            }
+        }
+        
+        public static string NaklCheckMsg5 {
+            get {
+                return ResourceManager.GetString("NaklCheckMsg5", resourceCulture);
+            }
+        }
+        
+        public static string UnknownError {
+            get {
+                return ResourceManager.GetString("UnknownError", resourceCulture);
+            }
+        }
     }
 }

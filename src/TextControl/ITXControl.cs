@@ -206,7 +206,7 @@ namespace ZvitShared.TextControl {
     /// TextFieldReadOnly is 0, so a default or uninitialised value means read-only. TextFieldEdit
     /// is 1.
     /// </summary>
-    public enum TextFieldEditMode : int { TextFieldReadOnly = 0, TextFieldEdit };
+    public enum TextFieldEditMode : int { TextFieldReadOnly = 0, TextFieldEdit, Disable, None };
 
     /// <summary>
     /// The members come in Group/Field pairs, in a fixed order: each group value is even and its

@@ -130,7 +130,7 @@ namespace ZvitShared.TextControl
 						foreach (PropertyXInfo property in oDoc.Class.Properties)
 						{
 							// If several properties match the table ID, the last one wins.
-							if (property.Type == TypeProperty.DOCUMENT_TABLE && Convert.ToInt32(property.ExtendedProperties["tableid"]) == table.ID)
+							if (property.Type == TypeProperty.DocumentTableType && Convert.ToInt32(property.ExtendedProperties["tableid"]) == table.ID)
 							{
 								pFindedTableInfo = property;
 							}

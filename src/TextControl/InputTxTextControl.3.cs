@@ -1,13 +1,6 @@
-using DMF.ComponentServiceModel;
 using DMF.Document;
-using DMF.Document.BusinessLogic;
 using DMF.Document.Data;
 using DMF.Document.MetaInfo;
-using DMF.Document.MetaInfo.Printing;
-using DMF.Document.MetaInfo.Printing.Report;
-using DMF.Document.MetaInfo.Printing.Report.Prebuilt;
-using DMF.Document.MetaInfo.Report;
-using DMF.DocumentServiceModel;
 using DMF.Report;
 using System;
 using System.Collections.Generic;
@@ -16,11 +9,8 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using ZvitInterface;
-using ZvitInterface.Data;
 using ZvitInterface.RTFDoc;
-using ZvitInterface.Utils;
 using ZvitShared.Helpers;
-using ZvitShared.TextControl.KeyHandler;
 
 namespace ZvitShared.TextControl
 {
@@ -804,7 +794,7 @@ namespace ZvitShared.TextControl
             else _Adapter.Selection.TextBackColor = contentBackColor;
         }
 
-        protected void SelectTxTextField(string txFieldName, int start, int length)
+        protected void SelectTxTextField(string txFieldName, int start, int length = 0)
         {
             if (!_TxtFieldMapping.ContainsKey(txFieldName)) return;
 

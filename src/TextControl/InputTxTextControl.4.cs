@@ -4,13 +4,10 @@ using System.Data;
 using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
-using DMF.CommonTypes.Config.MetaInfo;
 using DMF.Config;
 using DMF.Document;
 using DMF.Document.Data;
 using DMF.Document.MetaInfo;
-using DMF.Engine;
-using DMF.Script.Core;
 using Infragistics.Win;
 using TXTextControl;
 using ZvitData;
@@ -327,7 +324,7 @@ namespace ZvitShared.TextControl
 
             if (!string.IsNullOrEmpty(txVal))
             {
-                if (pXInfo.Type == TypeProperty.Sum)
+                if (pXInfo.Type == TypeProperty.Double)
                 {
                     // The apostrophe is the default digit separator used when editing sums, so it
                     // is removed before parsing.
@@ -349,7 +346,7 @@ namespace ZvitShared.TextControl
             Dictionary<string, int> tablesSize = new Dictionary<string, int>();
             foreach (PropertyInfo pInfo in DocImpl.Properties)
             {
-                if (pInfo.Type == TypeProperty.Collection)
+                if (pInfo.Type == TypeProperty.DocumentTableType)
                 {
                     IDocumentTable tab = DocImpl.GetTable(pInfo.Name);
                     tablesSize[pInfo.Name] = tab.GetRowCount();
@@ -377,7 +374,7 @@ namespace ZvitShared.TextControl
             //Проверяем количество строк документа
             foreach (PropertyInfo pInfo in DocImpl.Properties)
             {
-                if (pInfo.Type == TypeProperty.Collection)
+                if (pInfo.Type == TypeProperty.DocumentTableType)
                 {
                     if (tablesSize.ContainsKey(pInfo.Name))
                     {
@@ -467,7 +464,7 @@ namespace ZvitShared.TextControl
                 {
                     foreach (DMF.Document.MetaInfo.PropertyInfo pInfo in doc.Properties)
                     {
-                        if (pInfo.Type != TypeProperty.Collection)
+                        if (pInfo.Type != TypeProperty.DocumentTableType)
                         {
                             if (string.Compare(pInfo.Dictionary, pxInfo.Dictionary, StringComparison.InvariantCultureIgnoreCase) == 0)
                             {
@@ -489,7 +486,7 @@ namespace ZvitShared.TextControl
 
         private string PrepareFieldTextVal(string txVal, PropertyXInfo pXInfo, string tableName, string fieldName, bool dictypeChange = false)
         {
-            if (pXInfo.Type == TypeProperty.Sum || (pXInfo.Type == TypeProperty.Dictionary && pXInfo.DicType == TypeProperty.Sum))
+            if (pXInfo.Type == TypeProperty.Double || (pXInfo.Type == TypeProperty.Dictionary && pXInfo.DicType == TypeProperty.Double))
             {
                 // Decimals come from the field's Digits when positive, otherwise from the document
                 // attribute um_digit.
@@ -578,7 +575,7 @@ namespace ZvitShared.TextControl
             string txVal = DocImpl.GetTableField(tableName, row,
                 fieldName, false);
             // форматирование числового значения
-            if ((pXInfo.Type == TypeProperty.Sum || (pXInfo.Type == TypeProperty.Dictionary && pXInfo.DicType == TypeProperty.Sum)) && !isnumsrt)
+            if ((pXInfo.Type == TypeProperty.Double || (pXInfo.Type == TypeProperty.Dictionary && pXInfo.DicType == TypeProperty.Double)) && !isnumsrt)
             {
                 int udm = Convert.ToInt32(DocImpl.GetAttribute("um_digit"));
                 string nullFrmt = _Formatter.GetNullFormatedValue(pXInfo.NullFormatVal);
@@ -832,7 +829,7 @@ namespace ZvitShared.TextControl
                 {
                     _Adapter.TextControl.KeyPress += new KeyPressEventHandler(this.int_KeyPress);
                 }
-                else if (pXInfo.Type == TypeProperty.Sum || (pXInfo.Type == TypeProperty.Dictionary && pXInfo.DicType == TypeProperty.Sum))
+                else if (pXInfo.Type == TypeProperty.Double || (pXInfo.Type == TypeProperty.Dictionary && pXInfo.DicType == TypeProperty.Double))
                 {
                     _Adapter.TextControl.KeyPress += new KeyPressEventHandler(this.float_KeyPress);
                 }
@@ -931,7 +928,7 @@ namespace ZvitShared.TextControl
                     }
                 }
             }
-            else if (pInfo.Type == TypeProperty.Integer || pInfo.Type == TypeProperty.Sum || (pInfo.Type == TypeProperty.Dictionary && (pInfo.DicType == TypeProperty.Integer || pInfo.DicType == TypeProperty.Sum)))
+            else if (pInfo.Type == TypeProperty.Integer || pInfo.Type == TypeProperty.Double || (pInfo.Type == TypeProperty.Dictionary && (pInfo.DicType == TypeProperty.Integer || pInfo.DicType == TypeProperty.Double)))
             {
                 if (!string.IsNullOrEmpty(txVal))
                 {

@@ -35,7 +35,7 @@ namespace ZvitShared.TextControl
         _IsRepainting = true;
 
         Color needEditBackcolor = _DBCellEditBackColor;
-        if (_TextFieldEditMode == TextFieldEditMode.ReadOnly)
+        if (_TextFieldEditMode == TextFieldEditMode.TextFieldReadOnly)
           needEditBackcolor = _DBCellReadOnlyBackColor;
 
         foreach (TXTextControl.TextField txField in _Adapter.TextFields)
@@ -298,7 +298,7 @@ namespace ZvitShared.TextControl
     private bool CheckSwitchToAnotherCell(TXTextControl.InputPosition position, out bool needRestorePos)
     {
       needRestorePos = false;
-      if (_TextFieldEditMode == TextFieldEditMode.ReadOnly)
+      if (_TextFieldEditMode == TextFieldEditMode.TextFieldReadOnly)
         return false;
 
       TXTextControl.Table tab;
@@ -933,7 +933,7 @@ namespace ZvitShared.TextControl
           Cursor currCursor = Cursor.Current;
           // In read-only mode, or while a column is being resized, the click goes straight to the
           // control and the selection is cleared.
-          if (_TextFieldEditMode == TextFieldEditMode.ReadOnly || currCursor.Equals(Cursors.VSplit))      // VSplit
+          if (_TextFieldEditMode == TextFieldEditMode.TextFieldReadOnly || currCursor.Equals(Cursors.VSplit))      // VSplit
           {
             // если находимся в режиме просмотра, то не обрабатываем события мыши
             _Adapter.WndProcBase(ref message);

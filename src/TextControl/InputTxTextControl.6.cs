@@ -1,8 +1,5 @@
-using DMF.ComputerTasks;
 using DMF.Document;
 using DMF.Document.MetaInfo;
-using DMF.DocumentDynamic;
-using DMF.Shared.Common;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -224,7 +221,7 @@ internal partial class InputTxTextControl : ChangesProcessingLockControl, ITXCon
             }
         }
 
-        if (e.KeyChar != (char)8 && pxInfo.Type == TypeProperty.Int && e.KeyChar >= '0' && e.KeyChar <= '9')
+        if (e.KeyChar != (char)8 && pxInfo.Type == TypeProperty.Integer && e.KeyChar >= '0' && e.KeyChar <= '9')
         {
             // Int fields are limited to 10 characters. That is the digit count of Int32.MaxValue,
             // and it counts an existing '-' too.

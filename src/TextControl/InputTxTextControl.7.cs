@@ -5,13 +5,7 @@ using System.Windows.Forms;
 using DMF.Document;
 using DMF.Document.Data;
 using DMF.Document.MetaInfo;
-using DMF.Document.Proc;
-using DMF.UI.Control;
-using DMF.UI.Grid;
 using DMF.Report.Control;
-using DMF.Report.Data;
-using DMF.UI.Editor.Data;
-using DMF.Utility;
 using Infragistics.Win;
 using Infragistics.Win.UltraWinEditors;
 using TXTextControl;
@@ -21,11 +15,10 @@ using DMF.Config;
 using DMF.Report;
 using System.Drawing.Printing;
 using System.Linq;
-using DMF.UI;
 using ZvitShared.Helpers;
 using static ZvitShared.TextControl.BaseRtfTx;
 using ZvitShared.GUIDispatchers;
-using ZvitInterface.ObjHelper;
+using static ZvitInterface.ObjHelper;
 
 namespace ZvitShared.TextControl
 {
@@ -39,7 +32,7 @@ namespace ZvitShared.TextControl
         /// </summary>
         protected bool SetNextLeft(TextField txtFieldFrom)
         {
-            if (_TextFieldEditMode == TextFieldEditMode.ReadOnly)
+            if (_TextFieldEditMode == TextFieldEditMode.TextFieldReadOnly)
                 return false;
 
             TxFieldMapInfo  fieldInfo;
@@ -121,7 +114,7 @@ namespace ZvitShared.TextControl
         /// </summary>
         protected bool SetNextTop(TextField txtFieldFrom)
         {
-            if (_TextFieldEditMode == TextFieldEditMode.ReadOnly)
+            if (_TextFieldEditMode == TextFieldEditMode.TextFieldReadOnly)
                 return false;
 
             int fieldInDocAbstractStreamPosIndex = _TxtFieldSortedListByPos.IndexOf(txtFieldFrom.Name);
@@ -242,7 +235,7 @@ namespace ZvitShared.TextControl
         /// </summary>
         protected bool SetNextBottom(TextField txtFieldFrom)
 		{
-            if (_TextFieldEditMode == TextFieldEditMode.ReadOnly)
+            if (_TextFieldEditMode == TextFieldEditMode.TextFieldReadOnly)
                 return false;
 
             int fieldInDocAbstractStreamPosIndex = _TxtFieldSortedListByPos.IndexOf(txtFieldFrom.Name);
@@ -797,9 +790,9 @@ namespace ZvitShared.TextControl
                             foreach (var item in _ChangedTxtFieldByScript)
                             {
                                 PropertyXInfo info = item.Value.RefPropInfo as PropertyXInfo;
-                                string val = _Formatter.GetFormattedValue(info, item.Value.RefRow.GetStringValue(info));
+                                string scriptVal = _Formatter.GetFormattedValue(info, item.Value.RefRow.GetStringValue(info));
 
-                                item.Key.Text = val;
+                                item.Key.Text = scriptVal;
                             }
 
                             _TxTextFieldChanged = false;

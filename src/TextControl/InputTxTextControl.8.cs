@@ -7,7 +7,6 @@ using System.Windows.Forms;
 using Infragistics.Win.UltraWinEditors;
 using TXTextControl;
 using DocumentTable = TXTextControl.Table;
-using DMF.Common;
 using DMF.Report.Control;
 using DMF.Document;
 using DMF.Document.MetaInfo;

@@ -10,26 +10,17 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 
 using ZvitInterface;
-using ZvitInterface.RTF;
 using ZvitInterface.RTFDoc;
-using ZvitData.StaticClasses;
 
 using DMF.Document;
 using DMF.Document.Data;
 using DMF.Document.MetaInfo;
-using DMF.Document.Report.TableChangedRowHandling;
 using DMF.Config;
-using DMF.CachedData;
 using DMF.DocEngine;
-using DMF.DocTemplates.Updating.ObjectModel;
-using DMF.DocTemplates;
 using ZvitShared.Resource;
 using ZvitShared.Helpers;
-using ZvitShared.GridBagProcessing;
 
 using TXTextControl;
-using TXTextControl.TextFieldTypes;
-using Zvit;
 using ZvitShared.TextControl;
 
 namespace ZvitShared.TextControl
@@ -458,7 +449,7 @@ namespace ZvitShared.TextControl
         /// before this call, so only the first caller sees false. With inc false, it only reports
         /// whether the lock is held.
         /// </summary>
-        public bool ProcDynRowsLock(bool inc)
+        public bool ProcDynRowsLock(bool inc = false)
         {
             if (inc)
                 return _ProcessWithDynamicRowsLock++ > 0;

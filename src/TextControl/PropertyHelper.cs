@@ -3,7 +3,7 @@ using DMF.Document;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
-using ZvitInterface.ObjHelper;
+using static ZvitInterface.ObjHelper;
 using ZvitShared.TextControl.RTFFieldPropsHandlers;
 
 namespace ZvitShared.TextControl

@@ -73,7 +73,7 @@ namespace ZvitShared.TextControl
                     {
                         // Only table-type properties that carry a table id can be matched to a
                         // table in the control.
-                        if (property.Type == TypeProperty.TABLERTFDOC && property.ExtendedProperties.Contains(Utils.TABLE_ID))
+                        if (property.Type == TypeProperty.DocumentTableType && property.ExtendedProperties.Contains(Utils.TABLE_ID))
                         {
                             int tableId = Convert.ToInt32(property.ExtendedProperties[Utils.TABLE_ID]);
                             TXTextControl.Table table = _Adapter.Tables.GetItem(tableId);
@@ -182,7 +182,7 @@ namespace ZvitShared.TextControl
                             section.DynTableId = _DynTabId;
                             foreach (PropertyXInfo property in _Doc.Properties)
                             {
-                                if (property.Type == TypeProperty.TABLERTFDOC && property.ExtendedProperties.Contains(Utils.TABLE_ID)
+                                if (property.Type == TypeProperty.DocumentTableType && property.ExtendedProperties.Contains(Utils.TABLE_ID)
                                     && Convert.ToInt32(property.ExtendedProperties[Utils.TABLE_ID]) == _DynTabId)
                                 {
                                     section.DocTableInfo = property;
@@ -253,7 +253,7 @@ namespace ZvitShared.TextControl
                         SetterClassInfo.RemovePropertyInfo(_Doc.Class, propYInfo);
 
                     propYInfo = new PropertyXInfo();
-                    SetterPropertyInfo.SetParam(propYInfo, "type", TypeProperty.TABLERTFDOC);
+                    SetterPropertyInfo.SetParam(propYInfo, "type", TypeProperty.DocumentTableType);
                     SetterPropertyInfo.SetParam(propYInfo, "name", section.VrtTabName);
                     SetterClassInfo.AddPropertyInfo(_Doc.Class, propYInfo);
                     foreach (KeyValuePair<string, TypeProperty> pair in section.VrtTabFields)
@@ -279,7 +279,7 @@ namespace ZvitShared.TextControl
             _Sections.Clear();
             foreach (PropertyXInfo property in _Doc.Properties)
             {
-                if (property.Type == TypeProperty.TABLERTFDOC && property.ExtendedProperties.Contains(GRP_FIELD_NAME))
+                if (property.Type == TypeProperty.DocumentTableType && property.ExtendedProperties.Contains(GRP_FIELD_NAME))
                 {
                     DocumentSection section = new DocumentSection();
                     // Convert turns a missing attribute into an empty name and a row of 0.

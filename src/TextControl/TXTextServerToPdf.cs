@@ -4,10 +4,7 @@ namespace ZvitShared.TextControl
     using System.IO;
     using DMF.Document;
     using TXTextControl;
-    using TXTextControl.DocumentServer;
-    using ZvitBankDInterface.ObjHelper;
     using ZvitInterface.RTFDoc;
-    using ZvitShared.Export;
     using ZvitShared.TextControl;
 
     /// <summary>

@@ -1,5 +1,4 @@
 using DMF.Document;
-using DMF.Document.Conteiners;
 using DMF.Document.MetaInfo;
 using Microsoft.Win32;
 using System;
@@ -10,10 +9,8 @@ using System.Drawing;
 using System.Globalization;
 using System.Linq;
 using TXTextControl;
-using ZvitBankDInterface.ObjHelper;
-using ZvitData.PctDS;
-using ZvitInterface.Deffinition;
-using ZvitInterface.ObjHelper;
+using static ZvitData.PctDS;
+using static ZvitInterface.ObjHelper;
 using ZvitInterface.RTFDoc;
 using ZvitInterface.Utl;
 using ZvitShared.AutomaticProcessing.Settings;
@@ -309,7 +306,7 @@ namespace ZvitShared.TextControl
 
                         foreach (PropertyXInfo propXInfo in rtfDoc.Class.Properties)
                         {
-                            if (propXInfo.Type == TypeProperty.TABLERTFDOC && FindPropertyInfo(propXInfo.PropertyTable, txtFieldValue) != null)
+                            if (propXInfo.Type == TypeProperty.DocumentTableType && FindPropertyInfo(propXInfo.PropertyTable, txtFieldValue) != null)
                             {
                                 dstProp = propXInfo;
                                 found = true;

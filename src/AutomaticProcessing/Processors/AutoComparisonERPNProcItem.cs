@@ -4,17 +4,15 @@ using System.Data;
 using System.Linq;
 using System.Runtime.Remoting.Messaging;
 using System.Windows.Forms;
-using DMF.Common;
 using DMF.Config;
-using DMF.Sink.Client;
-using UKSWebSuite;
 using ZvitInterface;
+using MessageParsingData = ZvitInterface.MessageParsingData;
 using ZvitInterface.RTFDoc;
+using RTFDoc = ZvitInterface.RTFDoc;
 using ZvitShared.AutomaticProcessing.Settings;
 using ZvitShared.Helpers;
 using ZvitShared.MailFiltering;
 using ZvitShared.Mechanics;
-using ZvitShared.VELTEVEX.rst;
 
 namespace ZvitShared.AutomaticProcessing.Processors
 {

@@ -6,8 +6,8 @@ using System.Threading;
 using DMF.Config;
 
 using ZvitData;
-using ZvitData.RepsRstDS;
-using ZvitData.MailAddrBookDS;
+using static ZvitData.RepDS;
+using static ZvitData.MailAddrBookDS;
 using ZvitInterface;
 using ZvitInterface.Utl;
 using ZvitShared.AutomaticProcessing.Settings;

@@ -6,6 +6,7 @@ using DMF.Config;
 
 using ZvitData;
 using ZvitInterface;
+using RTFDoc = ZvitInterface.RTFDoc;
 using ZvitInterface.Utl;
 using ZvitShared.AutomaticProcessing.Settings;
 using ZvitShared.Helpers;

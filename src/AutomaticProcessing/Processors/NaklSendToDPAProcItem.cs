@@ -14,7 +14,7 @@ using ZvitShared.Mechanics.AutomaticProcessing.Services;
 using ZvitShared.MailFiltering;
 using ZvitShared.Resource;
 using ZvitShared.Helpers;
-using ZvitData.MailAddrBookDS;
+using static ZvitData.MailAddrBookDS;
 using ZvitData;
 using System.Data;
 

@@ -8,12 +8,13 @@ using System.Text;
 using System.Windows;
 using ZvitData;
 using ZvitInterface;
+using RTFDoc = ZvitInterface.RTFDoc;
 using ZvitInterface.DocFlow;
 using ZvitInterface.RTFDoc;
 using ZvitShared.Resource;
 using ZvitShared.Mechanics;
 using ZvitShared.MailFiltering;
-using ZvitShared.Mechanics.Mailer;
+using static ZvitShared.Mechanics.Mailer;
 using ZvitShared.Mechanics.AutomaticProcessing.Services;
 using ZvitShared.AutomaticProcessing.Settings;
 using ZvitShared.Helpers;
@@ -159,7 +160,7 @@ namespace ZvitShared.AutomaticProcessing.Processors
         // Remote mode: the keys are copied into plain SendingKey records. They are passed to the
         // remote service only when that service reports it has no keys uploaded for the firm.
         _Keys = new List<SendingKey>();
-        foreach (var sk in _Ctx.KeysCache)
+        foreach (CertSk sk in _Ctx.KeysCache)
         {
           _Keys.Add(new SendingKey()
           {

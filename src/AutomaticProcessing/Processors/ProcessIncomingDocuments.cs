@@ -218,7 +218,7 @@ public class ProcessIncomingDocuments : IAutoProcItem
                 {
                     // The stop request is checked before each document in both passes;
                     // already-collected documents are dropped once it fires.
-                    if (!stopImmediately((object)this))
+                    if (!stopImmediately(this))
                     {
                         try
                         {
@@ -259,7 +259,7 @@ public class ProcessIncomingDocuments : IAutoProcItem
 
                 foreach (ZPair<PrimaryDocInfo, List<NaklMainTableItem>> zpair in pairList)
                 {
-                    if (!stopImmediately((object)this))
+                    if (!stopImmediately(this))
                     {
                         List<NaklMainTableItem> naklMainTableItemList1 = zpair.PE2;
                         try
@@ -660,7 +660,7 @@ public class ProcessIncomingDocuments : IAutoProcItem
         // at least one recipient succeeded.
         foreach (KeyValuePair<string, Mailer.SendResult> keyValuePair in resultList)
         {
-            if (keyValuePair.Value == Mailer.SendResult.OK)
+            if (keyValuePair.Value == Mailer.SendResult.SendOk)
             {
                 flag = true;
                 // The result key must be a filename from govQryFilenames; an unknown key throws.

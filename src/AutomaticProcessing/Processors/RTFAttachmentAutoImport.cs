@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using ZvitData;
 using ZvitInterface;
-using ZvitInterface.Appendixies;
 using ZvitInterface.RTFDoc;
 using ZvitShared.AutomaticProcessing.Settings;
 using ZvitShared.Helpers;

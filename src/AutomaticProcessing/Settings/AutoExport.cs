@@ -12,7 +12,6 @@ using ICSharpCode.SharpZipLib.Zip;
 using ZvitShared.AutomaticProcessing.Processors;
 using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
-using ZvitShared.RTFDoc;
 
 namespace ZvitShared.AutomaticProcessing.Settings
 {
@@ -244,7 +243,7 @@ namespace ZvitShared.AutomaticProcessing.Settings
 				int intCount = 0;
 				// In DBF output, SvodUve and SprUve kinds are not written, so the logged count
 				// leaves them out and matches ExportPortion.
-				if (_Format == AutoExportFormatType.PortableDBF)
+				if (_Format == AutoExportFormatType.DBF)
 				{
 					// Отримуємо кількість документів, які будуть експортуватись в DBF-файлі
 					foreach (PrimaryDocInfoMin pdm in expDocsInfo)
@@ -308,7 +307,7 @@ namespace ZvitShared.AutomaticProcessing.Settings
 			IRTFs rtfs = ObjHelper.GetRTFs;
 			IReps reps = ObjHelper.GetReps;
 
-			if (this._Format == AutoExportFormatType.PortableDBF)
+			if (this._Format == AutoExportFormatType.DBF)
 			{
 				IProgress progresQueue = DMFEnvironment.GetObject<IProgress>();
 

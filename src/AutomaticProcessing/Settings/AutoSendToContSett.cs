@@ -8,7 +8,6 @@ using System.Resources;
 
 using ZvitInterface;
 using ZvitData;
-using ZvitData.Config;
 using ZvitShared.Helpers;
 
 namespace ZvitShared.AutomaticProcessing.Settings

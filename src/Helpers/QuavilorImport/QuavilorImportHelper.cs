@@ -4,12 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using ZvitData.DbLevel;
-using ZvitData.Repository;
 using ZvitInterface;
 using ZvitInterface.CustomImport;
 using ZvitInterface.CustomImport.Quavilor;
-using ZvitInterface.ObjHelper;
+using static ZvitInterface.ObjHelper;
 using ZvitInterface.RTFDoc;
 
 namespace ZvitShared.Helpers.QuavilorImport

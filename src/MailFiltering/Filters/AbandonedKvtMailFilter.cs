@@ -116,11 +116,11 @@ namespace ZvitShared.MailFiltering.Filters
 					// ConfirmationOfRcpt.
 					if (Convert.ToInt32(header.GetValue(MailHeader.HeaderKeys.RcvReceipt, "0")) == 0)
 					{
-						send_stt = DocSendStt.SendStt.Received_ReceiptOfRcpt;
+						send_stt = DocSendStt.Received_ReceiptOfRcpt;
 					}
 					else
 					{
-						send_stt = DocSendStt.SendStt.Received_ConfirmationOfRcpt;
+						send_stt = DocSendStt.Received_ConfirmationOfRcpt;
 					}
 
 					if (version == 2 &&
@@ -135,7 +135,7 @@ namespace ZvitShared.MailFiltering.Filters
 						// A registration-order break in the receipt overrides both of those
 						// statuses.
 						if (packetData.HasRegBreakMessage) // порушено порядок реєстрації
-							send_stt = DocSendStt.SendStt.RrroReqRegRegistered;
+							send_stt = DocSendStt.RrroReqRegRegistered;
 					}
 
 					mailProto.AddText(header.GetValue(MailHeader.HeaderKeys.Subj), "Отримано квитанцію");

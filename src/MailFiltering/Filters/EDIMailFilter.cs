@@ -10,8 +10,6 @@ using DMF.Config;
 
 using ZvitShared.Helpers;
 using ZvitInterface;
-using ZvitInterface.Document.Data;
-using ZvitInterface.Document;
 using ZvitInterface.Mail;
 using ZvitShared.EDI;
 using ZvitShared.MessageParsing;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using ZvitInterface;
-using ZvitInterface.EDIFrame;
 using ZvitInterface.Mail;
 using ZvitShared.EDI;
 using ZvitShared.Helpers;

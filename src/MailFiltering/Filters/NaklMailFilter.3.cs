@@ -569,7 +569,7 @@ namespace ZvitShared.MailFiltering.Filters
                                 }
 
                                 var kvtCardItemInfo = ObjHelper.GetReps.ImportXMLDoc(fileName, docBody, adrCode, false, false, null, _Ctx.IdUser, DocMoveType.TrueDoc,
-                                    null, false, false, 0L, false);
+                                    false, false, 0L, false);
 
                                 if (kvtCardItemInfo.pImpFilesCardCode > 0)
                                 {

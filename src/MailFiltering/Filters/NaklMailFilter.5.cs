@@ -10,30 +10,18 @@ using DMF.Config;
 using DMF.Document;
 
 using ZvitInterface;
-using ZvitInterface.Configuration;
 using ZvitInterface.DocFlow;
-using ZvitInterface.DocFlow.Xml;
 using ZvitInterface.Doc;
-using ZvitInterface.Helper;
-using ZvitInterface.LiqPack;
 using ZvitInterface.Mail;
 using ZvitInterface.MessageParsingData;
-using ZvitInterface.Report;
 using ZvitInterface.RTFDoc;
-using ZvitInterface.Settings;
 using ZvitInterface.UniCrypt;
-using ZvitInterface.UniCrypt.CertWrap;
-using ZvitInterface.Views;
-using ZvitInterface.Xml.GenericTypes;
 using ZvitData;
-using ZvitData.RepDSTableAdapters;
 
 using ZvitShared.Helpers;
-using ZvitShared.Mail;
 using ZvitShared.Mechanics;
 using ZvitShared.MessageParsing;
 using ZvitShared.Resource;
-using DMF.Sink.Client;
 
 namespace ZvitShared.MailFiltering.Filters
 {

@@ -9,18 +9,17 @@ using DMF.Config;
 using DMF.Document;
 using DMF.Document.Data;
 using DMF.Document.MetaInfo;
-using InvoiceMail.Data;
-using IsolatedProcessing;
+using static ZvitShared.MailFiltering.IsolatedProcessing;
+using Message = ZvitShared.MailFiltering.IsolatedProcessing.Message;
 using ZvitInterface;
 using ZvitInterface.Mail;
 using ZvitInterface.RTFDoc;
 using ZvitInterface.UniCrypt;
-using ZvitShared.FileType;
 using ZvitShared.GUIDispatchers;
 using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
 using ZvitShared.Resource;
-using static ZvitInterface.DocFlowPostamtSupport;
+using ZvitInterface.DocFlowPostamtSupport;
 using static ZvitShared.Resource.RTFDocRes;
 
 namespace ZvitShared.MailFiltering.Filters
@@ -342,7 +341,7 @@ namespace ZvitShared.MailFiltering.Filters
                             ctx.ReadyForCryptDocs
                                 .Add(stubReply.Body, header, new List<byte[]> { postamtCertBody },
                                     postamtDocInfo.Edrpou, postamtDocInfo.Dept, postamtDocInfo.DocId, null, null, true,
-                                    MailAddrType.ECS, encipher: false, sign: true,
+                                    MailAddrType.ECS, false, true,
                                     portalCode: repsIntf.GetPortalCode(info.CardCode)).CardCode = info.CardCode;
                         else
                         {
@@ -357,7 +356,7 @@ namespace ZvitShared.MailFiltering.Filters
                             byte[] cryptedData = null;
 
                             CryptErrors care = (CryptErrors)UniCryptWrapper.MakeSign(data, out cryptedData, certSK.Sk, certSK.Token, certSK.Cert, certSK.Pwd, globalCfg.InteropMode);
-                            if (care == CryptErrors.NO_ERR)
+                            if (care == CryptErrors.OK)
                             {
                                 data = cryptedData;
                                 if (isAutoRpl)
@@ -371,7 +370,7 @@ namespace ZvitShared.MailFiltering.Filters
                                 // signed with the sender's key.
                                 care = (CryptErrors)UniCryptWrapper.CryptEncrypt(ctx.IdUser, data, ref cryptedData, postamtCertBody, certSK.Cert, certSK.Sk, certSK.Token, certSK.Pwd);
                             }
-                            if (care != CryptErrors.NO_ERR)
+                            if (care != CryptErrors.OK)
                             {
                                 Logger.LogError(className + "SendSendDPAKvtToPostamt", "CryptRes = " + care);
                                 sendProto?.Add(new SendMessageProtoItem(0) { Message = "Error: " + care, Failed = true });

@@ -172,7 +172,7 @@ namespace ZvitShared.MailFiltering.Filters
                             errMessage = new StringBuilder();
                         }
                         errMessage.AppendLine("Криптографічна помилка розбору контейнера " + header.GetValue(MailHeader.HeaderKeys.HdrFileName) + ": " + (CryptErrors)errorCode);
-                        Config.Logger.LogError("Криптографічна помилка розбору контейнера " + header.GetValue(MailHeader.HeaderKeys.HdrFileName) + ": " + (CryptErrors)errorCode);
+                        DMF.Config.Logger.LogError("Криптографічна помилка розбору контейнера " + header.GetValue(MailHeader.HeaderKeys.HdrFileName) + ": " + (CryptErrors)errorCode);
                         if (errorCode == 15)
                         {
                             cancelReason = DocImpCancelled.CannotVerifySign;
@@ -198,7 +198,7 @@ namespace ZvitShared.MailFiltering.Filters
                         outid, unpackedBody, null, _Ctx.FirmCode, false, false, null, _Ctx.IdUser, docMoveType, true, false, null, false, TypeImpDup.NotImport, -1, -1, false, true, grpId, null, false, null, _Ctx.FirmEDRPOU);
                     if (impItems == null || impItems.Count == 0)
                     {
-                        Config.Logger.LogError($"{className}{"ImportFromEDIContainer"}", $"ImpItems are empty, filename = {header.GetValue(MailHeader.HeaderKeys.HdrFileName)}");
+                        DMF.Config.Logger.LogError($"{className}{"ImportFromEDIContainer"}", $"ImpItems are empty, filename = {header.GetValue(MailHeader.HeaderKeys.HdrFileName)}");
                         if (errMessage == null)
                         {
                             errMessage = new StringBuilder();
@@ -232,7 +232,7 @@ namespace ZvitShared.MailFiltering.Filters
                             sBuilder.AppendLine("Charcode:" + charcode);
                             sBuilder.AppendLine("Guid:" + ogid);
 
-                            Config.Logger.LogError($"{className}{"ImportFromEDIContainer"}", $"{"While importing "}{sBuilder}");
+                            DMF.Config.Logger.LogError($"{className}{"ImportFromEDIContainer"}", $"{"While importing "}{sBuilder}");
 
                             if (errMessage == null)
                             {
@@ -822,7 +822,7 @@ namespace ZvitShared.MailFiltering.Filters
                         }
                         errMessage.AppendLine("Криптографічна помилка перевірки підпису рутовим сертифікатом " +
                             header.GetValue(MailHeader.HeaderKeys.HdrFileName) + ": " + (ex.CryptErrors));
-                        Config.Logger.LogError("Криптографічна помилка перевірки підпису рутовим сертифікатом " +
+                        DMF.Config.Logger.LogError("Криптографічна помилка перевірки підпису рутовим сертифікатом " +
                             header.GetValue(MailHeader.HeaderKeys.HdrFileName) + ": " + (ex.CryptErrors));
                         if (ex.CryptErrors == CryptErrors.ALG_WITH_ID_NOT_FOUND)
                         {
@@ -851,7 +851,7 @@ namespace ZvitShared.MailFiltering.Filters
 
                     if (rpl.Load(oBlock) == false)
                     {
-                        Config.Logger.LogError($"{className}{"ImportFromEDIContainer"}", $"Couldn't read MEDOC_KVT for {header.GetValue(MailHeader.HeaderKeys.HdrFileName)}");
+                        DMF.Config.Logger.LogError($"{className}{"ImportFromEDIContainer"}", $"Couldn't read MEDOC_KVT for {header.GetValue(MailHeader.HeaderKeys.HdrFileName)}");
                         if (errMessage == null)
                         {
                             errMessage = new StringBuilder();
@@ -892,7 +892,7 @@ namespace ZvitShared.MailFiltering.Filters
                                 newStatus = DocSendStt.HrefNotApproved;
                                 break;
                             default:
-                                Config.Logger.LogError($"{className}{"ImportFromEDIContainer"}", $"{header.GetValue(MailHeader.HeaderKeys.HdrFileName)} Wrong status marker: {rpl.Status}");
+                                DMF.Config.Logger.LogError($"{className}{"ImportFromEDIContainer"}", $"{header.GetValue(MailHeader.HeaderKeys.HdrFileName)} Wrong status marker: {rpl.Status}");
                                 if (errMessage == null)
                                 {
                                     errMessage = new StringBuilder();
@@ -982,7 +982,7 @@ namespace ZvitShared.MailFiltering.Filters
                             {
                                 if (string.IsNullOrEmpty(rpl.Status))
                                 {
-                                    Config.Logger.LogError($"{className}{"ImportFromEDIContainer"}", $"{outFileName} Status marker STATUS is missing");
+                                    DMF.Config.Logger.LogError($"{className}{"ImportFromEDIContainer"}", $"{outFileName} Status marker STATUS is missing");
                                     if (errMessage == null)
                                     {
                                         errMessage = new StringBuilder();
@@ -1184,7 +1184,7 @@ namespace ZvitShared.MailFiltering.Filters
                 if (isImportError)
                     return errMessage.ToString();
                 else
-                    Config.Logger.LogError($"{className}{"ImportFromEDIContainer"}", errMessage.ToString());
+                    DMF.Config.Logger.LogError($"{className}{"ImportFromEDIContainer"}", errMessage.ToString());
             }
 
             if (encipherCert != null)

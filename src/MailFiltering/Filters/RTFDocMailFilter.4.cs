@@ -3,21 +3,17 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using ZDataSource;
 using ZvitData;
 using ZvitInterface;
 using ZvitInterface.Doc;
 using ZvitInterface.Mail;
-using ZvitInterface.MailFilters;
 using ZvitInterface.UniCrypt;
-using ZvitShared.Docs;
-using ZvitShared.Encryption;
-using ZvitShared.EncryptionBD;
 using ZvitShared.EDI;
 using ZvitShared.Helpers;
 using ZvitShared.MessageParsing;
 using static ZvitInterface.Mail.MailHeader;
-using static ZvitInterface.RTFDoc;
+using static ZvitInterface.Mail.ExchangeHeader;
+using ZvitInterface.RTFDoc;
 
 namespace ZvitShared.MailFiltering.Filters
 {
@@ -164,7 +160,7 @@ namespace ZvitShared.MailFiltering.Filters
                     if (!appendix.CadesUsed && dataVers.Count > 0 && (UniCryptWrapper.Buffer_GetType(dataVers[0]) == (USCBuffType)1000))
                     {
                         var checkRes = UniCryptWrapper.CadesCheckSign(dataVers[0], true,
-                            ref allCerts, ref tsInfo, ref tsArchiveInfo, ref ocspRespInfo, ref ocspNonce);
+                            out allCerts, out tsInfo, out tsArchiveInfo, out ocspRespInfo, out ocspNonce);
 
                         if (checkRes != 0)
                         {
@@ -279,7 +275,7 @@ namespace ZvitShared.MailFiltering.Filters
                             if (dst != null && dst.Count > 0)
                             {
                                 ZvitInterface.MessageParsingData.OpInfo opInfo;
-                                DocOpParser.ParseOpBlock(dst[0].SIGNFILE, gc.InteropMode == PrgInteropMode.CivilService, out opInfo, includeIni: false, ignorDoppSign: false);
+                                DocOpParser.ParseOpBlock(dst[0].SIGNFILE, gc.InteropMode == PrgInteropMode.CivilService, out opInfo);
                                 // The stored signature file is replaced only when the incoming one
                                 // carries more signers than are already recorded. Otherwise the
                                 // stored one stays, and decodedCert stops the graphic image from

@@ -11,7 +11,6 @@ using DMF.Document.Data;
 using ZvitData;
 using ZvitInterface;
 using ZvitInterface.Mail;
-using ZvitInterface.REP2Ext;
 using ZvitInterface.RTFDoc;
 using ZvitInterface.UniCrypt;
 using ZvitShared.EDI;
@@ -199,10 +198,10 @@ namespace ZvitShared.MailFiltering.Filters
 				if (mailAnswTransport.IsolatedMessage != null)
 					mailAnswTransport.IsolatedMessage.Result = IsolatedProcessing.MessageProcessResult.Successful;
 
-				SDocType sDocType = ObjHelper.GetRTFs.GetSDocType(rtfCardCode);
+				SDoc sDocType = ObjHelper.GetRTFs.GetSDocType(rtfCardCode);
 				// A received cancellation document is linked to its primary document. The
 				// primary's status is then derived from the cancellation's send status.
-				if (sDocType == SDocType.BDA_BankDoc_Anulir)
+				if (sDocType == SDoc.BDA_BankDoc_Anulir)
 				{
 					// якщо отримано документ анулювання, додаємо зв'язок з первинним документом
 					// і проставляємо статус первинного документа
@@ -766,7 +765,7 @@ namespace ZvitShared.MailFiltering.Filters
 				if (mainDocNode == null) 
 					return result;
 			}
-			List<RtfAppendixe> rtfAppendixes = new List<RtfAppendixe>();
+			List<RtfAppendixe> rtfAppendixList = new List<RtfAppendixe>();
 			List<RepSignImage> repSignatureImageList = new List<RepSignImage>();
 			List<UAExtCertInfo> signCertList = null;
 			if (mainDocNode != null)
@@ -803,7 +802,7 @@ namespace ZvitShared.MailFiltering.Filters
 							// The XPath starts with "//", so it searches the whole document rather
 							// than only this appendix.
 							XmlNode xmlFileSignatures = xmlAppendixe.SelectSingleNode("//FILESIGN");
-							rtfAppendixes.Add(new RtfAppendixe
+							rtfAppendixList.Add(new RtfAppendixe
 							{
 								FileName = fileName,
 								Data = Convert.FromBase64String(xmlAppendixe.FirstChild.InnerText),
@@ -922,7 +921,7 @@ namespace ZvitShared.MailFiltering.Filters
 				{
 					// The encryption certificate is used for the partner update only if its
 					// extended info can be parsed.
-					if (UniCryptWrapper.UCL_Cert_GetExtStructB(mailAnswTransport.EncipherCert, ref certInfo) == CryptErrors.UE_OK)
+					if (UniCryptWrapper.UCL_Cert_GetExtStructB(mailAnswTransport.EncipherCert, ref certInfo) == (int)CryptErrors.OK)
 					{
 						encipherCert = mailAnswTransport.EncipherCert;
 						senderCertInfo = certInfo;
@@ -1445,7 +1444,7 @@ namespace ZvitShared.MailFiltering.Filters
 						{
 							IAppendixRD iAppendixRD = DMFEnvironment.GetObject<IAppendixRD>();
 
-							foreach (var rtfAppendixe in rtfAppendixes)
+							foreach (var rtfAppendixe in rtfAppendixList)
 							{
 								rtfAppendixe.CardCode = cardCode;
 								iAppendixRD.AddFile(_Ctx.FirmCode, rtfAppendixe, 0);

@@ -21,7 +21,7 @@ using ZvitShared.GUIDispatchers;
 using ZvitShared.Helpers;
 using ZvitShared.MessageParsing;
 using ZvitShared.Mechanics;
-using ZvitShared.Mechanics.Mailer;
+using static ZvitShared.Mechanics.Mailer;
 using ZvitShared.Resource;
 
 namespace ZvitShared.MailFiltering.Filters
@@ -132,7 +132,7 @@ namespace ZvitShared.MailFiltering.Filters
                 {
                     // Only CAdES-X type 1 signatures get the CadesUsed flag checked. For every
                     // other signature type the flag keeps the value it already has.
-                    if (UniCryptWrapper.Buffer_GetType(appendix.Sign.DataWithSign) == (uint)UniCryptTypeData.eCAdES_X_1)
+                    if (UniCryptWrapper.Buffer_GetType(appendix.Sign.DataWithSign) == (USCBuffType)UniCryptTypeData.eCAdES_X_1)
                     {
                         byte[] p7s;
                         int ret = DocOpParser.SkipCadesSign(appendix.Sign.DataWithSign,

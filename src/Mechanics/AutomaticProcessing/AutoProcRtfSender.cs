@@ -8,7 +8,7 @@ using ZvitInterface;
 using ZvitInterface.RTFDoc;
 using ZvitInterface.UniCrypt;
 using ZvitShared.Helpers;
-using ZvitData.RepDS;
+using static ZvitData.RepDS;
 using ZvitShared.Resource;
 using DMF.Config;
 
@@ -253,7 +253,7 @@ namespace ZvitShared.Mechanics.AutomaticProcessing
                 ctx,
                 ZFormPartSubSys.Undefined,
                 errMsg,
-                isBackground: true,
+                useCades: true,
                 signerChecker);
             signerService.IsBackground = true;
 
@@ -424,7 +424,7 @@ namespace ZvitShared.Mechanics.AutomaticProcessing
 
             var zipRtfContainer = docManager.CreateEDIContainerWithDocument(docInfo, false, unZipSignFile);
 
-            if (mailer.SendDocPartner(sign, zipRtfContainer, addrbook, docInfo) == SendResult.Success)
+            if (mailer.SendDocPartner(sign, zipRtfContainer, addrbook, docInfo) == Mailer.SendResult.SendOk)
             {
                 //Створюємо запис у Журналі операцій
                 var sb = new StringBuilder();

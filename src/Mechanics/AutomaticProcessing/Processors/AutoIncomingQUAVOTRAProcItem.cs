@@ -150,7 +150,7 @@ namespace ZvitShared.Mechanics.AutomaticProcessing.Processors
 									reply += "Розбіжність з реквізитами документа підстави";
 									RtfRpl rtfs = new RtfRpl(_Ctx);
 									bool res = rtfs.SendRTFRpl(new List<long>() { idCard },
-										(DocSendStt)DocSendStt.SendStt.Sent_DenialNotification, reply, true, proto,
+										(DocSendStt)DocSendStt.Sent_DenialNotification, reply, true, proto,
 										out Dictionary<long, Mailer.SendResult> dicResults, true, false, false, true, null, false, null);
 									if (res)
 									{
@@ -159,7 +159,7 @@ namespace ZvitShared.Mechanics.AutomaticProcessing.Processors
 										// status restored from the cancellation.
 										if (rtfDoc.GetSDocType(idCard) == DbDocTypes.VidmovaVidPerevizki)
 										{
-											rtfDoc.SetInitialDocStatusFromCancelationDoc(idCard, DocSendStt.SendStt.Sent_DenialNotification,
+											rtfDoc.SetInitialDocStatusFromCancelationDoc(idCard, DocSendStt.Sent_DenialNotification,
 												_Ctx.FirmCode, _Ctx.UserLogin, null, null);
 										}
 									}

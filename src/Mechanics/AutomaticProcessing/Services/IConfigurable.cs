@@ -6,21 +6,7 @@ using ZvitShared.Helpers;
 using ZvitShared.Mechanics.AutomaticProcessing.Settings;
 using ZvitShared.MailFiltering;
 using ZvitDocFlowInterface;
-using ZvitInterface.CashRegister;
-using ZvitInterface.Data;
-using ZvitInterface.Logger;
-using ZvitInterface.Message;
-using ZvitInterface.RegsXml;
-using ZvitInterface.Util.Serializer;
-using ZvitInterface.ZDocument;
-using ZvitInterface.ZDocument.Json;
-using ZvitInterface.ZDocument.Json.Serializer;
-using ZvitInterface.ZDocument.Json.Serializer.Single;
 using ZvitShared.AutomaticProcessing;
-using ZvitShared.ExciseDecode;
-using ZvitShared.Mechanics.AutomaticProcessing.Services.Messages;
-using ZvitShared.UserSettings;
-using static ZvitInterface.RTFDoc;
 
 namespace ZvitShared.Mechanics.AutomaticProcessing.Services
 {

@@ -4,10 +4,7 @@ using ZvitInterface;
 using ZvitShared.EDI;
 using ZvitShared.Helpers;
 using ZvitShared.MailFiltering;
-using ZvitShared.Repository;
 using ZvitDocFlowInterface;
-using static ZvitInterface.RTFDoc;
-using ZvitInterface.Util.Serializer;
 
 namespace ZvitShared.Mechanics.AutomaticProcessing.Services
 {

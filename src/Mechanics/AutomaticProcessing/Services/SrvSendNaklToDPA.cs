@@ -2,13 +2,10 @@ using System;
 using System.Collections.Generic;
 
 using ZvitData;
-using ZvitDocFlow;
 using ZvitInterface.RTFDoc;
 using ZvitShared.Helpers;
-using ZvitData.RepDS;
-using ZvitData.RepDSTableAdapters;
+using static ZvitData.RepDS;
 using ZvitInterface;
-using ZvitInterface.Enums;
 
 namespace ZvitShared.Mechanics.AutomaticProcessing.Services
 {

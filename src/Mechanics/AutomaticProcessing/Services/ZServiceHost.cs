@@ -14,13 +14,10 @@ using DMF.Config;
 using DMF.Transport;
 
 using ZvitInterface;
-using ZvitInterface.Entities;
 using ZvitInterface.Utl;
 using ZvitInterface.UniCrypt;
 
 using ZvitShared.Config;
-using ZvitShared.DocFlow;
-using ZvitShared.Help;
 using ZvitShared.Helpers;
 
 namespace ZvitShared.Mechanics.AutomaticProcessing.Services
@@ -78,7 +75,7 @@ namespace ZvitShared.Mechanics.AutomaticProcessing.Services
                     bool needStdProtocol = false;
                     try
                     {
-                        Client.Start();
+                        DMF.Client.Client.Start();
 
                         DMFEnvironment.UseCoreProxy = true;
                         needStdProtocol = true;
@@ -145,7 +142,7 @@ namespace ZvitShared.Mechanics.AutomaticProcessing.Services
             }
             finally
             {
-                Client.StopAndClear();
+                DMF.Client.Client.StopAndClear();
             }
         }
 

@@ -1,0 +1,4 @@
+namespace DMF.DocEngine
+{
+	public delegate void DataFieldChanged(string fieldName, int tab, int row);
+}

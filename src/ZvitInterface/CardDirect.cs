@@ -1,0 +1,10 @@
+namespace ZvitInterface
+{
+    /// <summary>
+    /// Direction of a card.
+    /// </summary>
+    public enum CardDirect
+    {
+        CD_Inbound = 0
+    }
+}

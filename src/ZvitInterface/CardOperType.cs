@@ -1,0 +1,10 @@
+namespace ZvitInterface
+{
+    /// <summary>
+    /// Kind of a card operation.
+    /// </summary>
+    public enum CardOperType
+    {
+        Send_D = 0
+    }
+}

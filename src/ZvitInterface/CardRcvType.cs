@@ -1,0 +1,10 @@
+namespace ZvitInterface
+{
+    /// <summary>
+    /// How a card was received.
+    /// </summary>
+    public enum CardRcvType
+    {
+        email = 0
+    }
+}

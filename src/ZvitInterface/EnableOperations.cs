@@ -1,0 +1,10 @@
+namespace ZvitInterface
+{
+    /// <summary>
+    /// Operations allowed on a document.
+    /// </summary>
+    public enum EnableOperations
+    {
+        None = 0
+    }
+}

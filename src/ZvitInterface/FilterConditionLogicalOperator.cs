@@ -1,0 +1,10 @@
+namespace ZvitInterface
+{
+    /// <summary>
+    /// How conditions of a selection combine.
+    /// </summary>
+    public enum FilterConditionLogicalOperator
+    {
+        None = 0
+    }
+}

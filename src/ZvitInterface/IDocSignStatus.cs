@@ -1,0 +1,10 @@
+namespace ZvitInterface
+{
+	/// <summary>
+	/// Parameters of the signature checks.
+	/// </summary>
+	public interface IDocSignStatus
+	{
+		void LoadChkParams(int firmCode, ref SignCheckParams checkParams);
+	}
+}

@@ -1,0 +1,16 @@
+namespace ZvitInterface
+{
+	using ZvitData;
+
+	/// <summary>
+	/// The history (archive) of document cards.
+	/// </summary>
+	public interface IRDHistory
+	{
+		string GetARCH_IDENTForDocument(long cardCode);
+		RepDS.CARDDataTable GetCard_History(long cardCode);
+		void GetNaklSendStatuses(long cardCode, long firmCode, ref int operType, ref int status);
+		RepDS.CARDDataTable GetRDCard_History(long cardCode);
+		bool IsCardHistory(long cardCode, out bool isReserv);
+	}
+}

@@ -1,0 +1,20 @@
+namespace ZvitInterface
+{
+	using System;
+
+	/// <summary>
+	/// The registry of files signed outside documents (messages, their files and operations).
+	/// </summary>
+	public interface ISignFile
+	{
+		int AddFile_D(int messageId, string fileName, byte[] data, int fileType);
+		int AddFile_M(long firmCode, string guid, DateTime date, int state);
+		void AddOper(int messageId, string operName, int operType, string notes);
+		void AddP7S(int fileId, byte[] sign);
+		int GetID_M(string guid);
+		int GetOPER_id(string operName, int messageId);
+		void UpdateField_M(string guid, string field, string value);
+		void UpdateState(int messageId, int state);
+		void UpdateStatusGUID(string guid, int state);
+	}
+}

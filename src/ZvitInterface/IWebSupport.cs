@@ -1,0 +1,12 @@
+namespace ZvitInterface
+{
+	using ZvitData;
+
+	/// <summary>
+	/// Support of the web exchange.
+	/// </summary>
+	public interface IWebSupport
+	{
+		CertDS.CERTIFDataTable GetSotaEncryptCert(long firmCode);
+	}
+}

@@ -1,0 +1,58 @@
+namespace ZvitInterface
+{
+    /// <summary>
+    /// Journal (log) kinds of events.
+    /// </summary>
+    public enum LogEnum
+    {
+        NoneEnum = 0,
+        APNaklReg = 1,
+        AP_INCOMING = 2,
+        AUTO_PROC_CONTR = 3,
+        AUTO_PROC_DPA = 4,
+        AZIEXD_IMPORT_FROM_ISPRO = 5,
+        AutoComparisonERPN = 6,
+        AutoIncomingQUAVOTRA = 7,
+        AutoProc_ImportFromDirBankStatements = 8,
+        AutoProc_SendReps = 9,
+        AutoSndContractor = 10,
+        AutomaticImportQuavilor = 11,
+        AutomaticImportWinner = 12,
+        AutomaticImport_Optima = 13,
+        AutomaticImport_Pelvitix = 14,
+        AutomaticProcessing = 15,
+        Autoproc_Error = 16,
+        Autoproc_Event = 17,
+        Autoproc_Import = 18,
+        DAssignedPays = 19,
+        DirCopyDocumentPDF = 20,
+        DirCopyDocumentXML = 21,
+        DirCopyReestrsXML = 22,
+        DirImportAllReestr = 23,
+        DirImportAssignedPays = 24,
+        DirImportGOResponseReestr = 25,
+        DirImportPayDocReestr = 26,
+        DocShipped = 27,
+        ERROR = 28,
+        ExportMFU426Background = 29,
+        IMPORT_FROM_DIR = 30,
+        Import = 31,
+        Info = 32,
+        REveSend = 33,
+        RtfSent = 34,
+        SendDocsPdfMail = 35,
+        XFixErrImports = 36,
+        eDoc = 37,
+        eDocCleanRST = 38,
+        eDocIncomingAutomaticInvoice = 39,
+        eDocOutgoingEltaxDoc = 40,
+        eDocQty = 41,
+        eDocReturn = 42,
+        eDocTtn = 43,
+        eDocWb = 44,
+        inner = 45,
+        jVivEx = 46,
+        pdfDocumentsSavedExported = 47,
+        zebra = 48
+    }
+}

@@ -1,0 +1,85 @@
+namespace ZvitInterface.Mail
+{
+	using System;
+	using System.Collections.Generic;
+	using System.Runtime.Serialization;
+
+	/// <summary>
+	/// A key/value header of an exchanged message. The keys are compared case-sensitively.
+	/// </summary>
+	[Serializable]
+	public class ExchangeHeader : Dictionary<string, string>
+	{
+		/// <summary>
+		/// The kind of document or receipt a message carries.
+		/// </summary>
+		public enum KvtDocType
+		{
+			Undefined = 0,
+			CrRequest = 1,
+			Dog = 2,
+			DogRequest = 3,
+			EDI = 4,
+			EDS_PISM_T = 5,
+			EMail = 6,
+			ERRORR = 7,
+			ERRORS = 8,
+			EcpDIACL = 9,
+			Gov = 10,
+			GovXmlAndZip = 1280,
+			IDDEXISTENCECHECKREQUESTKVT = 11,
+			Infodoc = 12,
+			KVT_DOC_ANSW = 13,
+			Kv_KVT_NAKL = 14,
+			Kvt = 15,
+			KvtRpl = 16,
+			Kvt_1792 = 17,
+			Kvt_1793 = 18,
+			NakladnaKUPK = 19,
+			PAK_DOC = 774,
+			PosKvt = 20,
+			RTFDOCPRINTREQUESTKVT = 21,
+			RTFDOCREPLY = 22,
+			RTFDOCUPDATE = 23,
+			RTFKVTV2WITHSIGN = 24,
+			RTFKVTVER2 = 25,
+			RTFKVTVER2TEMPLATE = 26,
+			RTFKVTVER2TEST = 27,
+			RTFKVTVER2WITHEDITING = 28,
+			RcvStt = 29,
+			Recv2ACC_Kvt = 30,
+			RplDoc = 31,
+			Rtf = 32,
+			RtfCryptRequest = 33,
+			RtfSignRequest = 34,
+			SES0518_0 = 35,
+			SESREQ_0 = 36,
+			SESREQ_4 = 37,
+			SESREQ_8 = 38,
+			SpecOper = 39,
+			VDELIVERYNOTIFICATIONKVT = 40,
+			VDELIVERY_DOC_NOTIFICATION_KVT = 41,
+			XML0000_0 = 42,
+			XML0000_5 = 43,
+			XML0302_4 = 44,
+			XML0518_9 = 45,
+			XMLNALREF_0 = 46,
+			XMLNALREF_2 = 47,
+			cHrefSended = 48,
+			cKVTHref = 49,
+			docSendingConfirmation = 50
+		}
+
+		public ExchangeHeader()
+		{
+		}
+
+		public ExchangeHeader(IDictionary<string, string> other) : base(other)
+		{
+		}
+
+		protected ExchangeHeader(SerializationInfo info, StreamingContext context) : base(info, context)
+		{
+		}
+	}
+}

@@ -1,0 +1,38 @@
+namespace ZvitInterface
+{
+    /// <summary>
+    /// Kind of an operation file.
+    /// </summary>
+    public enum OperFileType
+    {
+        None = 0,
+        Undefined = 1,
+        Unknown = 2,
+        CommentApprove = 3,
+        DOC = 4,
+        Document = 5,
+        ExportToKazna = 6,
+        Import = 7,
+        KvtDelivered = 8,
+        KvtStatus = 9,
+        Mail = 10,
+        MailFile = 11,
+        NakDocVypysn = 12,
+        Nakl = 13,
+        OTHER = 14,
+        OperFileNormal = 15,
+        PDocRTF = 16,
+        Packet = 17,
+        QProc = 18,
+        RTFRefuse = 19,
+        RTFReply = 20,
+        Receive = 21,
+        Reply = 22,
+        ReportOrAttachment = 23,
+        ReservFile = 24,
+        Rtf = 25,
+        StdMsg = 26,
+        TO_SERVER_FROM_FILE = 27,
+        Xml = 28
+    }
+}

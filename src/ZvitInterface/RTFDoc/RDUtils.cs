@@ -1,0 +1,72 @@
+namespace ZvitInterface.RTFDoc
+{
+	/// <summary>
+	/// States of free-form documents.
+	/// </summary>
+	public static class RDUtils
+	{
+		/// <summary>The send state a document gets once signed in the given position.</summary>
+		public static DocSendStt GetSendSttForSignState(this DocSignState signState)
+		{
+			switch (signState)
+			{
+				case DocSignState.Accountant:
+				case DocSignState.BUH:
+				case DocSignState.Buh:
+				case DocSignState.BuhSign:
+				case DocSignState.BookKeeper:
+				case DocSignState.MAINCOUNTER:
+					return DocSendStt.BuhSignManual;
+				case DocSignState.Director:
+				case DocSignState.DIR:
+				case DocSignState.DIRECTOR:
+				case DocSignState.DirSign:
+				case DocSignState.DirectorSign:
+				case DocSignState.Chief:
+					return DocSendStt.DMSignManual;
+				case DocSignState.Stamp:
+				case DocSignState.STAMP:
+				case DocSignState.FirmStamp:
+				case DocSignState.SIGN_STAMP:
+				case DocSignState.SIGNINGSTAMP:
+				case DocSignState.STS_Stamp:
+					return DocSendStt.StampSignManual;
+				case DocSignState.Agree:
+				case DocSignState.MakeAgree:
+				case DocSignState.Visa:
+				case DocSignState.SIGN_VIZA:
+				case DocSignState.SignedApproved:
+				case DocSignState.ApprovedBySignaturyMan:
+				case DocSignState.ApprovedBySignatoryAndFormerHead:
+					return DocSendStt.Approved;
+				case DocSignState.Confirmation:
+				case DocSignState.ConfirmForwarding:
+					return DocSendStt.Confirmation;
+				case DocSignState.UserRead:
+				case DocSignState.View:
+				case DocSignState.Viewer:
+					return DocSendStt.CH_READ_OK;
+				case DocSignState.PrepArch:
+					return DocSendStt.Archived;
+				default:
+					return DocSendStt.Signed;
+			}
+		}
+
+		/// <summary>The send state of a reply signed in the given position.</summary>
+		public static DocSendStt GetRplSendSttForSignState(this DocSignState signState)
+		{
+			switch (signState.GetSendSttForSignState())
+			{
+				case DocSendStt.Approved:
+					return DocSendStt.HrefApproved;
+				case DocSendStt.Confirmation:
+					return DocSendStt.Received_ConfirmationOfRcpt;
+				case DocSendStt.CH_READ_OK:
+					return DocSendStt.CH_READ_OK;
+				default:
+					return DocSendStt.SignedByPartner;
+			}
+		}
+	}
+}

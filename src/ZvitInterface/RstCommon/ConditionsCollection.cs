@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+
+namespace ZvitInterface.RstCommon
+{
+	[Serializable]
+	public class ConditionsCollection : List<Condition>
+	{
+	}
+}

@@ -1,0 +1,62 @@
+namespace ZvitInterface
+{
+    /// <summary>
+    /// Program subsystems (licensed modules); combinable.
+    /// </summary>
+    [System.Flags]
+    public enum SubSystems : long
+    {
+        NotSet = 0,
+        AUTO_ACT = 1L << 0,
+        AUTO_QTY = 1L << 1,
+        AUTO_RETURN = 1L << 2,
+        AUTO_WAYBILL = 1L << 3,
+        AnswerGovQry = 1L << 4,
+        BackgroundSignSubSystems = 1L << 5,
+        CASH = 1L << 6,
+        Dependents = 1L << 7,
+        DocFlow = 1L << 8,
+        Excise = 1L << 9,
+        IFRS = 1L << 10,
+        IFRSLight = 1L << 11,
+        Invoice = 1L << 12,
+        InvoiceNaklExciseUpdForm = 1L << 13,
+        InvoiceNaklUpdForm = 1L << 14,
+        IsNbuStatisticSupport = 1L << 15,
+        IsSevOvvSupport = 1L << 16,
+        Mail = 1L << 17,
+        ModRD = 1L << 18,
+        ModRdMail = 1L << 19,
+        ModRtfMail = 1L << 20,
+        ModSign = 1L << 21,
+        ModWork = 1L << 22,
+        Nakl = 1L << 23,
+        NaklOtrim = 1L << 24,
+        NaklRegistry = 1L << 25,
+        OperationalOutput = 1L << 26,
+        Other = 1L << 27,
+        PDVSystem = 1L << 28,
+        RD = 1L << 29,
+        REST_CLEAN = 1L << 30,
+        RTFView = 1L << 31,
+        ReceiveAll = 1L << 32,
+        RepAKC = 1L << 33,
+        RepNaklFK = 1L << 34,
+        RstRegistrat = 1L << 35,
+        SubSystemDPA = 1L << 36,
+        TR_TTNRegistry = 1L << 37,
+        Templates = 1L << 38,
+        TztReportNakl = 1L << 39,
+        Unspecified = 1L << 40,
+        WFStates_Portal_Doc = 1L << 41,
+        ZManagerRevision = 1L << 42,
+        ZMessages = 1L << 43,
+        ZVIT = 1L << 44,
+        ZvitDPA = 1L << 45,
+        ZvitFirms = 1L << 46,
+        ZvitShared = 1L << 47,
+        cZov = 1L << 48,
+        hubUser = 1L << 49,
+        postcards = 1L << 50
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZvitInterface
+{
+    /// <summary>
+    /// How a template is reused in a session.
+    /// </summary>
+    public enum TmplReUsingSession
+    {
+        None = 0
+    }
+}

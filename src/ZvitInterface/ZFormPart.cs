@@ -1,0 +1,34 @@
+namespace ZvitInterface
+{
+    /// <summary>
+    /// Part of a reporting form.
+    /// </summary>
+    public enum ZFormPart
+    {
+        None = 0,
+        NotDefined = 1,
+        Unknown = 2,
+        DOCSS = 3,
+        DOCSS__KPSB = 4,
+        DPS = 5,
+        DUDoc900208 = 6,
+        DeclarationNBU = 7,
+        Envelope = 8,
+        Firms = 9,
+        First = 10,
+        Fns = 11,
+        FormPart0 = 12,
+        GOVQRY_PARENT = 13,
+        Kvt = 14,
+        KvtExt = 15,
+        MAIN = 16,
+        MOContrPayProtoc = 17,
+        Protoc = 18,
+        Signature = 19,
+        UDPERO = 20,
+        Z133GProtoc = 21,
+        Z133IPProtoc = 22,
+        Z134GProtoc = 23,
+        Z134IPProtoc = 24
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for DevExpress.Pdf.PdfRectangle: a page box in points.
+namespace DevExpress.Pdf
+{
+	public class PdfRectangle
+	{
+		public PdfRectangle(double left, double bottom, double right, double top)
+		{
+			Left = left;
+			Bottom = bottom;
+			Right = right;
+			Top = top;
+		}
+
+		public double Left { get; }
+		public double Bottom { get; }
+		public double Right { get; }
+		public double Top { get; }
+		public double Width => Right - Left;
+		public double Height => Top - Bottom;
+	}
+}
