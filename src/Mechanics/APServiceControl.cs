@@ -1257,7 +1257,7 @@ namespace ZvitShared.Mechanics
         {
             // The blocking is not extended while the import processor of this organisation is
             // running.
-            if (GetCurrentRunningProcessor(idOrg) == LogEnum.Autoproc_Import)
+            if (GetCurrentRunningProcessor(idOrg) == LogEnum.IMPORT_FROM_DIR)
                 return false;
 
             Blockings.ExtendLifetime(idOrg, Blockings.BlockingKind.Import);

@@ -23,7 +23,6 @@ namespace ZvitInterface
         AutomaticProcessing = 15,
         Autoproc_Error = 16,
         Autoproc_Event = 17,
-        Autoproc_Import = 18,
         DAssignedPays = 19,
         DirCopyDocumentPDF = 20,
         DirCopyDocumentXML = 21,

@@ -10,12 +10,10 @@ namespace ZvitInterface.CustomImport
         Quavilor3_InvoiceNote = 2,
         Quavilor4_PriceUp_Protocol = 3,
         Quavilor5_PriceDown_Protocol = 4,
-        QuavilorBilling = 5,
         QuavilorInvoice = 6,
         QuavilorMaterial = 7,
         QuavilorPartner = 8,
         QuavilorProcotol = 9,
-        QuavilorProtocol = 10,
         WintastyItems = 11,
         WintastyPrice = 12,
         WintastySupply = 13

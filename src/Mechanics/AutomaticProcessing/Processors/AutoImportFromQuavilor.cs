@@ -121,8 +121,8 @@ internal class AutoImportFromQuavilor : IAutoProcItem
         // Bill and protocol files are held in repositories instead of plain lists. The loaders
         // take matching files from them to build sets, and whatever is left is archived at the
         // end.
-        _BillRepository = new QuavilorRepository(_Sett.BillsDir, "*ORDRSP*.xml", CustomImportType.QuavilorBilling);
-        _ProtocolRepository = new QuavilorRepository(_Sett.ProtocolsDir, "*INVOIC*.xml", CustomImportType.QuavilorProtocol);
+        _BillRepository = new QuavilorRepository(_Sett.BillsDir, "*ORDRSP*.xml", CustomImportType.Quavilor2_Bill);
+        _ProtocolRepository = new QuavilorRepository(_Sett.ProtocolsDir, "*INVOIC*.xml", CustomImportType.Quavilor5_PriceDown_Protocol);
         protocolsFiles.AddRange(Directory.GetFiles(_Sett.ProtocolsDir,"*INVOIC*.xml"));
 
         //получаем списки комплектов к импорту
