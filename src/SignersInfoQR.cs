@@ -74,7 +74,7 @@ namespace ZvitShared
                     }
                     if (signer.SignState < 0)
                     {
-                        CertDS.CERTIFDataTable certDT = ObjHelper.GetCert.GetCertBySerial(signer.Serial, CertAppointment.SIGN);
+                        CertDS.CERTIFDataTable certDT = ObjHelper.GetCert.GetCertBySerial(signer.Serial, CertAppointment.Sign);
                         if (certDT.Count > 0)
                         {
                             signer.SignState = (DocSignState)certDT[0].SIGNLEVEL;
@@ -233,13 +233,13 @@ namespace ZvitShared
         {
             switch (opSigner)
             {
-                case DocSignState.DIR:
+                case DocSignState.Director:
                     return DocSigner.DirCaption;
-                case DocSignState.BUH:
+                case DocSignState.Buh:
                     return DocSigner.BuhCaption;
-                case DocSignState.STAMP:
+                case DocSignState.Stamp:
                     return DocSigner.StampCaption;
-                case DocSignState.EMPLOYEE:
+                case DocSignState.Employee:
                     return DocSigner.EmployeeCaption;
                 default:
                     // Any other state, including values still negative, gets the generic "signed

@@ -24,7 +24,7 @@ namespace ZvitShared.AutomaticProcessing
 	{
 		private const int DefaultInterval = 900000;
 		private static readonly TimeSpan StopWait = TimeSpan.FromMinutes(5);
-		private static readonly DocSignState[] StampStates = { DocSignState.Stamp, DocSignState.STAMP, DocSignState.FirmStamp, DocSignState.SIGN_STAMP, DocSignState.STS_Stamp };
+		private static readonly DocSignState[] StampStates = { DocSignState.Stamp, DocSignState.FirmStamp, DocSignState.SIGN_STAMP, DocSignState.STS_Stamp };
 
 		private readonly object _Sync = new object();
 		private readonly ManualResetEvent _WakeEvent = new ManualResetEvent(false);

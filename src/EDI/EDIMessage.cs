@@ -453,7 +453,7 @@ namespace ZvitShared.EDI
                 }
             if (!String.IsNullOrEmpty(node.FileName))
                 {
-                params1.Append(MailHeader.HeaderKeys.FILENAME);
+                params1.Append(MailHeader.HeaderKeys.FileName);
                 params1.Append("=");
                 params1.Append(node.FileName);
                 params1.Append("\r\n");

@@ -104,7 +104,7 @@ namespace ZvitShared.Helpers
             if (!IsRevoked && certInfo.GetDateEnd > DateTime.Now)
             {
                 ICert iCert = DMFEnvironment.CurrEnvironment.Provider.GetObject(typeof(ICert)) as ICert;
-                ZvitData.CertDS.CERTIFDataTable certTable = iCert.GetCertBySerial(certInfo.subjectKeyIdentifier, CertAppointment.Signs);
+                ZvitData.CertDS.CERTIFDataTable certTable = iCert.GetCertBySerial(certInfo.subjectKeyIdentifier, CertAppointment.Sign);
                 if (certTable.Rows.Count == 0)
                 {
                     ZvitData.CertDS.CERTIFRow certRow = certTable.NewCERTIFRow();

@@ -165,9 +165,9 @@ namespace ZvitShared.Helpers
                                 // Excise forms skip the IPN comparison.
                                 if (!is_excise_form)
                                 {
-                                    diff.Add(PartnerField.IPN);
-                                    pi_edr[PartnerField.IPN] = pi_edr.IPN;
-                                    pi[PartnerField.IPN] = pi.IPN;
+                                    diff.Add(PartnerField.IndTaxNum);
+                                    pi_edr[PartnerField.IndTaxNum] = pi_edr.IPN;
+                                    pi[PartnerField.IndTaxNum] = pi.IPN;
                                 }
                             }
 
@@ -336,7 +336,7 @@ namespace ZvitShared.Helpers
             pi.IsNaklDoc = true;
             // The IPN is added explicitly so the updater has it even if it was not among the
             // differing fields.
-            pi.AddValue(PartnerField.IPN, pi.IPN);
+            pi.AddValue(PartnerField.IndTaxNum, pi.IPN);
             PartnerInfoUpdater.Update(pi, ObjHelper.GetPartner, ds, false);
         }
     }

@@ -142,7 +142,7 @@ namespace ZvitShared.Helpers
             if (string.Compare(firmEdrpou, prtnEdrpou, true) == 0) //Для фирмы которая работает
             {
                 IProtect protect = DMFEnvironment.GetObject<IProtect>();
-                bool isValid = protect.CanProcess(idorg, Client.ResourceLifeTimeManager.IsNetRealization) == KeyChkResult.OK
+                bool isValid = protect.CanProcess(idorg, Client.ResourceLifeTimeManager.IsNetRealization) == KeyChkResult.NoError
                                && protect.CanRunModule(idorg, SubSystems.IFRS | SubSystems.IFRSLight);
 
                 var orgKey = string.Empty;

@@ -372,7 +372,7 @@ namespace ZvitShared.Helpers
                     currentOrgInfo.Dept = dept;
                     currentOrgInfo.IPN = ipn;
                     currentOrgInfo[PartnerField.LONGNAME] = name;
-                    currentOrgInfo[PartnerField.SHORTNAME] = nameShort;
+                    currentOrgInfo[PartnerField.ShortName] = nameShort;
                     currentOrgInfo[PartnerField.FULLADDR] = fulladr;
                     currentOrgInfo[PartnerField.TEL] = tel;
                     // DateFrom keeps the same fallback as the XML so the saved history matches

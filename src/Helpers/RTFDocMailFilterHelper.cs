@@ -349,7 +349,7 @@ namespace ZvitShared.Helpers
                         PartnerInfo info = new PartnerInfo();
                         info.EDRPOU = side.SideEDRPOU;
                         info.Dept = side.SideDept;
-                        info[PartnerField.PARTNER_NAME] = info[PartnerField.CD] = side.SideName;
+                        info[PartnerField.PartnerName] = info[PartnerField.CD] = side.SideName;
                         partners.Add(info);
                     }
                 }

@@ -246,7 +246,7 @@ namespace ZvitShared.Helpers
 
             if (Header != null)
             {
-                tHd.SUBJECT = Header.GetValue(MailHeader.HeaderKeys.Subject);
+                tHd.SUBJECT = Header.GetValue(MailHeader.HeaderKeys.SUBJECT);
             }
 
 

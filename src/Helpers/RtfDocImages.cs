@@ -355,7 +355,7 @@ namespace ZvitShared.Helpers
                 }
                 if ((int)signer.SignState < 0)
                 {
-                    ZvitData.CertDS.CERTIFDataTable certIF = ObjHelper.GetCert.GetCertBySerial(signer.Serial, CAppSign.Signing);
+                    ZvitData.CertDS.CERTIFDataTable certIF = ObjHelper.GetCert.GetCertBySerial(signer.Serial, CAppSign.Sign);
                     if (certIF.Count > 0)
                     {
                         signer.SignState = (DocSignState)certIF[0].SIGNLEVEL;
@@ -451,7 +451,7 @@ namespace ZvitShared.Helpers
                     case DocSignState.Stamp:
                         rr = org.GetOrgFieldsByCode(_Ctx.FirmCode, new[] { "IMGPREDSTAMP" });
                         break;
-                    case DocSignState.DirSign:
+                    case DocSignState.DirectorSign:
                         rr = org.GetOrgFieldsByCode(_Ctx.FirmCode, new[] { "IMGDIRSIGN" });
                         break;
                     case DocSignState.BuhSign:
@@ -587,7 +587,7 @@ namespace ZvitShared.Helpers
                 }
                 else if (!string.IsNullOrEmpty(orgDirInn) && certInfo.DRFO == orgDirInn)
                 {
-                    res = DocSignState.DirSign;
+                    res = DocSignState.DirectorSign;
                 }
                 else if (!string.IsNullOrEmpty(orgBuhInn) && certInfo.DRFO == orgBuhInn)
                 {
@@ -600,7 +600,7 @@ namespace ZvitShared.Helpers
             }
             else if (!string.IsNullOrEmpty(orgDirInn) && certInfo.DRFO == orgDirInn)
             {
-                res = DocSignState.DirSign;
+                res = DocSignState.DirectorSign;
             }
             else if (!string.IsNullOrEmpty(orgBuhInn) && certInfo.DRFO == orgBuhInn)
             {

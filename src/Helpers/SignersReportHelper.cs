@@ -224,7 +224,7 @@ namespace ZvitShared.Helpers {
             long pactTypeCode = (_IsFirmJur) ? 12294 : 12298;
             IReps reps = DMFEnvironment.GetObject<IReps>();
             ICert certProv = DMFEnvironment.GetObject<ICert>();
-            long pactDocID = reps.GetLastDocumentWithSendStt(_IdOrg, pactTypeCode, DocSendStt.SENT);
+            long pactDocID = reps.GetLastDocumentWithSendStt(_IdOrg, pactTypeCode, DocSendStt.Sent);
             if (pactDocID > 0) {
                 RepDS.DOCSIGNDataTable dsdt = reps.GetDocumentSigningData(pactDocID, null);
                 if (dsdt != null && dsdt.Count > 0) {
@@ -274,7 +274,7 @@ namespace ZvitShared.Helpers {
             ICert certProv = DMFEnvironment.GetObject<ICert>();
 
             long pactTypeCode = (_IsFirmJur) ? 12294 : 12298;
-            long pactDocID = reps.GetLastDocumentWithSendStt(_IdOrg, pactTypeCode, DocSendStt.RETUTN, DocSendStt.SENT);
+            long pactDocID = reps.GetLastDocumentWithSendStt(_IdOrg, pactTypeCode, DocSendStt.RETUTN, DocSendStt.Sent);
             RepDS.DOCSIGNDataTable dsdt = reps.GetDocumentSigningData(pactDocID, null);
             if (dsdt != null && dsdt.Count > 0) {
                 CERTIFDataTable orgCerts = certProv.GetOrgCertReestr(_OrgEDRPOU, CertAppointment.CREATE_REESTR, ACSKType.ZVIT);

@@ -329,8 +329,8 @@ namespace ZvitShared.MailFiltering
 					TTransHd th = new TTransHd();
 					th.EDRPOU = context.FirmEDRPOU;
 					th.DEPT = context.FirmDept ?? string.Empty;
-					th.RCV_EDRPOU = Header.GetValue(MailHeader.HeaderKeys.RcvEDRPOU);
-					th.RCV_DEPT = Header.GetValue(MailHeader.HeaderKeys.RcvDEPT);
+					th.RCV_EDRPOU = Header.GetValue(MailHeader.HeaderKeys.RCV_EDRPOU);
+					th.RCV_DEPT = Header.GetValue(MailHeader.HeaderKeys.RCV_DEPT);
 					th.FILENAME = Header.GetValue(MailHeader.HeaderKeys.FileName);
 					th.ANSWERID = string.Empty;
 
@@ -397,26 +397,26 @@ namespace ZvitShared.MailFiltering
 					}
 
 					// Если хедер не был заполнен данными пополняем его
-					if (string.IsNullOrEmpty(Header.GetValue(MailHeader.HeaderKeys.SenderEDRPOU)))
+					if (string.IsNullOrEmpty(Header.GetValue(MailHeader.HeaderKeys.SenderEdrpou)))
 					{
-						Header.Add(MailHeader.HeaderKeys.SenderEDRPOU, th.EDRPOU);
+						Header.Add(MailHeader.HeaderKeys.SenderEdrpou, th.EDRPOU);
 						Header.Add(MailHeader.HeaderKeys.FromEDRPOU, th.EDRPOU);
 					}
 
-					if (string.IsNullOrEmpty(Header.GetValue(MailHeader.HeaderKeys.SenderDEPT)))
+					if (string.IsNullOrEmpty(Header.GetValue(MailHeader.HeaderKeys.SenderDept)))
 					{
-						Header.Add(MailHeader.HeaderKeys.SenderDEPT, th.DEPT);
+						Header.Add(MailHeader.HeaderKeys.SenderDept, th.DEPT);
 						Header.Add(MailHeader.HeaderKeys.FromDEPT, th.DEPT);
 					}
 
-					if (string.IsNullOrEmpty(Header.GetValue(MailHeader.HeaderKeys.RcvEDRPOU)))
+					if (string.IsNullOrEmpty(Header.GetValue(MailHeader.HeaderKeys.RCV_EDRPOU)))
 					{
-						Header.Add(MailHeader.HeaderKeys.RcvEDRPOU, th.RCV_EDRPOU);
+						Header.Add(MailHeader.HeaderKeys.RCV_EDRPOU, th.RCV_EDRPOU);
 					}
 
-					if (string.IsNullOrEmpty(Header.GetValue(MailHeader.HeaderKeys.RcvDEPT)))
+					if (string.IsNullOrEmpty(Header.GetValue(MailHeader.HeaderKeys.RCV_DEPT)))
 					{
-						Header.Add(MailHeader.HeaderKeys.RcvDEPT, th.RCV_DEPT);
+						Header.Add(MailHeader.HeaderKeys.RCV_DEPT, th.RCV_DEPT);
 					}
 
 					if (Header != null)

@@ -1063,7 +1063,7 @@ namespace ZvitShared.Mechanics
                                 {
                                     GlobalTemplateItem sdoTemplate = new GlobalTemplateItem(gUID)
                                     {
-                                        Charcode = header.GetValue(MailHeader.HeaderKeys.CHARCODE),
+                                        Charcode = header.GetValue(MailHeader.HeaderKeys.CharCode),
                                         Access = specOpHeader.TMPLGB_ACCESS,
                                         Doctype = specOpHeader.TMPLSDOCTYPE,
                                         Name = specOpHeader.TMPLNAME,

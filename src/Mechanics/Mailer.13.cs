@@ -227,7 +227,7 @@ namespace ZvitShared.Mechanics
 			{
 				if (!certrow.IsSERIALNull())
 				{
-					if (app != CertAppointment.both && (app == CertAppointment.encipher && certrow.FORCRYPT != 1 || app == CertAppointment.sign && certrow.FORSIGN != 1))
+					if (app != CertAppointment.both && (app == CertAppointment.Encryption && certrow.FORCRYPT != 1 || app == CertAppointment.Sign && certrow.FORSIGN != 1))
 						continue;
 					if (String.Compare(serial, 0, certrow.SERIAL, 0, Math.Min(certrow.SERIAL.Length, sernLen), true) == 0)
 					{

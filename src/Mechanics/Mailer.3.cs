@@ -51,7 +51,7 @@ namespace ZvitShared.Mechanics
         {
             // For the special operator, the card's native data and its file name replace the
             // buffer. An empty native result keeps the original buffer.
-            if (addrType == MailAddrType.Specop && !docSignRow.IsCARDCODENull())
+            if (addrType == MailAddrType.SpecOp && !docSignRow.IsCARDCODENull())
             {
                 string natFileName;
                 byte[] natData = ObjHelper.GetReps.GetNativeDataForSign(Convert.ToInt64(docSignRow.CARDCODE), out natFileName);
@@ -219,7 +219,7 @@ namespace ZvitShared.Mechanics
                 if (!param.AddrBookId.HasValue)
                     useAnyRecipient = false;
             }
-            if (par.AddrType == MailAddrType.Sdo)
+            if (par.AddrType == MailAddrType.SDO)
             {
                 // For the state document service, a detached row is built from the global config
                 // instead of using the address book. It is marked as going through the special
@@ -293,7 +293,7 @@ namespace ZvitShared.Mechanics
                     // later recipient that does carry an id then forces a fresh lookup.
                     if (!param.AddrBookId.HasValue)
                         lastRcvAddrBookId = 0;
-                    if (par.AddrType == MailAddrType.ElectronMily || par.AddrType == MailAddrType.Postament || par.AddrType == MailAddrType.Specop)
+                    if (par.AddrType == MailAddrType.ElectronMily || par.AddrType == MailAddrType.Postament || par.AddrType == MailAddrType.SpecOp)
                     {
                         // The previous address row is reused only when the postamt flag, EDRPOU,
                         // Dept (null treated as empty) and address book id all match the last
@@ -378,7 +378,7 @@ namespace ZvitShared.Mechanics
                         if (certs.Count == 0)
                             certs.Add(result);
                     }
-                    if (par.AddrType == MailAddrType.Postament || par.AddrType == MailAddrType.Gateway || par.AddrType == MailAddrType.Specop)
+                    if (par.AddrType == MailAddrType.Postament || par.AddrType == MailAddrType.Gateway || par.AddrType == MailAddrType.SpecOp)
                     {
                         if (sendTo != null && !sendTo.IsRCVDEPTNull())
                         {
@@ -442,7 +442,7 @@ namespace ZvitShared.Mechanics
                             (sendTo == null || sendTo.IsRCVNAMENull()) ? string.Empty : sendTo.RCVNAME,
                             param.KvtNum, par.AddHdr, sendStt, param.GovFileName, param.OrigPartnerFileName, param);
                         if (param.DocVer > -1)
-                            header.Add(MailHeader.HeaderKeys.DOCVER, param.DocVer.ToString());
+                            header.Add(MailHeader.HeaderKeys.DocVer, param.DocVer.ToString());
                         if (param.RouteStage != null)
                             header.Add(MailHeader.HeaderKeys.ROUTESTAGECODE, param.RouteStage.Value.ToString());
                         if (param.PartnerCheckResult > -1)
@@ -603,8 +603,8 @@ namespace ZvitShared.Mechanics
                     // Certificates on the server are looked up with the serial in both positions.
                     // Signing certificates are looked up with the first argument null, and both
                     // sets are merged.
-                    CertDS.CERTIFDataTable cert = ObjHelper.GetCert.GetCertReestr(addrRow.CERTSERIAL, addrRow.CERTSERIAL, new List<DocSignState>(1) { DocSignState.OnServer }, true, CertAppointment.Encrypt, false, true, rcvDEPT);
-                    cert.Merge(ObjHelper.GetCert.GetCertReestr(null, addrRow.CERTSERIAL, new List<DocSignState>(1) { DocSignState.SignDoc }, true, CertAppointment.Encrypt, false, true, rcvDEPT));
+                    CertDS.CERTIFDataTable cert = ObjHelper.GetCert.GetCertReestr(addrRow.CERTSERIAL, addrRow.CERTSERIAL, new List<DocSignState>(1) { DocSignState.OnServer }, true, CertAppointment.Encryption, false, true, rcvDEPT);
+                    cert.Merge(ObjHelper.GetCert.GetCertReestr(null, addrRow.CERTSERIAL, new List<DocSignState>(1) { DocSignState.SignDoc }, true, CertAppointment.Encryption, false, true, rcvDEPT));
                     if (cert.Count > 0)
                     {
                         foreach (CertDS.CERTIFRow row in cert.Rows)

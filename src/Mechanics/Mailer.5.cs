@@ -46,7 +46,7 @@ namespace ZvitShared.Mechanics
             MailHeader partnHdr = MakeHeaderForSend(sendParams, docSign[0].CARDCODE, 0, fileName,
                 sendParams.MailSettings == null ? string.Empty : sendParams.MailSettings.EMAIL,
                 pInfo.EDRPOU, pInfo.Dept, null, pInfo.ShotName, -1, hdr, DocSendStt.TYPESELECTOPER, null, null, docInfo);
-            partnHdr.Add(MailHeader.HeaderKeys.SideSign, docInfo.SideSign);
+            partnHdr.Add(MailHeader.HeaderKeys.SIDESIGN, docInfo.SideSign);
 
             var repsIntf = DMFEnvironment.GetObject<IReps>();
             var sdoLastVer = repsIntf.GetDocSignVer(docInfo.Code);
@@ -80,7 +80,7 @@ namespace ZvitShared.Mechanics
                 string nameEDO = ObjHelper.GetGlobalConfig.InteropMode == PrgInteropMode.Fredo ? "FREDO" : "M.E.Doc";
                 throw new InvalidOperationException(
                     pInfo.FriendOrFoeVerifFailed
-                    ? $"'{pInfo[PartnerField.NAME]}' ({pInfo.EDRPOU}) не використовує ЕДО {nameEDO}. Для відправки документа скористайтесь посиланням на документ."
+                    ? $"'{pInfo[PartnerField.Name]}' ({pInfo.EDRPOU}) не використовує ЕДО {nameEDO}. Для відправки документа скористайтесь посиланням на документ."
                     : $"Couldn't get any certificate for partner: {pInfo.EDRPOU}");
             }
 
@@ -245,7 +245,7 @@ namespace ZvitShared.Mechanics
                 var curSendStt = (DocSendStt)ObjHelper.GetReps.GetDocSendStt(cardCode);
                 if (curSendStt == DocSendStt.MultisideSigning || curSendStt == DocSendStt.MultisideSigned)
                 {
-                    hdr.Add(MailHeader.HeaderKeys.SideSign, 2);
+                    hdr.Add(MailHeader.HeaderKeys.SIDESIGN, 2);
                 }
             }
             catch
@@ -290,10 +290,10 @@ namespace ZvitShared.Mechanics
                 hdr.Add(MailHeader.HeaderKeys.SenderName, sendParams.OrgRow.NAME);
                 hdr.Add(MailHeader.HeaderKeys.SenderAddr, senderAddr);
                 hdr.Add(MailHeader.HeaderKeys.SendDate, DateTime.Now.ToString("yyyyMMddHHmmss"));
-                hdr.Add(MailHeader.HeaderKeys.RcvEdrpou, rcvEDRPOU);
+                hdr.Add(MailHeader.HeaderKeys.RCV_EDRPOU, rcvEDRPOU);
                 if (!string.IsNullOrEmpty(rcvDEPT))
                 {
-                    hdr.Add(MailHeader.HeaderKeys.RcvDept, rcvDEPT);
+                    hdr.Add(MailHeader.HeaderKeys.RCV_DEPT, rcvDEPT);
                 }
             }
 
@@ -303,13 +303,13 @@ namespace ZvitShared.Mechanics
                 case DocSendStt.Received:
                 case DocSendStt.AcceptedByPartner:
                 case DocSendStt.AcceptedWithSign:
-                    hdr.Add(MailHeader.HeaderKeys.Subject, "Документ прийнято.");
+                    hdr.Add(MailHeader.HeaderKeys.SUBJECT, "Документ прийнято.");
                     break;
                 case DocSendStt.Returned:
-                    hdr.Add(MailHeader.HeaderKeys.Subject, ZvitSharedResource.SubjectReturned);
+                    hdr.Add(MailHeader.HeaderKeys.SUBJECT, ZvitSharedResource.SubjectReturned);
                     break;
                 case DocSendStt.SignedByPartner:
-                    hdr.Add(MailHeader.HeaderKeys.Subject, ZvitSharedResource.SubjectAccepted);
+                    hdr.Add(MailHeader.HeaderKeys.SUBJECT, ZvitSharedResource.SubjectAccepted);
                     break;
             }
 

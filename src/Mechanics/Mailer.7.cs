@@ -876,7 +876,7 @@ namespace ZvitShared.Mechanics
     {
       if (cert == null)
         return CertAppointment.Any;
-      CertAppointment retVal = CertAppointment.Undef;
+      CertAppointment retVal = CertAppointment.Undefined;
       // A null flag counts as allowed, so a row with neither flag set is valid for any use.
       bool forCrypt = cert.IsFORCRYPTNull() || (cert.FORCRYPT == 1);
       bool forSign = cert.IsFORSIGNNull() || (cert.FORSIGN == 1);
@@ -887,7 +887,7 @@ namespace ZvitShared.Mechanics
       else if (forSign)
         retVal = CertAppointment.Document;
       else
-        retVal = CertAppointment.Undef;
+        retVal = CertAppointment.Undefined;
       return retVal;
     }
 

@@ -166,7 +166,7 @@ namespace ZvitShared.Mechanics {
               // changed since the previous query, unless that previous state is NONE.
               for (int i = 0; i < qry.RetDocInfo.Count; i++) {
                 ZvitInterface.RTFDoc.RTFDocInfoMin docInfo = qry.RetDocInfo[i];
-                if (docInfo.Rejected || (docInfo.PrevQryStt != PrnQryStt.NONE && docInfo.PrevQryStt == docInfo.PrnQryStt)) {
+                if (docInfo.Rejected || (docInfo.PrevQryStt != PrnQryStt.None && docInfo.PrevQryStt == docInfo.PrnQryStt)) {
                   qry.RetDocInfo.RemoveAt(i);
                   i--;
                 }
@@ -478,7 +478,7 @@ namespace ZvitShared.Mechanics {
             thPrms.SpecOps.Add(new SpecOpInfo(new SDOHandler(_Ctx)));
             foreach (SpecOpInfo specOp in thPrms.SpecOps) {
               specOp.Handler.Init();
-              specOp.Use = specOp.Handler.CanUseSpecOp(MailAddrType.GOV);
+              specOp.Use = specOp.Handler.CanUseSpecOp(MailAddrType.Gov);
               if (specOp.Use == SpecOpUse.YesUseDirect) {
                 existDirectSpecOp = true;
               }

@@ -124,7 +124,7 @@ namespace ZvitShared.Mechanics
 
           if (result != ExeCryptor.KeyChkResult.NoError)
           {
-            MsgBox.Show(result == ExeCryptor.KeyChkResult.COMPLINV ? ZvitSharedResource.CmplInvalid : _Ctx.GetWarnMessage(), MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MsgBox.Show(result == ExeCryptor.KeyChkResult.InvalidCompl ? ZvitSharedResource.CmplInvalid : _Ctx.GetWarnMessage(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             return Proto;
           }
 
@@ -512,7 +512,7 @@ namespace ZvitShared.Mechanics
                   {
                     switch (acceptableCerts[0].SignState)
                     {
-                      case DocSignState.DIRECTOR:
+                      case DocSignState.Director:
                         message = "Не знайдено сертифікат директора";
                         break;
                       case DocSignState.MAINCOUNTER:
@@ -521,7 +521,7 @@ namespace ZvitShared.Mechanics
                       case DocSignState.SIGNINGSTAMP:
                         message = "Не знайдено сертифікат печатки";
                         break;
-                      case DocSignState.NONE:
+                      case DocSignState.None:
                         message = "Не знайдено сертифікат співробітника";
                         break;
                     }
@@ -1877,7 +1877,7 @@ namespace ZvitShared.Mechanics
 
           if (res != ExeCryptor.KeyChkResult.NoError)
           {
-            MsgBox.Show(res == ExeCryptor.KeyChkResult.COMPLINV ? ZvitSharedResource.CmplInvalid : _Ctx.GetWarnMessage(), MessageBoxButtons.OK, MessageBoxIcon.Error);
+            MsgBox.Show(res == ExeCryptor.KeyChkResult.InvalidCompl ? ZvitSharedResource.CmplInvalid : _Ctx.GetWarnMessage(), MessageBoxButtons.OK, MessageBoxIcon.Error);
             return false;
           }
 

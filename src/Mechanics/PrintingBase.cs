@@ -220,7 +220,7 @@ namespace ZvitShared.Mechanics
             {
                 KeyChkResult kr = cryptProv.CanProcessDocDate(_Ctx.FirmCode, docDataList[0].FTmpl.FTmplData.CHARCODE, docDataList[0].FCardData.PERDATE,
                     docDataList[0].FCardData.PERTYPE, ResourceLifeTimeManager.IsNetRealization, subSystem, globConf.InteropMode == PrgInteropMode.IsCOMLibrary);
-                if (kr != KeyChkResult.Success)
+                if (kr != KeyChkResult.NoError)
                 {
                     // In silent mode (result container given) a failed check returns false without
                     // showing a message.

@@ -151,7 +151,7 @@ namespace ZvitShared.Mechanics
             if (cardCodeList == null || cardCodeList.Count == 0)
                 return ret;
 
-            KeyChkResult res = KeyChkResult.Good;
+            KeyChkResult res = KeyChkResult.NoError;
             IGlobalConfig globalConfig = ObjHelper.GetGlobalConfig;
             IProtect iProtect = DMFEnvironment.GetObject<IProtect>();
 
@@ -163,12 +163,12 @@ namespace ZvitShared.Mechanics
 
             // In FREDO interop mode the signing and sending modules must also be allowed for the
             // firm, and this check runs even when the licence check above was skipped.
-            if (res == KeyChkResult.Good && globalConfig.InteropMode == PrgInteropMode.FREDO_LLC && !iProtect.CanRunModule(_Ctx.FirmCode, SubSystems.ModWork | SubSystems.ModSign | SubSystems.ModRtfMail | SubSystems.ModRD | SubSystems.ModRdMail))
+            if (res == KeyChkResult.NoError && globalConfig.InteropMode == PrgInteropMode.FREDO_LLC && !iProtect.CanRunModule(_Ctx.FirmCode, SubSystems.ModWork | SubSystems.ModSign | SubSystems.ModRtfMail | SubSystems.ModRD | SubSystems.ModRdMail))
             {
                 res = KeyChkResult.DeniedEdo; //FR#39993#comment#204261; FR#36211
             }
 
-            if (res != KeyChkResult.Good)
+            if (res != KeyChkResult.NoError)
             {
                 // A bad firm code shows its own message; every other denial shows the context's
                 // warning text. Nothing is read or signed after this.

@@ -6,7 +6,6 @@ namespace ZvitInterface
     public enum CertAppointment
     {
         Undefined = 0,
-        Undef = 1,
         Any = 2,
         Assymetric_For_Crypt = 3,
         Asymetric = 4,
@@ -18,25 +17,19 @@ namespace ZvitInterface
         Director = 10,
         Document = 11,
         EDS = 12,
-        Encrypt = 13,
         Encryption = 14,
         ForSertif = 15,
         OrganizationalAccessControl = 16,
         OrganizationalKeyForSealAndSignature = 17,
-        SIGN = 18,
         Sign = 19,
         SignCrypt = 20,
         SignProcessCoord = 21,
-        Signing = 22,
-        Signs = 23,
         Stamp = 24,
         Transport = 25,
         both = 26,
         cCertMain = 27,
         cataForwarding = 28,
         eMail = 29,
-        encipher = 30,
-        esr = 31,
-        sign = 32
+        esr = 31
     }
 }

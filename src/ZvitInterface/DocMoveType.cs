@@ -6,24 +6,24 @@ namespace ZvitInterface
     public enum DocMoveType
     {
         None = 0,
-        Undefined = 1,
-        Create = 2,
+        Input = 1,
+        Output = 2,
         Download = 3,
         ExchangeFile = 4,
         FormPacket = 5,
         InOutgoing = 6,
         Income = 7,
         Incoming = 8,
-        Input = 9,
         Main = 10,
         MoveInner = 11,
         MoveOut = 12,
         Notify = 13,
         Outcome = 14,
         Outgoing = 15,
-        Output = 16,
         RTFVer2 = 17,
         TrueDoc = 18,
-        Upload = 19
+        Upload = 19,
+        Undefined = 20,
+        Create = 21
     }
 }

@@ -34,30 +34,15 @@ namespace ZvitInterface
 			switch (signState)
 			{
 				case DocSignState.Director:
-				case DocSignState.DIR:
-				case DocSignState.DIRECTOR:
-				case DocSignState.DirSign:
-				case DocSignState.DirectorSign:
-				case DocSignState.Chief:
 					return "Керівник";
 				case DocSignState.Accountant:
-				case DocSignState.BUH:
-				case DocSignState.Buh:
-				case DocSignState.BuhSign:
-				case DocSignState.BookKeeper:
-				case DocSignState.MAINCOUNTER:
 					return "Бухгалтер";
 				case DocSignState.Stamp:
-				case DocSignState.STAMP:
-				case DocSignState.FirmStamp:
-				case DocSignState.SIGN_STAMP:
 					return "Печатка";
 				case DocSignState.Employee:
-				case DocSignState.EMPLOYEE:
 				case DocSignState.AnyEmployee:
 					return "Співробітник";
 				case DocSignState.Visa:
-				case DocSignState.SIGN_VIZA:
 					return "Віза";
 				case DocSignState.Agree:
 				case DocSignState.MakeAgree:

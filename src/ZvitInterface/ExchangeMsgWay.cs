@@ -26,7 +26,6 @@ namespace ZvitInterface
         WayPostamt = 18,
         WayThroughNetwork = 19,
         WebGate = 20,
-        emwAnyFolder = 21,
-        postamt = 22
+        emwAnyFolder = 21
     }
 }

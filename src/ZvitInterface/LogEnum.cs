@@ -15,7 +15,6 @@ namespace ZvitInterface
         AutoIncomingQUAVOTRA = 7,
         AutoProc_ImportFromDirBankStatements = 8,
         AutoProc_SendReps = 9,
-        AutoSndContractor = 10,
         AutomaticImportQuavilor = 11,
         AutomaticImportWinner = 12,
         AutomaticImport_Optima = 13,
@@ -25,7 +24,7 @@ namespace ZvitInterface
         Autoproc_Event = 17,
         DAssignedPays = 19,
         DirCopyDocumentPDF = 20,
-        DirCopyDocumentXML = 21,
+        AutoSndContractor = 21,
         DirCopyReestrsXML = 22,
         DirImportAllReestr = 23,
         DirImportAssignedPays = 24,
@@ -52,6 +51,7 @@ namespace ZvitInterface
         inner = 45,
         jVivEx = 46,
         pdfDocumentsSavedExported = 47,
-        zebra = 48
+        zebra = 48,
+        DirCopyDocumentXML = 49
     }
 }

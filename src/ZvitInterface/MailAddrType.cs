@@ -7,13 +7,12 @@ namespace ZvitInterface
     {
         None = 0,
         NotDefined = 1,
-        Authority = 2,
+        Contragent = 2,
         Bank = 3,
         BankD = 4,
         Both = 5,
         CompanyByDRFO = 6,
         CompanyOriginal = 7,
-        Contragent = 8,
         DA = 9,
         DMDoc = 10,
         DPA = 11,
@@ -32,7 +31,6 @@ namespace ZvitInterface
         FinCert = 24,
         FirstTo = 25,
         Ftp = 26,
-        GOV = 27,
         Gateway = 28,
         Gov = 29,
         GovSite = 30,
@@ -61,7 +59,6 @@ namespace ZvitInterface
         RSV_OUT_RCV = 53,
         SDO = 54,
         ScProvider = 55,
-        Sdo = 56,
         SerOperator = 57,
         SingleAddr = 58,
         Smtp = 59,
@@ -70,7 +67,6 @@ namespace ZvitInterface
         SpecOpWebXchg = 62,
         SpecOpXchg = 63,
         SpecialOp = 64,
-        Specop = 65,
         TaxNet = 66,
         TaxNetForPartner = 67,
         TcpAddr = 68,
@@ -80,6 +76,7 @@ namespace ZvitInterface
         cVPNDoc = 72,
         fileExchng = 73,
         mateContragent = 74,
-        Государственный = 75
+        Государственный = 75,
+        Authority = 76
     }
 }

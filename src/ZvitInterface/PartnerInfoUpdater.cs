@@ -15,8 +15,7 @@ namespace ZvitInterface
 			new KeyValuePair<PartnerField, string>(PartnerField.ShortName, "SHORTNAME"),
 			new KeyValuePair<PartnerField, string>(PartnerField.Name, "SHORTNAME"),
 			new KeyValuePair<PartnerField, string>(PartnerField.Address, "ADR"),
-			new KeyValuePair<PartnerField, string>(PartnerField.IndTaxNum, "INDTAXNUM"),
-			new KeyValuePair<PartnerField, string>(PartnerField.IPN, "INDTAXNUM")
+			new KeyValuePair<PartnerField, string>(PartnerField.IndTaxNum, "INDTAXNUM")
 		};
 
 		/// <summary>The buyer of each tax invoice, as the invoice names it.</summary>

@@ -7,7 +7,7 @@ namespace ZvitInterface
     {
         NORMAL = 0,
         Derived = 1,
-        External = 2,
+        ZVIT = 2,
         IN_SIDE = 3,
         Internal = 4,
         Lhs = 5,
@@ -18,8 +18,8 @@ namespace ZvitInterface
         Recipient = 10,
         Rhs = 11,
         Sender = 12,
-        ZVIT = 13,
         cLeft = 14,
-        cRight = 15
+        cRight = 15,
+        External = 16
     }
 }

@@ -9,7 +9,6 @@ namespace ZvitInterface
         None = 0,
         Unknown = 1 << 0,
         BANK = 1 << 1,
-        COMMON = 1 << 2,
         FOLDER = 1 << 3,
         FTP = 1 << 4,
         File = 1 << 5,
@@ -24,6 +23,8 @@ namespace ZvitInterface
         Pop3 = 1 << 14,
         Popi3 = 1 << 15,
         Postamt = 1 << 16,
+        /// <summary>The common receive: mail (Popi3) and the tax service's postamt.</summary>
+        COMMON = Popi3 | Postamt,
         PrivateSpecialOpeningExpLike = 1 << 17,
         SmailAcrossSwined = 1 << 18,
         SpecOp = 1 << 19,

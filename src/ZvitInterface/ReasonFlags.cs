@@ -1,19 +1,18 @@
 namespace ZvitInterface
 {
     /// <summary>
-    /// Reasons a certificate was revoked; combinable.
+    /// Reason code a certificate was revoked with (the OCSP/CRL revocation reason).
     /// </summary>
-    [System.Flags]
     public enum ReasonFlags
     {
-        AffiliationChanged = 1 << 0,
-        CACompromise = 1 << 1,
-        CertificateHold = 1 << 2,
-        CessationOfOperation = 1 << 3,
-        KeyCompromise = 1 << 4,
-        PrivilegeWithdrawn = 1 << 5,
-        RemoveFromCRL = 1 << 6,
-        Superseded = 1 << 7,
-        Unspecified = 1 << 8
+        Unspecified = 0,
+        KeyCompromise = 1,
+        CACompromise = 2,
+        AffiliationChanged = 3,
+        Superseded = 4,
+        CessationOfOperation = 5,
+        CertificateHold = 6,
+        RemoveFromCRL = 8,
+        PrivilegeWithdrawn = 9
     }
 }

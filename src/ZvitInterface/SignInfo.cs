@@ -56,7 +56,6 @@ namespace ZvitInterface
                 case DocSignState.Visa:
                     return "Віза: ";
                 case DocSignState.Stamp:
-                case DocSignState.FirmStamp:
                     return "Печатка: ";
                 case DocSignState.Agree:
                 case DocSignState.MakeAgree:

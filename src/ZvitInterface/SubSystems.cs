@@ -12,7 +12,7 @@ namespace ZvitInterface
         AUTO_RETURN = 1L << 2,
         AUTO_WAYBILL = 1L << 3,
         AnswerGovQry = 1L << 4,
-        BackgroundSignSubSystems = 1L << 5,
+        BackgroundSignSubSystems = 462848,
         CASH = 1L << 6,
         Dependents = 1L << 7,
         DocFlow = 1L << 8,

@@ -8,11 +8,9 @@ namespace ZvitInterface
         None = 0,
         NotDefined = 1,
         Unknown = 2,
-        DOCSS = 3,
         DOCSS__KPSB = 4,
         DPS = 5,
         DUDoc900208 = 6,
-        DeclarationNBU = 7,
         Envelope = 8,
         Firms = 9,
         First = 10,
@@ -25,10 +23,12 @@ namespace ZvitInterface
         MOContrPayProtoc = 17,
         Protoc = 18,
         Signature = 19,
-        UDPERO = 20,
         Z133GProtoc = 21,
         Z133IPProtoc = 22,
         Z134GProtoc = 23,
-        Z134IPProtoc = 24
+        UDPERO = 49,
+        DOCSS = 50,
+        DeclarationNBU = 51,
+        Z134IPProtoc = 52
     }
 }

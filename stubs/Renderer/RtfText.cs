@@ -1,5 +1,6 @@
 // Part of the report renderer stand-in: reads an RTF layout as plain lines of text and field
-// markers (fields as the editor writes them: {\field{\*\fldinst TXFIELD NAME}{\fldrslt ...}}).
+// markers (fields as templates carry them: {\field{\*\fldinst TXFIELD NAME}{\fldrslt «NAME»}}, the
+// name in the result text or else the instruction's last word).
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -25,6 +26,8 @@ namespace DMF.DocEngine
 			var lines = new List<string>();
 			var line = new StringBuilder();
 			var instruction = new StringBuilder();
+			var result = new StringBuilder();
+			string pendingField = null;
 			var states = new Stack<Dest>();
 			Dest dest = Dest.Text;
 			bool star = false;
@@ -44,11 +47,23 @@ namespace DMF.DocEngine
 					if (dest == Dest.Instruction && (states.Count == 0 || states.Peek() != Dest.Instruction))
 					{
 						string[] parts = instruction.ToString().Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-						if (parts.Length > 0)
-						{
-							line.Append(FieldStart).Append(parts[parts.Length - 1].Trim('"')).Append(FieldEnd);
-						}
+						pendingField = parts.Length > 1 ? parts[parts.Length - 1].Trim('"') : string.Empty;
 						instruction.Clear();
+					}
+					else if (pendingField != null && (dest == Dest.Text || (dest == Dest.Result && (states.Count == 0 || states.Peek() != Dest.Result))))
+					{
+						string text = result.ToString().Trim();
+						string name = text.Length > 2 && text.StartsWith("«") && text.EndsWith("»") ? text.Substring(1, text.Length - 2) : pendingField;
+						if (name.Length > 0)
+						{
+							line.Append(FieldStart).Append(name).Append(FieldEnd);
+						}
+						else
+						{
+							line.Append(result);
+						}
+						pendingField = null;
+						result.Clear();
 					}
 					dest = states.Count > 0 ? states.Pop() : Dest.Text;
 					i++;
@@ -69,13 +84,13 @@ namespace DMF.DocEngine
 					}
 					if (n == '\'' && i + 2 < rtf.Length)
 					{
-						Emit(dest, line, instruction, cp1251.GetString(new[] { Convert.ToByte(rtf.Substring(i + 1, 2), 16) }));
+						Emit(dest, line, instruction, result, cp1251.GetString(new[] { Convert.ToByte(rtf.Substring(i + 1, 2), 16) }));
 						i += 3;
 						continue;
 					}
 					if (!char.IsLetter(n))
 					{
-						Emit(dest, line, instruction, n == '~' ? " " : n.ToString());
+						Emit(dest, line, instruction, result, n == '~' ? " " : n.ToString());
 						i++;
 						continue;
 					}
@@ -114,7 +129,7 @@ namespace DMF.DocEngine
 							dest = Dest.Instruction;
 							break;
 						case "fldrslt":
-							dest = Dest.Skip;
+							dest = Dest.Result;
 							break;
 						case "par":
 						case "row":
@@ -122,14 +137,14 @@ namespace DMF.DocEngine
 							line.Clear();
 							break;
 						case "line":
-							Emit(dest, line, instruction, "\n");
+							Emit(dest, line, instruction, result, "\n");
 							break;
 						case "tab":
 						case "cell":
-							Emit(dest, line, instruction, "\t");
+							Emit(dest, line, instruction, result, "\t");
 							break;
 						case "u":
-							Emit(dest, line, instruction, ((char)(short)int.Parse(num)).ToString());
+							Emit(dest, line, instruction, result, ((char)(short)int.Parse(num)).ToString());
 							if (i < rtf.Length && rtf[i] != '\\' && rtf[i] != '{' && rtf[i] != '}')
 							{
 								i++;
@@ -141,7 +156,7 @@ namespace DMF.DocEngine
 				{
 					if (c != '\r' && c != '\n')
 					{
-						Emit(dest, line, instruction, c.ToString());
+						Emit(dest, line, instruction, result, c.ToString());
 					}
 					i++;
 				}
@@ -153,7 +168,7 @@ namespace DMF.DocEngine
 			return lines;
 		}
 
-		private static void Emit(Dest dest, StringBuilder line, StringBuilder instruction, string text)
+		private static void Emit(Dest dest, StringBuilder line, StringBuilder instruction, StringBuilder result, string text)
 		{
 			if (dest == Dest.Text)
 			{
@@ -162,6 +177,10 @@ namespace DMF.DocEngine
 			else if (dest == Dest.Instruction)
 			{
 				instruction.Append(text);
+			}
+			else if (dest == Dest.Result)
+			{
+				result.Append(text);
 			}
 		}
 	}

@@ -253,7 +253,7 @@ namespace TXTextControl
 			if (field != null && !field.Editable)
 				return;
 			RecordUndo();
-			Doc.Remove(start, end - start);
+			Doc.Remove(start, end - start, field?.Range);
 			if (field != null && !Doc.TextFields.Items.Contains(field))
 				field = null;
 			Doc.Insert(start, text, field?.Range);

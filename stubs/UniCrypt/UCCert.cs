@@ -29,6 +29,7 @@ namespace ZvitInterface.UniCrypt
 		public string Obl;
 		public string Rayon;
 		public string Adres;
+		/// <summary>Signer role, numbered as DocSignState: 0 director, 1 accountant, 2 stamp, 3 employee.</summary>
 		public int Type;
 		public bool IsQualified;
 		public bool IsKeyInDevice;

@@ -392,14 +392,15 @@ namespace ZvitInterface.UniCrypt
 			return 0;
 		}
 
-		/// <summary>Checks a certificate against the trusted authorities; isRoot tells a self-signed root.</summary>
+		/// <summary>Checks a certificate against the trusted authorities; isRoot tells that a trusted root vouches for it.</summary>
 		public static int CertVerify(byte[] cert, ref bool isRoot)
 		{
 			UCCert c = UCCert.Decode(cert);
 			if (c == null)
 				return Log("CertVerify", (int)CryptErrors.NOCERTIFICATE);
-			isRoot = c.IsSelfSigned;
-			return Log("CertVerify", c.VerifyChain());
+			int err = c.VerifyChain();
+			isRoot = err == 0;
+			return Log("CertVerify", err);
 		}
 
 		#endregion

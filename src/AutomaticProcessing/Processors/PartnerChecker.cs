@@ -62,10 +62,10 @@ namespace ZvitShared.AutomaticProcessing.Processors {
                 info.EDRPOU = doc.Edrpou;
                 info.Dept = doc.Dept;
                 info.IPN = doc.INN;
-                info[ZvitInterface.PartnerField.NAME] = doc.DocPtnName;
+                info[ZvitInterface.PartnerField.Name] = doc.DocPtnName;
                 info[ZvitInterface.PartnerField.Name] = doc.DocPtnName;
                 info[ZvitInterface.PartnerField.ADR_UR] = doc.Address;
-                info[ZvitInterface.PartnerField.PHONE] = doc.Phone;
+                info[ZvitInterface.PartnerField.Phone] = doc.Phone;
                 partnerListChecked.Add(info);
                 // Dictionary.Add throws on a repeated document code, so the input list must not
                 // hold the same document twice.

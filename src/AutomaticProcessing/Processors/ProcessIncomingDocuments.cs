@@ -309,7 +309,7 @@ public class ProcessIncomingDocuments : IAutoProcItem
                                     ObjHelper.GetNakl.GetNaklSendDPAStatus(naklMainTableItem.CardCode);
                                 StringBuilder stringBuilder = new StringBuilder();
                                 string str = (string)null;
-                                if (naklSendDpaStatus == NaklStatus.Sended)
+                                if (naklSendDpaStatus == NaklStatus.SENDED)
                                     stringBuilder.AppendLine(string.Format(ProcessIncomingDocuments._BaseTextTemplate,
                                         naklMainTableItem.DocName,
                                         PeriodInfo.GetPeriodAnsiName(naklMainTableItem.PERDATE,

@@ -141,7 +141,7 @@ namespace ZvitShared.MailFiltering.Filters
 					mailProto.AddText(header.GetValue(MailHeader.HeaderKeys.Subj), "Отримано квитанцію");
 					ObjHelper.GetReps.AddCardJournalOperWithSendStt(nCardCode, fileName,
 						OperFileType.MailFile, send_stt, "Отримано квитанцію",
-						body, null, 1, header.GetValue(MailHeader.HeaderKeys.SenderEDRPOU),
+						body, null, 1, header.GetValue(MailHeader.HeaderKeys.SenderEdrpou),
 						null, _Ctx.UserLogin, exchangeMsgWay);
 				}
 				else

@@ -77,7 +77,7 @@ namespace ZvitShared.MailFiltering.Filters
 
 				mailProto?.AddText(header.GetValue(MailHeader.HeaderKeys.Subj), text);
 				reps.AddCardJournalOperWithSendStt(cardCode, fileName, OperFileType.MailFile, sendStt, text,
-					body, null, 1, header.GetValue(MailHeader.HeaderKeys.SenderEDRPOU), null, _Ctx.UserLogin, exchangeMsgWay);
+					body, null, 1, header.GetValue(MailHeader.HeaderKeys.SenderEdrpou), null, _Ctx.UserLogin, exchangeMsgWay);
 			}
 			catch (Exception ex)
 			{

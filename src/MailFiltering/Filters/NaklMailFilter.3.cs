@@ -284,7 +284,7 @@ namespace ZvitShared.MailFiltering.Filters
                                 // decoded as code page 1251 and added to the protocol.
                                 if (respStatus < 2)
                                 {
-                                    if (exchangeMsgWay == ExchangeMsgWay.postamt)
+                                    if (exchangeMsgWay == ExchangeMsgWay.Postamt)
                                     {
                                         mailProto.AddText(header.GetValue(MailHeader.HeaderKeys.SubjectHeader), Encoding.GetEncoding(1251).GetString(docBody));
                                     }
@@ -518,7 +518,7 @@ namespace ZvitShared.MailFiltering.Filters
 
                                 if (data.HasRegCancelMessage)
                                 {
-                                    data.OperType = DocSendStt.CANCELED;
+                                    data.OperType = DocSendStt.Canceled;
                                     data.NaklStt = NaklStatus.CANCELED;
                                 }
 
@@ -1330,7 +1330,7 @@ namespace ZvitShared.MailFiltering.Filters
                                                 // error or cancelled is kept as the non-stamp
                                                 // signer. With several such signers, the last one
                                                 // wins.
-                                                if (state == DocSignState.Unknow || state == DocSignState.Error || state == DocSignState.Cancelled)
+                                                if (state == DocSignState.Unknown || state == DocSignState.Error || state == DocSignState.Cancelled)
                                                 {
                                                     selfCertInfo = certInfo;
                                                 }

@@ -481,7 +481,7 @@ public partial class NaklMailFilter : IMailProcessor
 
                             _RepsIntf.SaveDocKvtStt(doc_imp_item.pImpFilesCardCode);
                         }
-                        else if (!string.IsNullOrEmpty(header.GetValue(MailHeader.HeaderKeys.DpaStatus)) || !string.IsNullOrEmpty(header.GetValue(MailHeader.HeaderKeys.DpaRegNum)))
+                        else if (!string.IsNullOrEmpty(header.GetValue(MailHeader.HeaderKeys.DPA_STATUS)) || !string.IsNullOrEmpty(header.GetValue(MailHeader.HeaderKeys.DPA_REGNUM)))
                         {
                             var res = _RepsIntf.GetMinCardJournal(doc_imp_item.pImpFilesCardCode);
 
@@ -589,7 +589,7 @@ public partial class NaklMailFilter : IMailProcessor
                                 approvalDate = null;
                             }
 
-                            var dpaStatusString = header.GetValue(MailHeader.HeaderKeys.DpaStatus);
+                            var dpaStatusString = header.GetValue(MailHeader.HeaderKeys.DPA_STATUS);
                             // Registration data is stored only when both the status and a parsable
                             // approval date are present, and only for a first receipt.
                             if (!string.IsNullOrEmpty(dpaStatusString) && approvalDate != null && !dpaRes && !dpaZat)
@@ -605,7 +605,7 @@ public partial class NaklMailFilter : IMailProcessor
                         if (moveType == DocMoveType.FormPacket && globalConfig.ModernView)
                         {
                             StringBuilder sb = new StringBuilder();
-                            var subject = header.GetValue(MailHeader.HeaderKeys.Subject, string.Empty);
+                            var subject = header.GetValue(MailHeader.HeaderKeys.SUBJECT, string.Empty);
 
                             if (string.IsNullOrEmpty(subject))
                             {
@@ -839,7 +839,7 @@ public partial class NaklMailFilter : IMailProcessor
                                 medoc_kvt_header.Add(MailHeader.HeaderKeys.Created, DateTime.Now.ToString("yyyyMMddHHmmss"));
                                 medoc_kvt_header.Add(MailHeader.HeaderKeys.ProtocolVersion, "1");
                                 medoc_kvt_header.Add(MailHeader.HeaderKeys.Compression, 0);
-                                medoc_kvt_header.Add(MailHeader.HeaderKeys.Subject, ZvitSharedResource.SubjectReceived);
+                                medoc_kvt_header.Add(MailHeader.HeaderKeys.SUBJECT, ZvitSharedResource.SubjectReceived);
                                 medoc_kvt_header.Add(MailHeader.HeaderKeys.DocVersion, header.GetValue(MailHeader.HeaderKeys.DocVersion));
                                 medoc_kvt_header.Add(MailHeader.HeaderKeys.Gateway1, "WIN");
 

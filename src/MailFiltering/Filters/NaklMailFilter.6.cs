@@ -100,7 +100,7 @@ namespace ZvitShared.MailFiltering.Filters
 
 			// Only messages whose sender EDRPOU header equals this firm's EDRPOU are imported. Any
 			// other message is taken as handled (true) and nothing is imported.
-			if (header.GetValue(MailHeader.HeaderKeys.SenderEDRPOU) != _Ctx.FirmEDRPOU)
+			if (header.GetValue(MailHeader.HeaderKeys.SenderEdrpou) != _Ctx.FirmEDRPOU)
 			{
 				return true;
 			}
@@ -183,7 +183,7 @@ namespace ZvitShared.MailFiltering.Filters
 			ZvitInterface.Mail.MailHeader pz = new ZvitInterface.Mail.MailHeader(false, cfg.InteropMode == ZvitInterface.PrgInteropMode.Gis11, 1);
 			pz.HdrKvtDocType = ZvitInterface.Mail.MailHeader.KvtDocType.docSendingConfirmation;
 			pz.Add(MailHeader.HeaderKeys.szFileName, header.GetValue(MailHeader.HeaderKeys.szFileName));
-			pz.Add(MailHeader.HeaderKeys.SenderEDRPOU, _Ctx.FirmEDRPOU);
+			pz.Add(MailHeader.HeaderKeys.SenderEdrpou, _Ctx.FirmEDRPOU);
 			pz.Add(MailHeader.HeaderKeys.RecverEDRPOU, _Ctx.FirmEDRPOU);
 			pz.Add(MailHeader.HeaderKeys.szSender, _Ctx.FirmName);
 			pz.Add(MailHeader.HeaderKeys.szSenderEDRPOU, header.GetValue(MailHeader.HeaderKeys.szRecverEDRPOU));
@@ -220,7 +220,7 @@ namespace ZvitShared.MailFiltering.Filters
 			{
 				SendRPL(_Ctx, answTransport.IsolatedMessage, new List<long> { imp[0].pImpFilesCardCode }, true,
 					"Документ уже прийнято контрагентом від ДПС", null, true, null, false, null, false, false, null, false, null, null, false,
-					new PartnerInfo(header.GetValue(MailHeader.HeaderKeys.SenderEDRPOU),
+					new PartnerInfo(header.GetValue(MailHeader.HeaderKeys.SenderEdrpou),
 						header.GetValue(MailHeader.HeaderKeys.SenderIPN)));
 			}
 			else

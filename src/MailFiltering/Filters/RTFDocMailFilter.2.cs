@@ -30,11 +30,11 @@ namespace ZvitShared.MailFiltering.Filters
 
             bool isImportError = false;
 
-            string receivierEdrpou = header.GetValue(MailHeader.HeaderKeys.Rcv_Edrpou, string.Empty);
-            string receiverDepartment = header.GetValue(MailHeader.HeaderKeys.Rcv_Dept, string.Empty);
+            string receivierEdrpou = header.GetValue(MailHeader.HeaderKeys.RCV_EDRPOU, string.Empty);
+            string receiverDepartment = header.GetValue(MailHeader.HeaderKeys.RCV_DEPT, string.Empty);
 
-            string senderEdrpou = header.GetValue(MailHeader.HeaderKeys.Snd_Edrpou, string.Empty);
-            string senderDepartment = header.GetValue(MailHeader.HeaderKeys.Snd_Dept, string.Empty);
+            string senderEdrpou = header.GetValue(MailHeader.HeaderKeys.SND_EDRPOU, string.Empty);
+            string senderDepartment = header.GetValue(MailHeader.HeaderKeys.SND_DEPT, string.Empty);
             string docCharcode;
             SDoc docType;
 
@@ -536,7 +536,7 @@ namespace ZvitShared.MailFiltering.Filters
                                         // из квитанции будет использован только, если он совпадает с кодом ЕДРПОУ в документе
                                         if (pr2 == null || String.Compare(header.GetValue(MailHeader.HeaderKeys.Snd_Dept_Name), ((AbstractDocumentRow)doc).GetStringValue(pr2)) == 0)
                                         {
-                                            ((AbstractDocumentRow)doc).SetValue(pr1, header.GetValue(MailHeader.HeaderKeys.Snd_Dept));
+                                            ((AbstractDocumentRow)doc).SetValue(pr1, header.GetValue(MailHeader.HeaderKeys.SND_DEPT));
                                         }
                                     }
 
@@ -634,13 +634,13 @@ namespace ZvitShared.MailFiltering.Filters
                                 string partnerEdrpou = null;
                                 if (docMoveType == DocMoveType.Input)
                                 {
-                                    partnerDept = header.GetValue(MailHeader.HeaderKeys.Snd_Dept);
-                                    partnerEdrpou = header.GetValue(MailHeader.HeaderKeys.Snd_Edrpou);
+                                    partnerDept = header.GetValue(MailHeader.HeaderKeys.SND_DEPT);
+                                    partnerEdrpou = header.GetValue(MailHeader.HeaderKeys.SND_EDRPOU);
                                 }
                                 else
                                 {
-                                    partnerDept = header.GetValue(MailHeader.HeaderKeys.Rcv_Dept);
-                                    partnerEdrpou = header.GetValue(MailHeader.HeaderKeys.Rcv_Edrpou);
+                                    partnerDept = header.GetValue(MailHeader.HeaderKeys.RCV_DEPT);
+                                    partnerEdrpou = header.GetValue(MailHeader.HeaderKeys.RCV_EDRPOU);
                                 }
 
                                 long jou = reps.AddCardJournalOperWithSendStt(cardCode, header.GetValue(MailHeader.HeaderKeys.HdrFileName),
@@ -664,7 +664,7 @@ namespace ZvitShared.MailFiltering.Filters
 
                                     string resubmission_mail_xml =
                                         string.Format(kvtImportFormat,
-                                            header.GetValue(MailHeader.HeaderKeys.Snd_Edrpou),
+                                            header.GetValue(MailHeader.HeaderKeys.SND_EDRPOU),
                                             header.GetValue(MailHeader.HeaderKeys.Snd_Dept_Name),
                                             header.GetValue(MailHeader.HeaderKeys.HdrSenderMail),
                                             _Ctx.FirmEDRPOU,
@@ -702,11 +702,11 @@ namespace ZvitShared.MailFiltering.Filters
                                     replyHdr.SetValue(MailHeader.HeaderKeys.HdrFileName, header.GetValue(MailHeader.HeaderKeys.HdrFileName));
                                     replyHdr.SetValue(MailHeader.HeaderKeys.HdrSubject, ZvitSharedResource.SubjectReceived);
                                     replyHdr.SetValue(MailHeader.HeaderKeys.QueryShkFajl, 0);
-                                    replyHdr.SetValue(MailHeader.HeaderKeys.Snd_Edrpou, header.GetValue(MailHeader.HeaderKeys.Rcv_Edrpou));
-                                    string senderDeptValue = header.GetValue(MailHeader.HeaderKeys.Rcv_Dept);
+                                    replyHdr.SetValue(MailHeader.HeaderKeys.SND_EDRPOU, header.GetValue(MailHeader.HeaderKeys.RCV_EDRPOU));
+                                    string senderDeptValue = header.GetValue(MailHeader.HeaderKeys.RCV_DEPT);
                                     if (!string.IsNullOrEmpty(senderDeptValue))
                                     {
-                                        replyHdr.SetValue(MailHeader.HeaderKeys.Snd_Dept, senderDeptValue);
+                                        replyHdr.SetValue(MailHeader.HeaderKeys.SND_DEPT, senderDeptValue);
                                     }
 
                                     byte[] docBlock = msg.ToBlock();
@@ -1083,7 +1083,7 @@ namespace ZvitShared.MailFiltering.Filters
                                 OperFileType operFileType = (newStatus == DocSendStt.SentToRecipientOffice) ? OperFileType.KvtDelivered : OperFileType.KvtStatus;
                                 long jou = ObjHelper.GetReps.AddCardJournalOper(cardCode,
                                     outFileName, operFileType, statusForSave, null, journalBody, null, 2,
-                                    header.GetValue(MailHeader.HeaderKeys.Snd_Edrpou), header.GetValue(MailHeader.HeaderKeys.HdrSenderMail), _Ctx.UserLogin, exchangeMsgWay,
+                                    header.GetValue(MailHeader.HeaderKeys.SND_EDRPOU), header.GetValue(MailHeader.HeaderKeys.HdrSenderMail), _Ctx.UserLogin, exchangeMsgWay,
                                     null, timeStamp);
 
                                 if (ROUTESIGN == 2)
@@ -1115,10 +1115,10 @@ namespace ZvitShared.MailFiltering.Filters
                                     }
                                 }
 
-                                string senderDept = header.GetValue(MailHeader.HeaderKeys.Snd_Dept);
+                                string senderDept = header.GetValue(MailHeader.HeaderKeys.SND_DEPT);
                                 if (!string.IsNullOrEmpty(senderDept))
                                 {
-                                    ObjHelper.GetReps.UpdateCardJrnOperPartnerData(jou, senderDept, header.GetValue(MailHeader.HeaderKeys.Snd_Edrpou));
+                                    ObjHelper.GetReps.UpdateCardJrnOperPartnerData(jou, senderDept, header.GetValue(MailHeader.HeaderKeys.SND_EDRPOU));
                                 }
 
                                 mailProto.AddOperation(jou);

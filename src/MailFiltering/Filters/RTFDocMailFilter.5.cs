@@ -234,7 +234,7 @@ namespace ZvitShared.MailFiltering.Filters
 						// The list is filtered in place, so i is stepped back after each removal
 						// to avoid skipping the next record. Rejected records are dropped, and so
 						// are records whose status did not change from a defined previous status.
-						if (item.Rejected || item.PrevQryStt != PrnQryStt.NotDefined && item.PrevQryStt == item.PrnQryStt)
+						if (item.Rejected || item.PrevQryStt != PrnQryStt.None && item.PrevQryStt == item.PrnQryStt)
 						{
 							responseDocRecords.RemoveAt(i);
 							i--;

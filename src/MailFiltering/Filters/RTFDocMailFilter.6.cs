@@ -628,7 +628,7 @@ namespace ZvitShared.MailFiltering.Filters
                 {
                     var state = DMFEnvironment.GetObject<IProtect>().CanProcess(ctx.FirmCode, ResourceLifeTimeManager.IsNetRealization);
                     
-                    if (state != KeyChkResult.Ok)
+                    if (state != KeyChkResult.NoError)
                     {
                         MsgBox.Show((state == KeyChkResult.InvalidCompl
                             ? ZvitSharedResource.CmplInvalid

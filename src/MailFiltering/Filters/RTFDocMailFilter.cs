@@ -80,9 +80,9 @@ namespace ZvitShared.MailFiltering.Filters
             foreach (RTFDocInfoMin info in docsInfo) {
                 string s_stt = "-";
                                                 
-                if(info.PrnQryStt == PrnQryStt.PrnQryStt_Delivered) s_stt = RTFDocRes.PQSttDelivered;
-                else if(info.PrnQryStt == PrnQryStt.PrnQryStt_Inproc) s_stt = RTFDocRes.PQSttInproc;
-                else if(info.PrnQryStt == PrnQryStt.PrnQryStt_WaitForDoc) s_stt = RTFDocRes.PQSttWaitForDoc;
+                if(info.PrnQryStt == PrnQryStt.Delivered) s_stt = RTFDocRes.PQSttDelivered;
+                else if(info.PrnQryStt == PrnQryStt.InProcess) s_stt = RTFDocRes.PQSttInproc;
+                else if(info.PrnQryStt == PrnQryStt.WaitingForDoc) s_stt = RTFDocRes.PQSttWaitForDoc;
 
                 string mailText =
                     string.Format(RTFDocRes.PQMailText,

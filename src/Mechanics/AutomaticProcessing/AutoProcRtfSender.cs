@@ -452,7 +452,7 @@ namespace ZvitShared.Mechanics.AutomaticProcessing
                     ? DocSendStt.SEND_RECEIVED_CONFIRM_AP                  // "Відправлення підтвердження по 'СФ Отриманий'"
                     : docInfo.OnlyHref
                         ? DocSendStt.SEND_FOR_SIGNATURE_MULTI_AP           // "Відправлено на підписання багаторазово"
-                        : DocSendStt.SENT;                                 // "Відправлено"
+                        : DocSendStt.Sent;                                 // "Відправлено"
 
                 var jrnRecord = reps.AddCardJournalOperWithSendStt(docInfo.Code, sign[0].FILENAME, OperFileType.Rtf, opSttCode, sb.ToString(),
                          null, null, (int?)ZvitInterface.OperDir.Outcome, addrbook.EDRPOU, null, ctx.UserLogin, ExchangeMsgWay.EDI);

@@ -11,30 +11,14 @@ namespace ZvitInterface.RTFDoc
 			switch (signState)
 			{
 				case DocSignState.Accountant:
-				case DocSignState.BUH:
-				case DocSignState.Buh:
-				case DocSignState.BuhSign:
-				case DocSignState.BookKeeper:
-				case DocSignState.MAINCOUNTER:
 					return DocSendStt.BuhSignManual;
 				case DocSignState.Director:
-				case DocSignState.DIR:
-				case DocSignState.DIRECTOR:
-				case DocSignState.DirSign:
-				case DocSignState.DirectorSign:
-				case DocSignState.Chief:
 					return DocSendStt.DMSignManual;
 				case DocSignState.Stamp:
-				case DocSignState.STAMP:
-				case DocSignState.FirmStamp:
-				case DocSignState.SIGN_STAMP:
-				case DocSignState.SIGNINGSTAMP:
-				case DocSignState.STS_Stamp:
 					return DocSendStt.StampSignManual;
 				case DocSignState.Agree:
 				case DocSignState.MakeAgree:
 				case DocSignState.Visa:
-				case DocSignState.SIGN_VIZA:
 				case DocSignState.SignedApproved:
 				case DocSignState.ApprovedBySignaturyMan:
 				case DocSignState.ApprovedBySignatoryAndFormerHead:

@@ -1,0 +1,258 @@
+// Stand-in for the special operator's (SDO) exchange server behind ISpecOp. Its state is a folder (setting
+// "sdo_server", shared by the organisations that exchange): one queue folder per organisation holding the
+// blocks sent to it, each under a version number the server counts up. A delivered block is wrapped in a
+// transport header that repeats the sender's, so the receiver reads it as the server's message; a ticket
+// from the receiver takes the block off its queue. The program's own side of the exchange (the last version
+// received, the database id, the received messages) is kept under the data folder.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using ZvitInterface;
+using ZvitInterface.Mail;
+using ZvitInterface.UniCrypt;
+using DocFlowPublic;
+using DMF.Config;
+
+namespace Hosts
+{
+	public class SpecOpServer : ISpecOp
+	{
+		/// <summary>Result codes; an error has the high bit set as the callers test it.</summary>
+		const int ErrBadBlock = unchecked((int)0x80000001), ErrNoRecipient = unchecked((int)0x80000002), ErrNotServed = unchecked((int)0x80000003);
+		const int PageSize = 100;
+
+		static string Server => HostFolders.Get("sdo_server", "SDOServer");
+
+		static string Local => Directory.CreateDirectory(Path.Combine(DataFolders.AppData, "SpecOp")).FullName;
+
+		public bool Ping(long idUser, string sdoAddr)
+		{
+			// the server answers when the folder its setting names is there
+			object dir;
+			return !string.IsNullOrEmpty(sdoAddr) && DMFEnvironment.CurrEnvironment.TryGetValue("sdo_server", out dir) && Directory.Exists(dir as string);
+		}
+
+		public void Release()
+		{
+			// no connection is held between calls
+		}
+
+		public byte[] MakeUserId(string edrpou, string dept)
+		{
+			return Encoding.UTF8.GetBytes(edrpou + "/" + dept);
+		}
+
+		public long? GetDbId()
+		{
+			string file = Path.Combine(Local, "dbid");
+			return File.Exists(file) ? long.Parse(File.ReadAllText(file)) : (long?)null;
+		}
+
+		/// <summary>Registers this program's database with the server once.</summary>
+		public void CheckDbId(long idUser, string sdoAddr)
+		{
+			if (GetDbId() == null)
+				File.WriteAllText(Path.Combine(Local, "dbid"), NextNumber("dbid").ToString());
+		}
+
+		public long GetDocLastVer(long cardCode)
+		{
+			string file = Path.Combine(Local, cardCode + ".ver");
+			return File.Exists(file) ? long.Parse(File.ReadAllText(file)) : 0;
+		}
+
+		public void SetDocLastVer(long cardCode, long docVer)
+		{
+			File.WriteAllText(Path.Combine(Local, cardCode + ".ver"), docVer.ToString());
+		}
+
+		public string GetRegErrMessage(int result)
+		{
+			switch (result)
+			{
+				case ErrBadBlock: return "Блок не містить транспортного заголовка";
+				case ErrNoRecipient: return "Не вказано одержувача";
+				case ErrNotServed: return "Запит не обслуговується";
+				default: return string.Format("Код 0x{0:X}", result);
+			}
+		}
+
+		public int SendBlock(long idUser, string sdoAddr, byte[] userId, byte[] data, out string message)
+		{
+			return SendBlockVer(idUser, sdoAddr, userId, data, out message, out _);
+		}
+
+		/// <summary>Queues the block for its recipient (an answer naming no other party goes back to the
+		/// sender of the block it answers); a probe (DOC_TYPE_SO_CANUSE) only answers.</summary>
+		public int SendBlockVer(long idUser, string sdoAddr, byte[] userId, byte[] data, out string message, out long docVer)
+		{
+			message = null;
+			docVer = 0;
+			TTransHd hd;
+			if (!ReadHeader(data, out hd))
+			{
+				message = GetRegErrMessage(ErrBadBlock);
+				return ErrBadBlock;
+			}
+			if (hd.DOC_TYPE == DocFlowCore.DOC_TYPE_SO_CANUSE)
+				return 0;
+			string rcv = HostFolders.Org(hd.RCV_EDRPOU, hd.RCV_DEPT), snd = HostFolders.Org(hd.EDRPOU, hd.DEPT);
+			string sentIndex = Path.Combine(Directory.CreateDirectory(Path.Combine(Server, "sent")).FullName, HostFolders.Safe(hd.FILENAME ?? ""));
+			if ((rcv == "" || rcv == snd) && File.Exists(sentIndex))
+				rcv = File.ReadAllText(sentIndex);
+			if (rcv == "" || rcv == snd)
+			{
+				message = GetRegErrMessage(ErrNoRecipient);
+				return ErrNoRecipient;
+			}
+			if (!string.IsNullOrEmpty(hd.FILENAME) && !File.Exists(sentIndex))
+				File.WriteAllText(sentIndex, snd);
+			docVer = NextNumber("ver");
+			hd.VER_DATA = docVer;
+			byte[] head = hd.MakeBlock(), block = new byte[head.Length + data.Length];
+			head.CopyTo(block, 0);
+			data.CopyTo(block, head.Length);
+			string ticket = string.IsNullOrEmpty(hd.ANSWERID) ? hd.FILENAME : Path.GetFileNameWithoutExtension(hd.FILENAME) + "_" + hd.ANSWERID;
+			File.WriteAllBytes(Path.Combine(Queue(rcv), docVer.ToString("D19") + "~" + HostFolders.Safe(ticket ?? "")), block);
+			return 0;
+		}
+
+		/// <summary>Answers a request for a party's certificate (ZDocRelation.LoadCert) with the newest
+		/// encryption certificate the authority issued to it: a header, then "CERT", a zero byte, the
+		/// certificate's length and the certificate. Other requests (print queries) are not served.</summary>
+		public int TransBlock(long idUser, string sdoAddr, byte[] userId, byte[] data, out byte[] answer)
+		{
+			answer = null;
+			TTransHd hd;
+			if (!ReadHeader(data, out hd))
+				return ErrBadBlock;
+			if (hd.DOC_TYPE != (int)ZDocRelation.LoadCert)
+				return ErrNotServed;
+			byte[] cert = CertificateAuthority.Issued(hd.RCV_EDRPOU).OrderBy(c => (UCCert.Decode(c).KeyUsage & (KeyUsage.KeyEncipherment | KeyUsage.DataEncipherment)) != 0)
+				.ThenBy(c => UCCert.Decode(c).ValidFrom).LastOrDefault();
+			if (cert == null)
+				return ErrNoRecipient;
+			using (var ms = new MemoryStream())
+			{
+				byte[] head = new TTransHd { DOC_TYPE = hd.DOC_TYPE, FILENAME = hd.FILENAME, EDRPOU = hd.RCV_EDRPOU, RCV_EDRPOU = hd.EDRPOU }.MakeBlock();
+				ms.Write(head, 0, head.Length);
+				ms.Write(Encoding.ASCII.GetBytes("CERT\0"), 0, 5);
+				ms.Write(BitConverter.GetBytes(cert.Length), 0, 4);
+				ms.Write(cert, 0, cert.Length);
+				answer = ms.ToArray();
+			}
+			return 0;
+		}
+
+		public int SendUrl(long idUser, string sdoAddr, byte[] signId, byte[] data, IEnumerable<SpecOpWebDocContact> contacts, out string message, out long docVer, out string docUrl)
+		{
+			docUrl = null;
+			int rc = SendBlockVer(idUser, sdoAddr, signId, data, out message, out docVer);
+			if (rc == 0)
+			{
+				string file = Path.Combine(Directory.CreateDirectory(Path.Combine(Server, "web")).FullName, docVer + ".blk");
+				File.WriteAllBytes(file, data);
+				docUrl = new Uri(file).AbsoluteUri;
+			}
+			return rc;
+		}
+
+		public int SendWebDoc(long idUser, string sdoAddr, List<SpecOpWebDocContact> contacts, out string message)
+		{
+			message = GetRegErrMessage(ErrNotServed);
+			return ErrNotServed;
+		}
+
+		/// <summary>The blocks queued for the organisation after the version the request block names
+		/// (VER_DATA; a negative one: all), a page at a time.</summary>
+		public List<SpecOpMessage> ReceiveAll(string sdoAddr, string edrpou, string dept, long idUser, byte[] userId, RcvMethod method, byte[] sign, out bool hasMore, out long lastId)
+		{
+			TTransHd req = new TTransHd();
+			long after = req.ParseBlock(sign, out _) && req.VER_DATA > 0 ? req.VER_DATA.Value : 0;
+			var files = Directory.GetFiles(Queue(HostFolders.Org(edrpou, dept))).Select(f => new { Path = f, Ver = VerOf(f) })
+				.Where(f => f.Ver > after).OrderBy(f => f.Ver).ToList();
+			hasMore = files.Count > PageSize;
+			var page = files.Take(PageSize).ToList();
+			lastId = page.Count == 0 ? 0 : page[page.Count - 1].Ver;
+			var res = new List<SpecOpMessage>();
+			foreach (var f in page)
+			{
+				TTransHd hd = new TTransHd();
+				byte[] block = File.ReadAllBytes(f.Path);
+				hd.ParseBlock(block, out _);
+				res.Add(new SpecOpMessage { FileName = hd.FILENAME, Body = block });
+			}
+			return res;
+		}
+
+		/// <summary>Tickets of the organisation the signed id names: each takes the block it names off that
+		/// organisation's queue.</summary>
+		public int SendAllTickets(string sdoAddr, byte[] sign, List<SpecOpMessage> tickets, long idUser)
+		{
+			string org = HostFolders.OrgOfId(sign);
+			if (org == null)
+				return ErrBadBlock;
+			string queue = Queue(org);
+			foreach (SpecOpMessage t in tickets)
+				foreach (string f in Directory.GetFiles(queue, "*~" + HostFolders.Safe(t.FileName ?? "")))
+					File.Delete(f);
+			return 0;
+		}
+
+		/// <summary>Keeps a received message in the organisation's incoming folder for the receive to process.</summary>
+		public void SaveIncoming(string fileName, char kind, RcvMethod method, string edrpou, string dept, byte[] data)
+		{
+			HostFolders.Save(HostFolders.Incoming(edrpou, dept, "Incoming", method), method, fileName, "", data);
+		}
+
+		static string Queue(string org)
+		{
+			return Directory.CreateDirectory(Path.Combine(Server, "queue", org)).FullName;
+		}
+
+		static long VerOf(string file)
+		{
+			string name = Path.GetFileName(file);
+			return long.Parse(name.Substring(0, name.IndexOf('~')));
+		}
+
+		/// <summary>The block's transport header, under a signature if it is signed.</summary>
+		static bool ReadHeader(byte[] data, out TTransHd hd)
+		{
+			hd = new TTransHd();
+			byte[] inner = data;
+			if (UniCryptWrapper.Buffer_GetType(data) == USCBuffType.UAKI_BT_SIGNED && UniCryptWrapper.SignCheckValid(data, out inner, out _, out _) != 0)
+				return false;
+			return hd.ParseBlock(inner, out _);
+		}
+
+		/// <summary>The server's next number of a counter, kept in a file that two processes share.</summary>
+		static long NextNumber(string counter)
+		{
+			string file = Path.Combine(Server, counter + ".seq");
+			for (int i = 0; ; i++)
+			{
+				try
+				{
+					using (FileStream fs = new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+					{
+						byte[] buf = new byte[fs.Length];
+						fs.Read(buf, 0, buf.Length);
+						long n = (buf.Length == 0 ? 0 : long.Parse(Encoding.ASCII.GetString(buf))) + 1;
+						byte[] text = Encoding.ASCII.GetBytes(n.ToString());
+						fs.SetLength(0);
+						fs.Write(text, 0, text.Length);
+						return n;
+					}
+				}
+				catch (IOException) when (i < 100)
+				{
+					Thread.Sleep(20);
+				}
+			}
+		}
+	}
+}

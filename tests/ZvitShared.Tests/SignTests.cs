@@ -1,0 +1,55 @@
+using System;
+using System.Linq;
+using System.Text;
+using DMF.Config;
+using Xunit;
+using ZvitInterface;
+using ZvitInterface.MessageParsingData;
+using ZvitInterface.UniCrypt;
+using ZvitShared.Helpers;
+using ZvitShared.MessageParsing;
+
+namespace ZvitShared.Tests
+{
+	/// <summary>
+	/// J33: a document signed with a key the certificate authority issued, verified, and a tampered copy refused.
+	/// </summary>
+	public class SignTests
+	{
+		[Fact]
+		public void SignedDocumentVerifiesAndTamperedCopyFails()
+		{
+			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
+			byte[] caSk = UCCert.CreateKey("ca");
+			byte[] ca = new UCCert { Name = "Test CA" }.Issue(caSk, "ca", null, null, null);
+			UCCert.AddTrustedRoot(ca);
+			byte[] sk = UCCert.CreateKey("pwd");
+			byte[] cert = new UCCert { Name = "Petrenko Ivan", EDRPOU = "12345678", DRFO = "1234567890" }.Issue(sk, "pwd", ca, caSk, "ca");
+			byte[] data = Encoding.ASCII.GetBytes("Act No 17 for 1000.00");
+
+			Assert.Equal(0, SignHelper.MakeSignWithTSP(new CtxDetached(), data, out byte[] signed, sk, null, cert, "pwd", false,
+				ZFormPart.DOCSS, true, false, 0, SubSystems.NotSet, useCadesSign: true));
+
+			DocOpParser.ParseOpBlock(signed, false, out string signers, out OpInfo info);
+			Assert.Contains("Petrenko Ivan", signers);
+			Assert.Equal("Act No 17 for 1000.00", info.Text);
+			Assert.True(DocSignStatusProc.CheckTotalDoc(signed, null, new SignCheckParams(), 0, out _, out _));
+
+			signed[IndexOf(signed, data) + 4] ^= 1;
+			Assert.False(DocSignStatusProc.CheckTotalDoc(signed, null, new SignCheckParams(), 0, out StringBuilder result, out _));
+			Assert.NotEqual("", result.ToString());
+		}
+
+		private static int IndexOf(byte[] buf, byte[] part)
+		{
+			for (int i = 0; i + part.Length <= buf.Length; i++)
+			{
+				if (buf.Skip(i).Take(part.Length).SequenceEqual(part))
+				{
+					return i;
+				}
+			}
+			throw new ArgumentException("The data is not in the buffer.");
+		}
+	}
+}
