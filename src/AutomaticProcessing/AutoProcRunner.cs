@@ -406,7 +406,7 @@ namespace ZvitShared.AutomaticProcessing
 			if (stageStart)
 				text = text.Substring(1);
 			bool isError = !string.IsNullOrEmpty(args.ErrText);
-			if (isError)
+			if (isError && args.ErrText != text)
 				text = (text + " " + args.ErrText).Trim();
 
 			SaveJournal(isError ? LogEnum.Autoproc_Error : item.LogEnumName, args.IdOrg ?? Ctx.FirmCode, args.IdUser, args.CardCode, text, GetLogName(item.LogEnumName));

@@ -10,7 +10,7 @@ namespace ZvitInterface
 	{
 		bool CanSendDPAIncomingExciseInvoice(long cardCode);
 		long CheckDocByFileName(string fileName, long firmCode);
-		long CreateDeliveredByPostamtOper(byte[] data, long cardCode, string fileName);
+		long CreateDeliveredByPostamtOper(byte[] data, long firmCode, string fileName);
 		void FillDECLINE_DPA_DATEInNakl(string fileName, long firmCode, DateTime date);
 		void FillSEND_DPA_InfoInNakl(long cardCode, DateTime sendDate, string regNum);
 		List<NaklMainTableItem> GetArcTableDataList(List<long> cardCodes);

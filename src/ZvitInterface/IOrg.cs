@@ -12,7 +12,7 @@ namespace ZvitInterface
 		IEnumerable<long> GetAllChildOrgCodes(long firmCode);
 		object GetColValueByOrgID(string column, long firmCode);
 		void GetEDRPOUAndDeptByCode(long firmCode, out string edrpou, out string dept);
-		void GetFirmData(long firmCode, out string edrpou, out string name, out byte[] stamp, out string dept);
+		void GetFirmData(long firmCode, out string edrpou, out string dept, out byte[] stamp, out string address);
 		int GetLastFolder(int idUser);
 		OrgDS GetOrgByCode(long firmCode, bool withHistory = false);
 		object[] GetOrgFieldsByCode(long firmCode, params string[] fields);

@@ -9,7 +9,7 @@ namespace ZvitInterface
 	/// </summary>
 	public interface IPartner
 	{
-		void CheckPartner(string edrpou, string dept, string name, long firmCode, string ipn, string email);
+		void CheckPartner(string edrpou, string dept, string name, long firmCode, string ipn, string codeNds);
 		PartnerDS DataSetUpdate(PartnerDS data);
 		string GetEdrpouByIPN(string ipn, long firmCode, ref string partnerName);
 		void GetPartnerIPNAndNameByEDRPOU(string edrpou, string dept, long firmCode, out string ipn, out string name);
@@ -22,8 +22,8 @@ namespace ZvitInterface
 		PartnerInfo GetPartnerInfoFromHistory(long partnerCode, DateTime date);
 		Dictionary<string, DateTime> GetPartnerLicStates(long firmCode);
 		PartnerSyncResult ProcessPartnerInfoResponse(long firmCode, string edrpou, string dept, byte[] response, bool updateAll);
-		(PartnerSyncResult, PartnerInfo[]) SyncWithCentralRefBook(string sdoAddr, string sdoCertInn, long idUser, string edrpou, string dept, string prgVer, long firmCode, Guid sessionId, bool withCerts, bool canAlterEDK, ref PartnerInfo[] partners);
+		(PartnerSyncResult, PartnerInfo[]) SyncWithCentralRefBook(string sdoAddr, string sdoCertInn, long firmCode, string edrpou, string dept, string prgVer, long idUser, Guid sessionId, bool withCerts, bool canAlterEDK, ref PartnerInfo[] partners);
 		void UpdatePartnerColumn(Dictionary<long, object> values, string column, Type columnType);
-		List<PartnerInfo> UpdatePartnerLicStatuses(List<PartnerInfo> partners, long firmCode, bool save);
+		List<PartnerInfo> UpdatePartnerLicStatuses(List<PartnerInfo> partners, long idUser, bool save);
 	}
 }

@@ -20,11 +20,10 @@ namespace ZvitInterface
 		RTFTemplate GetLocalRTFTemplate(byte[] data, string guid);
 		RTFTemplate GetPublishedRTFTemplate(string guid, long idUser);
 		RTFTmplDS.RDTEMPLATEDataTable GetRTFTemplate(long firmCode, string charCode, string guid);
-		void InsertDocExpPdf(long cardCode, long idUser);
+		void InsertDocExpPdf(long cardCode, long firmCode);
 		void PublishGlobalTemplate(long idUser, string grpCode, GlobalTemplateOperations operation, GlobalTemplateItem item, Dictionary<string, byte[]> signs, bool force, ref string error);
 		void RefreshGlobalTemplateList(long idUser, bool force);
 		void SaveRTFTemplate(ZRTFTemplateImplData template);
-		byte[] SelectRTFBlob(long cardCode);
 		byte[] SelectRTFBlob(string guid);
 		void UpdateGlobalRTFTemplate(GlobalTemplateItem item, string grpCode);
 	}

@@ -4,7 +4,7 @@ using ZvitInterface;
 namespace ZvitServer
 {
 	/// <summary>
-	/// The register of certificates (CERTIF). Members not written yet are in Cert.Pending.cs.
+	/// The register of certificates (CERTIF).
 	/// </summary>
 	public partial class Cert : ICert
 	{

@@ -12,7 +12,8 @@ namespace ZvitServer
 		public int? CheckWebGtInterval => Settings.Get<int?>("CheckWebGtInterval", null);
 		public PrgInteropMode InteropMode => Settings.Get("InteropMode", PrgInteropMode.Full);
 		public bool InZvit => Settings.Get("InZvit", true);
-		public bool IsEmbeddedFB => false;
+		/// <summary>Local-only, the database is reached in this process as an embedded one is.</summary>
+		public bool IsEmbeddedFB => DMF.Config.DMFEnvironment.CurrEnvironment.Provider.OnlyLocal;
 		public int Law => Settings.Get("Law", 0);
 		public bool MergedDocumentsEditAllow => Settings.Get("MergedDocumentsEditAllow", false);
 		public bool ModernView => Settings.Get("ModernView", true);

@@ -7,7 +7,7 @@ using ZvitInterface;
 namespace ZvitServer
 {
 	/// <summary>
-	/// The organisations (ORG), their addresses and history. Members not written yet are in Org.Pending.cs.
+	/// The organisations (ORG), their addresses and history (Org.History.cs).
 	/// </summary>
 	public partial class Org : IOrg
 	{
@@ -89,8 +89,51 @@ namespace ZvitServer
 			var cols = Db.Columns("ORG");
 			var keys = values.Keys.Where(k => cols.Contains(k) && !k.Equals("CODE", StringComparison.OrdinalIgnoreCase)).ToList();
 			if (keys.Count > 0)
-				Db.Execute("UPDATE ORG SET " + string.Join(", ", keys.Select((k, i) => k + " = @p" + (i + 1))) + " WHERE CODE = @p0",
+				Db.Execute("UPDATE ORG SET " + string.Join(", ", keys.Select((k, i) => k + " = @p" + (i + 1))) + ", SDOSYNC = 0 WHERE CODE = @p0",
 					new object[] { firmCode }.Concat(keys.Select(k => values[k] == DBNull.Value ? null : values[k])).ToArray());
+		}
+
+		/// <summary>The organisation's code, unit, stamp image (IMGPREDSTAMP) and legal address.</summary>
+		public void GetFirmData(long firmCode, out string edrpou, out string dept, out byte[] stamp, out string address)
+		{
+			object[] v = Reps.Fields("ORG", firmCode, new[] { "EDRPOU", "DEPT", "IMGPREDSTAMP" });
+			edrpou = v[0] as string;
+			dept = v[1] as string;
+			stamp = v[2] as byte[];
+			address = Db.Scalar<string>("SELECT FULLORGADR FROM ORGADR WHERE IDORG = @p0 ORDER BY JUR DESC, CODE LIMIT 1", firmCode);
+		}
+
+		/// <summary>The short name (else the name) of the organisation's partner with the code.</summary>
+		public string GetPartnersShortNameByEDRPOU(long firmCode, string edrpou)
+		{
+			return Db.Scalar<string>("SELECT COALESCE(NULLIF(P.SHORTNAME, ''), P.NAME) FROM HBPARTNER P JOIN HBPARTNERGRP G ON G.CODE = P.IDPARTNERGRP " +
+				"WHERE G.IDORG = @p0 AND P.NUM = @p1 ORDER BY COALESCE(P.DEPT, ''), P.CODE LIMIT 1", firmCode, edrpou);
+		}
+
+		/// <summary>The organisation prints its own signature or stamp images (PRINTIMGSIGN, PRINTIMGSTAMP).</summary>
+		public bool IsUserImagesUsed(long firmCode)
+		{
+			return Db.Scalar<int>("SELECT COALESCE(PRINTIMGSIGN, 0) + COALESCE(PRINTIMGSTAMP, 0) FROM ORG WHERE CODE = @p0", firmCode) > 0;
+		}
+
+		/// <summary>The organisation's card has not gone to the special operator since its data last changed.</summary>
+		public bool NeedToSyncOrgSDO(long firmCode)
+		{
+			return Db.Scalar<int>("SELECT COUNT(*) FROM ORG WHERE CODE = @p0 AND COALESCE(SDOSYNC, 0) = 0", firmCode) > 0;
+		}
+
+		public void SetSyncFlag(long firmCode)
+		{
+			Db.Execute("UPDATE ORG SET SDOSYNC = 1 WHERE CODE = @p0", firmCode);
+		}
+
+		/// <summary>
+		/// The program the organisation's exchange through the tax service's postamt is given to (setting
+		/// "AllowSwined" of the organisation); empty when it is not given to another one.
+		/// </summary>
+		public string UpdateAllowSwined(string edrpou, long firmCode, long idUser)
+		{
+			return Settings.Get("AllowSwined", firmCode) ?? "";
 		}
 	}
 }

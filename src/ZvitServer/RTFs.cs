@@ -10,7 +10,6 @@ namespace ZvitServer
 {
 	/// <summary>
 	/// Primary documents: the RTF document data of a card (RDCARD) and its links (RDCARDLINKS).
-	/// Members not written yet are in RTFs.Pending.cs.
 	/// </summary>
 	public partial class RTFs : IRTFs
 	{

@@ -1,17 +1,34 @@
+using System.Collections.Generic;
 using System.Data;
 using ZvitInterface;
 
 namespace ZvitServer
 {
 	/// <summary>
-	/// The reference books. Members not written yet are in RefBook.Pending.cs.
+	/// The reference books: their list (HBDICT: number, table, caption) and rows.
 	/// </summary>
-	public partial class RefBook : IRefBook
+	public class RefBook : IRefBook
 	{
 		/// <summary>The organisation's department (HBDEPART) with the code.</summary>
 		public DataTable GetDictionaryRowHBDEPART(long firmCode, string deptCode)
 		{
 			return StartupConnect.Db.Select("SELECT * FROM HBDEPART WHERE IDORG = @p0 AND NUM = @p1", firmCode, deptCode);
+		}
+
+		/// <summary>The parameters of the reference book with the number: its table ("dictTableName"); none when it is unknown.</summary>
+		public Dictionary<string, string> GetDictParamByCode(int dicId)
+		{
+			var result = new Dictionary<string, string>();
+			string table = StartupConnect.Db.Scalar<string>("SELECT TABLENAME FROM HBDICT WHERE CODE = @p0", dicId);
+			if (table != null)
+				result["dictTableName"] = table;
+			return result;
+		}
+
+		/// <summary>The caption of the reference book kept in the table (the table's name when it has none).</summary>
+		public string GetDictCaptionByName(string tableName)
+		{
+			return StartupConnect.Db.Scalar<string>("SELECT CAPTION FROM HBDICT WHERE TABLENAME = @p0 ORDER BY CODE LIMIT 1", tableName) ?? tableName;
 		}
 	}
 }

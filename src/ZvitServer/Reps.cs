@@ -42,8 +42,9 @@ namespace ZvitServer
 		/// PERIOD_*; DECLARBODY with the form's fields) as a card of the organisation, with its form, number,
 		/// date, partner and period. A document of another organisation is refused; a tax invoice already
 		/// stored (same form group, number, date and partner) is reported as a duplicate when asked to check.
+		/// A document about the organisation from another (<paramref name="ownOnly"/> false) is taken whatever its TIN.
 		/// </summary>
-		private ZDocImpItem Import(string fileName, byte[] data, long firmCode, long idUser, DocMoveType moveType, NaklCheckDuplicateOptions checkDuplicates, EPeriodType? forcePeriod)
+		private ZDocImpItem Import(string fileName, byte[] data, long firmCode, long idUser, DocMoveType moveType, NaklCheckDuplicateOptions checkDuplicates, EPeriodType? forcePeriod, bool ownOnly = true)
 		{
 			var item = new ZDocImpItem { pImpFilesFileName = fileName, pDocMoveType = moveType, pImpFilesCreateDate = DateTime.Now };
 			var xml = new XmlDocument();
@@ -68,7 +69,7 @@ namespace ZvitServer
 			string orgDept;
 			DMFEnvironment.GetObject<IOrg>().GetEDRPOUAndDeptByCode(firmCode, out edrpou, out orgDept);
 			string tin = Head("TIN") ?? Body("HTINSEL");
-			if (edrpou == null || tin != edrpou)
+			if (ownOnly && (edrpou == null || tin != edrpou))
 				return Failed(item, DocImpCancelled.FILE_WRONG_FIRM_CODE, null);
 
 			bool nakl = charCode.IsNaklForm();
@@ -338,13 +339,14 @@ namespace ZvitServer
 			Db.Execute("UPDATE CARD SET " + column + " = @p1 WHERE CODE = @p0", cardCode, value);
 		}
 
-		/// <summary>Stores the document's data (its XML) in the card; with <paramref name="close"/> the card is closed too.</summary>
+		/// <summary>Stores the document's data in the card (an RTF document whole, a tax-format one into its file); with <paramref name="close"/> the card is closed too.</summary>
 		public void Save(ZDocumentImplData docData, bool close)
 		{
 			var doc = docData.GetDocumentInstance() as DMF.Document.RTFDocument;
 			if (doc == null)
-				throw new NotSupportedException("Only RTF documents are stored from their model");
-			Db.Execute("UPDATE CARD SET DOCDATA = @p1, MODDATE = @p2 WHERE CODE = @p0", docData.FCardCode, Encoding.UTF8.GetBytes(doc.ToBinaryString()), DateTime.Now);
+				SaveDeclar(docData.FCardCode, docData.GetDocumentInstance());
+			else
+				Db.Execute("UPDATE CARD SET DOCDATA = @p1, MODDATE = @p2 WHERE CODE = @p0", docData.FCardCode, Encoding.UTF8.GetBytes(doc.ToBinaryString()), DateTime.Now);
 			if (close)
 				CloseDocument(docData.FCardCode);
 		}

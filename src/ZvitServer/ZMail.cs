@@ -3,18 +3,18 @@ using System.Data;
 using System.Linq;
 using ZvitData;
 using ZvitInterface;
+using ZvitInterface.MessageParsingData;
+using ZvitShared.MessageParsing;
 
 namespace ZvitServer
 {
 	/// <summary>
-	/// The mail address book (ADDRBOOK) and the organisations' mail settings (MAILSERVERS). The transport
-	/// itself (send, receive, mailboxes) is the mail server's; its members are in ZMail.Pending.cs.
+	/// The mail address book (ADDRBOOK), the organisations' mail settings (MAILSERVERS) and the journal's
+	/// operation blocks. The transport itself (send, receive, mailboxes) is the mail server's (IZMail).
 	/// </summary>
-	public partial class ZMail : IZMail
+	public class ZMail : IMailBook
 	{
 		private static DMF.Storage.SQLKeeper.SQLKeeper Db => StartupConnect.Db;
-
-		public DateTime LastMailRecieveDate { get; set; }
 
 		public MailAddrBookDS.ADDRBOOKDataTable GetAddrByCode(long addrCode)
 		{
@@ -94,6 +94,20 @@ namespace ZvitServer
 		public byte[] GetGateCertByGovType(int govType, string edrpou)
 		{
 			return Db.Scalar("SELECT CERTDATA FROM CERTIF WHERE CERTTYPE = @p0 AND EDRPOU = @p1 ORDER BY DTEND DESC NULLS LAST LIMIT 1", govType, edrpou) as byte[];
+		}
+
+		/// <summary>The operation block's text and signers (checked as <paramref name="checkParams"/> asks); null without a block.</summary>
+		public void ParseOpBlock(byte[] data, bool comLibrary, SignCheckParams checkParams, long idUser, ref OpInfo opInfo, bool saveSigners)
+		{
+			opInfo = null;
+			if (data != null)
+				DocOpParser.ParseOpBlock(data, comLibrary, checkParams, idUser, out opInfo);
+		}
+
+		/// <summary>The same for the block of the journal's operation (CARDJOURNALOPER).</summary>
+		public void ParseOpBlock(long journalCode, bool comLibrary, SignCheckParams checkParams, long idUser, ref OpInfo opInfo, bool saveSigners)
+		{
+			ParseOpBlock(Db.Scalar("SELECT DATAFILE FROM CARDJOURNALOPER WHERE CODE = @p0", journalCode) as byte[], comLibrary, checkParams, idUser, ref opInfo, saveSigners);
 		}
 	}
 }

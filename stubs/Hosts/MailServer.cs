@@ -3,7 +3,7 @@
 // folder per address: a sent message's files land in each recipient's mailbox as the sender's address, a
 // zero byte and the file; a receive moves the organisation's own mailbox (its MAILSERVERS address) into its
 // incoming folder, where the receive processing reads, keeps aside and deletes them. The address book and
-// mail settings live in the database: those members go to the IZMail class the setting "mail_book" names.
+// mail settings live in the database: those members (IMailBook) go to the class the setting "mail_book" names.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,14 +23,14 @@ namespace Hosts
 
 		static string Boxes => HostFolders.Get("mail_server", "MailServer");
 
-		static IZMail Book
+		static IMailBook Book
 		{
 			get
 			{
 				object type;
 				if (!DMFEnvironment.CurrEnvironment.TryGetValue("mail_book", out type) || string.IsNullOrEmpty(type as string))
 					throw new InvalidOperationException("The interfaces configuration names no address book (environment \"mail_book\")");
-				return (IZMail)DMFEnvironment.CurrEnvironment.Provider.GetObject((string)type);
+				return (IMailBook)DMFEnvironment.CurrEnvironment.Provider.GetObject((string)type);
 			}
 		}
 

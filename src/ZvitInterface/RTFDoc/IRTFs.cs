@@ -29,12 +29,12 @@ namespace ZvitInterface.RTFDoc
 		long CreateVerRef(long cardCode, long newCardCode, bool copySigns);
 		PrimaryDocInfo FillPrimaryDocInfo(long cardCode);
 		long GeCardcodeByFilename(string fileName, long firmCode);
-		PrimaryDocInfoList GetAdd2DocsByMetroRules(RTFDocRstParams param, string edrpou, bool incoming, bool onlyUnsent);
+		PrimaryDocInfoList GetAdd2DocsByMetroRules(RTFDocRstParams param, string corrReason, bool incoming, bool onlyUnsent);
 		int GetAutoprocThrdCnt();
 		long GetCardCodeByGuid(string guid, List<long> orgCodes);
 		long GetCardCodeByOUTID(string outId, long firmCode);
-		List<long> GetCardCodeListFromDocumentPartner(long firmCode, string edrpou, string dept, List<Template> templates, DateTime dateBeg, DateTime dateEnd, int sendStt);
-		PartnerCheckDocResult GetCentralRefBookCheckFlag(long cardCode, long firmCode);
+		List<long> GetCardCodeListFromDocumentPartner(long firmCode, string edrpou, string dept, List<Template> templates, DateTime dateBeg, DateTime dateEnd, int delayDays);
+		PartnerCheckDocResult GetCentralRefBookCheckFlag(long cardCode, long formCode);
 		string GetCharcodeByCardcode(long cardCode);
 		int GetCurrentPosition(long cardCode);
 		string GetDeptCode(long cardCode);
@@ -50,15 +50,15 @@ namespace ZvitInterface.RTFDoc
 		PrimaryDocInfoList GetExciseDocsForAutoCopy(RTFDocRstParams param);
 		List<PrimaryDocInfo> GetExciseDocsForReg(RTFDocRstParams param);
 		List<PrimaryDocInfoMin> GetExportingDocs(long firmCode, MailAddrType addrType, DateTime dateBeg, DateTime? dateEnd, RTFDocRoute route, List<SDoc> sDocs, string[] charCodes, bool onlyNew);
-		List<PrimaryDocInfoMin> GetGNAUExportingDocs(long firmCode, DateTime dateBeg, DateTime? dateEnd, bool onlyNew);
-		List<RTFDocInfoMin> GetMinDocsInfo(List<long> cardCodes, List<long> orgCodes, long idUser, bool withSigns);
+		List<PrimaryDocInfoMin> GetGNAUExportingDocs(long firmCode, DateTime dateBeg, DateTime? dateEnd, bool onlyRegistered);
+		List<RTFDocInfoMin> GetMinDocsInfo(List<long> cardCodes, List<long> naklCardCodes, long firmCode, bool pending);
 		ExchangeMsgWay GetMsgWay(long cardCode, MailAddrType addrType);
 		DateTime? GetPQStatusChangeTime(long cardCode);
 		long GetPrimaryDocCardCodeFromJrnByFileName(string fileName, List<long> orgCodes);
 		Dictionary<string, object> GetRDCardFieldsData(long cardCode, params string[] fields);
 		string GetRDCardNumDate(long cardCode);
-		void GetRtfDocShortInfo(long cardCode, ref string docName, ref string docNum, ref DateTime docDate, ref EPeriodType periodType, ref string charCode);
-		RTFTmplDS.RDTEMPLATEDataTable GetRTFDocumentTemplate(string charCode, string edrpou, string guid, int ver, int subVer);
+		void GetRtfDocShortInfo(long cardCode, ref string docName, ref string docNum, ref DateTime perDate, ref EPeriodType perType, ref string orgEdrpouDept);
+		RTFTmplDS.RDTEMPLATEDataTable GetRTFDocumentTemplate(string guid, string ownerEdrpou, string charCode, int ver, int subVer);
 		byte[] GetRTFBlob(long cardCode, long idUser);
 		byte[] GetRTFPDFByGuid(string guid);
 		RTFTmplDS.RDTEMPLATEDataTable GetRTFTemplate(string charCode, string edrpou, bool withBlob);
@@ -76,7 +76,7 @@ namespace ZvitInterface.RTFDoc
 		bool Import_Winner(Guid streamId, RTFDocCrtParam param, out string message);
 		bool ImportCommonItem(ICustomImportedItem item, RTFDocCrtParam param, bool isLocal, CustomImportType importType, out string message, List<KeyValuePair<string, string>> values);
 		bool ImportCommonItem(ICustomImportedItem item, RTFDocCrtParam param, bool isLocal, CustomImportType importType, ref string message);
-		ZDocumentImplData ImportRTFDocument(RTFDocCrtParam param, string fileName, string charCode, string guid, int ver, short periodYear, short periodMonth, bool withBlocking, string outId);
+		ZDocumentImplData ImportRTFDocument(RTFDocCrtParam param, string template, string document, string docName, int partCode, short sDocType, short pctType, bool templateNew, string grpId);
 		void LinkDockPackages(long firmCode, Dictionary<DocLinkItem, List<long>> links, long idUser);
 		PrimaryDocInfoList ReadRTFDocData(List<long> cardCodes, long firmCode);
 		bool SaveMultisidedImages(long firmCode, long cardCode, List<RepSignImage> images, List<UAExtCertInfo> certs, int signNum, RTFDocRoute route, bool replace);
@@ -86,9 +86,9 @@ namespace ZvitInterface.RTFDoc
 		void SetInitialDocStatusFromCancelationDoc(long cardCode, DocSendStt sendStt, long docOwnerFirmCode, string docOwnerUserIP, string senderEdrpou = null, string senderDept = null);
 		void SetInitialDocStatusFromCancelationDoc(ZDocumentImplData docData, DocSendStt sendStt, long docOwnerFirmCode, string docOwnerUserIP);
 		bool TryGetApproveOps(string fileName, long firmCode, out DocJournalDS.CARDJOURNALOPERDataTable operations);
-		void UpdateCentralRefBookCheckFlag(long cardCode, long firmCode, PartnerCheckDocResult result);
+		void UpdateCentralRefBookCheckFlag(long cardCode, long formCode, PartnerCheckDocResult result);
 		void UpdateCurrentPosition(long cardCode, int position);
-		List<RTFDocInfoMin> UpdateDocsPrnQryInfo(List<RTFDocInfoMin> docs, long idUser, bool print, bool query);
+		List<RTFDocInfoMin> UpdateDocsPrnQryInfo(List<RTFDocInfoMin> docs, long firmCode, bool getDocInfo, bool @override);
 		void UpdateRDCARDField(long cardCode, string field, object value);
 		void UpdateRTFLinks(RTFTmplDS.RDCARDLINKSDataTable links);
 	}

@@ -103,7 +103,7 @@ namespace ZvitInterface.UniCrypt
 			}
 		}
 
-		static byte[] PackRawLZMA(byte[] data)
+		public static byte[] PackRawLZMA(byte[] data)
 		{
 			using (MemoryStream output = new MemoryStream())
 			{

@@ -1,0 +1,287 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using ZvitInterface;
+using ZvitInterface.Model;
+using ZvitInterface.RTFDoc;
+
+namespace ZvitServer
+{
+	/// <summary>
+	/// Primary documents: the selections of the automatic processing and of the export, their rejections,
+	/// next send statuses and export results.
+	/// </summary>
+	public partial class RTFs
+	{
+		private const string InfoSelect = "SELECT C.CODE, C.FORM, COALESCE(R.CHARCODE, C.CHARCODE) AS CHARCODE, R.GUID, C.FORMNAME, COALESCE(R.NUM, C.DOCNUM) AS DOCNUM, " +
+			"COALESCE(R.DOCDATE, C.DOCDATE) AS DOCDATE, C.DOCID, COALESCE(R.OUTID, C.DOC_OUTID) AS OUTID, R.SDOCTYPE, O.EDRPOU AS OWNEREDRPOU, R.ROUTE, " +
+			"COALESCE(R.PEDRPOU, C.PEDRPOU) AS PEDRPOU, COALESCE(R.PDEPT, C.PDEPT) AS PDEPT, COALESCE(R.PNAME, C.PNAME) AS PNAME, C.SENDSTT, R.ROUTEPOSITION, R.CHECKFLAG, " +
+			"C.PORTALCODE, (SELECT COUNT(*) FROM RDROUTE D WHERE D.CARDCODE = C.CODE) AS SIDES FROM CARD C LEFT JOIN RDCARD R ON R.CARDCODE = C.CODE LEFT JOIN ORG O ON O.CODE = C.IDORG";
+
+		/// <summary>Send states of an outgoing document that has not gone out yet.</summary>
+		private static readonly int[] Unsent = new[] { DocSendStt.None, DocSendStt.Edition, DocSendStt.Signed, DocSendStt.Unsigned, DocSendStt.SignStart, DocSendStt.SignedForSend,
+			DocSendStt.NotSent, DocSendStt.NotSended, DocSendStt.NotSigned, DocSendStt.SignedForSend2, DocSendStt.Created, DocSendStt.Imported, DocSendStt.ImportedForSign }.Select(s => (int)s).ToArray();
+
+		private static readonly SDoc[] Add2Types = { SDoc.Add2, SDoc.Add2KVT, SDoc.Add2Exc, SDoc.Add2ExcKVT, SDoc.KVTAdd2Exc, SDoc.KVTAdd2ExcKVT, SDoc.RK };
+
+		/// <summary>The route and the values the code also spells it with (outgoing: Outgoing, Out, Outcome, Outcoming).</summary>
+		private static int[] Routes(RTFDocRoute route)
+		{
+			RTFDocRoute[][] groups =
+			{
+				new[] { RTFDocRoute.Outgoing, RTFDocRoute.Out, RTFDocRoute.Outcome, RTFDocRoute.Outcoming },
+				new[] { RTFDocRoute.Incoming, RTFDocRoute.In, RTFDocRoute.Income }
+			};
+			return (groups.FirstOrDefault(g => g.Contains(route)) ?? new[] { route }).Select(r => (int)r).ToArray();
+		}
+
+		/// <summary>The day after the date, the end bound of a range that includes it.</summary>
+		private static DateTime NextDay(DateTime date) => date.Date < DateTime.MaxValue.Date ? date.Date.AddDays(1) : date;
+
+		private static PrimaryDocInfo Info(DataRow r)
+		{
+			T V<T>(string c) => r.IsNull(c) ? default(T) : (T)Convert.ChangeType(r[c], typeof(T));
+			long code = V<long>("CODE");
+			return new PrimaryDocInfo
+			{
+				Code = code,
+				FormCode = V<long>("FORM"),
+				CharCode = V<string>("CHARCODE"),
+				GUID = V<string>("GUID"),
+				DocName = V<string>("FORMNAME"),
+				FullName = ObjHelper.GetRTFs.GetDocName(code),
+				DocNum = V<string>("DOCNUM"),
+				DocDate = r.IsNull("DOCDATE") ? (DateTime?)null : (DateTime)r["DOCDATE"],
+				DocId = V<string>("DOCID"),
+				OutId = V<string>("OUTID"),
+				SDoc = V<short>("SDOCTYPE"),
+				OWNEREDRPOU = V<string>("OWNEREDRPOU"),
+				RtfRoute = (RTFDocRoute)V<int>("ROUTE"),
+				Edrpou = V<string>("PEDRPOU"),
+				Dept = V<string>("PDEPT"),
+				DocPtnName = V<string>("PNAME"),
+				SendStt = (DocSendStt)V<int>("SENDSTT"),
+				CurrentPosition = r.IsNull("ROUTEPOSITION") ? -1 : V<int>("ROUTEPOSITION"),
+				CheckPartnerResult = (PartnerCheckDocResult)V<int>("CHECKFLAG"),
+				PortalCode = V<string>("PORTALCODE"),
+				Multisided = V<long>("SIDES") > 0
+			};
+		}
+
+		private static PrimaryDocInfoList Infos(string where, params object[] args)
+		{
+			var list = new PrimaryDocInfoList();
+			list.AddRange(Db.Select(InfoSelect + " WHERE " + where, args).Rows.Cast<DataRow>().Select(Info));
+			return list;
+		}
+
+		/// <summary>
+		/// The organisation's documents (not in the trash) of the route, part, types and date range of the
+		/// parameters; with <paramref name="unsent"/> only those not sent yet and not given up by the automatic
+		/// processing. With <see cref="RTFDocRstParams.ReturnCount"/> the list is empty and only carries the count.
+		/// </summary>
+		private static PrimaryDocInfoList Select(RTFDocRstParams p, bool unsent, IEnumerable<SDoc> types, string extra)
+		{
+			var args = new List<object> { p.IDOrg, p.DateBeg, p.DateEnd };
+			var where = new List<string> { "C.IDORG = @p0", "COALESCE(C.INTRASH, 0) = 0" };
+			const string date = "COALESCE(R.DOCDATE, C.DOCDATE)";
+			where.Add((p.OnlyWithDates ? "" : date + " IS NULL OR ") + "(" + date + " >= @p1 AND " + date + " < @p2)");
+			if (p.Route.HasValue)
+			{
+				where.Add("R.ROUTE = ANY(@p" + args.Count + ")");
+				args.Add(Routes(p.Route.Value));
+			}
+			if (p.PartCode.HasValue)
+			{
+				where.Add("(COALESCE(R.PARTCODE, 0) & @p" + args.Count + ") <> 0");
+				args.Add((int)p.PartCode.Value);
+			}
+			if (types != null)
+			{
+				where.Add("R.SDOCTYPE = ANY(@p" + args.Count + ")");
+				args.Add(types.Select(t => (int)t).ToArray());
+			}
+			if (unsent)
+			{
+				where.Add("(C.SENDSTT = ANY(@p" + args.Count + ") OR EXISTS (SELECT 1 FROM NAKL N WHERE N.CARDCODE = C.CODE AND N.SENDDPADATE IS NULL AND N.DPAREGDATE IS NULL))");
+				args.Add(Unsent);
+				where.Add("NOT EXISTS (SELECT 1 FROM RDREJECT J WHERE J.CARDCODE = C.CODE)");
+			}
+			if (extra != null)
+				where.Add(extra);
+			string cond = string.Join(" AND ", where.Select(w => "(" + w + ")"));
+			if (p.ReturnCount)
+				return new PrimaryDocInfoList { AllDocsCount = Db.Scalar<int>("SELECT COUNT(*) FROM CARD C LEFT JOIN RDCARD R ON R.CARDCODE = C.CODE WHERE " + cond, args.ToArray()) };
+			return Infos(cond + " ORDER BY " + (p.OrderByDate ? date + ", " : "") + "C.CODE" + (p.MaxRowsToReturn > 0 && p.MaxRowsToReturn < int.MaxValue ? " LIMIT " + p.MaxRowsToReturn : ""), args.ToArray());
+		}
+
+		public PrimaryDocInfoList GetDocsForAutoProc(RTFDocRstParams param) => Select(param, true, param.DocTypeFilterList, null);
+
+		/// <summary>Capital-investment and excise documents registered by the tax service that have no second copy yet.</summary>
+		public PrimaryDocInfoList GetExciseDocsForAutoCopy(RTFDocRstParams param)
+		{
+			var types = new[] { SDoc.KVTAdd2Exc, SDoc.KVTAdd2ExcKVT, SDoc.NaklCap, SDoc.NaklCapKVT }.Where(t => param.DocTypeFilterList == null || param.DocTypeFilterList.Contains(t));
+			return Select(param, false, types, "EXISTS (SELECT 1 FROM NAKL N WHERE N.CARDCODE = C.CODE AND N.DPAREGDATE IS NOT NULL) AND " +
+				"NOT EXISTS (SELECT 1 FROM CARD K WHERE K.IDORG = C.IDORG AND K.CODE <> C.CODE AND (K.IDPARENT = C.CODE OR (K.FORM = C.FORM AND K.DOCNUM = C.DOCNUM AND K.DOCDATE = C.DOCDATE)))");
+		}
+
+		/// <summary>Documents of the selection not sent to the tax service yet.</summary>
+		public List<PrimaryDocInfo> GetExciseDocsForReg(RTFDocRstParams param)
+		{
+			return Select(param, false, param.DocTypeFilterList, "NOT EXISTS (SELECT 1 FROM NAKL N WHERE N.CARDCODE = C.CODE AND N.SENDDPADATE IS NOT NULL)");
+		}
+
+		/// <summary>
+		/// Adjustments of the selection whose correction reason (the document's REASON value) is
+		/// <paramref name="corrReason"/>: with <paramref name="onlyUnsent"/> those still to send; else all of
+		/// them, the counterparty's (incoming) or the organisation's own.
+		/// </summary>
+		public PrimaryDocInfoList GetAdd2DocsByMetroRules(RTFDocRstParams param, string corrReason, bool incoming, bool onlyUnsent)
+		{
+			var p = new RTFDocRstParams
+			{
+				IDOrg = param.IDOrg, DateBeg = param.DateBeg, DateEnd = param.DateEnd, PartCode = param.PartCode, OnlyWithDates = param.OnlyWithDates, OrderByDate = param.OrderByDate,
+				Route = onlyUnsent ? param.Route : incoming ? RTFDocRoute.Incoming : RTFDocRoute.Outgoing
+			};
+			var result = new PrimaryDocInfoList();
+			if (string.IsNullOrEmpty(corrReason))
+				return result;
+			foreach (PrimaryDocInfo d in Select(p, onlyUnsent, Add2Types.Where(t => param.DocTypeFilterList == null || param.DocTypeFilterList.Contains(t)), null))
+				if (string.Equals(DocValue(d.Code, "REASON"), corrReason.Trim(), StringComparison.OrdinalIgnoreCase))
+					result.Add(d);
+			return result;
+		}
+
+		/// <summary>The value of the document's field (an element of that name, or one whose NAME attribute is it).</summary>
+		private static string DocValue(long cardCode, string field)
+		{
+			byte[] data = Db.Scalar("SELECT DOCDATA FROM CARD WHERE CODE = @p0", cardCode) as byte[];
+			if (data == null)
+				return null;
+			var xml = new XmlDocument();
+			try
+			{
+				using (var ms = new MemoryStream(data))
+					xml.Load(ms);
+			}
+			catch (XmlException)
+			{
+				return null;
+			}
+			XmlElement el = xml.SelectNodes("//*").Cast<XmlElement>().FirstOrDefault(e => string.Equals(e.LocalName, field, StringComparison.OrdinalIgnoreCase)
+				|| string.Equals(e.GetAttribute("NAME"), field, StringComparison.OrdinalIgnoreCase));
+			return el == null ? null : (el.HasAttribute("VALUE") ? el.GetAttribute("VALUE") : el.InnerText).Trim();
+		}
+
+		/// <summary>
+		/// Incoming documents of the partner (any partner when no EDRPOU is given) on the templates, dated in the
+		/// range, received at least <paramref name="delayDays"/> days ago and not answered yet.
+		/// </summary>
+		public List<long> GetCardCodeListFromDocumentPartner(long firmCode, string edrpou, string dept, List<Template> templates, DateTime dateBeg, DateTime dateEnd, int delayDays)
+		{
+			string[] charCodes = templates?.Select(t => t.CharCode).Where(c => !string.IsNullOrEmpty(c)).ToArray() ?? new string[0];
+			DataTable t = Db.Select("SELECT C.CODE FROM CARD C JOIN RDCARD R ON R.CARDCODE = C.CODE WHERE C.IDORG = @p0 AND COALESCE(C.INTRASH, 0) = 0 AND R.ROUTE = ANY(@p1) " +
+				"AND (@p2::VARCHAR IS NULL OR COALESCE(R.PEDRPOU, C.PEDRPOU) = @p2) AND (@p3::VARCHAR IS NULL OR COALESCE(R.PDEPT, C.PDEPT, '') = @p3) " +
+				"AND (CARDINALITY(@p4::VARCHAR[]) = 0 OR COALESCE(R.CHARCODE, C.CHARCODE) = ANY(@p4)) AND COALESCE(R.DOCDATE, C.DOCDATE, C.CREATEDATE) >= @p5 " +
+				"AND COALESCE(R.DOCDATE, C.DOCDATE, C.CREATEDATE) < @p6 AND COALESCE(C.CREATEDATE, C.MODDATE) <= @p7 " +
+				"AND NOT EXISTS (SELECT 1 FROM CARDJOURNALOPER J WHERE J.CARDCODE = C.CODE AND J.FILETYPE IN (@p8, @p9)) ORDER BY C.CODE",
+				firmCode, Routes(RTFDocRoute.Incoming), string.IsNullOrEmpty(edrpou) ? null : edrpou, string.IsNullOrEmpty(edrpou) ? null : dept ?? "", charCodes,
+				dateBeg.Date, NextDay(dateEnd), DateTime.Now.AddDays(-Math.Max(0, delayDays)), (int)OperFileType.RTFReply, (int)OperFileType.RTFRefuse);
+			return t.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])).ToList();
+		}
+
+		/// <summary>Documents of the organisation with a reply waiting in the period: CARDCODE, NAKL (1 for a tax invoice), IMPORTED (1 for an import reply).</summary>
+		public DataTable GetDocumentsWithUncompletedAnswers(long firmCode, DateTime dateBeg, DateTime dateEnd)
+		{
+			return Db.Select("SELECT A.CARDCODE, CASE WHEN EXISTS (SELECT 1 FROM NAKL N WHERE N.CARDCODE = A.CARDCODE) THEN 1 ELSE 0 END AS NAKL, " +
+				"CASE WHEN A.SENDSTT = @p3 THEN 1 ELSE 0 END AS IMPORTED FROM RDREPLY A JOIN CARD C ON C.CODE = A.CARDCODE WHERE C.IDORG = @p0 AND A.MODDATE >= @p1 AND A.MODDATE < @p2 ORDER BY A.MODDATE",
+				firmCode, dateBeg.Date, NextDay(dateEnd), (int)DocSendStt.Imported);
+		}
+
+		/// <summary>
+		/// Records that the automatic processing gave the document up (<paramref name="signNum"/>: the kind of
+		/// processing, <paramref name="reason"/>: why), so that it is not selected again, and journals it.
+		/// </summary>
+		public void AddRejectedDoc(long cardCode, long firmCode, int signNum, int reason, bool internalRoute, string notes = null)
+		{
+			Db.Execute("INSERT INTO RDREJECT (CARDCODE, IDORG, SIGNNUM, REASON, INTERNAL, NOTES, REJDATE) VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)",
+				cardCode, firmCode, signNum, reason, internalRoute ? 1 : 0, notes, DateTime.Now);
+		}
+
+		/// <summary>The status the document goes to with its next signing step; null clears it.</summary>
+		public void SaveNextSendStt(long cardCode, DocSendStt? sendStt = null) => UpdateRDCARDField(cardCode, "NEXTSENDSTT", sendStt.HasValue ? (object)(int)sendStt.Value : null);
+
+		public SignInfo[] GetSignQueueList(long cardCode, long firmCode, RTFDocumentSignersSide side, out bool fromTemplate)
+		{
+			return ObjHelper.GetReps.GetDocSignInfoQueue(cardCode, firmCode, false, side, out fromTemplate);
+		}
+
+		/// <summary>
+		/// Documents to export: sent to the tax service (<see cref="MailAddrType.Myself"/>) or exchanged with the
+		/// counterparties, created in the range, of the route, types and forms given; with
+		/// <paramref name="onlyNew"/> only those not exported for that addressee yet.
+		/// </summary>
+		public List<PrimaryDocInfoMin> GetExportingDocs(long firmCode, MailAddrType addrType, DateTime dateBeg, DateTime? dateEnd, RTFDocRoute route, List<SDoc> sDocs, string[] charCodes, bool onlyNew)
+		{
+			bool gov = addrType == MailAddrType.Myself;
+			DataTable t = Db.Select("SELECT C.CODE, C.FORM, C.CHARCODE FROM CARD C LEFT JOIN RDCARD R ON R.CARDCODE = C.CODE WHERE C.IDORG = @p0 AND COALESCE(C.INTRASH, 0) = 0 " +
+				"AND COALESCE(R.DOCDATE, C.DOCDATE, C.CREATEDATE) >= @p1 AND (@p2::TIMESTAMP IS NULL OR COALESCE(R.DOCDATE, C.DOCDATE, C.CREATEDATE) < @p2) " +
+				"AND (@p3 = 0 OR R.ROUTE = ANY(@p4)) AND (CARDINALITY(@p5::INTEGER[]) = 0 OR R.SDOCTYPE = ANY(@p5)) AND (CARDINALITY(@p6::VARCHAR[]) = 0 OR COALESCE(R.CHARCODE, C.CHARCODE) = ANY(@p6)) " +
+				(gov ? "AND EXISTS (SELECT 1 FROM NAKL N WHERE N.CARDCODE = C.CODE AND N.SENDDPADATE IS NOT NULL) " : "AND (R.CODE IS NOT NULL OR C.PEDRPOU IS NOT NULL) AND C.SENDSTT <> ALL(@p9) ") +
+				"AND (NOT @p7 OR NOT EXISTS (SELECT 1 FROM RDEXPORT E WHERE E.CARDCODE = C.CODE AND E.ADDRTYPE = @p8)) ORDER BY C.CODE",
+				firmCode, dateBeg, dateEnd, (int)route, Routes(route), (sDocs ?? new List<SDoc>()).Select(s => (int)s).ToArray(), charCodes ?? new string[0], onlyNew, (int)addrType,
+				new[] { (int)DocSendStt.None, (int)DocSendStt.Edition, (int)DocSendStt.Created });
+			return t.Rows.Cast<DataRow>().Select(r => new PrimaryDocInfoMin
+			{
+				CardCode = Convert.ToInt64(r["CODE"]),
+				FormCode = r.IsNull("FORM") ? 0 : Convert.ToInt64(r["FORM"]),
+				ExpKind = ExpKind(r["CHARCODE"] as string),
+				DocSender = addrType
+			}).ToList();
+		}
+
+		private static PrimaryDocKind ExpKind(string charCode)
+		{
+			if (charCode == null)
+				return PrimaryDocKind.OtherWithSign;
+			if (charCode.IsPNForm())
+				return PrimaryDocKind.PN;
+			return charCode.IsD2Form() ? PrimaryDocKind.RK : PrimaryDocKind.OtherWithSign;
+		}
+
+		/// <summary>Documents sent to the tax service in the range; with <paramref name="onlyRegistered"/> only those it registered.</summary>
+		public List<PrimaryDocInfoMin> GetGNAUExportingDocs(long firmCode, DateTime dateBeg, DateTime? dateEnd, bool onlyRegistered)
+		{
+			DataTable t = Db.Select("SELECT C.CODE, C.FORM, C.CHARCODE FROM CARD C JOIN NAKL N ON N.CARDCODE = C.CODE WHERE C.IDORG = @p0 AND COALESCE(C.INTRASH, 0) = 0 " +
+				"AND N.SENDDPADATE >= @p1 AND (@p2::TIMESTAMP IS NULL OR N.SENDDPADATE < @p2) AND (NOT @p3 OR N.DPAREGDATE IS NOT NULL) ORDER BY C.CODE",
+				firmCode, dateBeg.Date, dateEnd.HasValue ? NextDay(dateEnd.Value) : (DateTime?)null, onlyRegistered);
+			return t.Rows.Cast<DataRow>().Select(r => new PrimaryDocInfoMin
+			{
+				CardCode = Convert.ToInt64(r["CODE"]),
+				FormCode = r.IsNull("FORM") ? 0 : Convert.ToInt64(r["FORM"]),
+				ExpKind = ExpKind(r["CHARCODE"] as string),
+				DocSender = MailAddrType.Myself
+			}).ToList();
+		}
+
+		/// <summary>Remembers that the document was exported for the addressee, with its send status then.</summary>
+		public void AddExportResult(long cardCode, MailAddrType addrType, int result)
+		{
+			Db.Execute("INSERT INTO RDEXPORT (CARDCODE, ADDRTYPE, RESULT, EXPDATE) VALUES (@p0, @p1, @p2, @p3) ON CONFLICT (CARDCODE, ADDRTYPE) DO UPDATE SET RESULT = EXCLUDED.RESULT, EXPDATE = EXCLUDED.EXPDATE",
+				cardCode, (int)addrType, result, DateTime.Now);
+		}
+
+		/// <summary>The result of checking the document's partner against the central reference book.</summary>
+		public PartnerCheckDocResult GetCentralRefBookCheckFlag(long cardCode, long formCode) => (PartnerCheckDocResult)Db.Scalar<int>("SELECT CHECKFLAG FROM RDCARD WHERE CARDCODE = @p0 ORDER BY CODE LIMIT 1", cardCode);
+
+		/// <summary>Stores the check result; a card without primary-document data (a tax invoice) gets that row here.</summary>
+		public void UpdateCentralRefBookCheckFlag(long cardCode, long formCode, PartnerCheckDocResult result)
+		{
+			if (Db.Execute("UPDATE RDCARD SET CHECKFLAG = @p1 WHERE CARDCODE = @p0", cardCode, (int)result) == 0)
+				Db.Execute("INSERT INTO RDCARD (CODE, CARDCODE, CHARCODE, CHECKFLAG) SELECT @p0, CODE, CHARCODE, @p1 FROM CARD WHERE CODE = @p0", cardCode, (int)result);
+		}
+	}
+}

@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using DMF.Config;
+using DMF.Storage.SQLKeeper;
+using Xunit;
+using ZvitInterface;
+using ZvitShared.Helpers;
+
+namespace ZvitShared.Tests
+{
+	/// <summary>
+	/// J1, J9, J13: the automatic-processing control, run in this process, imports the files put in the
+	/// folders of an organisation's folder import and ERP import.
+	/// </summary>
+	public class APServiceTests
+	{
+		[Fact]
+		public void ConfiguredImportsPickUpFilesFromTheirFolders()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+			string impDir = Path.Combine(dir, "import"), optimaDir = Path.Combine(dir, "optima");
+			Directory.CreateDirectory(impDir);
+			Directory.CreateDirectory(optimaDir);
+			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
+			DMFEnvironment.CurrEnvironment["app_data"] = dir;
+			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
+			connect.Connect(connect.Connections.First());
+
+			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
+			long org = db.NextId("ORG"), user = db.NextId("USERS");
+			string edrpou = new Random().Next(10000000, 99999999).ToString();
+			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR, INDTAXNUM) VALUES (@p0, @p1, 'Seller', 1, @p2)", org, edrpou, edrpou + "0000");
+			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
+			// The organisation's template of the ERP's documents.
+			db.Execute("INSERT INTO RDTEMPLATE (CODE, CHARCODE, NAME, RTFDOC) VALUES (@p0, 'OPTIMA', 'Invoice', @p1)", db.NextId("RDTEMPLATE"),
+				Encoding.UTF8.GetBytes("<RTFDOCUMENT NAME=\"Invoice\" CHARCODE=\"OPTIMA\"><CLASS><PROP NAME=\"NUMBER\" TYPE=\"String\" INDEX=\"1\"/></CLASS></RTFDOCUMENT>"));
+
+			File.WriteAllText(Path.Combine(impDir, "J1201010_1.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><DECLAR><DECLARHEAD><TIN>" + edrpou +
+				"</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>10</C_DOC_VER><PERIOD_MONTH>3</PERIOD_MONTH><PERIOD_TYPE>1</PERIOD_TYPE>" +
+				"<PERIOD_YEAR>2024</PERIOD_YEAR></DECLARHEAD><DECLARBODY><HFILL>15032024</HFILL><HNUM>5</HNUM><HTINSEL>" + edrpou +
+				"</HTINSEL><HTINBUY>87654321</HTINBUY></DECLARBODY></DECLAR>");
+			string optimaFile = Path.Combine(optimaDir, "optima.xml");
+			File.WriteAllText(optimaFile, "<?xml version=\"1.0\" encoding=\"utf-8\"?><Document><NUMBER>7</NUMBER></Document>");
+
+			// The desktop program runs the control in its own process this way (folders from the item settings).
+			Ctx.IsLocalAutoProc = true;
+			IAPServiceControl control = ObjHelper.APControl;
+			var starter = new OperationInitiator { UserId = user, UserName = "operator", MachineName = Environment.MachineName };
+			try
+			{
+				control.Configure(new AutoProcStartParamsList { new AutoProcStartParams { IdOrg = org, IdUser = user,
+					CommonParams = new AutoProcCommonParams { Interval = 1000 },
+					ItemParams = new Dictionary<LogEnum, Dictionary<string, object>> {
+						[LogEnum.IMPORT_FROM_DIR] = new Dictionary<string, object> { ["ImportDirName"] = impDir },
+						[LogEnum.AutomaticImport_Optima] = new Dictionary<string, object> { ["ImpDirName"] = optimaDir } } } });
+				Assert.Empty(control.PreStart());
+				Assert.True(control.Start(starter), control.GetLastStartProtocol());
+
+				for (int i = 0; i < 120 && (Directory.GetFiles(impDir).Length > 0 || File.Exists(optimaFile)); i++)
+					Thread.Sleep(500);
+				string log = string.Join(Environment.NewLine, control.GetStateComplex(org, (int)user, 5).SubscriptionStates.Messages);
+
+				Assert.True(ObjHelper.GetReps.GetCardCodeByFileName("J1201010_1.xml") > 0, log);
+				// The ERP import deletes a file once it is imported.
+				Assert.False(File.Exists(optimaFile), log);
+				Assert.Contains("Успішно імпортовано файл : " + optimaFile, log);
+			}
+			finally
+			{
+				if (control.State == AutoProcState.Work)
+					control.Stop(starter);
+				Ctx.IsLocalAutoProc = false;
+				Directory.Delete(dir, true);
+			}
+		}
+	}
+}
