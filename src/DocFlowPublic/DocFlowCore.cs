@@ -21,5 +21,9 @@ namespace DocFlowPublic
 		public const int DOC_TYPE_SO_CANUSE = 104;
 		/// <summary>A request for the tickets on a sent document (REQ_DCTP names its type).</summary>
 		public const int DOC_TYPE_TICKET_REQ = 106;
+		/// <summary>A query to the central reference book of partners, answered at once (TransBlock).</summary>
+		public const int DOC_TYPE_EDK_QUERY = 121;
+		/// <summary>A query to the register of VAT payers, answered at once (TransBlock).</summary>
+		public const int DOC_TYPE_VATREG_QUERY = 122;
 	}
 }

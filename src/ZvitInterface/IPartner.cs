@@ -22,7 +22,7 @@ namespace ZvitInterface
 		PartnerInfo GetPartnerInfoFromHistory(long partnerCode, DateTime date);
 		Dictionary<string, DateTime> GetPartnerLicStates(long firmCode);
 		PartnerSyncResult ProcessPartnerInfoResponse(long firmCode, string edrpou, string dept, byte[] response, bool updateAll);
-		(PartnerSyncResult, PartnerInfo[]) SyncWithCentralRefBook(string sdoAddr, string sdoCertInn, long firmCode, string edrpou, string dept, string prgVer, long idUser, Guid sessionId, bool withCerts, bool canAlterEDK, ref PartnerInfo[] partners);
+		(PartnerSyncResult, PartnerInfo[]) SyncWithCentralRefBook(string sdoAddr, string sdoCertInn, long firmCode, string edrpou, string dept, string prgVer, long idUser, Guid sessionId, bool withCerts, bool edkPriority, ref PartnerInfo[] partners);
 		void UpdatePartnerColumn(Dictionary<long, object> values, string column, Type columnType);
 		List<PartnerInfo> UpdatePartnerLicStatuses(List<PartnerInfo> partners, long idUser, bool save);
 	}

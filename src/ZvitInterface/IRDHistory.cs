@@ -9,8 +9,8 @@ namespace ZvitInterface
 	{
 		string GetARCH_IDENTForDocument(long cardCode);
 		RepDS.CARDDataTable GetCard_History(long cardCode);
-		void GetNaklSendStatuses(long cardCode, long firmCode, ref int operType, ref int status);
+		void GetNaklSendStatuses(long cardCode, long formCode, ref int operType, ref int status);
 		RepDS.CARDDataTable GetRDCard_History(long cardCode);
-		bool IsCardHistory(long cardCode, out bool isReserv);
+		bool IsCardHistory(long cardCode, out bool isRDCard);
 	}
 }

@@ -7,14 +7,14 @@ namespace ZvitInterface
 	/// </summary>
 	public interface ISignFile
 	{
-		int AddFile_D(int messageId, string fileName, byte[] data, int fileType);
-		int AddFile_M(long firmCode, string guid, DateTime date, int state);
-		void AddOper(int messageId, string operName, int operType, string notes);
+		int AddFile_D(int messageId, string fileName, byte[] data, int state);
+		int AddFile_M(long firmCode, string name, DateTime date, int state);
+		void AddOper(int messageId, string guid, int operType, string notes);
 		void AddP7S(int fileId, byte[] sign);
 		int GetID_M(string guid);
-		int GetOPER_id(string operName, int messageId);
+		int GetOPER_id(string guid, int operType);
 		void UpdateField_M(string guid, string field, string value);
-		void UpdateState(int messageId, int state);
+		void UpdateState(int fileId, int state);
 		void UpdateStatusGUID(string guid, int state);
 	}
 }

@@ -1,10 +1,10 @@
 namespace ZvitInterface
 {
 	/// <summary>
-	/// Data of the organisation's units.
+	/// Data of the exchange's units: which parties use the exchange.
 	/// </summary>
 	public interface IUnitData
 	{
-		bool CheckFriendOrFoe(long firmCode, string edrpou, string dept, long idUser, string ipn, ref string message);
+		bool CheckFriendOrFoe(long idUser, string edrpou, string dept, long cardCode, string nextCheckTime, ref string newNextCheckTime);
 	}
 }

@@ -239,9 +239,9 @@ namespace ZvitInterface
 			return document.FieldExists(name) ? Convert.ToString(document.GetValue(name))?.Trim() : null;
 		}
 
-		/// <summary>The send states a registration-limit answer can follow: sent, delivered or accepted ones.</summary>
-		public static bool IsPreceedingSendStatus(DocSendStt sendStt) =>
-			sendStt == DocSendStt.Sended || sendStt == DocSendStt.Sent || sendStt == DocSendStt.SentAndDelivered || sendStt == DocSendStt.Delivered
-			|| sendStt == DocSendStt.AcceptedByGov || sendStt == DocSendStt.DPA_ACCEPT;
+		/// <summary>The states a document has before it is sent: made, edited, imported or at a step of signing.</summary>
+		public static bool IsPreceedingSendStatus(DocSendStt sendStt) => Array.IndexOf(new[] { DocSendStt.None, DocSendStt.Created, DocSendStt.Imported, DocSendStt.ImportedForSign,
+			DocSendStt.Edition, DocSendStt.Unsigned, DocSendStt.Signed, DocSendStt.SignStart, DocSendStt.NotSigned, DocSendStt.SignedForSend, DocSendStt.SignedForSend2,
+			DocSendStt.NotSent, DocSendStt.NotSended }, sendStt) >= 0;
 	}
 }

@@ -1,11 +1,11 @@
 namespace ZvitInterface
 {
     /// <summary>
-    /// State of sending a document as PDF by mail.
+    /// State of sending a document as PDF by mail (a document never marked has 0, neither of them).
     /// </summary>
     public enum PdfSendStt
     {
-        PdfMailSent = 0,
-        PdfMailWaitForSend = 1
+        PdfMailWaitForSend = 1,
+        PdfMailSent = 2
     }
 }

@@ -27,6 +27,8 @@ namespace ZvitServer
 				Altered = Str("ALTERED") == "1",
 				UpdateDate = row.IsNull("LASTCH") ? (DateTime?)null : (DateTime)row["LASTCH"],
 				QryStt = row.IsNull("QRYSTT") ? PartnerQryStatus.Ok : (PartnerQryStatus)Convert.ToInt32(row["QRYSTT"]),
+				DateFrom = row.IsNull("DATEFROM") ? (DateTime?)null : (DateTime)row["DATEFROM"],
+				SyncStatus = row.IsNull("SYNCSTT") ? PartnerSyncResult.Ok : (PartnerSyncResult)Convert.ToInt32(row["SYNCSTT"]),
 			};
 			p[PartnerField.EDRPOU] = p.EDRPOU;
 			p[PartnerField.Name] = Str("SHORTNAME") ?? Str("NAME");

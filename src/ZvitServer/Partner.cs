@@ -6,8 +6,8 @@ namespace ZvitServer
 {
 	/// <summary>
 	/// The partners' reference book: partners (HBPARTNER, the DataSet's HBPARTNERONE), their groups of an
-	/// organisation (HBPARTNERGRP) and addresses (HBPARTNERADR); PartnerInfo views in Partner.Info.cs. Members not
-	/// written yet are in Partner.Pending.cs.
+	/// organisation (HBPARTNERGRP) and addresses (HBPARTNERADR); PartnerInfo views in Partner.Info.cs, the synchronisation
+	/// with the central reference book in Partner.CentralRefBook.cs.
 	/// </summary>
 	public partial class Partner : IPartner
 	{

@@ -28,7 +28,7 @@ namespace ZvitServer
 		private static readonly SDoc[] Add2Types = { SDoc.Add2, SDoc.Add2KVT, SDoc.Add2Exc, SDoc.Add2ExcKVT, SDoc.KVTAdd2Exc, SDoc.KVTAdd2ExcKVT, SDoc.RK };
 
 		/// <summary>The route and the values the code also spells it with (outgoing: Outgoing, Out, Outcome, Outcoming).</summary>
-		private static int[] Routes(RTFDocRoute route)
+		internal static int[] Routes(RTFDocRoute route)
 		{
 			RTFDocRoute[][] groups =
 			{

@@ -122,13 +122,20 @@ namespace Hosts
 
 		/// <summary>Answers a request for a party's certificate (ZDocRelation.LoadCert) with the newest
 		/// encryption certificate the authority issued to it: a header, then "CERT", a zero byte, the
-		/// certificate's length and the certificate. Other requests (print queries) are not served.</summary>
+		/// certificate's length and the certificate; queries of the central reference book and the register of VAT
+		/// payers go to CentralRefBook. Other requests (print queries) are not served.</summary>
 		public int TransBlock(long idUser, string sdoAddr, byte[] userId, byte[] data, out byte[] answer)
 		{
 			answer = null;
 			TTransHd hd;
 			if (!ReadHeader(data, out hd))
 				return ErrBadBlock;
+			if (hd.DOC_TYPE == DocFlowCore.DOC_TYPE_EDK_QUERY || hd.DOC_TYPE == DocFlowCore.DOC_TYPE_VATREG_QUERY)
+			{
+				new TTransHd().ParseBlock(data, out byte[] body);
+				answer = CentralRefBook.Answer(hd, body);
+				return 0;
+			}
 			if (hd.DOC_TYPE != (int)ZDocRelation.LoadCert)
 				return ErrNotServed;
 			byte[] cert = CertificateAuthority.Issued(hd.RCV_EDRPOU).OrderBy(c => (UCCert.Decode(c).KeyUsage & (KeyUsage.KeyEncipherment | KeyUsage.DataEncipherment)) != 0)

@@ -9,7 +9,7 @@ namespace ZvitDocFlowInterface.Rst
 	/// </summary>
 	public interface IDFDocs
 	{
-		void DirectAddToInProc(long[] cardCodes, long firmCode, int xchgCode, int mode);
+		void DirectAddToInProc(long[] cardCodes, long firmCode, int route, int mode);
 		DFXchgCode? GetCurXchgCode(long firmCode, long cardCode, SDoc sDoc, RTFDocRoute route);
 	}
 }

@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using DMF.Config;
+using DMF.Document;
+using DMF.Storage.SQLKeeper;
+using Xunit;
+using ZvitInterface;
+using ZvitInterface.RTFDoc;
+using ZvitShared.AutomaticProcessing.Processors;
+using ZvitShared.AutomaticProcessing.Settings;
+using ZvitShared.Helpers;
+using ZvitShared.Mechanics.AutomaticProcessing.Processors;
+using ZvitShared.Mechanics.AutomaticProcessing.Settings;
+
+namespace ZvitShared.Tests
+{
+	/// <summary>
+	/// Searches and tags over the primary documents: J6 (documents found for sending as PDF by e-mail) and J12
+	/// (incoming documents compared with their base).
+	/// </summary>
+	public class DocFlowTests
+	{
+		private static SQLKeeper Db(out long org, out Ctx ctx)
+		{
+			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
+			DMFEnvironment.CurrEnvironment["app_data"] = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
+			connect.Connect(connect.Connections.First());
+			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
+			org = db.NextId("ORG");
+			long user = db.NextId("USERS");
+			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR) VALUES (@p0, @p1, 'Firm', 1)", org, new Random().Next(10000000, 99999999).ToString());
+			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
+			ctx = CtxDetached.GetInstance(org, user, false, false, false, true, false, false, null);
+			return db;
+		}
+
+		/// <summary>A primary document of the organisation with its field SUM, dated today, with the counterparty 12345678.</summary>
+		private static long Card(SQLKeeper db, long org, string charCode, RTFDocRoute route, string sum)
+		{
+			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"" + charCode + "\"><CLASS><PROP NAME=\"SUM\" TYPE=\"String\" INDEX=\"1\"/></CLASS></RTFDOCUMENT>");
+			doc.SetValue("SUM", sum);
+			long card = db.NextId("CARD");
+			db.Execute("INSERT INTO CARD (CODE, FLAGS, INTRASH, IDORG, CHARCODE, FORMNAME, DOCDATA, PEDRPOU, DOCNUM, DOCDATE, CREATEDATE, MODDATE) VALUES (@p0, 0, 0, @p1, @p2, 'Act', @p3, '12345678', '1', @p4, @p4, @p4)",
+				card, org, charCode, Encoding.UTF8.GetBytes(doc.ToBinaryString()), DateTime.Today);
+			db.Execute("INSERT INTO RDCARD (CODE, CARDCODE, CHARCODE, SDOCTYPE, ROUTE, PEDRPOU, DOCDATE, NUM) VALUES (@p0, @p0, @p1, 1, @p2, '12345678', @p3, '1')", card, charCode, (int)route, DateTime.Today);
+			return card;
+		}
+
+		[Fact]
+		public void SignedDocumentWaitsForPdfMail()
+		{
+			SQLKeeper db = Db(out long org, out Ctx ctx);
+			long card = Card(db, org, "ACT", RTFDocRoute.Outgoing, "10");
+			ObjHelper.GetReps.AddCardJournalOper(card, "act.p7s", OperFileType.CommentApprove, DocSendStt.Signed, null, null);
+			var sett = new AutoSendPDFMailSett(ctx) { DocTypesString = "1", RstStartDate = DateTime.Today.AddDays(-1) };
+			var item = new AutoSendPDFMailItem();
+			item.InitAfterCreate(null, sett, ctx);
+
+			item.Run(s => false, (s, m) => { });
+
+			Assert.Equal((long)PdfSendStt.PdfMailWaitForSend, ObjHelper.GetReps.GetPdfExpstt(card));
+		}
+
+		[Fact]
+		public void IncomingAgreeingWithItsBaseIsTaggedDone()
+		{
+			SQLKeeper db = Db(out long org, out Ctx ctx);
+			Card(db, org, "BASE_ACT", RTFDocRoute.Outgoing, "10");
+			long incoming = Card(db, org, "INC_ACT", RTFDocRoute.Incoming, "10");
+			var sett = new AutoIncomingQUAVOTRASettings(ctx);
+			sett.Rules.Add(new AutoIncomingQUAVOTRARule { Enabled = true, IncomingCharCode = "INC_ACT", BaseCharCode = "BASE_ACT", Fields = { "SUM" } });
+			var item = new AutoIncomingQUAVOTRAProcItem();
+			item.InitAfterCreate(null, sett, ctx);
+
+			item.Run(s => false, (s, m) => { });
+
+			Assert.Equal("Звірено з документом підстави", db.Scalar<string>("SELECT H.NAME FROM CARDTAG T JOIN HBTAG H ON H.CODE = T.IDTAG WHERE T.CARDCODE = @p0", incoming));
+		}
+	}
+}

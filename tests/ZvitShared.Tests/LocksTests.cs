@@ -1,0 +1,63 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using DMF.Config;
+using Xunit;
+using ZvitInterface;
+using ZvitInterface.RTFDoc;
+using ZvitShared.AutomaticProcessing.Processors;
+
+namespace ZvitShared.Tests
+{
+	/// <summary>
+	/// J4: documents locked by one sending pass are skipped by another until the lock is released.
+	/// </summary>
+	public class LocksTests : IDisposable
+	{
+		private readonly string _Dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
+		private class Sender : PrimarySendToContProcItem
+		{
+			public bool Blocked(PrimaryDocInfo doc, string action)
+			{
+				List<string> list = null;
+				return CheckForBlocking(doc, action, ref list);
+			}
+		}
+
+		public LocksTests()
+		{
+			Directory.CreateDirectory(_Dir);
+			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
+			DMFEnvironment.CurrEnvironment["app_data"] = _Dir;
+			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
+			connect.Connect(connect.Connections.First());
+		}
+
+		public void Dispose()
+		{
+			Directory.Delete(_Dir, true);
+		}
+
+		[Fact]
+		public void LockedDocumentIsSkippedUntilReleased()
+		{
+			var doc = new PrimaryDocInfo { Code = DateTime.Now.Ticks, DocName = "Act" };
+			var toLock = new List<BlockedResource.BlockDocResource> { new BlockedResource.BlockDocResource(doc.Code, doc.DocName, DateTime.Today, EPeriodType.None) };
+			IBlockResource locks = ObjHelper.GetBlockedResource;
+			locks.CreateResourcesForManyDocs(toLock, out var blocked, out var created);
+			locks.CreateResourcesForManyDocs(toLock, out var blocked2, out var created2);
+
+			Assert.Single(created);
+			Assert.Empty(blocked);
+			Assert.Empty(created2);
+			Assert.Equal(doc.Code, blocked2.Single().CardCode);
+			Assert.True(new Sender().Blocked(doc, "Send"));
+			Assert.False(new Sender().Blocked(doc, "Print"));
+
+			locks.ReleaseResource(created[0]);
+			Assert.False(new Sender().Blocked(doc, "Send"));
+		}
+	}
+}

@@ -1,0 +1,82 @@
+using System;
+using System.IO;
+using System.Linq;
+using DMF.Config;
+using DMF.Storage.SQLKeeper;
+using Xunit;
+using ZvitInterface;
+using ZvitShared.AutomaticProcessing.Processors;
+using ZvitShared.AutomaticProcessing.Settings;
+using ZvitShared.Helpers;
+
+namespace ZvitShared.Tests
+{
+	/// <summary>
+	/// Queries to the tax service: J5 (comparison with the register of invoices by date), J7 (registration-limit
+	/// queries and the export of the answered ones).
+	/// </summary>
+	public class RegistrationQueryTests
+	{
+		private static SQLKeeper Db(out long org, out Ctx ctx)
+		{
+			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
+			DMFEnvironment.CurrEnvironment["app_data"] = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
+			connect.Connect(connect.Connections.First());
+			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
+			org = db.NextId("ORG");
+			long user = db.NextId("USERS");
+			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR) VALUES (@p0, @p1, 'Seller', 1)", org, new Random().Next(10000000, 99999999).ToString());
+			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
+			ctx = CtxDetached.GetInstance(org, user, false, false, false, true, false, false, null);
+			return db;
+		}
+
+		[Fact]
+		public void ComparisonByDateMakesTheDaysQuery()
+		{
+			SQLKeeper db = Db(out long org, out Ctx ctx);
+			foreach (string charCode in new[] { "J1360101", "F1360101" })
+				if (db.Scalar<long>("SELECT COUNT(*) FROM FORMS WHERE CHARCODE = @p0", charCode) == 0)
+					db.Execute("INSERT INTO FORMS (CODE, CHARCODE, NAME, QRYTYPE) VALUES (@p0, @p1, 'Query', @p2)", db.NextId("FORMS"), charCode, (int)RptQueryType.ReceiveUnlocked);
+			var sett = new AutoComparisonERPN(ctx) { SendReqForDate = true, CntSendForDate = 1, SendReqForList = false, SendReqByAnsw = false, SendReqSMKOR = false };
+			var item = new AutoComparisonERPNProcItem();
+			item.InitAfterCreate(null, sett, ctx);
+
+			item.Run(s => false, (s, m) => { });
+
+			long query = db.Scalar<long>("SELECT Q.CARDCODE FROM REGSTATCNT S JOIN GOVQRY Q ON Q.CARDCODE = S.REQCODE WHERE S.IDORG = @p0 AND S.REGDATE = @p1 AND Q.ACCDATEREQ IS NOT NULL",
+				org, DateTime.Today.AddDays(-1));
+			Assert.Contains("<HDATE>" + DateTime.Today.AddDays(-1).ToString("ddMMyyyy") + "</HDATE>", System.Text.Encoding.UTF8.GetString(db.Scalar("SELECT DOCDATA FROM CARD WHERE CODE = @p0", query) as byte[]));
+		}
+	
+		[Fact]
+		public void AnsweredRegistrationLimitQueryIsExported()
+		{
+			SQLKeeper db = Db(out long org, out Ctx ctx);
+			string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+			Directory.CreateDirectory(dir);
+			long form = db.Scalar<long>("SELECT CODE FROM FORMS WHERE CHARCODE = 'J1301201'");
+			if (form == 0)
+				db.Execute("INSERT INTO FORMS (CODE, CHARCODE, NAME) VALUES (@p0, 'J1301201', 'Limit')", form = db.NextId("FORMS"));
+			long query = db.NextId("CARD"), answer = db.NextId("CARD");
+			db.Execute("INSERT INTO CARD (CODE, INTRASH, IDORG, FORM, CHARCODE, SENDSTT, FILENAME, DOCDATA, CREATEDATE) VALUES (@p0, 0, @p1, @p2, 'J1301201', @p3, @p4, @p5, @p6)",
+				query, org, form, (int)DocSendStt.Sent, query + ".XML", System.Text.Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD/><DECLARBODY/></DECLAR>"), DateTime.Now);
+			db.Execute("INSERT INTO CARD (CODE, INTRASH, IDORG, IDPARENT, CREATEDATE) VALUES (@p0, 0, @p1, @p2, @p3)", answer, org, query, DateTime.Now);
+			ObjHelper.GetGovQry.InsertQry((int)org, ZFormPart.First, DateTime.Today, DateTime.Today, DateTime.Now, null, query, query + ".XML", form);
+			var sett = new RegLimQrySettings(ctx) { GrpCodes = new[] { "J13012" }.ToList(), Repeat = false, Export = true, ExportPath = dir };
+			var item = new AutoProcRegLimDocs();
+			item.InitAfterCreate(null, sett, ctx);
+			try
+			{
+				item.Run(s => false, (s, m) => { });
+
+				Assert.True(File.Exists(Path.Combine(dir, query + ".XML")));
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
+		}
+	}
+}
