@@ -84,6 +84,25 @@ namespace ZvitServer
 			return (file.FileBody, file.FileName, gqCode);
 		}
 
+		/// <summary>The organisation's answers on risk criteria (forms 12014) received in the period that are linked to none of its invoices.</summary>
+		public List<long> GetRiskAnswWithoutNakl(long firmCode, DateTime dateBeg, DateTime dateEnd)
+		{
+			return Db.Select("SELECT A.CODE, A.FORM FROM CARD A WHERE A.IDORG = @p0 AND COALESCE(A.INTRASH, 0) = 0 AND A.CREATEDATE >= @p1 AND A.CREATEDATE < @p2 " +
+				"AND A.FORM IS NOT NULL AND NOT EXISTS (SELECT 1 FROM CARD N WHERE N.CODE = A.IDPARENT) ORDER BY A.CODE", firmCode, dateBeg, dateEnd).Rows.Cast<DataRow>()
+				.Where(r => Convert.ToInt64(r["FORM"]).IsGnauRiskAnswerDoc()).Select(r => Convert.ToInt64(r["CODE"])).ToList();
+		}
+
+		/// <summary>
+		/// One query about the registration of the invoices the answers on risk criteria name (a row an answer, with the
+		/// number, date and counterparty its card holds): its file, the file's name and its card; none when there are no answers.
+		/// </summary>
+		public (byte[], string, long) GetRequestNaklRegInDPAByRiskAnsw(List<long> riskAnswCodes, long firmCode, bool isFirmJur, long idUser, bool oper, bool specOwnership, ref string messageErr, ref long gqCode)
+		{
+			if (riskAnswCodes == null || riskAnswCodes.Count == 0)
+				return (null, messageErr, gqCode = 0);
+			return GetRequestNaklRegInDPAByDoc(riskAnswCodes, firmCode, isFirmJur, idUser, oper, specOwnership, ref messageErr, ref gqCode);
+		}
+
 		private long NewInvoiceQuery(RptQueryType type, List<long> invoices, long firmCode, long idUser, bool isFirmJur, ref string messageErr)
 		{
 			DataTable t = Db.Select("SELECT DOCNUM, DOCDATE, PEDRPOU FROM CARD WHERE CODE = ANY(@p0) ORDER BY CODE", invoices.ToArray());

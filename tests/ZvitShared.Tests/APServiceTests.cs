@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Threading;
-using DMF.Config;
-using DMF.Storage.SQLKeeper;
 using Xunit;
 using ZvitInterface;
 using ZvitShared.Helpers;
@@ -16,27 +13,21 @@ namespace ZvitShared.Tests
 	/// J1, J9, J13: the automatic-processing control, run in this process, imports the files put in the
 	/// folders of an organisation's folder import and ERP import.
 	/// </summary>
-	public class APServiceTests
+	public class APServiceTests : DatabaseTest
 	{
 		[Fact]
 		public void ConfiguredImportsPickUpFilesFromTheirFolders()
 		{
-			string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-			string impDir = Path.Combine(dir, "import"), optimaDir = Path.Combine(dir, "optima");
+			string impDir = Path.Combine(Dir, "import"), optimaDir = Path.Combine(Dir, "optima");
 			Directory.CreateDirectory(impDir);
 			Directory.CreateDirectory(optimaDir);
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
-			DMFEnvironment.CurrEnvironment["app_data"] = dir;
-			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
-			connect.Connect(connect.Connections.First());
 
-			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
-			long org = db.NextId("ORG"), user = db.NextId("USERS");
-			string edrpou = new Random().Next(10000000, 99999999).ToString();
-			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR, INDTAXNUM) VALUES (@p0, @p1, 'Seller', 1, @p2)", org, edrpou, edrpou + "0000");
-			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
+			Ctx ctx = AddOrg("Seller");
+			long org = ctx.FirmCode, user = ctx.IdUser;
+			string edrpou = ctx.FirmEDRPOU;
+			Db.Execute("UPDATE ORG SET INDTAXNUM = @p0 WHERE CODE = @p1", edrpou + "0000", org);
 			// The organisation's template of the ERP's documents.
-			db.Execute("INSERT INTO RDTEMPLATE (CODE, CHARCODE, NAME, RTFDOC) VALUES (@p0, 'OPTIMA', 'Invoice', @p1)", db.NextId("RDTEMPLATE"),
+			Db.Execute("INSERT INTO RDTEMPLATE (CODE, CHARCODE, NAME, RTFDOC) VALUES (@p0, 'OPTIMA', 'Invoice', @p1)", Db.NextId("RDTEMPLATE"),
 				Encoding.UTF8.GetBytes("<RTFDOCUMENT NAME=\"Invoice\" CHARCODE=\"OPTIMA\"><CLASS><PROP NAME=\"NUMBER\" TYPE=\"String\" INDEX=\"1\"/></CLASS></RTFDOCUMENT>"));
 
 			File.WriteAllText(Path.Combine(impDir, "J1201010_1.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><DECLAR><DECLARHEAD><TIN>" + edrpou +
@@ -74,7 +65,6 @@ namespace ZvitShared.Tests
 				if (control.State == AutoProcState.Work)
 					control.Stop(starter);
 				Ctx.IsLocalAutoProc = false;
-				Directory.Delete(dir, true);
 			}
 		}
 	}

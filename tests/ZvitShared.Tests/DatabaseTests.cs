@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using DMF.Config;
-using DMF.Storage.SQLKeeper;
 using Xunit;
 using ZvitInterface;
 using ZvitShared.Helpers;
@@ -15,38 +13,21 @@ namespace ZvitShared.Tests
 	/// J1 and a document's life in the database: the import job stores tax invoices through IReps,
 	/// whose send status and journal are then changed and read back.
 	/// </summary>
-	public class DatabaseTests : IDisposable
+	public class DatabaseTests : DatabaseTest
 	{
-		private readonly string _Dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 		private readonly string _Edrpou = new Random().Next(10000000, 99999999).ToString();
 		private readonly Ctx _Ctx;
 
 		public DatabaseTests()
 		{
-			Directory.CreateDirectory(_Dir);
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
-			DMFEnvironment.CurrEnvironment["app_data"] = _Dir;
-			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
-			connect.Connect(connect.Connections.First());
-
-			// The organisation and its user, as the desktop program would have registered them.
-			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
-			long org = db.NextId("ORG"), user = db.NextId("USERS");
-			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR) VALUES (@p0, @p1, 'Seller', 1)", org, _Edrpou);
-			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
-			_Ctx = CtxDetached.GetInstance(org, user, false, false, false, true, false, false, null);
-		}
-
-		public void Dispose()
-		{
-			Directory.Delete(_Dir, true);
+			_Ctx = AddOrg("Seller", _Edrpou);
 		}
 
 		private List<ImportingFile> Import(string tin, params string[] numbers)
 		{
 			var files = numbers.Select((num, i) =>
 			{
-				string file = Path.Combine(_Dir, _Edrpou + "_" + i + ".xml");
+				string file = Path.Combine(Dir, _Edrpou + "_" + i + ".xml");
 				File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><DECLAR><DECLARHEAD><TIN>" + tin +
 					"</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>10</C_DOC_VER><PERIOD_MONTH>3</PERIOD_MONTH>" +
 					"<PERIOD_TYPE>1</PERIOD_TYPE><PERIOD_YEAR>2024</PERIOD_YEAR></DECLARHEAD><DECLARBODY><HFILL>15032024</HFILL><HNUM>" + num +
@@ -62,7 +43,7 @@ namespace ZvitShared.Tests
 			ZDocImpItem item = Import(_Edrpou, "17")[0].ImpItems[0];
 			IReps reps = ObjHelper.GetReps;
 
-			long card = reps.GetCardCodeByFileName(Path.Combine(_Dir, _Edrpou + "_0.xml"));
+			long card = reps.GetCardCodeByFileName(Path.Combine(Dir, _Edrpou + "_0.xml"));
 			Assert.Equal(DocImpCancelled.FILE_IMPORT_OK, item.pImpFilesCancelled);
 			Assert.Equal(item.pImpFilesCardCode, card);
 			Assert.Equal(card, reps.GetDocumentById(item.DocId, _Ctx.FirmCode, DocMoveType.None));
@@ -91,7 +72,7 @@ namespace ZvitShared.Tests
 			ZDocImpItem item = Import("11111111", "19")[0].ImpItems[0];
 
 			Assert.Equal(DocImpCancelled.FILE_WRONG_FIRM_CODE, item.pImpFilesCancelled);
-			Assert.Equal(0, ObjHelper.GetReps.GetCardCodeByFileName(Path.Combine(_Dir, _Edrpou + "_0.xml")));
+			Assert.Equal(0, ObjHelper.GetReps.GetCardCodeByFileName(Path.Combine(Dir, _Edrpou + "_0.xml")));
 		}
 	}
 }

@@ -20,21 +20,13 @@ namespace ZvitShared.Tests
 	/// Searches and tags over the primary documents: J6 (documents found for sending as PDF by e-mail) and J12
 	/// (incoming documents compared with their base).
 	/// </summary>
-	public class DocFlowTests
+	public class DocFlowTests : DatabaseTest
 	{
-		private static SQLKeeper Db(out long org, out Ctx ctx)
+		private SQLKeeper Setup(out long org, out Ctx ctx)
 		{
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
-			DMFEnvironment.CurrEnvironment["app_data"] = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
-			connect.Connect(connect.Connections.First());
-			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
-			org = db.NextId("ORG");
-			long user = db.NextId("USERS");
-			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR) VALUES (@p0, @p1, 'Firm', 1)", org, new Random().Next(10000000, 99999999).ToString());
-			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
-			ctx = CtxDetached.GetInstance(org, user, false, false, false, true, false, false, null);
-			return db;
+			ctx = AddOrg("Firm");
+			org = ctx.FirmCode;
+			return Db;
 		}
 
 		/// <summary>A primary document of the organisation with its field SUM, dated today, with the counterparty 12345678.</summary>
@@ -52,7 +44,7 @@ namespace ZvitShared.Tests
 		[Fact]
 		public void SignedDocumentWaitsForPdfMail()
 		{
-			SQLKeeper db = Db(out long org, out Ctx ctx);
+			SQLKeeper db = Setup(out long org, out Ctx ctx);
 			long card = Card(db, org, "ACT", RTFDocRoute.Outgoing, "10");
 			ObjHelper.GetReps.AddCardJournalOper(card, "act.p7s", OperFileType.CommentApprove, DocSendStt.Signed, null, null);
 			var sett = new AutoSendPDFMailSett(ctx) { DocTypesString = "1", RstStartDate = DateTime.Today.AddDays(-1) };
@@ -67,7 +59,7 @@ namespace ZvitShared.Tests
 		[Fact]
 		public void IncomingAgreeingWithItsBaseIsTaggedDone()
 		{
-			SQLKeeper db = Db(out long org, out Ctx ctx);
+			SQLKeeper db = Setup(out long org, out Ctx ctx);
 			Card(db, org, "BASE_ACT", RTFDocRoute.Outgoing, "10");
 			long incoming = Card(db, org, "INC_ACT", RTFDocRoute.Incoming, "10");
 			var sett = new AutoIncomingQUAVOTRASettings(ctx);

@@ -14,22 +14,11 @@ namespace ZvitShared.Tests
 	/// J35: the sides of a document sent by link get their certificates; a partner not in the register gets
 	/// the one the certificate authority issued, fetched through the special operator.
 	/// </summary>
-	public class DocHrefTests : IDisposable
+	public class DocHrefTests : DatabaseTest
 	{
-		private readonly string _Dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-
 		public DocHrefTests()
 		{
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
-			DMFEnvironment.CurrEnvironment["app_data"] = _Dir;
-			DMFEnvironment.CurrEnvironment["sdo_server"] = Directory.CreateDirectory(Path.Combine(_Dir, "sdo")).FullName;
-			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
-			connect.Connect(connect.Connections.First());
-		}
-
-		public void Dispose()
-		{
-			Directory.Delete(_Dir, true);
+			DMFEnvironment.CurrEnvironment["sdo_server"] = Directory.CreateDirectory(Path.Combine(Dir, "sdo")).FullName;
 		}
 
 		[Fact]

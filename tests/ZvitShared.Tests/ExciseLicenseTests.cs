@@ -16,23 +16,18 @@ namespace ZvitShared.Tests
 	/// <summary>
 	/// J22: the tax service's message banning an excise licence request records the registration time and number.
 	/// </summary>
-	public class ExciseLicenseTests
+	public class ExciseLicenseTests : DatabaseTest
 	{
 		[Fact]
 		public void BanOfLicenceRequestRecordsRegistration()
 		{
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
-			DMFEnvironment.CurrEnvironment["app_data"] = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
-			connect.Connect(connect.Connections.First());
-			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
-			long org = db.NextId("ORG"), user = db.NextId("USERS"), card = db.NextId("CARD");
-			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR) VALUES (@p0, @p1, 'Seller', 1)", org, new Random().Next(10000000, 99999999).ToString());
-			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
+			Ctx ctx = AddOrg("Seller");
+			SQLKeeper db = Db;
+			long org = ctx.FirmCode, card = db.NextId("CARD");
 			string fileName = "26000012345678J1403101" + card.ToString().PadLeft(18, '0') + ".XML";
 			db.Execute("INSERT INTO CARD (CODE, INTRASH, IDORG, CHARCODE, FILENAME, SENDSTT) VALUES (@p0, 0, @p1, 'J1403101', @p2, @p3)", card, org, fileName, (int)DocSendStt.Sent);
 			var filter = new ExciseLicenseMailFilter();
-			filter.Init(CtxDetached.GetInstance(org, user, false, false, false, true, false, false, null));
+			filter.Init(ctx);
 			var header = new MailHeader();
 			header.SetValue(MailHeader.HeaderKeys.FileName, fileName);
 			header.SetValue(MailHeader.HeaderKeys.ExcLic1501Flag, 3);

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using DMF.Config;
-using DMF.Storage.SQLKeeper;
 using DocFlowPublic;
 using Hosts;
 using Xunit;
@@ -22,23 +21,12 @@ namespace ZvitShared.Tests
 	/// The servers' stand-ins under the program's own exchange code: J19, the special operator's transport,
 	/// J18/J17's mail and the tax service's postamt between two organisations, and J33's OCSP check.
 	/// </summary>
-	public class HostsTests : IDisposable
+	public class HostsTests : DatabaseTest
 	{
-		private readonly string _Dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-
 		public HostsTests()
 		{
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
-			DMFEnvironment.CurrEnvironment["app_data"] = _Dir;
-			DMFEnvironment.CurrEnvironment["sdo_server"] = Directory.CreateDirectory(Path.Combine(_Dir, "sdo")).FullName;
+			DMFEnvironment.CurrEnvironment["sdo_server"] = Directory.CreateDirectory(Path.Combine(Dir, "sdo")).FullName;
 			DMFEnvironment.CurrEnvironment["SDOAddr"] = "sdo.test";
-			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
-			connect.Connect(connect.Connections.First());
-		}
-
-		public void Dispose()
-		{
-			Directory.Delete(_Dir, true);
 		}
 
 		[Fact]
@@ -117,16 +105,13 @@ namespace ZvitShared.Tests
 			Assert.Equal((int)CryptErrors.ErrCAStateInvalid, DocSignStatusProc.CheckCertValid(cert, check, DateTime.Now, 0, new StringBuilder()));
 		}
 
-		/// <summary>An organisation and its user, as the desktop program registers them.</summary>
-		private static Ctx Org(string email = null)
+		/// <summary>An organisation and its user, with its mailbox when given.</summary>
+		private Ctx Org(string email = null)
 		{
-			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
-			long org = db.NextId("ORG"), user = db.NextId("USERS");
-			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR) VALUES (@p0, @p1, 'Org', 1)", org, new Random().Next(10000000, 99999999).ToString());
-			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
+			Ctx ctx = AddOrg("Org");
 			if (email != null)
-				db.Execute("INSERT INTO MAILSERVERS (CODE, IDORG, EMAIL) VALUES (@p0, @p1, @p2)", db.NextId("MAILSERVERS"), org, email);
-			return CtxDetached.GetInstance(org, user, false, false, false, true, false, false, null);
+				Db.Execute("INSERT INTO MAILSERVERS (CODE, IDORG, EMAIL) VALUES (@p0, @p1, @p2)", Db.NextId("MAILSERVERS"), ctx.FirmCode, email);
+			return ctx;
 		}
 
 		private static CertSk Key(string edrpou)

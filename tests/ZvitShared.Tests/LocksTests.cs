@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using DMF.Config;
 using Xunit;
 using ZvitInterface;
 using ZvitInterface.RTFDoc;
@@ -13,10 +11,8 @@ namespace ZvitShared.Tests
 	/// <summary>
 	/// J4: documents locked by one sending pass are skipped by another until the lock is released.
 	/// </summary>
-	public class LocksTests : IDisposable
+	public class LocksTests : DatabaseTest
 	{
-		private readonly string _Dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-
 		private class Sender : PrimarySendToContProcItem
 		{
 			public bool Blocked(PrimaryDocInfo doc, string action)
@@ -24,20 +20,6 @@ namespace ZvitShared.Tests
 				List<string> list = null;
 				return CheckForBlocking(doc, action, ref list);
 			}
-		}
-
-		public LocksTests()
-		{
-			Directory.CreateDirectory(_Dir);
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
-			DMFEnvironment.CurrEnvironment["app_data"] = _Dir;
-			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
-			connect.Connect(connect.Connections.First());
-		}
-
-		public void Dispose()
-		{
-			Directory.Delete(_Dir, true);
 		}
 
 		[Fact]

@@ -1,8 +1,4 @@
-using System;
-using System.IO;
 using System.Linq;
-using DMF.Config;
-using DMF.Storage.SQLKeeper;
 using Xunit;
 using ZvitInterface;
 using ZvitInterface.Mail;
@@ -14,32 +10,12 @@ namespace ZvitShared.Tests
 	/// <summary>
 	/// J20/J21's check of a message's sender: the organisation that signed it joins the receiver's partners once.
 	/// </summary>
-	public class PartnerTests : IDisposable
+	public class PartnerTests : DatabaseTest
 	{
-		private readonly string _Dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-
-		public PartnerTests()
-		{
-			Directory.CreateDirectory(_Dir);
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
-			DMFEnvironment.CurrEnvironment["app_data"] = _Dir;
-			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
-			connect.Connect(connect.Connections.First());
-		}
-
-		public void Dispose()
-		{
-			Directory.Delete(_Dir, true);
-		}
-
 		[Fact]
 		public void SenderOfSignedMessageBecomesPartnerOnce()
 		{
-			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
-			long org = db.NextId("ORG"), user = db.NextId("USERS");
-			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR) VALUES (@p0, @p1, 'Buyer', 1)", org, new Random().Next(10000000, 99999999).ToString());
-			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
-			Ctx ctx = CtxDetached.GetInstance(org, user, false, false, false, true, false, false, null);
+			Ctx ctx = AddOrg("Buyer");
 
 			var sender = new UAExtCertInfo();
 			Assert.Equal(0, UniCryptWrapper.UCL_Cert_GetExtStructB(new UCCert { Name = "Petrenko Ivan", EDRPOU = "12345678", DRFO = "1234567890", OrganizationName = "Seller" }
@@ -48,7 +24,7 @@ namespace ZvitShared.Tests
 			CheckUpdate.CheckUpdatePartner(ctx, new MailHeader(), sender, null);
 			CheckUpdate.CheckUpdatePartner(ctx, new MailHeader(), sender, null, "123456789012", "100200300");
 
-			PartnerInfo partner = ObjHelper.GetPartner.GetPartnerInfo(org, "12345678", null).Single();
+			PartnerInfo partner = ObjHelper.GetPartner.GetPartnerInfo(ctx.FirmCode, "12345678", null).Single();
 			Assert.Equal(new[] { "Seller", "123456789012", "100200300" }, new[] { partner.Name, partner.IPN, partner.CodeNds });
 		}
 	}

@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using DMF.Config;
-using DMF.Storage.SQLKeeper;
 using Xunit;
 using ZvitInterface;
 using ZvitInterface.Utl;
@@ -14,35 +12,15 @@ namespace ZvitShared.Tests
 	/// J36: a document's partner is resolved through the central reference book (a card in its folder) and joins
 	/// the organisation's partners with the book's data and date.
 	/// </summary>
-	public class RefBookTests : IDisposable
+	public class RefBookTests : DatabaseTest
 	{
-		private readonly string _Dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-
-		public RefBookTests()
-		{
-			Directory.CreateDirectory(_Dir);
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
-			DMFEnvironment.CurrEnvironment["app_data"] = _Dir;
-			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
-			connect.Connect(connect.Connections.First());
-		}
-
-		public void Dispose()
-		{
-			Directory.Delete(_Dir, true);
-		}
-
 		[Fact]
 		public void PartnerUnknownToTheBookIsAddedWithCentralRefBookData()
 		{
-			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
-			long org = db.NextId("ORG"), user = db.NextId("USERS");
-			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR) VALUES (@p0, @p1, 'Buyer', 1)", org, new Random().Next(10000000, 99999999).ToString());
-			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
-			Ctx ctx = CtxDetached.GetInstance(org, user, false, false, false, true, false, false, null);
+			Ctx ctx = AddOrg("Buyer");
 			string edrpou = new Random().Next(10000000, 99999999).ToString();
-			Directory.CreateDirectory(Path.Combine(_Dir, "CentralRefBook"));
-			File.WriteAllText(Path.Combine(_Dir, "CentralRefBook", edrpou + ".xml"), "<CARDS>" +
+			Directory.CreateDirectory(Path.Combine(Dir, "CentralRefBook"));
+			File.WriteAllText(Path.Combine(Dir, "CentralRefBook", edrpou + ".xml"), "<CARDS>" +
 				"<CARD DATEFROM='2020-01-01' EDRPOU='" + edrpou + "' IPN='123456789012'><F N='Name'>Old Seller</F></CARD>" +
 				"<CARD DATEFROM='2024-03-01' EDRPOU='" + edrpou + "' IPN='123456789012'><F N='Name'>Seller</F></CARD></CARDS>");
 
@@ -55,7 +33,7 @@ namespace ZvitShared.Tests
 				Assert.False(updater.PartnersInfo[0].IsFailed);
 			}
 
-			PartnerInfo partner = ObjHelper.GetPartner.GetPartnerInfo(org, edrpou, null).Single();
+			PartnerInfo partner = ObjHelper.GetPartner.GetPartnerInfo(ctx.FirmCode, edrpou, null).Single();
 			Assert.Equal(new object[] { "Seller", "123456789012", new DateTime(2024, 3, 1) }, new object[] { partner.Name, partner.IPN, partner.DateFrom });
 		}
 	}

@@ -15,27 +15,19 @@ namespace ZvitShared.Tests
 	/// Queries to the tax service: J5 (comparison with the register of invoices by date), J7 (registration-limit
 	/// queries and the export of the answered ones).
 	/// </summary>
-	public class RegistrationQueryTests
+	public class RegistrationQueryTests : DatabaseTest
 	{
-		private static SQLKeeper Db(out long org, out Ctx ctx)
+		private SQLKeeper Setup(out long org, out Ctx ctx)
 		{
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
-			DMFEnvironment.CurrEnvironment["app_data"] = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
-			connect.Connect(connect.Connections.First());
-			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
-			org = db.NextId("ORG");
-			long user = db.NextId("USERS");
-			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR) VALUES (@p0, @p1, 'Seller', 1)", org, new Random().Next(10000000, 99999999).ToString());
-			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
-			ctx = CtxDetached.GetInstance(org, user, false, false, false, true, false, false, null);
-			return db;
+			ctx = AddOrg("Seller");
+			org = ctx.FirmCode;
+			return Db;
 		}
 
 		[Fact]
 		public void ComparisonByDateMakesTheDaysQuery()
 		{
-			SQLKeeper db = Db(out long org, out Ctx ctx);
+			SQLKeeper db = Setup(out long org, out Ctx ctx);
 			foreach (string charCode in new[] { "J1360101", "F1360101" })
 				if (db.Scalar<long>("SELECT COUNT(*) FROM FORMS WHERE CHARCODE = @p0", charCode) == 0)
 					db.Execute("INSERT INTO FORMS (CODE, CHARCODE, NAME, QRYTYPE) VALUES (@p0, @p1, 'Query', @p2)", db.NextId("FORMS"), charCode, (int)RptQueryType.ReceiveUnlocked);
@@ -53,7 +45,7 @@ namespace ZvitShared.Tests
 		[Fact]
 		public void AnsweredRegistrationLimitQueryIsExported()
 		{
-			SQLKeeper db = Db(out long org, out Ctx ctx);
+			SQLKeeper db = Setup(out long org, out Ctx ctx);
 			string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
 			Directory.CreateDirectory(dir);
 			long form = db.Scalar<long>("SELECT CODE FROM FORMS WHERE CHARCODE = 'J1301201'");

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using DMF.Config;
-using DMF.Storage.SQLKeeper;
 using Xunit;
 using ZvitInterface;
 using ZvitShared.AutomaticProcessing;
@@ -17,28 +15,18 @@ namespace ZvitShared.Tests
 	/// <summary>
 	/// J8: sending reports takes the organisation's unsent reports of the period, not its tax invoices.
 	/// </summary>
-	public class ReportsTests
+	public class ReportsTests : DatabaseTest
 	{
 		[Fact]
 		public void ReportsOfThePeriodAreTakenForSending()
 		{
-			string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-			Directory.CreateDirectory(dir);
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
-			DMFEnvironment.CurrEnvironment["app_data"] = dir;
-			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
-			connect.Connect(connect.Connections.First());
-			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
-			long org = db.NextId("ORG"), user = db.NextId("USERS");
-			string edrpou = new Random().Next(10000000, 99999999).ToString();
-			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR) VALUES (@p0, @p1, 'Seller', 1)", org, edrpou);
-			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
-			Ctx ctx = CtxDetached.GetInstance(org, user, false, false, false, true, false, false, null);
+			Ctx ctx = AddOrg("Seller");
+			string edrpou = ctx.FirmEDRPOU;
 			// Reports of 2024 and 2023 and a tax invoice of 2024.
 			var files = new[] { "J02|001|18|2024", "J02|001|18|2023", "J12|010|10|2024" }.Select((f, i) =>
 			{
 				string[] p = f.Split('|');
-				string file = Path.Combine(dir, edrpou + "_" + i + ".xml");
+				string file = Path.Combine(Dir, edrpou + "_" + i + ".xml");
 				File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><DECLAR><DECLARHEAD><TIN>" + edrpou + "</TIN><C_DOC>" + p[0] +
 					"</C_DOC><C_DOC_SUB>" + p[1] + "</C_DOC_SUB><C_DOC_VER>" + p[2] + "</C_DOC_VER><C_DOC_CNT>" + i + "</C_DOC_CNT><PERIOD_MONTH>3</PERIOD_MONTH>" +
 					"<PERIOD_TYPE>1</PERIOD_TYPE><PERIOD_YEAR>" + p[3] + "</PERIOD_YEAR></DECLARHEAD><DECLARBODY><HFILL>15032024</HFILL><HNUM>" + i +
@@ -54,7 +42,6 @@ namespace ZvitShared.Tests
 			var log = new List<string>();
 			item.LoggerEvent += (s, a) => log.Add(a.Text);
 			item.Run(null, null);
-			Directory.Delete(dir, true);
 
 			Assert.Contains("До відправки призначено 1 документів", log);
 		}

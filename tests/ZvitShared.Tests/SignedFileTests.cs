@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using DMF.Config;
-using DMF.Storage.SQLKeeper;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 using ZvitInterface;
@@ -19,22 +17,12 @@ namespace ZvitShared.Tests
 	/// J25: a package of signed files received by mail is registered and answered with a receipt, which the
 	/// filter then matches to the package by its GUID.
 	/// </summary>
-	public class SignedFileTests
+	public class SignedFileTests : DatabaseTest
 	{
 		[Fact]
 		public void ReceivedPackageIsAnsweredAndItsReceiptMatched()
 		{
-			string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-			Directory.CreateDirectory(dir);
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
-			DMFEnvironment.CurrEnvironment["app_data"] = dir;
-			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
-			connect.Connect(connect.Connections.First());
-			var db = new SQLKeeper(SQLKeeper.ConfiguredConnection);
-			long org = db.NextId("ORG"), user = db.NextId("USERS");
-			db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR) VALUES (@p0, '12345678', 'Buyer', 1)", org);
-			db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
-			Ctx ctx = CtxDetached.GetInstance(org, user, false, false, false, true, false, false, null);
+			Ctx ctx = AddOrg("Buyer", "12345678");
 
 			byte[] caSk = UCCert.CreateKey("ca");
 			byte[] ca = new UCCert { Name = "Test CA" }.Issue(caSk, "ca", null, null, null);
@@ -59,18 +47,17 @@ namespace ZvitShared.Tests
 				{ MailHeader.HeaderKeys.hkFromName, "Seller" }, { MailHeader.HeaderKeys.hkFromMailBox, "seller@test" }, { MailHeader.HeaderKeys.hkToMailBox, "buyer@test" }
 			};
 			var answers = new MailAnswTransport(ctx, ObjHelper.GetIMail, SpecOpUse.NoUseMail, null, null, null, new TTransHd(), false, null, null,
-				MailXchgMode.ExchgFolder, dir, null, null, null, null, true, null);
+				MailXchgMode.ExchgFolder, Dir, null, null, null, null, true, null);
 			var filter = new FileDocMailFilter();
 			filter.Init(ctx);
 
 			Assert.Equal(0, filter.ProcessMessage(null, "ACT.CRF", ExchangeMsgWay.Mail, header, null, zip.ToArray(), null, answers, null));
-			string receipt = Directory.GetFiles(dir, "ACT.CRFKVT*").Single();
+			string receipt = Directory.GetFiles(Dir, "ACT.CRFKVT*").Single();
 			// The folder's file: the address it goes to, a zero byte, the message.
 			byte[] message = File.ReadAllBytes(receipt).SkipWhile(b => b != 0).Skip(1).ToArray();
 			var kvtHeader = new MailHeader();
 			Assert.True(kvtHeader.ParseBlock(message, out byte[] kvtBody));
 			Assert.Equal(0, filter.ProcessMessage(null, "ACT.CRFKVT", ExchangeMsgWay.Mail, kvtHeader, null, kvtBody, null, answers, null));
-			Directory.Delete(dir, true);
 		}
 	}
 }
