@@ -12,8 +12,9 @@ namespace ZvitInterface
 		Mail = 2,
 		/// <summary>Messages of the special operator's server.</summary>
 		SGK = 4,
-		/// <summary>Only the security (channel state) messages.</summary>
-		SecurityOnly = 8,
+		/// <summary>The protected mail channel (POP3 with its session and progress): the receive starts the
+		/// mail thread only for it, and the default receive (PTAX | Mail | SGK) asks for it as Mail.</summary>
+		SecurityOnly = Mail,
 		InfoAndGov = PTAX | SGK,
 		Regular = PTAX | Mail | SGK,
 		All = Regular | SecurityOnly

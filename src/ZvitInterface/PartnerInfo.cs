@@ -36,9 +36,18 @@ namespace ZvitInterface
             FieldValues[field] = value;
         }
 
-        public string EDRPOU { get; set; }
+        /// <summary>The EDRPOU and department are the fields of those names (AddValue sets them too).</summary>
+        public string EDRPOU
+        {
+            get { return this[PartnerField.EDRPOU]; }
+            set { this[PartnerField.EDRPOU] = value; }
+        }
         public string IPN { get; set; }
-        public string Dept { get; set; }
+        public string Dept
+        {
+            get { return this[PartnerField.Dept]; }
+            set { this[PartnerField.Dept] = value; }
+        }
         public int KS { get; set; }
         /// <summary>VAT payer code.</summary>
         public string CodeNds { get; set; }

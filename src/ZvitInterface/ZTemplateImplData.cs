@@ -13,7 +13,7 @@ namespace ZvitInterface
         /// <summary>A ZFormPart value.</summary>
         public int FormPart { get; set; }
         /// <summary>What an empty value shows when every value of the field is empty.</summary>
-        public string AllNullFormatedValue { get; set; }
+        public string AllNullFormatedValue { get; set; } = string.Empty;
         /// <summary>What an empty value shows.</summary>
         public string NullFormatedValue { get; set; }
         public bool AllowSendWithError { get; set; }

@@ -87,10 +87,13 @@ namespace ZvitServer
 					GUID = r["GUID"] as string,
 					Route = (RTFDocRoute)(r.IsNull("ROUTE") ? 0 : Convert.ToInt32(r["ROUTE"])),
 					SDocType = r.IsNull("SDOCTYPE") ? -1 : Convert.ToInt32(r["SDOCTYPE"]),
-					RtfDocTmpl = doc as RTFDocument
+					RtfDocTmpl = doc as RTFDocument,
+					TmplDS = new RTFTmplDS()
 				};
 			else
 				data.FTmpl = new ZTemplateImplData { FormPart = GetFormPart(data.FormCode) };
+			if (rtf)
+				Db.Fill(((ZRTFTemplateImplData)data.FTmpl).TmplDS.RDCARD, "SELECT * FROM RDCARD WHERE CARDCODE = @p0", cardCode);
 			return data;
 		}
 

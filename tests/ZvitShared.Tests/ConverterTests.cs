@@ -1,38 +1,75 @@
+using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Text;
 using DMF.DocEngine;
 using DMF.Document;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Xunit;
+using ZvitInterface;
+using ZvitInterface.MessageParsingData;
+using ZvitShared.Helpers;
 using ZvitShared.DocumentEngine;
+using ZXing;
 
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J41: an e-document converted to PDF.
+	/// J41: an e-document converted to PDF; received XML loaded as a visual document; signer QR images.
 	/// </summary>
-	public class ConverterTests
+	public class ConverterTests : DatabaseTest
 	{
+		const string Template = "<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"1060\"><ATTRIBUTES><ATTR NAME=\"um_digit\" VALUE=\"2\"/></ATTRIBUTES>" +
+			"<CLASS><PROP NAME=\"DOCNUM\" TYPE=\"String\"/><PROP NAME=\"TAB1\" TYPE=\"DocumentTableType\"><PROP NAME=\"GOODS\" TYPE=\"String\"/></PROP></CLASS>" +
+			"<RTF><![CDATA[{\\rtf1 Act {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abDOCNUM\\'bb}}\\par Item {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abGOODS\\'bb}}\\par}]]></RTF></RTFDOCUMENT>";
+		const string Xml = "<DECLAR><ROW LINE=\"0\" TAB=\"0\" NAME=\"DOCNUM\"><VALUE>A-17</VALUE></ROW>" +
+			"<ROW LINE=\"0\" TAB=\"1\" NAME=\"GOODS\"><VALUE>Bolts</VALUE></ROW><ROW LINE=\"1\" TAB=\"1\" NAME=\"GOODS\"><VALUE>Nuts</VALUE></ROW></DECLAR>";
+
+		static string PdfText(SimpleVisualDocument doc)
+		{
+			using (PdfDocument read = PdfReader.Open(new MemoryStream(Converter.ConvertToPDF(doc)), PdfDocumentOpenMode.Import))
+				return Encoding.GetEncoding(28591).GetString(read.Pages[0].Contents.CreateSingleContent().Stream.UnfilteredValue);
+		}
+
 		[Fact]
 		public void PdfHoldsDocumentValues()
 		{
-			RTFDocument tmpl = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"1060\"><ATTRIBUTES><ATTR NAME=\"um_digit\" VALUE=\"2\"/></ATTRIBUTES>" +
-				"<CLASS><PROP NAME=\"DOCNUM\" TYPE=\"String\"/><PROP NAME=\"TAB1\" TYPE=\"DocumentTableType\"><PROP NAME=\"GOODS\" TYPE=\"String\"/></PROP></CLASS>" +
-				"<RTF><![CDATA[{\\rtf1 Act {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abDOCNUM\\'bb}}\\par Item {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abGOODS\\'bb}}\\par}]]></RTF></RTFDOCUMENT>");
-			var doc = new SimpleVisualDocument("<DECLAR><ROW LINE=\"0\" TAB=\"0\" NAME=\"DOCNUM\"><VALUE>A-17</VALUE></ROW>" +
-				"<ROW LINE=\"0\" TAB=\"1\" NAME=\"GOODS\"><VALUE>Bolts</VALUE></ROW><ROW LINE=\"1\" TAB=\"1\" NAME=\"GOODS\"><VALUE>Nuts</VALUE></ROW></DECLAR>",
-				"1060", "", tmpl.RTFReport.RTFShema, tmpl);
+			RTFDocument tmpl = RTFDocument.FromBinaryRTFString(Template);
 
-			byte[] pdf = Converter.ConvertToPDF(doc);
+			string content = PdfText(new SimpleVisualDocument(Xml, "1060", "", tmpl.RTFReport.RTFShema, tmpl));
 
-			using (PdfDocument read = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import))
-			{
-				string content = Encoding.GetEncoding(28591).GetString(read.Pages[0].Contents.CreateSingleContent().Stream.UnfilteredValue);
-				Assert.Contains("(Act A-17)", content);
-				Assert.Contains("(Item Bolts)", content);
-				Assert.Contains("(Item Nuts)", content);
-			}
+			Assert.Contains("(Act A-17)", content);
+			Assert.Contains("(Item Bolts)", content);
+			Assert.Contains("(Item Nuts)", content);
+		}
+
+		[Fact]
+		public void ReceivedXmlIsShownWithTheCardTemplateAndStatus()
+		{
+			Ctx ctx = AddOrg("Buyer");
+			long card = Db.NextId("CARD");
+			Db.Execute("INSERT INTO CARD (CODE, INTRASH, IDORG, CHARCODE, SENDSTT) VALUES (@p0, 0, @p1, '1060', @p2)", card, ctx.FirmCode, (int)DocSendStt.DS_STT_REC);
+			Db.Execute("INSERT INTO RDTEMPLATE (CHARCODE, RTFDOC) VALUES ('1060', @p0)", Encoding.GetEncoding(1251).GetBytes(Template));
+
+			SimpleVisualDocument doc = Loader.LoadFromXml(Xml, "1060", ctx.FirmCode, card, null, "12345678", ctx.IdUser);
+
+			Assert.Equal("accepted", doc.Status);
+			Assert.Contains("(Item Nuts)", PdfText(doc));
+		}
+
+		[Fact]
+		public void SignerQrNamesTheSignerOfTheFirm()
+		{
+			Ctx ctx = AddOrg("Seller", "12345678");
+			var op = new OpInfo { Signers = { new OpSigner { EDRPOU = "12345678", Name = "Ivan Petrenko", SignState = DocSignState.Director } } };
+
+			SignersInfoQR.FillSignersInfo_QR(op, Db.NextId("CARD"), null, ctx, out List<Image> images);
+
+			string text = new BarcodeReader().Decode((Bitmap)images.Single()).Text;
+			Assert.StartsWith("Seller\r\n", text);
+			Assert.Contains("Ivan Petrenko", text);
 		}
 	}
 }

@@ -1,8 +1,17 @@
 using System;
+using System.Text;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DMF.Config;
 using DMF.Storage.SQLKeeper;
+using Hosts;
+using ZvitInterface;
+using ZvitInterface.UniCrypt;
+using ZvitShared.AutomaticProcessing;
+using ZvitShared.AutomaticProcessing.Processors;
+using DMF.Document;
+using ZvitInterface.RTFDoc;
 using ZvitShared.Helpers;
 
 namespace ZvitShared.Tests
@@ -37,6 +46,63 @@ namespace ZvitShared.Tests
 			Db.Execute("INSERT INTO ORG (CODE, EDRPOU, NAME, JUR) VALUES (@p0, @p1, @p2, 1)", org, edrpou ?? new Random().Next(10000000, 99999999).ToString(), name);
 			Db.Execute("INSERT INTO USERS (CODE, NAME) VALUES (@p0, 'operator')", (int)user);
 			return CtxDetached.GetInstance(org, user, false, false, false, true, false, false, null);
+		}
+
+		/// <summary>Runs the organisation's automatic-processing item once, as the factory loads it, with the given settings; gives its log.</summary>
+		protected List<string> RunItem(Ctx ctx, LogEnum name, Dictionary<string, object> settings)
+		{
+			IAutoProcItem item = new AutoProcItemListFactory(ctx).CreateImportSendNaklAutoItems(SubSystems.Other).First(i => i.LogEnumName == name);
+			item.Settings.Properties = settings;
+			var log = new List<string>();
+			item.LoggerEvent += (s, e) => log.Add(e.Text);
+			item.Run(s => false, (s, docs) => { });
+			return log;
+		}
+
+		/// <summary>A template of the form code with one text field per name.</summary>
+		protected void AddTemplate(string charCode, params string[] fields)
+		{
+			Db.Execute("INSERT INTO RDTEMPLATE (CODE, CHARCODE, NAME, RTFDOC) VALUES (@p0, @p1, @p1, @p2)", Db.NextId("RDTEMPLATE"), charCode, System.Text.Encoding.UTF8.GetBytes(
+				"<RTFDOCUMENT NAME=\"" + charCode + "\" CHARCODE=\"" + charCode + "\"><CLASS>" + string.Concat(fields.Select((f, i) => "<PROP NAME=\"" + f + "\" TYPE=\"String\" INDEX=\"" + (i + 1) + "\"/>")) + "</CLASS></RTFDOCUMENT>"));
+		}
+
+		/// <summary>An organisation and its user, with its mailbox when given.</summary>
+		protected Ctx Org(string email = null)
+		{
+			Ctx ctx = AddOrg("Org");
+			if (email != null)
+				Db.Execute("INSERT INTO MAILSERVERS (CODE, IDORG, EMAIL) VALUES (@p0, @p1, @p2)", Db.NextId("MAILSERVERS"), ctx.FirmCode, email);
+			return ctx;
+		}
+
+		/// <summary>The organisation's director's signing key (DRFO given), registered as its certificate and put in the context's keys cache.</summary>
+		protected void AddSigningKey(Ctx ctx, string drfo)
+		{
+			byte[] sk = UCCert.CreateKey("pwd");
+			var subject = new UCCert { Name = "Director", EDRPOU = ctx.FirmEDRPOU, DRFO = drfo };
+			byte[] cert = CertificateAuthority.Issue(subject, sk, "pwd");
+			Db.Execute("INSERT INTO CERTIF (CODE, SERIAL, EDRPOU, DRFO, SIGNLEVEL, CERTDATA, FORSIGN, FORCRYPT, IDORG, DTFROM, DTEND) VALUES (@p0, @p1, @p2, @p3, 0, @p4, 1, 1, @p5, @p6, @p7)",
+				Db.NextId("CERTIF"), subject.Serial, ctx.FirmEDRPOU, drfo, cert, ctx.FirmCode, DateTime.Today.AddYears(-1), DateTime.Today.AddYears(1));
+			ctx.KeysCache.Put(new CertSk(ObjHelper.GetCert.GetCertBySerial(subject.Serial, CertAppointment.Sign)[0], sk, "pwd"));
+		}
+
+		/// <summary>A key of the organisation issued by the certificate authority (password "pwd").</summary>
+		protected static CertSk Key(string edrpou)
+		{
+			byte[] sk = UCCert.CreateKey("pwd");
+			return CertSk.CreateAsCryptKey(CertificateAuthority.Issue(new UCCert { Name = "Director " + edrpou, EDRPOU = edrpou }, sk, "pwd"), sk, null, "pwd");
+		}
+
+		/// <summary>A primary document of the organisation with its field SUM, dated today, with the counterparty 12345678.</summary>
+		protected static long Card(SQLKeeper db, long org, string charCode, RTFDocRoute route, string sum)
+		{
+			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"" + charCode + "\"><CLASS><PROP NAME=\"SUM\" TYPE=\"String\" INDEX=\"1\"/></CLASS></RTFDOCUMENT>");
+			doc.SetValue("SUM", sum);
+			long card = db.NextId("CARD");
+			db.Execute("INSERT INTO CARD (CODE, FLAGS, INTRASH, IDORG, CHARCODE, FORMNAME, DOCDATA, PEDRPOU, DOCNUM, DOCDATE, CREATEDATE, MODDATE) VALUES (@p0, 0, 0, @p1, @p2, 'Act', @p3, '12345678', '1', @p4, @p4, @p4)",
+				card, org, charCode, Encoding.UTF8.GetBytes(doc.ToBinaryString()), DateTime.Today);
+			db.Execute("INSERT INTO RDCARD (CODE, CARDCODE, CHARCODE, SDOCTYPE, ROUTE, PEDRPOU, DOCDATE, NUM) VALUES (@p0, @p0, @p1, 1, @p2, '12345678', @p3, '1')", card, charCode, (int)route, DateTime.Today);
+			return card;
 		}
 	}
 }

@@ -29,18 +29,6 @@ namespace ZvitShared.Tests
 			return Db;
 		}
 
-		/// <summary>A primary document of the organisation with its field SUM, dated today, with the counterparty 12345678.</summary>
-		private static long Card(SQLKeeper db, long org, string charCode, RTFDocRoute route, string sum)
-		{
-			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"" + charCode + "\"><CLASS><PROP NAME=\"SUM\" TYPE=\"String\" INDEX=\"1\"/></CLASS></RTFDOCUMENT>");
-			doc.SetValue("SUM", sum);
-			long card = db.NextId("CARD");
-			db.Execute("INSERT INTO CARD (CODE, FLAGS, INTRASH, IDORG, CHARCODE, FORMNAME, DOCDATA, PEDRPOU, DOCNUM, DOCDATE, CREATEDATE, MODDATE) VALUES (@p0, 0, 0, @p1, @p2, 'Act', @p3, '12345678', '1', @p4, @p4, @p4)",
-				card, org, charCode, Encoding.UTF8.GetBytes(doc.ToBinaryString()), DateTime.Today);
-			db.Execute("INSERT INTO RDCARD (CODE, CARDCODE, CHARCODE, SDOCTYPE, ROUTE, PEDRPOU, DOCDATE, NUM) VALUES (@p0, @p0, @p1, 1, @p2, '12345678', @p3, '1')", card, charCode, (int)route, DateTime.Today);
-			return card;
-		}
-
 		[Fact]
 		public void SignedDocumentWaitsForPdfMail()
 		{

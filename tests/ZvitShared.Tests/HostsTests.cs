@@ -104,20 +104,5 @@ namespace ZvitShared.Tests
 			CertificateAuthority.Revoke(subject.Serial, DateTime.Now.AddDays(-1));
 			Assert.Equal((int)CryptErrors.ErrCAStateInvalid, DocSignStatusProc.CheckCertValid(cert, check, DateTime.Now, 0, new StringBuilder()));
 		}
-
-		/// <summary>An organisation and its user, with its mailbox when given.</summary>
-		private Ctx Org(string email = null)
-		{
-			Ctx ctx = AddOrg("Org");
-			if (email != null)
-				Db.Execute("INSERT INTO MAILSERVERS (CODE, IDORG, EMAIL) VALUES (@p0, @p1, @p2)", Db.NextId("MAILSERVERS"), ctx.FirmCode, email);
-			return ctx;
-		}
-
-		private static CertSk Key(string edrpou)
-		{
-			byte[] sk = UCCert.CreateKey("pwd");
-			return CertSk.CreateAsCryptKey(CertificateAuthority.Issue(new UCCert { Name = "Director " + edrpou, EDRPOU = edrpou }, sk, "pwd"), sk, null, "pwd");
-		}
 	}
 }

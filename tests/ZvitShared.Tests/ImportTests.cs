@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -8,7 +9,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J9: a file of universal XML imported from a folder becomes a primary document on its form's template.
+	/// J9: files imported from a folder become primary documents on their form's template.
 	/// </summary>
 	public class ImportTests : DatabaseTest
 	{
@@ -28,6 +29,24 @@ namespace ZvitShared.Tests
 			Assert.Equal("UNI_ACT", ObjHelper.GetRTFs.GetCharcodeByCardcode(item.pImpFilesCardCode));
 			using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(item.pImpFilesCardCode))
 				Assert.Equal("42", doc.GetDocumentInstance().GetStringValue("NUM"));
+		}
+
+		[Fact]
+		public void AttachmentFileBecomesDocumentNamedByItsFileName()
+		{
+			Ctx ctx = AddOrg("Seller");
+			Db.Execute("UPDATE ORG SET INDTAXNUM = '1234567890' WHERE CODE = @p0", ctx.FirmCode);
+			AddTemplate("ACT", "NUM", "SIDE_EDRPOU_K");
+			File.WriteAllText(Path.Combine(Dir, "ACT_15032024_7_12345678.pdf"), "%PDF-1.4 act");
+			List<string> log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportAtt"] = "True", ["ImportAttDirName"] = Dir, ["TempCharcode"] = "ACT" });
+
+			long card = Db.Scalar<long>("SELECT CARDCODE FROM RDAPPENDIX WHERE FILENAME = 'ACT_15032024_7_12345678.pdf'");
+			Assert.True(card > 0, string.Join("\n", log));
+			using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
+			{
+				Assert.Equal("7", doc.GetDocumentInstance().GetStringValue("NUM"));
+				Assert.Equal("12345678", doc.GetDocumentInstance().GetStringValue("SIDE_EDRPOU_K"));
+			}
 		}
 	}
 }

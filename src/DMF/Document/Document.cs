@@ -63,9 +63,10 @@ namespace DMF.Document
 			get { return _Attributes; }
 		}
 
+		/// <summary>The template's script; a template without one has an empty script.</summary>
 		public DocumentScript Script
 		{
-			get { return _Script; }
+			get { return _Script ?? (Script = new DocumentScript()); }
 			set
 			{
 				_Script = value;

@@ -5,7 +5,8 @@ namespace ZvitInterface.Mail
 	using System.Runtime.Serialization;
 
 	/// <summary>
-	/// A key/value header of an exchanged message. The keys are compared case-sensitively.
+	/// A key/value header of an exchanged message. The keys are compared case-insensitively: the code names them both
+	/// as the HeaderKeys members do ("FileName") and upper-case ("FILENAME").
 	/// </summary>
 	[Serializable]
 	public class ExchangeHeader : Dictionary<string, string>
@@ -70,11 +71,11 @@ namespace ZvitInterface.Mail
 			docSendingConfirmation = 50
 		}
 
-		public ExchangeHeader()
+		public ExchangeHeader() : base(StringComparer.OrdinalIgnoreCase)
 		{
 		}
 
-		public ExchangeHeader(IDictionary<string, string> other) : base(other)
+		public ExchangeHeader(IDictionary<string, string> other) : base(other, StringComparer.OrdinalIgnoreCase)
 		{
 		}
 

@@ -366,8 +366,8 @@ namespace ZvitInterface.Mail
 
 		public KvtDocType HdrKvtDocType
 		{
-			get { return TryGetValue(GetHeaderKeyName(HeaderKeys.KvtDocType), out string s) && Enum.TryParse(s, out KvtDocType t) ? t : KvtDocType.Undefined; }
-			set { this[GetHeaderKeyName(HeaderKeys.KvtDocType)] = value.ToString(); }
+			get { return TryGetValue(GetHeaderKeyName(HeaderKeys.KVT), out string s) && Enum.TryParse(s, out KvtDocType t) ? t : KvtDocType.Undefined; }
+			set { this[GetHeaderKeyName(HeaderKeys.KVT)] = ((int)value).ToString(CultureInfo.InvariantCulture); }
 		}
 
 		public StType HdrStType

@@ -1,0 +1,83 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using DMF.Document;
+using Xunit;
+using ZvitData;
+using ZvitInterface;
+using ZvitInterface.RTFDoc;
+using ZvitShared.EDI;
+using ZvitShared.Helpers;
+
+namespace ZvitShared.Tests
+{
+	/// <summary>
+	/// J42: exports and tools (bank receipts, XML export, template schema, document containers).
+	/// </summary>
+	public class ExportTests : DatabaseTest
+	{
+		[Fact]
+		public void ReceiptRowsAreReadWithTheResponseText()
+		{
+			MFU426KvtParser kvt = MFU426KvtParser.Parse("<DECLAR><DECLARBODY><RESPONSE_TEXT>Rejected</RESPONSE_TEXT><PROC_FILE_ERROR_CODE>3</PROC_FILE_ERROR_CODE>" +
+				"<ROWS><ROWNUM_FILE_ISH>2</ROWNUM_FILE_ISH><ERROR_CODE>17</ERROR_CODE></ROWS><PROC_FILE_QTREC>5</PROC_FILE_QTREC></DECLARBODY></DECLAR>");
+
+			Assert.Equal(3, kvt.FileError);
+			Assert.Equal(5, kvt.RowsCount);
+			Assert.Equal("Rejected", kvt.FileErrorText);
+			Assert.Equal(new[] { 2, 17 }, new[] { kvt.RecordErrors[0].RecNo, kvt.RecordErrors[0].Error });
+		}
+
+		[Fact]
+		public void ReceiptIsSavedUnderTheFileNameItNames()
+		{
+			byte[] kvt = Encoding.UTF8.GetBytes("<DECLAR><DECLARBODY><C_DOC_FNAME>C:\\in\\MFU426_17.xml</C_DOC_FNAME></DECLARBODY></DECLAR>");
+
+			Assert.True(NBUKvtExport.Create(AddOrg("Bank client")).Export426(kvt, Dir, null));
+
+			Assert.Equal(kvt, File.ReadAllBytes(Path.Combine(Dir, "MFU426_17.xml")));
+		}
+
+		[Fact]
+		public void ExportedXmlGoesToTodaysKindFolderWithoutOverwriting()
+		{
+			var info = new PrimaryDocInfoMin { ExpKind = PrimaryDocKind.PN };
+			ExportUtils.ExportXml(new byte[] { 1 }, info, Dir, "a.xml");
+
+			string second = ExportUtils.ExportXml(new byte[] { 2 }, info, Dir, "a.xml");
+
+			Assert.Equal(Path.Combine(Dir, DateTime.Today.ToString("dd.MM.yyyy"), "ПН", "a(1).xml"), second);
+			Assert.Equal(new byte[] { 2 }, File.ReadAllBytes(second));
+		}
+
+		[Fact]
+		public void ContainerKeepsSignImagesAndAttachmentsUnderTheDocument()
+		{
+			var msg = new EDIMessage();
+			var doc = new EDIMessage.MsgItem(EDIMessage.MsgItemType.MEDOC_XML, Encoding.UTF8.GetBytes("<DECLAR/>"));
+			msg.AddItem(doc);
+			msg.CreateEDIContainer(doc.ID, new[] { new SignImageInfo { Data = new byte[] { 1, 2 }, Name = "Director", Side = 1 } },
+				new[] { new RtfAppendixe { FileName = "act.txt", Data = Encoding.UTF8.GetBytes("Act 17"), CadesUsed = true, CardCode = 9 } });
+
+			EDIMessage.MsgItem read = Assert.Single(new EDIMessage(msg.ToBlock()).MessageRoot.NestedItems);
+
+			Assert.Equal("<DECLAR/>", Encoding.UTF8.GetString(read.Body));
+			Assert.Equal("Director", read.NestedItems.Single(i => i.Type == EDIMessage.MsgItemType.DOC_SIGN_IMAGE).HeaderItems["SIGNERNAME"]);
+			EDIMessage.MsgItem att = read.NestedItems.Single(i => i.Type == EDIMessage.MsgItemType.DOC_ATTACHMENT);
+			Assert.Equal(new[] { "act.txt", "Act 17" }, new[] { att.HeaderItems["FILENAME"], Encoding.UTF8.GetString(att.Body) });
+		}
+
+		[Fact]
+		public void SchemaDescribesTheTemplateFields()
+		{
+			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\"><CLASS><PROP NAME=\"ACTNUM\" TYPE=\"String\"/><PROP NAME=\"NOTE\" TYPE=\"String\"/></CLASS>" +
+				"<RTF><![CDATA[{\\rtf1 Act {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [ACTNUM]}}\\par}]]></RTF></RTFDOCUMENT>");
+
+			string xsd = new RTFXSDSchemaGenerator(new ZRTFTemplateImplData { CharCode = "ACT", RtfDocTmpl = doc, TmplDS = new RTFTmplDS() }, null).GenerateSchema();
+
+			Assert.Contains("name=\"ACTNUM\"", xsd);
+			Assert.DoesNotContain("NOTE", xsd);
+		}
+	}
+}
