@@ -859,3 +859,9 @@ CREATE TABLE IF NOT EXISTS ETTN (
 	RCVDATE TIMESTAMP,
 	PRIMARY KEY (CODE)
 );
+-- The directory of errors in the tax service's receipts on bank account messages.
+CREATE TABLE IF NOT EXISTS ACCERRDICT (
+	CODE VARCHAR,
+	NAME VARCHAR,
+	PRIMARY KEY (CODE)
+);

@@ -1,8 +1,13 @@
+using System.Collections.Generic;
+using System.IO;
 using Xunit;
+using ZvitInterface.RTFDoc;
 using ZvitInterface;
 using ZvitInterface.Adm;
 using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
+using ZvitShared.Resource;
+using DMF.Document;
 
 namespace ZvitShared.Tests
 {
@@ -41,6 +46,26 @@ namespace ZvitShared.Tests
 			Assert.False(SubSystemAccessShared.IsAccess(_Ctx, SubSystems.AUTO_QTY));
 			Assert.False(SubSystemAccessShared.IsAccess(_Ctx, SubSystems.AUTO_ACT, SettingsType.SendOut, false));
 			Assert.True(SubSystemAccessShared.IsAccess(_Ctx, SubSystems.AUTO_ACT, SettingsType.ViewIn, false));
+		}
+
+		[Fact]
+		public void EducationalDocumentOffersAnAnswerUntilTheSystemMarksItDocumentation()
+		{
+			long card = Card(Db, _Ctx.FirmCode, "SEVOVV", RTFDocRoute.In, "1");
+			AddTemplate("SEVOVV", "SUM");
+			string Actions()
+			{
+				string caption = "", actions = "";
+				using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
+					PossibleActionsPreparer.UpdateMenuStatus(_Ctx, DocSendStt.ReceivedForApproval, DocStatus.NotSet, new List<SignInfo>(), RTFDocRoute.In, ref caption, ref actions, false, false, false, false, doc);
+				return actions;
+			}
+
+			Assert.Contains(DocResource.CreateAnswerSev, Actions());
+			Directory.CreateDirectory(Path.Combine(Dir, "SevOvv", "purpose"));
+			File.WriteAllText(Path.Combine(Dir, "SevOvv", "purpose", card.ToString()), "Documentation");
+			Assert.DoesNotContain(DocResource.CreateAnswerSev, Actions());
+			Assert.Contains(DocResource.AcceptActionSev, Actions());
 		}
 	}
 }

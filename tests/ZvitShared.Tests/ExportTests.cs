@@ -30,6 +30,17 @@ namespace ZvitShared.Tests
 		}
 
 		[Fact]
+		public void ReceiptWithoutTextNamesItsErrorsFromTheDirectory()
+		{
+			Db.Execute("INSERT INTO ACCERRDICT (CODE, NAME) VALUES ('3', 'Bad file'), ('17', 'Bad account')");
+
+			string text = MFU426KvtParser.Parse("<DECLAR><DECLARBODY><PROC_FILE_ERROR_CODE>3</PROC_FILE_ERROR_CODE>" +
+				"<ROWS><ROWNUM_FILE_ISH>2</ROWNUM_FILE_ISH><ERROR_CODE>17</ERROR_CODE></ROWS></DECLARBODY></DECLAR>").ToString();
+
+			Assert.Equal("Помилка: 3 Bad file\r\n\r\nЗапис №: 2, помилка: 17 Bad account\r\n", text);
+		}
+
+		[Fact]
 		public void ReceiptIsSavedUnderTheFileNameItNames()
 		{
 			byte[] kvt = Encoding.UTF8.GetBytes("<DECLAR><DECLARBODY><C_DOC_FNAME>C:\\in\\MFU426_17.xml</C_DOC_FNAME></DECLARBODY></DECLAR>");
