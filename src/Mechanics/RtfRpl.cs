@@ -131,7 +131,7 @@ namespace ZvitShared.Mechanics
 			bool allSent = true;
 			foreach (UncompletedReply reply in replies)
 			{
-				Mailer.SendResult res = SendReply(reply, errProto, isBackground || isAutoRpl, disableJournal);
+				Mailer.SendResult res = SendReply(reply, sendStt, errProto, isBackground || isAutoRpl, disableJournal);
 				results[reply.CardCode] = res;
 				allSent &= IsSent(res);
 			}
@@ -161,7 +161,8 @@ namespace ZvitShared.Mechanics
 			return true;
 		}
 
-		private Mailer.SendResult SendReply(UncompletedReply reply, SendProto proto, bool hideMessages, bool disableJournal)
+		/// <summary>Sends the reply giving the status <paramref name="sendStt"/>; signing left the signer's state in reply.SendStt.</summary>
+		private Mailer.SendResult SendReply(UncompletedReply reply, DocSendStt sendStt, SendProto proto, bool hideMessages, bool disableJournal)
 		{
 			var pi = new PartnerInfo();
 			using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(reply.CardCode, false))
@@ -183,8 +184,10 @@ namespace ZvitShared.Mechanics
 			string sendFileName = Guid.NewGuid().ToString("N").ToUpper() + ".XML";
 			var recipients = new Mailer.SendBlockRecipientList();
 			recipients.Add(new Mailer.SendBlockRecipient(sendFileName, block, pi.EDRPOU) { Dept = pi.Dept, CardCode = reply.CardCode });
-			var parms = new SendParams(recipients, MailAddrType.TcpAddr)
+			// To the counterparty's address book entry, which the send finds by EDRPOU without asking the user.
+			var parms = new SendParams(recipients, MailAddrType.TaxNetForPartner)
 			{
+				RcvId = pi.EDRPOU,
 				SoEnabled = true,
 				HideMsgBoxes = hideMessages,
 				UseCadesCrypt = true
@@ -192,14 +195,14 @@ namespace ZvitShared.Mechanics
 			Mailer.SendBlockResultList sent = new Mailer(_Ctx).SendBlock(parms);
 			Mailer.SendResult res = sent != null && sent.TryGetValue(sendFileName, out Mailer.SendResult r) ? r : Mailer.SendResult.SendErr;
 
-			ReadyForCryptDoc readyDoc = _Ctx.CollectReadyForCryptBlocks ? _Ctx.ReadyForCryptDocs.FindByFileName(sendFileName, MailAddrType.TcpAddr) : null;
+			ReadyForCryptDoc readyDoc = _Ctx.CollectReadyForCryptBlocks ? _Ctx.ReadyForCryptDocs.FindByFileName(sendFileName, MailAddrType.TaxNetForPartner) : null;
 			if (readyDoc != null)
 			{
 				readyDoc.CardCode = reply.CardCode;
 				readyDoc.ContinuationProps.Type = ContinualtionType.SendRtfRpl;
 				readyDoc.ContinuationProps.FileName = reply.FileName;
 				readyDoc.ContinuationProps.Block = reply.Body;
-				readyDoc.ContinuationProps.SendStt = reply.SendStt;
+				readyDoc.ContinuationProps.SendStt = sendStt;
 				readyDoc.ContinuationProps.ReceiverEdrpou = pi.EDRPOU;
 				readyDoc.ContinuationProps.ReceiverDept = pi.Dept;
 				readyDoc.ContinuationProps.BuildRplProto = proto != null;
@@ -208,7 +211,7 @@ namespace ZvitShared.Mechanics
 			}
 			if (disableJournal)
 				return res;
-			ProcessSendPartnerResult(proto, res, reply.CardCode, reply.Body, reply.FileName, reply.SendStt, pi.EDRPOU, pi.Dept, Ctx.GetMachineIP(), null);
+			ProcessSendPartnerResult(proto, res, reply.CardCode, reply.Body, reply.FileName, sendStt, pi.EDRPOU, pi.Dept, Ctx.GetMachineIP(), null);
 			return res;
 		}
 

@@ -10,6 +10,8 @@ namespace ZvitInterface
 	{
 		Guid CreateEmptyServerFileStream();
 		void CreateTempFile(Guid id);
+		/// <summary>An empty temporary file that keeps the given name, the one GetTempFileName gives; its id.</summary>
+		Guid CreateTempFile(string fileName);
 		void DeleteTempFile(Guid id);
 		void DelProgressParam(long id);
 		IProgressParam GetProgressParam();

@@ -25,7 +25,7 @@ namespace ZvitInterface
         DptRcvMedoc = 18,
         ECS = 19,
         EDRPOUOneSend = 20,
-        EMail = 21,
+        EMail = MailAddrEmail, // one kind: Mailer.Send looks the address up as EMail, SendBlock mails it as MailAddrEmail
         Edi = 22,
         ElectronMily = 23,
         FinCert = 24,
@@ -50,7 +50,7 @@ namespace ZvitInterface
         Partner = 44,
         PassportService = 45,
         Payer = 46,
-        Postament = 47,
+        Postament = Contragent, // one kind: sent to a counterparty as TaxNetForPartner, read by SendBlock as Postament, its addresses kept as Contragent
         Postamt = 48,
         Private = 49,
         PrivatePerson = 50,
@@ -68,7 +68,7 @@ namespace ZvitInterface
         SpecOpXchg = 63,
         SpecialOp = 64,
         TaxNet = 66,
-        TaxNetForPartner = 67,
+        TaxNetForPartner = Contragent,
         TcpAddr = 68,
         ToPerson = 69,
         UDK = 70,

@@ -18,8 +18,12 @@ namespace ZvitServer
 
 		private static NaklMoveType MoveType(DataRow r)
 		{
-			if (!r.IsNull("MOVETYPE") && Convert.ToInt32(r["MOVETYPE"]) != 0)
-				return (NaklMoveType)Convert.ToInt32(r["MOVETYPE"]);
+			// an invoice taken in from another firm (by its code) or from a unit of the organisation is an incoming one
+			NaklMoveType move = r.IsNull("MOVETYPE") ? NaklMoveType.emtNone : (NaklMoveType)Convert.ToInt32(r["MOVETYPE"]);
+			if (move == NaklMoveType.FirmEdrpou || move == NaklMoveType.FirmDept)
+				return NaklMoveType.Incoming;
+			if (move != NaklMoveType.emtNone)
+				return move;
 			return Convert.ToBoolean(r["RECEIVED"]) ? NaklMoveType.Incoming : NaklMoveType.Outcoming;
 		}
 

@@ -26,9 +26,18 @@ namespace ZvitServer
 			}
 		}
 
+		/// <summary>A named file lies alone in the folder of its id.</summary>
 		public string GetTempFileName(Guid id)
 		{
-			return Path.Combine(Folder, id.ToString("N") + ".tmp");
+			string dir = Path.Combine(Folder, id.ToString("N"));
+			return Directory.Exists(dir) ? Directory.GetFiles(dir)[0] : dir + ".tmp";
+		}
+
+		public Guid CreateTempFile(string fileName)
+		{
+			Guid id = Guid.NewGuid();
+			File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(Folder, id.ToString("N"))).FullName, fileName), new byte[0]);
+			return id;
 		}
 
 		public void CreateTempFile(Guid id)
@@ -73,7 +82,11 @@ namespace ZvitServer
 
 		public void DeleteTempFile(Guid id)
 		{
-			File.Delete(GetTempFileName(id));
+			string dir = Path.Combine(Folder, id.ToString("N"));
+			if (Directory.Exists(dir))
+				Directory.Delete(dir, true);
+			else
+				File.Delete(dir + ".tmp");
 		}
 
 		public IProgressParam GetProgressParam()

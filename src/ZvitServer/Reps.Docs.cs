@@ -8,6 +8,7 @@ using System.Xml;
 using DMF.Config;
 using DMF.Document;
 using DMF.Document.MetaInfo;
+using ICSharpCode.SharpZipLib.Zip;
 using ZvitData;
 using ZvitInterface;
 using ZvitInterface.RTFDoc;
@@ -42,7 +43,8 @@ namespace ZvitServer
 		}
 
 		/// <summary>
-		/// The card with its form, statuses, stored check errors and, with data, its document. Opening with blocking
+		/// The card with its form, statuses, stored check errors and, with data, its document (a document of the tax format
+		/// with its form's script, FORMS.SCRIPT). Opening with blocking
 		/// holds the card for this user; a card held by another user opens read-only and blocked.
 		/// </summary>
 		private ZDocumentImplData Open(long cardCode, bool withData, bool block)
@@ -91,9 +93,12 @@ namespace ZvitServer
 					TmplDS = new RTFTmplDS()
 				};
 			else
-				data.FTmpl = new ZTemplateImplData { FormPart = GetFormPart(data.FormCode) };
+				data.FTmpl = new ZTemplateImplData { FormPart = GetFormPart(data.FormCode),
+					FTmplData = (RTFTmplDS.RDTEMPLATERow)new RTFTmplDS.RDTEMPLATEDataTable().Rows.Add(data.FormCode, r["CHARCODE"], r["FORMNAME"]) };
 			if (rtf)
 				Db.Fill(((ZRTFTemplateImplData)data.FTmpl).TmplDS.RDCARD, "SELECT * FROM RDCARD WHERE CARDCODE = @p0", cardCode);
+			else if (doc != null)
+				doc.Script = new DMF.Document.Script.VBDocumentScript(Db.Scalar<string>("SELECT SCRIPT FROM FORMS WHERE CODE = @p0", data.FormCode));
 			return data;
 		}
 
@@ -238,6 +243,64 @@ namespace ZvitServer
 				progress.WriteBufferToTempFile(id, ms.ToArray(), (int)ms.Length);
 			}
 			return id;
+		}
+
+		/// <summary>
+		/// The cards' headers as a dBase III table, a record each, its text in Windows-1251 (the new format) or DOS 866,
+		/// zipped into a server temporary file named EDRPOU_DEPT_YYYYMMDD_GRPID (GRPID: the first card's code); its id.
+		/// </summary>
+		public List<Guid> ExportPortableDBF(List<long> cardCodes, long firmCode, long idUser, bool newFormat)
+		{
+			if (cardCodes.Count == 0)
+				return new List<Guid>();
+			(string Name, char Type, int Width)[] fields = { ("CHARCODE", 'C', 20), ("DOCNUM", 'C', 40), ("DOCDATE", 'D', 8), ("PEDRPOU", 'C', 12), ("PNAME", 'C', 254),
+				("PERDATE", 'D', 8), ("PERTYPE", 'N', 5), ("SENDSTT", 'N', 5) };
+			DataTable t = Db.Select("SELECT " + string.Join(", ", fields.Select(f => f.Name)) + " FROM CARD WHERE CODE = ANY(@p0) ORDER BY CODE", cardCodes.ToArray());
+			Encoding enc = Encoding.GetEncoding(newFormat ? 1251 : 866);
+			var dbf = new MemoryStream();
+			var w = new BinaryWriter(dbf);
+			DateTime today = DateTime.Today;
+			w.Write(new byte[] { 3, (byte)(today.Year - 1900), (byte)today.Month, (byte)today.Day });
+			w.Write(t.Rows.Count);
+			w.Write((short)(33 + 32 * fields.Length));
+			w.Write((short)(1 + fields.Sum(f => f.Width)));
+			w.Write(new byte[17]);
+			w.Write(newFormat ? (byte)0xC9 : (byte)0x65);
+			w.Write((short)0);
+			foreach (var f in fields)
+			{
+				w.Write(Encoding.ASCII.GetBytes(f.Name.PadRight(11, '\0')));
+				w.Write((byte)f.Type);
+				w.Write(new byte[4]);
+				w.Write((byte)f.Width);
+				w.Write(new byte[15]);
+			}
+			w.Write((byte)0x0D);
+			foreach (DataRow r in t.Rows)
+			{
+				w.Write((byte)' ');
+				foreach (var f in fields)
+				{
+					string v = r.IsNull(f.Name) ? "" : f.Type == 'D' ? ((DateTime)r[f.Name]).ToString("yyyyMMdd") : r[f.Name].ToString();
+					w.Write(enc.GetBytes((f.Type == 'N' ? v.PadLeft(f.Width) : v.PadRight(f.Width)).Substring(0, f.Width)));
+				}
+			}
+			w.Write((byte)0x1A);
+
+			string edrpou, dept;
+			DMFEnvironment.GetObject<IOrg>().GetEDRPOUAndDeptByCode(firmCode, out edrpou, out dept);
+			string name = string.Join("_", edrpou, dept, today.ToString("yyyyMMdd"), cardCodes.Min());
+			var progress = DMFEnvironment.GetObject<IProgress>();
+			Guid id = progress.CreateTempFile(name + ".ZIP");
+			var zip = new MemoryStream();
+			using (var zs = new ZipOutputStream(zip))
+			{
+				zs.PutNextEntry(new ZipEntry(name + ".DBF"));
+				dbf.WriteTo(zs);
+			}
+			byte[] data = zip.ToArray();
+			progress.WriteBufferToTempFile(id, data, data.Length);
+			return new List<Guid> { id };
 		}
 
 		public void CloseServerStream(ServerStreamInfo stream)

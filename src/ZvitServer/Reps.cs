@@ -14,7 +14,6 @@ namespace ZvitServer
 {
 	/// <summary>
 	/// Documents (CARD), their forms (FORMS) and their journal of operations (CARDJOURNALOPER).
-	/// Members not written yet are in Reps.Pending.cs.
 	/// </summary>
 	public partial class Reps : IReps
 	{
@@ -34,6 +33,10 @@ namespace ZvitServer
 
 		public ZDocImpItem ImportXMLDoc(string fileName, byte[] buffer, long firmc, bool create, bool checkNakl, ZDocNaklImpInfo zNakl, long UserId, DocMoveType moveType = default, bool isBackground = false, bool recalc = false, long id_dHub = 0, bool ignoreUpdSysFld = false, bool good_code_to_check = false, bool simpleXmlValidation = false, string grpId = null, NaklCheckDuplicateOptions checkDuplicates = default, bool forceNakl = false, EPeriodType? forcePeriodPrecision = null, bool specOpWebFail = false, NaklPacketData packet = null, bool docFromDpaQry = false)
 		{
+			// A counterparty's document comes with the parties its message named: the sender's code on the partner's side.
+			string partner = packet?.ProvidedFields.FirstOrDefault(f => f.MoveType == NaklMoveType.FirmDept && f.Name == "FIRM_EDRPOU")?.Value as string;
+			if (!string.IsNullOrEmpty(partner))
+				return Import(Path.GetFileName(fileName), buffer, firmc, UserId, DocMoveType.Incoming, checkNakl && checkDuplicates == NaklCheckDuplicateOptions.None ? NaklCheckDuplicateOptions.CheckStrict : checkDuplicates, forcePeriodPrecision, false, partner);
 			return ImportXMLDoc(fileName, buffer, Guid.Empty, firmc, create, checkNakl, zNakl, UserId, moveType, null, isBackground, recalc, id_dHub, ignoreUpdSysFld, good_code_to_check, simpleXmlValidation, false, null, null, checkDuplicates, forceNakl, forcePeriodPrecision, specOpWebFail);
 		}
 
@@ -42,9 +45,10 @@ namespace ZvitServer
 		/// PERIOD_*; DECLARBODY with the form's fields) as a card of the organisation, with its form, number,
 		/// date, partner and period. A document of another organisation is refused; a tax invoice already
 		/// stored (same form group, number, date and partner) is reported as a duplicate when asked to check.
-		/// A document about the organisation from another (<paramref name="ownOnly"/> false) is taken whatever its TIN.
+		/// A document about the organisation from another (<paramref name="ownOnly"/> false) is taken whatever its TIN;
+		/// a <paramref name="partner"/>'s own document (its TIN) is stored with the partner as the card's counterparty.
 		/// </summary>
-		private ZDocImpItem Import(string fileName, byte[] data, long firmCode, long idUser, DocMoveType moveType, NaklCheckDuplicateOptions checkDuplicates, EPeriodType? forcePeriod, bool ownOnly = true)
+		private ZDocImpItem Import(string fileName, byte[] data, long firmCode, long idUser, DocMoveType moveType, NaklCheckDuplicateOptions checkDuplicates, EPeriodType? forcePeriod, bool ownOnly = true, string partner = null)
 		{
 			var item = new ZDocImpItem { pImpFilesFileName = fileName, pDocMoveType = moveType, pImpFilesCreateDate = DateTime.Now };
 			var xml = new XmlDocument();
@@ -69,14 +73,14 @@ namespace ZvitServer
 			string orgDept;
 			DMFEnvironment.GetObject<IOrg>().GetEDRPOUAndDeptByCode(firmCode, out edrpou, out orgDept);
 			string tin = Head("TIN") ?? Body("HTINSEL");
-			if (ownOnly && (edrpou == null || tin != edrpou))
+			if (ownOnly && (edrpou == null || tin != edrpou) || partner != null && tin != partner)
 				return Failed(item, DocImpCancelled.FILE_WRONG_FIRM_CODE, null);
 
 			bool nakl = charCode.IsNaklForm();
 			string docNum = nakl ? Body("HNUM") : Head("C_DOC_CNT");
 			DateTime? docDate = ParseDate(nakl ? Body("HFILL") : Head("D_FILL"));
-			string pEdrpou = nakl ? Body("HTINBUY") ?? Body("HKBUY") : null;
-			string pName = nakl ? Body("HNAMEBUY") : null;
+			string pEdrpou = partner ?? (nakl ? Body("HTINBUY") ?? Body("HKBUY") : null);
+			string pName = nakl ? Body(partner != null ? "HNAMESEL" : "HNAMEBUY") : null;
 			int year, month, perType;
 			EPeriodType period = forcePeriod ?? (int.TryParse(Head("PERIOD_TYPE"), out perType) && perType >= 1 && perType <= 5 ? (EPeriodType)(perType - 1) : EPeriodType.Month);
 			DateTime perDate = int.TryParse(Head("PERIOD_YEAR"), out year) && int.TryParse(Head("PERIOD_MONTH"), out month) && month >= 1 && month <= 12

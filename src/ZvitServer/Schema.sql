@@ -865,3 +865,5 @@ CREATE TABLE IF NOT EXISTS ACCERRDICT (
 	NAME VARCHAR,
 	PRIMARY KEY (CODE)
 );
+-- The script of a form of the tax format ("Sub CHECK ... End Sub" blocks): its documents' check rules.
+ALTER TABLE FORMS ADD COLUMN IF NOT EXISTS SCRIPT VARCHAR;

@@ -3,7 +3,8 @@
 // blocks sent to it, each under a version number the server counts up. A delivered block is wrapped in a
 // transport header that repeats the sender's, so the receiver reads it as the server's message; a ticket
 // from the receiver takes the block off its queue. The program's own side of the exchange (the last version
-// received, the database id, the received messages) is kept under the data folder.
+// received, the database id, the received messages) is kept under the data folder. Without that folder the
+// server does not answer: the ping fails and no block is taken.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,19 +21,20 @@ namespace Hosts
 {
 	public class SpecOpServer : ISpecOp
 	{
-		/// <summary>Result codes; an error has the high bit set as the callers test it.</summary>
-		const int ErrBadBlock = unchecked((int)0x80000001), ErrNoRecipient = unchecked((int)0x80000002), ErrNotServed = unchecked((int)0x80000003);
+		/// <summary>Result codes; an error has the high bit set as the callers test it, none is one of the program's own (DataReceiveError).</summary>
+		const int ErrBadBlock = unchecked((int)0x80000021), ErrNoRecipient = unchecked((int)0x80000022), ErrNotServed = unchecked((int)0x80000023), ErrNoAnswer = unchecked((int)0x80000024);
 		const int PageSize = 100;
 
 		static string Server => HostFolders.Get("sdo_server", "SDOServer");
 
 		static string Local => Directory.CreateDirectory(Path.Combine(DataFolders.AppData, "SpecOp")).FullName;
 
+		/// <summary>The server answers when the folder its setting names is there.</summary>
+		static bool Answers => DMFEnvironment.CurrEnvironment.TryGetValue("sdo_server", out object dir) && Directory.Exists(dir as string);
+
 		public bool Ping(long idUser, string sdoAddr)
 		{
-			// the server answers when the folder its setting names is there
-			object dir;
-			return !string.IsNullOrEmpty(sdoAddr) && DMFEnvironment.CurrEnvironment.TryGetValue("sdo_server", out dir) && Directory.Exists(dir as string);
+			return !string.IsNullOrEmpty(sdoAddr) && Answers;
 		}
 
 		public void Release()
@@ -76,6 +78,7 @@ namespace Hosts
 				case ErrBadBlock: return "Блок не містить транспортного заголовка";
 				case ErrNoRecipient: return "Не вказано одержувача";
 				case ErrNotServed: return "Запит не обслуговується";
+				case ErrNoAnswer: return "[[System.Net.WebException::Сервер не відповідає]]";
 				default: return string.Format("Код 0x{0:X}", result);
 			}
 		}
@@ -92,6 +95,11 @@ namespace Hosts
 			message = null;
 			docVer = 0;
 			TTransHd hd;
+			if (!Answers)
+			{
+				message = GetRegErrMessage(ErrNoAnswer);
+				return ErrNoAnswer;
+			}
 			if (!ReadHeader(data, out hd))
 			{
 				message = GetRegErrMessage(ErrBadBlock);
@@ -112,6 +120,9 @@ namespace Hosts
 				File.WriteAllText(sentIndex, snd);
 			docVer = NextNumber("ver");
 			hd.VER_DATA = docVer;
+			// a party's document reaches its receiver as a request to take it, which the receiver answers with a ticket
+			if (hd.REQ_DCTP == 0 && string.IsNullOrEmpty(hd.ANSWERID))
+				hd.REQ_DCTP = (byte)ZvitShared.EDI.EDIDocumentType.Request;
 			byte[] head = hd.MakeBlock(), block = new byte[head.Length + data.Length];
 			head.CopyTo(block, 0);
 			data.CopyTo(block, head.Length);

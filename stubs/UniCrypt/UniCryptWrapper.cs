@@ -139,9 +139,12 @@ namespace ZvitInterface.UniCrypt
 			return USCBuffType.Undefined;
 		}
 
+		/// <summary>The buffer's crypto or transport layer, as the callers' peeling loops ask; a document container (EDI) is plain data to them.</summary>
 		public static int Buffer_GetTypeEx(byte[] buf, ref USCBuffType bufType)
 		{
 			bufType = Buffer_GetType(buf);
+			if (bufType == USCBuffType.EDIFACT_UNB)
+				bufType = USCBuffType.Undefined;
 			return buf == null ? (int)CryptErrors.InvalidData : 0;
 		}
 

@@ -13,6 +13,9 @@ using ZvitShared.AutomaticProcessing.Processors;
 using DMF.Document;
 using ZvitInterface.RTFDoc;
 using ZvitShared.Helpers;
+using ZvitInterface.Mail;
+using ZvitShared.Mechanics;
+using ZvitShared.MailFiltering;
 
 namespace ZvitShared.Tests
 {
@@ -75,15 +78,52 @@ namespace ZvitShared.Tests
 			return ctx;
 		}
 
-		/// <summary>The organisation's director's signing key (DRFO given), registered as its certificate and put in the context's keys cache.</summary>
-		protected void AddSigningKey(Ctx ctx, string drfo)
+		/// <summary>The program's reply transport, writing replies to the exchange folder Dir/out.</summary>
+		protected IMailAnswTransport Transport(Ctx ctx) => new MailAnswTransport(ctx, ObjHelper.GetIMail, SpecOpUse.NoUseMail, null, null, null, default(TTransHd), false,
+			null, null, MailXchgMode.ExchgFolder, Path.Combine(Dir, "out"), null, null, null, null, true, null);
+
+		/// <summary>A card of the organisation sent under the file name.</summary>
+		protected long AddSentCard(Ctx ctx, string charCode, string fileName)
+		{
+			long card = Db.NextId("CARD");
+			Db.Execute("INSERT INTO CARD (CODE, INTRASH, IDORG, CHARCODE) VALUES (@p0, 0, @p1, @p2)", card, ctx.FirmCode, charCode);
+			ObjHelper.GetReps.AddCardJournalOperWithSendStt(card, fileName, OperFileType.MailFile, DocSendStt.Sent, null, null);
+			return card;
+		}
+
+		/// <summary>The special operator's server (its folder Dir/sdo) at the address sdo.test.</summary>
+		protected void UseSpecOpServer()
+		{
+			DMFEnvironment.CurrEnvironment["sdo_server"] = Directory.CreateDirectory(Path.Combine(Dir, "sdo")).FullName;
+			DMFEnvironment.CurrEnvironment["SDOAddr"] = "sdo.test";
+		}
+
+		/// <summary>The organisation's director's (or the given level's) signing key (DRFO given), registered as its certificate and put in the context's keys cache.</summary>
+		protected CertSk AddSigningKey(Ctx ctx, string drfo, DocSignState level = DocSignState.Director)
 		{
 			byte[] sk = UCCert.CreateKey("pwd");
 			var subject = new UCCert { Name = "Director", EDRPOU = ctx.FirmEDRPOU, DRFO = drfo };
 			byte[] cert = CertificateAuthority.Issue(subject, sk, "pwd");
-			Db.Execute("INSERT INTO CERTIF (CODE, SERIAL, EDRPOU, DRFO, SIGNLEVEL, CERTDATA, FORSIGN, FORCRYPT, IDORG, DTFROM, DTEND) VALUES (@p0, @p1, @p2, @p3, 0, @p4, 1, 1, @p5, @p6, @p7)",
-				Db.NextId("CERTIF"), subject.Serial, ctx.FirmEDRPOU, drfo, cert, ctx.FirmCode, DateTime.Today.AddYears(-1), DateTime.Today.AddYears(1));
-			ctx.KeysCache.Put(new CertSk(ObjHelper.GetCert.GetCertBySerial(subject.Serial, CertAppointment.Sign)[0], sk, "pwd"));
+			Db.Execute("INSERT INTO CERTIF (CODE, SERIAL, EDRPOU, DRFO, SIGNLEVEL, CERTDATA, FORSIGN, FORCRYPT, IDORG, DTFROM, DTEND) VALUES (@p0, @p1, @p2, @p3, @p8, @p4, 1, 1, @p5, @p6, @p7)",
+				Db.NextId("CERTIF"), subject.Serial, ctx.FirmEDRPOU, drfo, cert, ctx.FirmCode, DateTime.Today.AddYears(-1), DateTime.Today.AddYears(1), (int)level);
+			var key = new CertSk(ObjHelper.GetCert.GetCertBySerial(subject.Serial, CertAppointment.Sign)[0], sk, "pwd");
+			ctx.KeysCache.Put(key);
+			return key;
+		}
+
+		/// <summary>The organisation's director (AddSigningKey) as the one signer of the subsystem's documents.</summary>
+		protected void AddSigner(Ctx ctx, string drfo, ZFormPartSubSys subSys)
+		{
+			AddSigningKey(ctx, drfo);
+			Db.Execute("INSERT INTO SIGNSETTINGS (CODE, IDORG, SUBSYS, ROUTE, POS, SIGNSTATE, SIGNERS) VALUES (@p0, @p1, @p2, 0, 0, @p3, @p4)",
+				Db.NextId("SIGNSETTINGS"), ctx.FirmCode, (int)subSys, (int)DocSignState.Director, drfo);
+		}
+
+		/// <summary>The partner's entry, with its mailbox, in the organisation's address book of counterparties.</summary>
+		protected void AddPartnerAddress(Ctx ctx, Ctx partner, string email)
+		{
+			Db.Execute("INSERT INTO ADDRBOOK (RCVPARENT, CERTSERIAL, RCVEMAIL, RCVNAME, RCVORG, RCVTYPE, USESPECOP) VALUES (@p0, @p0, @p1, 'Partner', @p2, @p3, 0)",
+				partner.FirmEDRPOU, email, ctx.FirmCode, (short)MailAddrType.Contragent);
 		}
 
 		/// <summary>A key of the organisation issued by the certificate authority (password "pwd").</summary>
@@ -93,13 +133,29 @@ namespace ZvitShared.Tests
 			return CertSk.CreateAsCryptKey(CertificateAuthority.Issue(new UCCert { Name = "Director " + edrpou, EDRPOU = edrpou }, sk, "pwd"), sk, null, "pwd");
 		}
 
+		/// <summary>Tax invoices of the seller (TIN given) with the numbers given, written to Dir as ORGEDRPOU_i.xml and imported as the import job does.</summary>
+		protected List<Mechanics.ImportingFile> ImportInvoices(Ctx ctx, string tin, params string[] numbers)
+		{
+			var files = numbers.Select((num, i) =>
+			{
+				string file = Path.Combine(Dir, ctx.FirmEDRPOU + "_" + i + ".xml");
+				File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><DECLAR><DECLARHEAD><TIN>" + tin +
+					"</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>10</C_DOC_VER><PERIOD_MONTH>3</PERIOD_MONTH>" +
+					"<PERIOD_TYPE>1</PERIOD_TYPE><PERIOD_YEAR>2024</PERIOD_YEAR></DECLARHEAD><DECLARBODY><HFILL>15032024</HFILL><HNUM>" + num +
+					"</HNUM><HNAMEBUY>Buyer</HNAMEBUY><HTINSEL>" + tin + "</HTINSEL><HTINBUY>87654321</HTINBUY></DECLARBODY></DECLAR>");
+				return file;
+			}).ToList();
+			return new Mechanics.Import(new BackgroundImpParams(ctx) { CheckForDuplNakl = true }).DoImport(files);
+		}
+
 		/// <summary>A primary document of the organisation with its field SUM, dated today, with the counterparty 12345678.</summary>
 		protected static long Card(SQLKeeper db, long org, string charCode, RTFDocRoute route, string sum)
 		{
-			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"" + charCode + "\"><CLASS><PROP NAME=\"SUM\" TYPE=\"String\" INDEX=\"1\"/></CLASS></RTFDOCUMENT>");
+			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"" + charCode + "\"><CLASS><PROP NAME=\"SUM\" TYPE=\"String\" INDEX=\"1\"/></CLASS>" +
+				"<RTF><![CDATA[{\\rtf1 Sum {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abSUM\\'bb}}\\par}]]></RTF></RTFDOCUMENT>");
 			doc.SetValue("SUM", sum);
 			long card = db.NextId("CARD");
-			db.Execute("INSERT INTO CARD (CODE, FLAGS, INTRASH, IDORG, CHARCODE, FORMNAME, DOCDATA, PEDRPOU, DOCNUM, DOCDATE, CREATEDATE, MODDATE) VALUES (@p0, 0, 0, @p1, @p2, 'Act', @p3, '12345678', '1', @p4, @p4, @p4)",
+			db.Execute("INSERT INTO CARD (CODE, FLAGS, INTRASH, IDORG, CHARCODE, FORMNAME, DOCDATA, PEDRPOU, DOCNUM, DOCDATE, CREATEDATE, MODDATE, PERDATE, PERTYPE) VALUES (@p0, 0, 0, @p1, @p2, 'Act', @p3, '12345678', '1', @p4, @p4, @p4, @p4, -1)",
 				card, org, charCode, Encoding.UTF8.GetBytes(doc.ToBinaryString()), DateTime.Today);
 			db.Execute("INSERT INTO RDCARD (CODE, CARDCODE, CHARCODE, SDOCTYPE, ROUTE, PEDRPOU, DOCDATE, NUM) VALUES (@p0, @p0, @p1, 1, @p2, '12345678', @p3, '1')", card, charCode, (int)route, DateTime.Today);
 			return card;

@@ -25,8 +25,7 @@ namespace ZvitShared.Tests
 	{
 		public HostsTests()
 		{
-			DMFEnvironment.CurrEnvironment["sdo_server"] = Directory.CreateDirectory(Path.Combine(Dir, "sdo")).FullName;
-			DMFEnvironment.CurrEnvironment["SDOAddr"] = "sdo.test";
+			UseSpecOpServer();
 		}
 
 		[Fact]

@@ -3,35 +3,89 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 using ZvitInterface;
+using DMF.Config;
+using DMF.Document;
 using ZvitInterface.RTFDoc;
 using ZvitShared.Helpers;
 
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J2: received primary documents are exported to the configured folder.
+	/// J2: received primary documents are exported to the configured folder and approved.
 	/// </summary>
 	public class IncomingTests : DatabaseTest
 	{
+		/// <summary>A received document; runs the item exporting it in the format given into the folder "out".</summary>
+		private long ExportReceived(Ctx ctx, string format, out string outDir)
+		{
+			long card = Received(ctx);
+			outDir = Directory.CreateDirectory(Path.Combine(Dir, "out")).FullName;
+			RunItem(ctx, LogEnum.AP_INCOMING, new Dictionary<string, object> { ["Export"] = "True", ["ExportPath"] = outDir, ["ExportType"] = format,
+				["DocTypes"] = ((int)SDoc.sdocTypeRecallAgrDoc).ToString() });
+			return card;
+		}
+
+		/// <summary>A received act (number A-17) of the partner given, named Продавець.</summary>
+		private long Received(Ctx ctx, string partner = "12345678")
+		{
+			const string act = "<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"ACT\"><CLASS><PROP NAME=\"NUM\" TYPE=\"String\" INDEX=\"1\"/><PROP NAME=\"SIDE_EDRPOU_K\" TYPE=\"String\" INDEX=\"2\"/></CLASS><RTF><![CDATA[{\\rtf1 Act}]]></RTF></RTFDOCUMENT>";
+			RTFDocument doc = RTFDocument.FromBinaryRTFString(act);
+			doc.SetValue("NUM", "A-17");
+			doc.SetValue("SIDE_EDRPOU_K", partner);
+			long card = ObjHelper.GetRTFs.ImportRTFDocument(new RTFDocCrtParam { IDOrg = ctx.FirmCode, CrtUserId = ctx.IdUser, CharCode = "ACT" }, act, doc.ToBinaryString(), "Act", 0,
+				(short)SDoc.sdocTypeRecallAgrDoc, 0, false, null).FCardCode;
+			Db.Execute("UPDATE CARD SET SENDSTT = @p1, PEDRPOU = @p2, PNAME = 'Продавець' WHERE CODE = @p0", card, (int)DocSendStt.Received, partner);
+			return card;
+		}
+
 		[Fact]
 		public void ReceivedDocumentIsExportedToFolder()
 		{
-			Ctx ctx = AddOrg("Buyer");
-			Db.Execute("INSERT INTO RDTEMPLATE (CODE, CHARCODE, NAME, RTFDOC) VALUES (@p0, 'ACT', 'Act', @p1)", Db.NextId("RDTEMPLATE"), Encoding.UTF8.GetBytes(
-				"<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"ACT\"><CLASS><PROP NAME=\"NUM\" TYPE=\"String\"/></CLASS><RTF><![CDATA[{\\rtf1 Act}]]></RTF></RTFDOCUMENT>"));
-			long card = ObjHelper.GetRTFs.CreateRTFDocument(new RTFDocCrtParam { IDOrg = ctx.FirmCode, CrtUserId = ctx.IdUser, CharCode = "ACT" }, false);
-			Db.Execute("UPDATE RDCARD SET ROUTE = @p1, SDOCTYPE = @p2 WHERE CARDCODE = @p0", card, (int)RTFDocRoute.Incoming, (int)SDoc.sdocTypeRecallAgrDoc);
-			Db.Execute("UPDATE CARD SET SENDSTT = @p1 WHERE CODE = @p0", card, (int)DocSendStt.Received);
-			string outDir = Directory.CreateDirectory(Path.Combine(Dir, "out")).FullName;
-
-			RunItem(ctx, LogEnum.AP_INCOMING, new Dictionary<string, object> { ["Export"] = "True", ["ExportPath"] = outDir, ["ExportType"] = "2",
-				["DocTypes"] = ((int)SDoc.sdocTypeRecallAgrDoc).ToString() });
+			long card = ExportReceived(AddOrg("Buyer"), "2", out string outDir);
 
 			// The documents' portable XML and their PDF beside it; the document is marked exported.
 			Assert.Equal(new[] { ".PDF", ".XML" }, Directory.GetFiles(outDir).Select(f => Path.GetExtension(f).ToUpperInvariant()).OrderBy(e => e));
 			Assert.NotNull(Db.Scalar<DateTime?>("SELECT EXPORTDATE FROM CARD WHERE CODE = @p0", card));
+		}
+
+		[Fact]
+		public void ReceivedDocumentIsExportedToFolderAsDbf()
+		{
+			Ctx ctx = AddOrg("Buyer");
+			long card = ExportReceived(ctx, "0", out string outDir);
+
+			string zip = Directory.GetFiles(outDir).Single();
+			Assert.Equal(ctx.FirmEDRPOU + "__" + DateTime.Today.ToString("yyyyMMdd") + "_" + card + ".ZIP", Path.GetFileName(zip));
+			byte[] dbf;
+			using (var z = new ZipFile(zip))
+			using (var ms = new MemoryStream())
+			{
+				z.GetInputStream(z[0]).CopyTo(ms);
+				dbf = ms.ToArray();
+			}
+			Assert.Equal(1, BitConverter.ToInt32(dbf, 4));
+			string text = Encoding.GetEncoding(866).GetString(dbf);
+			Assert.Contains("A-17", text);
+			Assert.Contains("12345678    Продавець", text);
+		}
+
+		[Fact]
+		public void ReceivedDocumentIsApproved()
+		{
+			DMFEnvironment.CurrEnvironment["sdo_server"] = Directory.CreateDirectory(Path.Combine(Dir, "sdo")).FullName;
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			AddSigningKey(seller, "1111111111");
+			AddSigner(buyer, "2222222222", ZFormPartSubSys.All);
+			AddSigner(buyer, "3333333333", ZFormPartSubSys.DocFlow);
+			AddPartnerAddress(buyer, seller, "seller@test");
+			long card = Received(buyer, seller.FirmEDRPOU);
+
+			RunItem(buyer, LogEnum.AP_INCOMING, new Dictionary<string, object> { ["AutoAccept"] = "True" });
+
+			Assert.Equal((int)DocSendStt.Approved, Db.Scalar<int>("SELECT SENDSTT FROM CARD WHERE CODE = @p0", card));
 		}
 	}
 }

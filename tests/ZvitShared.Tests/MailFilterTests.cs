@@ -90,8 +90,7 @@ namespace ZvitShared.Tests
 		{
 			Ctx org = AddOrg("Seller");
 			var ctx = new HostCtx(org.FirmCode, org.IdUser);
-			AddSigningKey(ctx, "1234567890");
-			Db.Execute("INSERT INTO SIGNSETTINGS (IDORG, SUBSYS, POS, SIGNSTATE, SIGNERS) VALUES (@p0, @p1, 1, @p2, '1234567890')", ctx.FirmCode, (int)ZFormPartSubSys.ParentRestrForms, (int)DocSignState.Director);
+			AddSigner(ctx, "1234567890", ZFormPartSubSys.ParentRestrForms);
 			var header = new MailHeader { HdrStType = MailHeader.StType.Vid };
 			header.SetValue(MailHeader.HeaderKeys.DocType, "1");
 			header.SetValue(MailHeader.HeaderKeys.FormType, "1");
@@ -139,17 +138,22 @@ namespace ZvitShared.Tests
 				new EDIMessage(new EDIMessage.MsgItem(EDIMessage.MsgItemType.Unknown, body))));
 		}
 
-		/// <summary>The program's reply transport, writing replies to the exchange folder Dir/out.</summary>
-		private IMailAnswTransport Transport(Ctx ctx) => new MailAnswTransport(ctx, ObjHelper.GetIMail, SpecOpUse.NoUseMail, null, null, null, default(TTransHd), false,
-			null, null, MailXchgMode.ExchgFolder, Path.Combine(Dir, "out"), null, null, null, null, true, null);
-
-		/// <summary>A card of the organisation sent under the file name.</summary>
-		private long AddSentCard(Ctx ctx, string charCode, string fileName)
+		/// <summary>J27: the tax service's receipt on no document of the organisation passes the chain and is kept as the organisation's received receipt.</summary>
+		[Fact]
+		public void AbandonedReceiptIsKeptAsReceivedReceipt()
 		{
-			long card = Db.NextId("CARD");
-			Db.Execute("INSERT INTO CARD (CODE, INTRASH, IDORG, CHARCODE) VALUES (@p0, 0, @p1, @p2)", card, ctx.FirmCode, charCode);
-			ObjHelper.GetReps.AddCardJournalOperWithSendStt(card, fileName, OperFileType.MailFile, DocSendStt.Sent, null, null);
-			return card;
+			Ctx ctx = AddOrg("Seller");
+			string name = ctx.FirmEDRPOU + "J1500101.XML";
+			byte[] receipt = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><DECLAR><DECLARHEAD><TIN>" + ctx.FirmEDRPOU +
+				"</TIN><C_DOC>J15</C_DOC><C_DOC_SUB>001</C_DOC_SUB><C_DOC_VER>1</C_DOC_VER></DECLARHEAD><DECLARBODY><HDATE>13122026</HDATE><HTIME>10:15:00</HTIME></DECLARBODY></DECLAR>");
+			var header = new MailHeader { HdrStType = MailHeader.StType.Good };
+			header.SetValue(MailHeader.HeaderKeys.Version, "2");
+			header.SetValue(MailHeader.HeaderKeys.FileName, name);
+			var filters = new IncomingMailFilters(ctx);
+			filters.BeginProcess(null);
+
+			Assert.Equal(0, filters.ProcessMessage(null, name, default(ExchangeMsgWay), header, receipt, receipt, new MailRcvPrt(), Transport(ctx), null));
+			Assert.Equal(DocSendStt.Received_ReceiptOfRcpt, ObjHelper.GetReps.GetDocSTT(ObjHelper.GetReps.GetCardCodeByFileName(name)));
 		}
 	}
 }

@@ -17,9 +17,7 @@ namespace ZvitShared.Tests
 		{
 			Ctx ctx = AddOrg("Seller");
 			long card = Card(Db, ctx.FirmCode, "ACT", RTFDocRoute.Outgoing, "10");
-			AddSigningKey(ctx, "1234567890");
-			Db.Execute("INSERT INTO SIGNSETTINGS (CODE, IDORG, SUBSYS, ROUTE, POS, SIGNSTATE, SIGNERS) VALUES (@p0, @p1, @p2, 0, 0, @p3, '1234567890')",
-				Db.NextId("SIGNSETTINGS"), ctx.FirmCode, (int)ZFormPartSubSys.All, (int)DocSignState.Director);
+			AddSigner(ctx, "1234567890", ZFormPartSubSys.All);
 
 			new RtfDocManagerShared(ctx).SignDocumentList(new List<long> { card }, out int signs);
 

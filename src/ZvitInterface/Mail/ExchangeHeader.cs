@@ -20,7 +20,7 @@ namespace ZvitInterface.Mail
 			CrRequest = 1,
 			Dog = 2,
 			DogRequest = 3,
-			EDI = 4,
+			EDI = GovXmlAndZip, // one kind: the receive marks a container of tax documents GovXmlAndZip, the filters read it as EDI
 			EDS_PISM_T = 5,
 			EMail = 6,
 			ERRORR = 7,
