@@ -17,7 +17,7 @@ namespace ZvitInterface
         DMDoc = 10,
         DPA = 11,
         DPGroup = 12,
-        DPI = 13,
+        DPI = DPGroup, // one kind: reports go to DPGroup, GetSertByAddr finds its certificate (GetDPICert) as DPI
         DefGovAcc = 14,
         DirectConnect = 15,
         DocFlow = 16,
@@ -32,16 +32,16 @@ namespace ZvitInterface
         FirstTo = 25,
         Ftp = 26,
         Gateway = 28,
-        Gov = 29,
+        Gov = DPGroup, // one kind: Mailer.Send marks the last receiver DPGroup, PDFExport reads it as Gov
         GovSite = 30,
-        Government = 31,
+        Government = DPGroup, // one kind: RepSender sends to Government, Mailer.Send handles it as DPGroup
         HOMEBOX = 32,
         List = 33,
         Mail = 34,
         MailAddrEmail = 35,
         MailAddrFile = 36,
         MailAddrTaxNum = 37,
-        MailAddrWebService = 38,
+        MailAddrWebService = DPGroup, // one kind: Mailer.Send mails DPGroup in guaranteed delivery, where SendBlock mails only MailAddrEmail and this
         MailBox = 39,
         MailSubjectDB = 40,
         Main = 41,
@@ -76,7 +76,7 @@ namespace ZvitInterface
         cVPNDoc = 72,
         fileExchng = 73,
         mateContragent = 74,
-        Государственный = 75,
+        Государственный = DPGroup, // one kind: AutoSendComRep picks the state address Mailer.Send seeks as DPGroup
         Authority = 76
     }
 }

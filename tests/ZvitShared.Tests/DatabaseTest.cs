@@ -126,6 +126,19 @@ namespace ZvitShared.Tests
 				partner.FirmEDRPOU, email, ctx.FirmCode, (short)MailAddrType.Contragent);
 		}
 
+		/// <summary>The one mail in the organisation's mailbox, decrypted with its key and its block's signature checked; gives the signed data.</summary>
+		protected static byte[] ReceiveSigned(Ctx ctx, CertSk key, out ZMailFile file, out string from)
+		{
+			IZMail mail = DMFEnvironment.GetObject<IZMail>();
+			file = mail.ReceiveEMail(ctx.FirmCode, null, RcvMethod.Popi3, ctx.IdUser).Single();
+			from = null;
+			byte[] block = null;
+			Xunit.Assert.Equal(0, UniCryptWrapper.CryptDecrypt(mail.GetMailMessage(file, ctx.FirmEDRPOU, ctx.FirmDept, ref from), ref block, key.Cert, key.Sk, "pwd", null));
+			Xunit.Assert.True(new MailHeader().ParseBlock(block, out byte[] signed));
+			Xunit.Assert.Equal(0, UniCryptWrapper.SignCheckValid(signed, out byte[] data, out _, out _));
+			return data;
+		}
+
 		/// <summary>A key of the organisation issued by the certificate authority (password "pwd").</summary>
 		protected static CertSk Key(string edrpou)
 		{

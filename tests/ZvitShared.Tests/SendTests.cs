@@ -33,13 +33,7 @@ namespace ZvitShared.Tests
 			var send = new SendParams(new Mailer.SendRecipientList { new Mailer.SendRecipient(sign, buyer.FirmEDRPOU) }, MailAddrType.EMail) { RefreshView = false, HideResultSendMsgBox = true };
 			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[sign]);
 
-			IZMail mail = DMFEnvironment.GetObject<IZMail>();
-			ZMailFile file = mail.ReceiveEMail(buyer.FirmCode, null, RcvMethod.Popi3, buyer.IdUser).Single();
-			string from = null;
-			byte[] block = null;
-			Assert.Equal(0, UniCryptWrapper.CryptDecrypt(mail.GetMailMessage(file, buyer.FirmEDRPOU, buyer.FirmDept, ref from), ref block, buyerKey.Cert, buyerKey.Sk, "pwd", null));
-			Assert.True(new MailHeader().ParseBlock(block, out byte[] signed));
-			Assert.Equal(0, UniCryptWrapper.SignCheckValid(signed, out byte[] data, out _, out _));
+			byte[] data = ReceiveSigned(buyer, buyerKey, out ZMailFile file, out string from);
 			Assert.Equal(new[] { "seller@test", "ACT17.XML", "Act No 17" }, new[] { from, file.Name, Encoding.ASCII.GetString(data) });
 			Assert.Equal((int)DocSendStt.SendPostTo, Db.Scalar<int>("SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND FILENAME = 'ACT17.XML'", card));
 			Assert.Equal((int)DocSendStt.SendPostTo, Db.Scalar<int>("SELECT SENDSTT FROM CARD WHERE CODE = @p0", card));
