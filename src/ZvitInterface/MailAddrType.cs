@@ -67,7 +67,7 @@ namespace ZvitInterface
         SpecOpWebXchg = 62,
         SpecOpXchg = 63,
         SpecialOp = 64,
-        TaxNet = 66,
+        TaxNet = DPGroup, // one kind: SendGovSignedNakl sends to TaxNet with the tax service's address book id, which Mailer.Send seeks as DPGroup
         TaxNetForPartner = Contragent,
         TcpAddr = 68,
         ToPerson = 69,

@@ -126,6 +126,18 @@ namespace ZvitShared.Tests
 				partner.FirmEDRPOU, email, ctx.FirmCode, (short)MailAddrType.Contragent);
 		}
 
+		/// <summary>The tax service (an organisation with the mailbox dps@test, its key's certificate registered as the government's) in the organisation's address book; gives the entry's code.</summary>
+		protected long AddTaxService(Ctx ctx, out Ctx dps, out CertSk key)
+		{
+			dps = Org("dps@test");
+			key = Key(dps.FirmEDRPOU);
+			Db.Execute("INSERT INTO CERTIF (CODE, SERIAL, EDRPOU, CERTDATA, FORCRYPT, ISGOV) VALUES (@p0, @p1, @p2, @p3, 1, 1)", Db.NextId("CERTIF"), key.Serial, dps.FirmEDRPOU, key.Cert);
+			long code = Db.NextId("ADDRBOOK");
+			Db.Execute("INSERT INTO ADDRBOOK (CODE, RCVORG, RCVTYPE, RCVPARENT, CERTSERIAL, RCVEMAIL, RCVNAME, USESPECOP) VALUES (@p0, @p1, @p2, @p3, @p3, 'dps@test', 'DPS', 0)",
+				code, ctx.FirmCode, (short)MailAddrType.DPGroup, dps.FirmEDRPOU);
+			return code;
+		}
+
 		/// <summary>The one mail in the organisation's mailbox, decrypted with its key and its block's signature checked; gives the signed data.</summary>
 		protected static byte[] ReceiveSigned(Ctx ctx, CertSk key, out ZMailFile file, out string from)
 		{

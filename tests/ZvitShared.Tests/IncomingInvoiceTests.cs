@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text;
 using Xunit;
@@ -15,11 +16,21 @@ namespace ZvitShared.Tests
 	/// </summary>
 	public class IncomingInvoiceTests : DatabaseTest
 	{
-		[Fact]
-		public void CounterpartysInvoiceIsReceivedAsIncomingCard()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void CounterpartysInvoiceIsReceivedAsIncomingCard(bool byFolders)
 		{
-			UseSpecOpServer();
 			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			if (byFolders)
+			{
+				// the seller's out folder is the buyer's in folder
+				string[] dirs = new[] { "sellerin", "xchg", "buyerout" }.Select(d => Directory.CreateDirectory(Path.Combine(Dir, d)).FullName).ToArray();
+				Db.Execute("UPDATE MAILSERVERS SET USEFOLDERS = 1, FOLDERIN = @p1, FOLDEROUT = @p2 WHERE IDORG = @p0", seller.FirmCode, dirs[0], dirs[1]);
+				Db.Execute("UPDATE MAILSERVERS SET USEFOLDERS = 1, FOLDERIN = @p1, FOLDEROUT = @p2 WHERE IDORG = @p0", buyer.FirmCode, dirs[1], dirs[2]);
+			}
+			else
+				UseSpecOpServer();
 			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
 			CertSk key = seller.KeysCache.Get(DocSignState.Director);
 			CertSk buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
@@ -33,7 +44,7 @@ namespace ZvitShared.Tests
 			byte[] block = new NaklManagerShared(seller).CreateEDIContainer(invoice, new NaklPacketData { DocSignData = signed }, false, false);
 			// What NaklManagerShared.SendSingleNaklItem does once the invoice is signed (sending it is licence-gated).
 			Mailer.SendBlockResultList sent = new Mailer(seller).SendBlock(new SendParams(new Mailer.SendBlockRecipientList { new Mailer.SendBlockRecipient(name, block, buyer.FirmEDRPOU) { CardCode = invoice } },
-				MailAddrType.TaxNetForPartner) { RcvId = buyer.FirmEDRPOU, SoEnabled = true, AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.NakladnaKUPK }, HideMsgBoxes = true });
+				MailAddrType.TaxNetForPartner) { RcvId = buyer.FirmEDRPOU, SoEnabled = !byFolders, AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.NakladnaKUPK }, HideMsgBoxes = true });
 			Assert.Equal(Mailer.SendResult.SendOk, sent[name]);
 			MailRcvPrt prt = new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
 

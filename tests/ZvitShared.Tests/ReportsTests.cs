@@ -29,14 +29,10 @@ namespace ZvitShared.Tests
 		[Fact]
 		public void SignedReportIsMailedToTaxService()
 		{
-			Ctx seller = Org("seller@test"), dps = Org("dps@test");
+			Ctx seller = Org("seller@test");
 			Db.Execute("UPDATE MAILSERVERS SET POP3_SERVER = 'pop', SMTP_SERVER = 'smtp' WHERE IDORG = @p0", seller.FirmCode);
 			AddSigner(seller, "1234567890", ZFormPartSubSys.Akcept);
-			CertSk dpsKey = Key(dps.FirmEDRPOU);
-			Db.Execute("INSERT INTO CERTIF (CODE, SERIAL, EDRPOU, CERTDATA, FORCRYPT, ISGOV) VALUES (@p0, @p1, @p2, @p3, 1, 1)", Db.NextId("CERTIF"), dpsKey.Serial, dps.FirmEDRPOU, dpsKey.Cert);
-			long gov = Db.NextId("ADDRBOOK");
-			Db.Execute("INSERT INTO ADDRBOOK (CODE, RCVORG, RCVTYPE, RCVPARENT, CERTSERIAL, RCVEMAIL, RCVNAME, USESPECOP) VALUES (@p0, @p1, @p2, @p3, @p3, 'dps@test', 'DPS', 0)",
-				gov, seller.FirmCode, (short)MailAddrType.Государственный, dps.FirmEDRPOU);
+			long gov = AddTaxService(seller, out Ctx dps, out CertSk dpsKey);
 			long card = Import(seller, "J02|001|18|2024")[0].ImpItems[0].pImpFilesCardCode;
 			Db.Execute("UPDATE FORMS SET PART = @p0 WHERE CODE = (SELECT FORM FROM CARD WHERE CODE = @p1)", (int)ZFormPart.DPS, card);
 

@@ -100,7 +100,6 @@ namespace ZvitInterface.Mail
 			ExpressNotif,
 			FILE_POSITION,
 			FP_DEPT,
-			FP_EDRPOU,
 			FP_POINT,
 			FileName,
 			FirmCode,
@@ -289,7 +288,9 @@ namespace ZvitInterface.Mail
 			szSender,
 			szSenderEDRPOU,
 			szSenderIPN,
-			szSubject
+			szSubject,
+			// one field: the senders write the firm's code as Edrpou, the receive takes a message whose header lacks FP_EDRPOU for a bare one
+			FP_EDRPOU = Edrpou
 		}
 
 		/// <summary>
