@@ -126,9 +126,11 @@ namespace ZvitShared.Tests
 				partner.FirmEDRPOU, email, ctx.FirmCode, (short)MailAddrType.Contragent);
 		}
 
-		/// <summary>The tax service (an organisation with the mailbox dps@test, its key's certificate registered as the government's) in the organisation's address book; gives the entry's code.</summary>
+		/// <summary>The tax service (an organisation with the mailbox dps@test, its key's certificate registered as the government's) in the organisation's address book,
+		/// and the organisation's mail servers set; gives the entry's code.</summary>
 		protected long AddTaxService(Ctx ctx, out Ctx dps, out CertSk key)
 		{
+			Db.Execute("UPDATE MAILSERVERS SET POP3_SERVER = 'pop', SMTP_SERVER = 'smtp' WHERE IDORG = @p0", ctx.FirmCode);
 			dps = Org("dps@test");
 			key = Key(dps.FirmEDRPOU);
 			Db.Execute("INSERT INTO CERTIF (CODE, SERIAL, EDRPOU, CERTDATA, FORCRYPT, ISGOV) VALUES (@p0, @p1, @p2, @p3, 1, 1)", Db.NextId("CERTIF"), key.Serial, dps.FirmEDRPOU, key.Cert);

@@ -30,7 +30,6 @@ namespace ZvitShared.Tests
 		public void SignedReportIsMailedToTaxService()
 		{
 			Ctx seller = Org("seller@test");
-			Db.Execute("UPDATE MAILSERVERS SET POP3_SERVER = 'pop', SMTP_SERVER = 'smtp' WHERE IDORG = @p0", seller.FirmCode);
 			AddSigner(seller, "1234567890", ZFormPartSubSys.Akcept);
 			long gov = AddTaxService(seller, out Ctx dps, out CertSk dpsKey);
 			long card = Import(seller, "J02|001|18|2024")[0].ImpItems[0].pImpFilesCardCode;

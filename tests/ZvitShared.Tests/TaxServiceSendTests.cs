@@ -20,7 +20,6 @@ namespace ZvitShared.Tests
 		public void SignedInvoiceIsMailedToTaxService()
 		{
 			Ctx seller = Org("seller@test");
-			Db.Execute("UPDATE MAILSERVERS SET POP3_SERVER = 'pop', SMTP_SERVER = 'smtp' WHERE IDORG = @p0", seller.FirmCode);
 			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
 			long gov = AddTaxService(seller, out Ctx dps, out CertSk dpsKey);
 			byte[] xml = Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><TIN>" + seller.FirmEDRPOU + "</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>16</C_DOC_VER></DECLARHEAD>" +
