@@ -147,12 +147,8 @@ namespace ZvitServer
 		{
 			string charCode = (tmpl["CHARCODE"] as string ?? doc.Report.CharCode ?? "").ToUpperInvariant();
 			string name = tmpl["NAME"] as string ?? doc.Name ?? charCode;
-			long formCode = Db.Scalar<long>("SELECT CODE FROM FORMS WHERE CHARCODE = @p0", charCode);
-			if (formCode == 0)
-			{
-				formCode = Db.NextId("FORMS");
-				Db.Execute("INSERT INTO FORMS (CODE, CHARCODE, NAME) VALUES (@p0, @p1, @p2)", formCode, charCode, name);
-			}
+			// a card document has no form: the program takes form code 0 for one
+			long formCode = 0;
 			long card = Db.NextId("CARD");
 			string docId = Guid.NewGuid().ToString();
 			DateTime perDate = param.PerDate == default ? DateTime.Today : param.PerDate;
