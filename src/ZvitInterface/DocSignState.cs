@@ -68,7 +68,6 @@ namespace ZvitInterface
         Person = 59,
         PersonalKey = 60,
         PrepArch = 61,
-        PropertyCert = 62,
         RecepientSign = 63,
         Recorder = 64,
         RequestFromBureau = 65,
@@ -120,6 +119,8 @@ namespace ZvitInterface
         Confirmation = 128,
         DRFO = 129,
         Deputy = 130,
-        DirectCert = 131
+        // one kind each: the sender takes its director's certificate to encrypt with, else its stamp's (Mailer.5.cs)
+        DirectCert = Director,
+        PropertyCert = Stamp
     }
 }

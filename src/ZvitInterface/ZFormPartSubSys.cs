@@ -6,7 +6,7 @@ namespace ZvitInterface
     public enum ZFormPartSubSys
     {
         None = 0,
-        Undefined = 1,
+        Undefined = -1,
         Agreements = 2,
         Akcept = 3,
         All = 4,

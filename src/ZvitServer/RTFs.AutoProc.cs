@@ -21,9 +21,10 @@ namespace ZvitServer
 			"COALESCE(R.PEDRPOU, C.PEDRPOU) AS PEDRPOU, COALESCE(R.PDEPT, C.PDEPT) AS PDEPT, COALESCE(R.PNAME, C.PNAME) AS PNAME, C.SENDSTT, R.ROUTEPOSITION, R.CHECKFLAG, " +
 			"C.PORTALCODE, (SELECT COUNT(*) FROM RDROUTE D WHERE D.CARDCODE = C.CODE) AS SIDES FROM CARD C LEFT JOIN RDCARD R ON R.CARDCODE = C.CODE LEFT JOIN ORG O ON O.CODE = C.IDORG";
 
-		/// <summary>Send states of an outgoing document that has not gone out yet.</summary>
+		/// <summary>Send states of an outgoing document that has not gone out yet (the manual signing states among them).</summary>
 		private static readonly int[] Unsent = new[] { DocSendStt.None, DocSendStt.Edition, DocSendStt.Signed, DocSendStt.Unsigned, DocSendStt.SignStart, DocSendStt.SignedForSend,
-			DocSendStt.NotSent, DocSendStt.NotSended, DocSendStt.NotSigned, DocSendStt.SignedForSend2, DocSendStt.Created, DocSendStt.Imported, DocSendStt.ImportedForSign }.Select(s => (int)s).ToArray();
+			DocSendStt.NotSent, DocSendStt.NotSended, DocSendStt.NotSigned, DocSendStt.SignedForSend2, DocSendStt.Created, DocSendStt.Imported, DocSendStt.ImportedForSign,
+			DocSendStt.AgreementManual, DocSendStt.SAgreementManual, DocSendStt.DMSignManual, DocSendStt.BuhSignManual, DocSendStt.StampSignManual }.Select(s => (int)s).ToArray();
 
 		private static readonly SDoc[] Add2Types = { SDoc.Add2, SDoc.Add2KVT, SDoc.Add2Exc, SDoc.Add2ExcKVT, SDoc.KVTAdd2Exc, SDoc.KVTAdd2ExcKVT, SDoc.RK };
 

@@ -111,12 +111,13 @@ namespace ZvitShared.Tests
 			return key;
 		}
 
-		/// <summary>The organisation's director (AddSigningKey) as the one signer of the subsystem's documents.</summary>
-		protected void AddSigner(Ctx ctx, string drfo, ZFormPartSubSys subSys)
+		/// <summary>The organisation's director (AddSigningKey) as the one signer of the subsystems' documents.</summary>
+		protected void AddSigner(Ctx ctx, string drfo, params ZFormPartSubSys[] subSystems)
 		{
 			AddSigningKey(ctx, drfo);
-			Db.Execute("INSERT INTO SIGNSETTINGS (CODE, IDORG, SUBSYS, ROUTE, POS, SIGNSTATE, SIGNERS) VALUES (@p0, @p1, @p2, 0, 0, @p3, @p4)",
-				Db.NextId("SIGNSETTINGS"), ctx.FirmCode, (int)subSys, (int)DocSignState.Director, drfo);
+			foreach (ZFormPartSubSys subSys in subSystems)
+				Db.Execute("INSERT INTO SIGNSETTINGS (CODE, IDORG, SUBSYS, ROUTE, POS, SIGNSTATE, SIGNERS) VALUES (@p0, @p1, @p2, 0, 0, @p3, @p4)",
+					Db.NextId("SIGNSETTINGS"), ctx.FirmCode, (int)subSys, (int)DocSignState.Director, drfo);
 		}
 
 		/// <summary>The partner's entry, with its mailbox, in the organisation's address book of counterparties.</summary>
