@@ -48,7 +48,9 @@ namespace ZvitShared.Tests
 			Assert.Equal(Mailer.SendResult.SendOk, sent[name]);
 			MailRcvPrt prt = new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
 
-			long card = ObjHelper.GetReps.GetCardJournalByCode(prt.Items.First().OpId)[0].CARDCODE;
+			var oper = ObjHelper.GetReps.GetCardJournalByCode(prt.Items.First().OpId)[0];
+			Assert.Equal(name, oper.FILENAME);
+			long card = oper.CARDCODE;
 			NaklMainTableItem item = ObjHelper.GetNakl.GetMainTableDataList(new List<long> { card }).Single();
 			Assert.Equal(new object[] { buyer.FirmEDRPOU, seller.FirmEDRPOU, NaklMoveType.Incoming }, new object[] { item.FirmEdrpou, item.PartnerEdrpou, item.NaklType });
 		}

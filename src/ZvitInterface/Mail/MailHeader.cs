@@ -385,6 +385,9 @@ namespace ZvitInterface.Mail
 
 		public static string GetHeaderKeyName(HeaderKeys key)
 		{
+			// one field: the senders write the message's file name as FileName, NaklMailFilter reads it as Name and PROV_FILENAME
+			if (key == HeaderKeys.Name || key == HeaderKeys.PROV_FILENAME)
+				key = HeaderKeys.FileName;
 			return key.ToString();
 		}
 
