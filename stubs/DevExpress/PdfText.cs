@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using PdfSharp.Drawing;
 using PdfSharp.Drawing.Layout;
-using PdfSharp.Fonts;
 
 namespace DevExpress
 {
@@ -13,7 +12,6 @@ namespace DevExpress
 	{
 		public const double A4Width = 595.3, A4Height = 841.9;
 		private const double Margin = 56.7, FontSize = 10;
-		private static readonly object _Lock = new object();
 
 		/// <summary>
 		/// Writes <paramref name="text"/> (lines broken at the page width, new pages as needed), then each picture scaled by its factor, to a new PDF.
@@ -89,42 +87,8 @@ namespace DevExpress
 
 		private static XFont CreateFont(double size)
 		{
-			lock (_Lock)
-			{
-				if (GlobalFontSettings.FontResolver == null)
-					GlobalFontSettings.FontResolver = new LocalFontResolver();
-			}
-			return new XFont("Sans", size);
-		}
-
-		/// <summary>
-		/// Serves one TrueType font of this machine for every family.
-		/// </summary>
-		private class LocalFontResolver : IFontResolver
-		{
-			private static readonly string[] Candidates =
-			{
-				Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "arial.ttf"),
-				"/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf",
-				"/usr/share/fonts/truetype/liberation/LiberationSans-Regular.ttf"
-			};
-
-			private byte[] _Font;
-
-			public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic) => new FontResolverInfo("Sans");
-
-			public byte[] GetFont(string faceName)
-			{
-				if (_Font == null)
-				{
-					string path = Candidates.FirstOrDefault(File.Exists)
-						?? (Directory.Exists("/usr/share/fonts") ? Directory.EnumerateFiles("/usr/share/fonts", "*.ttf", SearchOption.AllDirectories).FirstOrDefault() : null);
-					if (path == null)
-						throw new FileNotFoundException("No TrueType font found for PDF text.");
-					_Font = File.ReadAllBytes(path);
-				}
-				return _Font;
-			}
+			DMF.DocEngine.PdfFonts.Init();
+			return new XFont(DMF.DocEngine.PdfFonts.Family, size);
 		}
 	}
 }

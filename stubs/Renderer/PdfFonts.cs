@@ -1,4 +1,4 @@
-// Part of the report renderer stand-in: gives PDFsharp a TrueType font of this machine (it finds
+// Part of the report renderer stand-in (also compiled into the DevExpress stand-in): gives PDFsharp a TrueType font of this machine (it finds
 // none by itself outside Windows) when no font resolver is set yet.
 using System;
 using System.IO;
