@@ -1,3 +1,5 @@
+using DMF.Config;
+using DMF.Report.Control;
 using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
 
@@ -5,7 +7,7 @@ namespace DocEditor
 {
 	/// <summary>
 	/// The context of the organisation and user the document is edited for. The editor hands its zoom bar
-	/// to the host through it.
+	/// to the host through it, and picks a drop-down list's value through the program's reference books.
 	/// </summary>
 	public class EditorCtx : CtxDetached
 	{
@@ -14,6 +16,7 @@ namespace DocEditor
 			_FirmCode = idOrg;
 			_IdUser = idUser;
 			SetZoomCtrlHandler = setZoomCtrl;
+			GetRefBookRecordHandler = DMFEnvironment.GetObject<IReportDictionary>().GetRecord;
 		}
 	}
 }

@@ -24,7 +24,6 @@ namespace ZvitShared.ETtn
 			{
 				case DocSendStt.Unknown:
 				case DocSendStt.NotDefined:
-				case DocSendStt.None:
 					return ETtnRouteKind.SendTenToPok;
 				case DocSendStt.Sent:
 					return ETtnRouteKind.SendTenFromPok;
@@ -44,7 +43,7 @@ namespace ZvitShared.ETtn
 		public static string GetStateName(DocSendStt sendStt, DocSendStt flowStt)
 		{
 			string state = GetSendSttName(sendStt);
-			if (flowStt == DocSendStt.Unknown || flowStt == DocSendStt.None || flowStt == DocSendStt.NotDefined)
+			if (flowStt == DocSendStt.Unknown || flowStt == DocSendStt.NotDefined)
 				return state;
 			string stage = GetStageName(GetStage(flowStt));
 			return string.IsNullOrEmpty(stage) ? state : state + " (" + stage + ")";

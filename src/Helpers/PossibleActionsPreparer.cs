@@ -62,6 +62,18 @@ namespace ZvitShared.Helpers
                 if (receiveActionText != null)
                     receiveActionText(labelState, actionCaption);
             }
+            else if (propDocData.FormCode.GetFormPartByFormCode() == ZFormPartSubSys.ETTN)
+            {
+                // An e-TTN's links come from its sending and document-flow states.
+                DocPropsHelperETtn.SetDefaultActionLabels(context.FirmCode, propDocData.FCardCode, propDocData.FormCode, propDocData.FDocSendStt,
+                                                  propDocData.FStatus, EnableOperations.None, false, false, false, false, false,
+                                                  !propDocData.FCardData.IsINTRASHNull() && propDocData.FCardData.INTRASH != 0,
+                                                  -1, (int)route, true, forOpenedDoc, out string actionText, out string labelState, out string actionCaption,
+                                                  SubSystems.ZManagerRevision | SubSystems.ZMessages | SubSystems.Templates, context.IdUser,
+                                                  context.DemoMode, false, false, false, null, null, null);
+                if (receiveActionText != null)
+                    receiveActionText(labelState, actionCaption);
+            }
             else
                 FillTabActionNakl(context, propDocData, route, receiveActionText, ERPAvailable, forOpenedDoc);
         }

@@ -40,7 +40,7 @@ namespace ZvitInterface
         StampSignManual = 28,
         WaitingForApproval = 29,
         Undefined = 30,
-        NotDefined = 31,
+        NotDefined = None, // one state: a card not sent yet keeps SENDSTT 0, the e-TTN links read it as NotDefined
         Unknown = 32,
         NULL = 33,
         ALL = 34,

@@ -11,5 +11,7 @@ namespace ZvitInterface
 		string GetDictCaptionByName(string tableName);
 		DataTable GetDictionaryRowHBDEPART(long firmCode, string deptCode);
 		Dictionary<string, string> GetDictParamByCode(int dicId);
+		/// <summary>The records of the reference book with the number, the table named by its name; null when it is unknown.</summary>
+		DataTable GetDictionaryRows(int dicId);
 	}
 }

@@ -25,6 +25,17 @@ namespace ZvitServer
 			return result;
 		}
 
+		/// <summary>The records of the reference book with the number (its table as HBDICT names it), by number; null when it is unknown.</summary>
+		public DataTable GetDictionaryRows(int dicId)
+		{
+			Dictionary<string, string> param = GetDictParamByCode(dicId);
+			if (!param.TryGetValue("dictTableName", out string table))
+				return null;
+			DataTable rows = StartupConnect.Db.Select("SELECT * FROM " + table + " ORDER BY 1");
+			rows.TableName = table;
+			return rows;
+		}
+
 		/// <summary>The caption of the reference book kept in the table (the table's name when it has none).</summary>
 		public string GetDictCaptionByName(string tableName)
 		{
