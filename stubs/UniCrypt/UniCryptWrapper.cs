@@ -16,7 +16,7 @@ namespace ZvitInterface.UniCrypt
 	public static class UniCryptWrapper
 	{
 		/// <summary>Start of an EDI exchange container.</summary>
-		public static readonly byte[] cEDI_MEDOC_XCHG = Encoding.ASCII.GetBytes("MEDOC_XCHG\0");
+		public static readonly byte[] cEDI_MEDOC_XCHG = Encoding.ASCII.GetBytes("EDI_XCHG\0");
 		/// <summary>Start of each record in an EDI exchange container.</summary>
 		public static readonly byte[] cEDI_DATA = Encoding.ASCII.GetBytes("EDI_DATA\0");
 

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using DMF.Config;
@@ -26,8 +28,8 @@ namespace ZvitShared.Tests
 		[Fact]
 		public void TypedFieldValueIsStoredInProperty()
 		{
-			// The editor asks the services about the document's card (none here: a document from a file).
-			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
+			// The editor asks the services of the example's configuration about the document's card (none here: a document from a file).
+			CurrentConfig.LoadConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DocEditor.ifaces.config"));
 			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"T\"><CLASS><PROP NAME=\"FIRM_NAME\" TYPE=\"String\" INDEX=\"1\"/></CLASS>" +
 				"<RTF><![CDATA[{\\rtf1 {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abFIRM_NAME\\'bb}}\\par}]]></RTF></RTFDOCUMENT>");
 			var adapter = new TypedAdapter(new CtxDetached(), new ZDocumentImplData(doc) { FTmpl = new ZRTFTemplateImplData { CharCode = "T", AllNullFormatedValue = "", TmplDS = new RTFTmplDS() } });
