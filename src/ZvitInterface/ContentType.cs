@@ -7,6 +7,8 @@ namespace ZvitInterface
     {
         EDueDate = 0,
         ERegData = 1,
-        EWarrantNoDocs = 2
+        EWarrantNoDocs = 2,
+        /// <summary>Documents with their headers, as the portable export writes them (a name without TYPE).</summary>
+        EDocs = 3
     }
 }

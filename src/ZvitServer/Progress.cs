@@ -96,6 +96,13 @@ namespace ZvitServer
 			return param;
 		}
 
+		/// <summary>The progress given out under the id (null once deleted), for the server-side operation that reports to it.</summary>
+		internal ProgressParam Find(long id)
+		{
+			ProgressParam param;
+			return _Params.TryGetValue(id, out param) ? param : null;
+		}
+
 		public void DelProgressParam(long id)
 		{
 			ProgressParam removed;

@@ -247,20 +247,32 @@ namespace ZvitServer
 
 		/// <summary>
 		/// The cards' headers as a dBase III table, a record each, its text in Windows-1251 (the new format) or DOS 866,
-		/// zipped into a server temporary file named EDRPOU_DEPT_YYYYMMDD_GRPID (GRPID: the first card's code); its id.
+		/// with the document's file in the memo field DOCDATA (the memo file .DBT beside it, 512-byte blocks, the file's bytes
+		/// as stored), zipped into a server temporary file named EDRPOU_DEPT_YYYYMMDD_GRPID (GRPID: the first card's code); its id.
 		/// </summary>
 		public List<Guid> ExportPortableDBF(List<long> cardCodes, long firmCode, long idUser, bool newFormat)
 		{
 			if (cardCodes.Count == 0)
 				return new List<Guid>();
 			(string Name, char Type, int Width)[] fields = { ("CHARCODE", 'C', 20), ("DOCNUM", 'C', 40), ("DOCDATE", 'D', 8), ("PEDRPOU", 'C', 12), ("PNAME", 'C', 254),
-				("PERDATE", 'D', 8), ("PERTYPE", 'N', 5), ("SENDSTT", 'N', 5) };
+				("PERDATE", 'D', 8), ("PERTYPE", 'N', 5), ("SENDSTT", 'N', 5), ("DOCDATA", 'M', 10) };
 			DataTable t = Db.Select("SELECT " + string.Join(", ", fields.Select(f => f.Name)) + " FROM CARD WHERE CODE = ANY(@p0) ORDER BY CODE", cardCodes.ToArray());
 			Encoding enc = Encoding.GetEncoding(newFormat ? 1251 : 866);
 			var dbf = new MemoryStream();
 			var w = new BinaryWriter(dbf);
+			var dbt = new MemoryStream();
+			dbt.SetLength(512);
+			string Memo(byte[] data)
+			{
+				long block = dbt.Length / 512;
+				dbt.Position = dbt.Length;
+				dbt.Write(data, 0, data.Length);
+				dbt.Write(new byte[] { 0x1A, 0x1A }, 0, 2);
+				dbt.SetLength((dbt.Length + 511) / 512 * 512);
+				return block.ToString();
+			}
 			DateTime today = DateTime.Today;
-			w.Write(new byte[] { 3, (byte)(today.Year - 1900), (byte)today.Month, (byte)today.Day });
+			w.Write(new byte[] { 0x83, (byte)(today.Year - 1900), (byte)today.Month, (byte)today.Day });
 			w.Write(t.Rows.Count);
 			w.Write((short)(33 + 32 * fields.Length));
 			w.Write((short)(1 + fields.Sum(f => f.Width)));
@@ -281,11 +293,13 @@ namespace ZvitServer
 				w.Write((byte)' ');
 				foreach (var f in fields)
 				{
-					string v = r.IsNull(f.Name) ? "" : f.Type == 'D' ? ((DateTime)r[f.Name]).ToString("yyyyMMdd") : r[f.Name].ToString();
-					w.Write(enc.GetBytes((f.Type == 'N' ? v.PadLeft(f.Width) : v.PadRight(f.Width)).Substring(0, f.Width)));
+					string v = r.IsNull(f.Name) ? "" : f.Type == 'D' ? ((DateTime)r[f.Name]).ToString("yyyyMMdd") : f.Type == 'M' ? Memo((byte[])r[f.Name]) : r[f.Name].ToString();
+					w.Write(enc.GetBytes((f.Type == 'N' || f.Type == 'M' ? v.PadLeft(f.Width) : v.PadRight(f.Width)).Substring(0, f.Width)));
 				}
 			}
 			w.Write((byte)0x1A);
+			dbt.Position = 0;
+			dbt.Write(BitConverter.GetBytes((int)(dbt.Length / 512)), 0, 4);
 
 			string edrpou, dept;
 			DMFEnvironment.GetObject<IOrg>().GetEDRPOUAndDeptByCode(firmCode, out edrpou, out dept);
@@ -297,6 +311,8 @@ namespace ZvitServer
 			{
 				zs.PutNextEntry(new ZipEntry(name + ".DBF"));
 				dbf.WriteTo(zs);
+				zs.PutNextEntry(new ZipEntry(name + ".DBT"));
+				dbt.WriteTo(zs);
 			}
 			byte[] data = zip.ToArray();
 			progress.WriteBufferToTempFile(id, data, data.Length);

@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Xml;
 using DMF.Config;
 using DMF.Storage.SQLKeeper;
@@ -93,6 +95,7 @@ namespace ZvitServer
 			item.pImpFilesPerType = (int)period;
 			item.DocDate = docDate;
 
+			using var step = new OneStep(firmCode);
 			if (nakl && checkDuplicates != NaklCheckDuplicateOptions.None && checkDuplicates != NaklCheckDuplicateOptions.NoCheck)
 			{
 				long existing = Db.Scalar<long>("SELECT MIN(CODE) FROM CARD WHERE IDORG = @p0 AND SUBSTRING(CHARCODE, 2, 5) = @p1 AND DOCNUM = @p2 AND DOCDATE = @p3 AND COALESCE(PEDRPOU, '') = @p4 AND COALESCE(INTRASH, 0) = 0",
@@ -139,6 +142,7 @@ namespace ZvitServer
 		/// <summary>The form's code in the forms reference book; a form not there yet is registered when asked.</summary>
 		private static long FormCode(string charCode, bool register)
 		{
+			using var step = new OneStep("FORMS");
 			long code = Db.Scalar<long>("SELECT CODE FROM FORMS WHERE CHARCODE = @p0", charCode);
 			if (code == 0 && register)
 			{
@@ -146,6 +150,21 @@ namespace ZvitServer
 				Db.Execute("INSERT INTO FORMS (CODE, CHARCODE, NAME) VALUES (@p0, @p1, @p1)", code, charCode);
 			}
 			return code;
+		}
+
+		/// <summary>Holds the lock of a key (an organisation's code, a table's name) until disposed, so that a check and the insert it guards are one step across threads.</summary>
+		private sealed class OneStep : IDisposable
+		{
+			private static readonly ConcurrentDictionary<object, object> Locks = new ConcurrentDictionary<object, object>();
+			private readonly object _Lock;
+
+			public OneStep(object key)
+			{
+				_Lock = Locks.GetOrAdd(key, k => new object());
+				Monitor.Enter(_Lock);
+			}
+
+			public void Dispose() => Monitor.Exit(_Lock);
 		}
 
 		private static string FormName(long formCode)
@@ -343,14 +362,25 @@ namespace ZvitServer
 			Db.Execute("UPDATE CARD SET " + column + " = @p1 WHERE CODE = @p0", cardCode, value);
 		}
 
-		/// <summary>Stores the document's data in the card (an RTF document whole, a tax-format one into its file); with <paramref name="close"/> the card is closed too.</summary>
+		/// <summary>
+		/// Stores the document's data in the card (an RTF document whole, a tax-format one into its file); with <paramref name="close"/> the card is closed too.
+		/// An RTF document's number, date and partner (the sender of a received one) refresh the card's columns as the import takes them.
+		/// </summary>
 		public void Save(ZDocumentImplData docData, bool close)
 		{
 			var doc = docData.GetDocumentInstance() as DMF.Document.RTFDocument;
 			if (doc == null)
 				SaveDeclar(docData.FCardCode, docData.GetDocumentInstance());
 			else
-				Db.Execute("UPDATE CARD SET DOCDATA = @p1, MODDATE = @p2 WHERE CODE = @p0", docData.FCardCode, Encoding.UTF8.GetBytes(doc.ToBinaryString()), DateTime.Now);
+			{
+				bool incoming = Db.Scalar<int>("SELECT ROUTE FROM RDCARD WHERE CARDCODE = @p0", docData.FCardCode) == (int)ZvitInterface.RTFDoc.RTFDocRoute.Incoming;
+				string Value(string f) => doc.FieldExists(f) && doc.GetStringValue(f) != "" ? doc.GetStringValue(f) : null;
+				string Side(string f) => Value(incoming ? "FIRM_" + f : "SIDE_" + f + "_K");
+				object[] head = { docData.FCardCode, Value("NUM"), Value("DOCDATE") == null ? null : doc.GetDateValue("DOCDATE"), Side("EDRPOU"), Side("SHORTNAME") ?? Side("NAME"), Side("DEPT") };
+				Db.Execute("UPDATE CARD SET DOCNUM = COALESCE(@p1, DOCNUM), DOCDATE = COALESCE(@p2, DOCDATE), PEDRPOU = COALESCE(@p3, PEDRPOU), PNAME = COALESCE(@p4, PNAME), PDEPT = COALESCE(@p5, PDEPT), DOCDATA = @p6, MODDATE = @p7 WHERE CODE = @p0",
+					head.Concat(new object[] { Encoding.UTF8.GetBytes(doc.ToBinaryString()), DateTime.Now }).ToArray());
+				Db.Execute("UPDATE RDCARD SET NUM = COALESCE(@p1, NUM), DOCDATE = COALESCE(@p2, DOCDATE), PEDRPOU = COALESCE(@p3, PEDRPOU), PNAME = COALESCE(@p4, PNAME), PDEPT = COALESCE(@p5, PDEPT) WHERE CARDCODE = @p0", head);
+			}
 			if (close)
 				CloseDocument(docData.FCardCode);
 		}
