@@ -164,7 +164,13 @@ namespace ZvitShared.Tests
 		/// <summary>Tax invoices of the seller (TIN given) with the numbers given, written to Dir as ORGEDRPOU_i.xml and imported as the import job does.</summary>
 		protected List<Mechanics.ImportingFile> ImportInvoices(Ctx ctx, string tin, params string[] numbers)
 		{
-			var files = numbers.Select((num, i) =>
+			return new Mechanics.Import(new BackgroundImpParams(ctx) { CheckForDuplNakl = true }).DoImport(InvoiceFiles(ctx, tin, numbers));
+		}
+
+		/// <summary>Tax invoices of the seller (TIN given) with the numbers given, written to Dir as ORGEDRPOU_i.xml.</summary>
+		protected List<string> InvoiceFiles(Ctx ctx, string tin, params string[] numbers)
+		{
+			return numbers.Select((num, i) =>
 			{
 				string file = Path.Combine(Dir, ctx.FirmEDRPOU + "_" + i + ".xml");
 				File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><DECLAR><DECLARHEAD><TIN>" + tin +
@@ -173,7 +179,6 @@ namespace ZvitShared.Tests
 					"</HNUM><HNAMEBUY>Buyer</HNAMEBUY><HTINSEL>" + tin + "</HTINSEL><HTINBUY>87654321</HTINBUY></DECLARBODY></DECLAR>");
 				return file;
 			}).ToList();
-			return new Mechanics.Import(new BackgroundImpParams(ctx) { CheckForDuplNakl = true }).DoImport(files);
 		}
 
 		/// <summary>A primary document of the organisation with its field SUM, dated today, with the counterparty 12345678.</summary>

@@ -1,6 +1,10 @@
+using System;
 using System.Collections.Generic;
+using System.Data;
 using System.IO;
 using System.Linq;
+using DMF.Config;
+using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 using ZvitInterface;
 using ZvitShared.Helpers;
@@ -32,11 +36,50 @@ namespace ZvitShared.Tests
 		}
 
 		[Fact]
+		public void InvoicesOfExportedDbfBecomeCards()
+		{
+			Ctx ctx = AddOrg("Seller");
+			Db.Execute("UPDATE ORG SET INDTAXNUM = '1234567890' WHERE CODE = @p0", ctx.FirmCode);
+			long card = ImportInvoices(ctx, ctx.FirmEDRPOU, "31")[0].ImpItems[0].pImpFilesCardCode;
+			Guid zip = ObjHelper.GetReps.ExportPortableDBF(new List<long> { card }, ctx.FirmCode, ctx.IdUser, true)[0];
+			ObjHelper.GetReps.DeleteDocument(card);
+			string dir = Directory.CreateDirectory(Path.Combine(Dir, "dbf")).FullName;
+			using (var z = new ZipFile(new MemoryStream(DMFEnvironment.GetObject<IProgress>().ReadTempFileStream(zip))))
+				foreach (ZipEntry e in z)
+					using (Stream to = File.Create(Path.Combine(dir, e.Name)))
+						z.GetInputStream(e).CopyTo(to);
+			Assert.Equal(new[] { ".DBF", ".DBT" }, Directory.GetFiles(dir).Select(f => Path.GetExtension(f)).OrderBy(e => e));
+
+			List<string> log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportDirName"] = dir });
+
+			Assert.Equal("J1201010 Buyer", Db.Select("SELECT CHARCODE, PNAME FROM CARD WHERE IDORG = @p0 AND DOCNUM = '31'", ctx.FirmCode).Rows.Cast<DataRow>().Select(r => r[0] + " " + r[1]).Single());
+			Assert.Empty(Directory.GetFiles(dir));
+			Assert.Contains(log, l => l.StartsWith("Імпортовано документ:"));
+		}
+
+		[Fact]
+		public void SecondInvoiceOfOneNumberInFolderIsRefused()
+		{
+			Ctx ctx = AddOrg("Seller");
+			Db.Execute("UPDATE ORG SET INDTAXNUM = '1234567890' WHERE CODE = @p0", ctx.FirmCode);
+			string dir = Directory.CreateDirectory(Path.Combine(Dir, "pair")).FullName;
+			// the import threads race: each round puts a pair of one number into the folder
+			for (int round = 0; round < 5; round++)
+			{
+				foreach (string file in InvoiceFiles(ctx, ctx.FirmEDRPOU, "4" + round, "4" + round))
+					File.Move(file, Path.Combine(dir, Path.GetFileName(file)));
+				var log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportDirName"] = dir });
+				Assert.True(1 == Db.Scalar<int>("SELECT COUNT(*) FROM CARD WHERE IDORG = @p0 AND DOCNUM = @p1", ctx.FirmCode, "4" + round), string.Join("\n", log));
+			}
+			Assert.Equal(1, Db.Scalar<int>("SELECT COUNT(*) FROM FORMS WHERE CHARCODE = 'J1201010'"));
+		}
+
+		[Fact]
 		public void AttachmentFileBecomesDocumentNamedByItsFileName()
 		{
 			Ctx ctx = AddOrg("Seller");
 			Db.Execute("UPDATE ORG SET INDTAXNUM = '1234567890' WHERE CODE = @p0", ctx.FirmCode);
-			AddTemplate("ACT", "NUM", "SIDE_EDRPOU_K");
+			AddTemplate("ACT", "NUM", "DOCDATE", "SIDE_EDRPOU_K");
 			File.WriteAllText(Path.Combine(Dir, "ACT_15032024_7_12345678.pdf"), "%PDF-1.4 act");
 			List<string> log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportAtt"] = "True", ["ImportAttDirName"] = Dir, ["TempCharcode"] = "ACT" });
 
@@ -47,6 +90,9 @@ namespace ZvitShared.Tests
 				Assert.Equal("7", doc.GetDocumentInstance().GetStringValue("NUM"));
 				Assert.Equal("12345678", doc.GetDocumentInstance().GetStringValue("SIDE_EDRPOU_K"));
 			}
+			// the card's columns show the document's number, date and partner
+			Assert.Equal("7 2024-03-15 12345678", string.Join(" ", Db.Select("SELECT DOCNUM, DOCDATE, PEDRPOU FROM CARD WHERE CODE = @p0", card).Rows[0].ItemArray.Select(v => v is DateTime d ? d.ToString("yyyy-MM-dd") : v)));
+			Assert.Equal("7 2024-03-15 12345678", string.Join(" ", Db.Select("SELECT NUM, DOCDATE, PEDRPOU FROM RDCARD WHERE CARDCODE = @p0", card).Rows[0].ItemArray.Select(v => v is DateTime d ? d.ToString("yyyy-MM-dd") : v)));
 		}
 	}
 }
