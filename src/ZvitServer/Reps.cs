@@ -376,7 +376,7 @@ namespace ZvitServer
 				bool incoming = Db.Scalar<int>("SELECT ROUTE FROM RDCARD WHERE CARDCODE = @p0", docData.FCardCode) == (int)ZvitInterface.RTFDoc.RTFDocRoute.Incoming;
 				string Value(string f) => doc.FieldExists(f) && doc.GetStringValue(f) != "" ? doc.GetStringValue(f) : null;
 				string Side(string f) => Value(incoming ? "FIRM_" + f : "SIDE_" + f + "_K");
-				object[] head = { docData.FCardCode, Value("NUM"), Value("DOCDATE") == null ? null : doc.GetDateValue("DOCDATE"), Side("EDRPOU"), Side("SHORTNAME") ?? Side("NAME"), Side("DEPT") };
+				object[] head = { docData.FCardCode, Value("NUM"), doc.FieldExists("DOCDATE") ? doc.GetValue("DOCDATE") as DateTime? : null, Side("EDRPOU"), Side("SHORTNAME") ?? Side("NAME"), Side("DEPT") };
 				Db.Execute("UPDATE CARD SET DOCNUM = COALESCE(@p1, DOCNUM), DOCDATE = COALESCE(@p2, DOCDATE), PEDRPOU = COALESCE(@p3, PEDRPOU), PNAME = COALESCE(@p4, PNAME), PDEPT = COALESCE(@p5, PDEPT), DOCDATA = @p6, MODDATE = @p7 WHERE CODE = @p0",
 					head.Concat(new object[] { Encoding.UTF8.GetBytes(doc.ToBinaryString()), DateTime.Now }).ToArray());
 				Db.Execute("UPDATE RDCARD SET NUM = COALESCE(@p1, NUM), DOCDATE = COALESCE(@p2, DOCDATE), PEDRPOU = COALESCE(@p3, PEDRPOU), PNAME = COALESCE(@p4, PNAME), PDEPT = COALESCE(@p5, PDEPT) WHERE CARDCODE = @p0", head);

@@ -79,7 +79,8 @@ namespace ZvitShared.Tests
 		{
 			Ctx ctx = AddOrg("Seller");
 			Db.Execute("UPDATE ORG SET INDTAXNUM = '1234567890' WHERE CODE = @p0", ctx.FirmCode);
-			AddTemplate("ACT", "NUM", "DOCDATE", "SIDE_EDRPOU_K");
+			Db.Execute("INSERT INTO RDTEMPLATE (CODE, CHARCODE, NAME, RTFDOC) VALUES (@p0, 'ACT', 'Act', @p1)", Db.NextId("RDTEMPLATE"), System.Text.Encoding.UTF8.GetBytes("<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"ACT\"><CLASS>" +
+				"<PROP NAME=\"NUM\" TYPE=\"String\" INDEX=\"1\"/><PROP NAME=\"DOCDATE\" TYPE=\"Date\" INDEX=\"2\"/><PROP NAME=\"SIDE_EDRPOU_K\" TYPE=\"String\" INDEX=\"3\"/></CLASS></RTFDOCUMENT>"));
 			File.WriteAllText(Path.Combine(Dir, "ACT_15032024_7_12345678.pdf"), "%PDF-1.4 act");
 			List<string> log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportAtt"] = "True", ["ImportAttDirName"] = Dir, ["TempCharcode"] = "ACT" });
 
