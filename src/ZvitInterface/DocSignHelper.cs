@@ -99,7 +99,11 @@ namespace ZvitInterface
 			if (!saveToDb)
 				return;
 			IReps reps = ObjHelper.GetReps;
-			reps.SaveDocSignRow((RepDS.DOCSIGNDataTable)signRow.Table);
+			// Only the given row: the table's other rows may hold files cleared in memory only.
+			RepDS.DOCSIGNDataTable row = (RepDS.DOCSIGNDataTable)signRow.Table.Clone();
+			row.ImportRow(signRow);
+			reps.SaveDocSignRow(row);
+			signRow.AcceptChanges();
 			long cardCode = signRow.CARDCODE;
 			if (cardCode <= 0)
 				return;
