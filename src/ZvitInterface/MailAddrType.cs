@@ -69,7 +69,7 @@ namespace ZvitInterface
         SpecialOp = 64,
         TaxNet = DPGroup, // one kind: SendGovSignedNakl sends to TaxNet with the tax service's address book id, which Mailer.Send seeks as DPGroup
         TaxNetForPartner = Contragent,
-        TcpAddr = 68,
+        TcpAddr = Contragent, // one kind: RtfDocManagerShared sends primary documents to the partner as TcpAddr, SendBlock looks their addresses up as Postament
         ToPerson = 69,
         UDK = 70,
         User = 71,

@@ -6,6 +6,7 @@ using Xunit;
 using ZvitInterface;
 using ZvitInterface.Mail;
 using ZvitInterface.RTFDoc;
+using ZvitInterface.UniCrypt;
 using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
 using ZvitShared.Services;
@@ -21,28 +22,54 @@ namespace ZvitShared.Tests
 		[Fact]
 		public void SignedPrimaryDocumentReachesThePartner()
 		{
-			UseSpecOpServer();
-			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
-			// The manual signing takes the set of all documents, the background one the document type's set.
-			AddSigner(seller, "1234567890", ZFormPartSubSys.All, ZFormPartSubSys.Akcept);
-			CertSk buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
-			AddPartnerAddress(seller, buyer, "buyer@test");
-			long card = Card(Db, seller.FirmCode, "ACT", RTFDocRoute.Outgoing, "10");
-			Db.Execute("UPDATE CARD SET PEDRPOU = @p1 WHERE CODE = @p0; UPDATE RDCARD SET PEDRPOU = @p1 WHERE CODE = @p0", card, buyer.FirmEDRPOU);
+			long card = PartnerCard(out Ctx seller, out Ctx buyer, out CertSk buyerKey);
 			new RtfDocManagerShared(seller).SignDocumentList(new List<long> { card }, out _);
 
 			List<string> log = RunItem(seller, LogEnum.AutoSndContractor, new Dictionary<string, object> { ["DocTypes"] = ((int)SDoc.undefined).ToString() });
 
 			Assert.Contains("Загальна кількість первинних документів, які відправлено контрагенту - 1", log);
+			AssertReceived(seller, buyer, buyerKey, card);
+			// Sent, with the partner's contacts given the document's link as well.
+			Assert.Equal(new[] { DocSendStt.DMSignManual, DocSendStt.Sent, DocSendStt.SEND_ADD_LINK_AP, DocSendStt.SEND_ADD_LINK_AP }.Select(s => (int)s),
+				Db.Select("(SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 ORDER BY CODE) UNION ALL SELECT SENDSTT FROM CARD WHERE CODE = @p0", card).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
+		}
+
+		[Fact]
+		public void SentDocumentListReachesThePartner()
+		{
+			long card = PartnerCard(out Ctx seller, out Ctx buyer, out CertSk buyerKey);
+			Db.Execute("UPDATE RDCARD SET DATA = @p1 WHERE CODE = @p0", card, ZipPacker.PackRawLZMA(Db.Scalar("SELECT DOCDATA FROM CARD WHERE CODE = @p0", card) as byte[]));
+
+			SendProto proto = new RtfDocManagerShared(seller).SendDocumentList(new List<long> { card });
+
+			Assert.DoesNotContain(proto, p => p.Failed);
+			AssertReceived(seller, buyer, buyerKey, card);
+		}
+
+		/// <summary>The seller's primary document (its director signs, the buyer in its address book) to the buyer, both at the special operator.</summary>
+		private long PartnerCard(out Ctx seller, out Ctx buyer, out CertSk buyerKey)
+		{
+			UseSpecOpServer();
+			seller = Org("seller@test");
+			buyer = Org("buyer@test");
+			// The manual signing takes the set of all documents, the background one the document type's set.
+			AddSigner(seller, "1234567890", ZFormPartSubSys.All, ZFormPartSubSys.Akcept);
+			buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
+			AddPartnerAddress(seller, buyer, "buyer@test");
+			long card = Card(Db, seller.FirmCode, "ACT", RTFDocRoute.Outgoing, "10");
+			Db.Execute("UPDATE CARD SET PEDRPOU = @p1 WHERE CODE = @p0; UPDATE RDCARD SET PEDRPOU = @p1 WHERE CODE = @p0", card, buyer.FirmEDRPOU);
+			return card;
+		}
+
+		/// <summary>The buyer's receive from the special operator takes the card's signed file from the seller.</summary>
+		private void AssertReceived(Ctx seller, Ctx buyer, CertSk buyerKey, long card)
+		{
 			new SpecOpLikeHandler(buyer).Receive2(new SpecOpRcvParams { SpecOp = DMFEnvironment.GetObject<ISpecOp>(), OrgCertSk = buyerKey }, RcvMethod.SpecOp);
 			IZMail mail = DMFEnvironment.GetObject<IZMail>();
 			string from = null;
 			var hd = new TTransHd();
 			Assert.True(hd.ParseBlock(mail.GetMailMessage(mail.GetMailMessages(RcvMethod.SpecOp, buyer.FirmEDRPOU, null).Single(), buyer.FirmEDRPOU, null, ref from), out _));
 			Assert.Equal(new[] { seller.FirmEDRPOU, buyer.FirmEDRPOU, Db.Scalar<string>("SELECT FILENAME FROM DOCSIGN WHERE CARDCODE = @p0", card) }, new[] { hd.EDRPOU, hd.RCV_EDRPOU, hd.FILENAME });
-			// Sent, with the partner's contacts given the document's link as well.
-			Assert.Equal(new[] { DocSendStt.DMSignManual, DocSendStt.Sent, DocSendStt.SEND_ADD_LINK_AP, DocSendStt.SEND_ADD_LINK_AP }.Select(s => (int)s),
-				Db.Select("(SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 ORDER BY CODE) UNION ALL SELECT SENDSTT FROM CARD WHERE CODE = @p0", card).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
 		}
 	}
 }
