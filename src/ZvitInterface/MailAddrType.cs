@@ -39,7 +39,7 @@ namespace ZvitInterface
         List = 33,
         Mail = 34,
         MailAddrEmail = 35,
-        MailAddrFile = 36,
+        MailAddrFile = CompanyByDRFO, // one kind: LoadCertFromSO seeks the operator's certificate as MailAddrFile, GetSertByAddr finds a company's by its code as CompanyByDRFO
         MailAddrTaxNum = 37,
         MailAddrWebService = DPGroup, // one kind: Mailer.Send mails DPGroup in guaranteed delivery, where SendBlock mails only MailAddrEmail and this
         MailBox = 39,

@@ -57,5 +57,27 @@ namespace ZvitShared.Tests
 			Assert.Equal(receipt, mail.GetMailMessage(file, sdo.FirmEDRPOU, null, ref from));
 			Assert.Equal("org@test", from);
 		}
+
+		[Fact]
+		public void PartnersCertificateIsLoadedFromTheSpecialOperator()
+		{
+			UseSpecOpServer();
+			Ctx ctx = Org(), partner = Org(), sdo = Org();
+			// The organisation's stamp signs its invoices last: its key asks for the certificate.
+			CertSk key = AddSigningKey(ctx, ctx.FirmEDRPOU, DocSignState.Stamp), sdoKey = Key(sdo.FirmEDRPOU), partnerKey = Key(partner.FirmEDRPOU);
+			Db.Execute("INSERT INTO SIGNSETTINGS (CODE, IDORG, SUBSYS, ROUTE, POS, SIGNSTATE) VALUES (@p0, @p1, @p2, 0, 0, @p3)", Db.NextId("SIGNSETTINGS"), ctx.FirmCode, (int)ZFormPartSubSys.NAKL, (int)DocSignState.Stamp);
+			ctx.QueryAdditionalKeysWithCertHandler = (certs, state) => certs.Count > 0 ? key : null;
+			Db.Execute("INSERT INTO CERTIF (CODE, SERIAL, EDRPOU, CERTDATA, FORCRYPT, CERTTYPE, SIGNLEVEL) VALUES (@p0, @p1, @p2, @p3, 1, 0, 2)", Db.NextId("CERTIF"), sdoKey.Serial, sdo.FirmEDRPOU, sdoKey.Cert);
+			DMFEnvironment.CurrEnvironment["SDOCertInn"] = sdo.FirmEDRPOU;
+			try
+			{
+				Assert.Equal(LoadCertResult.Ok, new Mailer(ctx).LoadCertFromSO(partner.FirmEDRPOU, null, out byte[] cert, true));
+				Assert.Equal(partnerKey.Cert, cert);
+			}
+			finally
+			{
+				DMFEnvironment.CurrEnvironment.Remove("SDOCertInn");
+			}
+		}
 	}
 }
