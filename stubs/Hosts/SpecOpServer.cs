@@ -178,10 +178,23 @@ namespace Hosts
 			return rc;
 		}
 
+		/// <summary>Publishes the document uploaded under the file name (the program passes it as sdoAddr): the
+		/// newest block queued under it (or under an answer id of that name) is kept under a link the receiving
+		/// side reads it back from; the link is the message.</summary>
 		public int SendWebDoc(long idUser, string sdoAddr, List<SpecOpWebDocContact> contacts, out string message)
 		{
-			message = GetRegErrMessage(ErrNotServed);
-			return ErrNotServed;
+			string name = HostFolders.Safe(sdoAddr ?? "");
+			string block = name == "" ? null : Directory.GetFiles(Directory.CreateDirectory(Path.Combine(Server, "queue")).FullName, "*", SearchOption.AllDirectories)
+				.Where(f => Path.GetFileName(f).EndsWith("~" + name) || Path.GetFileName(f).EndsWith("_" + name)).OrderBy(VerOf).LastOrDefault();
+			if (block == null)
+			{
+				message = GetRegErrMessage(ErrNoRecipient);
+				return ErrNoRecipient;
+			}
+			string file = Path.Combine(Directory.CreateDirectory(Path.Combine(Server, "web")).FullName, name);
+			File.Copy(block, file, true);
+			message = new Uri(file).AbsoluteUri;
+			return 0;
 		}
 
 		/// <summary>The blocks queued for the organisation after the version the request block names

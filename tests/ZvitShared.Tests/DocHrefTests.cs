@@ -1,11 +1,16 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Collections.Generic;
 using DMF.Config;
 using Hosts;
 using Xunit;
 using ZvitInterface;
+using ZvitInterface.Mail;
+using ZvitInterface.RTFDoc;
 using ZvitInterface.UniCrypt;
+using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
 
 namespace ZvitShared.Tests
@@ -30,6 +35,25 @@ namespace ZvitShared.Tests
 			HrefPartners side = new DocHref().GetUpdatePartnerCerts(new[] { new HrefPartners { Edrpou = edrpou } }, null).Single();
 			Assert.Equal(PartnerCertState.cUpdReceived, side.CertState);
 			Assert.Equal(cert, side.Certs.Single());
+		}
+
+		[Fact]
+		public void PublishedDocumentIsReadBackFromItsLink()
+		{
+			UseSpecOpServer();
+			Ctx ctx = Org();
+			CertSk key = AddSigningKey(ctx, ctx.FirmEDRPOU, DocSignState.Stamp);
+			long card = Card(Db, ctx.FirmCode, "ACT", RTFDocRoute.Outgoing, "10");
+			var contacts = new List<SpecOpWebDocContact> { new SpecOpWebDocContact { EMail = "buyer@test" } };
+
+			SendProto proto = DocHrefSender.SendSignHref(ctx.FirmCode, key, card, contacts, DocSendStt.SentHref, out _, out string url);
+
+			Assert.DoesNotContain(proto, p => p.Failed);
+			var hd = new TTransHd();
+			// The receiver reads the sender's document from the link the card's journal gives.
+			Assert.Contains(url, Db.Scalar<string>("SELECT NOTES FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card));
+			Assert.True(hd.ParseBlock(new WebClient().DownloadData(url), out _));
+			Assert.Equal(new[] { ctx.FirmEDRPOU, Db.Scalar<string>("SELECT FILENAME FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card) }, new[] { hd.EDRPOU, hd.FILENAME });
 		}
 	}
 }
