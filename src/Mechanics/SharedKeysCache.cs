@@ -230,6 +230,9 @@ namespace ZvitShared.Mechanics
                 bool res = c.SignState == signState;
                 if (!res && ((c.SignState == DocSignState.SignedByKeyAndTSP && signMethodIsTSP) || ((c.SignState == DocSignState.SignedByKey || c.SignState == DocSignState.SignedByOffice || c.SignState == DocSignState.SignedByTSP) && signMethodIsKey)))
                     res = true;
+                // The register gives the director's or the accountant's certificate for DirectorBookkeeper.
+                if (!res && signState == DocSignState.DirectorBookkeeper && (c.SignState == DocSignState.Director || c.SignState == DocSignState.Accountant))
+                    res = true;
                 if (res)
                     certList.Add(c);
             }

@@ -63,10 +63,10 @@ namespace ZvitInterface
         NtNoSign = 54,
         OKPO = 55,
         OnServer = 56,
-        OrgPersonal = 57,
+        OrgPersonal = Stamp, // one kind: PrintQuerySender asks the register for the stamp's (2) certificate and the keys cache for OrgPersonal
         OrgRep = 58,
         Person = 59,
-        PersonalKey = 60,
+        PersonalKey = Director, // one kind: PrintQuerySender asks the register for a person's level-0 certificate and the keys cache for PersonalKey
         PrepArch = 61,
         RecepientSign = 63,
         Recorder = 64,

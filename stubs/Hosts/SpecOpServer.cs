@@ -111,6 +111,9 @@ namespace Hosts
 			string sentIndex = Path.Combine(Directory.CreateDirectory(Path.Combine(Server, "sent")).FullName, HostFolders.Safe(hd.FILENAME ?? ""));
 			if ((rcv == "" || rcv == snd) && File.Exists(sentIndex))
 				rcv = File.ReadAllText(sentIndex);
+			// a taxpayer card is meant for the operator itself and goes to its own queue
+			if (rcv == "" && (hd.DOC_TYPE == (int)DOCTYPE.ZPND_PAYER_INFO || hd.DOC_TYPE == (int)DOCTYPE.ZPND_PAYER_INFO_PARTRST))
+				rcv = OperatorQueue;
 			if (rcv == "" || rcv == snd)
 			{
 				message = GetRegErrMessage(ErrNoRecipient);
@@ -134,7 +137,7 @@ namespace Hosts
 		/// <summary>Answers a request for a party's certificate (ZDocRelation.LoadCert) with the newest
 		/// encryption certificate the authority issued to it: a header, then "CERT", a zero byte, the
 		/// certificate's length and the certificate; queries of the central reference book and the register of VAT
-		/// payers go to CentralRefBook. Other requests (print queries) are not served.</summary>
+		/// payers go to CentralRefBook, print-status queries to the operator's queue. Other requests are not served.</summary>
 		public int TransBlock(long idUser, string sdoAddr, byte[] userId, byte[] data, out byte[] answer)
 		{
 			answer = null;
@@ -147,6 +150,8 @@ namespace Hosts
 				answer = CentralRefBook.Answer(hd, body);
 				return 0;
 			}
+			if (hd.DOC_TYPE == PrintQuery)
+				return TakePrintQuery(hd, data, out answer);
 			if (hd.DOC_TYPE != (int)ZDocRelation.LoadCert)
 				return ErrNotServed;
 			byte[] cert = CertificateAuthority.Issued(hd.RCV_EDRPOU).OrderBy(c => (UCCert.Decode(c).KeyUsage & (KeyUsage.KeyEncipherment | KeyUsage.DataEncipherment)) != 0)
@@ -160,6 +165,36 @@ namespace Hosts
 				ms.Write(Encoding.ASCII.GetBytes("CERT\0"), 0, 5);
 				ms.Write(BitConverter.GetBytes(cert.Length), 0, 4);
 				ms.Write(cert, 0, cert.Length);
+				answer = ms.ToArray();
+			}
+			return 0;
+		}
+
+		/// <summary>The print-status query's document type, and the queue of what is meant for the operator itself.</summary>
+		const int PrintQuery = 118;
+		const string OperatorQueue = "operator";
+
+		/// <summary>Keeps a print-status query (under a transport header, as a delivery) in the operator's queue and answers that each document it names is
+		/// in process: "ZPOSTTRANSPORTABLE", a zero byte, the header's length, a header back to the asker and the XML.</summary>
+		static int TakePrintQuery(TTransHd hd, byte[] data, out byte[] answer)
+		{
+			answer = null;
+			byte[] inner = data;
+			if (UniCryptWrapper.Buffer_GetType(data) == USCBuffType.UAKI_BT_SIGNED)
+				UniCryptWrapper.SignCheckValid(data, out inner, out _, out _);
+			new TTransHd().ParseBlock(inner, out byte[] body);
+			System.Xml.Linq.XElement query = System.Xml.Linq.XElement.Parse(Encoding.GetEncoding(1251).GetString(body));
+			File.WriteAllBytes(Path.Combine(Queue(OperatorQueue), NextNumber("ver").ToString("D19") + "~" + HostFolders.Safe(hd.FILENAME ?? "")), hd.MakeBlock().Concat(data).ToArray());
+			var docs = new System.Xml.Linq.XElement("DOCS", query.Elements("DOC").Select(d => new System.Xml.Linq.XElement("DOC", d.Elements().Where(e => e.Name != "OVERRIDE"),
+				new System.Xml.Linq.XElement("RESULT", (int)PrnQryStt.InProcess))));
+			byte[] head = new TTransHd { DOC_TYPE = hd.DOC_TYPE, FILENAME = hd.FILENAME, EDRPOU = hd.SDO_EDRPOU, RCV_EDRPOU = hd.EDRPOU, RCV_DEPT = hd.DEPT }.MakeBlock(),
+				xml = Encoding.GetEncoding(1251).GetBytes(docs.ToString(System.Xml.Linq.SaveOptions.DisableFormatting));
+			using (var ms = new MemoryStream())
+			{
+				ms.Write(Encoding.ASCII.GetBytes("ZPOSTTRANSPORTABLE\0"), 0, 19);
+				ms.Write(BitConverter.GetBytes(head.Length), 0, 4);
+				ms.Write(head, 0, head.Length);
+				ms.Write(xml, 0, xml.Length);
 				answer = ms.ToArray();
 			}
 			return 0;
