@@ -15,7 +15,7 @@ namespace ZvitInterface
         CompanyOriginal = 7,
         DA = 9,
         DMDoc = 10,
-        DPA = 11,
+        DPA = DPGroup, // one kind: invoices go to the tax service as TaxNet (DPGroup), AfterSendMessage marks them sent as DPA
         DPGroup = 12,
         DPI = DPGroup, // one kind: reports go to DPGroup, GetSertByAddr finds its certificate (GetDPICert) as DPI
         DefGovAcc = 14,
@@ -47,7 +47,7 @@ namespace ZvitInterface
         Main = 41,
         Myself = 42,
         OrgMail = 43,
-        Partner = 44,
+        Partner = MailAddrEmail, // one kind: Mailer.Send mails a partner's invoice as EMail, AfterSendMessage marks it sent to the Partner
         PassportService = 45,
         Payer = 46,
         Postament = Contragent, // one kind: sent to a counterparty as TaxNetForPartner, read by SendBlock as Postament, its addresses kept as Contragent

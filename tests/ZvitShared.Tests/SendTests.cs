@@ -20,13 +20,7 @@ namespace ZvitShared.Tests
 		[Fact]
 		public void SignedDocumentMailedToPartnerIsJournaled()
 		{
-			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
-			Db.Execute("UPDATE MAILSERVERS SET POP3_SERVER = 'pop', SMTP_SERVER = 'smtp' WHERE IDORG = @p0", seller.FirmCode);
-			AddSigner(seller, "1234567890", ZFormPartSubSys.DocFlow);
-			CertSk buyerKey = Key(buyer.FirmEDRPOU);
-			Db.Execute("INSERT INTO CERTIF (CODE, SERIAL, EDRPOU, DRFO, CERTDATA, FORCRYPT) VALUES (@p0, @p1, @p2, @p2, @p3, 1)", Db.NextId("CERTIF"), buyerKey.Serial, buyer.FirmEDRPOU, buyerKey.Cert);
-			Db.Execute("INSERT INTO ADDRBOOK (CODE, RCVORG, RCVTYPE, RCVPARENT, RCVEMAIL, CERTSERIAL) VALUES (@p0, @p1, @p2, @p3, 'buyer@test', @p3)",
-				Db.NextId("ADDRBOOK"), seller.FirmCode, (short)MailAddrType.EMail, buyer.FirmEDRPOU);
+			CertSk buyerKey = MailPartner(out Ctx seller, out Ctx buyer);
 			long card = Card(Db, seller.FirmCode, "ACT", RTFDocRoute.Outgoing, "10"), sign = Db.NextId("DOCSIGN");
 			Db.Execute("INSERT INTO DOCSIGN (CODE, CARDCODE, STATE, FILENAME, SIGNFILE) VALUES (@p0, @p1, 0, 'ACT17.XML', @p2)", sign, card, Encoding.ASCII.GetBytes("Act No 17"));
 
@@ -78,6 +72,34 @@ namespace ZvitShared.Tests
 			{
 				DMFEnvironment.CurrEnvironment.Remove("SDOCertInn");
 			}
+		}
+
+		[Fact]
+		public void InvoiceMailedToPartnerIsMarkedSent()
+		{
+			CertSk buyerKey = MailPartner(out Ctx seller, out Ctx buyer);
+			long card = ImportInvoices(seller, seller.FirmEDRPOU, "17")[0].ImpItems[0].pImpFilesCardCode;
+			long sign = (long)ObjHelper.GetReps.SetDocumentToSigningReestr(card, Encoding.ASCII.GetBytes("Invoice 17"), "INV17.XML")[0].CODE;
+
+			var send = new SendParams(new Mailer.SendRecipientList { new Mailer.SendRecipient(sign, buyer.FirmEDRPOU) }, MailAddrType.EMail) { RefreshView = false, HideResultSendMsgBox = true };
+			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[sign]);
+
+			Assert.Equal("Invoice 17", Encoding.ASCII.GetString(ReceiveSigned(buyer, buyerKey, out _, out _)));
+			Assert.Equal((int)NaklStatus.PartnerSended, Db.Scalar<int>("SELECT SENDSTT FROM NAKL WHERE CARDCODE = @p0", card));
+		}
+
+		/// <summary>The seller (its director signs, its mail servers set) and the buyer in its address book by e-mail, the buyer's certificate registered; the buyer's key.</summary>
+		private CertSk MailPartner(out Ctx seller, out Ctx buyer)
+		{
+			seller = Org("seller@test");
+			buyer = Org("buyer@test");
+			Db.Execute("UPDATE MAILSERVERS SET POP3_SERVER = 'pop', SMTP_SERVER = 'smtp' WHERE IDORG = @p0", seller.FirmCode);
+			AddSigner(seller, "1234567890", ZFormPartSubSys.DocFlow);
+			CertSk buyerKey = Key(buyer.FirmEDRPOU);
+			Db.Execute("INSERT INTO CERTIF (CODE, SERIAL, EDRPOU, DRFO, CERTDATA, FORCRYPT) VALUES (@p0, @p1, @p2, @p2, @p3, 1)", Db.NextId("CERTIF"), buyerKey.Serial, buyer.FirmEDRPOU, buyerKey.Cert);
+			Db.Execute("INSERT INTO ADDRBOOK (CODE, RCVORG, RCVTYPE, RCVPARENT, RCVEMAIL, CERTSERIAL) VALUES (@p0, @p1, @p2, @p3, 'buyer@test', @p3)",
+				Db.NextId("ADDRBOOK"), seller.FirmCode, (short)MailAddrType.EMail, buyer.FirmEDRPOU);
+			return buyerKey;
 		}
 	}
 }

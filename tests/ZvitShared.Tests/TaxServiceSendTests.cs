@@ -44,6 +44,7 @@ namespace ZvitShared.Tests
 
 			Assert.Equal(Mailer.SendResult.SendOk, sent);
 			Assert.Equal(signed, ReceiveSigned(dps, dpsKey, out _, out _));
+			Assert.Equal((int)NaklStatus.DPASended, Db.Scalar<int>("SELECT SENDSTT FROM NAKL WHERE CARDCODE = @p0", card));
 			Assert.Equal(new[] { (int)DocSendStt.SendPostTo, (int)DocSendStt.SendPostTo, (int)MailAddrType.DPGroup, 1 }, Db.Select("SELECT (SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = C.CODE ORDER BY CODE DESC LIMIT 1), " +
 				"SENDSTT, SNDLASTADRTYPE, (SELECT COUNT(*) FROM DFINPROC WHERE CARDCODE = C.CODE) FROM CARD C WHERE CODE = @p0", card).Rows[0].ItemArray.Select(Convert.ToInt32));
 		}
