@@ -15,7 +15,7 @@ namespace ZvitInterface
         CompanyOriginal = 7,
         DA = 9,
         DMDoc = 10,
-        DPA = 11,
+        DPA = DPGroup, // one kind: invoices go to the tax service as TaxNet (DPGroup), AfterSendMessage marks them sent as DPA
         DPGroup = 12,
         DPI = DPGroup, // one kind: reports go to DPGroup, GetSertByAddr finds its certificate (GetDPICert) as DPI
         DefGovAcc = 14,
@@ -39,7 +39,7 @@ namespace ZvitInterface
         List = 33,
         Mail = 34,
         MailAddrEmail = 35,
-        MailAddrFile = 36,
+        MailAddrFile = CompanyByDRFO, // one kind: LoadCertFromSO seeks the operator's certificate as MailAddrFile, GetSertByAddr finds a company's by its code as CompanyByDRFO
         MailAddrTaxNum = 37,
         MailAddrWebService = DPGroup, // one kind: Mailer.Send mails DPGroup in guaranteed delivery, where SendBlock mails only MailAddrEmail and this
         MailBox = 39,
@@ -47,7 +47,7 @@ namespace ZvitInterface
         Main = 41,
         Myself = 42,
         OrgMail = 43,
-        Partner = 44,
+        Partner = MailAddrEmail, // one kind: Mailer.Send mails a partner's invoice as EMail, AfterSendMessage marks it sent to the Partner
         PassportService = 45,
         Payer = 46,
         Postament = Contragent, // one kind: sent to a counterparty as TaxNetForPartner, read by SendBlock as Postament, its addresses kept as Contragent
@@ -69,7 +69,7 @@ namespace ZvitInterface
         SpecialOp = 64,
         TaxNet = DPGroup, // one kind: SendGovSignedNakl sends to TaxNet with the tax service's address book id, which Mailer.Send seeks as DPGroup
         TaxNetForPartner = Contragent,
-        TcpAddr = 68,
+        TcpAddr = Contragent, // one kind: RtfDocManagerShared sends primary documents to the partner as TcpAddr, SendBlock looks their addresses up as Postament
         ToPerson = 69,
         UDK = 70,
         User = 71,
