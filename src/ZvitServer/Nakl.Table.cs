@@ -14,7 +14,7 @@ namespace ZvitServer
 	public partial class Nakl
 	{
 		/// <summary>Journal operations that mark an invoice received from its seller.</summary>
-		private const string ReceivedOper = "EXISTS (SELECT 1 FROM CARDJOURNALOPER J WHERE J.CARDCODE = C.CODE AND J.OPERTYPE = 14)";
+		internal const string ReceivedOper = "EXISTS (SELECT 1 FROM CARDJOURNALOPER J WHERE J.CARDCODE = C.CODE AND J.OPERTYPE = 14)";
 
 		private static NaklMoveType MoveType(DataRow r)
 		{

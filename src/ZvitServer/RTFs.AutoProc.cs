@@ -90,19 +90,26 @@ namespace ZvitServer
 			var where = new List<string> { "C.IDORG = @p0", "COALESCE(C.INTRASH, 0) = 0" };
 			const string date = "COALESCE(R.DOCDATE, C.DOCDATE)";
 			where.Add((p.OnlyWithDates ? "" : date + " IS NULL OR ") + "(" + date + " >= @p1 AND " + date + " < @p2)");
+			// a tax invoice is stored without an RDCARD row: selected by its form's type as a bookkeeping document, outgoing unless received
+			long[] naklForms = Db.Select("SELECT DISTINCT FORM FROM CARD C WHERE IDORG = @p0 AND FORM IS NOT NULL AND NOT EXISTS (SELECT 1 FROM RDCARD R WHERE R.CARDCODE = C.CODE)", p.IDOrg)
+				.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])).Where(f => types != null && types.Contains(f.GetSDocTypeByFormCode())).ToArray();
+			string nakl = "(R.CARDCODE IS NULL AND C.FORM = ANY(@p" + args.Count + "))";
+			args.Add(naklForms);
 			if (p.Route.HasValue)
 			{
-				where.Add("R.ROUTE = ANY(@p" + args.Count + ")");
-				args.Add(Routes(p.Route.Value));
+				int[] routes = Routes(p.Route.Value);
+				where.Add("R.ROUTE = ANY(@p" + args.Count + ") OR " + nakl + " AND " + (routes.Contains((int)RTFDocRoute.Outgoing) ? "NOT " + Nakl.ReceivedOper
+					: routes.Contains((int)RTFDocRoute.Incoming) ? Nakl.ReceivedOper : "FALSE"));
+				args.Add(routes);
 			}
 			if (p.PartCode.HasValue)
 			{
-				where.Add("(COALESCE(R.PARTCODE, 0) & @p" + args.Count + ") <> 0");
+				where.Add("(COALESCE(R.PARTCODE, 0) & @p" + args.Count + ") <> 0 OR " + nakl + " AND (@p" + args.Count + " & " + (int)RTFDocPart.Bookkeeping + ") <> 0");
 				args.Add((int)p.PartCode.Value);
 			}
 			if (types != null)
 			{
-				where.Add("R.SDOCTYPE = ANY(@p" + args.Count + ")");
+				where.Add("R.SDOCTYPE = ANY(@p" + args.Count + ") OR " + nakl);
 				args.Add(types.Select(t => (int)t).ToArray());
 			}
 			if (unsent)

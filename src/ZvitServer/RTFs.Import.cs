@@ -102,7 +102,8 @@ namespace ZvitServer
 			}
 			RTFDocument doc = TemplateDocument(tmpl);
 			int filled = 0;
-			foreach (XmlElement el in xml.SelectNodes("//*").Cast<XmlElement>().Where(e => !e.HasChildNodes || e.ChildNodes.Cast<XmlNode>().All(n => n is XmlText)))
+			foreach (XmlElement el in xml.SelectNodes("//*").Cast<XmlElement>().Where(e => !e.HasChildNodes || e.ChildNodes.Cast<XmlNode>().All(n => n is XmlText))
+				.GroupBy(e => e.LocalName, StringComparer.OrdinalIgnoreCase).Select(g => g.First()))
 				filled += SetField(doc, el.LocalName, el.InnerText);
 			foreach (KeyValuePair<string, string> v in values ?? new List<KeyValuePair<string, string>>())
 				filled += SetField(doc, v.Key, v.Value);

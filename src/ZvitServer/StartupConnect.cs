@@ -1,29 +1,36 @@
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using DMF.Config;
 using DMF.Storage.SQLKeeper;
 using DMF.Transport;
+using Npgsql;
 
 namespace ZvitServer
 {
 	/// <summary>
-	/// The database connection: one database given by the "db_connection" setting; its schema
-	/// (Schema.sql) is applied when the database is empty.
+	/// The database connection: the database of the "db_connection" setting first, then the other databases its
+	/// server holds (by name, the role may connect to); the schema (Schema.sql) is applied when the database is empty.
 	/// </summary>
 	public class StartupConnect : IStartupConnect
 	{
 		private static SQLKeeper _Keeper;
 
-		public bool IsMultiDB => false;
+		public bool IsMultiDB => true;
 
 		public IEnumerable<ConnectionInfo> Connections
 		{
-			get { yield return new ConnectionInfo { Name = new SQLKeeper(SQLKeeper.ConfiguredConnection).Database }; }
+			get
+			{
+				var configured = new SQLKeeper(SQLKeeper.ConfiguredConnection);
+				return new[] { configured.Database }.Concat(configured.Select("SELECT DATNAME FROM PG_DATABASE WHERE NOT DATISTEMPLATE AND HAS_DATABASE_PRIVILEGE(DATNAME, 'CONNECT') ORDER BY 1")
+					.Rows.Cast<DataRow>().Select(r => (string)r[0])).Distinct().Select(name => new ConnectionInfo { Name = name }).ToList();
+			}
 		}
 
 		public void Connect(ConnectionInfo connection)
 		{
-			var keeper = new SQLKeeper(SQLKeeper.ConfiguredConnection);
+			var keeper = new SQLKeeper(new NpgsqlConnectionStringBuilder(SQLKeeper.ConfiguredConnection) { Database = connection.Name }.ConnectionString);
 			using (var schema = typeof(StartupConnect).Assembly.GetManifestResourceStream("ZvitShared.ZvitServer.Schema.sql"))
 				keeper.ApplySchemaIfEmpty(schema);
 			_Keeper = keeper;

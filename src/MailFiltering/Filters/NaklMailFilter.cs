@@ -149,6 +149,9 @@ namespace ZvitShared.MailFiltering.Filters
 
                         if (kd.IsAccepted && (kd.SendStt != DocSendStt.IwtDocRecieved) && (kd.SendStt != DocSendStt.CandorOk))
                         {
+                            // the tax service's delivery receipt (not the final one) dates the sending
+                            if (!kd.IsFinKvt)
+                                NaklMailFilterHelper.FillSendDPADate(kd.Body, kd.CardCode, kd.TrHeadFields);
                             if ((kd.SendStt != DocSendStt.NakldDelivered) || NaklFunction.IsExciseForm(kd.CharCode))
                             {
                                 if (String.IsNullOrEmpty(kd.RegNum))
