@@ -79,6 +79,19 @@ namespace ZvitServer
 			return list;
 		}
 
+		/// <summary>The organisation's forms of tax invoices (stored without an RDCARD row) of the document types; of any invoice type when none are given.</summary>
+		private static long[] NaklForms(long firmCode, IEnumerable<SDoc> types)
+		{
+			return Db.Select("SELECT DISTINCT FORM FROM CARD C WHERE IDORG = @p0 AND FORM IS NOT NULL AND NOT EXISTS (SELECT 1 FROM RDCARD R WHERE R.CARDCODE = C.CODE)", firmCode)
+				.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])).Where(f => f.GetSDocTypeByFormCode() != SDoc.None && (types == null || !types.Any() || types.Contains(f.GetSDocTypeByFormCode()))).ToArray();
+		}
+
+		/// <summary>The condition that a tax invoice goes the route: outgoing unless received.</summary>
+		private static string NaklRoute(int[] routes)
+		{
+			return routes.Contains((int)RTFDocRoute.Outgoing) ? "NOT " + Nakl.ReceivedOper : routes.Contains((int)RTFDocRoute.Incoming) ? Nakl.ReceivedOper : "FALSE";
+		}
+
 		/// <summary>
 		/// The organisation's documents (not in the trash) of the route, part, types and date range of the
 		/// parameters; with <paramref name="unsent"/> only those not sent yet and not given up by the automatic
@@ -90,16 +103,13 @@ namespace ZvitServer
 			var where = new List<string> { "C.IDORG = @p0", "COALESCE(C.INTRASH, 0) = 0" };
 			const string date = "COALESCE(R.DOCDATE, C.DOCDATE)";
 			where.Add((p.OnlyWithDates ? "" : date + " IS NULL OR ") + "(" + date + " >= @p1 AND " + date + " < @p2)");
-			// a tax invoice is stored without an RDCARD row: selected by its form's type as a bookkeeping document, outgoing unless received
-			long[] naklForms = Db.Select("SELECT DISTINCT FORM FROM CARD C WHERE IDORG = @p0 AND FORM IS NOT NULL AND NOT EXISTS (SELECT 1 FROM RDCARD R WHERE R.CARDCODE = C.CODE)", p.IDOrg)
-				.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])).Where(f => types != null && types.Contains(f.GetSDocTypeByFormCode())).ToArray();
+			// a tax invoice (no RDCARD row) is a bookkeeping document of its form's type
 			string nakl = "(R.CARDCODE IS NULL AND C.FORM = ANY(@p" + args.Count + "))";
-			args.Add(naklForms);
+			args.Add(types == null ? new long[0] : NaklForms(p.IDOrg, types));
 			if (p.Route.HasValue)
 			{
 				int[] routes = Routes(p.Route.Value);
-				where.Add("R.ROUTE = ANY(@p" + args.Count + ") OR " + nakl + " AND " + (routes.Contains((int)RTFDocRoute.Outgoing) ? "NOT " + Nakl.ReceivedOper
-					: routes.Contains((int)RTFDocRoute.Incoming) ? Nakl.ReceivedOper : "FALSE"));
+				where.Add("R.ROUTE = ANY(@p" + args.Count + ") OR " + nakl + " AND " + NaklRoute(routes));
 				args.Add(routes);
 			}
 			if (p.PartCode.HasValue)
@@ -237,11 +247,12 @@ namespace ZvitServer
 			bool gov = addrType == MailAddrType.Myself;
 			DataTable t = Db.Select("SELECT C.CODE, C.FORM, C.CHARCODE FROM CARD C LEFT JOIN RDCARD R ON R.CARDCODE = C.CODE WHERE C.IDORG = @p0 AND COALESCE(C.INTRASH, 0) = 0 " +
 				"AND COALESCE(R.DOCDATE, C.DOCDATE, C.CREATEDATE) >= @p1 AND (@p2::TIMESTAMP IS NULL OR COALESCE(R.DOCDATE, C.DOCDATE, C.CREATEDATE) < @p2) " +
-				"AND (@p3 = 0 OR R.ROUTE = ANY(@p4)) AND (CARDINALITY(@p5::INTEGER[]) = 0 OR R.SDOCTYPE = ANY(@p5)) AND (CARDINALITY(@p6::VARCHAR[]) = 0 OR COALESCE(R.CHARCODE, C.CHARCODE) = ANY(@p6)) " +
+				"AND (@p3 = 0 OR R.ROUTE = ANY(@p4) OR R.CARDCODE IS NULL AND C.FORM = ANY(@p10) AND " + NaklRoute(Routes(route)) + ") " +
+				"AND (CARDINALITY(@p5::INTEGER[]) = 0 OR R.SDOCTYPE = ANY(@p5) OR R.CARDCODE IS NULL AND C.FORM = ANY(@p10)) AND (CARDINALITY(@p6::VARCHAR[]) = 0 OR COALESCE(R.CHARCODE, C.CHARCODE) = ANY(@p6)) " +
 				(gov ? "AND EXISTS (SELECT 1 FROM NAKL N WHERE N.CARDCODE = C.CODE AND N.SENDDPADATE IS NOT NULL) " : "AND (R.CODE IS NOT NULL OR C.PEDRPOU IS NOT NULL) AND C.SENDSTT <> ALL(@p9) ") +
 				"AND (NOT @p7 OR NOT EXISTS (SELECT 1 FROM RDEXPORT E WHERE E.CARDCODE = C.CODE AND E.ADDRTYPE = @p8)) ORDER BY C.CODE",
 				firmCode, dateBeg, dateEnd, (int)route, Routes(route), (sDocs ?? new List<SDoc>()).Select(s => (int)s).ToArray(), charCodes ?? new string[0], onlyNew, (int)addrType,
-				new[] { (int)DocSendStt.None, (int)DocSendStt.Edition, (int)DocSendStt.Created });
+				new[] { (int)DocSendStt.None, (int)DocSendStt.Edition, (int)DocSendStt.Created }, NaklForms(firmCode, sDocs));
 			return t.Rows.Cast<DataRow>().Select(r => new PrimaryDocInfoMin
 			{
 				CardCode = Convert.ToInt64(r["CODE"]),

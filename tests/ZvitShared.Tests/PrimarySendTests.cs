@@ -44,5 +44,20 @@ namespace ZvitShared.Tests
 			Assert.Equal(new[] { DocSendStt.DMSignManual, DocSendStt.Sent, DocSendStt.SEND_ADD_LINK_AP, DocSendStt.SEND_ADD_LINK_AP }.Select(s => (int)s),
 				Db.Select("(SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 ORDER BY CODE) UNION ALL SELECT SENDSTT FROM CARD WHERE CODE = @p0", card).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
 		}
+
+		/// <summary>J4: an outgoing tax invoice (stored without a primary document's row) is selected by its form's type and goes to the
+		/// partner's send as far as its signing, whose licence check the stand-in refuses.</summary>
+		[Fact]
+		public void OutgoingInvoiceIsSelectedForThePartner()
+		{
+			Ctx seller = AddOrg("Seller");
+			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
+			long card = ImportInvoices(seller, seller.FirmEDRPOU, "7").Single().ImpItems.Single().pImpFilesCardCode;
+
+			List<string> log = RunItem(seller, LogEnum.AutoSndContractor, new Dictionary<string, object> { ["DocTypes"] = ((int)SDoc.Nalog_Nakl).ToString() });
+
+			Assert.Contains("Загальна кількість ПН/РК/АН/РК(АН), які підлягають відправці контрагенту - 1", log);
+			Assert.Equal(1, Db.Scalar<int>("SELECT COUNT(*) FROM DOCSIGN WHERE CARDCODE = @p0", card));
+		}
 	}
 }
