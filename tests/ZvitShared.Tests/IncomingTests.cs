@@ -10,6 +10,9 @@ using DMF.Config;
 using DMF.Document;
 using ZvitInterface.RTFDoc;
 using ZvitShared.Helpers;
+using ZvitShared.MailFiltering;
+using ZvitShared.Mechanics;
+using ZvitInterface.Mail;
 
 namespace ZvitShared.Tests
 {
@@ -86,6 +89,34 @@ namespace ZvitShared.Tests
 			RunItem(buyer, LogEnum.AP_INCOMING, new Dictionary<string, object> { ["AutoAccept"] = "True" });
 
 			Assert.Equal((int)DocSendStt.Approved, Db.Scalar<int>("SELECT SENDSTT FROM CARD WHERE CODE = @p0", card));
+		}
+
+		/// <summary>J2/J20: a received invoice whose delivery receipt came from the tax service is exported as one that went through it.</summary>
+		[Fact]
+		public void InvoiceDeliveredToTaxServiceIsExported()
+		{
+			Ctx ctx = AddOrg("Buyer");
+			ImportingFile imported = ImportInvoices(ctx, ctx.FirmEDRPOU, "7").Single();
+			string name = Path.GetFileName(imported.FileName);
+			ObjHelper.GetReps.AddCardJournalOperWithSendStt(imported.ImpItems[0].pImpFilesCardCode, name, OperFileType.MailFile, DocSendStt.Received, null, null);
+			var header = new MailHeader { HdrStType = MailHeader.StType.GOVQuery };
+			header.SetValue(MailHeader.HeaderKeys.GovAttachmentFN, "26500" + ctx.FirmEDRPOU + "0J1201010100000000703202426500.XML");
+			header.SetValue(MailHeader.HeaderKeys.DPAAttachmentFN, name);
+			header.SetValue(MailHeader.HeaderKeys.Dpa_Value, "1");
+			header.SetValue(MailHeader.HeaderKeys.SrcName, ctx.FirmEDRPOU);
+			byte[] receipt = Encoding.GetEncoding(1251).GetBytes("Документ доставлений до Державної податкової служби України " + DateTime.Today.ToString("dd.MM.yyyy") + " в 10:15:00");
+			var filters = new IncomingMailFilters(ctx);
+			var prt = new MailRcvPrt();
+			filters.BeginProcess(prt);
+			Assert.Equal(0, filters.ProcessMessage(null, "J1201010.KVT", ExchangeMsgWay.Postamt, header, receipt, receipt, prt, Transport(ctx), null));
+			string outDir = Directory.CreateDirectory(Path.Combine(Dir, "out")).FullName;
+
+			List<string> log = RunItem(ctx, LogEnum.AP_INCOMING, new Dictionary<string, object> { ["Export"] = "True", ["ExportERPN"] = "True", ["ExportPath"] = outDir,
+				["ExportType"] = "1", ["DocTypes"] = ((int)SDoc.Nalog_Nakl).ToString() });
+
+			// the tax service's format (XML) of the documents that went through it
+			Assert.Equal(".XML", Path.GetExtension(Directory.GetFiles(outDir).Single()), true);
+			Assert.Contains(log, l => l.Contains("Для експорту призначено 1 документів"));
 		}
 	}
 }
