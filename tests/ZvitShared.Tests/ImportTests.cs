@@ -48,5 +48,21 @@ namespace ZvitShared.Tests
 				Assert.Equal("12345678", doc.GetDocumentInstance().GetStringValue("SIDE_EDRPOU_K"));
 			}
 		}
+
+		/// <summary>J9: an SCH_ package of tax forms gives a card and a journal entry naming it for each form.</summary>
+		[Fact]
+		public void PackageOfTaxFormsJournalsEachDocument()
+		{
+			Ctx ctx = AddOrg("Seller");
+			Db.Execute("UPDATE ORG SET INDTAXNUM = '1234567890' WHERE CODE = @p0", ctx.FirmCode);
+			string Declar(string cDoc) => "<DECLAR><DECLARHEAD><TIN>" + ctx.FirmEDRPOU + "</TIN><C_DOC>" + cDoc + "</C_DOC><C_DOC_SUB>001</C_DOC_SUB><C_DOC_VER>15</C_DOC_VER>" +
+				"<PERIOD_MONTH>3</PERIOD_MONTH><PERIOD_TYPE>1</PERIOD_TYPE><PERIOD_YEAR>2024</PERIOD_YEAR></DECLARHEAD><DECLARBODY/></DECLAR>";
+			File.WriteAllText(Path.Combine(Dir, "SCH_PACK2.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><PAKAGE><PAKAGE_SUBS>" + Declar("J01") + Declar("J02") + "</PAKAGE_SUBS></PAKAGE>");
+			List<string> log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportDirName"] = Dir });
+
+			// one journal entry a document, naming it
+			foreach (string form in new[] { "J0100115", "J0200115" })
+				Assert.Contains(log, l => l.StartsWith("Import message: SCH_PACK2.xml") && l.Contains("Import message 2: " + form));
+		}
 	}
 }
