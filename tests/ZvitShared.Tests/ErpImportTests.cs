@@ -52,5 +52,26 @@ namespace ZvitShared.Tests
 			Assert.Contains("Оброблено файлів: 2, імпортовано файлів: 2", log);
 			Assert.Equal(new[] { "QUAVILORMATERIAL", "QUAVILORPARTNER" }, Db.Select("SELECT CHARCODE FROM CARD WHERE IDORG = @p0 ORDER BY 1", ctx.FirmCode).Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
 		}
+
+		/// <summary>J16: a price protocol's card takes the protocol's own number, not that of the bill it refers to.</summary>
+		[Fact]
+		public void QuavilorPriceProtocolKeepsItsOwnNumber()
+		{
+			Ctx ctx = AddOrg("Buyer");
+			AddTemplate("SM_PR", "BELNR");
+			const string dc = "<EDI_DC40><CREDAT>20240315</CREDAT><CRETIM>100000</CRETIM></EDI_DC40>";
+			// protocols are taken in with a delivery's file
+			File.WriteAllText(Path.Combine(Dir, "1_DESADV_1.xml"), "<DESADV01><IDOC>" + dc + "<E1EDK01><BELNR>D-1</BELNR></E1EDK01></IDOC></DESADV01>");
+			File.WriteAllText(Path.Combine(Dir, "1_ORDRSP_1.xml"), "<ORDERS05><IDOC>" + dc + "<E1EDK01><BELNR>B-200</BELNR></E1EDK01><E1EDP01><POSEX>1</POSEX></E1EDP01></IDOC></ORDERS05>");
+			File.WriteAllText(Path.Combine(Dir, "1_INVOIC_1.xml"), "<INVOIC02><IDOC>" + dc + "<E1EDK01><BELNR>P-1</BELNR></E1EDK01>" +
+				"<E1EDP01><POSEX>10</POSEX><E1EDP02><BELNR>B-200</BELNR><ZEILE>1</ZEILE></E1EDP02></E1EDP01></IDOC></INVOIC02>");
+			List<string> log = RunItem(ctx, LogEnum.AutomaticImportQuavilor, new Dictionary<string, object> { ["ImportDirParnters"] = Dir, ["ImportDirMaterials"] = Dir,
+				["ImportDirInvoices"] = Dir, ["ImportDirBills"] = Dir, ["ImportDirProtocols"] = Dir });
+
+			long card = Db.Scalar<long>("SELECT CODE FROM CARD WHERE IDORG = @p0 AND CHARCODE = 'SM_PR'", ctx.FirmCode);
+			Assert.True(card > 0, string.Join("\n", log));
+			using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
+				Assert.Equal("P-1", doc.GetDocumentInstance().GetStringValue("BELNR"));
+		}
 	}
 }
