@@ -1,6 +1,11 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+using System.Runtime.Serialization.Formatters;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -65,6 +70,57 @@ namespace ZvitShared.Tests
 				if (control.State == AutoProcState.Work)
 					control.Stop(starter);
 				Ctx.IsLocalAutoProc = false;
+			}
+		}
+
+		/// <summary>
+		/// J1/J9: a client of the published control uploads a file into the server's import folder, the folder import takes it in,
+		/// and StopCurrent stops the organisation's processing.
+		/// </summary>
+		[Fact]
+		public void UploadedFileIsImportedUntilStopCurrent()
+		{
+			Ctx ctx = AddOrg("Seller");
+			long org = ctx.FirmCode, user = ctx.IdUser;
+			Db.Execute("UPDATE ORG SET INDTAXNUM = @p0 WHERE CODE = @p1", ctx.FirmEDRPOU + "0000", org);
+			Directory.CreateDirectory("/tmp/zvit-tests/import");
+			// Published as APService does, asked through the interface over a TCP channel.
+			var props = new Hashtable { ["name"] = "aptest", ["port"] = 0, ["bindTo"] = "127.0.0.1" };
+			var channel = new TcpChannel(props, new BinaryClientFormatterSinkProvider(), new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full });
+			ChannelServices.RegisterChannel(channel, false);
+			var published = (MarshalByRefObject)ObjHelper.APControl;
+			RemotingServices.Marshal(published, "aptest");
+			var ap = (IAPServiceControl)Activator.GetObject(typeof(IAPServiceControl), channel.GetUrlsForUri("aptest")[0]);
+			var starter = new OperationInitiator { UserId = user, UserName = "operator", MachineName = Environment.MachineName };
+			try
+			{
+				ap.Configure(new AutoProcStartParamsList { new AutoProcStartParams { IdOrg = org, IdUser = user, CommonParams = new AutoProcCommonParams { Interval = 1000 },
+					ItemParams = new Dictionary<LogEnum, Dictionary<string, object>> { [LogEnum.IMPORT_FROM_DIR] = new Dictionary<string, object>() } } });
+				Assert.Empty(ap.PreStart());
+				Assert.True(ap.Start(starter), ap.GetLastStartProtocol());
+
+				byte[] file = Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><DECLAR><DECLARHEAD><TIN>" + ctx.FirmEDRPOU +
+					"</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>10</C_DOC_VER></DECLARHEAD><DECLARBODY><HFILL>15032024</HFILL><HNUM>5</HNUM><HTINSEL>" +
+					ctx.FirmEDRPOU + "</HTINSEL><HTINBUY>87654321</HTINBUY></DECLARBODY></DECLAR>");
+				string name = "J1201010_" + org + ".xml";
+				Guid upload = ap.CreateServerPath(name, ctx.FirmEDRPOU, null);
+				ap.WriteBufferToTempFile(upload, file, file.Length);
+				ap.FileClose(upload);
+				for (int i = 0; i < 120 && ObjHelper.GetReps.GetCardCodeByFileName(name) <= 0; i++)
+					Thread.Sleep(500);
+				Assert.True(ObjHelper.GetReps.GetCardCodeByFileName(name) > 0, string.Join(Environment.NewLine, ap.GetStateComplex(org, (int)user, 5).SubscriptionStates.Messages));
+
+				Assert.Equal(new List<(long, bool)> { (org, true) }, ap.GetConfiguredOrgsWithState());
+				ap.StopCurrent(org, starter);
+				Assert.Empty(ap.GetConfiguredOrgs());
+				Assert.Equal(AutoProcState.Stopped, ap.State);
+			}
+			finally
+			{
+				if (published is IAPServiceControl control && control.State == AutoProcState.Work)
+					control.Stop(starter);
+				RemotingServices.Disconnect(published);
+				ChannelServices.UnregisterChannel(channel);
 			}
 		}
 	}
