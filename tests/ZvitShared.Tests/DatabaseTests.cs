@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DMF.Config;
+using DMF.Storage.SQLKeeper;
+using DMF.Transport;
 using Xunit;
 using ZvitInterface;
 using ZvitShared.Helpers;
@@ -19,6 +23,19 @@ namespace ZvitShared.Tests
 		public DatabaseTests()
 		{
 			_Ctx = AddOrg("Seller", _Edrpou);
+		}
+
+		/// <summary>S1 -d: the connect offers the databases of the configured server, the configured one first, and connects to the one
+		/// named; a name the server does not hold fails.</summary>
+		[Fact]
+		public void ConnectTakesTheNamedDatabase()
+		{
+			IStartupConnect connect = DMFEnvironment.GetObject<IStartupConnect>();
+			List<string> names = connect.Connections.Select(c => c.Name).ToList();
+
+			Assert.Equal(new SQLKeeper(SQLKeeper.ConfiguredConnection).Database, names[0]);
+			Assert.Contains("postgres", names);
+			Assert.ThrowsAny<Exception>(() => connect.Connect(new ConnectionInfo { Name = "no_such_database_" + _Edrpou }));
 		}
 
 		[Fact]
