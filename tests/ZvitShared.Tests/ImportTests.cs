@@ -62,7 +62,7 @@ namespace ZvitShared.Tests
 
 			// one journal entry a document, naming it
 			foreach (string form in new[] { "J0100115", "J0200115" })
-				Assert.Contains(log, l => l.StartsWith("Import message: SCH_PACK2.xml") && l.Contains("Import message 2: " + form));
+				Assert.Contains(log, l => l.StartsWith(string.Format(DocRst.ImportMess1, "SCH_PACK2.xml")) && l.Contains(string.Format(DocRst.ImportMess2_2, form)));
 		}
 	}
 }
