@@ -71,5 +71,20 @@ namespace ZvitShared.Tests
 			Assert.True(hd.ParseBlock(mail.GetMailMessage(mail.GetMailMessages(RcvMethod.SpecOp, buyer.FirmEDRPOU, null).Single(), buyer.FirmEDRPOU, null, ref from), out _));
 			Assert.Equal(new[] { seller.FirmEDRPOU, buyer.FirmEDRPOU, Db.Scalar<string>("SELECT FILENAME FROM DOCSIGN WHERE CARDCODE = @p0", card) }, new[] { hd.EDRPOU, hd.RCV_EDRPOU, hd.FILENAME });
 		}
+
+		/// <summary>J4: an outgoing tax invoice (stored without a primary document's row) is selected by its form's type and goes to the
+		/// partner's send as far as its signing, whose licence check the stand-in refuses.</summary>
+		[Fact]
+		public void OutgoingInvoiceIsSelectedForThePartner()
+		{
+			Ctx seller = AddOrg("Seller");
+			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
+			long card = ImportInvoices(seller, seller.FirmEDRPOU, "7").Single().ImpItems.Single().pImpFilesCardCode;
+
+			List<string> log = RunItem(seller, LogEnum.AutoSndContractor, new Dictionary<string, object> { ["DocTypes"] = ((int)SDoc.Nalog_Nakl).ToString() });
+
+			Assert.Contains("Загальна кількість ПН/РК/АН/РК(АН), які підлягають відправці контрагенту - 1", log);
+			Assert.Equal(1, Db.Scalar<int>("SELECT COUNT(*) FROM DOCSIGN WHERE CARDCODE = @p0", card));
+		}
 	}
 }
