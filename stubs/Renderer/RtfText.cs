@@ -1,5 +1,5 @@
 // Part of the report renderer stand-in: reads an RTF layout as plain lines of text and field
-// markers (fields as templates carry them: {\field{\*\fldinst TXFIELD NAME}{\fldrslt «NAME»}}, the
+// markers (fields as templates carry them: {\field{\*\fldinst TXFIELD NAME}{\fldrslt [NAME]}}, the
 // name in the result text or else the instruction's last word).
 using System;
 using System.Collections.Generic;
@@ -53,7 +53,7 @@ namespace DMF.DocEngine
 					else if (pendingField != null && (dest == Dest.Text || (dest == Dest.Result && (states.Count == 0 || states.Peek() != Dest.Result))))
 					{
 						string text = result.ToString().Trim();
-						string name = text.Length > 2 && text.StartsWith("«") && text.EndsWith("»") ? text.Substring(1, text.Length - 2) : pendingField;
+						string name = text.Length > 2 && text.StartsWith(ZvitInterface.RTFDoc.RtfFieldsHelper.FieldLeftChar) && text.EndsWith(ZvitInterface.RTFDoc.RtfFieldsHelper.FieldRightChar) ? text.Substring(1, text.Length - 2) : pendingField;
 						if (name.Length > 0)
 						{
 							line.Append(FieldStart).Append(name).Append(FieldEnd);

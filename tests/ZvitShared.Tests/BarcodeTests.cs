@@ -28,7 +28,7 @@ namespace ZvitShared.Tests
 			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
 			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\"><CLASS><PROP NAME=\"BARCODE\" TYPE=\"String\" " +
 				"EXT=\"barcode;barcodeType=" + type + ";barcodeWidth=80;barcodeHeight=15\"/></CLASS>" +
-				"<RTF><![CDATA[{\\rtf1 Code {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abBARCODE\\'bb}}\\par}]]></RTF></RTFDOCUMENT>");
+				"<RTF><![CDATA[{\\rtf1 Code {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [BARCODE]}}\\par}]]></RTF></RTFDOCUMENT>");
 			doc.SetValue("BARCODE", "4820000000017");
 			var tmpl = new ZRTFTemplateImplData { CharCode = "1060", TmplDS = new RTFTmplDS() };
 			using (var adapter = new TXTextDesktopControlAdapter(new CtxDetached(), new ZDocumentImplData(doc) { FTmpl = tmpl }))

@@ -23,7 +23,7 @@ namespace ZvitShared.Tests
 	{
 		const string Template = "<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"1060\"><ATTRIBUTES><ATTR NAME=\"um_digit\" VALUE=\"2\"/></ATTRIBUTES>" +
 			"<CLASS><PROP NAME=\"DOCNUM\" TYPE=\"String\"/><PROP NAME=\"TAB1\" TYPE=\"DocumentTableType\"><PROP NAME=\"GOODS\" TYPE=\"String\"/></PROP></CLASS>" +
-			"<RTF><![CDATA[{\\rtf1 Act {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abDOCNUM\\'bb}}\\par Item {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abGOODS\\'bb}}\\par}]]></RTF></RTFDOCUMENT>";
+			"<RTF><![CDATA[{\\rtf1 Act {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [DOCNUM]}}\\par Item {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [GOODS]}}\\par}]]></RTF></RTFDOCUMENT>";
 		const string Xml = "<DECLAR><ROW LINE=\"0\" TAB=\"0\" NAME=\"DOCNUM\"><VALUE>A-17</VALUE></ROW>" +
 			"<ROW LINE=\"0\" TAB=\"1\" NAME=\"GOODS\"><VALUE>Bolts</VALUE></ROW><ROW LINE=\"1\" TAB=\"1\" NAME=\"GOODS\"><VALUE>Nuts</VALUE></ROW></DECLAR>";
 

@@ -180,7 +180,7 @@ namespace ZvitShared.Tests
 		protected static long Card(SQLKeeper db, long org, string charCode, RTFDocRoute route, string sum)
 		{
 			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"" + charCode + "\"><CLASS><PROP NAME=\"SUM\" TYPE=\"String\" INDEX=\"1\"/></CLASS>" +
-				"<RTF><![CDATA[{\\rtf1 Sum {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abSUM\\'bb}}\\par}]]></RTF></RTFDOCUMENT>");
+				"<RTF><![CDATA[{\\rtf1 Sum {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [SUM]}}\\par}]]></RTF></RTFDOCUMENT>");
 			doc.SetValue("SUM", sum);
 			long card = db.NextId("CARD");
 			db.Execute("INSERT INTO CARD (CODE, FLAGS, INTRASH, IDORG, CHARCODE, FORMNAME, DOCDATA, PEDRPOU, DOCNUM, DOCDATE, CREATEDATE, MODDATE, PERDATE, PERTYPE) VALUES (@p0, 0, 0, @p1, @p2, 'Act', @p3, '12345678', '1', @p4, @p4, @p4, @p4, -1)",

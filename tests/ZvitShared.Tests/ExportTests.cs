@@ -90,5 +90,18 @@ namespace ZvitShared.Tests
 			Assert.Contains("name=\"ACTNUM\"", xsd);
 			Assert.DoesNotContain("NOTE", xsd);
 		}
+
+		[Fact]
+		public void MetadataListsTheTemplateFieldsAndTableColumns()
+		{
+			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\"><CLASS><PROP NAME=\"ACTNUM\" TYPE=\"String\"/>" +
+				"<PROP NAME=\"TAB1\" TYPE=\"DocumentTableType\" EXT=\"tableid=11\"><PROP NAME=\"WORK\" TYPE=\"String\"/></PROP></CLASS>" +
+				"<RTF><![CDATA[{\\rtf1 Act {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [ACTNUM]}}\\par\\trowd\\cellx3000 [WORK]\\cell\\row}]]></RTF></RTFDOCUMENT>");
+
+			var fields = new ExportRTFMetadata(new ZRTFTemplateImplData { CharCode = "ACT", RtfDocTmpl = doc, TmplDS = new RTFTmplDS() }, null).SetPresentedFields();
+
+			Assert.Equal(new[] { "ACTNUM" }, fields["MAIN"].Keys);
+			Assert.Equal(new[] { "WORK" }, fields["TAB1"].Keys);
+		}
 	}
 }

@@ -22,7 +22,7 @@ namespace ZvitShared.Tests
 			Ctx ctx = AddOrg("Seller");
 			Db.Execute("INSERT INTO RDTEMPLATE (CODE, CHARCODE, NAME, RTFDOC) VALUES (@p0, 'ACT', 'Act', @p1)", Db.NextId("RDTEMPLATE"), Encoding.UTF8.GetBytes(
 				"<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"ACT\"><CLASS><PROP NAME=\"BARCODE\" TYPE=\"String\"/></CLASS>" +
-				"<RTF><![CDATA[{\\rtf1 Code {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abBARCODE\\'bb}}\\par}]]></RTF></RTFDOCUMENT>"));
+				"<RTF><![CDATA[{\\rtf1 Code {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [BARCODE]}}\\par}]]></RTF></RTFDOCUMENT>"));
 			long card = ObjHelper.GetRTFs.CreateRTFDocument(new RTFDocCrtParam { IDOrg = ctx.FirmCode, CrtUserId = ctx.IdUser, CharCode = "ACT" }, false);
 
 			List<string> log = RunItem(ctx, LogEnum.XFixErrImports, new Dictionary<string, object> { ["DateStart"] = DateTime.Today, ["DateEnd"] = DateTime.Today, ["ExportDir"] = Dir,

@@ -4,19 +4,19 @@ namespace ZvitInterface.RTFDoc
 	using System.Text.RegularExpressions;
 
 	/// <summary>
-	/// Fields of RTF templates. A field is its name between FieldLeftChar and FieldRightChar ("«NAME»");
+	/// Fields of RTF templates. A field is its name between FieldLeftChar and FieldRightChar ("[NAME]");
 	/// templates of the old notation write it as "&lt;&lt;NAME&gt;&gt;".
 	/// </summary>
 	public static class RtfFieldsHelper
 	{
-		public const string FieldLeftChar = "«";
-		public const string FieldRightChar = "»";
+		public const string FieldLeftChar = "[";
+		public const string FieldRightChar = "]";
 
-		const string RtfLeft = "\\'ab";
-		const string RtfRight = "\\'bb";
+		const string RtfLeft = "[";
+		const string RtfRight = "]";
 		static readonly Regex OldField = new Regex(@"<<\s*([A-Za-z_][A-Za-z0-9_]*)\s*>>");
 
-		/// <summary>"«NAME»" gives "NAME"; text without the field characters is returned trimmed.</summary>
+		/// <summary>"[NAME]" gives "NAME"; text without the field characters is returned trimmed.</summary>
 		public static string RemoveLeftAndRightCharField(string text)
 		{
 			return (text ?? string.Empty).Replace(FieldLeftChar, string.Empty).Replace(FieldRightChar, string.Empty).Trim();
