@@ -69,6 +69,7 @@ namespace ZvitShared.DocumentEngine
                 using (TextReader tr = new StringReader(shema))
                     {
                     r.GoalIsPDF = false;
+                    r.DisposeBitmaps = false;
                     r.LoadTemplate(prov, tr, resolution);
                     r.Render();
                     r.Draw(0);

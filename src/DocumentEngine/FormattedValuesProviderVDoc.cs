@@ -71,8 +71,21 @@ namespace ZvitShared.DocumentEngine
         private string _DictValue;
         private PropertyXInfo _DictField;
 
-        public override int TabNum { get; set; }
-        public override int RowIndex { get; set; }
+        private int _TabNum;
+        /// <summary>Selecting a table (0 for the header) makes its columns the ones TryGetValue reads.</summary>
+        public override int TabNum
+        {
+            get { return _TabNum; }
+            set { _TabNum = value; _DocTable = value == 0 ? null : _VDoc.GetTable("TAB" + value.ToString()); }
+        }
+
+        private int _RowIndex;
+        /// <summary>Selecting a row of the current table makes it the row TryGetValue reads.</summary>
+        public override int RowIndex
+        {
+            get { return _RowIndex; }
+            set { _RowIndex = value; _Row = _DocTable == null ? _VDoc as IDocumentRow : _DocTable.GetRow(value); }
+        }
 
         /// <summary>
         /// Only fields listed as a side EDRPOU or DEPT affect the route table; any other field

@@ -422,16 +422,20 @@ namespace ZvitShared.Mechanics
             }
         }
 
+        int _TabNum;
+        /// <summary>Selecting a table (0 for the header) makes its columns the ones TryGetValue reads.</summary>
         public override int TabNum
         {
-            get;
-            set;
+            get { return _TabNum; }
+            set { _TabNum = value; _DocTable = value == 0 ? null : _RtfDoc.GetTable("TAB" + value.ToString()); }
         }
 
+        int _RowIndex;
+        /// <summary>Selecting a row of the current table makes it the row TryGetValue reads.</summary>
         public override int RowIndex
         {
-            get;
-            set;
+            get { return _RowIndex; }
+            set { _RowIndex = value; _Row = _DocTable == null ? _RtfDoc as DMF.Document.Data.IDocumentRow : _DocTable.GetRow(value); }
         }
 
         public override string CharCode => _CharCode;

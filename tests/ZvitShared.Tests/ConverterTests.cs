@@ -10,6 +10,7 @@ using PdfSharp.Pdf.IO;
 using Xunit;
 using ZvitInterface;
 using ZvitInterface.MessageParsingData;
+using ZvitInterface.RTFDoc;
 using ZvitShared.Helpers;
 using ZvitShared.DocumentEngine;
 using ZXing;
@@ -43,6 +44,29 @@ namespace ZvitShared.Tests
 			Assert.Contains("(Act A-17)", content);
 			Assert.Contains("(Item Bolts)", content);
 			Assert.Contains("(Item Nuts)", content);
+		}
+
+		[Fact]
+		public void OpenedDocumentsPdfAndPageImageHoldItsTableRows()
+		{
+			Ctx ctx = AddOrg("Seller");
+			Db.Execute("INSERT INTO RDTEMPLATE (CODE, CHARCODE, NAME, RTFDOC) VALUES (@p0, '1060', 'Act', @p1)", Db.NextId("RDTEMPLATE"), Encoding.UTF8.GetBytes(Template));
+			long card = ObjHelper.GetRTFs.CreateRTFDocument(new RTFDocCrtParam { IDOrg = ctx.FirmCode, CrtUserId = ctx.IdUser, CharCode = "1060" }, false);
+			using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
+			{
+				var rtf = (RTFDocument)doc.GetDocumentInstance();
+				rtf.SetTableField("TAB1", 0, "GOODS", "Bolts");
+				rtf.SetTableField("TAB1", 1, "GOODS", "Nuts");
+
+				string content;
+				using (PdfDocument read = PdfReader.Open(new MemoryStream(Converter.ConvertToPDF(doc)), PdfDocumentOpenMode.Import))
+					content = Encoding.GetEncoding(28591).GetString(read.Pages[0].Contents.CreateSingleContent().Stream.UnfilteredValue);
+				Bitmap page = Converter.ConvertToPageImages(doc, 96).Single();
+
+				Assert.Contains("(Item Bolts)", content);
+				Assert.Contains("(Item Nuts)", content);
+				page.Save(new MemoryStream(), System.Drawing.Imaging.ImageFormat.Png);
+			}
 		}
 
 		[Fact]
