@@ -112,7 +112,7 @@ namespace ZvitServer
 			var cls = new ClassInfo { Name = "DECLAR" };
 			var fields = body.ChildNodes.OfType<XmlElement>().Where(e => !e.HasAttribute("ROWNUM")).GroupBy(e => e.Name).Select(g => g.First()).ToList();
 			foreach (XmlElement e in fields)
-				cls.Add(new PropertyInfo { Name = e.Name, Type = TypeProperty.String });
+				cls.Add(new PropertyXInfo { Name = e.Name, Type = TypeProperty.String });
 			doc.Class = cls;
 			doc.AutoCalcEnabled = false;
 			foreach (XmlElement e in fields)

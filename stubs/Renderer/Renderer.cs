@@ -1,7 +1,7 @@
 // Stands in for the report renderer that lays a document template out into PDF pages or page
 // images. This one prints the template's text lines with the provider's values in place of the
-// fields (table lines repeated per table row), the signature images and the status stamp, as
-// plain text pages through PDFsharp or System.Drawing.
+// fields (table lines repeated per table row; a document without a layout gets a line a field), the
+// signature images and the status stamp, as plain text pages through PDFsharp or System.Drawing.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -45,7 +45,30 @@ namespace DMF.DocEngine
 		{
 			_Provider = provider;
 			_TemplateLines = RtfText.ToLines(template.ReadToEnd());
+			var simple = provider as FormattedValuesProviderSimple;
+			if (simple != null && _TemplateLines.TrueForAll(string.IsNullOrWhiteSpace))
+			{
+				_TemplateLines = FieldLines(simple.Document);
+			}
 			_Resolution = resolution > 0 ? resolution : 96;
+		}
+
+		/// <summary>A layout for a document that has none: a line for each filled field and for each table row, name and value.</summary>
+		private static List<string> FieldLines(DMF.Document.Document document)
+		{
+			var lines = new List<string>();
+			foreach (DMF.Document.MetaInfo.PropertyInfo p in document.Properties)
+			{
+				if (p.IsTable)
+				{
+					lines.Add(string.Join("  ", Array.ConvertAll(p.PropertyTable, c => c.Name + ": " + RtfText.FieldStart + c.Name + RtfText.FieldEnd)));
+				}
+				else if (!string.IsNullOrEmpty(document.GetStringValue(p)))
+				{
+					lines.Add(p.Name + ": " + RtfText.FieldStart + p.Name + RtfText.FieldEnd);
+				}
+			}
+			return lines;
 		}
 
 		/// <summary>Fills the template lines with the current values.</summary>

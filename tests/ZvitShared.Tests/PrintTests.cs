@@ -38,6 +38,20 @@ namespace ZvitShared.Tests
 		}
 
 		[Fact]
+		public void InvoiceIsPrintedToPdfWithItsValues()
+		{
+			Ctx ctx = AddOrg("Seller");
+			long card = ImportInvoices(ctx, ctx.FirmEDRPOU, "7")[0].ImpItems[0].pImpFilesCardCode;
+			var result = new PdfDocExportResult(ctx.FirmEDRPOU, ctx.FirmCode, PdfExportPart.InvoiceForm, ctx.IdUser);
+
+			// Behind the licence check: the code's own call for documents that skip it.
+			Assert.True(PrintingBase.Create(ctx).PrintDocumentsToPdf(new List<ZDocumentImplData> { ObjHelper.GetReps.OpenDocument(card, false) }, SubSystems.RD, null, result, PdfKvtPrintType.NotPrint, false, false));
+			string text = PdfText(result.Single().FileData);
+			Assert.Contains("(HNUM: 7)", text);
+			Assert.Contains("(HNAMEBUY: Buyer)", text);
+		}
+
+		[Fact]
 		public void TaxServiceReceiptOfInvoiceIsPrintedWithItsText()
 		{
 			Ctx ctx = AddOrg("Seller");

@@ -35,6 +35,12 @@ namespace DMF.DocEngine
 			InitializeTempStorage();
 		}
 
+		/// <summary>The document whose values are printed.</summary>
+		internal DMF.Document.Document Document
+		{
+			get { return _Document; }
+		}
+
 		public override string CharCode
 		{
 			get { return _CharCode; }
