@@ -123,6 +123,11 @@ namespace ZvitServer
 				foreach (PdfDocExportItem item in result)
 				{
 					string name = Path.Combine(path, string.Join("_", (item.BaseFilename ?? item.CardCode.ToString()).Split(Path.GetInvalidFileNameChars())));
+					// The base name tells the kind and minute only: a document exported in the same minute gets a number after it.
+					string free = name;
+					for (int n = 2; File.Exists(free + ".pdf") || File.Exists(free + ".xml"); n++)
+						free = name + " (" + n + ")";
+					name = free;
 					if (item.FileData != null)
 						File.WriteAllBytes(name + ".pdf", item.FileData);
 					if (item.XmlData != null)

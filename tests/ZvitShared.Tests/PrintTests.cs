@@ -38,6 +38,22 @@ namespace ZvitShared.Tests
 		}
 
 		[Fact]
+		public void TwoDocumentsExportedInOneMinuteGiveTwoFiles()
+		{
+			Ctx ctx = AddOrg("Seller");
+			string folder = Path.Combine(Dir, "pdf");
+			Db.Execute("INSERT INTO SETTINGS (IDORG, NAME, VAL) VALUES (@p0, 'AutoExportPdf', '1'), (@p0, 'PdfExportPath', @p1)", ctx.FirmCode, folder);
+
+			PDFExport.ExportDocumentFromMailFilter(ctx, Card(Db, ctx.FirmCode, "ACT", RTFDocRoute.Incoming, "1.00"));
+			PDFExport.ExportDocumentFromMailFilter(ctx, Card(Db, ctx.FirmCode, "ACT", RTFDocRoute.Incoming, "2.00"));
+
+			List<string> texts = Directory.GetFiles(folder, "*.pdf").Select(f => PdfText(File.ReadAllBytes(f))).ToList();
+			Assert.Equal(2, texts.Count);
+			Assert.Contains(texts, t => t.Contains("(Sum 1.00)"));
+			Assert.Contains(texts, t => t.Contains("(Sum 2.00)"));
+		}
+
+		[Fact]
 		public void InvoiceIsPrintedToPdfWithItsValues()
 		{
 			Ctx ctx = AddOrg("Seller");
