@@ -294,7 +294,8 @@ namespace ZvitServer
 		{
 			object[] v = Fields("CARD", cardCode, new[] { "SENDSTT", "SIGNNUM" });
 			sendStt = v[0] == null ? 0 : Convert.ToInt32(v[0]);
-			signNum = v[1] == null ? 0 : Convert.ToInt32(v[1]);
+			// No signing position on the card: -1, no signer yet.
+			signNum = v[1] == null ? -1 : Convert.ToInt32(v[1]);
 		}
 
 		public int GetSignNum(long cardCode) => Db.Scalar<int>("SELECT SIGNNUM FROM CARD WHERE CODE = @p0", cardCode);

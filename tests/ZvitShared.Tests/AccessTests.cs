@@ -8,6 +8,8 @@ using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
 using ZvitShared.Resource;
 using DMF.Document;
+using ZvitData;
+using ZvitInterface.UniCrypt;
 
 namespace ZvitShared.Tests
 {
@@ -46,6 +48,22 @@ namespace ZvitShared.Tests
 			Assert.False(SubSystemAccessShared.IsAccess(_Ctx, SubSystems.AUTO_QTY));
 			Assert.False(SubSystemAccessShared.IsAccess(_Ctx, SubSystems.AUTO_ACT, SettingsType.SendOut, false));
 			Assert.True(SubSystemAccessShared.IsAccess(_Ctx, SubSystems.AUTO_ACT, SettingsType.ViewIn, false));
+		}
+
+		[Fact]
+		public void SignedCardsActionsAreListed()
+		{
+			long card = Card(Db, _Ctx.FirmCode, "ACT", RTFDocRoute.Out, "1");
+			AddTemplate("ACT", "SUM");
+			CertSk key = AddSigningKey(_Ctx, "1234567890");
+			RepDS.DOCSIGNRow row = ObjHelper.GetReps.SetDocumentToSigningReestr(card, new byte[] { 1 }, "act.xml", true)[0];
+			DocSignHelper.SaveDocSignRow(row, new DoneSignInfo(key, DocSignState.Director), 1, "operator", false, true, true, true);
+			string actions = null;
+
+			using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
+				PossibleActionsPreparer.FillTabAction(_Ctx, doc, RTFDocRoute.Out, null, false, true, (text, caption) => actions = text);
+
+			Assert.False(string.IsNullOrEmpty(actions));
 		}
 
 		[Fact]
