@@ -251,11 +251,24 @@ namespace ZvitInterface.UniCrypt
 
 		#region Verification
 
-		/// <summary>Checks a signed container: its data, the signer's certificate and the number of signatures.</summary>
+		/// <summary>Checks a signed container (or an attached CAdES one, every signer): its data, the (first) signer's certificate and the number of signatures.</summary>
 		public static int SignCheckValid(byte[] buf, out byte[] data, out byte[] cert, out int signCount)
 		{
 			data = cert = null;
 			signCount = 0;
+			if (UCFormat.ReadCades(buf, out bool detached, out byte[] d, out List<byte[][]> signers) && !detached && signers.Count > 0)
+			{
+				foreach (byte[][] s in signers)
+				{
+					int e = UCFormat.VerifySigner(d, s[0], s[1], s[2]);
+					if (e != 0)
+						return Log("SignCheckValid", e);
+				}
+				data = d;
+				cert = signers[0][0];
+				signCount = signers.Count;
+				return 0;
+			}
 			byte[][] p = UCFormat.Unpack(buf, UCFormat.SignedMarker);
 			if (p == null || p.Length != 4)
 				return Log("SignCheckValid", (int)CryptErrors.InvalidData);

@@ -14,7 +14,7 @@ namespace ZvitShared.Tests
 	/// <summary>
 	/// J33: a document signed with a key the certificate authority issued, verified, and a tampered copy refused.
 	/// </summary>
-	public class SignTests
+	public class SignTests : DatabaseTest
 	{
 		[Fact]
 		public void SignedDocumentVerifiesAndTamperedCopyFails()
@@ -38,6 +38,20 @@ namespace ZvitShared.Tests
 			signed[IndexOf(signed, data) + 4] ^= 1;
 			Assert.False(DocSignStatusProc.CheckTotalDoc(signed, null, new SignCheckParams(), 0, out StringBuilder result, out _));
 			Assert.NotEqual("", result.ToString());
+		}
+
+		[Fact]
+		public void CadesSignatureIsUnwrappedAndReportedCorrect()
+		{
+			Ctx ctx = AddOrg("Seller", "12345678");
+			CertSk key = AddSigningKey(ctx, "1234567890");
+			Assert.Equal(0, SignHelper.MakeSignWithTSP(ctx, Encoding.ASCII.GetBytes("Act No 17"), out byte[] signed, key.Sk, null, key.Cert, "pwd", false,
+				ZFormPart.DOCSS, true, false, 0, SubSystems.NotSet, useCadesSign: true));
+
+			Assert.Equal(0, UnwrapUtils.SkipSign(signed, out byte[] data, out string inn, out _));
+			Assert.Equal("Act No 17", Encoding.ASCII.GetString(data));
+			Assert.Equal("1234567890", inn);
+			Assert.Equal("Підписи на документі вірні", UnwrapUtils.ChekSignBuf(ctx, signed, DateTime.Now));
 		}
 
 		private static int IndexOf(byte[] buf, byte[] part)

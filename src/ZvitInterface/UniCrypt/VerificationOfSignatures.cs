@@ -12,10 +12,13 @@ namespace ZvitInterface.UniCrypt
         SignCorrupted = 4,
         SignErrorOfVerific = 5,
         SignFaultWrongCert = 6,
-        SignNotExists = 7,
+        /// <summary>The same as NotSign: the check sets NotSign, the text of the result reads SignNotExists.</summary>
+        SignNotExists = NotSign,
         SignOk = 8,
-        SignSignBad = 9,
-        SignSignCorrect = 10,
+        /// <summary>The same as SignFaultWrongCert, as the check sets it.</summary>
+        SignSignBad = SignFaultWrongCert,
+        /// <summary>The same as SignedButCertFault, which the check sets for a good signature whose certificate is in force.</summary>
+        SignSignCorrect = SignedButCertFault,
         SignedButCertFault = 11
     }
 }
