@@ -23,15 +23,18 @@ namespace BarcodeStandard
 			}
 			var hints = new Dictionary<EncodeHintType, object> { { EncodeHintType.MARGIN, 0 } };
 			BitMatrix matrix = new MultiFormatWriter().encode(data, format, 0, 1, hints);
+			// Each module is a whole number of pixels wide; the bars stand in the middle, the rest is blank.
+			int module = Math.Max(1, width / matrix.Width);
 			using (var bitmap = new SKBitmap(Math.Max(width, matrix.Width), Math.Max(height, 1)))
 			{
 				bitmap.Erase(backColor);
-				for (int x = 0; x < bitmap.Width; x++)
+				int left = (bitmap.Width - matrix.Width * module) / 2;
+				for (int x = 0; x < matrix.Width * module; x++)
 				{
-					if (!matrix[x * matrix.Width / bitmap.Width, 0])
+					if (!matrix[x / module, 0])
 						continue;
 					for (int y = 0; y < bitmap.Height; y++)
-						bitmap.SetPixel(x, y, foreColor);
+						bitmap.SetPixel(left + x, y, foreColor);
 				}
 				return SKImage.FromBitmap(bitmap);
 			}

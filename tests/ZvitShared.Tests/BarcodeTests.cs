@@ -21,15 +21,15 @@ namespace ZvitShared.Tests
 	public class BarcodeTests
 	{
 		[Theory]
-		[InlineData("CODE128", BarcodeFormat.CODE_128)]
-		[InlineData("QR-CODE", BarcodeFormat.QR_CODE)]
-		public void BarcodeFieldIsPlacedAsReadableImage(string type, BarcodeFormat format)
+		[InlineData("CODE128", BarcodeFormat.CODE_128, "abcdefghijk")]
+		[InlineData("QR-CODE", BarcodeFormat.QR_CODE, "4820000000017")]
+		public void BarcodeFieldIsPlacedAsReadableImage(string type, BarcodeFormat format, string value)
 		{
 			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
 			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\"><CLASS><PROP NAME=\"BARCODE\" TYPE=\"String\" " +
-				"EXT=\"barcode;barcodeType=" + type + ";barcodeWidth=80;barcodeHeight=15\"/></CLASS>" +
+				"EXT=\"barcode;barcodeType=" + type + ";barcodeWidth=61;barcodeHeight=15\"/></CLASS>" +
 				"<RTF><![CDATA[{\\rtf1 Code {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [BARCODE]}}\\par}]]></RTF></RTFDOCUMENT>");
-			doc.SetValue("BARCODE", "4820000000017");
+			doc.SetValue("BARCODE", value);
 			var tmpl = new ZRTFTemplateImplData { CharCode = "1060", TmplDS = new RTFTmplDS() };
 			using (var adapter = new TXTextDesktopControlAdapter(new CtxDetached(), new ZDocumentImplData(doc) { FTmpl = tmpl }))
 			{
@@ -41,7 +41,7 @@ namespace ZvitShared.Tests
 				byte[] png = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
 				Result read = new BarcodeReader().Decode(new Bitmap(new MemoryStream(png)));
 				Assert.Equal(format, read.BarcodeFormat);
-				Assert.Equal("4820000000017", read.Text);
+				Assert.Equal(value, read.Text);
 			}
 		}
 	}
