@@ -10,6 +10,7 @@ using PdfSharp.Pdf.IO;
 using Xunit;
 using ZvitInterface;
 using ZvitInterface.MessageParsingData;
+using ZvitInterface.RTFDoc;
 using ZvitShared.Helpers;
 using ZvitShared.DocumentEngine;
 using ZXing;
@@ -23,7 +24,7 @@ namespace ZvitShared.Tests
 	{
 		const string Template = "<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"1060\"><ATTRIBUTES><ATTR NAME=\"um_digit\" VALUE=\"2\"/></ATTRIBUTES>" +
 			"<CLASS><PROP NAME=\"DOCNUM\" TYPE=\"String\"/><PROP NAME=\"TAB1\" TYPE=\"DocumentTableType\"><PROP NAME=\"GOODS\" TYPE=\"String\"/></PROP></CLASS>" +
-			"<RTF><![CDATA[{\\rtf1 Act {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abDOCNUM\\'bb}}\\par Item {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abGOODS\\'bb}}\\par}]]></RTF></RTFDOCUMENT>";
+			"<RTF><![CDATA[{\\rtf1 Act {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [DOCNUM]}}\\par Item {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [GOODS]}}\\par}]]></RTF></RTFDOCUMENT>";
 		const string Xml = "<DECLAR><ROW LINE=\"0\" TAB=\"0\" NAME=\"DOCNUM\"><VALUE>A-17</VALUE></ROW>" +
 			"<ROW LINE=\"0\" TAB=\"1\" NAME=\"GOODS\"><VALUE>Bolts</VALUE></ROW><ROW LINE=\"1\" TAB=\"1\" NAME=\"GOODS\"><VALUE>Nuts</VALUE></ROW></DECLAR>";
 
@@ -43,6 +44,29 @@ namespace ZvitShared.Tests
 			Assert.Contains("(Act A-17)", content);
 			Assert.Contains("(Item Bolts)", content);
 			Assert.Contains("(Item Nuts)", content);
+		}
+
+		[Fact]
+		public void OpenedDocumentsPdfAndPageImageHoldItsTableRows()
+		{
+			Ctx ctx = AddOrg("Seller");
+			Db.Execute("INSERT INTO RDTEMPLATE (CODE, CHARCODE, NAME, RTFDOC) VALUES (@p0, '1060', 'Act', @p1)", Db.NextId("RDTEMPLATE"), Encoding.UTF8.GetBytes(Template));
+			long card = ObjHelper.GetRTFs.CreateRTFDocument(new RTFDocCrtParam { IDOrg = ctx.FirmCode, CrtUserId = ctx.IdUser, CharCode = "1060" }, false);
+			using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
+			{
+				var rtf = (RTFDocument)doc.GetDocumentInstance();
+				rtf.SetTableField("TAB1", 0, "GOODS", "Bolts");
+				rtf.SetTableField("TAB1", 1, "GOODS", "Nuts");
+
+				string content;
+				using (PdfDocument read = PdfReader.Open(new MemoryStream(Converter.ConvertToPDF(doc)), PdfDocumentOpenMode.Import))
+					content = Encoding.GetEncoding(28591).GetString(read.Pages[0].Contents.CreateSingleContent().Stream.UnfilteredValue);
+				Bitmap page = Converter.ConvertToPageImages(doc, 96).Single();
+
+				Assert.Contains("(Item Bolts)", content);
+				Assert.Contains("(Item Nuts)", content);
+				page.Save(new MemoryStream(), System.Drawing.Imaging.ImageFormat.Png);
+			}
 		}
 
 		[Fact]
