@@ -50,7 +50,7 @@ namespace ZvitShared.Tests
 		public void EditorFieldTakesThePickedRecord()
 		{
 			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"T\"><CLASS><PROP NAME=\"DEPT\" TYPE=\"String\" INDEX=\"1\" DIC=\"" + _Dict +
-				"\" DICFIELD=\"NAME\"/></CLASS><RTF><![CDATA[{\\rtf1 {\\field{\\*\\fldinst TXFIELD }{\\fldrslt \\'abDEPT\\'bb}}\\par}]]></RTF></RTFDOCUMENT>");
+				"\" DICFIELD=\"NAME\"/></CLASS><RTF><![CDATA[{\\rtf1 {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [DEPT]}}\\par}]]></RTF></RTFDOCUMENT>");
 			var adapter = new TXTextDesktopControlAdapter(new CtxDetached(), new ZDocumentImplData(doc) { FTmpl = new ZRTFTemplateImplData { CharCode = "T", AllNullFormatedValue = "", TmplDS = new RTFTmplDS() } });
 			adapter.Controller.BuildReport();
 			Assert.True(adapter.Controller.SetTxTextFocus("MAIN", "DEPT", 0));
