@@ -2,7 +2,10 @@ namespace ZvitInterface
 {
     /// <summary>
     /// Sending / processing status of a document card. The order matters: states before Sent are
-    /// not sent yet; AgreementManual..StampSignManual are the manual signing states.
+    /// not sent yet; AgreementManual..StampSignManual are the manual signing states. The tax service's
+    /// receipts on invoices are journaled under their stage (DELIVERED_BY_POSTAMT..DELIVERED_BY_DPA,
+    /// SENT_BY_SDO), the operation types Mailer.ReSendAllKvt resends; Undefined (Int16.MaxValue) is
+    /// an operation type never set.
     /// </summary>
     public enum DocSendStt
     {
@@ -13,10 +16,13 @@ namespace ZvitInterface
         Signed = 3,
         Unsigned = 4,
         Confirmation = 5,
-        SignStart = 6,
-        SignedForSend = 7,
-        NotSent = 8,
-        NotSended = 9,
+        DELIVERED_BY_POSTAMT = 6,
+        DELIVERED_BY_DFS = 7,
+        DELIVERED_BY_DPA = 8,
+        SignStart = 9,
+        SignedForSend = 10,
+        NotSent = 11,
+        NotSended = 11,
         stt11 = 11,
         NotSigned = 12,
         stt12 = 12,
@@ -39,11 +45,12 @@ namespace ZvitInterface
         BuhSignManual = 27,
         StampSignManual = 28,
         WaitingForApproval = 29,
-        Undefined = 30,
+        Undefined = 32767,
         NotDefined = 31,
         Unknown = 32,
         NULL = 33,
         ALL = 34,
+        SENT_BY_SDO = 35,
         ANSWER_RECV_FLAG = 36,
         Academy = 37,
         AcademyResponsible = 38,
@@ -85,10 +92,7 @@ namespace ZvitInterface
         Corrected = 74,
         Created = 75,
         DELETED = 76,
-        DELIVERED_BY_DFS = 77,
-        DELIVERED_BY_DPA = 78,
         DELIVERED_BY_FIN_DEP = 79,
-        DELIVERED_BY_POSTAMT = 80,
         DLW_Reregged = 81,
         DOD1 = 82,
         DOD1_DELIVERED = 83,
@@ -268,7 +272,6 @@ namespace ZvitInterface
         SEND_TO_APPROVAL_BY_CONTRACTOR_AP = 259,
         SEND_TO_APPROVAL_BY_SUB_CUSTOMER_AP = 260,
         SEND_VIEW_N_CONFIRM_AP = 261,
-        SENT_BY_SDO = 262,
         SIGNED_BY_DPA = 263,
         SIGNED_BY_DPA_1 = 264,
         SIGNED_BY_FIN_DEP = 265,

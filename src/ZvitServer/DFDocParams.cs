@@ -60,7 +60,7 @@ namespace ZvitServer
 				case DocSendStt.SignedForSend: case DocSendStt.SignedForSend2: return RIStatus.NSPP_NotSigned;
 				case DocSendStt.Sent: case DocSendStt.WaitingForKvt: return RIStatus.InProcess;
 				case DocSendStt.Delivered: case DocSendStt.NakldDelivered: case DocSendStt.PartnerDelivered: return RIStatus.Delivered;
-				case DocSendStt.NotSent: case DocSendStt.NotSended: case DocSendStt.SignedNotDelivered: return RIStatus.NotDelivered;
+				case DocSendStt.NotSent: case DocSendStt.SignedNotDelivered: return RIStatus.NotDelivered;
 				case DocSendStt.Returned: case DocSendStt.PartnerReturn: case DocSendStt.ReturnAbob: return RIStatus.Returned;
 				case DocSendStt.ReturnNePriynyato: case DocSendStt.NotAcceptedByGov: return RIStatus.NotAcceptedDPA;
 				case DocSendStt.NeedAccept: return RIStatus.PreAccept;

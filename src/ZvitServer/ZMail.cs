@@ -16,9 +16,11 @@ namespace ZvitServer
 	{
 		private static DMF.Storage.SQLKeeper.SQLKeeper Db => StartupConnect.Db;
 
+		/// <summary>The address of the code; null when the book has none (as its callers read it).</summary>
 		public MailAddrBookDS.ADDRBOOKDataTable GetAddrByCode(long addrCode)
 		{
-			return Db.Fill(new MailAddrBookDS.ADDRBOOKDataTable(), "SELECT * FROM ADDRBOOK WHERE CODE = @p0", addrCode);
+			MailAddrBookDS.ADDRBOOKDataTable addr = Db.Fill(new MailAddrBookDS.ADDRBOOKDataTable(), "SELECT * FROM ADDRBOOK WHERE CODE = @p0", addrCode);
+			return addr.Count > 0 ? addr : null;
 		}
 
 		/// <summary>

@@ -44,7 +44,11 @@ namespace Hosts
 			if (files.Count == 0)
 				files.Add(((options.Subject ?? "message") + ".txt", System.Text.Encoding.UTF8.GetBytes(options.Text ?? "")));
 			string from = OwnAddress(options.IdOrg);
-			foreach (string to in (options.Recipient ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries))
+			string[] recipients = (options.Recipient ?? "").Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+			// as a server does, a message without a recipient is refused
+			if (recipients.Length == 0)
+				throw new InvalidOperationException("No recipient address");
+			foreach (string to in recipients)
 			{
 				string box = Directory.CreateDirectory(Path.Combine(Boxes, HostFolders.Safe(to))).FullName;
 				foreach (var f in files)

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using DMF.Config;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -7,6 +8,7 @@ using ZvitInterface;
 using ZvitInterface.Mail;
 using ZvitShared.Helpers;
 using ZvitShared.MailFiltering;
+using ZvitShared.MailFiltering.Filters;
 using ZvitShared.Mechanics;
 
 namespace ZvitShared.Tests
@@ -22,6 +24,58 @@ namespace ZvitShared.Tests
 		public void CounterpartysInvoiceIsReceivedAsIncomingCard(bool byFolders)
 		{
 			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			long card = ReceiveInvoice(seller, buyer, byFolders, out string name, out _);
+			Assert.Equal(name, Db.Scalar<string>("SELECT FILENAME FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", card, (int)DocSendStt.Received));
+			NaklMainTableItem item = ObjHelper.GetNakl.GetMainTableDataList(new List<long> { card }).Single();
+			Assert.Equal(new object[] { buyer.FirmEDRPOU, seller.FirmEDRPOU, NaklMoveType.Incoming }, new object[] { item.FirmEdrpou, item.PartnerEdrpou, item.NaklType });
+		}
+
+		/// <summary>J20: the buyer's reply on the received invoice (SendRPL) reaches the seller, whose invoice journals it.</summary>
+		[Fact]
+		public void BuyersReplyReachesTheSeller()
+		{
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			long card = ReceiveInvoice(seller, buyer, false, out string name, out long invoice);
+			AddSigner(buyer, "2222222222", ZFormPartSubSys.PN);
+			CertSk sellerKey = AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp);
+			AddPartnerAddress(buyer, seller, "seller@test");
+			var results = new Dictionary<long, Mailer.SendResult>();
+			Assert.True(NaklMailFilter.SendRPL(buyer, null, new List<long> { card }, true, null, results, true, null, false, null, false, true, null, false, null, null, false, null), results[card].ToString());
+
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
+			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1 AND UPPER(FILENAME) = UPPER(@p2)", invoice, (int)DocSendStt.DocCancelled, name));
+		}
+
+		/// <summary>J18/J20: the tax service's receipt on the seller's invoice that the partner mails to it is journaled with its envelope;
+		/// ReSendAllKvt mails it again to the partner.</summary>
+		[Fact]
+		public void JournaledReceiptIsResentToThePartner()
+		{
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			Db.Execute("UPDATE MAILSERVERS SET POP3_SERVER = 'pop', SMTP_SERVER = 'smtp' WHERE IDORG = @p0", seller.FirmCode);
+			long card = AddSentCard(seller, "J1201016", seller.FirmEDRPOU + "J1201016.XML");
+			var header = new MailHeader { HdrStType = MailHeader.StType.GOVQuery };
+			header.SetValue(MailHeader.HeaderKeys.GovAttachmentFN, "26500" + seller.FirmEDRPOU + "0J1201016100000001711220262650.XML");
+			header.SetValue(MailHeader.HeaderKeys.DPAAttachmentFN, seller.FirmEDRPOU + "J1201016.XML");
+			header.SetValue(MailHeader.HeaderKeys.Dpa_Value, "2");
+			header.SetValue(MailHeader.HeaderKeys.TypeKvtFin, "1");
+			header.SetValue(MailHeader.HeaderKeys.DocRNN, "9012345");
+			header.SetValue(MailHeader.HeaderKeys.SrcName, seller.FirmEDRPOU);
+			header.SetValue(MailHeader.HeaderKeys.FP_EDRPOU, seller.FirmEDRPOU);
+			byte[] receipt = Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><C_DOC>J14</C_DOC><C_DOC_SUB>057</C_DOC_SUB></DECLARHEAD>" +
+				"<DECLARBODY><HDATE>13122026</HDATE><HTIME>10:15:00</HTIME><HNUMREG>9012345</HNUMREG><M0100>1</M0100></DECLARBODY></DECLAR>");
+			IZMail mail = DMFEnvironment.GetObject<IZMail>();
+			mail.SendEmail(new EmailSendOptions { IdOrg = buyer.FirmCode, Recipient = "seller@test", Attachments = new List<(string, byte[])> { ("J1201016.KVT", header.GetBlock().Concat(receipt).ToArray()) } });
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
+
+			new Mailer(seller).ReSendAllKvt(card, null, null, null, null);
+			ZMailFile resent = mail.ReceiveEMail(buyer.FirmCode, null, RcvMethod.Popi3, buyer.IdUser).Single();
+			Assert.Equal(seller.FirmEDRPOU + "J1201016.KVT", resent.Name);
+		}
+
+		/// <summary>The seller's signed invoice, sent with SendBlock (as NaklManagerShared.SendSingleNaklItem does once it is signed) and received by the buyer; gives the buyer's card.</summary>
+		long ReceiveInvoice(Ctx seller, Ctx buyer, bool byFolders, out string name, out long invoice)
+		{
 			if (byFolders)
 			{
 				// the seller's out folder is the buyer's in folder
@@ -39,20 +93,14 @@ namespace ZvitShared.Tests
 				"</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>16</C_DOC_VER></DECLARHEAD><DECLARBODY><HFILL>13122026</HFILL><HNUM>17</HNUM><HNAMESEL>Seller</HNAMESEL><HNAMEBUY>Buyer</HNAMEBUY>" +
 				"<HTINSEL>" + seller.FirmEDRPOU + "</HTINSEL><HTINBUY>" + buyer.FirmEDRPOU + "</HTINBUY><R04G11>1200.00</R04G11></DECLARBODY></DECLAR>");
 			Assert.Equal(0, SignHelper.MakeSignWithTSP(seller, xml, out byte[] signed, key.Sk, null, key.Cert, "pwd", false, ZFormPart.DOCSS, true, false, 0, SubSystems.Invoice));
-			string name = seller.FirmEDRPOU + "J1201016.XML";
-			long invoice = ObjHelper.GetReps.ImportXMLDoc(name, xml, seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
+			name = seller.FirmEDRPOU + "J1201016.XML";
+			invoice = ObjHelper.GetReps.ImportXMLDoc(name, xml, seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
 			byte[] block = new NaklManagerShared(seller).CreateEDIContainer(invoice, new NaklPacketData { DocSignData = signed }, false, false);
-			// What NaklManagerShared.SendSingleNaklItem does once the invoice is signed (sending it is licence-gated).
 			Mailer.SendBlockResultList sent = new Mailer(seller).SendBlock(new SendParams(new Mailer.SendBlockRecipientList { new Mailer.SendBlockRecipient(name, block, buyer.FirmEDRPOU) { CardCode = invoice } },
 				MailAddrType.TaxNetForPartner) { RcvId = buyer.FirmEDRPOU, SoEnabled = !byFolders, AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.NakladnaKUPK }, HideMsgBoxes = true });
 			Assert.Equal(Mailer.SendResult.SendOk, sent[name]);
 			MailRcvPrt prt = new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
-
-			var oper = ObjHelper.GetReps.GetCardJournalByCode(prt.Items.First().OpId)[0];
-			Assert.Equal(name, oper.FILENAME);
-			long card = oper.CARDCODE;
-			NaklMainTableItem item = ObjHelper.GetNakl.GetMainTableDataList(new List<long> { card }).Single();
-			Assert.Equal(new object[] { buyer.FirmEDRPOU, seller.FirmEDRPOU, NaklMoveType.Incoming }, new object[] { item.FirmEdrpou, item.PartnerEdrpou, item.NaklType });
+			return ObjHelper.GetReps.GetCardJournalByCode(prt.Items.First().OpId)[0].CARDCODE;
 		}
 
 		/// <summary>J20: the tax service's final receipt accepting a sent invoice marks the invoice registered.</summary>

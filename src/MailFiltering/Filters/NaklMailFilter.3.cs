@@ -492,24 +492,21 @@ namespace ZvitShared.MailFiltering.Filters
                             data.FileName = header.GetValue(MailHeader.HeaderKeys.DPAAttachmentFN).ToUpper();
                             data.Comment = "";
                             data.AutoKvt = header.HdrKvtDocType == MailHeader.KvtDocType.XMLNALREF_2;
-                            // For any coding other than WIN, a minimal header holding only Coding
-                            // is prepended to the body, so the stored receipt can still be decoded
-                            // later.
+                            // The stored receipt keeps its envelope in a header in front of the body:
+                            // the sender's address (PP_DRFO, as the receive fills it) and the
+                            // document's file name that Mailer.ReSendAllKvt resends it with, and for
+                            // any coding other than WIN the Coding, so it can still be decoded later.
+                            var hdr = new MailHeader(false, gc.InteropMode == PrgInteropMode.UNI, 1)
+                            {
+                                { MailHeader.HeaderKeys.mh_FromEMail, header.GetValue(MailHeader.HeaderKeys.PP_DRFO) },
+                                { MailHeader.HeaderKeys.mh_FileName, data.FileName }
+                            };
                             if (coding != "WIN")
-                            {
-                                var hdr = new MailHeader(false, gc.InteropMode == PrgInteropMode.UNI, 1)
-                                {
-                                    { MailHeader.HeaderKeys.Coding, coding }
-                                };
-                                var block = hdr.GetBlock();
-                                data.Body = new byte[block.Length + body.Length];
-                                block.CopyTo(data.Body, 0);
-                                body.CopyTo(data.Body, block.Length);
-                            }
-                            else
-                            {
-                                data.Body = body;
-                            }
+                                hdr.Add(MailHeader.HeaderKeys.Coding, coding);
+                            var block = hdr.GetBlock();
+                            data.Body = new byte[block.Length + body.Length];
+                            block.CopyTo(data.Body, 0);
+                            body.CopyTo(data.Body, block.Length);
                             // The body is parsed again here, for cancellation. On paths already
                             // parsed above, this repeats that parse on the same data.
                             if (data.IsFinKvt || data.SendStt == DocSendStt.NAL_FROM)

@@ -411,11 +411,12 @@ namespace ZvitShared.MailFiltering.Filters
             return string.Format(NaklResource.NaklRPLReturned, info.FirmEdrpou, info.FirmName, ctx.FirmEDRPOU, ctx.FirmName, now, time, info.CHARCODE, info.DocName, message.Trim());
         }
 
+        /// <summary>The invoice's file name: as it was signed, else (a received invoice) as it came from the partner.</summary>
         static string GetNaklFileName(long cardCode)
         {
             RepDS.DOCSIGNDataTable signs = ObjHelper.GetReps.GetDocumentSigningData(cardCode);
             if (signs == null || signs.Count == 0)
-                return null;
+                return ObjHelper.GetNakl.GetOrigFilenamePartner(cardCode, true);
             return !signs[0].IsGOVFILENMNull() && !string.IsNullOrEmpty(signs[0].GOVFILENM) ? signs[0].GOVFILENM : signs[0].FILENAME;
         }
 
