@@ -139,11 +139,12 @@ namespace ZvitInterface.UniCrypt
 			return USCBuffType.Undefined;
 		}
 
-		/// <summary>The buffer's crypto or transport layer, as the callers' peeling loops ask; a document container (EDI) is plain data to them.</summary>
+		/// <summary>The buffer's crypto or transport layer, as the callers' peeling loops ask; a document container (EDI), and a
+		/// transport header in front of an XML document (the answer of a service behind the special operator), are plain data to them.</summary>
 		public static int Buffer_GetTypeEx(byte[] buf, ref USCBuffType bufType)
 		{
 			bufType = Buffer_GetType(buf);
-			if (bufType == USCBuffType.EDIFACT_UNB)
+			if (bufType == USCBuffType.EDIFACT_UNB || bufType == USCBuffType.UCPost && new Mail.TTransHd().ParseBlock(buf, out byte[] data) && data.Length > 0 && data[0] == (byte)'<')
 				bufType = USCBuffType.Undefined;
 			return buf == null ? (int)CryptErrors.InvalidData : 0;
 		}

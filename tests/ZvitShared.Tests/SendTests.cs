@@ -39,6 +39,14 @@ namespace ZvitShared.Tests
 			Assert.Equal((int)DocSendStt.SendPostTo, Db.Scalar<int>("SELECT SENDSTT FROM CARD WHERE CODE = @p0", card));
 		}
 
+		/// <summary>A file sent to an address-book code the book does not hold is not sent (the send's own answer).</summary>
+		[Fact]
+		public void FileToUnknownAddressCodeIsNotSent()
+		{
+			var files = new SendToPdrParams { new SendToPdrParam { Id = 17, FileName = "ACT17.XML", Data = Encoding.ASCII.GetBytes("Act No 17") } };
+			Assert.Equal(Mailer.SendResult.SendNo, new Mailer(Org("org@test")).SendMailToPdr(files, MailAddrType.ToPerson, -1, false)[17]);
+		}
+
 		[Fact]
 		public void BlockTheSpecialOperatorDoesNotTakeIsMailedToIt()
 		{
