@@ -2,10 +2,10 @@ namespace ZvitInterface
 {
     /// <summary>
     /// Sending / processing status of a document card. The order matters: states before Sent are
-    /// not sent yet; AgreementManual..StampSignManual are the manual signing states. The tax service's
-    /// receipts on invoices are journaled under their stage (DELIVERED_BY_POSTAMT..DELIVERED_BY_DPA,
-    /// SENT_BY_SDO), the operation types Mailer.ReSendAllKvt resends; Undefined (Int16.MaxValue) is
-    /// an operation type never set.
+    /// not sent yet, but for the stages of the tax service's receipts on invoices (DELIVERED_BY_POSTAMT,
+    /// DELIVERED_BY_DFS, DELIVERED_BY_DPA; SENT_BY_SDO), which are numbered as the journal operations
+    /// Mailer.ReSendAllKvt resends; AgreementManual..StampSignManual are the manual signing states.
+    /// Undefined (Int16.MaxValue) is an operation type never set.
     /// </summary>
     public enum DocSendStt
     {
@@ -22,8 +22,8 @@ namespace ZvitInterface
         SignStart = 9,
         SignedForSend = 10,
         NotSent = 11,
-        NotSended = 11,
-        stt11 = 11,
+        NotSended = NotSent, // one state in two spellings
+        stt11 = NotSent, // one state: a document the automatic send to the tax service leaves not sent is its send error
         NotSigned = 12,
         stt12 = 12,
         Sent = 13,
