@@ -1,10 +1,11 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
 using DMF.Document;
 using Xunit;
-using ZvitData;
 using ZvitInterface;
 using ZvitInterface.RTFDoc;
 using ZvitShared.DocumentEngine;
@@ -14,8 +15,8 @@ using ZvitShared.TextControl;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J40, J41: a field bound to a reference book offers the book's records through the program's dictionary, and the
-	/// record the user picks is the field's value.
+	/// J40, J41: a field bound to a reference book (the editor example's DEPT, book 1) offers the book's records through the
+	/// program's dictionary, and the record the user picks is the field's value.
 	/// </summary>
 	public class DictionaryTests : DatabaseTest
 	{
@@ -47,19 +48,23 @@ namespace ZvitShared.Tests
 		}
 
 		[Fact]
-		public void EditorFieldTakesThePickedRecord()
+		public void ExampleEditorFieldTakesThePickedRecord()
 		{
-			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"T\"><CLASS><PROP NAME=\"DEPT\" TYPE=\"String\" INDEX=\"1\" DIC=\"" + _Dict +
-				"\" DICFIELD=\"NAME\"/></CLASS><RTF><![CDATA[{\\rtf1 {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [DEPT]}}\\par}]]></RTF></RTFDOCUMENT>");
-			var adapter = new TXTextDesktopControlAdapter(new CtxDetached(), new ZDocumentImplData(doc) { FTmpl = new ZRTFTemplateImplData { CharCode = "T", AllNullFormatedValue = "", TmplDS = new RTFTmplDS() } });
-			adapter.Controller.BuildReport();
-			Assert.True(adapter.Controller.SetTxTextFocus("MAIN", "DEPT", 0));
+			string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample");
+			File.Copy(Path.Combine(sample, "Template.xml"), Path.Combine(Dir, "Template.xml"));
+			File.Copy(Path.Combine(sample, "Document.xml"), Path.Combine(Dir, "Document.xml"));
+			using (var editor = new DocEditor.UCDocEditor(Path.Combine(Dir, "Template.xml"), Path.Combine(Dir, "Document.xml")))
+			{
+				ITXController controller = editor.Controls.OfType<TXTextDesktopControlAdapter>().Single().Controller;
+				Assert.True(controller.SetTxTextFocus("MAIN", "DEPT", 0));
 
-			PickWhenShown(_Stores);
-			var msg = new Message();
-			adapter.Controller.ProcessCmdKey(ref msg, Keys.F3);
+				PickWhenShown(_Stores);
+				var msg = new Message();
+				controller.ProcessCmdKey(ref msg, Keys.F3);
+				editor.Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+			}
 
-			Assert.Contains("<dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\">", doc.GetField("DEPT", false));
+			Assert.Contains("dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\"", File.ReadAllText(Path.Combine(Dir, "Document.xml")));
 		}
 
 		[Fact]
