@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace ZvitData
 {
@@ -41,6 +42,10 @@ namespace ZvitData
 				("ISSUERNAME", typeof(string)),
 				("SN", typeof(string)),
 				("ISGOV", typeof(int)))
+			{
+			}
+
+			protected CERTIFDataTable(SerializationInfo info, StreamingContext context) : base(info, context)
 			{
 			}
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Runtime.Serialization;
 
 namespace ZvitData
 {
@@ -30,6 +31,11 @@ namespace ZvitData
 				id.AutoIncrementSeed = -1;
 				id.AutoIncrementStep = -1;
 			}
+		}
+
+		/// <summary>A table that crossed remoting: its columns and rows come with it.</summary>
+		protected TypedTable(SerializationInfo info, StreamingContext context) : base(info, context)
+		{
 		}
 
 		public int Count => Rows.Count;

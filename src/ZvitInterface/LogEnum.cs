@@ -42,7 +42,7 @@ namespace ZvitInterface
         XFixErrImports = 36,
         eDoc = 37,
         eDocCleanRST = 38,
-        eDocIncomingAutomaticInvoice = 39,
+        eDocIncomingAutomaticInvoice = AutoIncomingQUAVOTRA,
         eDocOutgoingEltaxDoc = 40,
         eDocQty = 41,
         eDocReturn = 42,

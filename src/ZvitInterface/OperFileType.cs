@@ -1,16 +1,17 @@
 namespace ZvitInterface
 {
     /// <summary>
-    /// Kind of an operation file.
+    /// Kind of an operation file. The journal's own kinds keep the numbers its readers select by: the document
+    /// signed (0), a reply refusing it (2), a reply accepting it (3).
     /// </summary>
     public enum OperFileType
     {
         None = 0,
         Undefined = 1,
-        Unknown = 2,
-        CommentApprove = 3,
-        DOC = 4,
-        Document = 5,
+        Unknown = 19,
+        CommentApprove = 20,
+        DOC = 0,
+        Document = 0,
         ExportToKazna = 6,
         Import = 7,
         KvtDelivered = 8,
@@ -24,8 +25,8 @@ namespace ZvitInterface
         PDocRTF = 16,
         Packet = 17,
         QProc = 18,
-        RTFRefuse = 19,
-        RTFReply = 20,
+        RTFRefuse = 2,
+        RTFReply = 3,
         Receive = 21,
         Reply = 22,
         ReportOrAttachment = 23,

@@ -130,7 +130,8 @@ namespace ZvitInterface
 
         /// <summary>
         /// Fills <paramref name="pInfo"/> with the counterparty of the RTF document: its card and form,
-        /// and the counterparty's EDRPOU, department and short name from the document fields.
+        /// and the counterparty's EDRPOU, department and short name from the document fields (of the
+        /// side, SIDE_*_K; of the firm, FIRM_*, on a received document, as its import records them).
         /// </summary>
         public void GetInfoFromRTFDoc(ZDocumentImplData doc, PartnerInfo pInfo)
         {
@@ -141,9 +142,11 @@ namespace ZvitInterface
             var vdoc = doc.GetDocumentInstance();
             if (vdoc == null)
                 return;
-            pInfo.EDRPOU = vdoc.GetStringValue("SIDE_EDRPOU_K");
-            pInfo.Dept = vdoc.GetStringValue("SIDE_DEPT_K") ?? string.Empty;
-            string name = vdoc.GetStringValue("SIDE_SHORTNAME_K");
+            bool received = (doc.FTmpl as RTFDoc.ZRTFTemplateImplData)?.Route == RTFDoc.RTFDocRoute.Incoming;
+            string side = received ? "FIRM_" : "SIDE_", sfx = received ? "" : "_K";
+            pInfo.EDRPOU = vdoc.GetStringValue(side + "EDRPOU" + sfx);
+            pInfo.Dept = vdoc.GetStringValue(side + "DEPT" + sfx) ?? string.Empty;
+            string name = vdoc.GetStringValue(side + "SHORTNAME" + sfx);
             if (!string.IsNullOrEmpty(name))
                 pInfo[PartnerField.ShortName] = name;
         }

@@ -25,7 +25,8 @@ namespace ZvitServer
 
 		public ZDocumentImplData OpenDocument(long cardCode, bool withBlocking = false, DocAttributes attributes = null) => Open(cardCode, true, withBlocking);
 
-		public ZDocumentImplData OpenDocumentWithoutBlocking(long cardCode, bool withData) => Open(cardCode, withData, false);
+		/// <summary>The card with its document, not held for the user: every caller reads the document, whatever the flag.</summary>
+		public ZDocumentImplData OpenDocumentWithoutBlocking(long cardCode, bool withData) => Open(cardCode, true, false);
 
 		public ZDocumentImplData OpenDocumentWithoutData(long cardCode, bool withBlocking) => Open(cardCode, false, withBlocking);
 

@@ -165,7 +165,7 @@ namespace ZvitServer
 			return items;
 		}
 
-		/// <summary>A new empty document of the form for the organisation's period; its card code.</summary>
+		/// <summary>A new empty document of the form for the organisation's period, in the state the sender signs and sends (DocWrFl); its card code.</summary>
 		public long CreateDocument(DocCrtParam param)
 		{
 			string charCode = GetCHARCODEByFormCode(param.FormCode);
@@ -175,7 +175,7 @@ namespace ZvitServer
 				param.IDOrg, param.CrtUserId, param.MoveType, NaklCheckDuplicateOptions.None, param.PerType);
 			if (item.pImpFilesCardCode <= 0)
 				throw new InvalidOperationException(string.Join("; ", item.ErrorList));
-			Db.Execute("UPDATE CARD SET FILENAME = NULL WHERE CODE = @p0", item.pImpFilesCardCode);
+			Db.Execute("UPDATE CARD SET FILENAME = NULL, SENDSTT = @p1 WHERE CODE = @p0", item.pImpFilesCardCode, (int)DocSendStt.DocWrFl);
 			return item.pImpFilesCardCode;
 		}
 
