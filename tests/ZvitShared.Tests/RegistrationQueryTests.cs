@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Text;
 using System.IO;
 using System.Linq;
 using DMF.Config;
@@ -25,21 +27,19 @@ namespace ZvitShared.Tests
 		}
 
 		[Fact]
-		public void ComparisonByDateMakesTheDaysQuery()
+		public void ComparisonQueryForTheDayReachesTheTaxService()
 		{
-			SQLKeeper db = Setup(out long org, out Ctx ctx);
+			Ctx ctx = Org("seller@test");
+			long gov = AddTaxService(ctx, out Ctx dps, out CertSk dpsKey);
+			AddSigner(ctx, "1111111111", ZFormPartSubSys.OperationalOutput);
 			foreach (string charCode in new[] { "J1360101", "F1360101" })
-				if (db.Scalar<long>("SELECT COUNT(*) FROM FORMS WHERE CHARCODE = @p0", charCode) == 0)
-					db.Execute("INSERT INTO FORMS (CODE, CHARCODE, NAME, QRYTYPE) VALUES (@p0, @p1, 'Query', @p2)", db.NextId("FORMS"), charCode, (int)RptQueryType.ReceiveUnlocked);
-			var sett = new AutoComparisonERPN(ctx) { SendReqForDate = true, CntSendForDate = 1, SendReqForList = false, SendReqByAnsw = false, SendReqSMKOR = false };
-			var item = new AutoComparisonERPNProcItem();
-			item.InitAfterCreate(null, sett, ctx);
+				if (Db.Scalar<long>("SELECT COUNT(*) FROM FORMS WHERE CHARCODE = @p0", charCode) == 0)
+					Db.Execute("INSERT INTO FORMS (CODE, CHARCODE, NAME, QRYTYPE) VALUES (@p0, @p1, 'Query', @p2)", Db.NextId("FORMS"), charCode, (int)RptQueryType.ReceiveUnlocked);
 
-			item.Run(s => false, (s, m) => { });
+			List<string> log = RunItem(ctx, LogEnum.AutoComparisonERPN, new Dictionary<string, object> { ["GovAddrBookId"] = gov.ToString(), ["SendReqForDate"] = "True",
+				["CntForDate"] = "1", ["SendReqForList"] = "False", ["SendReqByAnsw"] = "False", ["SendReqSMKOR"] = "False" });
 
-			long query = db.Scalar<long>("SELECT Q.CARDCODE FROM REGSTATCNT S JOIN GOVQRY Q ON Q.CARDCODE = S.REQCODE WHERE S.IDORG = @p0 AND S.REGDATE = @p1 AND Q.ACCDATEREQ IS NOT NULL",
-				org, DateTime.Today.AddDays(-1));
-			Assert.Contains("<HDATE>" + DateTime.Today.AddDays(-1).ToString("ddMMyyyy") + "</HDATE>", System.Text.Encoding.UTF8.GetString(db.Scalar("SELECT DOCDATA FROM CARD WHERE CODE = @p0", query) as byte[]));
+			Assert.Contains("<HDATE>" + DateTime.Today.AddDays(-1).ToString("ddMMyyyy") + "</HDATE>", Encoding.UTF8.GetString(ReceiveSigned(dps, dpsKey, out _, out _)), StringComparison.Ordinal);
 		}
 	
 		[Fact]
