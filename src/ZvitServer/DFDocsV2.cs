@@ -18,12 +18,12 @@ namespace ZvitServer
 		/// <summary>
 		/// The organisation's primary documents that meet every condition: a column (of RDCARD when it has one,
 		/// else of CARD) compared with the value, or the raw expressions given for the section RTF as they are.
-		/// The codes come back in the register of primary documents, in both items.
+		/// The codes (with each card's number, date and char code) come back in the register of primary documents, in both items.
 		/// </summary>
 		public (LightweightSerializableDS<DataSet>, DFDocSeekRstParams) GetDocRst(DFDocSeekRstParams param)
 		{
 			var args = new List<object> { param.IdOrg };
-			string sql = "SELECT DISTINCT C.CODE FROM CARD C JOIN RDCARD R ON R.CARDCODE = C.CODE WHERE C.IDORG = @p0";
+			string sql = "SELECT DISTINCT C.CODE, C.DOCNUM, C.DOCDATE, C.CHARCODE FROM CARD C JOIN RDCARD R ON R.CARDCODE = C.CODE WHERE C.IDORG = @p0";
 			HashSet<string> rdColumns = StartupConnect.Db.Columns("RDCARD");
 			foreach (Condition c in param.Conditions ?? new ConditionsCollection())
 			{

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -11,13 +12,14 @@ using ZvitInterface.RTFDoc;
 using ZvitShared.AutomaticProcessing.Processors;
 using ZvitShared.AutomaticProcessing.Settings;
 using ZvitShared.Helpers;
+using ZvitShared.Mechanics;
 using ZvitShared.Mechanics.AutomaticProcessing.Processors;
 using ZvitShared.Mechanics.AutomaticProcessing.Settings;
 
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// Searches and tags over the primary documents: J6 (documents found for sending as PDF by e-mail) and J12
+	/// Searches and tags over the primary documents: J6 (signed documents mailed as PDF) and J12
 	/// (incoming documents compared with their base).
 	/// </summary>
 	public class DocFlowTests : DatabaseTest
@@ -30,18 +32,19 @@ namespace ZvitShared.Tests
 		}
 
 		[Fact]
-		public void SignedDocumentWaitsForPdfMail()
+		public void SignedDocumentIsMailedAsPdf()
 		{
-			SQLKeeper db = Setup(out long org, out Ctx ctx);
-			long card = Card(db, org, "ACT", RTFDocRoute.Outgoing, "10");
-			ObjHelper.GetReps.AddCardJournalOper(card, "act.p7s", OperFileType.CommentApprove, DocSendStt.Signed, null, null);
-			var sett = new AutoSendPDFMailSett(ctx) { DocTypesString = "1", RstStartDate = DateTime.Today.AddDays(-1) };
-			var item = new AutoSendPDFMailItem();
-			item.InitAfterCreate(null, sett, ctx);
+			Ctx ctx = Org("firm@test"), accountant = Org("accountant@test");
+			long card = Card(Db, ctx.FirmCode, "ACT", RTFDocRoute.Outgoing, "10");
+			AddSigner(ctx, "1234567890", ZFormPartSubSys.All);
+			new RtfDocManagerShared(ctx).SignDocumentList(new List<long> { card }, out _);
 
-			item.Run(s => false, (s, m) => { });
+			List<string> log = RunItem(ctx, LogEnum.SendDocsPdfMail, new Dictionary<string, object> { ["DocTypes"] = "1", ["RstStartDate"] = DateTime.Today.AddDays(-1),
+				["SendImmideatly"] = "True", ["RecieverEmail"] = "accountant@test" });
 
-			Assert.Equal((long)PdfSendStt.PdfMailWaitForSend, ObjHelper.GetReps.GetPdfExpstt(card));
+			ZMailFile mail = DMFEnvironment.GetObject<IZMail>().ReceiveEMail(accountant.FirmCode, null, RcvMethod.Mail, accountant.IdUser).Single();
+			Assert.EndsWith(".PDF", mail.Name);
+			Assert.Equal((long)PdfSendStt.PdfMailSent, ObjHelper.GetReps.GetPdfExpstt(card));
 		}
 
 		[Fact]

@@ -4,7 +4,7 @@ using ZvitData;
 
 namespace ZvitDocFlowInterface.Rst.V2
 {
-	/// <summary>The register of primary documents a search found (DOCRST: the card codes).</summary>
+	/// <summary>The register of primary documents a search found (DOCRST: the card codes, with the number, date and char code the callers name files by).</summary>
 	[Serializable]
 	public class PrimaryDocRstDS : DataSet
 	{
@@ -19,7 +19,7 @@ namespace ZvitDocFlowInterface.Rst.V2
 		[Serializable]
 		public class DOCRSTDataTable : TypedTable<DOCRSTRow>
 		{
-			public DOCRSTDataTable() : base("DOCRST", new[] { "CODE" }, false, ("CODE", typeof(long)))
+			public DOCRSTDataTable() : base("DOCRST", new[] { "CODE" }, false, ("CODE", typeof(long)), ("DOCNUM", typeof(string)), ("DOCDATE", typeof(DateTime)), ("CHARCODE", typeof(string)))
 			{
 			}
 
