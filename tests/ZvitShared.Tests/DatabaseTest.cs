@@ -154,6 +154,17 @@ namespace ZvitShared.Tests
 			return data;
 		}
 
+		/// <summary>The one block in the organisation's special-operator queue, received with its key; gives its transport header.</summary>
+		protected static TTransHd ReceiveSpecOp(Ctx ctx, CertSk key)
+		{
+			new Services.SpecOpLikeHandler(ctx).Receive2(new Services.SpecOpRcvParams { SpecOp = DMFEnvironment.GetObject<ISpecOp>(), OrgCertSk = key }, RcvMethod.SpecOp);
+			IZMail mail = DMFEnvironment.GetObject<IZMail>();
+			string from = null;
+			var hd = new TTransHd();
+			Xunit.Assert.True(hd.ParseBlock(mail.GetMailMessage(mail.GetMailMessages(RcvMethod.SpecOp, ctx.FirmEDRPOU, null).Single(), ctx.FirmEDRPOU, null, ref from), out _));
+			return hd;
+		}
+
 		/// <summary>A key of the organisation issued by the certificate authority (password "pwd").</summary>
 		protected static CertSk Key(string edrpou)
 		{

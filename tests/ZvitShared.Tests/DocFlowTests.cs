@@ -5,15 +5,14 @@ using System.Linq;
 using System.Text;
 using DMF.Config;
 using DMF.Document;
-using DMF.Storage.SQLKeeper;
 using Xunit;
 using ZvitInterface;
 using ZvitInterface.RTFDoc;
-using ZvitShared.AutomaticProcessing.Processors;
 using ZvitShared.AutomaticProcessing.Settings;
+using ZvitShared.AutomaticProcessing;
 using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
-using ZvitShared.Mechanics.AutomaticProcessing.Processors;
+using ZvitInterface.Mail;
 using ZvitShared.Mechanics.AutomaticProcessing.Settings;
 
 namespace ZvitShared.Tests
@@ -24,13 +23,6 @@ namespace ZvitShared.Tests
 	/// </summary>
 	public class DocFlowTests : DatabaseTest
 	{
-		private SQLKeeper Setup(out long org, out Ctx ctx)
-		{
-			ctx = AddOrg("Firm");
-			org = ctx.FirmCode;
-			return Db;
-		}
-
 		[Fact]
 		public void SignedDocumentIsMailedAsPdf()
 		{
@@ -48,19 +40,32 @@ namespace ZvitShared.Tests
 		}
 
 		[Fact]
-		public void IncomingAgreeingWithItsBaseIsTaggedDone()
+		public void IncomingDifferingFromItsBaseIsDeniedToItsSender()
 		{
-			SQLKeeper db = Setup(out long org, out Ctx ctx);
-			Card(db, org, "BASE_ACT", RTFDocRoute.Outgoing, "10");
-			long incoming = Card(db, org, "INC_ACT", RTFDocRoute.Incoming, "10");
+			DMFEnvironment.CurrEnvironment["sdo_server"] = Directory.CreateDirectory(Path.Combine(Dir, "sdo")).FullName;
+			Ctx partner = Org("partner@test"), ctx = AddOrg("Firm", AutoProcItemListFactory.AutoIncomingQUAVOTRAFirms[1]);
+			Db.Execute("INSERT INTO MAILSERVERS (CODE, IDORG, EMAIL) VALUES (@p0, @p1, 'firm@test')", Db.NextId("MAILSERVERS"), ctx.FirmCode);
+			CertSk partnerKey = AddSigningKey(partner, "1111111111");
+			AddSigner(ctx, "1234567890", ZFormPartSubSys.All, ZFormPartSubSys.DocFlow);
+			AddPartnerAddress(ctx, partner, "partner@test");
+			Card(Db, ctx.FirmCode, "BASE_ACT", RTFDocRoute.Outgoing, "10");
+			long incoming = Card(Db, ctx.FirmCode, "INC_ACT", RTFDocRoute.Incoming, "20");
+			// The received act as its import records it: the sender is the firm of the document, we are its side.
+			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"INC_ACT\"><CLASS><PROP NAME=\"SUM\" TYPE=\"String\" INDEX=\"1\"/>" +
+				"<PROP NAME=\"FIRM_EDRPOU\" TYPE=\"String\" INDEX=\"2\"/><PROP NAME=\"SIDE_EDRPOU_K\" TYPE=\"String\" INDEX=\"3\"/></CLASS><RTF><![CDATA[{\\rtf1 Act}]]></RTF></RTFDOCUMENT>");
+			doc.SetValue("SUM", "20");
+			doc.SetValue("FIRM_EDRPOU", partner.FirmEDRPOU);
+			doc.SetValue("SIDE_EDRPOU_K", ctx.FirmEDRPOU);
+			Db.Execute("UPDATE CARD SET DOCDATA = @p2 WHERE CODE = @p1; UPDATE CARD SET PEDRPOU = @p3 WHERE IDORG = @p0; UPDATE RDCARD SET PEDRPOU = @p3 WHERE CARDCODE IN (SELECT CODE FROM CARD WHERE IDORG = @p0)",
+				ctx.FirmCode, incoming, Encoding.UTF8.GetBytes(doc.ToBinaryString()), partner.FirmEDRPOU);
 			var sett = new AutoIncomingQUAVOTRASettings(ctx);
 			sett.Rules.Add(new AutoIncomingQUAVOTRARule { Enabled = true, IncomingCharCode = "INC_ACT", BaseCharCode = "BASE_ACT", Fields = { "SUM" } });
-			var item = new AutoIncomingQUAVOTRAProcItem();
-			item.InitAfterCreate(null, sett, ctx);
 
-			item.Run(s => false, (s, m) => { });
+			List<string> log = RunItem(ctx, LogEnum.eDocIncomingAutomaticInvoice, sett.Properties);
 
-			Assert.Equal("Звірено з документом підстави", db.Scalar<string>("SELECT H.NAME FROM CARDTAG T JOIN HBTAG H ON H.CODE = T.IDTAG WHERE T.CARDCODE = @p0", incoming));
+			Assert.Contains("Відхилено документ INC_ACT № 1 дата " + DateTime.Today.ToString("dd.MM.yyyy") + " від ", log);
+			TTransHd hd = ReceiveSpecOp(partner, partnerKey);
+			Assert.Equal(new[] { ctx.FirmEDRPOU, partner.FirmEDRPOU }, new[] { hd.EDRPOU, hd.RCV_EDRPOU });
 		}
 	}
 }

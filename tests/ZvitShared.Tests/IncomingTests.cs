@@ -31,10 +31,10 @@ namespace ZvitShared.Tests
 		/// <summary>A received act (number A-17) of the partner given, named Продавець.</summary>
 		private long Received(Ctx ctx, string partner = "12345678")
 		{
-			const string act = "<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"ACT\"><CLASS><PROP NAME=\"NUM\" TYPE=\"String\" INDEX=\"1\"/><PROP NAME=\"SIDE_EDRPOU_K\" TYPE=\"String\" INDEX=\"2\"/></CLASS><RTF><![CDATA[{\\rtf1 Act}]]></RTF></RTFDOCUMENT>";
+			const string act = "<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"ACT\"><CLASS><PROP NAME=\"NUM\" TYPE=\"String\" INDEX=\"1\"/><PROP NAME=\"FIRM_EDRPOU\" TYPE=\"String\" INDEX=\"2\"/></CLASS><RTF><![CDATA[{\\rtf1 Act}]]></RTF></RTFDOCUMENT>";
 			RTFDocument doc = RTFDocument.FromBinaryRTFString(act);
 			doc.SetValue("NUM", "A-17");
-			doc.SetValue("SIDE_EDRPOU_K", partner);
+			doc.SetValue("FIRM_EDRPOU", partner);
 			long card = ObjHelper.GetRTFs.ImportRTFDocument(new RTFDocCrtParam { IDOrg = ctx.FirmCode, CrtUserId = ctx.IdUser, CharCode = "ACT" }, act, doc.ToBinaryString(), "Act", 0,
 				(short)SDoc.sdocTypeRecallAgrDoc, 0, false, null).FCardCode;
 			Db.Execute("UPDATE CARD SET SENDSTT = @p1, PEDRPOU = @p2, PNAME = 'Продавець' WHERE CODE = @p0", card, (int)DocSendStt.Received, partner);
