@@ -1,6 +1,12 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Runtime.Remoting;
+using System.Runtime.Remoting.Channels;
+using System.Runtime.Remoting.Channels.Tcp;
+using System.Runtime.Serialization.Formatters;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -11,7 +17,8 @@ namespace ZvitShared.Tests
 {
 	/// <summary>
 	/// J1, J9, J13: the automatic-processing control, run in this process, imports the files put in the
-	/// folders of an organisation's folder import and ERP import.
+	/// folders of an organisation's folder import and ERP import; published over remoting, it tells its client
+	/// which keys the configured items need.
 	/// </summary>
 	public class APServiceTests : DatabaseTest
 	{
@@ -65,6 +72,38 @@ namespace ZvitShared.Tests
 				if (control.State == AutoProcState.Work)
 					control.Stop(starter);
 				Ctx.IsLocalAutoProc = false;
+			}
+		}
+
+		[Fact]
+		public void PreStartNamesTheNeededKeysToARemoteClient()
+		{
+			Ctx ctx = AddOrg("Seller");
+			AddSigner(ctx, "1111111111", ZFormPartSubSys.OperationalOutput);
+			// Published as APService publishes it, and asked from a client channel.
+			int port = new Random().Next(20000, 30000);
+			var server = new TcpServerChannel(new Hashtable { ["name"] = "ap" + port, ["port"] = port, ["bindTo"] = "127.0.0.1" },
+				new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full });
+			var client = new TcpClientChannel("apc" + port, null);
+			ChannelServices.RegisterChannel(server, false);
+			ChannelServices.RegisterChannel(client, false);
+			Ctx.IsLocalAutoProc = true;
+			try
+			{
+				RemotingServices.Marshal((MarshalByRefObject)ObjHelper.APControl, "ap" + port, typeof(IAPServiceControl));
+				var ap = (IAPServiceControl)Activator.GetObject(typeof(IAPServiceControl), "tcp://127.0.0.1:" + port + "/ap" + port);
+				ap.Configure(new AutoProcStartParamsList { new AutoProcStartParams { IdOrg = ctx.FirmCode, IdUser = ctx.IdUser, CommonParams = new AutoProcCommonParams { Interval = 60000 },
+					ItemParams = new Dictionary<LogEnum, Dictionary<string, object>> { [LogEnum.AutoComparisonERPN] = new Dictionary<string, object> { ["CntForDate"] = "1" } } } });
+
+				Dictionary<BasicOrgInfo, ProposedCertList> needs = ap.PreStart();
+
+				Assert.Equal(ctx.KeysCache.Get(DocSignState.Director).Serial, needs.Single(n => n.Key.Code == ctx.FirmCode).Value.Single().SERIAL);
+			}
+			finally
+			{
+				Ctx.IsLocalAutoProc = false;
+				ChannelServices.UnregisterChannel(client);
+				ChannelServices.UnregisterChannel(server);
 			}
 		}
 	}
