@@ -31,7 +31,7 @@ namespace ZvitShared.Tests
 		{
 			Ctx ctx = Org("seller@test");
 			long gov = AddTaxService(ctx, out Ctx dps, out CertSk dpsKey);
-			AddSigner(ctx, "1111111111", ZFormPartSubSys.OperationalOutput);
+			AddSigner(ctx, "1111111111", ZFormPartSubSys.Akcept);
 			foreach (string charCode in new[] { "J1360101", "F1360101" })
 				if (Db.Scalar<long>("SELECT COUNT(*) FROM FORMS WHERE CHARCODE = @p0", charCode) == 0)
 					Db.Execute("INSERT INTO FORMS (CODE, CHARCODE, NAME, QRYTYPE) VALUES (@p0, @p1, 'Query', @p2)", Db.NextId("FORMS"), charCode, (int)RptQueryType.ReceiveUnlocked);
