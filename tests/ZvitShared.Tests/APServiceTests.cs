@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
@@ -22,6 +21,34 @@ namespace ZvitShared.Tests
 	/// </summary>
 	public class APServiceTests : DatabaseTest
 	{
+		[Fact]
+		public void PreStartNamesTheNeededKeysToARemoteClient()
+		{
+			Ctx ctx = AddOrg("Seller");
+			AddSigner(ctx, "1111111111", ZFormPartSubSys.OperationalOutput);
+			// Published as APService publishes it, and asked from a client channel.
+			var channel = new TcpChannel(new Hashtable { ["name"] = "apkeys", ["port"] = 0, ["bindTo"] = "127.0.0.1" }, new BinaryClientFormatterSinkProvider(),
+				new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full });
+			ChannelServices.RegisterChannel(channel, false);
+			var published = (MarshalByRefObject)ObjHelper.APControl;
+			RemotingServices.Marshal(published, "apkeys");
+			try
+			{
+				var ap = (IAPServiceControl)Activator.GetObject(typeof(IAPServiceControl), channel.GetUrlsForUri("apkeys")[0]);
+				ap.Configure(new AutoProcStartParamsList { new AutoProcStartParams { IdOrg = ctx.FirmCode, IdUser = ctx.IdUser, CommonParams = new AutoProcCommonParams { Interval = 60000 },
+					ItemParams = new Dictionary<LogEnum, Dictionary<string, object>> { [LogEnum.AutoComparisonERPN] = new Dictionary<string, object> { ["CntForDate"] = "1" } } } });
+
+				Dictionary<BasicOrgInfo, ProposedCertList> needs = ap.PreStart();
+
+				Assert.Equal(ctx.KeysCache.Get(DocSignState.Director).Serial, Assert.Single(needs[new BasicOrgInfo { Code = ctx.FirmCode }]).SERIAL);
+			}
+			finally
+			{
+				RemotingServices.Disconnect(published);
+				ChannelServices.UnregisterChannel(channel);
+			}
+		}
+
 		[Fact]
 		public void ConfiguredImportsPickUpFilesFromTheirFolders()
 		{
@@ -75,36 +102,5 @@ namespace ZvitShared.Tests
 			}
 		}
 
-		[Fact]
-		public void PreStartNamesTheNeededKeysToARemoteClient()
-		{
-			Ctx ctx = AddOrg("Seller");
-			AddSigner(ctx, "1111111111", ZFormPartSubSys.OperationalOutput);
-			// Published as APService publishes it, and asked from a client channel.
-			int port = new Random().Next(20000, 30000);
-			var server = new TcpServerChannel(new Hashtable { ["name"] = "ap" + port, ["port"] = port, ["bindTo"] = "127.0.0.1" },
-				new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full });
-			var client = new TcpClientChannel("apc" + port, null);
-			ChannelServices.RegisterChannel(server, false);
-			ChannelServices.RegisterChannel(client, false);
-			Ctx.IsLocalAutoProc = true;
-			try
-			{
-				RemotingServices.Marshal((MarshalByRefObject)ObjHelper.APControl, "ap" + port, typeof(IAPServiceControl));
-				var ap = (IAPServiceControl)Activator.GetObject(typeof(IAPServiceControl), "tcp://127.0.0.1:" + port + "/ap" + port);
-				ap.Configure(new AutoProcStartParamsList { new AutoProcStartParams { IdOrg = ctx.FirmCode, IdUser = ctx.IdUser, CommonParams = new AutoProcCommonParams { Interval = 60000 },
-					ItemParams = new Dictionary<LogEnum, Dictionary<string, object>> { [LogEnum.AutoComparisonERPN] = new Dictionary<string, object> { ["CntForDate"] = "1" } } } });
-
-				Dictionary<BasicOrgInfo, ProposedCertList> needs = ap.PreStart();
-
-				Assert.Equal(ctx.KeysCache.Get(DocSignState.Director).Serial, needs.Single(n => n.Key.Code == ctx.FirmCode).Value.Single().SERIAL);
-			}
-			finally
-			{
-				Ctx.IsLocalAutoProc = false;
-				ChannelServices.UnregisterChannel(client);
-				ChannelServices.UnregisterChannel(server);
-			}
-		}
 	}
 }

@@ -34,7 +34,11 @@ namespace ZvitShared.Tests
 			List<string> log = RunItem(seller, LogEnum.AutoSndContractor, new Dictionary<string, object> { ["DocTypes"] = ((int)SDoc.undefined).ToString() });
 
 			Assert.Contains("Загальна кількість первинних документів, які відправлено контрагенту - 1", log);
-			TTransHd hd = ReceiveSpecOp(buyer, buyerKey);
+			new SpecOpLikeHandler(buyer).Receive2(new SpecOpRcvParams { SpecOp = DMFEnvironment.GetObject<ISpecOp>(), OrgCertSk = buyerKey }, RcvMethod.SpecOp);
+			IZMail mail = DMFEnvironment.GetObject<IZMail>();
+			string from = null;
+			var hd = new TTransHd();
+			Assert.True(hd.ParseBlock(mail.GetMailMessage(mail.GetMailMessages(RcvMethod.SpecOp, buyer.FirmEDRPOU, null).Single(), buyer.FirmEDRPOU, null, ref from), out _));
 			Assert.Equal(new[] { seller.FirmEDRPOU, buyer.FirmEDRPOU, Db.Scalar<string>("SELECT FILENAME FROM DOCSIGN WHERE CARDCODE = @p0", card) }, new[] { hd.EDRPOU, hd.RCV_EDRPOU, hd.FILENAME });
 			// Sent, with the partner's contacts given the document's link as well.
 			Assert.Equal(new[] { DocSendStt.DMSignManual, DocSendStt.Sent, DocSendStt.SEND_ADD_LINK_AP, DocSendStt.SEND_ADD_LINK_AP }.Select(s => (int)s),
