@@ -16,10 +16,39 @@ namespace ZvitShared.Tests
 {
 	/// <summary>
 	/// J1, J9, J13: the automatic-processing control, run in this process, imports the files put in the
-	/// folders of an organisation's folder import and ERP import.
+	/// folders of an organisation's folder import and ERP import; published over remoting, it tells its client
+	/// which keys the configured items need.
 	/// </summary>
 	public class APServiceTests : DatabaseTest
 	{
+		[Fact]
+		public void PreStartNamesTheNeededKeysToARemoteClient()
+		{
+			Ctx ctx = AddOrg("Seller");
+			AddSigner(ctx, "1111111111", ZFormPartSubSys.OperationalOutput);
+			// Published as APService publishes it, and asked from a client channel.
+			var channel = new TcpChannel(new Hashtable { ["name"] = "apkeys", ["port"] = 0, ["bindTo"] = "127.0.0.1" }, new BinaryClientFormatterSinkProvider(),
+				new BinaryServerFormatterSinkProvider { TypeFilterLevel = TypeFilterLevel.Full });
+			ChannelServices.RegisterChannel(channel, false);
+			var published = (MarshalByRefObject)ObjHelper.APControl;
+			RemotingServices.Marshal(published, "apkeys");
+			try
+			{
+				var ap = (IAPServiceControl)Activator.GetObject(typeof(IAPServiceControl), channel.GetUrlsForUri("apkeys")[0]);
+				ap.Configure(new AutoProcStartParamsList { new AutoProcStartParams { IdOrg = ctx.FirmCode, IdUser = ctx.IdUser, CommonParams = new AutoProcCommonParams { Interval = 60000 },
+					ItemParams = new Dictionary<LogEnum, Dictionary<string, object>> { [LogEnum.AutoComparisonERPN] = new Dictionary<string, object> { ["CntForDate"] = "1" } } } });
+
+				Dictionary<BasicOrgInfo, ProposedCertList> needs = ap.PreStart();
+
+				Assert.Equal(ctx.KeysCache.Get(DocSignState.Director).Serial, Assert.Single(needs[new BasicOrgInfo { Code = ctx.FirmCode }]).SERIAL);
+			}
+			finally
+			{
+				RemotingServices.Disconnect(published);
+				ChannelServices.UnregisterChannel(channel);
+			}
+		}
+
 		[Fact]
 		public void ConfiguredImportsPickUpFilesFromTheirFolders()
 		{
