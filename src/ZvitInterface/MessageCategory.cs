@@ -13,8 +13,9 @@ namespace ZvitInterface
 		/// <summary>Messages of the special operator's server.</summary>
 		SGK = 4,
 		/// <summary>The protected mail channel (POP3 with its session and progress): the receive starts the
-		/// mail thread only for it, and the default receive (PTAX | Mail | SGK) asks for it as Mail.</summary>
-		SecurityOnly = Mail,
+		/// mail thread only for it; the tax service's messages come through it, so the default receives (ReceiveCorrespondence's
+		/// PTAX | Mail | SGK, Mailer.Receive's InfoAndGov) ask for it as PTAX.</summary>
+		SecurityOnly = PTAX,
 		InfoAndGov = PTAX | SGK,
 		Regular = PTAX | Mail | SGK,
 		All = Regular | SecurityOnly

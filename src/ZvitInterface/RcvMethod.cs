@@ -12,15 +12,19 @@ namespace ZvitInterface
         FOLDER = 1 << 3,
         FTP = 1 << 4,
         File = 1 << 5,
-        FromGovernment = 1 << 6,
-        FromPartners = 1 << 7,
+        /// <summary>The receive of government messages (Mailer.Receive), which RcvThProc reads as the mail's Popi3.</summary>
+        FromGovernment = Popi3,
+        /// <summary>The receive of partners' messages (Mailer.Receive), which RcvThProc reads as Postamt.</summary>
+        FromPartners = Postamt,
         GOV = 1 << 8,
-        IMap = 1 << 9,
+        /// <summary>ReceiveByMethod's receive of all but Pop3: the partners' way (Postamt).</summary>
+        IMap = Postamt,
         Mail = 1 << 10,
         NotDecrypted = 1 << 11,
         Other = 1 << 12,
         PTN = 1 << 13,
-        Pop3 = 1 << 14,
+        /// <summary>ReceiveByMethod's mail receive, which RcvThProc reads as Popi3.</summary>
+        Pop3 = Popi3,
         Popi3 = 1 << 15,
         Postamt = 1 << 16,
         /// <summary>The common receive: mail (Popi3) and the tax service's postamt.</summary>

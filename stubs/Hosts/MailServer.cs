@@ -17,7 +17,7 @@ namespace Hosts
 {
 	public class MailServer : IZMail
 	{
-		const RcvMethod ByMail = RcvMethod.Mail | RcvMethod.Popi3 | RcvMethod.Pop3 | RcvMethod.IMap;
+		const RcvMethod ByMail = RcvMethod.Mail | RcvMethod.Popi3;
 		static readonly Dictionary<string, Guid> _Locks = new Dictionary<string, Guid>();
 		static readonly Dictionary<string, int[]> _Sessions = new Dictionary<string, int[]>();
 

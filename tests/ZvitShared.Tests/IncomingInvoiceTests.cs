@@ -1,10 +1,14 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
+using DMF.Config;
 using Xunit;
 using ZvitInterface;
 using ZvitInterface.Mail;
+using ZvitShared.Services;
 using ZvitShared.Helpers;
 using ZvitShared.MailFiltering;
 using ZvitShared.Mechanics;
@@ -17,42 +21,124 @@ namespace ZvitShared.Tests
 	public class IncomingInvoiceTests : DatabaseTest
 	{
 		[Theory]
-		[InlineData(false)]
-		[InlineData(true)]
-		public void CounterpartysInvoiceIsReceivedAsIncomingCard(bool byFolders)
+		[InlineData("folders")]
+		[InlineData("sdo")]
+		[InlineData("Receive")]
+		[InlineData("APService")]
+		[InlineData("webgate")]
+		public void CounterpartysInvoiceIsReceivedAsIncomingCard(string way)
 		{
 			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
-			if (byFolders)
+			if (way == "folders")
 			{
 				// the seller's out folder is the buyer's in folder
 				string[] dirs = new[] { "sellerin", "xchg", "buyerout" }.Select(d => Directory.CreateDirectory(Path.Combine(Dir, d)).FullName).ToArray();
 				Db.Execute("UPDATE MAILSERVERS SET USEFOLDERS = 1, FOLDERIN = @p1, FOLDEROUT = @p2 WHERE IDORG = @p0", seller.FirmCode, dirs[0], dirs[1]);
 				Db.Execute("UPDATE MAILSERVERS SET USEFOLDERS = 1, FOLDERIN = @p1, FOLDEROUT = @p2 WHERE IDORG = @p0", buyer.FirmCode, dirs[1], dirs[2]);
 			}
-			else
+			else if (way == "sdo")
 				UseSpecOpServer();
+			else
+				Db.Execute("UPDATE MAILSERVERS SET POP3_SERVER = 'pop', SMTP_SERVER = 'smtp' WHERE IDORG = @p0", seller.FirmCode);
+			CertSk buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
+			string name = SendInvoice(seller, buyer, way == "sdo" || way == "folders", out _);
+			if (way == "webgate")
+			{
+				// The mailed message put through the buyer's gateway instead, as Mailer.SendThProc does for an address with a web service.
+				DMFEnvironment.CurrEnvironment["web_gates"] = "https://gate.test/buyer";
+				IZMail mail = DMFEnvironment.GetObject<IZMail>();
+				ZMailFile mailed = mail.ReceiveEMail(buyer.FirmCode, null, RcvMethod.Popi3, buyer.IdUser).Single();
+				string from = null;
+				var send = new SendThParams(null) { MailIntf = mail, EMail = "buyer@test", SenderEMail = "seller@test", FileName = mailed.Name, UseWebGate = true,
+					WebGateUrl = "https://gate.test/buyer", rsvWebser = 1, Data = mail.GetMailMessage(mailed, buyer.FirmEDRPOU, null, ref from) };
+				mail.DeleteMailMessage(mailed, buyer.FirmEDRPOU, null);
+				new Mailer(seller).SendThProc(send);
+				Assert.Equal(ExchangeMsgWay.WebGate, send.SendWay);
+			}
+
+			long card = Receive(buyer, buyerKey, way);
+			NaklMainTableItem item = ObjHelper.GetNakl.GetMainTableDataList(new List<long> { card }).Single();
+			Assert.Equal(new object[] { buyer.FirmEDRPOU, seller.FirmEDRPOU, NaklMoveType.Incoming }, new object[] { item.FirmEdrpou, item.PartnerEdrpou, item.NaklType });
+			Assert.Equal(name, Db.Scalar<string>("SELECT MIN(FILENAME) FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card));
+		}
+
+		/// <summary>The seller's signed tax invoice No 17 to the buyer (seller's key: director 1111111111), sent by the seller's Mailer as
+		/// NaklManagerShared.SendSingleNaklItem does once the invoice is signed (sending it is licence-gated); gives its file name.</summary>
+		private string SendInvoice(Ctx seller, Ctx buyer, bool soEnabled, out long invoice)
+		{
 			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
 			CertSk key = seller.KeysCache.Get(DocSignState.Director);
-			CertSk buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
 			AddPartnerAddress(seller, buyer, "buyer@test");
+			if (!soEnabled)
+				Db.Execute("INSERT INTO ADDRBOOK (CODE, RCVORG, RCVTYPE, RCVPARENT, RCVEMAIL, CERTSERIAL) VALUES (@p0, @p1, @p2, @p3, 'buyer@test', @p3)",
+					Db.NextId("ADDRBOOK"), seller.FirmCode, (short)MailAddrType.EMail, buyer.FirmEDRPOU);
 			byte[] xml = Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><TIN>" + seller.FirmEDRPOU +
 				"</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>16</C_DOC_VER></DECLARHEAD><DECLARBODY><HFILL>13122026</HFILL><HNUM>17</HNUM><HNAMESEL>Seller</HNAMESEL><HNAMEBUY>Buyer</HNAMEBUY>" +
 				"<HTINSEL>" + seller.FirmEDRPOU + "</HTINSEL><HTINBUY>" + buyer.FirmEDRPOU + "</HTINBUY><R04G11>1200.00</R04G11></DECLARBODY></DECLAR>");
 			Assert.Equal(0, SignHelper.MakeSignWithTSP(seller, xml, out byte[] signed, key.Sk, null, key.Cert, "pwd", false, ZFormPart.DOCSS, true, false, 0, SubSystems.Invoice));
 			string name = seller.FirmEDRPOU + "J1201016.XML";
-			long invoice = ObjHelper.GetReps.ImportXMLDoc(name, xml, seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
+			invoice = ObjHelper.GetReps.ImportXMLDoc(name, xml, seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
 			byte[] block = new NaklManagerShared(seller).CreateEDIContainer(invoice, new NaklPacketData { DocSignData = signed }, false, false);
-			// What NaklManagerShared.SendSingleNaklItem does once the invoice is signed (sending it is licence-gated).
-			Mailer.SendBlockResultList sent = new Mailer(seller).SendBlock(new SendParams(new Mailer.SendBlockRecipientList { new Mailer.SendBlockRecipient(name, block, buyer.FirmEDRPOU) { CardCode = invoice } },
-				MailAddrType.TaxNetForPartner) { RcvId = buyer.FirmEDRPOU, SoEnabled = !byFolders, AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.NakladnaKUPK }, HideMsgBoxes = true });
-			Assert.Equal(Mailer.SendResult.SendOk, sent[name]);
-			MailRcvPrt prt = new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+			if (!soEnabled)
+			{
+				// by mail, as Mailer.Send mails a signed document to an address of the book
+				long sign = Db.NextId("DOCSIGN");
+				Db.Execute("INSERT INTO DOCSIGN (CODE, CARDCODE, STATE, FILENAME, SIGNFILE) VALUES (@p0, @p1, 0, @p2, @p3)", sign, invoice, name, block);
+				var send = new SendParams(new Mailer.SendRecipientList { new Mailer.SendRecipient(sign, buyer.FirmEDRPOU) }, MailAddrType.EMail) { RefreshView = false, HideResultSendMsgBox = true,
+					AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.NakladnaKUPK } };
+				Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[sign]);
+				return name;
+			}
+			var rcp = new Mailer.SendBlockRecipient(name, block, buyer.FirmEDRPOU) { CardCode = invoice };
+			Mailer.SendBlockResultList sent = new Mailer(seller).SendBlock(new SendParams(new Mailer.SendBlockRecipientList { rcp },
+				MailAddrType.TaxNetForPartner) { RcvId = buyer.FirmEDRPOU, SoEnabled = soEnabled, AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.NakladnaKUPK }, HideMsgBoxes = true });
+			Assert.True(Mailer.SendResult.SendOk == sent[name], rcp.ErrorMessage);
+			return name;
+		}
 
-			var oper = ObjHelper.GetReps.GetCardJournalByCode(prt.Items.First().OpId)[0];
-			Assert.Equal(name, oper.FILENAME);
-			long card = oper.CARDCODE;
-			NaklMainTableItem item = ObjHelper.GetNakl.GetMainTableDataList(new List<long> { card }).Single();
-			Assert.Equal(new object[] { buyer.FirmEDRPOU, seller.FirmEDRPOU, NaklMoveType.Incoming }, new object[] { item.FirmEdrpou, item.PartnerEdrpou, item.NaklType });
+		/// <summary>The organisation's receive in the way given; gives the card of the document received.</summary>
+		private long Receive(Ctx ctx, CertSk key, string way)
+		{
+			if (way == "Receive")
+				new Mailer(ctx).Receive(true);
+			else if (way == "APService")
+				return ReceiveByAPService(ctx, key);
+			else
+				new Mailer(ctx).ReceiveCorrespondence(new List<CertSk> { key }, true);
+			long? card = null;
+			for (int i = 0; i < 120 && (card = Db.Scalar<long?>("SELECT MAX(CODE) FROM CARD WHERE IDORG = @p0", ctx.FirmCode)) == null; i++)
+				Thread.Sleep(500);
+			while (ctx.InRcvMail)
+				Thread.Sleep(100);
+			Assert.NotNull(card);
+			return card.Value;
+		}
+
+		/// <summary>The automatic processing's receive of the organisation, run in this process (its common parameters' ReceiveMail).</summary>
+		private long ReceiveByAPService(Ctx ctx, CertSk key)
+		{
+			Ctx.IsLocalAutoProc = true;
+			IAPServiceControl control = ObjHelper.APControl;
+			var starter = new OperationInitiator { UserId = ctx.IdUser, UserName = "operator", MachineName = Environment.MachineName };
+			try
+			{
+				control.Configure(new AutoProcStartParamsList { new AutoProcStartParams { IdOrg = ctx.FirmCode, IdUser = ctx.IdUser,
+					CommonParams = new AutoProcCommonParams { Interval = 1000, ReceiveMail = true }, ItemParams = new Dictionary<LogEnum, Dictionary<string, object>>() } });
+				Assert.Empty(control.PreStart());
+				control.AddSKeys(new List<SendingKey> { new SendingKey { IdOrg = ctx.FirmCode, Serial = key.Serial, SkBody = key.Sk, SkPwd = "pwd" } }, false, new List<string> { key.Serial });
+				Assert.True(control.Start(starter), control.GetLastStartProtocol());
+				long? card = null;
+				for (int i = 0; i < 120 && (card = Db.Scalar<long?>("SELECT MAX(CODE) FROM CARD WHERE IDORG = @p0", ctx.FirmCode)) == null; i++)
+					Thread.Sleep(500);
+				Assert.True(card != null, string.Join(Environment.NewLine, control.GetStateComplex(ctx.FirmCode, (int)ctx.IdUser, 5).SubscriptionStates.Messages));
+				return card.Value;
+			}
+			finally
+			{
+				if (control.State == AutoProcState.Work)
+					control.Stop(starter);
+				Ctx.IsLocalAutoProc = false;
+			}
 		}
 
 		/// <summary>J20: the tax service's final receipt accepting a sent invoice marks the invoice registered.</summary>
