@@ -1,8 +1,10 @@
 // Stand-in for the special operator's (SDO) exchange server behind ISpecOp. Its state is a folder (setting
 // "sdo_server", shared by the organisations that exchange): one queue folder per organisation holding the
-// blocks sent to it, each under a version number the server counts up. A delivered block is wrapped in a
-// transport header that repeats the sender's, so the receiver reads it as the server's message; a ticket
-// from the receiver takes the block off its queue. The program's own side of the exchange (the last version
+// blocks sent to it, each under a version number the server counts up. A delivered block is the operator's: the
+// sender's block signed with the operator's own key (its certificate from the certificate authority, its number the
+// setting "SDOCertInn" that the program reads as its operator's) behind a transport header that repeats the sender's
+// with the operator's number and an id of the delivery (ANSWERID); a ticket from the receiver takes the block off its
+// queue, and the receiver's receipt naming that id is taken by the operator. The program's own side of the exchange (the last version
 // received, the database id, the received messages) is kept under the data folder. Without that folder the
 // server does not answer: the ping fails and no block is taken.
 using System;
@@ -24,6 +26,7 @@ namespace Hosts
 		/// <summary>Result codes; an error has the high bit set as the callers test it, none is one of the program's own (DataReceiveError).</summary>
 		const int ErrBadBlock = unchecked((int)0x80000021), ErrNoRecipient = unchecked((int)0x80000022), ErrNotServed = unchecked((int)0x80000023), ErrNoAnswer = unchecked((int)0x80000024);
 		const int PageSize = 100;
+		const string OperatorPwd = "sdo";
 
 		static string Server => HostFolders.Get("sdo_server", "SDOServer");
 
@@ -108,6 +111,13 @@ namespace Hosts
 			if (hd.DOC_TYPE == DocFlowCore.DOC_TYPE_SO_CANUSE)
 				return 0;
 			string rcv = HostFolders.Org(hd.RCV_EDRPOU, hd.RCV_DEPT), snd = HostFolders.Org(hd.EDRPOU, hd.DEPT);
+			// a party's receipt for a delivery (an answer naming the id the delivery carried) is the operator's own
+			string delivered = Path.Combine(Directory.CreateDirectory(Path.Combine(Server, "delivered", snd)).FullName, HostFolders.Safe(hd.ANSWERID ?? ""));
+			if (hd.DOC_TYPE == DocFlowCore.DOC_TYPE_SERVICE && !string.IsNullOrEmpty(hd.ANSWERID) && File.Exists(delivered))
+			{
+				File.Delete(delivered);
+				return 0;
+			}
 			string sentIndex = Path.Combine(Directory.CreateDirectory(Path.Combine(Server, "sent")).FullName, HostFolders.Safe(hd.FILENAME ?? ""));
 			if ((rcv == "" || rcv == snd) && File.Exists(sentIndex))
 				rcv = File.ReadAllText(sentIndex);
@@ -120,12 +130,23 @@ namespace Hosts
 				File.WriteAllText(sentIndex, snd);
 			docVer = NextNumber("ver");
 			hd.VER_DATA = docVer;
-			// a party's document reaches its receiver as a request to take it, which the receiver answers with a ticket
-			if (hd.REQ_DCTP == 0 && string.IsNullOrEmpty(hd.ANSWERID))
+			// a party's document or answer reaches its receiver as a request to take it, which the receiver answers with
+			// a ticket and, naming the delivery's id (its ANSWERID, else the operator's), with a receipt
+			if (hd.REQ_DCTP == 0)
+			{
 				hd.REQ_DCTP = (byte)ZvitShared.EDI.EDIDocumentType.Request;
-			byte[] head = hd.MakeBlock(), block = new byte[head.Length + data.Length];
+				if (string.IsNullOrEmpty(hd.ANSWERID))
+					hd.ANSWERID = docVer.ToString();
+				File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Server, "delivered", rcv)).FullName, HostFolders.Safe(hd.ANSWERID)), docVer.ToString());
+			}
+			// the operator delivers under its own number and signature
+			byte[] sdoCert, sdoSk, signed;
+			hd.SDO_EDRPOU = OperatorKey(out sdoCert, out sdoSk);
+			if (UniCryptWrapper.MakeSign(data, out signed, sdoSk, sdoCert, OperatorPwd, false, idUser, true, false, PrgInteropMode.STANDALONE) != 0)
+				throw new InvalidOperationException("The special operator cannot sign with its key");
+			byte[] head = hd.MakeBlock(), block = new byte[head.Length + signed.Length];
 			head.CopyTo(block, 0);
-			data.CopyTo(block, head.Length);
+			signed.CopyTo(block, head.Length);
 			string ticket = string.IsNullOrEmpty(hd.ANSWERID) ? hd.FILENAME : Path.GetFileNameWithoutExtension(hd.FILENAME) + "_" + hd.ANSWERID;
 			File.WriteAllBytes(Path.Combine(Queue(rcv), docVer.ToString("D19") + "~" + HostFolders.Safe(ticket ?? "")), block);
 			return 0;
@@ -224,6 +245,24 @@ namespace Hosts
 		public void SaveIncoming(string fileName, char kind, RcvMethod method, string edrpou, string dept, byte[] data)
 		{
 			HostFolders.Save(HostFolders.Incoming(edrpou, dept, "Incoming", method), method, fileName, "", data);
+		}
+
+		/// <summary>The operator's number (the setting "SDOCertInn", which the program reads as its operator's), with the
+		/// certificate the authority issued to it under that number and its key, made on first use in the server's folder.</summary>
+		static string OperatorKey(out byte[] cert, out byte[] sk)
+		{
+			object v;
+			string number = DMFEnvironment.CurrEnvironment.TryGetValue("SDOCertInn", out v) ? v as string ?? "" : "";
+			string certFile = Path.Combine(Server, "operator" + HostFolders.Safe(number) + ".cer"), skFile = Path.ChangeExtension(certFile, ".sk");
+			if (!File.Exists(certFile))
+			{
+				sk = UCCert.CreateKey(OperatorPwd);
+				File.WriteAllBytes(skFile, sk);
+				File.WriteAllBytes(certFile, CertificateAuthority.Issue(new UCCert { Name = "Special operator", EDRPOU = number, DRFO = number }, sk, OperatorPwd));
+			}
+			cert = File.ReadAllBytes(certFile);
+			sk = File.ReadAllBytes(skFile);
+			return number;
 		}
 
 		static string Queue(string org)

@@ -91,11 +91,12 @@ namespace ZvitShared.Tests
 			return card;
 		}
 
-		/// <summary>The special operator's server (its folder Dir/sdo) at the address sdo.test.</summary>
+		/// <summary>The special operator's server (its folder Dir/sdo) at the address sdo.test, its number 40000001.</summary>
 		protected void UseSpecOpServer()
 		{
 			DMFEnvironment.CurrEnvironment["sdo_server"] = Directory.CreateDirectory(Path.Combine(Dir, "sdo")).FullName;
 			DMFEnvironment.CurrEnvironment["SDOAddr"] = "sdo.test";
+			DMFEnvironment.CurrEnvironment["SDOCertInn"] = "40000001";
 		}
 
 		/// <summary>The organisation's director's (or the given level's) signing key (DRFO given), registered as its certificate and put in the context's keys cache.</summary>

@@ -16,7 +16,8 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J17/J20: a counterparty's tax invoice sent by its Mailer is received through the buyer's filter chain as an incoming card.
+	/// J17/J20: a counterparty's tax invoice sent by its Mailer (through the exchange folders, the special operator, mail or a web gateway)
+	/// is received through the buyer's filter chain as an incoming card, by ReceiveCorrespondence, Mailer.Receive and the automatic processing.
 	/// </summary>
 	public class IncomingInvoiceTests : DatabaseTest
 	{
