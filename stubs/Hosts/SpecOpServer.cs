@@ -131,12 +131,12 @@ namespace Hosts
 			docVer = NextNumber("ver");
 			hd.VER_DATA = docVer;
 			// a party's document or answer reaches its receiver as a request to take it, which the receiver answers with
-			// a ticket and, naming the delivery's id (its ANSWERID, else the operator's), with a receipt
+			// a ticket and, naming the delivery's id (its ANSWERID, else its file name or version), with a receipt
 			if (hd.REQ_DCTP == 0)
 			{
 				hd.REQ_DCTP = (byte)ZvitShared.EDI.EDIDocumentType.Request;
 				if (string.IsNullOrEmpty(hd.ANSWERID))
-					hd.ANSWERID = docVer.ToString();
+					hd.ANSWERID = string.IsNullOrEmpty(hd.FILENAME) ? docVer.ToString() : hd.FILENAME;
 				File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Server, "delivered", rcv)).FullName, HostFolders.Safe(hd.ANSWERID)), docVer.ToString());
 			}
 			// the operator delivers under its own number and signature
