@@ -313,6 +313,9 @@ namespace ZvitShared.AutomaticProcessing
 			{
 				if (_Stop)
 					return;
+				// The folder import waits while a client uploads into the import folder (ExtendImportBlocking).
+				if (item.LogEnumName == LogEnum.IMPORT_FROM_DIR && Client.Blockings.IsBlocked(Ctx.FirmCode, Client.Blockings.BlockingKind.Import))
+					continue;
 				if (IsActive(item.Settings.ActivationDays, item.Settings.ActivationStart, item.Settings.ActivationEnd, DateTime.Now))
 					RunItem(item);
 			}

@@ -26,6 +26,16 @@ namespace ZvitShared.Client
 			}
 		}
 
+		/// <summary>The organisation's work of the kind is blocked (extended and not yet released or expired).</summary>
+		public static bool IsBlocked(long idOrg, BlockingKind kind)
+		{
+			lock (_Expiry)
+			{
+				RemoveExpired();
+				return _Expiry.ContainsKey((idOrg, kind));
+			}
+		}
+
 		public static void ReleaseBlocking(long idOrg, BlockingKind kind)
 		{
 			lock (_Expiry)

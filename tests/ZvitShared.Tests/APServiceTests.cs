@@ -132,9 +132,13 @@ namespace ZvitShared.Tests
 					"</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>10</C_DOC_VER></DECLARHEAD><DECLARBODY><HFILL>15032024</HFILL><HNUM>5</HNUM><HTINSEL>" +
 					ctx.FirmEDRPOU + "</HTINSEL><HTINBUY>87654321</HTINBUY></DECLARBODY></DECLAR>");
 				string name = "J1201010_" + org + ".xml";
+				// The import waits while the client uploads.
+				while (!ap.ExtendImportBlocking(org))
+					Thread.Sleep(100);
 				Guid upload = ap.CreateServerPath(name, ctx.FirmEDRPOU, null);
 				ap.WriteBufferToTempFile(upload, file, file.Length);
 				ap.FileClose(upload);
+				ap.ReleaseImportBloking(org);
 				for (int i = 0; i < 120 && ObjHelper.GetReps.GetCardCodeByFileName(name) <= 0; i++)
 					Thread.Sleep(500);
 				Assert.True(ObjHelper.GetReps.GetCardCodeByFileName(name) > 0, string.Join(Environment.NewLine, ap.GetStateComplex(org, (int)user, 5).SubscriptionStates.Messages));
