@@ -702,7 +702,7 @@ public partial class NaklMailFilter : IMailProcessor
                                 // The tax-number check applies only when the firm has a tax number
                                 // and the document is addressed to exactly this firm and
                                 // department.
-                                if (!firmInfo.ORG[0].IsINDTAXNUMNull() && header.GetValue(MailHeader.HeaderKeys.Recipient) == _Ctx.FirmEDRPOU && header.GetValue(MailHeader.HeaderKeys.RecipientDept) == _Ctx.FirmDept)
+                                if (!firmInfo.ORG[0].IsINDTAXNUMNull() && header.GetValue(MailHeader.HeaderKeys.Recipient) == _Ctx.FirmEDRPOU && header.GetValue(MailHeader.HeaderKeys.RecipientDept) == (_Ctx.FirmDept ?? String.Empty))
                                 {
                                     //Тут уже и ИПН проверяем
                                     if (!docFromDpaQry && !isSended)

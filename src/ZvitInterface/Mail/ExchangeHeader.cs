@@ -20,7 +20,9 @@ namespace ZvitInterface.Mail
 			CrRequest = 1,
 			Dog = 2,
 			DogRequest = 3,
-			EDI = GovXmlAndZip, // one kind: the receive marks a container of tax documents GovXmlAndZip, the filters read it as EDI
+			// one kind: the receive marks a container of tax documents GovXmlAndZip, the invoice filter's answers mark their container
+			// of a receipt KVT_DOC_ANSW (revocation answer) and Kvt_1793 (delivery receipt), the filters read them all as EDI
+			EDI = GovXmlAndZip,
 			EDS_PISM_T = 5,
 			EMail = 6,
 			ERRORR = 7,
@@ -30,12 +32,12 @@ namespace ZvitInterface.Mail
 			GovXmlAndZip = 1280,
 			IDDEXISTENCECHECKREQUESTKVT = 11,
 			Infodoc = 12,
-			KVT_DOC_ANSW = 13,
+			KVT_DOC_ANSW = GovXmlAndZip,
 			Kv_KVT_NAKL = 14,
 			Kvt = 15,
 			KvtRpl = 16,
 			Kvt_1792 = 17,
-			Kvt_1793 = 18,
+			Kvt_1793 = GovXmlAndZip,
 			NakladnaKUPK = 19,
 			PAK_DOC = 774,
 			PosKvt = 20,

@@ -175,7 +175,6 @@ namespace ZvitInterface.Mail
 			PP_EDRPOU,
 			PP_TIME,
 			PRG_SDOCSTATUS4Object,
-			PROV_EDRPOU,
 			PROV_FILENAME,
 			PortalCode,
 			ProcResult,
@@ -196,10 +195,6 @@ namespace ZvitInterface.Mail
 			RcvReceipt,
 			ReceiverFirm,
 			ReceiverFormat,
-			Recepient,
-			RecepientDept,
-			Recipient,
-			RecipientDept,
 			RecipientDeptName,
 			RecipientName,
 			RecverEDRPOU,
@@ -231,13 +226,11 @@ namespace ZvitInterface.Mail
 			SenderAddr,
 			SenderDept,
 			SenderDeptName,
-			SenderEdrpou,
 			SenderFirm,
 			SenderIPN,
 			SenderMsgSpecCause,
 			SenderMsgSubject,
 			SenderName,
-			SenderOrgEDRPOU,
 			SenderOrgName,
 			SenderOrgRef,
 			Snd_Dept_Name,
@@ -268,7 +261,6 @@ namespace ZvitInterface.Mail
 			hkDBID,
 			hkDTSend,
 			hkFileGUID,
-			hkFromEdrpou,
 			hkFromMailBox,
 			hkFromName,
 			hkSWVersion,
@@ -289,8 +281,20 @@ namespace ZvitInterface.Mail
 			szSenderEDRPOU,
 			szSenderIPN,
 			szSubject,
-			// one field: the senders write the firm's code as Edrpou, the receive takes a message whose header lacks FP_EDRPOU for a bare one
-			FP_EDRPOU = Edrpou
+			// one field, the sending firm's code: the senders write it as Edrpou and SenderEdrpou, answers and receipts as SenderEdrpou,
+			// SenderOrgEDRPOU, PROV_EDRPOU (beside PROV_FILENAME, the FileName) or hkFromEdrpou; the receive takes a message whose
+			// header lacks FP_EDRPOU for a bare one, the primary documents' filter reads it as SenderOrgEDRPOU
+			FP_EDRPOU = Edrpou,
+			SenderEdrpou = Edrpou,
+			SenderOrgEDRPOU = Edrpou,
+			PROV_EDRPOU = Edrpou,
+			hkFromEdrpou = Edrpou,
+			// one field each, the receiving firm's code and department: the senders write RCV_EDRPOU and RCV_DEPT, the invoice filter
+			// reads Recipient and RecipientDept, its postamt notices write Recepient and RecepientDept
+			Recipient = RCV_EDRPOU,
+			Recepient = RCV_EDRPOU,
+			RecipientDept = RCV_DEPT,
+			RecepientDept = RCV_DEPT
 		}
 
 		/// <summary>
