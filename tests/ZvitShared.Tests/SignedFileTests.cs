@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -15,7 +16,7 @@ namespace ZvitShared.Tests
 {
 	/// <summary>
 	/// J25: a package of signed files received by mail is registered and answered with a receipt, which the
-	/// filter then matches to the package by its GUID.
+	/// sender's receive takes and records on its package of the GUID.
 	/// </summary>
 	public class SignedFileTests : DatabaseTest
 	{
@@ -52,12 +53,13 @@ namespace ZvitShared.Tests
 			filter.Init(ctx);
 
 			Assert.Equal(0, filter.ProcessMessage(null, "ACT.CRF", ExchangeMsgWay.Mail, header, null, zip.ToArray(), null, answers, null));
-			string receipt = Directory.GetFiles(Dir, "ACT.CRFKVT*").Single();
-			// The folder's file: the address it goes to, a zero byte, the message.
-			byte[] message = File.ReadAllBytes(receipt).SkipWhile(b => b != 0).Skip(1).ToArray();
-			var kvtHeader = new MailHeader();
-			Assert.True(kvtHeader.ParseBlock(message, out byte[] kvtBody));
-			Assert.Equal(0, filter.ProcessMessage(null, "ACT.CRFKVT", ExchangeMsgWay.Mail, kvtHeader, null, kvtBody, null, answers, null));
+			// The sender (its package of the GUID on record) receives the receipt from its in folder, where the answer went.
+			Ctx sender = AddOrg("Seller", "87654321");
+			Db.Execute("INSERT INTO SIGNFILE_M (IDORG, GUID, NAME, STATE) VALUES (@p0, @p1, 'ACT', @p2); INSERT INTO MAILSERVERS (CODE, IDORG, EMAIL, USEFOLDERS, FOLDERIN, FOLDEROUT) VALUES (@p3, @p0, 'seller@test', 1, @p4, @p5)",
+				sender.FirmCode, guid, (int)SignFile_D.State.kvSended, Db.NextId("MAILSERVERS"), Dir, Path.Combine(Dir, "out"));
+			new Mailer(sender).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(sender, sender.FirmEDRPOU, DocSignState.Stamp) }, true);
+			Assert.Empty(Directory.GetFiles(Dir, "ACT.CRFKVT*"));
+			Assert.Equal((int)SignFile_D.State.kvRecv, Db.Scalar<int>("SELECT STATE FROM SIGNFILE_M WHERE IDORG = @p0", sender.FirmCode));
 		}
 	}
 }
