@@ -160,13 +160,14 @@ namespace ZvitServer
 
 		#region Export
 
-		/// <summary>The file of the card: its stored file name (else a new one of the form's code) and body; null when the card has no document.</summary>
-		private static ZDocExpItem ExportItem(long cardCode)
+		/// <summary>The file of the card: its stored file name (else a new one of the form's code) and body, a primary document's in universal XML
+		/// (as it is exchanged); null when the card has no document.</summary>
+		private ZDocExpItem ExportItem(long cardCode)
 		{
-			DataTable t = Db.Select("SELECT FILENAME, DOCDATA, CHARCODE FROM CARD WHERE CODE = @p0", cardCode);
+			DataTable t = Db.Select("SELECT FILENAME, DOCDATA, CHARCODE, IDORG, EXISTS (SELECT 1 FROM RDCARD WHERE CARDCODE = @p0) AS RTF FROM CARD WHERE CODE = @p0", cardCode);
 			if (t.Rows.Count == 0 || t.Rows[0].IsNull("DOCDATA"))
 				return null;
-			var body = (byte[])t.Rows[0]["DOCDATA"];
+			var body = (bool)t.Rows[0]["RTF"] ? PortableXml(new[] { cardCode }, Convert.ToInt64(t.Rows[0]["IDORG"])) : (byte[])t.Rows[0]["DOCDATA"];
 			string name = t.Rows[0]["FILENAME"] as string;
 			var item = new ZDocExpItem { FileName = string.IsNullOrEmpty(name) ? (t.Rows[0]["CHARCODE"] as string ?? "") + Guid.NewGuid().ToString("N").ToUpper() + ".XML" : name, FileBody = body };
 			try
@@ -191,7 +192,25 @@ namespace ZvitServer
 
 		public List<ZDocExpItem> ExportToXmlEx(long cardCode, long formCode, bool withSigns, WRITE_YOUR_ID writeId, bool validate, int idUser) => ExportToXmlEx(cardCode, withSigns, writeId);
 
-		public ZDocExpItem ExportRTFDocument(long cardCode, long idUser) => ExportItem(cardCode);
+		/// <summary>The card's file with its signing rows; the file goes into the first row when it has none (a new, unsaved row, CODE -1, when the card has no row).</summary>
+		public ZDocExpItem ExportRTFDocument(long cardCode, long idUser)
+		{
+			ZDocExpItem item = ExportToXmlEx(cardCode, true, WRITE_YOUR_ID.YOURSELF)[0];
+			if (item == null)
+				return null;
+			if (item.DocSignTable.Count == 0)
+			{
+				RepDS.DOCSIGNRow row = item.DocSignTable.NewDOCSIGNRow();
+				row.CODE = -1;
+				row.CARDCODE = cardCode;
+				row.FILENAME = item.FileName;
+				row.SIGNNUM = 0;
+				item.DocSignTable.AddDOCSIGNRow(row);
+			}
+			if (item.DocSignTable[0].IsSIGNFILENull())
+				item.DocSignTable[0].SIGNFILE = item.FileBody;
+			return item;
+		}
 
 		public byte[] GetNativeDataForSign(long cardCode, out string fileName)
 		{
@@ -209,6 +228,16 @@ namespace ZvitServer
 		/// </summary>
 		public Guid ExportPortableXML(List<PrimaryDocInfoMin> docs, long firmCode, long idUser)
 		{
+			byte[] xml = PortableXml(docs.Select(d => d.CardCode), firmCode);
+			var progress = DMFEnvironment.GetObject<IProgress>();
+			Guid id = progress.CreateEmptyServerFileStream();
+			progress.WriteBufferToTempFile(id, xml, xml.Length);
+			return id;
+		}
+
+		/// <summary>The cards in universal XML: /ZVIT/ORG with the organisation's EDRPOU, a CARD each: FIELDS and the DOCUMENT rows.</summary>
+		private byte[] PortableXml(IEnumerable<long> cardCodes, long firmCode)
+		{
 			var xml = new XmlDocument();
 			XmlElement org = (XmlElement)xml.AppendChild(xml.CreateElement(ZDocImpItem.UNIXML_ROOT)).AppendChild(xml.CreateElement("ORG"));
 			void Add(XmlElement parent, string name, object value)
@@ -217,9 +246,9 @@ namespace ZvitServer
 					parent.AppendChild(xml.CreateElement(name)).InnerText = value is DateTime d ? d.ToString("dd.MM.yyyy") : value.ToString();
 			}
 			Add((XmlElement)org.AppendChild(xml.CreateElement("FIELDS")), "EDRPOU", FirmEdrpou(firmCode));
-			foreach (PrimaryDocInfoMin info in docs)
+			foreach (long cardCode in cardCodes)
 			{
-				DataTable t = Db.Select("SELECT CHARCODE, FORMNAME, DOCID, DOC_OUTID, DOCNUM, DOCDATE, SENDSTT, FILENAME FROM CARD WHERE CODE = @p0", info.CardCode);
+				DataTable t = Db.Select("SELECT CHARCODE, FORMNAME, DOCID, DOC_OUTID, DOCNUM, DOCDATE, SENDSTT, FILENAME, (SELECT GUID FROM RDCARD WHERE CARDCODE = @p0 ORDER BY CODE LIMIT 1) AS GLOBALTMPLID FROM CARD WHERE CODE = @p0", cardCode);
 				if (t.Rows.Count == 0)
 					continue;
 				XmlElement card = (XmlElement)org.AppendChild(xml.CreateElement("CARD")), fields = (XmlElement)card.AppendChild(xml.CreateElement("FIELDS"));
@@ -227,22 +256,20 @@ namespace ZvitServer
 				Add(fields, "CHARCODE", r["CHARCODE"]);
 				Add(fields, "DOCNAME", r["FORMNAME"]);
 				Add(fields, "DOCID", r["DOCID"]);
+				Add(fields, "GLOBALTMPLID", r["GLOBALTMPLID"]);
 				Add(fields, "OUTID", r["DOC_OUTID"]);
 				Add(fields, "NUM", r["DOCNUM"]);
 				Add(fields, "DOCDATE", r["DOCDATE"]);
 				Add(fields, ZDocImpItem.UNIXML_SENDSTT, r.IsNull("SENDSTT") ? null : ((DocSendStt)Convert.ToInt32(r["SENDSTT"])).ToString());
 				Add(fields, ZDocImpItem.UNIXML_FILENAME, r["FILENAME"]);
-				using (ZDocumentImplData doc = Open(info.CardCode, true, false))
+				using (ZDocumentImplData doc = Open(cardCode, true, false))
 					doc.GetDocumentInstance().WriteXml((XmlElement)card.AppendChild(xml.CreateElement("DOCUMENT")));
 			}
-			var progress = DMFEnvironment.GetObject<IProgress>();
-			Guid id = progress.CreateEmptyServerFileStream();
 			using (var ms = new MemoryStream())
 			{
 				xml.Save(ms);
-				progress.WriteBufferToTempFile(id, ms.ToArray(), (int)ms.Length);
+				return ms.ToArray();
 			}
-			return id;
 		}
 
 		/// <summary>

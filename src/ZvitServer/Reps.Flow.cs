@@ -164,7 +164,7 @@ namespace ZvitServer
 		/// </summary>
 		public void SaveDocSignImages(long firmCode, long cardCode, List<RepSignImage> images, List<UAExtCertInfo> certs, bool forMultiSigned, int side, int? routePosition)
 		{
-			if (images == null)
+			if (images == null || images.Count == 0)
 				images = (certs ?? new List<UAExtCertInfo>()).Select(c => new RepSignImage
 				{
 					Data = DocSignHelper.GetImgFileBuffer("ЕП " + c.Name, (DocSignState)c.Type, 96, false),

@@ -72,7 +72,8 @@ namespace ZvitServer
 				return Failed(item, DocImpCancelled.FILE_WRONG_FIRM_CODE, null);
 			RTFDocument doc = RTFDocument.FromBinaryRTFString(Encoding.UTF8.GetString(tmpl[0].RTFDOC));
 			doc.ReadXml(rows);
-			long formCode = FormCode(charCode, true);
+			// a card document has no form: the program takes form code 0 for one
+			long formCode = 0;
 			string name = Field("DOCNAME") ?? tmpl[0]["NAME"] as string ?? charCode;
 			long cardCode = Db.NextId("CARD");
 			docId = string.IsNullOrEmpty(docId) ? Guid.NewGuid().ToString() : docId;
@@ -85,7 +86,7 @@ namespace ZvitServer
 				cardCode, date ?? DateTime.Today, (int)EPeriodType.None, formCode, firmCode, idUser, charCode, name, docId, Field("OUTID"), (int)(incoming ? DocSendStt.Received : DocSendStt.Created),
 				fileName, Encoding.UTF8.GetBytes(doc.ToBinaryString()), num, date, Value(side + "EDRPOU"), Value(side + "SHORTNAME") ?? Value(side + "NAME"), Value(side + "DEPT"), DateTime.Now);
 			Db.Execute("INSERT INTO RDCARD (CODE, CARDCODE, CHARCODE, SDOCTYPE, ROUTE, ROUTEPOSITION, GUID, DOCDATE, NUM, OUTID, PARTCODE, PEDRPOU, PNAME, PDEPT) VALUES (@p0, @p0, @p1, @p2, @p3, 0, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11)",
-				cardCode, charCode, tmpl[0].IsNull("SDOCTYPE") ? null : tmpl[0]["SDOCTYPE"], (int)(incoming ? RTFDocRoute.Incoming : RTFDocRoute.Outgoing), Field("GLOBALTMPLID") ?? docId,
+				cardCode, charCode, tmpl[0].IsNull("SDOCTYPE") ? null : tmpl[0]["SDOCTYPE"], (int)(incoming ? RTFDocRoute.Incoming : RTFDocRoute.Outgoing), Field("GLOBALTMPLID"),
 				date, num, Field("OUTID"), tmpl[0].IsNull("PARTCODE") ? null : tmpl[0]["PARTCODE"], Value(side + "EDRPOU"), Value(side + "SHORTNAME") ?? Value(side + "NAME"), Value(side + "DEPT"));
 			item.CreatedOperations = new List<long> { AddCardJournalOper(cardCode, fileName, OperFileType.Import, incoming ? DocSendStt.Received : DocSendStt.Created, null, null, operator_name: UserLogin(idUser)) };
 			item.pImpFilesCardCode = cardCode;

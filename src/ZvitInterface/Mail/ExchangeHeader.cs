@@ -31,7 +31,7 @@ namespace ZvitInterface.Mail
 			Gov = 10,
 			GovXmlAndZip = 1280,
 			IDDEXISTENCECHECKREQUESTKVT = 11,
-			Infodoc = 12,
+			Infodoc = RTFKVTVER2, // one kind: the automatic send to contractors labels a primary document Infodoc, the primary documents' filter reads it as RTFKVTVER2
 			KVT_DOC_ANSW = GovXmlAndZip,
 			Kv_KVT_NAKL = 14,
 			Kvt = 15,
