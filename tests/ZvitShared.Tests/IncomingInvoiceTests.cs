@@ -1,10 +1,13 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Xunit;
 using ZvitInterface;
+using ZvitInterface.Doc;
 using ZvitInterface.Mail;
+using ZvitShared.EDI;
 using ZvitShared.Helpers;
 using ZvitShared.MailFiltering;
 using ZvitShared.Mechanics;
@@ -78,6 +81,28 @@ namespace ZvitShared.Tests
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
 			Assert.Empty(Directory.GetFiles(Path.Combine(Dir, "sellerin")));
 			Assert.Equal((int)DocSendStt.DocShipped, Db.Scalar<int>("SELECT MAX(J.OPERTYPE) FROM CARDJOURNALOPER J JOIN CARD C ON C.CODE = J.CARDCODE WHERE C.IDORG = @p0", seller.FirmCode));
+		}
+
+		/// <summary>J20: the seller's revocation of a delivered invoice is answered by the buyer, and the seller's receive records the answer on the invoice.</summary>
+		[Fact]
+		public void RevocationIsAnsweredToTheSeller()
+		{
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			ExchangeByFolders(seller, buyer);
+			string name = SendInvoice(seller, buyer, buyer.FirmEDRPOU, false, out CertSk buyerKey);
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+			// the seller's program's request: a receipt on the invoice's file with the status REVOKED
+			var header = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.EDI };
+			header.SetValue(MailHeader.HeaderKeys.FileName, name);
+			header.SetValue(MailHeader.HeaderKeys.Edrpou, seller.FirmEDRPOU);
+			byte[] request = new EDIMessage(new EDIMessage.MsgItem(EDIMessage.MsgItemType.MEDOC_KVT) { Body = new EDILikeRpl { FileName = name, Status = "REVOKED" }.ToArray() }).ToBlock();
+			Mailer.WriteMessageToFolder("REVOKE.NAKLKVT", "buyer@test", header.GetBlock().Concat(request).ToArray(), Path.Combine(Dir, "xchg"));
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
+			Assert.Empty(Directory.GetFiles(Path.Combine(Dir, "sellerin")));
+			Assert.Contains((int)DocSendStt.RevokeSuccessful, Db.Select("SELECT J.OPERTYPE FROM CARDJOURNALOPER J JOIN CARD C ON C.CODE = J.CARDCODE WHERE C.IDORG = @p0", seller.FirmCode)
+				.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
 		}
 
 		/// <summary>The seller's out folder is the buyer's in folder, and the buyer's out folder the seller's in folder.</summary>
