@@ -1,8 +1,13 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
 using System.Collections.Generic;
 using Xunit;
 using ZvitInterface;
 using ZvitInterface.RTFDoc;
 using ZvitShared.Helpers;
+using ZvitInterface.Mail;
 using ZvitShared.Mechanics;
 
 namespace ZvitShared.Tests
@@ -23,6 +28,30 @@ namespace ZvitShared.Tests
 
 			Assert.Equal(1, signs);
 			Assert.Equal(DocSendStt.DMSignManual, ObjHelper.GetReps.GetDocSTT(card));
+		}
+
+		/// <summary>J21: the partner's delivery receipt on a sent document (.RTFKVT, mailed as it is) is taken by the sender's receive and moves the document's state.</summary>
+		[Fact]
+		public void PartnersReceiptIsTakenBySender()
+		{
+			Ctx ctx = AddOrg("Seller");
+			string dir = Directory.CreateDirectory(Path.Combine(Dir, "in")).FullName;
+			Db.Execute("INSERT INTO MAILSERVERS (CODE, IDORG, EMAIL, USEFOLDERS, FOLDERIN, FOLDEROUT) VALUES (@p0, @p1, 'seller@test', 1, @p2, @p3)", Db.NextId("MAILSERVERS"), ctx.FirmCode, dir, Path.Combine(Dir, "out"));
+			long card = AddSentCard(ctx, "ACT", "DOC17.XML");
+			// the receipt as the partner's primary documents' filter writes it
+			var header = new MailHeader(false, false, 1) { HdrKvtDocType = MailHeader.KvtDocType.VDELIVERYNOTIFICATIONKVT };
+			header.Add(MailHeader.HeaderKeys.FileName, "DOC17.XML");
+			header.Add(MailHeader.HeaderKeys.AuthorCode, "87654321");
+			header.Add(MailHeader.HeaderKeys.SenderOrgEDRPOU, "87654321");
+			header.Add(MailHeader.HeaderKeys.DstOrgEDRPOU, ctx.FirmEDRPOU);
+			header.Add(MailHeader.HeaderKeys.ProcResult, "1");
+			header.Add(MailHeader.HeaderKeys.StereotypeHeader, "1");
+			header.Add(MailHeader.HeaderKeys.MsgDateTime, DateTime.Now.ToString("yyyyMMddHHmmss"));
+			Mailer.WriteMessageToFolder("DOC17.RTFKVT", "seller@test", header.GetBlock().Concat(Encoding.GetEncoding(1251).GetBytes("Документ доставлено")).ToArray(), dir);
+
+			new Mailer(ctx).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(ctx, ctx.FirmEDRPOU, DocSignState.Stamp) }, true);
+			Assert.Empty(Directory.GetFiles(dir));
+			Assert.Equal(DocSendStt.dssArchived, ObjHelper.GetReps.GetDocSTT(card));
 		}
 	}
 }
