@@ -5,8 +5,6 @@ using DMF.Config;
 using Hosts;
 using Xunit;
 using ZvitInterface;
-using ZvitInterface.RTFDoc;
-using ZvitShared.Helpers;
 using ZvitInterface.UniCrypt;
 using ZvitShared.Mechanics;
 
@@ -32,19 +30,6 @@ namespace ZvitShared.Tests
 			HrefPartners side = new DocHref().GetUpdatePartnerCerts(new[] { new HrefPartners { Edrpou = edrpou } }, null).Single();
 			Assert.Equal(PartnerCertState.cUpdReceived, side.CertState);
 			Assert.Equal(cert, side.Certs.Single());
-		}
-
-		/// <summary>J35: a primary document as the server hands it out for exchange is read by the link import with its fields and values.</summary>
-		[Fact]
-		public void ExchangedDocumentIsImportedByLink()
-		{
-			Ctx ctx = AddOrg("Seller");
-			long card = Card(Db, ctx.FirmCode, "ACT", RTFDocRoute.Outgoing, "10");
-			Db.Execute("UPDATE CARD SET DOCID = 'D-17' WHERE CODE = @p0", card);
-
-			var import = new DocHrefImport();
-			import.Import(ObjHelper.GetReps.ExportRTFDocument(card, ctx.IdUser).FileBody, null, null, null, null, null);
-			Assert.Equal(new[] { "ACT", "D-17" }, new[] { import.Doc.Charcode, import.Doc.DocId });
 		}
 	}
 }

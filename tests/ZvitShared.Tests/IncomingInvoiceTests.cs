@@ -1,13 +1,10 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using Xunit;
 using ZvitInterface;
-using ZvitInterface.Doc;
 using ZvitInterface.Mail;
-using ZvitShared.EDI;
 using ZvitShared.Helpers;
 using ZvitShared.MailFiltering;
 using ZvitShared.Mechanics;
@@ -26,10 +23,29 @@ namespace ZvitShared.Tests
 		{
 			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
 			if (byFolders)
-				ExchangeByFolders(seller, buyer);
+			{
+				// the seller's out folder is the buyer's in folder
+				string[] dirs = new[] { "sellerin", "xchg", "buyerout" }.Select(d => Directory.CreateDirectory(Path.Combine(Dir, d)).FullName).ToArray();
+				Db.Execute("UPDATE MAILSERVERS SET USEFOLDERS = 1, FOLDERIN = @p1, FOLDEROUT = @p2 WHERE IDORG = @p0", seller.FirmCode, dirs[0], dirs[1]);
+				Db.Execute("UPDATE MAILSERVERS SET USEFOLDERS = 1, FOLDERIN = @p1, FOLDEROUT = @p2 WHERE IDORG = @p0", buyer.FirmCode, dirs[1], dirs[2]);
+			}
 			else
 				UseSpecOpServer();
-			string name = SendInvoice(seller, buyer, buyer.FirmEDRPOU, !byFolders, out CertSk buyerKey);
+			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
+			CertSk key = seller.KeysCache.Get(DocSignState.Director);
+			CertSk buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
+			AddPartnerAddress(seller, buyer, "buyer@test");
+			byte[] xml = Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><TIN>" + seller.FirmEDRPOU +
+				"</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>16</C_DOC_VER></DECLARHEAD><DECLARBODY><HFILL>13122026</HFILL><HNUM>17</HNUM><HNAMESEL>Seller</HNAMESEL><HNAMEBUY>Buyer</HNAMEBUY>" +
+				"<HTINSEL>" + seller.FirmEDRPOU + "</HTINSEL><HTINBUY>" + buyer.FirmEDRPOU + "</HTINBUY><R04G11>1200.00</R04G11></DECLARBODY></DECLAR>");
+			Assert.Equal(0, SignHelper.MakeSignWithTSP(seller, xml, out byte[] signed, key.Sk, null, key.Cert, "pwd", false, ZFormPart.DOCSS, true, false, 0, SubSystems.Invoice));
+			string name = seller.FirmEDRPOU + "J1201016.XML";
+			long invoice = ObjHelper.GetReps.ImportXMLDoc(name, xml, seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
+			byte[] block = new NaklManagerShared(seller).CreateEDIContainer(invoice, new NaklPacketData { DocSignData = signed }, false, false);
+			// What NaklManagerShared.SendSingleNaklItem does once the invoice is signed (sending it is licence-gated).
+			Mailer.SendBlockResultList sent = new Mailer(seller).SendBlock(new SendParams(new Mailer.SendBlockRecipientList { new Mailer.SendBlockRecipient(name, block, buyer.FirmEDRPOU) { CardCode = invoice } },
+				MailAddrType.TaxNetForPartner) { RcvId = buyer.FirmEDRPOU, SoEnabled = !byFolders, AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.NakladnaKUPK }, HideMsgBoxes = true });
+			Assert.Equal(Mailer.SendResult.SendOk, sent[name]);
 			MailRcvPrt prt = new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
 
 			var oper = ObjHelper.GetReps.GetCardJournalByCode(prt.Items.First().OpId)[0];
@@ -61,78 +77,6 @@ namespace ZvitShared.Tests
 
 			Assert.Equal(0, filters.ProcessMessage(null, "J1201016.KVT", ExchangeMsgWay.Postamt, header, receipt, receipt, prt, Transport(ctx), null));
 			Assert.Equal(NaklStatus.SENDED, ObjHelper.GetNakl.GetNaklSendDPAStatus(card));
-		}
-
-		/// <summary>J20: the buyer answers a counterparty's invoice with its delivery receipt, which the seller's receive records on the invoice;
-		/// an invoice naming a wrong buyer's tax number is answered with its rejection as well.</summary>
-		[Theory]
-		[InlineData(true)]
-		[InlineData(false)]
-		public void BuyerAnswersTheSellerByTheTaxNumber(bool goodTin)
-		{
-			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
-			ExchangeByFolders(seller, buyer);
-			Db.Execute("UPDATE ORG SET INDTAXNUM = '123456789012' WHERE CODE = @p0", buyer.FirmCode);
-			SendInvoice(seller, buyer, goodTin ? "123456789012" : "999999999999", false, out CertSk buyerKey);
-			MailRcvPrt buyerPrt = new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
-			// the rejection goes out through SendRPL (its send to the seller is the mail issue's)
-			Assert.Equal(!goodTin, buyerPrt.Items.Any(i => i.Caption == "Відповідь за документом"));
-
-			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
-			Assert.Empty(Directory.GetFiles(Path.Combine(Dir, "sellerin")));
-			Assert.Equal((int)DocSendStt.DocShipped, Db.Scalar<int>("SELECT MAX(J.OPERTYPE) FROM CARDJOURNALOPER J JOIN CARD C ON C.CODE = J.CARDCODE WHERE C.IDORG = @p0", seller.FirmCode));
-		}
-
-		/// <summary>J20: the seller's revocation of a delivered invoice is answered by the buyer, and the seller's receive records the answer on the invoice.</summary>
-		[Fact]
-		public void RevocationIsAnsweredToTheSeller()
-		{
-			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
-			ExchangeByFolders(seller, buyer);
-			string name = SendInvoice(seller, buyer, buyer.FirmEDRPOU, false, out CertSk buyerKey);
-			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
-			// the seller's program's request: a receipt on the invoice's file with the status REVOKED
-			var header = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.EDI };
-			header.SetValue(MailHeader.HeaderKeys.FileName, name);
-			header.SetValue(MailHeader.HeaderKeys.Edrpou, seller.FirmEDRPOU);
-			byte[] request = new EDIMessage(new EDIMessage.MsgItem(EDIMessage.MsgItemType.MEDOC_KVT) { Body = new EDILikeRpl { FileName = name, Status = "REVOKED" }.ToArray() }).ToBlock();
-			Mailer.WriteMessageToFolder("REVOKE.NAKLKVT", "buyer@test", header.GetBlock().Concat(request).ToArray(), Path.Combine(Dir, "xchg"));
-			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
-
-			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
-			Assert.Empty(Directory.GetFiles(Path.Combine(Dir, "sellerin")));
-			Assert.Contains((int)DocSendStt.RevokeSuccessful, Db.Select("SELECT J.OPERTYPE FROM CARDJOURNALOPER J JOIN CARD C ON C.CODE = J.CARDCODE WHERE C.IDORG = @p0", seller.FirmCode)
-				.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
-		}
-
-		/// <summary>The seller's out folder is the buyer's in folder, and the buyer's out folder the seller's in folder.</summary>
-		private void ExchangeByFolders(Ctx seller, Ctx buyer)
-		{
-			string[] dirs = new[] { "sellerin", "xchg" }.Select(d => Directory.CreateDirectory(Path.Combine(Dir, d)).FullName).ToArray();
-			Db.Execute("UPDATE MAILSERVERS SET USEFOLDERS = 1, FOLDERIN = @p1, FOLDEROUT = @p2 WHERE IDORG = @p0", seller.FirmCode, dirs[0], dirs[1]);
-			Db.Execute("UPDATE MAILSERVERS SET USEFOLDERS = 1, FOLDERIN = @p1, FOLDEROUT = @p2 WHERE IDORG = @p0", buyer.FirmCode, dirs[1], dirs[0]);
-		}
-
-		/// <summary>The seller's signed invoice to the buyer (its buyer's tax number given), sent as NaklManagerShared.SendSingleNaklItem does once it is signed
-		/// (sending it is licence-gated); gives its file name and the buyer's key.</summary>
-		private string SendInvoice(Ctx seller, Ctx buyer, string buyerTin, bool specOp, out CertSk buyerKey)
-		{
-			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
-			CertSk key = seller.KeysCache.Get(DocSignState.Director);
-			buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
-			AddPartnerAddress(seller, buyer, "buyer@test");
-			byte[] xml = Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><TIN>" + seller.FirmEDRPOU +
-				"</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>16</C_DOC_VER></DECLARHEAD><DECLARBODY><HFILL>13122026</HFILL><HNUM>17</HNUM><HNAMESEL>Seller</HNAMESEL><HNAMEBUY>Buyer</HNAMEBUY>" +
-				"<HTINSEL>" + seller.FirmEDRPOU + "</HTINSEL><HTINBUY>" + buyer.FirmEDRPOU + "</HTINBUY><HKBUY>" + buyerTin + "</HKBUY><R04G11>1200.00</R04G11></DECLARBODY></DECLAR>");
-			Assert.Equal(0, SignHelper.MakeSignWithTSP(seller, xml, out byte[] signed, key.Sk, null, key.Cert, "pwd", false, ZFormPart.DOCSS, true, false, 0, SubSystems.Invoice));
-			string name = seller.FirmEDRPOU + "J1201016.XML";
-			long invoice = ObjHelper.GetReps.ImportXMLDoc(name, xml, seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
-			byte[] block = new NaklManagerShared(seller).CreateEDIContainer(invoice, new NaklPacketData { DocSignData = signed }, false, false);
-			// What NaklManagerShared.SendSingleNaklItem does once the invoice is signed (sending it is licence-gated).
-			Mailer.SendBlockResultList sent = new Mailer(seller).SendBlock(new SendParams(new Mailer.SendBlockRecipientList { new Mailer.SendBlockRecipient(name, block, buyer.FirmEDRPOU) { CardCode = invoice } },
-				MailAddrType.TaxNetForPartner) { RcvId = buyer.FirmEDRPOU, SoEnabled = specOp, AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.NakladnaKUPK }, HideMsgBoxes = true });
-			Assert.Equal(Mailer.SendResult.SendOk, sent[name]);
-			return name;
 		}
 	}
 }

@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Xunit;
+using ZvitInterface;
+using ZvitInterface.Doc;
+using ZvitInterface.Mail;
+using ZvitInterface.RTFDoc;
+using ZvitShared.EDI;
+using ZvitShared.Helpers;
+using ZvitShared.MailFiltering;
+using ZvitShared.Mechanics;
+
+namespace ZvitShared.Tests
+{
+	/// <summary>
+	/// J20, J21, J35: two organisations exchanging documents and the answers on them, each received through the other's filter chain.
+	/// </summary>
+	public class ExchangeTests : DatabaseTest
+	{
+		/// <summary>J20: the buyer answers a counterparty's invoice with its delivery receipt, which the seller's receive records on the invoice;
+		/// an invoice naming a wrong buyer's tax number is answered with its rejection as well.</summary>
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void BuyerAnswersTheSellerByTheTaxNumber(bool goodTin)
+		{
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			ExchangeByFolders(seller, buyer);
+			Db.Execute("UPDATE ORG SET INDTAXNUM = '123456789012' WHERE CODE = @p0", buyer.FirmCode);
+			SendInvoice(seller, buyer, goodTin ? "123456789012" : "999999999999", out CertSk buyerKey);
+			MailRcvPrt buyerPrt = new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+			// the rejection goes out through SendRPL (its send to the seller is the mail issue's)
+			Assert.Equal(!goodTin, buyerPrt.Items.Any(i => i.Caption == "Відповідь за документом"));
+
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
+			Assert.Empty(Directory.GetFiles(Path.Combine(Dir, "sellerin")));
+			Assert.Equal((int)DocSendStt.DocShipped, Db.Scalar<int>("SELECT MAX(J.OPERTYPE) FROM CARDJOURNALOPER J JOIN CARD C ON C.CODE = J.CARDCODE WHERE C.IDORG = @p0", seller.FirmCode));
+		}
+
+		/// <summary>J20: the seller's revocation of a delivered invoice is answered by the buyer, and the seller's receive records the answer on the invoice.</summary>
+		[Fact]
+		public void RevocationIsAnsweredToTheSeller()
+		{
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			ExchangeByFolders(seller, buyer);
+			string name = SendInvoice(seller, buyer, buyer.FirmEDRPOU, out CertSk buyerKey);
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+			// the seller's program's request: a receipt on the invoice's file with the status REVOKED
+			var header = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.EDI };
+			header.SetValue(MailHeader.HeaderKeys.FileName, name);
+			header.SetValue(MailHeader.HeaderKeys.Edrpou, seller.FirmEDRPOU);
+			byte[] request = new EDIMessage(new EDIMessage.MsgItem(EDIMessage.MsgItemType.MEDOC_KVT) { Body = new EDILikeRpl { FileName = name, Status = "REVOKED" }.ToArray() }).ToBlock();
+			Mailer.WriteMessageToFolder("REVOKE.NAKLKVT", "buyer@test", header.GetBlock().Concat(request).ToArray(), Path.Combine(Dir, "xchg"));
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
+			Assert.Empty(Directory.GetFiles(Path.Combine(Dir, "sellerin")));
+			Assert.Contains((int)DocSendStt.RevokeSuccessful, Db.Select("SELECT J.OPERTYPE FROM CARDJOURNALOPER J JOIN CARD C ON C.CODE = J.CARDCODE WHERE C.IDORG = @p0", seller.FirmCode)
+				.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
+		}
+
+		/// <summary>J4/J21: the automatic send to counterparties signs a primary document with a sign row and sends it through the service host's
+		/// SrvSendPrimaryDocument (embedded, as in a local-only program); the partner's receive makes it a card with its values and signature.</summary>
+		[Fact]
+		public void PrimaryDocumentBecomesThePartnersCard()
+		{
+			UseSpecOpServer();
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			// The manual signing takes the set of all documents, the background one the document type's set.
+			AddSigner(seller, "1234567890", ZFormPartSubSys.All, ZFormPartSubSys.Akcept);
+			CertSk buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
+			AddPartnerAddress(seller, buyer, "buyer@test");
+			AddTemplate("ACT", "SUM", "ROUTE", "OUTID");
+			long card = Card(Db, seller.FirmCode, "ACT", RTFDocRoute.Outgoing, "10");
+			Db.Execute("UPDATE CARD SET PEDRPOU = @p1 WHERE CODE = @p0; UPDATE RDCARD SET PEDRPOU = @p1 WHERE CODE = @p0", card, buyer.FirmEDRPOU);
+			// a sign row waiting for the director's signature, its file not yet exported
+			new RtfDocManagerShared(seller).SignDocumentList(new List<long> { card }, out _);
+			Db.Execute("UPDATE DOCSIGN SET SIGNFILE = NULL, SIGNNUM = 0, STATE = @p1 WHERE CARDCODE = @p0", card, (int)DocSendStt.NotSigned);
+
+			List<string> log = RunItem(seller, LogEnum.AutoSndContractor, new Dictionary<string, object> { ["DocTypes"] = ((int)SDoc.undefined).ToString() });
+
+			Assert.Contains("Загальна кількість первинних документів, які відправлено контрагенту - 1", log);
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+			long received = Db.Scalar<long>("SELECT CODE FROM CARD WHERE IDORG = @p0", buyer.FirmCode);
+			using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(received, false))
+				Assert.Equal("10", doc.GetDocumentInstance().GetStringValue("SUM"));
+			Assert.Equal("1234567890", Db.Scalar<string>("SELECT DRFO FROM CARDSIGNIMG WHERE CARDCODE = @p0", received));
+			// Signed twice (by hand, then again by the item), sent, with the partner's contacts given the document's link as well.
+			Assert.Equal(new[] { DocSendStt.DMSignManual, DocSendStt.DMSignManual, DocSendStt.Sent, DocSendStt.SEND_ADD_LINK_AP, DocSendStt.SEND_ADD_LINK_AP }.Select(s => (int)s),
+				Db.Select("(SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 ORDER BY CODE) UNION ALL SELECT SENDSTT FROM CARD WHERE CODE = @p0", card).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
+		}
+
+		/// <summary>J35: a primary document as the server hands it out for exchange is read by the link import with its fields and values.</summary>
+		[Fact]
+		public void ExchangedDocumentIsImportedByLink()
+		{
+			Ctx ctx = AddOrg("Seller");
+			long card = Card(Db, ctx.FirmCode, "ACT", RTFDocRoute.Outgoing, "10");
+			Db.Execute("UPDATE CARD SET DOCID = 'D-17' WHERE CODE = @p0", card);
+
+			var import = new DocHrefImport();
+			import.Import(ObjHelper.GetReps.ExportRTFDocument(card, ctx.IdUser).FileBody, null, null, null, null, null);
+			Assert.Equal(new[] { "ACT", "D-17" }, new[] { import.Doc.Charcode, import.Doc.DocId });
+		}
+
+		/// <summary>The seller's out folder is the buyer's in folder, and the buyer's out folder the seller's in folder.</summary>
+		private void ExchangeByFolders(Ctx seller, Ctx buyer)
+		{
+			string[] dirs = new[] { "sellerin", "xchg" }.Select(d => Directory.CreateDirectory(Path.Combine(Dir, d)).FullName).ToArray();
+			Db.Execute("UPDATE MAILSERVERS SET USEFOLDERS = 1, FOLDERIN = @p1, FOLDEROUT = @p2 WHERE IDORG = @p0", seller.FirmCode, dirs[0], dirs[1]);
+			Db.Execute("UPDATE MAILSERVERS SET USEFOLDERS = 1, FOLDERIN = @p1, FOLDEROUT = @p2 WHERE IDORG = @p0", buyer.FirmCode, dirs[1], dirs[0]);
+		}
+
+		/// <summary>The seller's signed invoice to the buyer (its buyer's tax number given), sent as NaklManagerShared.SendSingleNaklItem does once it is signed
+		/// (sending it is licence-gated); gives its file name and the buyer's key.</summary>
+		private string SendInvoice(Ctx seller, Ctx buyer, string buyerTin, out CertSk buyerKey)
+		{
+			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
+			CertSk key = seller.KeysCache.Get(DocSignState.Director);
+			buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
+			AddPartnerAddress(seller, buyer, "buyer@test");
+			byte[] xml = Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><TIN>" + seller.FirmEDRPOU +
+				"</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>16</C_DOC_VER></DECLARHEAD><DECLARBODY><HFILL>13122026</HFILL><HNUM>17</HNUM><HNAMESEL>Seller</HNAMESEL><HNAMEBUY>Buyer</HNAMEBUY>" +
+				"<HTINSEL>" + seller.FirmEDRPOU + "</HTINSEL><HTINBUY>" + buyer.FirmEDRPOU + "</HTINBUY><HKBUY>" + buyerTin + "</HKBUY><R04G11>1200.00</R04G11></DECLARBODY></DECLAR>");
+			Assert.Equal(0, SignHelper.MakeSignWithTSP(seller, xml, out byte[] signed, key.Sk, null, key.Cert, "pwd", false, ZFormPart.DOCSS, true, false, 0, SubSystems.Invoice));
+			string name = seller.FirmEDRPOU + "J1201016.XML";
+			long invoice = ObjHelper.GetReps.ImportXMLDoc(name, xml, seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
+			byte[] block = new NaklManagerShared(seller).CreateEDIContainer(invoice, new NaklPacketData { DocSignData = signed }, false, false);
+			// What NaklManagerShared.SendSingleNaklItem does once the invoice is signed (sending it is licence-gated).
+			Mailer.SendBlockResultList sent = new Mailer(seller).SendBlock(new SendParams(new Mailer.SendBlockRecipientList { new Mailer.SendBlockRecipient(name, block, buyer.FirmEDRPOU) { CardCode = invoice } },
+				MailAddrType.TaxNetForPartner) { RcvId = buyer.FirmEDRPOU, AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.NakladnaKUPK }, HideMsgBoxes = true });
+			Assert.Equal(Mailer.SendResult.SendOk, sent[name]);
+			return name;
+		}
+	}
+}
