@@ -217,12 +217,12 @@ namespace ZvitServer
 
 		/// <summary>
 		/// The file name of the invoice as it came from the partner (<paramref name="partner"/>), or as it was last sent to
-		/// the partner; null when there is none.
+		/// the partner; null when there is none. Both are journaled as Sent: the receive journals a counterparty's invoice so.
 		/// </summary>
 		public string GetOrigFilenamePartner(long cardCode, bool partner)
 		{
 			return Db.Scalar<string>("SELECT FILENAME FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1 AND FILENAME IS NOT NULL ORDER BY CODE DESC LIMIT 1",
-				cardCode, (int)(partner ? DocSendStt.Received : DocSendStt.Sent));
+				cardCode, (int)DocSendStt.Sent);
 		}
 
 		/// <summary>The document's id at the post office with its partner, when the invoice went through the post office; otherwise null.</summary>
