@@ -32,8 +32,8 @@ namespace ZvitShared.Tests
 			Db.Execute("UPDATE ORG SET INDTAXNUM = '123456789012' WHERE CODE = @p0", buyer.FirmCode);
 			SendInvoice(seller, buyer, goodTin ? "123456789012" : "999999999999", out CertSk buyerKey);
 			MailRcvPrt buyerPrt = new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
-			// the rejection goes out through SendRPL (its send to the seller is the mail issue's)
-			Assert.Equal(!goodTin, buyerPrt.Items.Any(i => i.Caption == "Відповідь за документом"));
+			// the rejection goes out through SendRPL, whose protocol tells of the reply (its delivery is the operator's)
+			Assert.Equal(!goodTin, buyerPrt.Items.Any(i => i.Caption != null && i.Caption.StartsWith("Відповідь за документом")));
 
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
 			Assert.Empty(Directory.GetFiles(Path.Combine(Dir, "sellerin")));
