@@ -20,24 +20,34 @@ namespace ZvitShared.Tests
 	/// </summary>
 	public class ExchangeTests : DatabaseTest
 	{
-		/// <summary>J20: the buyer answers a counterparty's invoice with its delivery receipt, which the seller's receive records on the invoice;
-		/// an invoice naming a wrong buyer's tax number is answered with its rejection as well.</summary>
+		/// <summary>J20: the buyer answers a counterparty's invoice, sent through the exchange folders or the special operator, with its delivery receipt,
+		/// which the seller's receive records on the invoice; an invoice naming a wrong buyer's tax number is answered with its rejection (SendRPL) as well.</summary>
 		[Theory]
-		[InlineData(true)]
-		[InlineData(false)]
-		public void BuyerAnswersTheSellerByTheTaxNumber(bool goodTin)
+		[InlineData(true, false)]
+		[InlineData(false, false)]
+		[InlineData(true, true)]
+		[InlineData(false, true)]
+		public void BuyerAnswersTheSellerByTheTaxNumber(bool goodTin, bool bySpecOp)
 		{
 			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
-			ExchangeByFolders(seller, buyer);
+			if (bySpecOp)
+				UseSpecOpServer();
+			else
+				ExchangeByFolders(seller, buyer);
 			Db.Execute("UPDATE ORG SET INDTAXNUM = '123456789012' WHERE CODE = @p0", buyer.FirmCode);
-			SendInvoice(seller, buyer, goodTin ? "123456789012" : "999999999999", out CertSk buyerKey);
-			MailRcvPrt buyerPrt = new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
-			// the rejection goes out through SendRPL, whose protocol tells of the reply (its delivery is the operator's)
-			Assert.Equal(!goodTin, buyerPrt.Items.Any(i => i.Caption != null && i.Caption.StartsWith("Відповідь за документом")));
+			// the rejection is signed by the buyer's signers and encrypted for the seller of its address book
+			CertSk sellerKey = AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp);
+			AddSigner(buyer, "2222222222", ZFormPartSubSys.PN);
+			AddPartnerAddress(buyer, seller, "seller@test");
+			SendInvoice(seller, buyer, goodTin ? "123456789012" : "999999999999", out CertSk buyerKey, bySpecOp);
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+			Assert.Equal(NaklMoveType.Incoming, ObjHelper.GetNakl.GetMainTableDataList(new List<long> { Db.Scalar<long>("SELECT CODE FROM CARD WHERE IDORG = @p0", buyer.FirmCode) }).Single().NaklType);
 
-			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
-			Assert.Empty(Directory.GetFiles(Path.Combine(Dir, "sellerin")));
-			Assert.Equal((int)DocSendStt.DocShipped, Db.Scalar<int>("SELECT MAX(J.OPERTYPE) FROM CARDJOURNALOPER J JOIN CARD C ON C.CODE = J.CARDCODE WHERE C.IDORG = @p0", seller.FirmCode));
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
+			List<int> journal = Db.Select("SELECT J.OPERTYPE FROM CARDJOURNALOPER J JOIN CARD C ON C.CODE = J.CARDCODE WHERE C.IDORG = @p0", seller.FirmCode)
+				.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])).ToList();
+			Assert.Contains((int)DocSendStt.DocShipped, journal);
+			Assert.Equal(!goodTin, journal.Contains((int)DocSendStt.DocCancelledByRecip));
 		}
 
 		/// <summary>J20: the seller's revocation of a delivered invoice is answered by the buyer, and the seller's receive records the answer on the invoice.</summary>
@@ -116,7 +126,7 @@ namespace ZvitShared.Tests
 
 		/// <summary>The seller's signed invoice to the buyer (its buyer's tax number given), sent as NaklManagerShared.SendSingleNaklItem does once it is signed
 		/// (sending it is licence-gated); gives its file name and the buyer's key.</summary>
-		private string SendInvoice(Ctx seller, Ctx buyer, string buyerTin, out CertSk buyerKey)
+		private string SendInvoice(Ctx seller, Ctx buyer, string buyerTin, out CertSk buyerKey, bool soEnabled = false)
 		{
 			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
 			CertSk key = seller.KeysCache.Get(DocSignState.Director);
@@ -131,7 +141,7 @@ namespace ZvitShared.Tests
 			byte[] block = new NaklManagerShared(seller).CreateEDIContainer(invoice, new NaklPacketData { DocSignData = signed }, false, false);
 			// What NaklManagerShared.SendSingleNaklItem does once the invoice is signed (sending it is licence-gated).
 			Mailer.SendBlockResultList sent = new Mailer(seller).SendBlock(new SendParams(new Mailer.SendBlockRecipientList { new Mailer.SendBlockRecipient(name, block, buyer.FirmEDRPOU) { CardCode = invoice } },
-				MailAddrType.TaxNetForPartner) { RcvId = buyer.FirmEDRPOU, AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.NakladnaKUPK }, HideMsgBoxes = true });
+				MailAddrType.TaxNetForPartner) { RcvId = buyer.FirmEDRPOU, SoEnabled = soEnabled, AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.NakladnaKUPK }, HideMsgBoxes = true });
 			Assert.Equal(Mailer.SendResult.SendOk, sent[name]);
 			return name;
 		}
