@@ -53,6 +53,17 @@ namespace ZvitShared.Tests
 			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1 AND UPPER(FILENAME) = UPPER(@p2)", invoice, (int)DocSendStt.DocCancelled, name));
 		}
 
+		/// <summary>J20: the buyer answers an invoice received by mail with its delivery receipt to the address of the seller's header;
+		/// the seller's invoice journals it as shipped.</summary>
+		[Fact]
+		public void MailedInvoiceIsAnsweredWithADeliveryReceipt()
+		{
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			ReceiveInvoice(seller, buyer, "Receive", out _, out long invoice);
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
+			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)DocSendStt.DocShipped));
+		}
+
 		/// <summary>J18/J20: the tax service's receipt on the seller's invoice that the partner mails to it is journaled with its envelope;
 		/// ReSendAllKvt mails it again to the partner.</summary>
 		[Fact]

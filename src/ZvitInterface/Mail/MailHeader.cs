@@ -195,7 +195,6 @@ namespace ZvitInterface.Mail
 			RcvReceipt,
 			ReceiverFirm,
 			ReceiverFormat,
-			RecipientDeptName,
 			RecipientName,
 			RecverEDRPOU,
 			RenameOrgGOV_ID,
@@ -225,7 +224,6 @@ namespace ZvitInterface.Mail
 			Sender,
 			SenderAddr,
 			SenderDept,
-			SenderDeptName,
 			SenderFirm,
 			SenderIPN,
 			SenderMsgSpecCause,
@@ -294,7 +292,11 @@ namespace ZvitInterface.Mail
 			Recipient = RCV_EDRPOU,
 			Recepient = RCV_EDRPOU,
 			RecipientDept = RCV_DEPT,
-			RecepientDept = RCV_DEPT
+			RecepientDept = RCV_DEPT,
+			// one field each, the sender's and the receiver's address: the senders write SenderAddr and RcvAddr, the invoice
+			// filter reads them (its delivery receipt's recipient) as SenderDeptName and RecipientDeptName
+			SenderDeptName = SenderAddr,
+			RecipientDeptName = RcvAddr
 		}
 
 		/// <summary>
