@@ -69,6 +69,7 @@ namespace ZvitShared.MessageParsing
                     {
                         VerificationOfSignatures verif = VerificationOfSignatures.NotSign;
                         procRes = ProcessSign(type, ref buf, curDate, chkParams, userId, result, out verif);
+                        if (procRes != 0) verif = VerificationOfSignatures.SignSignBad;
                         if (verification != VerificationOfSignatures.SignFaultWrongCert)
                         {
                             if (verification == VerificationOfSignatures.NotSign) verification = verif;

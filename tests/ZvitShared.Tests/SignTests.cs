@@ -54,6 +54,19 @@ namespace ZvitShared.Tests
 			Assert.Equal("Підписи на документі вірні", UnwrapUtils.ChekSignBuf(ctx, signed, DateTime.Now));
 		}
 
+		[Fact]
+		public void TamperedCadesSignatureIsReportedBad()
+		{
+			Ctx ctx = AddOrg("Seller", "12345678");
+			CertSk key = AddSigningKey(ctx, "1234567890");
+			byte[] data = Encoding.ASCII.GetBytes("Act No 17");
+			Assert.Equal(0, SignHelper.MakeSignWithTSP(ctx, data, out byte[] signed, key.Sk, null, key.Cert, "pwd", false,
+				ZFormPart.DOCSS, true, false, 0, SubSystems.NotSet, useCadesSign: true));
+
+			signed[IndexOf(signed, data) + 4] ^= 1;
+			Assert.Equal("Підписи на документі неправильні", UnwrapUtils.ChekSignBuf(ctx, signed, DateTime.Now));
+		}
+
 		private static int IndexOf(byte[] buf, byte[] part)
 		{
 			for (int i = 0; i + part.Length <= buf.Length; i++)
