@@ -44,10 +44,12 @@ namespace ZvitServer
 				cardCode, docSignCode) as byte[];
 		}
 
-		/// <summary>Saves the rows; the code of the first row (a new one gets its code here).</summary>
+		/// <summary>Saves the rows, their cards taking the signing position they reached; the code of the first row (a new one gets its code here).</summary>
 		public long SaveDocSignRow(RepDS.DOCSIGNDataTable table)
 		{
 			Db.Save(table, "DOCSIGN");
+			foreach (RepDS.DOCSIGNRow row in table)
+				Db.Execute("UPDATE CARD SET SIGNNUM = @p1 WHERE CODE = @p0", row["CARDCODE"], row["SIGNNUM"]);
 			return table.Count > 0 ? table[0].CODE : 0;
 		}
 

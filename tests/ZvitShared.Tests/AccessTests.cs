@@ -55,6 +55,7 @@ namespace ZvitShared.Tests
 		{
 			long card = Card(Db, _Ctx.FirmCode, "ACT", RTFDocRoute.Out, "1");
 			AddTemplate("ACT", "SUM");
+			SignQueue(DocSignState.Director);
 			CertSk key = AddSigningKey(_Ctx, "1234567890");
 			RepDS.DOCSIGNRow row = ObjHelper.GetReps.SetDocumentToSigningReestr(card, new byte[] { 1 }, "act.xml", true)[0];
 			DocSignHelper.SaveDocSignRow(row, new DoneSignInfo(key, DocSignState.Director), 1, "operator", false, true, true, true);
@@ -64,6 +65,31 @@ namespace ZvitShared.Tests
 				PossibleActionsPreparer.FillTabAction(_Ctx, doc, RTFDocRoute.Out, null, false, true, (text, caption) => actions = text);
 
 			Assert.False(string.IsNullOrEmpty(actions));
+		}
+
+		[Fact]
+		public void CardSignedByItsFirstSignerWaitsForTheNextSigner()
+		{
+			long card = Card(Db, _Ctx.FirmCode, "ACT", RTFDocRoute.Out, "1");
+			AddTemplate("ACT", "SUM");
+			SignQueue(DocSignState.Director, DocSignState.Accountant);
+			CertSk key = AddSigningKey(_Ctx, "1234567890");
+			RepDS.DOCSIGNRow row = ObjHelper.GetReps.SetDocumentToSigningReestr(card, new byte[] { 1 }, "act.xml", true)[0];
+			DocSignHelper.SaveDocSignRow(row, new DoneSignInfo(key, DocSignState.Director), 1, "operator", false, false, true, true);
+			string state = null;
+
+			using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
+				PossibleActionsPreparer.FillTabAction(_Ctx, doc, RTFDocRoute.Out, null, false, true, (caption, text) => state = caption);
+
+			Assert.Contains(DocResource.TitleForBuhSign, state);
+		}
+
+		/// <summary>The organisation's signers of the cards' (primary documents') subsystem, in order.</summary>
+		private void SignQueue(params DocSignState[] signers)
+		{
+			for (int i = 0; i < signers.Length; i++)
+				Db.Execute("INSERT INTO SIGNSETTINGS (CODE, IDORG, SUBSYS, ROUTE, POS, SIGNSTATE) VALUES (@p0, @p1, @p2, 0, @p3, @p4)",
+					Db.NextId("SIGNSETTINGS"), _Ctx.FirmCode, (int)((SDoc)1).GetFormPartForSDocType(), i, (int)signers[i]);
 		}
 
 		[Fact]
