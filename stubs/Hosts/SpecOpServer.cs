@@ -235,8 +235,9 @@ namespace Hosts
 		}
 
 		/// <summary>Publishes the document uploaded under the file name (the program passes it as sdoAddr): the
-		/// newest block queued under it (or under an answer id of that name) is kept under a link the receiving
-		/// side reads it back from; the link is the message.</summary>
+		/// newest block queued under it (or under an answer id of that name), opened with the key of the web-support
+		/// service it is encrypted for, is kept as the sender's header and the signed document under a link the
+		/// receiving side reads it from; the link is the message.</summary>
 		public int SendWebDoc(long idUser, string sdoAddr, List<SpecOpWebDocContact> contacts, out string message)
 		{
 			string name = HostFolders.Safe(sdoAddr ?? "");
@@ -247,8 +248,17 @@ namespace Hosts
 				message = GetRegErrMessage(ErrNoRecipient);
 				return ErrNoRecipient;
 			}
+			new TTransHd().ParseBlock(File.ReadAllBytes(block), out byte[] signed);
+			UniCryptWrapper.SignCheckValid(signed, out byte[] upload, out _, out _);
+			new TTransHd().ParseBlock(upload, out byte[] encrypted);
+			byte[] opened = WebSupport.Open(encrypted);
+			if (opened == null)
+			{
+				message = GetRegErrMessage(ErrBadBlock);
+				return ErrBadBlock;
+			}
 			string file = Path.Combine(Directory.CreateDirectory(Path.Combine(Server, "web")).FullName, name);
-			File.Copy(block, file, true);
+			File.WriteAllBytes(file, upload.Take(upload.Length - encrypted.Length).Concat(opened).ToArray());
 			message = new Uri(file).AbsoluteUri;
 			return 0;
 		}

@@ -1,6 +1,7 @@
 // Stand-in for the service's web support (IWebSupport): it hands out the service's encryption certificate,
-// for which documents sent to partners are also encrypted. Its state is a folder (setting "web_support"):
-// that certificate and its key, issued by the certificate authority's stand-in on first use.
+// for which documents sent to partners are also encrypted, and opens them with its key (for the special operator's
+// web service, which publishes them). Its state is a folder (setting "web_support"): that certificate and its key,
+// issued by the certificate authority's stand-in on first use.
 using System.IO;
 using ZvitData;
 using ZvitInterface;
@@ -32,6 +33,13 @@ namespace Hosts
 			row.CERTDATA = cert;
 			table.AddCERTIFRow(row);
 			return table;
+		}
+
+		/// <summary>Opens a block encrypted for the service's certificate with the service's key; null when it can't.</summary>
+		public static byte[] Open(byte[] block)
+		{
+			byte[] cert = new WebSupport().GetSotaEncryptCert(0)[0].CERTDATA, data = null;
+			return UniCryptWrapper.CryptDecrypt(block, ref data, cert, File.ReadAllBytes(Path.Combine(HostFolders.Get("web_support", "WebSupport"), "service.sk")), "service", null) == 0 ? data : null;
 		}
 	}
 }

@@ -3,7 +3,8 @@
 //   UCSK key file: salt, iv, mac, AES-encrypted RSA key (PBKDF2 from the password)
 //   UCSG signed: data, signer certificate, signature, time stamp (8 bytes of UTC ticks or empty)
 //   UCCA CAdES: detached flag, data, then certificate, signature, time stamp for each signer
-//   UCEN / UCCE encrypted: recipient certificate, sender certificate, RSA-wrapped AES key, iv, cipher text, sender's signature
+//   UCEN / UCCE encrypted: recipient certificate, sender certificate, RSA-wrapped AES key, iv, cipher text, sender's signature,
+//     then a certificate and the AES key wrapped for it for each further recipient
 //   UCTS time-stamped: time stamp, data
 // The signature of a signer covers SHA-256 of the data and of the signer's certificate, then the time stamp part.
 using System;

@@ -477,13 +477,17 @@ namespace ZvitInterface.UniCrypt
 		public static int CryptEncrypt(long idUser, byte[] data, ref byte[] outBuf, byte[] rcvCert, byte[] cert, byte[] sk, UADongleId token, string pwd) =>
 			Encrypt(data, out outBuf, rcvCert, cert, sk, token, pwd);
 
-		static int Encrypt(byte[] data, out byte[] outBuf, byte[] rcvCert, byte[] cert, byte[] sk, UADongleId token, string pwd)
+		/// <summary>Encrypts data for the holders of all the certificates' keys, each of whom can decrypt it.</summary>
+		public static int CryptEncrypt(long idUser, byte[] data, ref byte[] outBuf, List<byte[]> rcvCerts, byte[] cert, byte[] sk, UADongleId token, string pwd) =>
+			Encrypt(data, out outBuf, rcvCerts[0], cert, sk, token, pwd, rcvCerts.Skip(1).ToArray());
+
+		static int Encrypt(byte[] data, out byte[] outBuf, byte[] rcvCert, byte[] cert, byte[] sk, UADongleId token, string pwd, params byte[][] moreRcvCerts)
 		{
 			outBuf = null;
 			UCCert rcv = UCCert.Decode(rcvCert), sender = UCCert.Decode(cert);
 			if (data == null)
 				return Log("CryptEncrypt", (int)CryptErrors.InvalidData);
-			if (rcv == null)
+			if (rcv == null || moreRcvCerts.Any(c => UCCert.Decode(c) == null))
 				return Log("CryptEncrypt", (int)CryptErrors.BADRECIPIENTCERT);
 			if (sender == null)
 				return Log("CryptEncrypt", (int)CryptErrors.NOCERTIFICATE);
@@ -494,8 +498,8 @@ namespace ZvitInterface.UniCrypt
 					return Log("CryptEncrypt", err);
 				byte[] aesKey = UCFormat.Random(32), iv = UCFormat.Random(16);
 				byte[] cipher = UCFormat.Aes(true, aesKey, iv, data);
-				outBuf = UCFormat.Pack(UCFormat.EncryptedMarker, rcv.Encoded, sender.Encoded, rcvKey.Encrypt(aesKey, true), iv, cipher,
-					UCFormat.Sign(key, cipher));
+				outBuf = UCFormat.Pack(UCFormat.EncryptedMarker, new[] { rcv.Encoded, sender.Encoded, rcvKey.Encrypt(aesKey, true), iv, cipher,
+					UCFormat.Sign(key, cipher) }.Concat(moreRcvCerts.SelectMany(c => { using (var k = UCFormat.PublicKey(UCCert.Decode(c).PublicKey)) return new[] { c, k.Encrypt(aesKey, true) }; })).ToArray());
 				return 0;
 			}
 		}
@@ -505,9 +509,12 @@ namespace ZvitInterface.UniCrypt
 		{
 			outBuf = null;
 			byte[][] p = UCFormat.Unpack(buf, UCFormat.EncryptedMarker) ?? UCFormat.Unpack(buf, UCFormat.CadesEncryptedMarker);
-			if (p == null || p.Length != 6)
+			if (p == null || p.Length < 6 || p.Length % 2 != 0)
 				return Log(call, (int)CryptErrors.InvalidData);
-			UCCert rcv = UCCert.Decode(p[0]), mine = UCCert.Decode(myCert);
+			UCCert mine = UCCert.Decode(myCert);
+			// the recipient the certificate names: the first, or one of those that follow in pairs (certificate, wrapped key)
+			int r = Recipients(p).FirstOrDefault(i => mine != null && UCCert.Decode(p[i])?.SubjectKeyId == mine.SubjectKeyId);
+			UCCert rcv = UCCert.Decode(p[r]);
 			if (rcv == null || (myCert != null && (mine == null || mine.SubjectKeyId != rcv.SubjectKeyId)))
 				return Log(call, (int)CryptErrors.NOCERTIFICATE);
 			UCCert sender = UCCert.Decode(p[1]);
@@ -525,7 +532,7 @@ namespace ZvitInterface.UniCrypt
 						return Log(call, (int)CryptErrors.NOPRIVATEKEY);
 				try
 				{
-					outBuf = UCFormat.Aes(false, key.Decrypt(p[2], true), p[3], p[4]);
+					outBuf = UCFormat.Aes(false, key.Decrypt(p[r == 0 ? 2 : r + 1], true), p[3], p[4]);
 				}
 				catch (CryptographicException)
 				{
@@ -554,11 +561,14 @@ namespace ZvitInterface.UniCrypt
 			recipients = null;
 			byte[][] p = UCFormat.Unpack(buf, UCFormat.EncryptedMarker) ?? UCFormat.Unpack(buf, UCFormat.CadesEncryptedMarker);
 			var info = default(UACertInfo);
-			if (p == null || p.Length != 6 || UCL_Cert_GetStructB(p[0], ref info) != 0)
+			if (p == null || p.Length < 6 || p.Length % 2 != 0 || Recipients(p).Any(i => UCL_Cert_GetStructB(p[i], ref info) != 0))
 				return Log("GetCryptInfo", (int)CryptErrors.InvalidData);
-			recipients = new List<UACertInfo> { info };
+			recipients = Recipients(p).Select(i => { UCL_Cert_GetStructB(p[i], ref info); return info; }).ToList();
 			return 0;
 		}
+
+		/// <summary>Where the recipients' certificates stand in an encrypted container's parts.</summary>
+		static IEnumerable<int> Recipients(byte[][] p) => Enumerable.Range(0, p.Length / 2 - 2).Select(i => i == 0 ? 0 : 4 + 2 * i);
 
 		#endregion
 

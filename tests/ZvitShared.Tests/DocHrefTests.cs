@@ -52,8 +52,15 @@ namespace ZvitShared.Tests
 			var hd = new TTransHd();
 			// The receiver reads the sender's document from the link the card's journal gives.
 			Assert.Contains(url, Db.Scalar<string>("SELECT NOTES FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card));
-			Assert.True(hd.ParseBlock(new WebClient().DownloadData(url), out _));
+			Assert.True(hd.ParseBlock(new WebClient().DownloadData(url), out byte[] mail));
 			Assert.Equal(new[] { ctx.FirmEDRPOU, Db.Scalar<string>("SELECT FILENAME FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card) }, new[] { hd.EDRPOU, hd.FILENAME });
+			// The partner opens the signed document it links and renders it.
+			var mh = new MailHeader(false, false, 1);
+			Assert.True(mh.ParseBlock(mail, out byte[] signed));
+			Assert.Equal(0, UnwrapUtils.SkipSign(signed, out byte[] doc, out _, out _));
+			var partner = new DocHrefImport();
+			partner.Import(doc, mh, hd, null, null, null);
+			Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(partner.VisualDoc, 0, 4));
 		}
 	}
 }

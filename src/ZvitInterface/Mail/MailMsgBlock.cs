@@ -35,7 +35,7 @@ namespace ZvitInterface.Mail
 			if (block == null || rcvCerts == null || rcvCerts.Count == 0 || cert == null)
 				return block;
 			byte[] outBuf = null;
-			return UniCryptWrapper.CryptEncrypt(idUser, block, ref outBuf, rcvCerts[0], cert, sk, token, pwd) == 0 ? outBuf : null;
+			return UniCryptWrapper.CryptEncrypt(idUser, block, ref outBuf, rcvCerts, cert, sk, token, pwd) == 0 ? outBuf : null;
 		}
 
 		static byte[] Pack(long idUser, MailHeader header, byte[] data, byte[] cert, byte[] sk, UADongleId token, string pwd, bool sign, bool cades)
