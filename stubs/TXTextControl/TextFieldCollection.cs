@@ -48,9 +48,9 @@ namespace TXTextControl
 		{
 			if (!Items.Contains(textField))
 				return false;
-			Detach(textField);
 			if (!keepText)
 				_Doc.Remove(textField.Range.Start, textField.Range.Length);
+			Detach(textField);
 			return true;
 		}
 
@@ -64,6 +64,10 @@ namespace TXTextControl
 		{
 			Items.Remove(textField);
 			_Doc.Untrack(textField.Range);
+			// A removed field keeps its text off the document, so it can be set and added again.
+			string text = textField.Text;
+			textField.Range = null;
+			textField.Text = text;
 		}
 
 		public IEnumerator GetEnumerator() => Items.OrderBy(f => f.Range.Start).ToList().GetEnumerator();
