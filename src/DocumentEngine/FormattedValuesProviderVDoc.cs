@@ -505,6 +505,7 @@ namespace ZvitShared.DocumentEngine
             // Array fields are judged by their element type. Integer dictionaries are marked LONG.
             var dicType = _DictField.Type == TypeProperty.DocumentTableType ? _DictField.DicType : _DictField.Type;
             arg.DicCellInfo = new CellInfo() { FieldName = _DictField.Name, DicType = dicType == TypeProperty.Integer ? "LONG" : null };
+            arg.FirmCode = _DocData.InitIdOrg;
         }
         public void CallFieldChanged(string fld, int tab, int row)
         {

@@ -94,6 +94,11 @@ namespace ZvitShared.Helpers
             {
                 return string.Empty;
             }
+            // A record picked from a reference book is kept as <dictionary-value name="..." value="...">; its name is shown.
+            if (val != null && val.StartsWith("<dictionary-value"))
+            {
+                val = System.Xml.Linq.XElement.Parse(val).Attribute("name")?.Value;
+            }
             TypeProperty type = pInfo.Type;
             // Dictionary fields are formatted by their underlying type.
             if (type == TypeProperty.Dictionary)

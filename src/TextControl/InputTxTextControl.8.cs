@@ -56,6 +56,7 @@ namespace ZvitShared.TextControl
                 // The filter is cleared before CallBeforeSpr so that a value left from an earlier
                 // dictionary call is not carried into this one.
                 arg.Filter = string.Empty;
+                arg.FirmCode = _Ctx.FirmCode;
                 doc.CallBeforeSpr(arg, tab, fld, row);
 
                 // When the document does not set a period date, the first day of the current month

@@ -11,7 +11,7 @@ namespace ZvitInterface
 		string GetDictCaptionByName(string tableName);
 		DataTable GetDictionaryRowHBDEPART(long firmCode, string deptCode);
 		Dictionary<string, string> GetDictParamByCode(int dicId);
-		/// <summary>The records of the reference book with the number, the table named by its name; null when it is unknown.</summary>
-		DataTable GetDictionaryRows(int dicId);
+		/// <summary>The records of the reference book with the number (an organisation's own book: the organisation's), the table named by its name; null when it is unknown.</summary>
+		DataTable GetDictionaryRows(int dicId, long firmCode);
 	}
 }

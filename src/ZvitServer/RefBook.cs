@@ -25,13 +25,17 @@ namespace ZvitServer
 			return result;
 		}
 
-		/// <summary>The records of the reference book with the number (its table as HBDICT names it), by number; null when it is unknown.</summary>
-		public DataTable GetDictionaryRows(int dicId)
+		/// <summary>
+		/// The records of the reference book with the number (its table as HBDICT names it), by number; of a table with IDORG
+		/// (such as the departments) only the organisation's; null when the book is unknown.
+		/// </summary>
+		public DataTable GetDictionaryRows(int dicId, long firmCode)
 		{
 			Dictionary<string, string> param = GetDictParamByCode(dicId);
 			if (!param.TryGetValue("dictTableName", out string table))
 				return null;
-			DataTable rows = StartupConnect.Db.Select("SELECT * FROM " + table + " ORDER BY 1");
+			bool ofOrg = StartupConnect.Db.Scalar<long>("SELECT COUNT(*) FROM information_schema.columns WHERE table_name = LOWER(@p0) AND column_name = 'idorg'", table) > 0;
+			DataTable rows = StartupConnect.Db.Select("SELECT * FROM " + table + (ofOrg ? " WHERE IDORG = @p0" : "") + " ORDER BY 1", firmCode);
 			rows.TableName = table;
 			return rows;
 		}

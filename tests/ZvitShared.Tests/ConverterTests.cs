@@ -28,7 +28,7 @@ namespace ZvitShared.Tests
 		const string Xml = "<DECLAR><ROW LINE=\"0\" TAB=\"0\" NAME=\"DOCNUM\"><VALUE>A-17</VALUE></ROW>" +
 			"<ROW LINE=\"0\" TAB=\"1\" NAME=\"GOODS\"><VALUE>Bolts</VALUE></ROW><ROW LINE=\"1\" TAB=\"1\" NAME=\"GOODS\"><VALUE>Nuts</VALUE></ROW></DECLAR>";
 
-		static string PdfText(SimpleVisualDocument doc)
+		internal static string PdfText(SimpleVisualDocument doc)
 		{
 			using (PdfDocument read = PdfReader.Open(new MemoryStream(Converter.ConvertToPDF(doc)), PdfDocumentOpenMode.Import))
 				return Encoding.GetEncoding(28591).GetString(read.Pages[0].Contents.CreateSingleContent().Stream.UnfilteredValue);

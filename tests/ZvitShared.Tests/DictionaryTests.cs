@@ -25,12 +25,13 @@ namespace ZvitShared.Tests
 
 		public DictionaryTests()
 		{
+			// The departments of organisation 1, the one the example edits for, and another organisation's.
 			Db.Execute("INSERT INTO HBDICT (CODE, TABLENAME, CAPTION) VALUES (@p0, 'HBDEPART', 'Departments') ON CONFLICT DO NOTHING", _Dict);
-			Db.Execute("INSERT INTO HBDEPART (IDORG, NUM, NAME) VALUES (@p0, '1', 'Sales'), (@p0, @p1, @p2)", AddOrg("Org").FirmCode, _Stores.Substring(7), _Stores);
+			Db.Execute("INSERT INTO HBDEPART (IDORG, NUM, NAME) VALUES (1, '1', 'Sales'), (1, @p1, @p2), (@p0, @p1, @p3)", AddOrg("Org").FirmCode, _Stores.Substring(7), _Stores, "Other " + _Stores);
 		}
 
-		/// <summary>Once the dictionary's window shows, picks the row named (else the one it shows chosen) as a user would.</summary>
-		private static void PickWhenShown(string name)
+		/// <summary>Once the dictionary's window shows, notes the names it lists and picks the row named (else the one it shows chosen) as a user would.</summary>
+		private static void PickWhenShown(string name, List<string> listed = null)
 		{
 			var timer = new Timer { Interval = 100 };
 			timer.Tick += (s, e) =>
@@ -40,6 +41,7 @@ namespace ZvitShared.Tests
 					return;
 				timer.Dispose();
 				DataGridView grid = form.Controls.OfType<DataGridView>().Single();
+				listed?.AddRange(grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["NAME"].Value as string));
 				if (name != null)
 					grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => name.Equals(r.Cells["NAME"].Value)).Cells["NAME"];
 				((Button)form.AcceptButton).PerformClick();
@@ -53,18 +55,28 @@ namespace ZvitShared.Tests
 			string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample");
 			File.Copy(Path.Combine(sample, "Template.xml"), Path.Combine(Dir, "Template.xml"));
 			File.Copy(Path.Combine(sample, "Document.xml"), Path.Combine(Dir, "Document.xml"));
+			var listed = new List<string>();
+			string shown = "Department (F3, reference book 1): " + _Stores + "\n";
 			using (var editor = new DocEditor.UCDocEditor(Path.Combine(Dir, "Template.xml"), Path.Combine(Dir, "Document.xml")))
 			{
-				ITXController controller = editor.Controls.OfType<TXTextDesktopControlAdapter>().Single().Controller;
-				Assert.True(controller.SetTxTextFocus("MAIN", "DEPT", 0));
+				TXTextDesktopControlAdapter adapter = editor.Controls.OfType<TXTextDesktopControlAdapter>().Single();
+				Assert.True(adapter.Controller.SetTxTextFocus("MAIN", "DEPT", 0));
 
-				PickWhenShown(_Stores);
+				PickWhenShown(_Stores, listed);
 				var msg = new Message();
-				controller.ProcessCmdKey(ref msg, Keys.F3);
+				adapter.Controller.ProcessCmdKey(ref msg, Keys.F3);
 				editor.Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+				Assert.Contains(shown, adapter.Text);
 			}
 
-			Assert.Contains("dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\"", File.ReadAllText(Path.Combine(Dir, "Document.xml")));
+			// Only the organisation's departments are listed; the record's name shows in the reopened document and its PDF.
+			Assert.DoesNotContain("Other " + _Stores, listed);
+			string xml = File.ReadAllText(Path.Combine(Dir, "Document.xml"));
+			Assert.Contains("dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\"", xml);
+			using (var editor = new DocEditor.UCDocEditor(Path.Combine(Dir, "Template.xml"), Path.Combine(Dir, "Document.xml")))
+				Assert.Contains(shown, editor.Controls.OfType<TXTextDesktopControlAdapter>().Single().Text);
+			RTFDocument tmpl = RTFDocument.FromBinaryRTFString(File.ReadAllText(Path.Combine(Dir, "Template.xml"), System.Text.Encoding.GetEncoding(1251)));
+			Assert.Contains("1\\): " + _Stores + ")", ConverterTests.PdfText(new DMF.DocEngine.SimpleVisualDocument(xml, "SAMPLE_ACT", "", tmpl.RTFReport.RTFShema, tmpl)));
 		}
 
 		[Fact]
@@ -75,7 +87,7 @@ namespace ZvitShared.Tests
 			using (ZDocumentImplData docData = ObjHelper.GetReps.OpenDocument(Card(Db, ctx.FirmCode, "ACT", RTFDocRoute.In, "1")))
 			{
 				var provider = new FormattedValuesProviderVDoc(false, docData, docData.GetDocumentInstance() as RTFDocument);
-				DataTable rows = ObjHelper.GetRefBook.GetDictionaryRows(_Dict);
+				DataTable rows = ObjHelper.GetRefBook.GetDictionaryRows(_Dict, 1);
 
 				PickWhenShown(null);
 				Dictionary<string, object> record = provider.GetRecord(rows, _Stores.Substring(7), "Departments");

@@ -27,12 +27,16 @@ namespace DMF.Report.Control
 		public bool ShowDictionary(int dictIndex, string value)
 		{
 			DictionaryDataValue = null;
-			// The document gives its period and the values the book depends on.
-			ShowDictionaryEvent?.Invoke(this, new ShowDictionaryEventArgs());
+			// The document gives its organisation, period, filter and the values the book depends on.
+			var arg = new ShowDictionaryEventArgs();
+			ShowDictionaryEvent?.Invoke(this, arg);
 			IRefBook refBook = ObjHelper.GetRefBook;
-			DataTable rows = refBook.GetDictionaryRows(dictIndex);
+			DataTable rows = refBook.GetDictionaryRows(dictIndex, arg.FirmCode);
 			if (rows == null)
 				return false;
+			// The document's filter (a row filter expression) narrows the records shown.
+			if (!string.IsNullOrEmpty(arg.Filter))
+				rows.DefaultView.RowFilter = arg.Filter;
 			Dictionary<string, object> record = GetRecord(rows, value, refBook.GetDictCaptionByName(rows.TableName));
 			if (record == null)
 				return false;

@@ -14,6 +14,8 @@ namespace DMF.Report.Control
 		private readonly List<DocDicData> _DicDocData = new List<DocDicData>();
 
 		public string Filter { get; set; }
+		/// <summary>The organisation whose records an organisation's own book (a table with IDORG) lists.</summary>
+		public long FirmCode { get; set; }
 		public DateTime DocPerDate { get; set; }
 		public CellInfo DicCellInfo { get; set; }
 		public bool IsDicInited { get; set; }
