@@ -1,9 +1,10 @@
 // Part of the report renderer stand-in: reads an RTF layout as plain lines of text and field
 // markers (fields as templates carry them: {\field{\*\fldinst TXFIELD NAME}{\fldrslt [NAME]}}, the
-// name in the result text or else the instruction's last word).
+// name in the result text or else the instruction's last word; in table rows also plain [NAME] text).
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace DMF.DocEngine
 {
@@ -133,7 +134,8 @@ namespace DMF.DocEngine
 							break;
 						case "par":
 						case "row":
-							lines.Add(line.ToString().TrimEnd('\t'));
+							// A table row's cells carry their fields as plain [NAME] text, the marks the editor fills.
+							lines.Add(word == "row" ? Regex.Replace(line.ToString().TrimEnd('\t'), @"\[([^\[\]]+)\]", FieldStart + "$1" + FieldEnd) : line.ToString().TrimEnd('\t'));
 							line.Clear();
 							break;
 						case "line":

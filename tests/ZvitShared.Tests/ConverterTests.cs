@@ -47,6 +47,18 @@ namespace ZvitShared.Tests
 		}
 
 		[Fact]
+		public void ExampleDocumentsPdfHoldsItsTableRows()
+		{
+			string sample = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Sample");
+			RTFDocument tmpl = RTFDocument.FromBinaryRTFString(File.ReadAllText(Path.Combine(sample, "Template.xml"), Encoding.GetEncoding(1251)));
+
+			string content = PdfText(new SimpleVisualDocument(File.ReadAllText(Path.Combine(sample, "Document.xml")), "SAMPLE_ACT", "", tmpl.RTFReport.RTFShema, tmpl));
+
+			Assert.Contains("(Design 2,00)", content);
+			Assert.Contains("(Assembly 5,00)", content);
+		}
+
+		[Fact]
 		public void OpenedDocumentsPdfAndPageImageHoldItsTableRows()
 		{
 			Ctx ctx = AddOrg("Seller");
