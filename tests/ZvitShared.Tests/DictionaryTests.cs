@@ -25,9 +25,9 @@ namespace ZvitShared.Tests
 
 		public DictionaryTests()
 		{
-			// The departments of organisation 1, the one the example edits for, and another organisation's.
+			// The departments of organisation 1, the one the example edits for, and one of organisation 2.
 			Db.Execute("INSERT INTO HBDICT (CODE, TABLENAME, CAPTION) VALUES (@p0, 'HBDEPART', 'Departments') ON CONFLICT DO NOTHING", _Dict);
-			Db.Execute("INSERT INTO HBDEPART (IDORG, NUM, NAME) VALUES (1, '1', 'Sales'), (1, @p1, @p2), (@p0, @p1, @p3)", AddOrg("Org").FirmCode, _Stores.Substring(7), _Stores, "Other " + _Stores);
+			Db.Execute("INSERT INTO HBDEPART (IDORG, NUM, NAME) VALUES (1, '1', 'Sales'), (1, @p0, @p1), (2, @p0, @p2)", _Stores.Substring(7), _Stores, "Other " + _Stores);
 		}
 
 		/// <summary>Once the dictionary's window shows, notes the names it lists and picks the row named (else the one it shows chosen) as a user would.</summary>
