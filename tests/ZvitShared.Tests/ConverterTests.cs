@@ -28,7 +28,7 @@ namespace ZvitShared.Tests
 		const string Xml = "<DECLAR><ROW LINE=\"0\" TAB=\"0\" NAME=\"DOCNUM\"><VALUE>A-17</VALUE></ROW>" +
 			"<ROW LINE=\"0\" TAB=\"1\" NAME=\"GOODS\"><VALUE>Bolts</VALUE></ROW><ROW LINE=\"1\" TAB=\"1\" NAME=\"GOODS\"><VALUE>Nuts</VALUE></ROW></DECLAR>";
 
-		static string PdfText(SimpleVisualDocument doc)
+		internal static string PdfText(SimpleVisualDocument doc)
 		{
 			using (PdfDocument read = PdfReader.Open(new MemoryStream(Converter.ConvertToPDF(doc)), PdfDocumentOpenMode.Import))
 				return Encoding.GetEncoding(28591).GetString(read.Pages[0].Contents.CreateSingleContent().Stream.UnfilteredValue);
@@ -44,6 +44,18 @@ namespace ZvitShared.Tests
 			Assert.Contains("(Act A-17)", content);
 			Assert.Contains("(Item Bolts)", content);
 			Assert.Contains("(Item Nuts)", content);
+		}
+
+		[Fact]
+		public void ExampleDocumentsPdfHoldsItsTableRows()
+		{
+			string sample = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Sample");
+			RTFDocument tmpl = RTFDocument.FromBinaryRTFString(File.ReadAllText(Path.Combine(sample, "Template.xml"), Encoding.GetEncoding(1251)));
+
+			string content = PdfText(new SimpleVisualDocument(File.ReadAllText(Path.Combine(sample, "Document.xml")), "SAMPLE_ACT", "", tmpl.RTFReport.RTFShema, tmpl));
+
+			Assert.Contains("(Design 2,00)", content);
+			Assert.Contains("(Assembly 5,00)", content);
 		}
 
 		[Fact]
