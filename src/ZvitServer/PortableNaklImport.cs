@@ -35,7 +35,7 @@ namespace ZvitServer
 					tables.Add((p, new List<Dictionary<string, object>>(), ex.Message));
 				}
 			}
-			// the caller waits for the count of documents (-1: none), then follows the documents and the files done
+			// the caller waits for the count of documents (-1: none), then follows the documents imported and the files done
 			ProgressParam state = ((Progress)progress).Find(task.ProgressId);
 			int count = tables.Sum(t => t.Error == null ? t.Records.Count : 1);
 			state.ProgressMax = count == 0 ? -1 : count;
@@ -49,7 +49,6 @@ namespace ZvitServer
 				if (table.Error != null)
 				{
 					result.Add(Refused(table.Error));
-					state.ProgressCur++;
 				}
 				foreach (Dictionary<string, object> r in table.Records)
 				{
@@ -71,7 +70,8 @@ namespace ZvitServer
 							item = Refused(head + ": " + item.pImpFilesCancelled + " " + string.Join("; ", item.ErrorList));
 					}
 					result.Add(item);
-					state.ProgressCur++;
+					if (item.pImpFilesCardCode > 0)
+						state.ProgressCur++;
 				}
 				state.ProgressCur2++;
 			}

@@ -160,8 +160,8 @@ namespace ZvitServer
 				var one = new XmlDocument();
 				one.AppendChild(one.ImportNode(declar, true));
 				ZDocImpItem item = Import(dept, Encoding.UTF8.GetBytes(one.OuterXml), firmCode, idUser, DocMoveType.Incoming, NaklCheckDuplicateOptions.None, null);
-				item.pImpProtocol = string.Format(DocRst.ImportMess2, item.pImpFilesFormCharCode) + Environment.NewLine + string.Format(DocRst.ImportMess2_2, item.pImpFilesDocName) +
-					Environment.NewLine + string.Format(DocRst.ImportMess3, PeriodInfo.GetPeriodAnsiName(item.pImpFilesPerDate, (EPeriodType)item.pImpFilesPerType, true));
+				item.pImpProtocol = string.Format(DocRst.ImportMess2, item.pImpFilesFormCharCode) + Environment.NewLine + (item.pImpFilesCardCode <= 0 ? item.pImpFilesCancelled + " " + string.Join("; ", item.ErrorList) :
+					string.Format(DocRst.ImportMess2_2, item.pImpFilesDocName) + Environment.NewLine + string.Format(DocRst.ImportMess3, PeriodInfo.GetPeriodAnsiName(item.pImpFilesPerDate, (EPeriodType)item.pImpFilesPerType, true)));
 				items.Add(item);
 			}
 			if (items.Count == 0)

@@ -7,8 +7,10 @@ using DMF.Config;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 using ZvitInterface;
+using ZvitInterface.RTFDoc;
 using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
+using ZvitShared.Resource;
 
 namespace ZvitShared.Tests
 {
@@ -41,13 +43,7 @@ namespace ZvitShared.Tests
 			Ctx ctx = AddOrg("Seller");
 			Db.Execute("UPDATE ORG SET INDTAXNUM = '1234567890' WHERE CODE = @p0", ctx.FirmCode);
 			long card = ImportInvoices(ctx, ctx.FirmEDRPOU, "31")[0].ImpItems[0].pImpFilesCardCode;
-			Guid zip = ObjHelper.GetReps.ExportPortableDBF(new List<long> { card }, ctx.FirmCode, ctx.IdUser, true)[0];
-			ObjHelper.GetReps.DeleteDocument(card);
-			string dir = Directory.CreateDirectory(Path.Combine(Dir, "dbf")).FullName;
-			using (var z = new ZipFile(new MemoryStream(DMFEnvironment.GetObject<IProgress>().ReadTempFileStream(zip))))
-				foreach (ZipEntry e in z)
-					using (Stream to = File.Create(Path.Combine(dir, e.Name)))
-						z.GetInputStream(e).CopyTo(to);
+			string dir = ExportDbf(ctx, card);
 			Assert.Equal(new[] { ".DBF", ".DBT" }, Directory.GetFiles(dir).Select(f => Path.GetExtension(f)).OrderBy(e => e));
 
 			List<string> log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportDirName"] = dir });
@@ -55,6 +51,33 @@ namespace ZvitShared.Tests
 			Assert.Equal("J1201010 Buyer", Db.Select("SELECT CHARCODE, PNAME FROM CARD WHERE IDORG = @p0 AND DOCNUM = '31'", ctx.FirmCode).Rows.Cast<DataRow>().Select(r => r[0] + " " + r[1]).Single());
 			Assert.Empty(Directory.GetFiles(dir));
 			Assert.Contains(log, l => l.StartsWith("Імпортовано документ:"));
+		}
+
+		/// <summary>J9: the summary counts the DBF's invoice as imported, not its refused other document.</summary>
+		[Fact]
+		public void RefusedRecordOfDbfIsNotCountedImported()
+		{
+			Ctx ctx = AddOrg("Seller");
+			Db.Execute("UPDATE ORG SET INDTAXNUM = '1234567890' WHERE CODE = @p0", ctx.FirmCode);
+			string dir = ExportDbf(ctx, ImportInvoices(ctx, ctx.FirmEDRPOU, "32")[0].ImpItems[0].pImpFilesCardCode, Card(Db, ctx.FirmCode, "ACT", RTFDocRoute.Outgoing, "1"));
+
+			List<string> log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportDirName"] = dir });
+
+			Assert.Contains(string.Format(ZvitSharedResource.ImportResMessage, 1, 1), log);
+		}
+
+		/// <summary>The cards exported to a portable DBF (then deleted), unzipped into a folder; the folder.</summary>
+		private string ExportDbf(Ctx ctx, params long[] cards)
+		{
+			Guid zip = ObjHelper.GetReps.ExportPortableDBF(cards.ToList(), ctx.FirmCode, ctx.IdUser, true)[0];
+			foreach (long card in cards)
+				ObjHelper.GetReps.DeleteDocument(card);
+			string dir = Directory.CreateDirectory(Path.Combine(Dir, "dbf")).FullName;
+			using (var z = new ZipFile(new MemoryStream(DMFEnvironment.GetObject<IProgress>().ReadTempFileStream(zip))))
+				foreach (ZipEntry e in z)
+					using (Stream to = File.Create(Path.Combine(dir, e.Name)))
+						z.GetInputStream(e).CopyTo(to);
+			return dir;
 		}
 
 		[Fact]
@@ -110,6 +133,20 @@ namespace ZvitShared.Tests
 			// one journal entry a document, naming it
 			foreach (string form in new[] { "J0100115", "J0200115" })
 				Assert.Contains(log, l => l.StartsWith(string.Format(DocRst.ImportMess1, "SCH_PACK2.xml")) && l.Contains(string.Format(DocRst.ImportMess2_2, form)));
+		}
+
+		/// <summary>J9: a form of another firm in an SCH_ package becomes no card; its journal entry gives the refusal.</summary>
+		[Fact]
+		public void PackagedFormOfAnotherFirmIsJournaledRefused()
+		{
+			Ctx ctx = AddOrg("Seller");
+			Db.Execute("UPDATE ORG SET INDTAXNUM = '1234567890' WHERE CODE = @p0", ctx.FirmCode);
+			File.WriteAllText(Path.Combine(Dir, "SCH_PACK3.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><PAKAGE><PAKAGE_SUBS><DECLAR><DECLARHEAD><TIN>11111111</TIN><C_DOC>J01</C_DOC>" +
+				"<C_DOC_SUB>001</C_DOC_SUB><C_DOC_VER>15</C_DOC_VER></DECLARHEAD><DECLARBODY/></DECLAR></PAKAGE_SUBS></PAKAGE>");
+			List<string> log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportDirName"] = Dir });
+
+			Assert.Equal(0, Db.Scalar<int>("SELECT COUNT(*) FROM CARD WHERE IDORG = @p0", ctx.FirmCode));
+			Assert.Contains(log, l => l.StartsWith(string.Format(DocRst.ImportMess1, "SCH_PACK3.xml")) && l.Contains(DocImpCancelled.FILE_WRONG_FIRM_CODE.ToString()));
 		}
 	}
 }
