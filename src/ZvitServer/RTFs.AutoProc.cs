@@ -114,8 +114,9 @@ namespace ZvitServer
 			}
 			if (p.PartCode.HasValue)
 			{
-				where.Add("(COALESCE(R.PARTCODE, 0) & @p" + args.Count + ") <> 0 OR " + nakl + " AND (@p" + args.Count + " & " + (int)RTFDocPart.Bookkeeping + ") <> 0");
+				where.Add("(COALESCE(R.PARTCODE, 0) & @p" + args.Count + ") <> 0 OR " + nakl + " AND (@p" + args.Count + " & @p" + (args.Count + 1) + ") <> 0");
 				args.Add((int)p.PartCode.Value);
+				args.Add((int)RTFDocPart.Bookkeeping);
 			}
 			if (types != null)
 			{
