@@ -27,6 +27,7 @@ namespace Hosts
 		const int ErrBadBlock = unchecked((int)0x80000021), ErrNoRecipient = unchecked((int)0x80000022), ErrNotServed = unchecked((int)0x80000023), ErrNoAnswer = unchecked((int)0x80000024);
 		const int PageSize = 100;
 		const string OperatorPwd = "sdo";
+		static readonly object OperatorLock = new object();
 
 		static string Server => HostFolders.Get("sdo_server", "SDOServer");
 
@@ -302,14 +303,17 @@ namespace Hosts
 			object v;
 			string number = DMFEnvironment.CurrEnvironment.TryGetValue("SDOCertInn", out v) ? v as string ?? "" : "";
 			string certFile = Path.Combine(Server, "operator" + HostFolders.Safe(number) + ".cer"), skFile = Path.ChangeExtension(certFile, ".sk");
-			if (!File.Exists(certFile))
+			lock (OperatorLock)
 			{
-				sk = UCCert.CreateKey(OperatorPwd);
-				File.WriteAllBytes(skFile, sk);
-				File.WriteAllBytes(certFile, CertificateAuthority.Issue(new UCCert { Name = "Special operator", EDRPOU = number, DRFO = number }, sk, OperatorPwd));
+				if (!File.Exists(certFile))
+				{
+					sk = UCCert.CreateKey(OperatorPwd);
+					File.WriteAllBytes(skFile, sk);
+					File.WriteAllBytes(certFile, CertificateAuthority.Issue(new UCCert { Name = "Special operator", EDRPOU = number, DRFO = number }, sk, OperatorPwd));
+				}
+				cert = File.ReadAllBytes(certFile);
+				sk = File.ReadAllBytes(skFile);
 			}
-			cert = File.ReadAllBytes(certFile);
-			sk = File.ReadAllBytes(skFile);
 			return number;
 		}
 
