@@ -147,6 +147,7 @@ namespace ZvitShared.Tests
 
 			Assert.Equal(0, Db.Scalar<int>("SELECT COUNT(*) FROM CARD WHERE IDORG = @p0", ctx.FirmCode));
 			Assert.Contains(log, l => l.StartsWith(string.Format(DocRst.ImportMess1, "SCH_PACK3.xml")) && l.Contains(DocImpCancelled.FILE_WRONG_FIRM_CODE.ToString()));
+			Assert.Contains(string.Format(ZvitSharedResource.ImportResMessage, 1, 0), log);
 		}
 	}
 }

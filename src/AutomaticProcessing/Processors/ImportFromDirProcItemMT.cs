@@ -593,7 +593,7 @@ namespace ZvitShared.AutomaticProcessing.Processors {
 				foreach (var zDocImpItem in res.ImpItems) {
 					string fileName = Path.GetFileName(res.FileName);
 					// Documents whose file name starts with SCH_ skip the card-code and cancelled
-					// check, so they are always treated as imported.
+					// check, so each is journaled; only those given a card are counted imported.
 					if(!fileName.ToUpper().StartsWith("SCH_")) {
 						if(zDocImpItem.pImpFilesCardCode <= 0 || zDocImpItem.pImpFilesCancelled != DocImpCancelled.FILE_IMPORT_OK) {
 							isSuccessful = false;
@@ -689,7 +689,9 @@ namespace ZvitShared.AutomaticProcessing.Processors {
 						SaveLogEvent(String.Format(ZvitSharedResource.IMPORT_MESSAGE, zvitName,
 							Path.GetFileName(res.FileName)) + Environment.NewLine + sb.ToString(), zDocImpItem.pImpFilesCardCode);
 					}
-					AddToSuccFilesCnt();
+					if(zDocImpItem.pImpFilesCardCode > 0) {
+						AddToSuccFilesCnt();
+					}
 				}
 				if(rejectedDocProto != null && rejectedDocProto.Length > 0) {
 					string rejectedProto = String.Format(ZvitSharedResource.REJECTED_DOC_PROTO, 
