@@ -11,12 +11,12 @@ namespace Hosts
 {
 	internal static class HostFolders
 	{
-		/// <summary>The folder the setting <paramref name="key"/> names, else AppData\<paramref name="name"/>; created.</summary>
+		/// <summary>The folder the setting <paramref name="key"/> names (a relative one under AppData), else AppData\<paramref name="name"/>; created.</summary>
 		public static string Get(string key, string name)
 		{
 			object v;
-			string dir = DMFEnvironment.CurrEnvironment.TryGetValue(key, out v) && v != null && v.ToString() != ""
-				? v.ToString() : Path.Combine(DataFolders.AppData, name);
+			string dir = Path.Combine(DataFolders.AppData, DMFEnvironment.CurrEnvironment.TryGetValue(key, out v) && v != null && v.ToString() != ""
+				? v.ToString() : name);
 			return Directory.CreateDirectory(dir).FullName;
 		}
 

@@ -5,7 +5,7 @@
 // setting "SDOCertInn" that the program reads as its operator's) behind a transport header that repeats the sender's
 // with the operator's number and an id of the delivery (ANSWERID); a ticket from the receiver takes the block off its
 // queue, and the receiver's receipt naming that id is taken by the operator. The program's own side of the exchange (the last version
-// received, the database id, the received messages) is kept under the data folder. Without that folder the
+// received, the database id, the received messages) is kept under the data folder. Without that setting the
 // server does not answer: the ping fails and no block is taken.
 using System;
 using System.Collections.Generic;
@@ -33,8 +33,8 @@ namespace Hosts
 
 		static string Local => Directory.CreateDirectory(Path.Combine(DataFolders.AppData, "SpecOp")).FullName;
 
-		/// <summary>The server answers when the folder its setting names is there.</summary>
-		static bool Answers => DMFEnvironment.CurrEnvironment.TryGetValue("sdo_server", out object dir) && Directory.Exists(dir as string);
+		/// <summary>The server answers when its setting names its folder.</summary>
+		static bool Answers => DMFEnvironment.CurrEnvironment.TryGetValue("sdo_server", out object dir) && !string.IsNullOrEmpty(dir as string);
 
 		public bool Ping(long idUser, string sdoAddr)
 		{
