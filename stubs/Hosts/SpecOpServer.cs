@@ -5,7 +5,7 @@
 // setting "SDOCertInn" that the program reads as its operator's) behind a transport header that repeats the sender's
 // with the operator's number and an id of the delivery (ANSWERID); a ticket from the receiver takes the block off its
 // queue, and the receiver's receipt naming that id is taken by the operator. The program's own side of the exchange (the last version
-// received, the database id, the received messages) is kept under the data folder. Without that folder the
+// received, the database id, the received messages) is kept under the data folder. Without that setting the
 // server does not answer: the ping fails and no block is taken.
 using System;
 using System.Collections.Generic;
@@ -27,13 +27,14 @@ namespace Hosts
 		const int ErrBadBlock = unchecked((int)0x80000021), ErrNoRecipient = unchecked((int)0x80000022), ErrNotServed = unchecked((int)0x80000023), ErrNoAnswer = unchecked((int)0x80000024);
 		const int PageSize = 100;
 		const string OperatorPwd = "sdo";
+		static readonly object OperatorLock = new object();
 
 		static string Server => HostFolders.Get("sdo_server", "SDOServer");
 
 		static string Local => Directory.CreateDirectory(Path.Combine(DataFolders.AppData, "SpecOp")).FullName;
 
-		/// <summary>The server answers when the folder its setting names is there.</summary>
-		static bool Answers => DMFEnvironment.CurrEnvironment.TryGetValue("sdo_server", out object dir) && Directory.Exists(dir as string);
+		/// <summary>The server answers when its setting names its folder.</summary>
+		static bool Answers => DMFEnvironment.CurrEnvironment.TryGetValue("sdo_server", out object dir) && !string.IsNullOrEmpty(dir as string);
 
 		public bool Ping(long idUser, string sdoAddr)
 		{
@@ -312,14 +313,17 @@ namespace Hosts
 			object v;
 			string number = DMFEnvironment.CurrEnvironment.TryGetValue("SDOCertInn", out v) ? v as string ?? "" : "";
 			string certFile = Path.Combine(Server, "operator" + HostFolders.Safe(number) + ".cer"), skFile = Path.ChangeExtension(certFile, ".sk");
-			if (!File.Exists(certFile))
+			lock (OperatorLock)
 			{
-				sk = UCCert.CreateKey(OperatorPwd);
-				File.WriteAllBytes(skFile, sk);
-				File.WriteAllBytes(certFile, CertificateAuthority.Issue(new UCCert { Name = "Special operator", EDRPOU = number, DRFO = number }, sk, OperatorPwd));
+				if (!File.Exists(certFile))
+				{
+					sk = UCCert.CreateKey(OperatorPwd);
+					File.WriteAllBytes(skFile, sk);
+					File.WriteAllBytes(certFile, CertificateAuthority.Issue(new UCCert { Name = "Special operator", EDRPOU = number, DRFO = number }, sk, OperatorPwd));
+				}
+				cert = File.ReadAllBytes(certFile);
+				sk = File.ReadAllBytes(skFile);
 			}
-			cert = File.ReadAllBytes(certFile);
-			sk = File.ReadAllBytes(skFile);
 			return number;
 		}
 
