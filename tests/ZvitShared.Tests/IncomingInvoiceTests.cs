@@ -37,20 +37,27 @@ namespace ZvitShared.Tests
 			Assert.Equal(name, Db.Scalar<string>("SELECT MIN(FILENAME) FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card));
 		}
 
-		/// <summary>J20: the buyer's reply on the received invoice (SendRPL) reaches the seller, whose invoice journals it.</summary>
-		[Fact]
-		public void BuyersReplyReachesTheSeller()
+		/// <summary>J20: the buyer's reply by mail on the received invoice (SendRPL), imported or refused, reaches the seller, whose invoice journals it
+		/// after the delivery receipt as received or as refused by the recipient.</summary>
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void BuyersReplyReachesTheSeller(bool imported)
 		{
 			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
-			long card = ReceiveInvoice(seller, buyer, "sdo", out string name, out long invoice);
+			long card = ReceiveInvoice(seller, buyer, "Receive", out string name, out long invoice);
 			AddSigner(buyer, "2222222222", ZFormPartSubSys.PN);
 			CertSk sellerKey = AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp);
 			AddPartnerAddress(buyer, seller, "seller@test");
+			// the reply goes through the special operator's stand-in (SendRPL's way for a counterparty)
+			UseSpecOpServer();
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
 			var results = new Dictionary<long, Mailer.SendResult>();
-			Assert.True(NaklMailFilter.SendRPL(buyer, null, new List<long> { card }, true, null, results, true, null, false, null, false, true, null, false, null, null, false, null), results[card].ToString());
+			Assert.True(NaklMailFilter.SendRPL(buyer, null, new List<long> { card }, imported, null, results, true, null, false, null, false, true, null, false, null, null, false, null), results[card].ToString());
 
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
-			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1 AND UPPER(FILENAME) = UPPER(@p2)", invoice, (int)DocSendStt.DocCancelled, name));
+			Assert.Equal((int)(imported ? DocSendStt.DocShipped : DocSendStt.DocCancelledByRecip),
+				Db.Scalar<int>("SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND UPPER(FILENAME) = UPPER(@p1) ORDER BY CODE DESC LIMIT 1", invoice, name));
 		}
 
 		/// <summary>J20: the buyer answers an invoice received by mail with its delivery receipt to the address of the seller's header;

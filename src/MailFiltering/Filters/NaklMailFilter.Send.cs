@@ -82,7 +82,7 @@ namespace ZvitShared.MailFiltering.Filters
 
         /// <summary>
         /// Builds, signs and sends one reply as an EDI receipt (the MEDOC_KVT item that
-        /// ImportFromEDIContainer reads on the seller's side: A accepted, R returned, and for a
+        /// ImportFromEDIContainer reads on the seller's side: D received, R returned, and for a
         /// revocation answer the revocation result), and journals it through
         /// ProcessSendPartnerAcrossSDOResult, now or when the deferred encryption is done.
         /// </summary>
@@ -115,7 +115,7 @@ namespace ZvitShared.MailFiltering.Filters
                     Body = new EDILikeRpl
                     {
                         FileName = docFileName,
-                        Status = kvtType == NaklKVTType.NotBaned ? "REVOKEFAILED" : imported ? "A" : "R",
+                        Status = kvtType == NaklKVTType.NotBaned ? "REVOKEFAILED" : imported ? "D" : "R",
                         RplMessage = GetRplText(ctx, info, imported, message),
                         CreateDate = DateTime.Now,
                         Charcode = info.CHARCODE
