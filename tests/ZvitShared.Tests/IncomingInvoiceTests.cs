@@ -37,7 +37,7 @@ namespace ZvitShared.Tests
 			Assert.Equal(name, Db.Scalar<string>("SELECT MIN(FILENAME) FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card));
 		}
 
-		/// <summary>J20: the buyer's reply by mail on the received invoice (SendRPL), imported or refused, reaches the seller, whose invoice journals it
+		/// <summary>J20: the buyer's reply (SendRPL) on the invoice received by mail, imported or refused, reaches the seller, whose invoice journals it
 		/// after the delivery receipt as received or as refused by the recipient.</summary>
 		[Theory]
 		[InlineData(true)]
