@@ -7,7 +7,9 @@ using System.Threading;
 using DMF.Config;
 using Xunit;
 using ZvitInterface;
+using ZvitInterface.Doc;
 using ZvitInterface.Mail;
+using ZvitShared.EDI;
 using ZvitShared.Services;
 using ZvitShared.Helpers;
 using ZvitShared.MailFiltering;
@@ -69,6 +71,26 @@ namespace ZvitShared.Tests
 			ReceiveInvoice(seller, buyer, "Receive", out _, out long invoice);
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
 			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)DocSendStt.DocShipped));
+		}
+
+		/// <summary>J20: the seller's revocation of the invoice the buyer received by mail, mailed as well, is answered to the address of its header;
+		/// the seller's invoice journals the answer.</summary>
+		[Fact]
+		public void MailedRevocationIsAnsweredToTheSeller()
+		{
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			ReceiveInvoice(seller, buyer, "Receive", out string name, out long invoice);
+			// the seller's program's request, a receipt on the invoice's file with the status REVOKED, mailed as Mailer.Send mails a signed document
+			long sign = Db.NextId("DOCSIGN");
+			Db.Execute("INSERT INTO DOCSIGN (CODE, CARDCODE, STATE, FILENAME, SIGNFILE) VALUES (@p0, @p1, 0, @p2, @p3)", sign, invoice, name,
+				new EDIMessage(new EDIMessage.MsgItem(EDIMessage.MsgItemType.MEDOC_KVT) { Body = new EDILikeRpl { FileName = name, Status = "REVOKED" }.ToArray() }).ToBlock());
+			var send = new SendParams(new Mailer.SendRecipientList { new Mailer.SendRecipient(sign, buyer.FirmEDRPOU) }, MailAddrType.EMail) { RefreshView = false, HideResultSendMsgBox = true,
+				AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.EDI } };
+			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[sign]);
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyer.KeysCache.Get(DocSignState.Stamp) }, true);
+
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
+			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)DocSendStt.RevokeSuccessful));
 		}
 
 		/// <summary>J18/J20: the tax service's receipt on the seller's invoice that the partner mails to it is journaled with its envelope;

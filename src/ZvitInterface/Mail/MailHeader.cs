@@ -88,7 +88,6 @@ namespace ZvitInterface.Mail
 			DstOrgRef,
 			EDRSourceOrg,
 			ENCODING,
-			ERR_DEPART,
 			ERR_ORG,
 			Edrpou,
 			EnvelopeType,
@@ -276,7 +275,6 @@ namespace ZvitInterface.Mail
 			szRecver,
 			szRecverEDRPOU,
 			szSender,
-			szSenderEDRPOU,
 			szSenderIPN,
 			szSubject,
 			// one field, the sending firm's code: the senders write it as Edrpou and SenderEdrpou, answers and receipts as SenderEdrpou,
@@ -294,7 +292,10 @@ namespace ZvitInterface.Mail
 			RecipientDept = RCV_DEPT,
 			RecepientDept = RCV_DEPT,
 			// one field each, the sender's and the receiver's address: the senders write SenderAddr and RcvAddr, the invoice
-			// filter reads them (its delivery receipt's recipient) as SenderDeptName and RecipientDeptName
+			// filter reads them (its delivery receipt's recipient) as SenderDeptName and RecipientDeptName, the sender's as well
+			// as ERR_DEPART (its revocation answer's recipient) and szSenderEDRPOU (its universal-XML invoice confirmation's)
+			ERR_DEPART = SenderAddr,
+			szSenderEDRPOU = SenderAddr,
 			SenderDeptName = SenderAddr,
 			RecipientDeptName = RcvAddr
 		}
