@@ -93,6 +93,37 @@ namespace ZvitShared.Tests
 			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)DocSendStt.RevokeSuccessful));
 		}
 
+		/// <summary>J20: a universal-XML invoice mailed by a unit of the organisation (its tax number) becomes a card with the invoice row of the
+		/// received invoices; its confirmation is mailed back to the address of the sender's header.</summary>
+		[Fact]
+		public void UniversalXmlInvoiceIsConfirmedToTheSender()
+		{
+			Ctx seller = Org("seller@test"), buyer = AddOrg("Unit", seller.FirmEDRPOU);
+			Db.Execute("INSERT INTO MAILSERVERS (CODE, IDORG, EMAIL) VALUES (@p0, @p1, 'buyer@test')", Db.NextId("MAILSERVERS"), buyer.FirmCode);
+			Db.Execute("UPDATE MAILSERVERS SET POP3_SERVER = 'pop', SMTP_SERVER = 'smtp' WHERE IDORG = @p0", seller.FirmCode);
+			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
+			CertSk key = seller.KeysCache.Get(DocSignState.Director), buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
+			Db.Execute("INSERT INTO ADDRBOOK (CODE, RCVORG, RCVTYPE, RCVPARENT, RCVEMAIL, CERTSERIAL) VALUES (@p0, @p1, @p2, @p3, 'buyer@test', @p3)",
+				Db.NextId("ADDRBOOK"), seller.FirmCode, (short)MailAddrType.EMail, buyer.FirmEDRPOU);
+			string name = seller.FirmEDRPOU + "J1201016.XML";
+			long invoice = ObjHelper.GetReps.ImportXMLDoc(name, Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><TIN>" + seller.FirmEDRPOU +
+				"</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>16</C_DOC_VER></DECLARHEAD><DECLARBODY><HNUM>17</HNUM></DECLARBODY></DECLAR>"), seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
+			byte[] uxml = Encoding.UTF8.GetBytes("<ZVIT><ORG><FIELDS><EDRPOU>" + seller.FirmEDRPOU + "</EDRPOU></FIELDS><CARD><FIELDS><CHARCODE>J1201016</CHARCODE></FIELDS>" +
+				"<DOCUMENT><ROW LINE=\"0\" TAB=\"0\" NAME=\"HNUM\"><VALUE>17</VALUE></ROW></DOCUMENT></CARD></ORG></ZVIT>");
+			Assert.Equal(0, SignHelper.MakeSignWithTSP(seller, uxml, out byte[] signed, key.Sk, null, key.Cert, "pwd", false, ZFormPart.DOCSS, true, false, 0, SubSystems.Invoice));
+			// mailed as Mailer.Send mails a signed document to an address of the book
+			long sign = Db.NextId("DOCSIGN");
+			Db.Execute("INSERT INTO DOCSIGN (CODE, CARDCODE, STATE, FILENAME, SIGNFILE) VALUES (@p0, @p1, 0, @p2, @p3)", sign, invoice, name, signed);
+			var send = new SendParams(new Mailer.SendRecipientList { new Mailer.SendRecipient(sign, buyer.FirmEDRPOU) }, MailAddrType.EMail) { RefreshView = false, HideResultSendMsgBox = true,
+				AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.XML0302_4 } };
+			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[sign]);
+
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM NAKL WHERE CARDCODE = (SELECT MAX(CODE) FROM CARD WHERE IDORG = @p0)", buyer.FirmCode));
+			// the confirmation (a receipt file of its own name) in the seller's mailbox
+			Assert.EndsWith(".NAKLKVT", ObjHelper.GetIMail.ReceiveEMail(seller.FirmCode, null, RcvMethod.Popi3, seller.IdUser).Single().Name);
+		}
+
 		/// <summary>J18/J20: the tax service's receipt on the seller's invoice that the partner mails to it is journaled with its envelope;
 		/// ReSendAllKvt mails it again to the partner.</summary>
 		[Fact]

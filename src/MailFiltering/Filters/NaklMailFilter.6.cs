@@ -167,6 +167,7 @@ namespace ZvitShared.MailFiltering.Filters
 				if (imp2.pImpFilesCardCode > 0)
 				{
 					ZvitInterface.ObjHelper.DocCryptCert.SaveDocCryptCert(imp2.pImpFilesCardCode, answTransport.EncipherCert);
+					_NaklIntf.UpdateNaklRegStatusForSingleDocument(imp2.pImpFilesCardCode, NaklMoveType.FirmDept, imp2.pImpFilesIdForm, NaklFunction.IsCoveringForm(imp2.pImpFilesIdForm));
 				}
 			}
 
