@@ -7,7 +7,9 @@ using System.Threading;
 using DMF.Config;
 using Xunit;
 using ZvitInterface;
+using ZvitInterface.Doc;
 using ZvitInterface.Mail;
+using ZvitShared.EDI;
 using ZvitShared.Services;
 using ZvitShared.Helpers;
 using ZvitShared.MailFiltering;
@@ -37,20 +39,27 @@ namespace ZvitShared.Tests
 			Assert.Equal(name, Db.Scalar<string>("SELECT MIN(FILENAME) FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card));
 		}
 
-		/// <summary>J20: the buyer's reply on the received invoice (SendRPL) reaches the seller, whose invoice journals it.</summary>
-		[Fact]
-		public void BuyersReplyReachesTheSeller()
+		/// <summary>J20: the buyer's reply (SendRPL) on the invoice received by mail, imported or refused, reaches the seller, whose invoice journals it
+		/// after the delivery receipt as received or as refused by the recipient.</summary>
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void BuyersReplyReachesTheSeller(bool imported)
 		{
 			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
-			long card = ReceiveInvoice(seller, buyer, "sdo", out string name, out long invoice);
+			long card = ReceiveInvoice(seller, buyer, "Receive", out string name, out long invoice);
 			AddSigner(buyer, "2222222222", ZFormPartSubSys.PN);
 			CertSk sellerKey = AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp);
 			AddPartnerAddress(buyer, seller, "seller@test");
+			// the reply goes through the special operator's stand-in (SendRPL's way for a counterparty)
+			UseSpecOpServer();
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
 			var results = new Dictionary<long, Mailer.SendResult>();
-			Assert.True(NaklMailFilter.SendRPL(buyer, null, new List<long> { card }, true, null, results, true, null, false, null, false, true, null, false, null, null, false, null), results[card].ToString());
+			Assert.True(NaklMailFilter.SendRPL(buyer, null, new List<long> { card }, imported, null, results, true, null, false, null, false, true, null, false, null, null, false, null), results[card].ToString());
 
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
-			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1 AND UPPER(FILENAME) = UPPER(@p2)", invoice, (int)DocSendStt.DocCancelled, name));
+			Assert.Equal((int)(imported ? DocSendStt.DocShipped : DocSendStt.DocCancelledByRecip),
+				Db.Scalar<int>("SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND UPPER(FILENAME) = UPPER(@p1) ORDER BY CODE DESC LIMIT 1", invoice, name));
 		}
 
 		/// <summary>J20: the buyer answers an invoice received by mail with its delivery receipt to the address of the seller's header;
@@ -62,6 +71,57 @@ namespace ZvitShared.Tests
 			ReceiveInvoice(seller, buyer, "Receive", out _, out long invoice);
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
 			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)DocSendStt.DocShipped));
+		}
+
+		/// <summary>J20: the seller's revocation of the invoice the buyer received by mail, mailed as well, is answered to the address of its header;
+		/// the seller's invoice journals the answer.</summary>
+		[Fact]
+		public void MailedRevocationIsAnsweredToTheSeller()
+		{
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			ReceiveInvoice(seller, buyer, "Receive", out string name, out long invoice);
+			// the seller's program's request, a receipt on the invoice's file with the status REVOKED, mailed as Mailer.Send mails a signed document
+			long sign = Db.NextId("DOCSIGN");
+			Db.Execute("INSERT INTO DOCSIGN (CODE, CARDCODE, STATE, FILENAME, SIGNFILE) VALUES (@p0, @p1, 0, @p2, @p3)", sign, invoice, name,
+				new EDIMessage(new EDIMessage.MsgItem(EDIMessage.MsgItemType.MEDOC_KVT) { Body = new EDILikeRpl { FileName = name, Status = "REVOKED" }.ToArray() }).ToBlock());
+			var send = new SendParams(new Mailer.SendRecipientList { new Mailer.SendRecipient(sign, buyer.FirmEDRPOU) }, MailAddrType.EMail) { RefreshView = false, HideResultSendMsgBox = true,
+				AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.EDI } };
+			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[sign]);
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyer.KeysCache.Get(DocSignState.Stamp) }, true);
+
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
+			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)DocSendStt.RevokeSuccessful));
+		}
+
+		/// <summary>J20: a universal-XML invoice mailed by a unit of the organisation (its tax number) becomes a card with the invoice row of the
+		/// received invoices; its confirmation is mailed back to the address of the sender's header.</summary>
+		[Fact]
+		public void UniversalXmlInvoiceIsConfirmedToTheSender()
+		{
+			Ctx seller = Org("seller@test"), buyer = AddOrg("Unit", seller.FirmEDRPOU);
+			Db.Execute("INSERT INTO MAILSERVERS (CODE, IDORG, EMAIL) VALUES (@p0, @p1, 'buyer@test')", Db.NextId("MAILSERVERS"), buyer.FirmCode);
+			Db.Execute("UPDATE MAILSERVERS SET POP3_SERVER = 'pop', SMTP_SERVER = 'smtp' WHERE IDORG = @p0", seller.FirmCode);
+			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
+			CertSk key = seller.KeysCache.Get(DocSignState.Director), buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
+			Db.Execute("INSERT INTO ADDRBOOK (CODE, RCVORG, RCVTYPE, RCVPARENT, RCVEMAIL, CERTSERIAL) VALUES (@p0, @p1, @p2, @p3, 'buyer@test', @p3)",
+				Db.NextId("ADDRBOOK"), seller.FirmCode, (short)MailAddrType.EMail, buyer.FirmEDRPOU);
+			string name = seller.FirmEDRPOU + "J1201016.XML";
+			long invoice = ObjHelper.GetReps.ImportXMLDoc(name, Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><TIN>" + seller.FirmEDRPOU +
+				"</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>16</C_DOC_VER></DECLARHEAD><DECLARBODY><HNUM>17</HNUM></DECLARBODY></DECLAR>"), seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
+			byte[] uxml = Encoding.UTF8.GetBytes("<ZVIT><ORG><FIELDS><EDRPOU>" + seller.FirmEDRPOU + "</EDRPOU></FIELDS><CARD><FIELDS><CHARCODE>J1201016</CHARCODE></FIELDS>" +
+				"<DOCUMENT><ROW LINE=\"0\" TAB=\"0\" NAME=\"HNUM\"><VALUE>17</VALUE></ROW></DOCUMENT></CARD></ORG></ZVIT>");
+			Assert.Equal(0, SignHelper.MakeSignWithTSP(seller, uxml, out byte[] signed, key.Sk, null, key.Cert, "pwd", false, ZFormPart.DOCSS, true, false, 0, SubSystems.Invoice));
+			// mailed as Mailer.Send mails a signed document to an address of the book
+			long sign = Db.NextId("DOCSIGN");
+			Db.Execute("INSERT INTO DOCSIGN (CODE, CARDCODE, STATE, FILENAME, SIGNFILE) VALUES (@p0, @p1, 0, @p2, @p3)", sign, invoice, name, signed);
+			var send = new SendParams(new Mailer.SendRecipientList { new Mailer.SendRecipient(sign, buyer.FirmEDRPOU) }, MailAddrType.EMail) { RefreshView = false, HideResultSendMsgBox = true,
+				AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.XML0302_4 } };
+			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[sign]);
+
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM NAKL WHERE CARDCODE = (SELECT MAX(CODE) FROM CARD WHERE IDORG = @p0)", buyer.FirmCode));
+			// the confirmation (a receipt file of its own name) in the seller's mailbox
+			Assert.EndsWith(".NAKLKVT", ObjHelper.GetIMail.ReceiveEMail(seller.FirmCode, null, RcvMethod.Popi3, seller.IdUser).Single().Name);
 		}
 
 		/// <summary>J18/J20: the tax service's receipt on the seller's invoice that the partner mails to it is journaled with its envelope;
