@@ -77,10 +77,11 @@ namespace ZvitServer
 			string name = Field("DOCNAME") ?? tmpl[0]["NAME"] as string ?? charCode;
 			long cardCode = Db.NextId("CARD");
 			docId = string.IsNullOrEmpty(docId) ? Guid.NewGuid().ToString() : docId;
-			string num = doc.FieldExists("NUM") ? doc.GetStringValue("NUM") : null;
-			DateTime? date = doc.FieldExists("DOCDATE") ? doc.GetValue("DOCDATE") as DateTime? : null;
+			// where the template has no such field, the number, date and (received) partner come from the message's FIELDS and its ORG's EDRPOU
+			string num = doc.FieldExists("NUM") ? doc.GetStringValue("NUM") : Field("NUM");
+			DateTime? date = doc.FieldExists("DOCDATE") ? doc.GetValue("DOCDATE") as DateTime? : DateTime.TryParseExact(Field("DOCDATE"), "dd.MM.yyyy", null, System.Globalization.DateTimeStyles.None, out DateTime d) ? d : (DateTime?)null;
 			string side = incoming ? "FIRM_" : "SIDE_", sfx = incoming ? "" : "_K";
-			string Value(string f) => doc.FieldExists(f + sfx) ? doc.GetStringValue(f + sfx) : null;
+			string Value(string f) => doc.FieldExists(f + sfx) ? doc.GetStringValue(f + sfx) : f == side + "EDRPOU" && incoming ? tin : null;
 			Db.Execute("INSERT INTO CARD (CODE, FLAGS, INTRASH, PERDATE, PERTYPE, FORM, IDORG, MODUSER, CHARCODE, FORMNAME, DOCID, DOC_OUTID, SENDSTT, DOCSTATUS, FILENAME, DOCDATA, DOCNUM, DOCDATE, PEDRPOU, PNAME, PDEPT, CREATEDATE, MODDATE) " +
 				"VALUES (@p0, 0, 0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, 0, @p11, @p12, @p13, @p14, @p15, @p16, @p17, @p18, @p18)",
 				cardCode, date ?? DateTime.Today, (int)EPeriodType.None, formCode, firmCode, idUser, charCode, name, docId, Field("OUTID"), (int)(incoming ? DocSendStt.Received : DocSendStt.Created),

@@ -34,16 +34,23 @@ namespace ZvitShared.Tests
 				Db.Select("(SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 ORDER BY CODE) UNION ALL SELECT SENDSTT FROM CARD WHERE CODE = @p0", card).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
 		}
 
+		/// <summary>J32/J21: two acts sent by hand become the partner's cards with their numbers, dates and the seller as the partner.</summary>
 		[Fact]
-		public void SentDocumentListReachesThePartner()
+		public void SentDocumentListBecomesThePartnersCards()
 		{
-			long card = PartnerCard(out Ctx seller, out Ctx buyer, out CertSk buyerKey);
-			Db.Execute("UPDATE RDCARD SET DATA = @p1 WHERE CODE = @p0", card, ZipPacker.PackRawLZMA(Db.Scalar("SELECT DOCDATA FROM CARD WHERE CODE = @p0", card) as byte[]));
+			long card = PartnerCard(out Ctx seller, out Ctx buyer, out CertSk buyerKey), second = Card(Db, seller.FirmCode, "ACT", RTFDocRoute.Outgoing, "20");
+			AddTemplate("ACT", "SUM");
+			Db.Execute("UPDATE CARD SET DOCNUM = '2', PEDRPOU = @p1 WHERE CODE = @p0; UPDATE RDCARD SET NUM = '2', PEDRPOU = @p1 WHERE CODE = @p0", second, buyer.FirmEDRPOU);
+			foreach (long c in new[] { card, second })
+				Db.Execute("UPDATE RDCARD SET DATA = @p1 WHERE CODE = @p0", c, ZipPacker.PackRawLZMA(Db.Scalar("SELECT DOCDATA FROM CARD WHERE CODE = @p0", c) as byte[]));
 
-			SendProto proto = new RtfDocManagerShared(seller).SendDocumentList(new List<long> { card });
+			SendProto proto = new RtfDocManagerShared(seller).SendDocumentList(new List<long> { card, second });
 
 			Assert.DoesNotContain(proto, p => p.Failed);
-			AssertReceived(seller, buyer, buyerKey, card);
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+			Assert.Equal(new[] { "1|" + DateTime.Today + "|" + seller.FirmEDRPOU, "2|" + DateTime.Today + "|" + seller.FirmEDRPOU },
+				Db.Select("SELECT C.DOCNUM, C.DOCDATE, C.PEDRPOU, R.NUM, R.DOCDATE, R.PEDRPOU FROM CARD C JOIN RDCARD R ON R.CARDCODE = C.CODE WHERE C.IDORG = @p0 ORDER BY C.DOCNUM", buyer.FirmCode).Rows
+					.Cast<System.Data.DataRow>().SelectMany(r => new[] { r[0] + "|" + r[1] + "|" + r[2], r[3] + "|" + r[4] + "|" + r[5] }).Distinct());
 		}
 
 		/// <summary>The seller's primary document (its director signs, the buyer in its address book) to the buyer, both at the special operator.</summary>

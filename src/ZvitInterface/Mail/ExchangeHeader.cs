@@ -27,7 +27,7 @@ namespace ZvitInterface.Mail
 			EMail = 6,
 			ERRORR = 7,
 			ERRORS = 8,
-			EcpDIACL = 9,
+			EcpDIACL = RTFKVTVER2, // one kind: the manual send (SendDocumentList) labels a primary document EcpDIACL, the primary documents' filter reads it as RTFKVTVER2
 			Gov = 10,
 			GovXmlAndZip = 1280,
 			IDDEXISTENCECHECKREQUESTKVT = 11,
