@@ -73,7 +73,8 @@ namespace ZvitShared.Tests
 		}
 
 		/// <summary>J4/J21: the automatic send to counterparties signs a primary document with a sign row and sends it through the service host's
-		/// SrvSendPrimaryDocument (embedded, as in a local-only program); the partner's receive makes it a card with its values and signature.</summary>
+		/// SrvSendPrimaryDocument (embedded, as in a local-only program); the partner's receive makes it a card with its values and signature, and the seller's
+		/// receive records the partner's receipt on its card.</summary>
 		[Fact]
 		public void PrimaryDocumentBecomesThePartnersCard()
 		{
@@ -81,7 +82,7 @@ namespace ZvitShared.Tests
 			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
 			// The manual signing takes the set of all documents, the background one the document type's set.
 			AddSigner(seller, "1234567890", ZFormPartSubSys.All, ZFormPartSubSys.Akcept);
-			CertSk buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
+			CertSk buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp), sellerKey = AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp);
 			AddPartnerAddress(seller, buyer, "buyer@test");
 			AddTemplate("ACT", "SUM", "ROUTE", "OUTID");
 			long card = Card(Db, seller.FirmCode, "ACT", RTFDocRoute.Outgoing, "10");
@@ -101,6 +102,9 @@ namespace ZvitShared.Tests
 			// Signed twice (by hand, then again by the item), sent, with the partner's contacts given the document's link as well.
 			Assert.Equal(new[] { DocSendStt.DMSignManual, DocSendStt.DMSignManual, DocSendStt.Sent, DocSendStt.SEND_ADD_LINK_AP, DocSendStt.SEND_ADD_LINK_AP }.Select(s => (int)s),
 				Db.Select("(SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 ORDER BY CODE) UNION ALL SELECT SENDSTT FROM CARD WHERE CODE = @p0", card).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
+			// the buyer's receipt "received" is recorded on the seller's card
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
+			Assert.Contains((int)DocSendStt.DocShipped, Db.Select("SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
 		}
 
 		/// <summary>J35: a primary document as the server hands it out for exchange is read by the link import with its fields and values.</summary>

@@ -681,6 +681,7 @@ namespace ZvitShared.MailFiltering.Filters
                                     EDILikeRpl eDILikeRpl = new EDILikeRpl();
 
                                     eDILikeRpl.RplMessage = resubmission_mail_xml;
+                                    eDILikeRpl.FileName = header.GetValue(MailHeader.HeaderKeys.HdrFileName);
 
                                     if (item.HeaderItems.ContainsKey("DOCID"))
                                     { eDILikeRpl.OutId = item.HeaderItems["DOCID"]; }
@@ -702,7 +703,7 @@ namespace ZvitShared.MailFiltering.Filters
                                     replyHdr.SetValue(MailHeader.HeaderKeys.HdrFileName, header.GetValue(MailHeader.HeaderKeys.HdrFileName));
                                     replyHdr.SetValue(MailHeader.HeaderKeys.HdrSubject, ZvitSharedResource.SubjectReceived);
                                     replyHdr.SetValue(MailHeader.HeaderKeys.QueryShkFajl, 0);
-                                    replyHdr.SetValue(MailHeader.HeaderKeys.SND_EDRPOU, header.GetValue(MailHeader.HeaderKeys.RCV_EDRPOU));
+                                    replyHdr.SetValue(MailHeader.HeaderKeys.SenderEdrpou, header.GetValue(MailHeader.HeaderKeys.RCV_EDRPOU));
                                     string senderDeptValue = header.GetValue(MailHeader.HeaderKeys.RCV_DEPT);
                                     if (!string.IsNullOrEmpty(senderDeptValue))
                                     {

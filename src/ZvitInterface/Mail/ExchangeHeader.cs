@@ -21,7 +21,8 @@ namespace ZvitInterface.Mail
 			Dog = 2,
 			DogRequest = 3,
 			// one kind: the receive marks a container of tax documents GovXmlAndZip, the invoice filter's answers mark their container
-			// of a receipt KVT_DOC_ANSW (revocation answer) and Kvt_1793 (delivery receipt), the filters read them all as EDI
+			// of a receipt KVT_DOC_ANSW (revocation answer) and Kvt_1793 (delivery receipt), the primary documents' filter its receipt
+			// "received" RplDoc, the filters read them all as EDI
 			EDI = GovXmlAndZip,
 			EDS_PISM_T = 5,
 			EMail = 6,
@@ -51,7 +52,7 @@ namespace ZvitInterface.Mail
 			RTFKVTVER2WITHEDITING = 28,
 			RcvStt = 29,
 			Recv2ACC_Kvt = 30,
-			RplDoc = 31,
+			RplDoc = GovXmlAndZip,
 			Rtf = 32,
 			RtfCryptRequest = 33,
 			RtfSignRequest = 34,

@@ -391,8 +391,8 @@ namespace ZvitInterface.Mail
 
 		public static string GetHeaderKeyName(HeaderKeys key)
 		{
-			// one field: the senders write the message's file name as FileName, NaklMailFilter reads it as Name and PROV_FILENAME
-			if (key == HeaderKeys.Name || key == HeaderKeys.PROV_FILENAME)
+			// one field: the senders write the message's file name as FileName, NaklMailFilter reads it as Name and PROV_FILENAME, RTFDocMailFilter as HdrFileName
+			if (key == HeaderKeys.Name || key == HeaderKeys.PROV_FILENAME || key == HeaderKeys.HdrFileName)
 				key = HeaderKeys.FileName;
 			return key.ToString();
 		}
