@@ -134,10 +134,15 @@ namespace Hosts
 			docVer = NextNumber("ver");
 			hd.VER_DATA = docVer;
 			// a party's document or answer reaches its receiver as a request to take it, which the receiver answers with
-			// a ticket and, naming the delivery's id (its ANSWERID, else its file name or version), with a receipt
+			// a ticket and, naming the delivery's id (its ANSWERID, else its file name or version), with a receipt; an answer to
+			// the receiver's own document (the file it sent) comes back in that document's header, the receiver its sender, with
+			// the answer's id, the name the receive gives it
 			if (hd.REQ_DCTP == 0)
 			{
-				hd.REQ_DCTP = (byte)ZvitShared.EDI.EDIDocumentType.Request;
+				bool answer = !string.IsNullOrEmpty(hd.ANSWERID) && File.Exists(sentIndex) && File.ReadAllText(sentIndex) == rcv;
+				hd.REQ_DCTP = (byte)(answer ? ZvitShared.EDI.EDIDocumentType.LicenseRequest : ZvitShared.EDI.EDIDocumentType.Request);
+				if (answer)
+					(hd.EDRPOU, hd.DEPT, hd.RCV_EDRPOU, hd.RCV_DEPT) = (hd.RCV_EDRPOU, hd.RCV_DEPT, hd.EDRPOU, hd.DEPT);
 				if (string.IsNullOrEmpty(hd.ANSWERID))
 					hd.ANSWERID = string.IsNullOrEmpty(hd.FILENAME) ? docVer.ToString() : hd.FILENAME;
 				File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Server, "delivered", rcv)).FullName, HostFolders.Safe(hd.ANSWERID)), docVer.ToString());

@@ -15,7 +15,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J25: a package of signed files received by mail is registered and answered with a receipt, which the
+	/// J25: a package of signed files received by mail or through the special operator is registered and answered with a receipt, which the
 	/// sender's receive takes and records on its package of the GUID.
 	/// </summary>
 	public class SignedFileTests : DatabaseTest
@@ -24,7 +24,56 @@ namespace ZvitShared.Tests
 		public void ReceivedPackageIsAnsweredAndItsReceiptMatched()
 		{
 			Ctx ctx = AddOrg("Buyer", "12345678");
+			byte[] zip = Package(ctx);
+			string guid = Guid.NewGuid().ToString();
+			var header = new MailHeader
+			{
+				{ MailHeader.HeaderKeys.hkFileGUID, guid }, { MailHeader.HeaderKeys.hkDTSend, "20240131154500" }, { MailHeader.HeaderKeys.hkSenderSubj, "87654321" },
+				{ MailHeader.HeaderKeys.hkFromName, "Seller" }, { MailHeader.HeaderKeys.hkFromMailBox, "seller@test" }, { MailHeader.HeaderKeys.hkToMailBox, "buyer@test" }
+			};
+			var answers = new MailAnswTransport(ctx, ObjHelper.GetIMail, SpecOpUse.NoUseMail, null, null, null, new TTransHd(), false, null, null,
+				MailXchgMode.ExchgFolder, Dir, null, null, null, null, true, null);
+			var filter = new FileDocMailFilter();
+			filter.Init(ctx);
 
+			Assert.Equal(0, filter.ProcessMessage(null, "ACT.CRF", ExchangeMsgWay.Mail, header, null, zip, null, answers, null));
+			// The sender (its package of the GUID on record) receives the receipt from its in folder, where the answer went.
+			Ctx sender = AddOrg("Seller", "87654321");
+			Db.Execute("INSERT INTO SIGNFILE_M (IDORG, GUID, NAME, STATE) VALUES (@p0, @p1, 'ACT', @p2); INSERT INTO MAILSERVERS (CODE, IDORG, EMAIL, USEFOLDERS, FOLDERIN, FOLDEROUT) VALUES (@p3, @p0, 'seller@test', 1, @p4, @p5)",
+				sender.FirmCode, guid, (int)SignFile_D.State.kvSended, Db.NextId("MAILSERVERS"), Dir, Path.Combine(Dir, "out"));
+			new Mailer(sender).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(sender, sender.FirmEDRPOU, DocSignState.Stamp) }, true);
+			Assert.Empty(Directory.GetFiles(Dir, "ACT.CRFKVT*"));
+			Assert.Equal((int)SignFile_D.State.kvRecv, Db.Scalar<int>("SELECT STATE FROM SIGNFILE_M WHERE IDORG = @p0", sender.FirmCode));
+		}
+
+		/// <summary>A package sent through the special operator is answered through it; the sender's receive takes the receipt under its own name (.CRFKVT).</summary>
+		[Fact]
+		public void ReceiptThroughTheSpecialOperatorIsMatched()
+		{
+			UseSpecOpServer();
+			Ctx sender = Org("seller@test"), receiver = Org("buyer@test");
+			AddSigner(sender, "1234567890", ZFormPartSubSys.DocFlow);
+			CertSk senderKey = AddSigningKey(sender, sender.FirmEDRPOU, DocSignState.Stamp), receiverKey = AddSigningKey(receiver, receiver.FirmEDRPOU, DocSignState.Stamp);
+			AddPartnerAddress(sender, receiver, "buyer@test");
+			string guid = Guid.NewGuid().ToString();
+			Db.Execute("INSERT INTO SIGNFILE_M (IDORG, GUID, NAME, STATE) VALUES (@p0, @p1, 'ACT', @p2)", sender.FirmCode, guid, (int)SignFile_D.State.kvSended);
+			var header = new MailHeader
+			{
+				{ MailHeader.HeaderKeys.hkFileGUID, guid }, { MailHeader.HeaderKeys.hkDTSend, "20240131154500" }, { MailHeader.HeaderKeys.hkSenderSubj, sender.FirmEDRPOU },
+				{ MailHeader.HeaderKeys.hkFromName, "Seller" }, { MailHeader.HeaderKeys.hkFromMailBox, "seller@test" }, { MailHeader.HeaderKeys.hkToMailBox, "buyer@test" }
+			};
+			// the sender's encryption key is its document-flow signer's
+			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(sender).SendBlock(new SendParams(new Mailer.SendBlockRecipientList { new Mailer.SendBlockRecipient("ACT.CRF", Package(sender), receiver.FirmEDRPOU) },
+				MailAddrType.TaxNetForPartner) { RcvId = receiver.FirmEDRPOU, SoEnabled = true, AddHdr = header, HideMsgBoxes = true })["ACT.CRF"]);
+
+			new Mailer(receiver).ReceiveCorrespondence(new List<CertSk> { receiverKey }, true);
+			new Mailer(sender).ReceiveCorrespondence(new List<CertSk> { senderKey }, true);
+			Assert.Equal((int)SignFile_D.State.kvRecv, Db.Scalar<int>("SELECT STATE FROM SIGNFILE_M WHERE IDORG = @p0", sender.FirmCode));
+		}
+
+		/// <summary>A package of a file signed by the seller 87654321 and its signature.</summary>
+		private static byte[] Package(Ctx ctx)
+		{
 			byte[] caSk = UCCert.CreateKey("ca");
 			byte[] ca = new UCCert { Name = "Test CA" }.Issue(caSk, "ca", null, null, null);
 			UCCert.AddTrustedRoot(ca);
@@ -41,25 +90,7 @@ namespace ZvitShared.Tests
 					zs.Write(body, 0, body.Length);
 				}
 			}
-			string guid = Guid.NewGuid().ToString();
-			var header = new MailHeader
-			{
-				{ MailHeader.HeaderKeys.hkFileGUID, guid }, { MailHeader.HeaderKeys.hkDTSend, "20240131154500" }, { MailHeader.HeaderKeys.hkSenderSubj, "87654321" },
-				{ MailHeader.HeaderKeys.hkFromName, "Seller" }, { MailHeader.HeaderKeys.hkFromMailBox, "seller@test" }, { MailHeader.HeaderKeys.hkToMailBox, "buyer@test" }
-			};
-			var answers = new MailAnswTransport(ctx, ObjHelper.GetIMail, SpecOpUse.NoUseMail, null, null, null, new TTransHd(), false, null, null,
-				MailXchgMode.ExchgFolder, Dir, null, null, null, null, true, null);
-			var filter = new FileDocMailFilter();
-			filter.Init(ctx);
-
-			Assert.Equal(0, filter.ProcessMessage(null, "ACT.CRF", ExchangeMsgWay.Mail, header, null, zip.ToArray(), null, answers, null));
-			// The sender (its package of the GUID on record) receives the receipt from its in folder, where the answer went.
-			Ctx sender = AddOrg("Seller", "87654321");
-			Db.Execute("INSERT INTO SIGNFILE_M (IDORG, GUID, NAME, STATE) VALUES (@p0, @p1, 'ACT', @p2); INSERT INTO MAILSERVERS (CODE, IDORG, EMAIL, USEFOLDERS, FOLDERIN, FOLDEROUT) VALUES (@p3, @p0, 'seller@test', 1, @p4, @p5)",
-				sender.FirmCode, guid, (int)SignFile_D.State.kvSended, Db.NextId("MAILSERVERS"), Dir, Path.Combine(Dir, "out"));
-			new Mailer(sender).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(sender, sender.FirmEDRPOU, DocSignState.Stamp) }, true);
-			Assert.Empty(Directory.GetFiles(Dir, "ACT.CRFKVT*"));
-			Assert.Equal((int)SignFile_D.State.kvRecv, Db.Scalar<int>("SELECT STATE FROM SIGNFILE_M WHERE IDORG = @p0", sender.FirmCode));
+			return zip.ToArray();
 		}
 	}
 }
