@@ -237,10 +237,11 @@ namespace ZvitServer
 
 		public NaklProcSpeciality GetProcSpeciality(long cardCode) => (NaklProcSpeciality)Get<int>(cardCode, "PROCTYPE");
 
-		/// <summary>A signature may still be added to the invoice: it has fewer signatures than its card asks for.</summary>
+		/// <summary>A signature may still be added to the invoice: it has a signing row and fewer signatures than its sign queue asks for.</summary>
 		public bool HasSignAddAnybodyAction(long cardCode)
 		{
-			return Db.Scalar<long>("SELECT COUNT(*) FROM DOCSIGN WHERE CARDCODE = @p0", cardCode) < Db.Scalar<long>("SELECT COALESCE(SIGNNUM, 0) FROM CARD WHERE CODE = @p0", cardCode);
+			DataTable t = Db.Select("SELECT IDORG, FORM, COALESCE(SIGNNUM, 0) AS S FROM CARD WHERE CODE = @p0 AND EXISTS (SELECT 1 FROM DOCSIGN WHERE CARDCODE = @p0)", cardCode);
+			return t.Rows.Count > 0 && Convert.ToInt32(t.Rows[0]["S"]) < DocSignHelper.CreateSignQueueList(Convert.ToInt64(t.Rows[0]["IDORG"]), Convert.ToInt64(t.Rows[0]["FORM"]).GetFormPartByFormCode()).Length;
 		}
 
 		/// <summary>The tax service's answer on risk criteria received for the invoice (a card of the organisation linked to it); 0 when none.</summary>

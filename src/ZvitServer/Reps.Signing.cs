@@ -66,9 +66,13 @@ namespace ZvitServer
 				if (withJournal && !row.IsNull("FILENAME"))
 					Db.Execute("DELETE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND UPPER(FILENAME) = UPPER(@p1)", row.CARDCODE, row.FILENAME);
 				Db.Execute("DELETE FROM DOCSIGN WHERE CODE = @p0", row.CODE);
+				KeepSignNum(row.CARDCODE);
 			}
 			return rows.Count > 0;
 		}
+
+		/// <summary>The card takes the signing position its rows reached; 0 when it has none left.</summary>
+		private static void KeepSignNum(long cardCode) => Db.Execute("UPDATE CARD SET SIGNNUM = (SELECT COALESCE(MAX(SIGNNUM), 0) FROM DOCSIGN WHERE CARDCODE = @p0) WHERE CODE = @p0", cardCode);
 
 		/// <summary>
 		/// Puts the card's file into the register to be signed: a row of the same file name is started anew, another
@@ -93,6 +97,7 @@ namespace ZvitServer
 			}
 			Db.Execute("UPDATE DOCSIGN SET SIGNFILE = @p1, STATE = @p2, SIGNNUM = @p3, GOVFILENM = COALESCE(@p4, GOVFILENM), FILETYPE = @p5, SIGNDATE = NULL WHERE CODE = @p0",
 				code, data, (int)DocSendStt.NotSigned, signNum, govFileName, (int)OperFileType.Document);
+			Db.Execute("UPDATE CARD SET SIGNNUM = @p1 WHERE CODE = @p0", cardCode, signNum);
 			return Signs(true, null, code);
 		}
 
@@ -135,12 +140,13 @@ namespace ZvitServer
 			items.Add(new ExpItemInfo { FileName = table[0].FILENAME, Data = exp.FileBody });
 		}
 
-		public void DeleteFromDocSigningReestr(long docSignCode, long? cardCode) => Db.Execute("DELETE FROM DOCSIGN WHERE CODE = @p0", docSignCode);
+		public void DeleteFromDocSigningReestr(long docSignCode, long? cardCode) => KeepSignNum(Db.Scalar<long>("DELETE FROM DOCSIGN WHERE CODE = @p0 RETURNING CARDCODE", docSignCode));
 
 		/// <summary>Removes the card's rows of the file type; <see cref="OperFileType.None"/> removes all of them.</summary>
 		public void DeleteFromDocSigningReestr(long cardCode, OperFileType fileType)
 		{
 			Db.Execute("DELETE FROM DOCSIGN WHERE CARDCODE = @p0 AND (@p1 = 0 OR FILETYPE = @p1)", cardCode, (int)fileType);
+			KeepSignNum(cardCode);
 		}
 
 		private static readonly int[] SignOpers = new[] { DocSendStt.Signed, DocSendStt.SignStart, DocSendStt.SignedForSend, DocSendStt.SignedNotDelivered, DocSendStt.SignedForSend2,
