@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
+using DMF.Config;
 using Xunit;
 using ZvitInterface.RTFDoc;
 using ZvitInterface;
@@ -10,6 +12,7 @@ using ZvitShared.Resource;
 using DMF.Document;
 using ZvitData;
 using ZvitInterface.UniCrypt;
+using ZvitDocFlowInterface.Rst;
 
 namespace ZvitShared.Tests
 {
@@ -84,12 +87,59 @@ namespace ZvitShared.Tests
 			Assert.Contains(DocResource.TitleForBuhSign, state);
 		}
 
+		/// <summary>
+		/// A two-signer invoice awaiting signatures after the tax service rejected it offers its accountant's signature and "Додати підпис"
+		/// while the accountant has not signed, neither once both have; an act signed by both and registered for signing anew waits for its director.
+		/// </summary>
+		[Fact]
+		public void SigningPositionFollowsTheSigningRows()
+		{
+			long invoice = ImportInvoices(_Ctx, _Ctx.FirmEDRPOU, "31")[0].ImpItems[0].pImpFilesCardCode, act = Card(Db, _Ctx.FirmCode, "ACT", RTFDocRoute.Out, "1");
+			AddTemplate("ACT", "SUM");
+			SignQueue(ZFormPartSubSys.PN, DocSignState.Director, DocSignState.Accountant);
+			SignQueue(DocSignState.Director, DocSignState.Accountant);
+			CertSk key = AddSigningKey(_Ctx, "1234567890");
+			DMFEnvironment.GetObject<IDFDocs>().DirectAddToInProc(new[] { invoice }, _Ctx.FirmCode, (int)RTFDocRoute.GovOnly, 0);
+			ObjHelper.GetNakl.SetNaklSendStatus(invoice, NaklStatus.GovRejected, NaklStatus.GovRejected);
+			void Sign(RepDS.DOCSIGNRow row, int signNum) => DocSignHelper.SaveDocSignRow(row, new DoneSignInfo(key, signNum == 1 ? DocSignState.Director : DocSignState.Accountant),
+				signNum, "operator", false, signNum == 2, true, true);
+			string Tab(long card, bool state = false)
+			{
+				string text = null;
+				using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
+					PossibleActionsPreparer.FillTabAction(_Ctx, doc, RTFDocRoute.Out, null, false, true, (caption, actions) => text = state ? caption : actions);
+				return text;
+			}
+			void Register()
+			{
+				using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(act))
+					RtfDocManagerShared.SetDocumentsToSigningReestr(_Ctx.FirmCode, doc, true, false);
+			}
+
+			RepDS.DOCSIGNRow invoiceRow = ObjHelper.GetReps.SetDocumentToSigningReestr(invoice, new byte[] { 1 }, "invoice.xml", true)[0];
+			foreach (int signNum in new[] { 1, 2 })
+			{
+				Sign(invoiceRow, signNum);
+				ObjHelper.GetReps.SaveDocSTT(invoice, (int)DocSendStt.Unsigned);
+				Assert.Equal(new[] { signNum == 1, signNum == 1 }, new[] { Tab(invoice).Contains(NaklResource.ActForBuhSign), Tab(invoice).Contains(NaklResource.ActSignAddAnybody) });
+			}
+			Register();
+			RepDS.DOCSIGNRow actRow = ObjHelper.GetReps.GetDocumentSigningData(act)[0];
+			Sign(actRow, 1);
+			Sign(actRow, 2);
+			Register();
+			Assert.Contains(DocResource.TitleForDirSign, Tab(act, true));
+		}
+
 		/// <summary>The organisation's signers of the cards' (primary documents') subsystem, in order.</summary>
-		private void SignQueue(params DocSignState[] signers)
+		private void SignQueue(params DocSignState[] signers) => SignQueue(((SDoc)1).GetFormPartForSDocType(), signers);
+
+		/// <summary>The organisation's signers of the subsystem, in order.</summary>
+		private void SignQueue(ZFormPartSubSys subSys, params DocSignState[] signers)
 		{
 			for (int i = 0; i < signers.Length; i++)
 				Db.Execute("INSERT INTO SIGNSETTINGS (CODE, IDORG, SUBSYS, ROUTE, POS, SIGNSTATE) VALUES (@p0, @p1, @p2, 0, @p3, @p4)",
-					Db.NextId("SIGNSETTINGS"), _Ctx.FirmCode, (int)((SDoc)1).GetFormPartForSDocType(), i, (int)signers[i]);
+					Db.NextId("SIGNSETTINGS"), _Ctx.FirmCode, (int)subSys, i, (int)signers[i]);
 		}
 
 		[Fact]
