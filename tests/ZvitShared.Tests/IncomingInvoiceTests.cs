@@ -93,6 +93,32 @@ namespace ZvitShared.Tests
 			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)DocSendStt.RevokeSuccessful));
 		}
 
+		/// <summary>J20: the seller's revocation, mailed as MailedRevocationIsAnsweredToTheSeller mails it, of the invoice the buyer has refused (SendRPL)
+		/// is refused: the seller's invoice journals the failed revocation.</summary>
+		[Fact]
+		public void RefusedInvoiceIsNotRevoked()
+		{
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			long card = ReceiveInvoice(seller, buyer, "Receive", out string name, out long invoice);
+			AddSigner(buyer, "2222222222", ZFormPartSubSys.PN);
+			CertSk sellerKey = AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp);
+			AddPartnerAddress(buyer, seller, "seller@test");
+			UseSpecOpServer();
+			var results = new Dictionary<long, Mailer.SendResult>();
+			Assert.True(NaklMailFilter.SendRPL(buyer, null, new List<long> { card }, false, null, results, true, null, false, null, false, true, null, false, null, null, false, null), results[card].ToString());
+			long sign = Db.NextId("DOCSIGN");
+			Db.Execute("INSERT INTO DOCSIGN (CODE, CARDCODE, STATE, FILENAME, SIGNFILE) VALUES (@p0, @p1, 0, @p2, @p3)", sign, invoice, name,
+				new EDIMessage(new EDIMessage.MsgItem(EDIMessage.MsgItemType.MEDOC_KVT) { Body = new EDILikeRpl { FileName = name, Status = "REVOKED" }.ToArray() }).ToBlock());
+			var send = new SendParams(new Mailer.SendRecipientList { new Mailer.SendRecipient(sign, buyer.FirmEDRPOU) }, MailAddrType.EMail) { RefreshView = false, HideResultSendMsgBox = true,
+				AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.EDI } };
+			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[sign]);
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyer.KeysCache.Get(DocSignState.Stamp) }, true);
+
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
+			Assert.Equal(new long[] { 1, 0 }, new[] { DocSendStt.RevokeFailed, DocSendStt.RevokeSuccessful }.Select(s =>
+				Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)s)));
+		}
+
 		/// <summary>J20: a universal-XML invoice mailed by a unit of the organisation (its tax number) becomes a card with the invoice row of the
 		/// received invoices; its confirmation is mailed back to the address of the sender's header.</summary>
 		[Fact]

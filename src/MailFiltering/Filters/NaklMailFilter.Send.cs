@@ -257,7 +257,7 @@ namespace ZvitShared.MailFiltering.Filters
                 if (!string.IsNullOrEmpty(receiverDept))
                     repsIntf.UpdateCardJrnOperPartnerData(operCode, receiverDept, receiverEdrpou);
                 repsIntf.SaveDocKvtStt(cardCode, imported ? DocSendStt.ReplySendedSended : sendStt);
-                ObjHelper.GetNakl.SetNaklSendStatus(cardCode, null, imported ? NaklStatus.Accepted : NaklStatus.Returned);
+                ObjHelper.GetNakl.SetNaklSendStatus(cardCode, imported ? NaklStatus.Answered : NaklStatus.RejectedByBuyer, imported ? NaklStatus.Accepted : NaklStatus.Returned);
                 repsIntf.DFSetRouteEnded(cardCode);
             }
             else if (!string.IsNullOrEmpty(sysMessage) && prt != null)
