@@ -107,6 +107,30 @@ namespace ZvitShared.Tests
 			Assert.Contains((int)DocSendStt.DocShipped, Db.Select("SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
 		}
 
+		/// <summary>J32/J21: the buyer's receipt on an act sent by hand (RtfDocManagerShared.SendDocumentList) names the sender's code, department,
+		/// address and send date; the seller's card journals it.</summary>
+		[Fact]
+		public void BuyersReceiptNamesTheSender()
+		{
+			UseSpecOpServer();
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			Db.Execute("UPDATE ORG SET DEPT = '2' WHERE CODE = @p0", seller.FirmCode);
+			seller.FirmDept = "2";
+			AddSigner(seller, "1234567890", ZFormPartSubSys.All, ZFormPartSubSys.Akcept);
+			CertSk buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp), sellerKey = AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp);
+			AddPartnerAddress(seller, buyer, "buyer@test");
+			AddTemplate("ACT", "SUM", "ROUTE", "OUTID");
+			long card = Card(Db, seller.FirmCode, "ACT", RTFDocRoute.Outgoing, "10");
+			Db.Execute("UPDATE CARD SET PEDRPOU = @p1 WHERE CODE = @p0; UPDATE RDCARD SET PEDRPOU = @p1, DATA = @p2 WHERE CODE = @p0", card, buyer.FirmEDRPOU,
+				ZvitInterface.UniCrypt.ZipPacker.PackRawLZMA(Db.Scalar("SELECT DOCDATA FROM CARD WHERE CODE = @p0", card) as byte[]));
+			Assert.DoesNotContain(new RtfDocManagerShared(seller).SendDocumentList(new List<long> { card }), p => p.Failed);
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
+			Assert.Contains("надісланий " + DateTime.Today.ToShortDateString() + " організацією з кодом ЄДРПОУ " + seller.FirmEDRPOU + " (підрозділ 2, електронна адреса seller@test)",
+				Encoding.GetEncoding(1251).GetString(Db.Scalar<byte[]>("SELECT DATAFILE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", card, (int)DocSendStt.DocShipped)));
+		}
+
 		/// <summary>J35: a primary document as the server hands it out for exchange is read by the link import with its fields and values.</summary>
 		[Fact]
 		public void ExchangedDocumentIsImportedByLink()

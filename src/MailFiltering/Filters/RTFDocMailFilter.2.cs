@@ -662,14 +662,16 @@ namespace ZvitShared.MailFiltering.Filters
                                     // add to send list with left from right swap
                                     string kvtImportFormat = ZvitShared.Resource.DocResource.DocKvt1;
 
+                                    // the sender's code, department, address and send date as the senders write them (MakeHeaderForSend)
                                     string resubmission_mail_xml =
                                         string.Format(kvtImportFormat,
-                                            header.GetValue(MailHeader.HeaderKeys.SND_EDRPOU),
-                                            header.GetValue(MailHeader.HeaderKeys.Snd_Dept_Name),
-                                            header.GetValue(MailHeader.HeaderKeys.HdrSenderMail),
+                                            header.GetValue(MailHeader.HeaderKeys.SenderEdrpou),
+                                            header.GetValue(MailHeader.HeaderKeys.SenderDept),
+                                            header.GetValue(MailHeader.HeaderKeys.SenderAddr),
                                             _Ctx.FirmEDRPOU,
                                             _Ctx.FirmName,
-                                            header.GetValue(MailHeader.HeaderKeys.Mail_Date),
+                                            DateTime.TryParseExact(header.GetValue(MailHeader.HeaderKeys.SendDate), RTFDocMailFilter.DateTimeFormat, CultureInfo.InvariantCulture,
+                                                DateTimeStyles.None, out DateTime sendDate) ? sendDate.ToShortDateString() : null,
                                             DateTime.Now.ToShortDateString(),
                                             DateTime.Now.ToShortTimeString(),
                                             strDocCharcode,
