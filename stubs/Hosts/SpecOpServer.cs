@@ -112,9 +112,10 @@ namespace Hosts
 			if (hd.DOC_TYPE == DocFlowCore.DOC_TYPE_SO_CANUSE)
 				return 0;
 			string rcv = HostFolders.Org(hd.RCV_EDRPOU, hd.RCV_DEPT), snd = HostFolders.Org(hd.EDRPOU, hd.DEPT);
-			// a party's receipt for a delivery (an answer naming the id the delivery carried) is the operator's own
+			// a party's receipt for a delivery (an answer naming the id the delivery carried, the party itself its receiver) is the
+			// operator's own each time it comes
 			string delivered = Path.Combine(Directory.CreateDirectory(Path.Combine(Server, "delivered", snd)).FullName, HostFolders.Safe(hd.ANSWERID ?? ""));
-			if (hd.DOC_TYPE == DocFlowCore.DOC_TYPE_SERVICE && !string.IsNullOrEmpty(hd.ANSWERID) && File.Exists(delivered))
+			if (hd.DOC_TYPE == DocFlowCore.DOC_TYPE_SERVICE && !string.IsNullOrEmpty(hd.ANSWERID) && (File.Exists(delivered) || hd.RCV_EDRPOU == hd.EDRPOU))
 			{
 				File.Delete(delivered);
 				return 0;

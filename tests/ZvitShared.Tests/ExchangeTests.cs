@@ -12,6 +12,7 @@ using ZvitShared.EDI;
 using ZvitShared.Helpers;
 using ZvitShared.MailFiltering;
 using ZvitShared.Mechanics;
+using ZvitShared.Services;
 
 namespace ZvitShared.Tests
 {
@@ -129,6 +130,29 @@ namespace ZvitShared.Tests
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
 			Assert.Contains("надісланий " + DateTime.Today.ToShortDateString() + " організацією з кодом ЄДРПОУ " + seller.FirmEDRPOU + " (підрозділ 2, електронна адреса seller@test)",
 				Encoding.GetEncoding(1251).GetString(Db.Scalar<byte[]>("SELECT DATAFILE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", card, (int)DocSendStt.DocShipped)));
+		}
+
+		/// <summary>J19: the buyer's receive of a delivery handed to it again (its service receipt sent again) leaves nothing in the seller's incoming.</summary>
+		[Fact]
+		public void RepeatedServiceReceiptReachesNobody()
+		{
+			UseSpecOpServer();
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			CertSk sellerKey = AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp);
+			SendInvoice(seller, buyer, buyer.FirmEDRPOU, out CertSk buyerKey, true);
+			IZMail mail = DMF.Config.DMFEnvironment.GetObject<IZMail>();
+			ISpecOp specOp = DMF.Config.DMFEnvironment.GetObject<ISpecOp>();
+			// the delivery as the buyer's receive keeps it, processed, then kept once more as the receive keeps a delivery handed again
+			new SpecOpLikeHandler(buyer).Receive2(new SpecOpRcvParams { SpecOp = specOp, OrgCertSk = buyerKey }, RcvMethod.FromPartners);
+			ZMailFile file = mail.GetMailMessages(RcvMethod.FromPartners, buyer.FirmEDRPOU, null).Single();
+			string from = null;
+			byte[] delivery = mail.GetMailMessage(file, buyer.FirmEDRPOU, null, ref from);
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+			specOp.SaveIncoming(file.Name, '0', RcvMethod.FromPartners, buyer.FirmEDRPOU, null, delivery);
+			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
+
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
+			Assert.Empty(mail.GetMailMessages(RcvMethod.FromPartners, seller.FirmEDRPOU, null));
 		}
 
 		/// <summary>J35: a primary document as the server hands it out for exchange is read by the link import with its fields and values.</summary>
