@@ -40,6 +40,8 @@ namespace DocEditor
 			Controls.Add(_Editor);
 			Controls.Add(bar);
 			_Editor.Controller.BuildReport();
+			// The input goes to the first field, as a host does when a document opens for editing.
+			_Editor.Controller.SetInputFocus();
 			_Editor.Visible = true;
 		}
 

@@ -349,8 +349,11 @@ namespace ZvitShared.TextControl
           // Header and footer rows outside the repeating area never get editors.
           if (cell.Row >= startRow && cell.Row <= tab.Rows.Count - dynRowsFooter)
           {
+            // The values were stored above, and the editors (the active field among them) are
+            // reused under the new cell's names, so the new field is set up without comparing
+            // its name with the active field's.
             if (!PlaceTableCellEditors(cell, tab)
-              || !SetInputForTextField(_EditorInfo.CurrEditedField))
+              || !SetInputForTextField(_EditorInfo.CurrEditedField, true))
             {
               needRestorePos = true;
             }

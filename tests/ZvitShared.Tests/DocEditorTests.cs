@@ -69,29 +69,54 @@ namespace ZvitShared.Tests
 			Assert.Equal("Assembly2", doc.GetTableField("TAB1", 1, "WORK"));
 		}
 
-		private static void Send(Control control, string method, EventArgs e) =>
+		internal static object Send(Control control, string method, object e) =>
 			typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(control, new object[] { e });
 
 		/// <summary>A click on the character at the position, as the mouse gives it.</summary>
-		private static void Click(TXTextDesktopControlAdapter editor, int pos)
+		internal static void Click(TXTextDesktopControlAdapter editor, int pos)
 		{
 			editor.Select(pos, 0);
 			System.Drawing.Point at = editor.InputPosition.Location;
 			Send(editor, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, (at.X - editor.ScrollLocation.X) * editor.ZoomFactor / 1500, (at.Y - editor.ScrollLocation.Y) * editor.ZoomFactor / 1500 + 1, 0));
 		}
 
+		/// <summary>Opens a copy of the example's document in the example's editor, runs the user's steps (given the editor and typing), saves it and gives the saved document.</summary>
+		internal static System.Xml.XmlDocument EditExample(string dir, Action<TXTextDesktopControlAdapter, Action<string>> steps)
+		{
+			foreach (string file in new[] { "Template.xml", "Document.xml" })
+				if (!File.Exists(Path.Combine(dir, file)))
+					File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample", file), Path.Combine(dir, file));
+			using (var form = new DocEditor.UCDocEditor(Path.Combine(dir, "Template.xml"), Path.Combine(dir, "Document.xml")))
+			{
+				TXTextDesktopControlAdapter editor = form.Controls.OfType<TXTextDesktopControlAdapter>().Single();
+				steps(editor, text => text.ToList().ForEach(c => Send(editor, "OnKeyPress", new KeyPressEventArgs(c))));
+				form.Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+			}
+			var saved = new System.Xml.XmlDocument();
+			saved.Load(Path.Combine(dir, "Document.xml"));
+			return saved;
+		}
+
+		private static System.Xml.XmlDocument EditExample(Action<TXTextDesktopControlAdapter, Action<string>> steps)
+		{
+			CurrentConfig.LoadConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DocEditor.ifaces.config"));
+			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+			try
+			{
+				return EditExample(dir, steps);
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
+		}
+
 		/// <summary>Issue 33: typing into cells of two rows of the example's document and clicking between them keeps every value.</summary>
 		[Fact]
 		public void ExampleCellsKeepTheirValuesWhenClickedBetween()
 		{
-			CurrentConfig.LoadConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DocEditor.ifaces.config"));
-			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
-			foreach (string file in new[] { "Template.xml", "Document.xml" })
-				File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample", file), Path.Combine(dir, file));
-			using (var form = new DocEditor.UCDocEditor(Path.Combine(dir, "Template.xml"), Path.Combine(dir, "Document.xml")))
+			System.Xml.XmlDocument saved = EditExample((editor, type) =>
 			{
-				TXTextDesktopControlAdapter editor = form.Controls.OfType<TXTextDesktopControlAdapter>().Single();
-				Action<string> type = text => text.ToList().ForEach(c => Send(editor, "OnKeyPress", new KeyPressEventArgs(c)));
 				Click(editor, editor.Text.IndexOf("Assembly") + 8);
 				type(" line");
 				Click(editor, editor.Text.IndexOf('\t', editor.Text.IndexOf("Assembly line")) + 2);
@@ -99,12 +124,24 @@ namespace ZvitShared.Tests
 				type("7");
 				Click(editor, editor.Text.IndexOf("Design") + 6);
 				type("X");
-				form.Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single(b => b.Text == "Save").PerformClick();
-			}
-			var saved = new System.Xml.XmlDocument();
-			saved.Load(Path.Combine(dir, "Document.xml"));
-			Directory.Delete(dir, true);
+			});
 			Assert.Equal(new[] { "DesignX", "2", "Assembly line", "7" }, saved.SelectNodes("//ROW[@TAB='1']/VALUE").Cast<System.Xml.XmlNode>().Select(n => n.InnerText));
+		}
+
+		/// <summary>Issue 40: the date field clicked first takes its mask, and a text cell clicked after a number cell takes every typed character.</summary>
+		[Fact]
+		public void ExampleFieldsTypeUnderTheirOwnMasks()
+		{
+			System.Xml.XmlDocument saved = EditExample((editor, type) =>
+			{
+				Click(editor, editor.Text.IndexOf("Date: ") + 8);
+				type("15012027");
+				Click(editor, editor.Text.IndexOf("5,00") + 2);
+				Click(editor, editor.Text.IndexOf("Assembly") + 8);
+				type(" line77");
+			});
+			Assert.Equal("15.01.2027", saved.SelectSingleNode("//ROW[@NAME='DOCDATE']/VALUE").InnerText);
+			Assert.Equal("Assembly line77", saved.SelectSingleNode("//ROW[@TAB='1'][@LINE='1'][@NAME='WORK']/VALUE").InnerText);
 		}
 	}
 }
