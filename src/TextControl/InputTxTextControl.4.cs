@@ -574,6 +574,11 @@ namespace ZvitShared.TextControl
             //Полуаем значение данных документа
             string txVal = DocImpl.GetTableField(tableName, row,
                 fieldName, false);
+            // A picked reference-book record is edited as the name the document shows for it.
+            if (txVal != null && txVal.StartsWith("<dictionary-value"))
+            {
+                txVal = _Formatter.GetFormattedValue(pXInfo, txVal);
+            }
             // форматирование числового значения
             if ((pXInfo.Type == TypeProperty.Double || (pXInfo.Type == TypeProperty.Dictionary && pXInfo.DicType == TypeProperty.Double)) && !isnumsrt)
             {

@@ -30,8 +30,11 @@ namespace ZvitShared.Tests
 			Db.Execute("INSERT INTO HBDEPART (IDORG, NUM, NAME) VALUES (1, '1', 'Sales'), (1, @p0, @p1), (2, @p0, @p2)", _Stores.Substring(7), _Stores, "Other " + _Stores);
 		}
 
-		/// <summary>Once the dictionary's window shows, notes the names it lists and picks the row named (else the one it shows chosen) as a user would.</summary>
-		private static void PickWhenShown(string name, List<string> listed = null)
+		/// <summary>
+		/// Once the dictionary's window shows, notes the names it lists and picks the row named (else the one it shows chosen) as a user
+		/// would; or presses Escape on it, noting whether that closed it.
+		/// </summary>
+		private static void PickWhenShown(string name, List<string> listed = null, bool escape = false)
 		{
 			var timer = new Timer { Interval = 100 };
 			timer.Tick += (s, e) =>
@@ -42,6 +45,13 @@ namespace ZvitShared.Tests
 				timer.Dispose();
 				DataGridView grid = form.Controls.OfType<DataGridView>().Single();
 				listed?.AddRange(grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["NAME"].Value as string));
+				if (escape)
+				{
+					DocEditorTests.Send(grid, "ProcessDialogKey", Keys.Escape);
+					listed?.Add(form.DialogResult.ToString());
+					form.DialogResult = DialogResult.Cancel;
+					return;
+				}
 				if (name != null)
 					grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => name.Equals(r.Cells["NAME"].Value)).Cells["NAME"];
 				((Button)form.AcceptButton).PerformClick();
@@ -94,6 +104,49 @@ namespace ZvitShared.Tests
 
 				Assert.Equal(_Stores, record["NAME"]);
 			}
+		}
+
+		/// <summary>Issue 40: the example's field entered again shows the held record's name and keeps it; F3 opens on that record, Escape closes the picker.</summary>
+		[Fact]
+		public void ExampleFieldKeepsItsRecordWhenEnteredAgain()
+		{
+			string shown = null;
+			var escaped = new List<string>();
+			var msg = new Message();
+			System.Xml.XmlDocument saved = DocEditorTests.EditExample(Dir, (editor, type) =>
+			{
+				Assert.True(editor.Controller.SetTxTextFocus("MAIN", "DEPT", 0));
+				PickWhenShown(_Stores);
+				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
+				DocEditorTests.Click(editor, editor.Text.IndexOf("Firm: ") + 8);
+				DocEditorTests.Click(editor, editor.Text.IndexOf("1): ") + 5);
+				shown = editor.Text;
+				PickWhenShown(null);
+				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
+				PickWhenShown(null, escaped, true);
+				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
+			});
+			Assert.Contains("1): " + _Stores + "\n", shown);
+			Assert.Equal("Cancel", escaped.Last());
+			Assert.Contains("dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\"", saved.OuterXml);
+		}
+
+		/// <summary>Issue 40: the values of the document's fields that the field's dicfilter names narrow the records the picker lists.</summary>
+		[Fact]
+		public void ExamplePickerListsTheRecordsOfTheDocumentsFilter()
+		{
+			string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample");
+			File.WriteAllText(Path.Combine(Dir, "Template.xml"), File.ReadAllText(Path.Combine(sample, "Template.xml")).Replace("DICFIELD=\"NAME\"", "DICFIELD=\"NAME\" EXT=\"dicfilter=DOCNUM\""));
+			File.WriteAllText(Path.Combine(Dir, "Document.xml"), File.ReadAllText(Path.Combine(sample, "Document.xml")).Replace("<VALUE>17</VALUE>", "<VALUE>" + _Stores.Substring(7) + "</VALUE>"));
+			var listed = new List<string>();
+			var msg = new Message();
+			DocEditorTests.EditExample(Dir, (editor, type) =>
+			{
+				Assert.True(editor.Controller.SetTxTextFocus("MAIN", "DEPT", 0));
+				PickWhenShown(null, listed);
+				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
+			});
+			Assert.Equal(new[] { _Stores }, listed);
 		}
 	}
 }

@@ -7,7 +7,7 @@ namespace DMF.Report.Control
 {
 	/// <summary>
 	/// A reference book's records in a list, its visible columns only (a column marked "invisible" is hidden); Enter,
-	/// a double click or OK picks the current record.
+	/// a double click or OK picks the current record, Escape or Cancel closes it.
 	/// </summary>
 	internal class DictionaryForm : Form
 	{
@@ -16,6 +16,7 @@ namespace DMF.Report.Control
 		/// <summary>The picked record.</summary>
 		public DataRow Picked { get; private set; }
 
+		/// <param name="num">The record shown chosen: its NUM, or the NAME a field shows for it.</param>
 		public DictionaryForm(DataTable table, string num, string caption)
 		{
 			Text = caption;
@@ -26,7 +27,7 @@ namespace DMF.Report.Control
 			_Grid.CellDoubleClick += (s, e) => Pick();
 			var ok = new Button { Text = "OK", Dock = DockStyle.Bottom };
 			ok.Click += (s, e) => Pick();
-			var cancel = new Button { DialogResult = DialogResult.Cancel, Visible = false };
+			var cancel = new Button { Text = "Скасувати", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom };
 			Controls.Add(_Grid);
 			Controls.Add(ok);
 			Controls.Add(cancel);
@@ -40,7 +41,7 @@ namespace DMF.Report.Control
 					column.Visible = !source.ExtendedProperties.ContainsKey("invisible");
 					column.HeaderText = source.Caption;
 				}
-				DataGridViewRow current = _Grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => table.Columns.Contains("NUM") && ((DataRowView)r.DataBoundItem)["NUM"].ToString() == num);
+				DataGridViewRow current = _Grid.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => new[] { "NUM", "NAME" }.Any(c => table.Columns.Contains(c) && ((DataRowView)r.DataBoundItem)[c].ToString() == num));
 				if (current != null)
 					_Grid.CurrentCell = current.Cells.Cast<DataGridViewCell>().First(c => c.Visible);
 			};

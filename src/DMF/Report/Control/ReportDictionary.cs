@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -37,6 +38,9 @@ namespace DMF.Report.Control
 			// The document's filter (a row filter expression) narrows the records shown.
 			if (!string.IsNullOrEmpty(arg.Filter))
 				rows.DefaultView.RowFilter = arg.Filter;
+			// The values of the document's fields that the field's "dicfilter" names keep only the records holding each of them.
+			foreach (DataRow row in rows.Select().Where(r => arg.DicDocData.Any(d => !string.IsNullOrEmpty(d.Value) && !r.ItemArray.Any(v => Convert.ToString(v) == d.Value))))
+				rows.Rows.Remove(row);
 			Dictionary<string, object> record = GetRecord(rows, value, refBook.GetDictCaptionByName(rows.TableName));
 			if (record == null)
 				return false;
@@ -49,7 +53,7 @@ namespace DMF.Report.Control
 		}
 
 		/// <summary>
-		/// Shows the records of the table under the caption, the one whose NUM is num chosen; the record the user picks,
+		/// Shows the records of the table under the caption, the one whose NUM (or NAME) is num chosen; the record the user picks,
 		/// by column name, or null when the user cancels.
 		/// </summary>
 		public Dictionary<string, object> GetRecord(DataTable table, string num, string caption)
