@@ -65,6 +65,30 @@ namespace ZvitInterface {
             }
         }
         
+        public static string ImportErrDuplicate {
+            get {
+                return ResourceManager.GetString("ImportErrDuplicate", resourceCulture);
+            }
+        }
+        
+        public static string ImportErrNoElements {
+            get {
+                return ResourceManager.GetString("ImportErrNoElements", resourceCulture);
+            }
+        }
+        
+        public static string ImportErrNotXml {
+            get {
+                return ResourceManager.GetString("ImportErrNotXml", resourceCulture);
+            }
+        }
+        
+        public static string ImportErrWrongFirm {
+            get {
+                return ResourceManager.GetString("ImportErrWrongFirm", resourceCulture);
+            }
+        }
+        
         public static string ImportMess1 {
             get {
                 return ResourceManager.GetString("ImportMess1", resourceCulture);

@@ -67,7 +67,7 @@ namespace ZvitServer
 						item = reps.ImportXMLDoc(table.File.FileName, data, Guid.Empty, task.IdOrg, false, task.CheckDuplicates, null, task.IdUser, DocMoveType.None, null, task.IsBackground);
 						item.pImpProtocol = head;
 						if (item.pImpFilesCardCode <= 0)
-							item = Refused(head + ": " + item.pImpFilesCancelled + " " + string.Join("; ", item.ErrorList));
+							item = Refused(head + ": " + string.Join("; ", item.ErrorList));
 					}
 					result.Add(item);
 					if (item.pImpFilesCardCode > 0)

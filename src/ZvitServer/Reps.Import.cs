@@ -33,7 +33,7 @@ namespace ZvitServer
 			XmlDocument xml = Declar(buffer);
 			var cards = xml?.SelectNodes("/" + ZDocImpItem.UNIXML_ROOT + "/ORG/CARD").Cast<XmlElement>().ToList();
 			if (cards == null || cards.Count == 0)
-				return new List<ZDocImpItem> { Failed(new ZDocImpItem { pImpFilesFileName = fileName, pDocMoveType = moveType }, DocImpCancelled.InvalidSDoc, "/ZVIT/ORG/CARD") };
+				return new List<ZDocImpItem> { Failed(new ZDocImpItem { pImpFilesFileName = fileName, pDocMoveType = moveType }, DocImpCancelled.InvalidSDoc, string.Format(DocRst.ImportErrNoElements, "/ZVIT/ORG/CARD")) };
 			string tin = xml.SelectSingleNode("//EDRPOU")?.InnerText.Trim();
 			var check = checkNakl ? NaklCheckDuplicateOptions.CheckStrict : NaklCheckDuplicateOptions.None;
 			return cards.Select(c => ImportUniCard(fileName, c, tin, firmc, idUser, moveType, check, typeDup)).ToList();
@@ -46,7 +46,7 @@ namespace ZvitServer
 			XmlElement rows = card["DOCUMENT"];
 			var item = new ZDocImpItem { pImpFilesFileName = fileName, pDocMoveType = moveType, pImpFilesCreateDate = DateTime.Now, pImpFilesFormCharCode = charCode };
 			if (string.IsNullOrEmpty(charCode) || rows == null)
-				return Failed(item, DocImpCancelled.InvalidSDoc, "CHARCODE, DOCUMENT");
+				return Failed(item, DocImpCancelled.InvalidSDoc, string.Format(DocRst.ImportErrNoElements, "CHARCODE, DOCUMENT"));
 			string docId = Field("DOCID");
 			if (!string.IsNullOrEmpty(docId) && typeDup != TypeImpDup.None)
 			{
@@ -54,7 +54,7 @@ namespace ZvitServer
 				if (existing > 0)
 				{
 					item.pExistingCardCode = existing;
-					return Failed(item, DocImpCancelled.Dublicate, docId);
+					return Failed(item, DocImpCancelled.Dublicate, string.Format(DocRst.ImportErrDuplicate, docId));
 				}
 			}
 			bool incoming = moveType == DocMoveType.Incoming || moveType == DocMoveType.Income || moveType == DocMoveType.Input || moveType == DocMoveType.InOutgoing;
@@ -69,7 +69,7 @@ namespace ZvitServer
 				return item;
 			}
 			if (!incoming && tin != null && tin != FirmEdrpou(firmCode))
-				return Failed(item, DocImpCancelled.FILE_WRONG_FIRM_CODE, null);
+				return Failed(item, DocImpCancelled.FILE_WRONG_FIRM_CODE, string.Format(DocRst.ImportErrWrongFirm, tin));
 			RTFDocument doc = RTFDocument.FromBinaryRTFString(Encoding.UTF8.GetString(tmpl[0].RTFDOC));
 			doc.ReadXml(rows);
 			// a card document has no form: the program takes form code 0 for one
@@ -161,7 +161,7 @@ namespace ZvitServer
 				var one = new XmlDocument();
 				one.AppendChild(one.ImportNode(declar, true));
 				ZDocImpItem item = Import(dept, Encoding.UTF8.GetBytes(one.OuterXml), firmCode, idUser, DocMoveType.Incoming, NaklCheckDuplicateOptions.None, null);
-				item.pImpProtocol = string.Format(DocRst.ImportMess2, item.pImpFilesFormCharCode) + Environment.NewLine + (item.pImpFilesCardCode <= 0 ? item.pImpFilesCancelled + " " + string.Join("; ", item.ErrorList) :
+				item.pImpProtocol = string.Format(DocRst.ImportMess2, item.pImpFilesFormCharCode) + Environment.NewLine + (item.pImpFilesCardCode <= 0 ? string.Join("; ", item.ErrorList) :
 					string.Format(DocRst.ImportMess2_2, item.pImpFilesDocName) + Environment.NewLine + string.Format(DocRst.ImportMess3, PeriodInfo.GetPeriodAnsiName(item.pImpFilesPerDate, (EPeriodType)item.pImpFilesPerType, true)));
 				items.Add(item);
 			}

@@ -61,11 +61,11 @@ namespace ZvitServer
 			}
 			catch (XmlException ex)
 			{
-				return Failed(item, DocImpCancelled.AnotherError, ex.Message);
+				return Failed(item, DocImpCancelled.AnotherError, string.Format(DocRst.ImportErrNotXml, ex.Message));
 			}
 			XmlElement head = xml.SelectSingleNode("/DECLAR/DECLARHEAD") as XmlElement, body = xml.SelectSingleNode("/DECLAR/DECLARBODY") as XmlElement;
 			if (head == null || body == null)
-				return Failed(item, DocImpCancelled.InvalidSDoc, "DECLAR/DECLARHEAD, DECLAR/DECLARBODY");
+				return Failed(item, DocImpCancelled.InvalidSDoc, string.Format(DocRst.ImportErrNoElements, "DECLAR/DECLARHEAD, DECLAR/DECLARBODY"));
 			string Head(string name) => head[name]?.InnerText.Trim();
 			string Body(string name) => body[name]?.InnerText.Trim();
 
@@ -76,7 +76,7 @@ namespace ZvitServer
 			DMFEnvironment.GetObject<IOrg>().GetEDRPOUAndDeptByCode(firmCode, out edrpou, out orgDept);
 			string tin = Head("TIN") ?? Body("HTINSEL");
 			if (ownOnly && (edrpou == null || tin != edrpou) || partner != null && tin != partner)
-				return Failed(item, DocImpCancelled.FILE_WRONG_FIRM_CODE, null);
+				return Failed(item, DocImpCancelled.FILE_WRONG_FIRM_CODE, string.Format(DocRst.ImportErrWrongFirm, tin));
 
 			bool nakl = charCode.IsNaklForm();
 			string docNum = nakl ? Body("HNUM") : Head("C_DOC_CNT");
@@ -103,7 +103,7 @@ namespace ZvitServer
 				if (existing > 0)
 				{
 					item.pExistingCardCode = existing;
-					return Failed(item, DocImpCancelled.Dublicate, string.Format("{0} № {1}", item.pImpFilesDocName, docNum));
+					return Failed(item, DocImpCancelled.Dublicate, string.Format(DocRst.ImportErrDuplicate, string.Format("{0} № {1}", item.pImpFilesDocName, docNum)));
 				}
 			}
 

@@ -23,7 +23,9 @@ namespace ZvitServer
 			get
 			{
 				var configured = new SQLKeeper(SQLKeeper.ConfiguredConnection);
-				return new[] { configured.Database }.Concat(configured.Select("SELECT DATNAME FROM PG_DATABASE WHERE NOT DATISTEMPLATE AND HAS_DATABASE_PRIVILEGE(DATNAME, 'CONNECT') ORDER BY 1")
+				// read through the server's maintenance database, so that the list needs no configured database
+				var server = new SQLKeeper(new NpgsqlConnectionStringBuilder(SQLKeeper.ConfiguredConnection) { Database = "postgres" }.ConnectionString);
+				return new[] { configured.Database }.Concat(server.Select("SELECT DATNAME FROM PG_DATABASE WHERE NOT DATISTEMPLATE AND HAS_DATABASE_PRIVILEGE(DATNAME, 'CONNECT') ORDER BY 1")
 					.Rows.Cast<DataRow>().Select(r => (string)r[0])).Distinct().Select(name => new ConnectionInfo { Name = name }).ToList();
 			}
 		}

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -14,6 +15,8 @@ namespace ZvitInterface.UniCrypt
 	public class UCCert
 	{
 		static readonly List<UCCert> _TrustedRoots = new List<UCCert>();
+		/// <summary>The folder of roots (*.cer named by serial) also trusted when none loaded signed a certificate; set by Init.</summary>
+		internal static string RootStore;
 
 		public string Serial;
 		public string Name;
@@ -159,6 +162,12 @@ namespace ZvitInterface.UniCrypt
 		internal int VerifyChain()
 		{
 			UCCert issuer = FindRoot(r => r.SubjectKeyId == AuthorityKeyId && r.Serial == IssuerSerial);
+			string stored = RootStore == null || IssuerSerial == null ? null : Path.Combine(RootStore, Path.GetFileName(IssuerSerial) + ".cer");
+			if (issuer == null && File.Exists(stored))
+			{
+				AddTrustedRoot(File.ReadAllBytes(stored));
+				issuer = FindRoot(r => r.SubjectKeyId == AuthorityKeyId && r.Serial == IssuerSerial);
+			}
 			if (issuer == null)
 				return (int)(IsSelfSigned ? CryptErrors.BDERR_NOT_TRUSTED_CERT_OR_CRL : CryptErrors.BadChain);
 			using (var rsa = UCFormat.PublicKey(issuer.PublicKey))

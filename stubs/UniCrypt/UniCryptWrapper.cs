@@ -48,10 +48,16 @@ namespace ZvitInterface.UniCrypt
 			public byte[] OutBuf;
 		}
 
-		/// <summary>Loads the trusted root certificates (*.cer) of rootCertDir; a log file, when given, gets the failed calls.</summary>
+		/// <summary>The machine's store of trusted roots (*.cer named by serial), where the certificate authority's stand-in publishes its root.</summary>
+		public static readonly string MachineRoots = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "UniCrypt", "Roots");
+
+		/// <summary>Loads the trusted root certificates (*.cer) of rootCertDir; without one, trusts the roots of the machine's store (MachineRoots).
+		/// A log file, when given, gets the failed calls.</summary>
 		public static int Init(string rootCertDir, string logFile, bool reload)
 		{
 			_LogFile = logFile;
+			if (string.IsNullOrEmpty(rootCertDir))
+				UCCert.RootStore = MachineRoots;
 			if (string.IsNullOrEmpty(rootCertDir) || !Directory.Exists(rootCertDir))
 				return 0;
 			foreach (string f in Directory.GetFiles(rootCertDir, "*.cer"))

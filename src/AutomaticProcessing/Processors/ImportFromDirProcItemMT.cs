@@ -357,9 +357,10 @@ namespace ZvitShared.AutomaticProcessing.Processors {
 								if(stopProc) {
 									importer.ProgressParam[i].StopProcess = true;
 								}
-								// A max of -1 also ends a slot. Once ended, a slot is never read
+								// A max of -1 also ends a slot, and so does the end of the import (a
+								// refused record is never counted). Once ended, a slot is never read
 								// again and its progress parameter is removed just once.
-								if(curr == max || max == -1) {
+								if(curr == max || max == -1 || isThreadTerninated) {
 									isProgressValueReset[i] = true;
 									_Prog.DelProgressParam(importer.ProgressParam[i].Id);
 								}
