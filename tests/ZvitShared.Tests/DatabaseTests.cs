@@ -38,6 +38,29 @@ namespace ZvitShared.Tests
 			Assert.ThrowsAny<Exception>(() => connect.Connect(new ConnectionInfo { Name = "no_such_database_" + _Edrpou }));
 		}
 
+		/// <summary>S1 -d: the databases are offered when the configured one is absent (a program of its own, its db_connection naming none).</summary>
+		[Fact]
+		public void DatabasesAreOfferedWithTheConfiguredOneAbsent()
+		{
+			AppDomain program = AppDomain.CreateDomain("program", null, AppDomain.CurrentDomain.SetupInformation);
+			try
+			{
+				program.DoCallBack(ListWithTheConfiguredDatabaseAbsent);
+				Assert.Contains(Db.Database, (string[])program.GetData("names"));
+			}
+			finally
+			{
+				AppDomain.Unload(program);
+			}
+		}
+
+		private static void ListWithTheConfiguredDatabaseAbsent()
+		{
+			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
+			DMFEnvironment.CurrEnvironment["db_connection"] = SQLKeeper.ConfiguredConnection + "_absent";
+			AppDomain.CurrentDomain.SetData("names", DMFEnvironment.GetObject<IStartupConnect>().Connections.Select(c => c.Name).ToArray());
+		}
+
 		[Fact]
 		public void ImportedInvoiceIsFoundAndKeepsStatusAndJournal()
 		{

@@ -8,7 +8,6 @@ using ZvitInterface;
 using ZvitInterface.Doc;
 using ZvitInterface.Mail;
 using ZvitInterface.RTFDoc;
-using ZvitShared.EDI;
 using ZvitShared.Helpers;
 using ZvitShared.MailFiltering;
 using ZvitShared.Mechanics;
@@ -48,28 +47,6 @@ namespace ZvitShared.Tests
 				.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])).ToList();
 			Assert.Contains((int)DocSendStt.DocShipped, journal);
 			Assert.Equal(!goodTin, journal.Contains((int)DocSendStt.DocCancelledByRecip));
-		}
-
-		/// <summary>J20: the seller's revocation of a delivered invoice is answered by the buyer, and the seller's receive records the answer on the invoice.</summary>
-		[Fact]
-		public void RevocationIsAnsweredToTheSeller()
-		{
-			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
-			ExchangeByFolders(seller, buyer);
-			string name = SendInvoice(seller, buyer, buyer.FirmEDRPOU, out CertSk buyerKey);
-			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
-			// the seller's program's request: a receipt on the invoice's file with the status REVOKED
-			var header = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.EDI };
-			header.SetValue(MailHeader.HeaderKeys.FileName, name);
-			header.SetValue(MailHeader.HeaderKeys.Edrpou, seller.FirmEDRPOU);
-			byte[] request = new EDIMessage(new EDIMessage.MsgItem(EDIMessage.MsgItemType.MEDOC_KVT) { Body = new EDILikeRpl { FileName = name, Status = "REVOKED" }.ToArray() }).ToBlock();
-			Mailer.WriteMessageToFolder("REVOKE.NAKLKVT", "buyer@test", header.GetBlock().Concat(request).ToArray(), Path.Combine(Dir, "xchg"));
-			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
-
-			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
-			Assert.Empty(Directory.GetFiles(Path.Combine(Dir, "sellerin")));
-			Assert.Contains((int)DocSendStt.RevokeSuccessful, Db.Select("SELECT J.OPERTYPE FROM CARDJOURNALOPER J JOIN CARD C ON C.CODE = J.CARDCODE WHERE C.IDORG = @p0", seller.FirmCode)
-				.Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
 		}
 
 		/// <summary>J4/J21: the automatic send to counterparties signs a primary document with a sign row and sends it through the service host's

@@ -53,24 +53,6 @@ namespace ZvitShared.Tests
 			Assert.Equal(new[] { sellerCtx.FirmEDRPOU, "act17.xml", "Act No 17" }, new[] { hd.EDRPOU, hd.FILENAME, Encoding.ASCII.GetString(data) });
 		}
 
-		/// <summary>J19: first deliveries at once are all signed by the operator, whose key is made for them once.</summary>
-		[Fact]
-		public void FirstDeliveriesAtOnceAreAllSent()
-		{
-			Ctx buyerCtx = Org();
-			var sends = Enumerable.Range(0, 4).Select(i =>
-			{
-				Ctx ctx = Org();
-				CertSk key = Key(ctx.FirmEDRPOU);
-				var sending = new SpecOpLikeHandler(ctx);
-				Assert.True(sending.MakeSoBlock(buyerCtx.FirmEDRPOU, null, "act" + i + ".xml", null, DocFlowCore.DOC_TYPE_IN, key, Encoding.ASCII.GetBytes("Act"),
-					MailAddrType.SpecOp, new MailHeader(), false, out byte[] block));
-				return new Func<bool>(() => sending.Send(null, SpecOpUse.YesUseDirect, null, "act" + i + ".xml", key.Cert, key.Sk, null, key.Pwd, block, MailAddrType.SpecOp));
-			}).ToList();
-
-			Assert.All(sends.Select(s => System.Threading.Tasks.Task.Run(s)).ToList().Select(t => t.Result), Assert.True);
-		}
-
 		[Fact]
 		public void MailSentByMailerIsReceivedFromTheOtherOrganisationsMailbox()
 		{

@@ -60,10 +60,32 @@ namespace ZvitShared.Tests
 			Ctx ctx = AddOrg("Seller");
 			Db.Execute("UPDATE ORG SET INDTAXNUM = '1234567890' WHERE CODE = @p0", ctx.FirmCode);
 			string dir = ExportDbf(ctx, ImportInvoices(ctx, ctx.FirmEDRPOU, "32")[0].ImpItems[0].pImpFilesCardCode, Card(Db, ctx.FirmCode, "ACT", RTFDocRoute.Outgoing, "1"));
+			var progress = (ZvitServer.Progress)DMFEnvironment.GetObject<IProgress>();
+			long first = progress.GetProgressParam().Id;
 
 			List<string> log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportDirName"] = dir });
 
 			Assert.Contains(string.Format(ZvitSharedResource.ImportResMessage, 1, 1), log);
+			// the DBF's progress slot (the only ones counting files done) ends with its import
+			for (long id = first, last = progress.GetProgressParam().Id; id < last; id++)
+				Assert.False(progress.Find(id)?.ProgressCur2 > 0);
+		}
+
+		/// <summary>J9: refused documents are journaled with their reasons: a DBF's invoice imported already, a file of another firm.</summary>
+		[Fact]
+		public void RefusalsAreJournaledWithTheirReasons()
+		{
+			Ctx ctx = AddOrg("Seller");
+			Db.Execute("UPDATE ORG SET INDTAXNUM = '1234567890' WHERE CODE = @p0", ctx.FirmCode);
+			string dir = ExportDbf(ctx, ImportInvoices(ctx, ctx.FirmEDRPOU, "33")[0].ImpItems[0].pImpFilesCardCode);
+			ImportInvoices(ctx, ctx.FirmEDRPOU, "33");
+			string other = InvoiceFiles(ctx, "11111111", "34")[0];
+			File.Move(other, Path.Combine(dir, "other.xml"));
+
+			string log = string.Join("\n", RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportDirName"] = dir }));
+
+			Assert.Contains(string.Format(DocRst.ImportErrDuplicate, ""), log);
+			Assert.Contains(string.Format(DocRst.ImportMess7, "other.xml") + Environment.NewLine + string.Format(DocRst.ImportErrWrongFirm, "11111111"), log);
 		}
 
 		/// <summary>The cards exported to a portable DBF (then deleted), unzipped into a folder; the folder.</summary>
@@ -146,7 +168,7 @@ namespace ZvitShared.Tests
 			List<string> log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportDirName"] = Dir });
 
 			Assert.Equal(0, Db.Scalar<int>("SELECT COUNT(*) FROM CARD WHERE IDORG = @p0", ctx.FirmCode));
-			Assert.Contains(log, l => l.StartsWith(string.Format(DocRst.ImportMess1, "SCH_PACK3.xml")) && l.Contains(DocImpCancelled.FILE_WRONG_FIRM_CODE.ToString()));
+			Assert.Contains(log, l => l.StartsWith(string.Format(DocRst.ImportMess1, "SCH_PACK3.xml")) && l.Contains(string.Format(DocRst.ImportErrWrongFirm, "11111111")));
 			Assert.Contains(string.Format(ZvitSharedResource.ImportResMessage, 1, 0), log);
 		}
 	}

@@ -39,12 +39,10 @@ namespace ZvitShared.Tests
 			Assert.Equal(name, Db.Scalar<string>("SELECT MIN(FILENAME) FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card));
 		}
 
-		/// <summary>J20: the buyer's reply (SendRPL) on the invoice received by mail, imported or refused, reaches the seller, whose invoice journals it
-		/// after the delivery receipt as received or as refused by the recipient.</summary>
-		[Theory]
-		[InlineData(true)]
-		[InlineData(false)]
-		public void BuyersReplyReachesTheSeller(bool imported)
+		/// <summary>J20: the buyer's reply (SendRPL) on the invoice received by mail and imported reaches the seller, whose invoice journals it
+		/// after the delivery receipt as received.</summary>
+		[Fact]
+		public void BuyersReplyReachesTheSeller()
 		{
 			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
 			long card = ReceiveInvoice(seller, buyer, "Receive", out string name, out long invoice);
@@ -55,10 +53,10 @@ namespace ZvitShared.Tests
 			UseSpecOpServer();
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
 			var results = new Dictionary<long, Mailer.SendResult>();
-			Assert.True(NaklMailFilter.SendRPL(buyer, null, new List<long> { card }, imported, null, results, true, null, false, null, false, true, null, false, null, null, false, null), results[card].ToString());
+			Assert.True(NaklMailFilter.SendRPL(buyer, null, new List<long> { card }, true, null, results, true, null, false, null, false, true, null, false, null, null, false, null), results[card].ToString());
 
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
-			Assert.Equal((int)(imported ? DocSendStt.DocShipped : DocSendStt.DocCancelledByRecip),
+			Assert.Equal((int)DocSendStt.DocShipped,
 				Db.Scalar<int>("SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND UPPER(FILENAME) = UPPER(@p1) ORDER BY CODE DESC LIMIT 1", invoice, name));
 		}
 

@@ -54,6 +54,34 @@ namespace ZvitShared.Tests
 			Assert.Equal("Підписи на документі вірні", UnwrapUtils.ChekSignBuf(ctx, signed, DateTime.Now));
 		}
 
+		/// <summary>J33/S1: a process started as the programs start (Init without a folder of roots) trusts the authority's root from the machine's store.</summary>
+		[Fact]
+		public void ProgramStartedWithoutRootFolderVerifiesTheAuthoritysSigner()
+		{
+			Ctx ctx = AddOrg("Seller", "12345678");
+			CertSk key = AddSigningKey(ctx, "1234567890");
+			Assert.Equal(0, SignHelper.MakeSignWithTSP(ctx, Encoding.ASCII.GetBytes("Act No 17"), out byte[] signed, key.Sk, null, key.Cert, "pwd", false,
+				ZFormPart.DOCSS, true, false, 0, SubSystems.NotSet, useCadesSign: true));
+			AppDomain program = AppDomain.CreateDomain("program", null, AppDomain.CurrentDomain.SetupInformation);
+			try
+			{
+				program.SetData("signed", signed);
+				program.DoCallBack(ParseAsTheProgram);
+				Assert.Equal("Act No 17", program.GetData("text"));
+			}
+			finally
+			{
+				AppDomain.Unload(program);
+			}
+		}
+
+		private static void ParseAsTheProgram()
+		{
+			UniCryptWrapper.Init(null, null, false);
+			DocOpParser.ParseOpBlockValidateSigners((byte[])AppDomain.CurrentDomain.GetData("signed"), false, out OpInfo info);
+			AppDomain.CurrentDomain.SetData("text", info.Text);
+		}
+
 		[Fact]
 		public void TamperedCadesSignatureIsReportedBad()
 		{
