@@ -71,14 +71,10 @@ namespace ZvitShared.Tests
 			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)DocSendStt.DocShipped));
 		}
 
-		/// <summary>J20: the seller's revocation of the invoice the buyer received by mail, mailed as well, is answered to the address of its header;
-		/// the seller's invoice journals the answer.</summary>
-		[Fact]
-		public void MailedRevocationIsAnsweredToTheSeller()
+		/// <summary>The seller's program's request, a receipt on the invoice's file with the status REVOKED, mailed as Mailer.Send mails a signed
+		/// document; the buyer receives it.</summary>
+		private void MailRevocation(Ctx seller, Ctx buyer, string name, long invoice)
 		{
-			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
-			ReceiveInvoice(seller, buyer, "Receive", out string name, out long invoice);
-			// the seller's program's request, a receipt on the invoice's file with the status REVOKED, mailed as Mailer.Send mails a signed document
 			long sign = Db.NextId("DOCSIGN");
 			Db.Execute("INSERT INTO DOCSIGN (CODE, CARDCODE, STATE, FILENAME, SIGNFILE) VALUES (@p0, @p1, 0, @p2, @p3)", sign, invoice, name,
 				new EDIMessage(new EDIMessage.MsgItem(EDIMessage.MsgItemType.MEDOC_KVT) { Body = new EDILikeRpl { FileName = name, Status = "REVOKED" }.ToArray() }).ToBlock());
@@ -86,6 +82,16 @@ namespace ZvitShared.Tests
 				AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.EDI } };
 			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[sign]);
 			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyer.KeysCache.Get(DocSignState.Stamp) }, true);
+		}
+
+		/// <summary>J20: the seller's revocation of the invoice the buyer received by mail, mailed as well, is answered to the address of its header;
+		/// the seller's invoice journals the answer.</summary>
+		[Fact]
+		public void MailedRevocationIsAnsweredToTheSeller()
+		{
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			ReceiveInvoice(seller, buyer, "Receive", out string name, out long invoice);
+			MailRevocation(seller, buyer, name, invoice);
 
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp) }, true);
 			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)DocSendStt.RevokeSuccessful));
@@ -104,13 +110,7 @@ namespace ZvitShared.Tests
 			UseSpecOpServer();
 			var results = new Dictionary<long, Mailer.SendResult>();
 			Assert.True(NaklMailFilter.SendRPL(buyer, null, new List<long> { card }, false, null, results, true, null, false, null, false, true, null, false, null, null, false, null), results[card].ToString());
-			long sign = Db.NextId("DOCSIGN");
-			Db.Execute("INSERT INTO DOCSIGN (CODE, CARDCODE, STATE, FILENAME, SIGNFILE) VALUES (@p0, @p1, 0, @p2, @p3)", sign, invoice, name,
-				new EDIMessage(new EDIMessage.MsgItem(EDIMessage.MsgItemType.MEDOC_KVT) { Body = new EDILikeRpl { FileName = name, Status = "REVOKED" }.ToArray() }).ToBlock());
-			var send = new SendParams(new Mailer.SendRecipientList { new Mailer.SendRecipient(sign, buyer.FirmEDRPOU) }, MailAddrType.EMail) { RefreshView = false, HideResultSendMsgBox = true,
-				AddHdr = new MailHeader { HdrKvtDocType = MailHeader.KvtDocType.EDI } };
-			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[sign]);
-			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyer.KeysCache.Get(DocSignState.Stamp) }, true);
+			MailRevocation(seller, buyer, name, invoice);
 
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
 			Assert.Equal(new long[] { 1, 0 }, new[] { DocSendStt.RevokeFailed, DocSendStt.RevokeSuccessful }.Select(s =>
