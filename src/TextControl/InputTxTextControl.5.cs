@@ -750,7 +750,7 @@ namespace ZvitShared.TextControl
               }
               if (!(StoreTxtTextFieldValueToDoc(_EditorInfo.CurrEditedField)
                   && PlaceTableCellEditors(curTab.Cells.GetItem(curRow, curCol), curTab)
-                  && SetInputForTextField(_EditorInfo.CurrEditedField)))
+                  && SetInputForTextField(_EditorInfo.CurrEditedField, true)))
               {
                 RestorePrevInputPosition();
               }

@@ -128,7 +128,8 @@ namespace ZvitShared.Tests
 			Assert.Equal(new[] { "DesignX", "2", "Assembly line", "7" }, saved.SelectNodes("//ROW[@TAB='1']/VALUE").Cast<System.Xml.XmlNode>().Select(n => n.InnerText));
 		}
 
-		/// <summary>Issue 40: the date field clicked first takes its mask, and a text cell clicked after a number cell takes every typed character.</summary>
+		/// <summary>Issue 40: the date field clicked first takes its mask, and a text cell clicked, or reached by an arrow key, after a number cell takes every
+		/// typed character.</summary>
 		[Fact]
 		public void ExampleFieldsTypeUnderTheirOwnMasks()
 		{
@@ -139,9 +140,16 @@ namespace ZvitShared.Tests
 				Click(editor, editor.Text.IndexOf("5,00") + 2);
 				Click(editor, editor.Text.IndexOf("Assembly") + 8);
 				type(" line77");
+				// the arrow key from a number cell to the text cell at its left
+				Click(editor, editor.Text.IndexOf("2,00") + 2);
+				Click(editor, editor.Text.IndexOf("2,00"));
+				var msg = new Message();
+				editor.Controller.ProcessCmdKey(ref msg, Keys.Left);
+				Send(editor, "OnKeyDown", new KeyEventArgs(Keys.Left));
+				type(" x1");
 			});
 			Assert.Equal("15.01.2027", saved.SelectSingleNode("//ROW[@NAME='DOCDATE']/VALUE").InnerText);
-			Assert.Equal("Assembly line77", saved.SelectSingleNode("//ROW[@TAB='1'][@LINE='1'][@NAME='WORK']/VALUE").InnerText);
+			Assert.Equal(new[] { "Design x1", "Assembly line77" }, saved.SelectNodes("//ROW[@TAB='1'][@NAME='WORK']/VALUE").Cast<System.Xml.XmlNode>().Select(n => n.InnerText));
 		}
 	}
 }
