@@ -39,6 +39,20 @@ namespace ZvitShared.Tests
 			Assert.Equal(name, Db.Scalar<string>("SELECT MIN(FILENAME) FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card));
 		}
 
+		/// <summary>The buyer's reply (SendRPL) on the invoice it received, imported or refused, once the seller has received the delivery receipt;
+		/// the reply goes through the special operator's stand-in (SendRPL's way for a counterparty). The seller's key.</summary>
+		private CertSk Reply(Ctx seller, Ctx buyer, long card, bool imported)
+		{
+			AddSigner(buyer, "2222222222", ZFormPartSubSys.PN);
+			CertSk sellerKey = AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp);
+			AddPartnerAddress(buyer, seller, "seller@test");
+			UseSpecOpServer();
+			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
+			var results = new Dictionary<long, Mailer.SendResult>();
+			Assert.True(NaklMailFilter.SendRPL(buyer, null, new List<long> { card }, imported, null, results, true, null, false, null, false, true, null, false, null, null, false, null), results[card].ToString());
+			return sellerKey;
+		}
+
 		/// <summary>J20: the buyer's reply (SendRPL) on the invoice received by mail and imported reaches the seller, whose invoice journals it
 		/// after the delivery receipt as received.</summary>
 		[Fact]
@@ -46,14 +60,7 @@ namespace ZvitShared.Tests
 		{
 			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
 			long card = ReceiveInvoice(seller, buyer, "Receive", out string name, out long invoice);
-			AddSigner(buyer, "2222222222", ZFormPartSubSys.PN);
-			CertSk sellerKey = AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp);
-			AddPartnerAddress(buyer, seller, "seller@test");
-			// the reply goes through the special operator's stand-in (SendRPL's way for a counterparty)
-			UseSpecOpServer();
-			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
-			var results = new Dictionary<long, Mailer.SendResult>();
-			Assert.True(NaklMailFilter.SendRPL(buyer, null, new List<long> { card }, true, null, results, true, null, false, null, false, true, null, false, null, null, false, null), results[card].ToString());
+			CertSk sellerKey = Reply(seller, buyer, card, true);
 
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
 			Assert.Equal((int)DocSendStt.DocShipped,
@@ -104,12 +111,7 @@ namespace ZvitShared.Tests
 		{
 			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
 			long card = ReceiveInvoice(seller, buyer, "Receive", out string name, out long invoice);
-			AddSigner(buyer, "2222222222", ZFormPartSubSys.PN);
-			CertSk sellerKey = AddSigningKey(seller, seller.FirmEDRPOU, DocSignState.Stamp);
-			AddPartnerAddress(buyer, seller, "seller@test");
-			UseSpecOpServer();
-			var results = new Dictionary<long, Mailer.SendResult>();
-			Assert.True(NaklMailFilter.SendRPL(buyer, null, new List<long> { card }, false, null, results, true, null, false, null, false, true, null, false, null, null, false, null), results[card].ToString());
+			CertSk sellerKey = Reply(seller, buyer, card, false);
 			MailRevocation(seller, buyer, name, invoice);
 
 			new Mailer(seller).ReceiveCorrespondence(new List<CertSk> { sellerKey }, true);
