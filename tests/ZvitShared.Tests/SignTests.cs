@@ -40,13 +40,20 @@ namespace ZvitShared.Tests
 			Assert.NotEqual("", result.ToString());
 		}
 
-		[Fact]
-		public void CadesSignatureIsUnwrappedAndReportedCorrect()
+		/// <summary>"Act No 17" signed (CAdES) by the seller's key that the certificate authority issued.</summary>
+		private byte[] SignedAct(out Ctx ctx)
 		{
-			Ctx ctx = AddOrg("Seller", "12345678");
+			ctx = AddOrg("Seller", "12345678");
 			CertSk key = AddSigningKey(ctx, "1234567890");
 			Assert.Equal(0, SignHelper.MakeSignWithTSP(ctx, Encoding.ASCII.GetBytes("Act No 17"), out byte[] signed, key.Sk, null, key.Cert, "pwd", false,
 				ZFormPart.DOCSS, true, false, 0, SubSystems.NotSet, useCadesSign: true));
+			return signed;
+		}
+
+		[Fact]
+		public void CadesSignatureIsUnwrappedAndReportedCorrect()
+		{
+			byte[] signed = SignedAct(out Ctx ctx);
 
 			Assert.Equal(0, UnwrapUtils.SkipSign(signed, out byte[] data, out string inn, out _));
 			Assert.Equal("Act No 17", Encoding.ASCII.GetString(data));
@@ -58,10 +65,7 @@ namespace ZvitShared.Tests
 		[Fact]
 		public void ProgramStartedWithoutRootFolderVerifiesTheAuthoritysSigner()
 		{
-			Ctx ctx = AddOrg("Seller", "12345678");
-			CertSk key = AddSigningKey(ctx, "1234567890");
-			Assert.Equal(0, SignHelper.MakeSignWithTSP(ctx, Encoding.ASCII.GetBytes("Act No 17"), out byte[] signed, key.Sk, null, key.Cert, "pwd", false,
-				ZFormPart.DOCSS, true, false, 0, SubSystems.NotSet, useCadesSign: true));
+			byte[] signed = SignedAct(out _);
 			AppDomain program = AppDomain.CreateDomain("program", null, AppDomain.CurrentDomain.SetupInformation);
 			try
 			{
@@ -85,11 +89,7 @@ namespace ZvitShared.Tests
 		[Fact]
 		public void TamperedCadesSignatureIsReportedBad()
 		{
-			Ctx ctx = AddOrg("Seller", "12345678");
-			CertSk key = AddSigningKey(ctx, "1234567890");
-			byte[] data = Encoding.ASCII.GetBytes("Act No 17");
-			Assert.Equal(0, SignHelper.MakeSignWithTSP(ctx, data, out byte[] signed, key.Sk, null, key.Cert, "pwd", false,
-				ZFormPart.DOCSS, true, false, 0, SubSystems.NotSet, useCadesSign: true));
+			byte[] signed = SignedAct(out Ctx ctx), data = Encoding.ASCII.GetBytes("Act No 17");
 
 			signed[IndexOf(signed, data) + 4] ^= 1;
 			Assert.Equal("Підписи на документі неправильні", UnwrapUtils.ChekSignBuf(ctx, signed, DateTime.Now));
