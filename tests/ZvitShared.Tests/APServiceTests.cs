@@ -85,9 +85,13 @@ namespace ZvitShared.Tests
 				Assert.Empty(control.PreStart());
 				Assert.True(control.Start(starter), control.GetLastStartProtocol());
 
-				for (int i = 0; i < 120 && (Directory.GetFiles(impDir).Length > 0 || File.Exists(optimaFile)); i++)
+				// The ERP import journals a file after deleting it: wait for the journal line too.
+				string log = "";
+				for (int i = 0; i < 120 && (Directory.GetFiles(impDir).Length > 0 || !log.Contains("Успішно імпортовано файл : " + optimaFile)); i++)
+				{
 					Thread.Sleep(500);
-				string log = string.Join(Environment.NewLine, control.GetStateComplex(org, (int)user, 5).SubscriptionStates.Messages);
+					log = string.Join(Environment.NewLine, control.GetStateComplex(org, (int)user, 5).SubscriptionStates.Messages);
+				}
 
 				Assert.True(ObjHelper.GetReps.GetCardCodeByFileName("J1201010_1.xml") > 0, log);
 				// The ERP import deletes a file once it is imported.
