@@ -314,10 +314,12 @@ namespace ZvitShared.AutomaticProcessing
 				if (_Stop)
 					return;
 				// The folder import waits while a client uploads into the import folder (ExtendImportBlocking).
-				if (item.LogEnumName == LogEnum.IMPORT_FROM_DIR && Client.Blockings.IsBlocked(Ctx.FirmCode, Client.Blockings.BlockingKind.Import))
-					continue;
-				if (IsActive(item.Settings.ActivationDays, item.Settings.ActivationStart, item.Settings.ActivationEnd, DateTime.Now))
+				// It is the current processor before the check, so that from then on ExtendImportBlocking refuses.
+				CurrentProcessor = item.LogEnumName;
+				if (!(item.LogEnumName == LogEnum.IMPORT_FROM_DIR && Client.Blockings.IsBlocked(Ctx.FirmCode, Client.Blockings.BlockingKind.Import))
+					&& IsActive(item.Settings.ActivationDays, item.Settings.ActivationStart, item.Settings.ActivationEnd, DateTime.Now))
 					RunItem(item);
+				CurrentProcessor = null;
 			}
 		}
 
