@@ -32,9 +32,9 @@ namespace ZvitShared.Tests
 
 		/// <summary>
 		/// Once the dictionary's window shows, notes the names it lists and picks the row named (else the one it shows chosen) as a user
-		/// would; or presses Escape on it, noting whether that closed it.
+		/// would, by OK or by the key given (Enter); or presses Escape on it, noting whether that closed it.
 		/// </summary>
-		private static void PickWhenShown(string name, List<string> listed = null, bool escape = false)
+		private static void PickWhenShown(string name, List<string> listed = null, Keys key = Keys.None)
 		{
 			var timer = new Timer { Interval = 100 };
 			timer.Tick += (s, e) =>
@@ -45,7 +45,7 @@ namespace ZvitShared.Tests
 				timer.Dispose();
 				DataGridView grid = form.Controls.OfType<DataGridView>().Single();
 				listed?.AddRange(grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["NAME"].Value as string));
-				if (escape)
+				if (key == Keys.Escape)
 				{
 					DocEditorTests.Send(grid, "ProcessDialogKey", Keys.Escape);
 					listed?.Add(form.DialogResult.ToString());
@@ -54,7 +54,15 @@ namespace ZvitShared.Tests
 				}
 				if (name != null)
 					grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => name.Equals(r.Cells["NAME"].Value)).Cells["NAME"];
-				((Button)form.AcceptButton).PerformClick();
+				if (key == Keys.None)
+					((Button)form.AcceptButton).PerformClick();
+				else
+				{
+					// Enter reaches the list as a key down (the list takes it as an input key); a window it leaves open is closed.
+					DocEditorTests.Send(grid, "OnKeyDown", new KeyEventArgs(key));
+					if (form.DialogResult == DialogResult.None)
+						form.DialogResult = DialogResult.Cancel;
+				}
 			};
 			timer.Start();
 		}
@@ -123,11 +131,25 @@ namespace ZvitShared.Tests
 				shown = editor.Text;
 				PickWhenShown(null);
 				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
-				PickWhenShown(null, escaped, true);
+				PickWhenShown(null, escaped, Keys.Escape);
 				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
 			});
 			Assert.Contains("1): " + _Stores + "\n", shown);
 			Assert.Equal("Cancel", escaped.Last());
+			Assert.Contains("dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\"", saved.OuterXml);
+		}
+
+		/// <summary>Issue 45: Enter in the picker picks the current record, as a double click does.</summary>
+		[Fact]
+		public void ExamplePickerTakesTheRecordOnEnter()
+		{
+			var msg = new Message();
+			System.Xml.XmlDocument saved = DocEditorTests.EditExample(Dir, (editor, type) =>
+			{
+				Assert.True(editor.Controller.SetTxTextFocus("MAIN", "DEPT", 0));
+				PickWhenShown(_Stores, key: Keys.Enter);
+				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
+			});
 			Assert.Contains("dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\"", saved.OuterXml);
 		}
 

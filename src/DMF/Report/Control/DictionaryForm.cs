@@ -25,6 +25,8 @@ namespace DMF.Report.Control
 			_Grid = new DataGridView { Dock = DockStyle.Fill, ReadOnly = true, AllowUserToAddRows = false, SelectionMode = DataGridViewSelectionMode.FullRowSelect,
 				MultiSelect = false, AutoGenerateColumns = true, DataSource = table };
 			_Grid.CellDoubleClick += (s, e) => Pick();
+			// The grid takes Enter itself (it moves to the next row), so the form's AcceptButton never sees it.
+			_Grid.KeyDown += (s, e) => { if (e.KeyCode == Keys.Enter) Pick(); };
 			var ok = new Button { Text = "OK", Dock = DockStyle.Bottom };
 			ok.Click += (s, e) => Pick();
 			var cancel = new Button { Text = "Скасувати", DialogResult = DialogResult.Cancel, Dock = DockStyle.Bottom };
