@@ -153,22 +153,34 @@ namespace ZvitShared.Tests
 			Assert.Contains("dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\"", saved.OuterXml);
 		}
 
-		/// <summary>Issue 40: the values of the document's fields that the field's dicfilter names narrow the records the picker lists.</summary>
+		/// <summary>Issues 40, 45: the partner field's dicfilter lists only the partners whose DEPT holds the department typed or picked (its NUM);
+		/// DOCNUM, which the partners have no column for, does not narrow them.</summary>
 		[Fact]
 		public void ExamplePickerListsTheRecordsOfTheDocumentsFilter()
 		{
-			string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample");
-			File.WriteAllText(Path.Combine(Dir, "Template.xml"), File.ReadAllText(Path.Combine(sample, "Template.xml")).Replace("DICFIELD=\"NAME\"", "DICFIELD=\"NAME\" EXT=\"dicfilter=DOCNUM\""));
-			File.WriteAllText(Path.Combine(Dir, "Document.xml"), File.ReadAllText(Path.Combine(sample, "Document.xml")).Replace("<VALUE>17</VALUE>", "<VALUE>" + _Stores.Substring(7) + "</VALUE>"));
+			string typed = System.Guid.NewGuid().ToString();
+			Db.Execute("INSERT INTO HBDICT (CODE, TABLENAME, CAPTION) VALUES (2, 'HBPARTNER', 'Partners') ON CONFLICT DO NOTHING");
+			Db.Execute("INSERT INTO HBPARTNER (NAME, DEPT) VALUES ('Typed A', @p0), ('Picked A', @p1), ('Picked B', @p1), ('Other', 'x')", typed, _Stores.Substring(7));
+			File.WriteAllText(Path.Combine(Dir, "Template.xml"), File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample", "Template.xml"))
+				.Replace("DESCR=\"Department\" />", "DESCR=\"Department\" /><PROP NAME=\"PARTNER\" TYPE=\"String\" INDEX=\"8\" DIC=\"2\" DICFIELD=\"NAME\" EXT=\"dicfilter=DEPT;DOCNUM\" />")
+				.Replace("[DEPT]}}\\par", "[DEPT]}}\\par Partner: {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [PARTNER]}}\\par"));
 			var listed = new List<string>();
 			var msg = new Message();
 			DocEditorTests.EditExample(Dir, (editor, type) =>
 			{
 				Assert.True(editor.Controller.SetTxTextFocus("MAIN", "DEPT", 0));
-				PickWhenShown(null, listed);
+				type(typed);
+				DocEditorTests.Click(editor, editor.Text.IndexOf("Partner: ") + 10);
+				PickWhenShown(null, listed, Keys.Escape);
+				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
+				Assert.True(editor.Controller.SetTxTextFocus("MAIN", "DEPT", 0));
+				PickWhenShown(_Stores);
+				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
+				DocEditorTests.Click(editor, editor.Text.IndexOf("Partner: ") + 10);
+				PickWhenShown(null, listed, Keys.Escape);
 				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
 			});
-			Assert.Equal(new[] { _Stores }, listed);
+			Assert.Equal(new[] { "Typed A", "Cancel", "Picked A", "Picked B", "Cancel" }, listed);
 		}
 	}
 }

@@ -38,9 +38,14 @@ namespace DMF.Report.Control
 			// The document's filter (a row filter expression) narrows the records shown.
 			if (!string.IsNullOrEmpty(arg.Filter))
 				rows.DefaultView.RowFilter = arg.Filter;
-			// The values of the document's fields that the field's "dicfilter" names keep only the records holding each of them.
-			foreach (DataRow row in rows.Select().Where(r => arg.DicDocData.Any(d => !string.IsNullOrEmpty(d.Value) && !r.ItemArray.Any(v => Convert.ToString(v) == d.Value))))
-				rows.Rows.Remove(row);
+			// The value of each document field that the field's "dicfilter" names keeps only the records whose column named like that field
+			// holds it (of a picked record, its value); a field the book has no column for does not narrow it.
+			foreach (DocDicData data in arg.DicDocData.Where(d => !string.IsNullOrEmpty(d.Value) && rows.Columns.Contains(d.FieldName)))
+			{
+				string held = data.Value.StartsWith("<dictionary-value") ? System.Xml.Linq.XElement.Parse(data.Value).Attribute("value")?.Value : data.Value;
+				foreach (DataRow row in rows.Select().Where(r => Convert.ToString(r[data.FieldName]) != held))
+					rows.Rows.Remove(row);
+			}
 			Dictionary<string, object> record = GetRecord(rows, value, refBook.GetDictCaptionByName(rows.TableName));
 			if (record == null)
 				return false;
