@@ -32,9 +32,9 @@ namespace ZvitShared.Tests
 
 		/// <summary>
 		/// Once the dictionary's window shows, notes the names it lists and picks the row named (else the one it shows chosen) as a user
-		/// would; or presses Escape on it, noting whether that closed it.
+		/// would, by OK or by the key given (Enter); or presses Escape on it, noting whether that closed it.
 		/// </summary>
-		private static void PickWhenShown(string name, List<string> listed = null, bool escape = false)
+		private static void PickWhenShown(string name, List<string> listed = null, Keys key = Keys.None)
 		{
 			var timer = new Timer { Interval = 100 };
 			timer.Tick += (s, e) =>
@@ -45,7 +45,7 @@ namespace ZvitShared.Tests
 				timer.Dispose();
 				DataGridView grid = form.Controls.OfType<DataGridView>().Single();
 				listed?.AddRange(grid.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["NAME"].Value as string));
-				if (escape)
+				if (key == Keys.Escape)
 				{
 					DocEditorTests.Send(grid, "ProcessDialogKey", Keys.Escape);
 					listed?.Add(form.DialogResult.ToString());
@@ -54,7 +54,15 @@ namespace ZvitShared.Tests
 				}
 				if (name != null)
 					grid.CurrentCell = grid.Rows.Cast<DataGridViewRow>().Single(r => name.Equals(r.Cells["NAME"].Value)).Cells["NAME"];
-				((Button)form.AcceptButton).PerformClick();
+				if (key == Keys.None)
+					((Button)form.AcceptButton).PerformClick();
+				else
+				{
+					// Enter reaches the list as a key down (the list takes it as an input key); a window it leaves open is closed.
+					DocEditorTests.Send(grid, "OnKeyDown", new KeyEventArgs(key));
+					if (form.DialogResult == DialogResult.None)
+						form.DialogResult = DialogResult.Cancel;
+				}
 			};
 			timer.Start();
 		}
@@ -123,7 +131,7 @@ namespace ZvitShared.Tests
 				shown = editor.Text;
 				PickWhenShown(null);
 				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
-				PickWhenShown(null, escaped, true);
+				PickWhenShown(null, escaped, Keys.Escape);
 				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
 			});
 			Assert.Contains("1): " + _Stores + "\n", shown);
@@ -131,22 +139,48 @@ namespace ZvitShared.Tests
 			Assert.Contains("dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\"", saved.OuterXml);
 		}
 
-		/// <summary>Issue 40: the values of the document's fields that the field's dicfilter names narrow the records the picker lists.</summary>
+		/// <summary>Issue 45: Enter in the picker picks the current record, as a double click does.</summary>
+		[Fact]
+		public void ExamplePickerTakesTheRecordOnEnter()
+		{
+			var msg = new Message();
+			System.Xml.XmlDocument saved = DocEditorTests.EditExample(Dir, (editor, type) =>
+			{
+				Assert.True(editor.Controller.SetTxTextFocus("MAIN", "DEPT", 0));
+				PickWhenShown(_Stores, key: Keys.Enter);
+				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
+			});
+			Assert.Contains("dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\"", saved.OuterXml);
+		}
+
+		/// <summary>Issues 40, 45: the partner field's dicfilter lists only the partners whose DEPT holds the department typed or picked (its NUM);
+		/// DOCNUM, which the partners have no column for, does not narrow them.</summary>
 		[Fact]
 		public void ExamplePickerListsTheRecordsOfTheDocumentsFilter()
 		{
-			string sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample");
-			File.WriteAllText(Path.Combine(Dir, "Template.xml"), File.ReadAllText(Path.Combine(sample, "Template.xml")).Replace("DICFIELD=\"NAME\"", "DICFIELD=\"NAME\" EXT=\"dicfilter=DOCNUM\""));
-			File.WriteAllText(Path.Combine(Dir, "Document.xml"), File.ReadAllText(Path.Combine(sample, "Document.xml")).Replace("<VALUE>17</VALUE>", "<VALUE>" + _Stores.Substring(7) + "</VALUE>"));
+			string typed = System.Guid.NewGuid().ToString();
+			Db.Execute("INSERT INTO HBDICT (CODE, TABLENAME, CAPTION) VALUES (2, 'HBPARTNER', 'Partners') ON CONFLICT DO NOTHING");
+			Db.Execute("INSERT INTO HBPARTNER (NAME, DEPT) VALUES ('Typed A', @p0), ('Picked A', @p1), ('Picked B', @p1), ('Other', 'x')", typed, _Stores.Substring(7));
+			File.WriteAllText(Path.Combine(Dir, "Template.xml"), File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Sample", "Template.xml"))
+				.Replace("DESCR=\"Department\" />", "DESCR=\"Department\" /><PROP NAME=\"PARTNER\" TYPE=\"String\" INDEX=\"8\" DIC=\"2\" DICFIELD=\"NAME\" EXT=\"dicfilter=DEPT;DOCNUM\" />")
+				.Replace("[DEPT]}}\\par", "[DEPT]}}\\par Partner: {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [PARTNER]}}\\par"));
 			var listed = new List<string>();
 			var msg = new Message();
 			DocEditorTests.EditExample(Dir, (editor, type) =>
 			{
 				Assert.True(editor.Controller.SetTxTextFocus("MAIN", "DEPT", 0));
-				PickWhenShown(null, listed);
+				type(typed);
+				DocEditorTests.Click(editor, editor.Text.IndexOf("Partner: ") + 10);
+				PickWhenShown(null, listed, Keys.Escape);
+				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
+				Assert.True(editor.Controller.SetTxTextFocus("MAIN", "DEPT", 0));
+				PickWhenShown(_Stores);
+				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
+				DocEditorTests.Click(editor, editor.Text.IndexOf("Partner: ") + 10);
+				PickWhenShown(null, listed, Keys.Escape);
 				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
 			});
-			Assert.Equal(new[] { _Stores }, listed);
+			Assert.Equal(new[] { "Typed A", "Cancel", "Picked A", "Picked B", "Cancel" }, listed);
 		}
 	}
 }
