@@ -7,6 +7,7 @@ namespace ZvitInterface
     {
         None = 0,
         PartnerSent = 3,
+        PartnerSended = 3,
         NAKL_DELIVERED = 4,
         PartnerDelivered = 4,
         Accepted = 6,
@@ -14,11 +15,14 @@ namespace ZvitInterface
         NAKL_RETURNED = 7,
         Rejected = 7,
         Sent = 9,
+        DPASended = 9,
         Delivered = 10,
         NAKL_ACCEPTED = 12,
         Registered = 12,
+        SENDED = 12,
         GovRejected = 13,
         NAKL_NOT_ACCEPTED = 13,
+        REJECTED = 13,
         DSTOSend = 14,
         DSTransported = 15,
         DccTemporary = 16,
@@ -35,8 +39,6 @@ namespace ZvitInterface
         InShipped = 29,
         OK = 35,
         POST_PROCESSING = 36,
-        PartnerSended = 38,
-        REJECTED = 40,
         Received = 41,
         Recieved = 42,
         RecievedByDPA = 43,
@@ -45,7 +47,6 @@ namespace ZvitInterface
         RejectedByBuyer = 48,
         RejectedBySeller = 49,
         Returned = 50,
-        SENDED = 51,
         SignedForSend2 = 54,
         WrongSend = 55,
         Answered = 56,
@@ -58,7 +59,6 @@ namespace ZvitInterface
         CorrReceived = 63,
         DELETED = 64,
         DPANotValid = 65,
-        DPASended = 66,
         DSInit = 67
     }
 }
