@@ -29,7 +29,7 @@ namespace ZvitInterface
 		List<NaklQueryItem> GetNaklQueries(List<long> cardCodes, DateTime? dateBeg, DateTime? dateEnd, bool ignoreWithKvt, long firmCode);
 		NaklStatus GetNaklSendDPAStatus(long cardCode, long? firmCode = null);
 		MailAddrType GetNaklSender(long cardCode, long formCode);
-		void GetNaklSendStatuses(long cardCode, long? firmCode, out int operType, out int status);
+		void GetNaklSendStatuses(long cardCode, long? firmCode, out int dpaStatus, out int partnerStatus);
 		int GetNaklSendStt(long cardCode);
 		string GetOrigFilenamePartner(long cardCode, bool partner);
 		DocPostamtRcvInfo GetPostamtDocInfo(long cardCode);

@@ -29,20 +29,30 @@ namespace ZvitServer
 
 		public NaklStatus GetNaklSendDPAStatus(long cardCode, long? firmCode = null) => (NaklStatus)GetNaklSendStt(cardCode);
 
-		/// <summary>The status of the last operation (<paramref name="operType"/>) and of the invoice.</summary>
-		public void GetNaklSendStatuses(long cardCode, long? firmCode, out int operType, out int status)
+		/// <summary>The statuses the tax service's side gives an invoice (NAKL.SENDSTT); any other is the partner's side's (NAKL.SENDPERSON).</summary>
+		private static readonly NaklStatus[] DpaStatuses = { NaklStatus.Sent, NaklStatus.Delivered, NaklStatus.Registered, NaklStatus.GovRejected, NaklStatus.DccTemporary,
+			NaklStatus.DeclineDPA, NaklStatus.DpaCancelled, NaklStatus.DpaCompleted, NaklStatus.DpaPeriodCancel, NaklStatus.FIN_DEP_ACCEPTED, NaklStatus.FIN_DEP_REJECTED,
+			NaklStatus.OK, NaklStatus.POST_PROCESSING, NaklStatus.RecievedByDPA, NaklStatus.RegistredDPA, NaklStatus.CANCELED, NaklStatus.DELETED, NaklStatus.DPANotValid };
+
+		/// <summary>
+		/// The tax service's status of the invoice (<paramref name="dpaStatus"/>; the invoice's own answer, NAKL.OPERSTT, when it has one,
+		/// as the buyer's revocation check reads it) and the partner's status.
+		/// </summary>
+		public void GetNaklSendStatuses(long cardCode, long? firmCode, out int dpaStatus, out int partnerStatus)
 		{
-			DataTable t = Db.Select("SELECT COALESCE(OPERSTT, 0) AS O, COALESCE(SENDSTT, 0) AS S FROM NAKL WHERE CARDCODE = @p0", cardCode);
-			operType = t.Rows.Count > 0 ? Convert.ToInt32(t.Rows[0]["O"]) : 0;
-			status = t.Rows.Count > 0 ? Convert.ToInt32(t.Rows[0]["S"]) : 0;
+			DataTable t = Db.Select("SELECT COALESCE(OPERSTT, SENDSTT, 0) AS O, COALESCE(SENDPERSON, 0) AS S FROM NAKL WHERE CARDCODE = @p0", cardCode);
+			dpaStatus = t.Rows.Count > 0 ? Convert.ToInt32(t.Rows[0]["O"]) : 0;
+			partnerStatus = t.Rows.Count > 0 ? Convert.ToInt32(t.Rows[0]["S"]) : 0;
 		}
 
+		/// <summary>Writes the status in its side's column (the tax service's or the partner's), with the invoice's own answer (<paramref name="operStatus"/>) when given.</summary>
 		public void SetNaklSendStatus(long cardCode, NaklStatus? operStatus, NaklStatus status)
 		{
+			string column = DpaStatuses.Contains(status) ? "SENDSTT" : "SENDPERSON";
 			if (operStatus.HasValue)
-				Set(cardCode, "SENDSTT,OPERSTT", (int)status, (int)operStatus.Value);
+				Set(cardCode, column + ",OPERSTT", (int)status, (int)operStatus.Value);
 			else
-				Set(cardCode, "SENDSTT", (int)status);
+				Set(cardCode, column, (int)status);
 		}
 
 		/// <summary>Sets the status of the invoice whose file (import or journal) has the name.</summary>

@@ -93,7 +93,7 @@ namespace ZvitShared.Tests
 			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[sign]);
 
 			Assert.Equal("Invoice 17", Encoding.ASCII.GetString(ReceiveSigned(buyer, buyerKey, out _, out _)));
-			Assert.Equal((int)NaklStatus.PartnerSended, Db.Scalar<int>("SELECT SENDSTT FROM NAKL WHERE CARDCODE = @p0", card));
+			Assert.Equal((int)NaklStatus.PartnerSended, Db.Scalar<int>("SELECT SENDPERSON FROM NAKL WHERE CARDCODE = @p0", card));
 		}
 
 		/// <summary>The seller (its director signs, its mail servers set) and the buyer in its address book by e-mail, the buyer's certificate registered; the buyer's key.</summary>

@@ -5,14 +5,16 @@ using System.Text;
 using Xunit;
 using ZvitData;
 using ZvitInterface;
+using ZvitInterface.Mail;
 using ZvitInterface.RTFDoc;
 using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
+using ZvitShared.Resource;
 
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J29/J3: a signed tax invoice sent to the tax service for registration.
+	/// J29/J3: a signed tax invoice sent to the tax service for registration; J20/J39, its statuses after the tax service's answer and the send to the partner.
 	/// </summary>
 	public class TaxServiceSendTests : DatabaseTest
 	{
@@ -20,8 +22,68 @@ namespace ZvitShared.Tests
 		public void SignedInvoiceIsMailedToTaxService()
 		{
 			Ctx seller = Org("seller@test");
+			long card = SendToTaxService(seller, out RepDS.DOCSIGNRow row, out Ctx dps, out CertSk dpsKey);
+
+			Assert.Equal(row.SIGNFILE, ReceiveSigned(dps, dpsKey, out _, out _));
+			Assert.Equal((int)NaklStatus.DPASended, Db.Scalar<int>("SELECT SENDSTT FROM NAKL WHERE CARDCODE = @p0", card));
+			Assert.Equal(new[] { (int)DocSendStt.SendPostTo, (int)DocSendStt.SendPostTo, (int)MailAddrType.DPGroup, 1 }, Db.Select("SELECT (SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = C.CODE ORDER BY CODE DESC LIMIT 1), " +
+				"SENDSTT, SNDLASTADRTYPE, (SELECT COUNT(*) FROM DFINPROC WHERE CARDCODE = C.CODE) FROM CARD C WHERE CODE = @p0", card).Rows[0].ItemArray.Select(Convert.ToInt32));
+		}
+
+		/// <summary>
+		/// J20/J39: the invoice sent to the tax service, registered (or rejected) by the tax service's final receipt, then mailed to the partner keeps
+		/// the tax service's status beside the partner's: in processing it offers sending to the partner again; out of it its history says it was sent to the partner.
+		/// </summary>
+		[Theory]
+		[InlineData("0", NaklStatus.Registered)]
+		[InlineData("1", NaklStatus.GovRejected)]
+		public void RegisteredInvoiceMailedToPartnerKeepsItsRegistration(string rejected, NaklStatus status)
+		{
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
+			long card = SendToTaxService(seller, out RepDS.DOCSIGNRow row, out _, out _);
+			// the tax service's final receipt (IsAccepted 1: rejected) as IncomingInvoiceTests.TaxServiceReceiptMarksSentInvoiceRegistered gives it
+			var header = new MailHeader { HdrStType = MailHeader.StType.GOVQuery };
+			header.SetValue(MailHeader.HeaderKeys.GovAttachmentFN, "26500" + seller.FirmEDRPOU + "0J1201016100000001711220262650.XML");
+			header.SetValue(MailHeader.HeaderKeys.DPAAttachmentFN, row.FILENAME);
+			header.SetValue(MailHeader.HeaderKeys.Dpa_Value, "2");
+			header.SetValue(MailHeader.HeaderKeys.TypeKvtFin, "1");
+			header.SetValue(MailHeader.HeaderKeys.IsAccepted, rejected);
+			header.SetValue(MailHeader.HeaderKeys.DocRNN, "9012345");
+			byte[] receipt = Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><C_DOC>J14</C_DOC><C_DOC_SUB>057</C_DOC_SUB></DECLARHEAD>" +
+				"<DECLARBODY><HDATE>13122026</HDATE><HTIME>10:15:00</HTIME><HNUMREG>9012345</HNUMREG><M0100>1</M0100></DECLARBODY></DECLAR>");
+			var filters = new IncomingMailFilters(seller);
+			var prt = new MailRcvPrt();
+			filters.BeginProcess(prt);
+			Assert.Equal(0, filters.ProcessMessage(null, "J1201016.KVT", ExchangeMsgWay.Postamt, header, receipt, receipt, prt, Transport(seller), null));
+			// mailed to the buyer as SendTests.InvoiceMailedToPartnerIsMarkedSent mails it
+			CertSk buyerKey = Key(buyer.FirmEDRPOU);
+			Db.Execute("INSERT INTO CERTIF (CODE, SERIAL, EDRPOU, DRFO, CERTDATA, FORCRYPT) VALUES (@p0, @p1, @p2, @p2, @p3, 1)", Db.NextId("CERTIF"), buyerKey.Serial, buyer.FirmEDRPOU, buyerKey.Cert);
+			Db.Execute("INSERT INTO ADDRBOOK (CODE, RCVORG, RCVTYPE, RCVPARENT, RCVEMAIL, CERTSERIAL) VALUES (@p0, @p1, @p2, @p3, 'buyer@test', @p3)",
+				Db.NextId("ADDRBOOK"), seller.FirmCode, (short)MailAddrType.EMail, buyer.FirmEDRPOU);
+			var send = new SendParams(new Mailer.SendRecipientList { new Mailer.SendRecipient((long)row.CODE, buyer.FirmEDRPOU) }, MailAddrType.EMail) { RefreshView = false, HideResultSendMsgBox = true };
+			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[(long)row.CODE]);
+			string Tab(bool state)
+			{
+				string text = null;
+				using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
+					PossibleActionsPreparer.FillTabAction(seller, doc, RTFDocRoute.Out, null, false, true, (caption, actions) => text = state ? caption : actions);
+				return text;
+			}
+
+			Assert.Equal(status, ObjHelper.GetNakl.GetNaklSendDPAStatus(card));
+			Assert.Contains(NaklResource.ActSendPartnerAgain, Tab(false));
+			ObjHelper.GetReps.DFSetRouteEnded(card); // out of processing
+			Assert.Contains("Документ відправлявся контрагенту", Tab(true));
+		}
+
+		/// <summary>
+		/// The organisation's tax invoice (its director signs it) signed and mailed to the tax service (AddTaxService) as NaklManagerShared.SendNaklToDPAAction
+		/// sends it; gives the card and its signing row.
+		/// </summary>
+		private long SendToTaxService(Ctx seller, out RepDS.DOCSIGNRow row, out Ctx dps, out CertSk dpsKey)
+		{
 			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
-			long gov = AddTaxService(seller, out Ctx dps, out CertSk dpsKey);
+			long gov = AddTaxService(seller, out dps, out dpsKey);
 			byte[] xml = Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><TIN>" + seller.FirmEDRPOU + "</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>16</C_DOC_VER></DECLARHEAD>" +
 				"<DECLARBODY><HFILL>13122026</HFILL><HNUM>17</HNUM><HNAMESEL>Seller</HNAMESEL><HNAMEBUY>Buyer</HNAMEBUY><HTINSEL>" + seller.FirmEDRPOU + "</HTINSEL><HTINBUY>87654321</HTINBUY><R04G11>1200.00</R04G11></DECLARBODY></DECLAR>");
 			long card = ObjHelper.GetReps.ImportXMLDoc(seller.FirmEDRPOU + "J1201016.XML", xml, seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
@@ -30,7 +92,7 @@ namespace ZvitShared.Tests
 			var manager = new NaklManagerShared(seller);
 
 			// What NaklManagerShared.SendNaklToDPAAction does before signing, and Signer.SignBySk past its licence check.
-			RepDS.DOCSIGNRow row = manager.ToSignReestrNaklAction(new List<NaklMainTableItem> { item }, false, NaklSendOption.Gov, true, false, new SendProto(), ref failed,
+			row = manager.ToSignReestrNaklAction(new List<NaklMainTableItem> { item }, false, NaklSendOption.Gov, true, false, new SendProto(), ref failed,
 				true, seller.SignerChecker, 1, false, EndDocAction.Nothing).Values.Single()[0];
 			CertSk key = seller.KeysCache.Get(DocSignState.Director);
 			Assert.Equal(0, SignHelper.MakeSignWithTSP(seller, ObjHelper.GetReps.GetDocumentSigningBlob(null, (long)row.CODE), out byte[] signed, key.Sk, null, key.Cert, "pwd", false,
@@ -41,12 +103,8 @@ namespace ZvitShared.Tests
 			var recipient = new Mailer.SendRecipient((long)row.CODE, "") { AddrBookId = gov, fileName = row.FILENAME };
 			Mailer.SendResult sent = new Mailer(seller).Send(new SendParams(new Mailer.SendRecipientList { recipient }, MailAddrType.TaxNet) { HideMsgBoxes = true, HideResultSendMsgBox = true })[(long)row.CODE];
 			manager.ProcessSendGOVResult(new SendProto(), sent, item.PERTYPE, item.PERDATE, item.CHARCODE, card, item.DocName, true, null, null, recipient.ErrorMessage, item.IgnoreRoute, null);
-
 			Assert.Equal(Mailer.SendResult.SendOk, sent);
-			Assert.Equal(signed, ReceiveSigned(dps, dpsKey, out _, out _));
-			Assert.Equal((int)NaklStatus.DPASended, Db.Scalar<int>("SELECT SENDSTT FROM NAKL WHERE CARDCODE = @p0", card));
-			Assert.Equal(new[] { (int)DocSendStt.SendPostTo, (int)DocSendStt.SendPostTo, (int)MailAddrType.DPGroup, 1 }, Db.Select("SELECT (SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = C.CODE ORDER BY CODE DESC LIMIT 1), " +
-				"SENDSTT, SNDLASTADRTYPE, (SELECT COUNT(*) FROM DFINPROC WHERE CARDCODE = C.CODE) FROM CARD C WHERE CODE = @p0", card).Rows[0].ItemArray.Select(Convert.ToInt32));
+			return card;
 		}
 	}
 }
