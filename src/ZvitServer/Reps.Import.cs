@@ -161,12 +161,13 @@ namespace ZvitServer
 				var one = new XmlDocument();
 				one.AppendChild(one.ImportNode(declar, true));
 				ZDocImpItem item = Import(dept, Encoding.UTF8.GetBytes(one.OuterXml), firmCode, idUser, DocMoveType.Incoming, NaklCheckDuplicateOptions.None, null);
-				item.pImpProtocol = string.Format(DocRst.ImportMess2, item.pImpFilesFormCharCode) + Environment.NewLine + (item.pImpFilesCardCode <= 0 ? string.Join("; ", item.ErrorList) :
+				// a refused form's reason is its ErrorList, which the journal entry prints after the protocol
+				item.pImpProtocol = string.Format(DocRst.ImportMess2, item.pImpFilesFormCharCode) + (item.pImpFilesCardCode <= 0 ? "" : Environment.NewLine +
 					string.Format(DocRst.ImportMess2_2, item.pImpFilesDocName) + Environment.NewLine + string.Format(DocRst.ImportMess3, PeriodInfo.GetPeriodAnsiName(item.pImpFilesPerDate, (EPeriodType)item.pImpFilesPerType, true)));
 				items.Add(item);
 			}
 			if (items.Count == 0)
-				throw new InvalidDataException("PAKAGE_SUBS: DECLAR");
+				throw new InvalidDataException(string.Format(DocRst.ImportErrNoElements, "PAKAGE_SUBS/DECLAR"));
 			return items;
 		}
 

@@ -157,7 +157,7 @@ namespace ZvitShared.Tests
 				Assert.Contains(log, l => l.StartsWith(string.Format(DocRst.ImportMess1, "SCH_PACK2.xml")) && l.Contains(string.Format(DocRst.ImportMess2_2, form)));
 		}
 
-		/// <summary>J9: a form of another firm in an SCH_ package becomes no card; its journal entry gives the refusal.</summary>
+		/// <summary>J9: a form of another firm in an SCH_ package becomes no card; its journal entry gives the refusal once. A package without forms is refused with its reason.</summary>
 		[Fact]
 		public void PackagedFormOfAnotherFirmIsJournaledRefused()
 		{
@@ -168,8 +168,13 @@ namespace ZvitShared.Tests
 			List<string> log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportDirName"] = Dir });
 
 			Assert.Equal(0, Db.Scalar<int>("SELECT COUNT(*) FROM CARD WHERE IDORG = @p0", ctx.FirmCode));
-			Assert.Contains(log, l => l.StartsWith(string.Format(DocRst.ImportMess1, "SCH_PACK3.xml")) && l.Contains(string.Format(DocRst.ImportErrWrongFirm, "11111111")));
+			string reason = string.Format(DocRst.ImportErrWrongFirm, "11111111");
+			Assert.Contains(log, l => l.StartsWith(string.Format(DocRst.ImportMess1, "SCH_PACK3.xml")) && l.Contains(reason) && l.IndexOf(reason) == l.LastIndexOf(reason));
 			Assert.Contains(string.Format(ZvitSharedResource.ImportResMessage, 1, 0), log);
+
+			File.WriteAllText(Path.Combine(Dir, "SCH_PACK4.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><PAKAGE><PAKAGE_SUBS/></PAKAGE>");
+			log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportDirName"] = Dir });
+			Assert.Contains(log, l => l.StartsWith(string.Format(ZvitSharedResource.ERROR_MESSAGE, "SCH_PACK4.xml", "")) && l.EndsWith(string.Format(DocRst.ImportErrNoElements, "PAKAGE_SUBS/DECLAR")));
 		}
 	}
 }
