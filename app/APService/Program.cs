@@ -90,7 +90,15 @@ namespace APService
             foreach (ConnectionInfo conn in connect.Connections)
                 if (dsn == null || string.CompareOrdinal(conn.Name, dsn) == 0)
                 {
-                    connect.Connect(conn);
+                    dsn = conn.Name;
+                    try
+                    {
+                        connect.Connect(conn);
+                    }
+                    catch (Npgsql.PostgresException e) when (e.SqlState == Npgsql.PostgresErrorCodes.InvalidCatalogName)
+                    {
+                        // the configured database, listed first whether or not the server has it, is absent
+                    }
                     break;
                 }
 
