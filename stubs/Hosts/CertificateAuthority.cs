@@ -1,8 +1,8 @@
 // Stand-in for the certificate authority (its OCSP service behind IUniCryptSrvReq, and the issuing of
 // certificates that the crypto library's stand-in offers through UCCert). Its state is a folder (setting
 // "ca_server"): its root key and certificate, made on first use, trusted by the process and published to the machine's
-// store of roots (UniCryptWrapper.MachineRoots), the register of the certificates it issued and the list of those it
-// revoked. OCSP answers from that register.
+// store of roots (UniCryptWrapper.MachineRoots) when the user may write there, the register of the certificates it
+// issued and the list of those it revoked. OCSP answers from that register.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -31,10 +31,17 @@ namespace Hosts
 			sk = File.ReadAllBytes(key);
 			byte[] root = File.ReadAllBytes(cert);
 			UCCert.AddTrustedRoot(root);
-			// published to the machine's store, which a process started without a folder of roots trusts
-			string published = Path.Combine(Directory.CreateDirectory(UniCryptWrapper.MachineRoots).FullName, UCCert.Decode(root).Serial + ".cer");
-			if (!File.Exists(published))
-				File.WriteAllBytes(published, root);
+			// published to the machine's store, which a process started without a folder of roots trusts; a user who may not
+			// write there still has certificates issued, under the root trusted in this process only
+			try
+			{
+				string published = Path.Combine(Directory.CreateDirectory(UniCryptWrapper.MachineRoots).FullName, UCCert.Decode(root).Serial + ".cer");
+				if (!File.Exists(published))
+					File.WriteAllBytes(published, root);
+			}
+			catch (UnauthorizedAccessException)
+			{
+			}
 			return root;
 		}
 
