@@ -154,7 +154,7 @@ namespace ZvitShared.Tests
 		}
 
 		/// <summary>Issues 40, 45: the partner field's dicfilter lists only the partners whose DEPT holds the department typed or picked (its NUM);
-		/// DOCNUM, which the partners have no column for, does not narrow them.</summary>
+		/// DOCNUM, which the partners have no column for, does not narrow them; the partner picked, who has no NUM, is held by its CODE.</summary>
 		[Fact]
 		public void ExamplePickerListsTheRecordsOfTheDocumentsFilter()
 		{
@@ -166,7 +166,7 @@ namespace ZvitShared.Tests
 				.Replace("[DEPT]}}\\par", "[DEPT]}}\\par Partner: {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [PARTNER]}}\\par"));
 			var listed = new List<string>();
 			var msg = new Message();
-			DocEditorTests.EditExample(Dir, (editor, type) =>
+			System.Xml.XmlDocument saved = DocEditorTests.EditExample(Dir, (editor, type) =>
 			{
 				Assert.True(editor.Controller.SetTxTextFocus("MAIN", "DEPT", 0));
 				type(typed);
@@ -177,10 +177,12 @@ namespace ZvitShared.Tests
 				PickWhenShown(_Stores);
 				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
 				DocEditorTests.Click(editor, editor.Text.IndexOf("Partner: ") + 10);
-				PickWhenShown(null, listed, Keys.Escape);
+				PickWhenShown("Picked B", listed);
 				editor.Controller.ProcessCmdKey(ref msg, Keys.F3);
 			});
-			Assert.Equal(new[] { "Typed A", "Cancel", "Picked A", "Picked B", "Cancel" }, listed);
+			Assert.Equal(new[] { "Typed A", "Cancel", "Picked A", "Picked B" }, listed);
+			// a partner without a NUM is held by its CODE
+			Assert.Contains("dictionary-value name=\"Picked B\" value=\"" + Db.Scalar<long>("SELECT CODE FROM HBPARTNER WHERE NAME = 'Picked B'") + "\"", saved.OuterXml);
 		}
 	}
 }

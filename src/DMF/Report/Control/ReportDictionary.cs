@@ -73,7 +73,7 @@ namespace DMF.Report.Control
 
 		private static string Value(Dictionary<string, object> record, string column)
 		{
-			return record.TryGetValue(column, out object value) && value != null ? value.ToString() : null;
+			return record.TryGetValue(column, out object value) && value != null && value != DBNull.Value ? value.ToString() : null;
 		}
 
 		private static string Xml(string text)
