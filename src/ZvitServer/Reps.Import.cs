@@ -83,9 +83,10 @@ namespace ZvitServer
 			string side = incoming ? "FIRM_" : "SIDE_", sfx = incoming ? "" : "_K";
 			string Value(string f) => doc.FieldExists(f + sfx) ? doc.GetStringValue(f + sfx) : f == side + "EDRPOU" && incoming ? tin : null;
 			Db.Execute("INSERT INTO CARD (CODE, FLAGS, INTRASH, PERDATE, PERTYPE, FORM, IDORG, MODUSER, CHARCODE, FORMNAME, DOCID, DOC_OUTID, SENDSTT, DOCSTATUS, FILENAME, DOCDATA, DOCNUM, DOCDATE, PEDRPOU, PNAME, PDEPT, CREATEDATE, MODDATE) " +
-				"VALUES (@p0, 0, 0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, 0, @p11, @p12, @p13, @p14, @p15, @p16, @p17, @p18, @p18)",
+				"VALUES (@p0, 0, 0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p19, @p11, @p12, @p13, @p14, @p15, @p16, @p17, @p18, @p18)",
 				cardCode, date ?? DateTime.Today, (int)EPeriodType.None, formCode, firmCode, idUser, charCode, name, docId, Field("OUTID"), (int)(incoming ? DocSendStt.Received : DocSendStt.Created),
-				fileName, Encoding.UTF8.GetBytes(doc.ToBinaryString()), num, date, Value(side + "EDRPOU"), Value(side + "SHORTNAME") ?? Value(side + "NAME"), Value(side + "DEPT"), DateTime.Now);
+				fileName, Encoding.UTF8.GetBytes(doc.ToBinaryString()), num, date, Value(side + "EDRPOU"), Value(side + "SHORTNAME") ?? Value(side + "NAME"), Value(side + "DEPT"), DateTime.Now,
+				(int)(incoming ? DocStatus.NotSet : DocStatus.Imported));
 			Db.Execute("INSERT INTO RDCARD (CODE, CARDCODE, CHARCODE, SDOCTYPE, ROUTE, ROUTEPOSITION, GUID, DOCDATE, NUM, OUTID, PARTCODE, PEDRPOU, PNAME, PDEPT) VALUES (@p0, @p0, @p1, @p2, @p3, 0, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11)",
 				cardCode, charCode, tmpl[0].IsNull("SDOCTYPE") ? null : tmpl[0]["SDOCTYPE"], (int)(incoming ? RTFDocRoute.Incoming : RTFDocRoute.Outgoing), Field("GLOBALTMPLID"),
 				date, num, Field("OUTID"), tmpl[0].IsNull("PARTCODE") ? null : tmpl[0]["PARTCODE"], Value(side + "EDRPOU"), Value(side + "SHORTNAME") ?? Value(side + "NAME"), Value(side + "DEPT"));
@@ -180,7 +181,7 @@ namespace ZvitServer
 				param.IDOrg, param.CrtUserId, param.MoveType, NaklCheckDuplicateOptions.None, param.PerType);
 			if (item.pImpFilesCardCode <= 0)
 				throw new InvalidOperationException(string.Join("; ", item.ErrorList));
-			Db.Execute("UPDATE CARD SET FILENAME = NULL, SENDSTT = @p1 WHERE CODE = @p0", item.pImpFilesCardCode, (int)DocSendStt.DocWrFl);
+			Db.Execute("UPDATE CARD SET FILENAME = NULL, SENDSTT = @p1, DOCSTATUS = 0 WHERE CODE = @p0", item.pImpFilesCardCode, (int)DocSendStt.DocWrFl);
 			return item.pImpFilesCardCode;
 		}
 

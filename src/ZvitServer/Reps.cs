@@ -49,6 +49,7 @@ namespace ZvitServer
 		/// stored (same form group, number, date and partner) is reported as a duplicate when asked to check.
 		/// A document about the organisation from another (<paramref name="ownOnly"/> false) is taken whatever its TIN;
 		/// a <paramref name="partner"/>'s own document (its TIN) is stored with the partner as the card's counterparty.
+		/// The organisation's own document (<paramref name="ownOnly"/>) takes the imported state.
 		/// </summary>
 		private ZDocImpItem Import(string fileName, byte[] data, long firmCode, long idUser, DocMoveType moveType, NaklCheckDuplicateOptions checkDuplicates, EPeriodType? forcePeriod, bool ownOnly = true, string partner = null)
 		{
@@ -110,8 +111,9 @@ namespace ZvitServer
 			long cardCode = Db.NextId("CARD");
 			string docId = Guid.NewGuid().ToString();
 			Db.Execute("INSERT INTO CARD (CODE, FLAGS, INTRASH, PERDATE, PERTYPE, FORM, IDORG, MODUSER, CHARCODE, FORMNAME, DOCID, SENDSTT, DOCSTATUS, FILENAME, DOCDATA, DOCNUM, DOCDATE, PEDRPOU, PNAME, CREATEDATE, MODDATE) " +
-				"VALUES (@p0, 0, 0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, 0, @p10, @p11, @p12, @p13, @p14, @p15, @p16, @p16)",
-				cardCode, perDate, (int)period, formCode, firmCode, idUser, charCode, item.pImpFilesDocName, docId, (int)DocSendStt.None, fileName, data, docNum, docDate, pEdrpou, pName, DateTime.Now);
+				"VALUES (@p0, 0, 0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p17, @p10, @p11, @p12, @p13, @p14, @p15, @p16, @p16)",
+				cardCode, perDate, (int)period, formCode, firmCode, idUser, charCode, item.pImpFilesDocName, docId, (int)DocSendStt.None, fileName, data, docNum, docDate, pEdrpou, pName, DateTime.Now,
+				(int)(ownOnly ? DocStatus.Imported : DocStatus.NotSet));
 			item.CreatedOperations = new List<long> { AddCardJournalOper(cardCode, fileName, OperFileType.Import, DocSendStt.Created, null, null, operator_name: UserLogin(idUser)) };
 			item.pImpFilesCardCode = cardCode;
 			item.DocId = docId;
