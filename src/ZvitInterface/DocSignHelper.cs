@@ -20,11 +20,13 @@ namespace ZvitInterface
 			return ObjHelper.SignSettings.GetSignInfoList(firmCode, subSys) ?? new SignInfo[0];
 		}
 
-		/// <summary>Whether the signature in the row is the last one of the set.</summary>
+		/// <summary>Whether the signature in the row is the last one of the set (for the invoices, NAKL, the set of the card's form).</summary>
 		public static bool IsAllSignMake(long firmCode, RepDS.DOCSIGNRow signRow, ZFormPartSubSys subSys)
 		{
 			if (signRow == null)
 				return false;
+			if (subSys == ZFormPartSubSys.NAKL)
+				subSys = ObjHelper.GetReps.GetFormCodeByCardCode(signRow.CARDCODE).GetFormPartByFormCode();
 			SignInfo[] queue = CreateSignQueueList(firmCode, subSys);
 			return queue.Length > 0 && signRow.SIGNNUM >= queue.Length;
 		}

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using DMF.Config;
 using Xunit;
 using ZvitInterface.RTFDoc;
 using ZvitInterface;
 using ZvitInterface.Adm;
+using ZvitInterface.Doc;
 using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
 using ZvitShared.Resource;
@@ -129,6 +131,40 @@ namespace ZvitShared.Tests
 			Sign(actRow, 2);
 			Register();
 			Assert.Contains(DocResource.TitleForDirSign, Tab(act, true));
+		}
+
+		/// <summary>
+		/// A freshly imported invoice reads "Імпортовано"; registered for signing and signed by its form's signers (PN: director, then accountant)
+		/// as the signer signs, it offers "Підписати" while the accountant's signature is missing and its after-signing actions once both are made.
+		/// </summary>
+		[Fact]
+		public void ImportedInvoiceIsSignedByItsFormsSigners()
+		{
+			long invoice = ImportInvoices(_Ctx, _Ctx.FirmEDRPOU, "32")[0].ImpItems[0].pImpFilesCardCode;
+			SignQueue(ZFormPartSubSys.PN, DocSignState.Director, DocSignState.Accountant);
+			CertSk[] keys = { AddSigningKey(_Ctx, "1234567890"), AddSigningKey(_Ctx, "0987654321", DocSignState.Accountant) };
+			DMFEnvironment.GetObject<IDFDocs>().DirectAddToInProc(new[] { invoice }, _Ctx.FirmCode, (int)RTFDocRoute.GovOnly, 0);
+			string Tab(bool state = false)
+			{
+				string text = null;
+				using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(invoice))
+					PossibleActionsPreparer.FillTabAction(_Ctx, doc, RTFDocRoute.Out, null, false, true, (caption, actions) => text = state ? caption : actions);
+				return text;
+			}
+
+			Assert.Contains(NaklResource.ActImported1, Tab(true));
+			List<NaklMainTableItem> failed = null;
+			RepDS.DOCSIGNRow row = new NaklManagerShared(_Ctx).ToSignReestrNaklAction(ObjHelper.GetNakl.GetMainTableDataList(new List<long> { invoice }), false, NaklSendOption.Gov, true, false,
+				new SendProto(), ref failed, true, _Ctx.SignerChecker, 1, false, EndDocAction.Nothing).Values.Single()[0];
+			foreach (int signNum in new[] { 1, 2 })
+			{
+				// What Signer.SignBySk does past its licence check.
+				Assert.Equal(0, SignHelper.MakeSignWithTSP(_Ctx, signNum == 1 ? ObjHelper.GetReps.GetDocumentSigningBlob(null, (long)row.CODE) : row.SIGNFILE, out byte[] signed,
+					keys[signNum - 1].Sk, null, keys[signNum - 1].Cert, "pwd", false, ZFormPart.None, false, false, _Ctx.FirmCode, SubSystems.RepNaklFK));
+				row.SIGNFILE = signed;
+				DocSignHelper.SaveDocSignRow(row, new DoneSignInfo(keys[signNum - 1], signNum == 1 ? DocSignState.Director : DocSignState.Accountant), signNum, _Ctx.UserLogin, false, signNum == 2, true, true);
+				Assert.Equal(new[] { signNum == 1, signNum == 2 }, new[] { Tab().Contains(DocEditAction.Sign), Tab().Contains(DocEditAction.DOT + NaklResource.ActSigned3) });
+			}
 		}
 
 		/// <summary>The organisation's signers of the cards' (primary documents') subsystem, in order.</summary>
