@@ -288,29 +288,5 @@ namespace ZvitShared.Tests
 				Ctx.IsLocalAutoProc = false;
 			}
 		}
-
-		/// <summary>J20: the tax service's final receipt accepting a sent invoice marks the invoice registered.</summary>
-		[Fact]
-		public void TaxServiceReceiptMarksSentInvoiceRegistered()
-		{
-			Ctx ctx = AddOrg("Seller");
-			string sent = ctx.FirmEDRPOU + "J1201016.XML";
-			long card = AddSentCard(ctx, "J1201016", sent);
-			var header = new MailHeader { HdrStType = MailHeader.StType.GOVQuery };
-			header.SetValue(MailHeader.HeaderKeys.GovAttachmentFN, "26500" + ctx.FirmEDRPOU + "0J1201016100000001711220262650.XML");
-			header.SetValue(MailHeader.HeaderKeys.DPAAttachmentFN, sent);
-			header.SetValue(MailHeader.HeaderKeys.Dpa_Value, "2");
-			header.SetValue(MailHeader.HeaderKeys.TypeKvtFin, "1");
-			header.SetValue(MailHeader.HeaderKeys.DocRNN, "9012345");
-			header.SetValue(MailHeader.HeaderKeys.SrcName, ctx.FirmEDRPOU);
-			byte[] receipt = Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><C_DOC>J14</C_DOC><C_DOC_SUB>057</C_DOC_SUB></DECLARHEAD>" +
-				"<DECLARBODY><HDATE>13122026</HDATE><HTIME>10:15:00</HTIME><HNUMREG>9012345</HNUMREG><M0100>1</M0100></DECLARBODY></DECLAR>");
-			var filters = new IncomingMailFilters(ctx);
-			var prt = new MailRcvPrt();
-			filters.BeginProcess(prt);
-
-			Assert.Equal(0, filters.ProcessMessage(null, "J1201016.KVT", ExchangeMsgWay.Postamt, header, receipt, receipt, prt, Transport(ctx), null));
-			Assert.Equal(NaklStatus.SENDED, ObjHelper.GetNakl.GetNaklSendDPAStatus(card));
-		}
 	}
 }

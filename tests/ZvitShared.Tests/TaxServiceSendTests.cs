@@ -41,7 +41,7 @@ namespace ZvitShared.Tests
 		{
 			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
 			long card = SendToTaxService(seller, out RepDS.DOCSIGNRow row, out _, out _);
-			// the tax service's final receipt (IsAccepted 1: rejected) as IncomingInvoiceTests.TaxServiceReceiptMarksSentInvoiceRegistered gives it
+			// the tax service's final receipt (IsAccepted 1: rejected) through the seller's mail filters
 			var header = new MailHeader { HdrStType = MailHeader.StType.GOVQuery };
 			header.SetValue(MailHeader.HeaderKeys.GovAttachmentFN, "26500" + seller.FirmEDRPOU + "0J1201016100000001711220262650.XML");
 			header.SetValue(MailHeader.HeaderKeys.DPAAttachmentFN, row.FILENAME);
