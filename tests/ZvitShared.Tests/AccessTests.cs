@@ -64,12 +64,8 @@ namespace ZvitShared.Tests
 			CertSk key = AddSigningKey(_Ctx, "1234567890");
 			RepDS.DOCSIGNRow row = ObjHelper.GetReps.SetDocumentToSigningReestr(card, new byte[] { 1 }, "act.xml", true)[0];
 			DocSignHelper.SaveDocSignRow(row, new DoneSignInfo(key, DocSignState.Director), 1, "operator", false, true, true, true);
-			string actions = null;
 
-			using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
-				PossibleActionsPreparer.FillTabAction(_Ctx, doc, RTFDocRoute.Out, null, false, true, (text, caption) => actions = text);
-
-			Assert.False(string.IsNullOrEmpty(actions));
+			Assert.False(string.IsNullOrEmpty(Tab(_Ctx, card, true)));
 		}
 
 		[Fact]
@@ -81,12 +77,8 @@ namespace ZvitShared.Tests
 			CertSk key = AddSigningKey(_Ctx, "1234567890");
 			RepDS.DOCSIGNRow row = ObjHelper.GetReps.SetDocumentToSigningReestr(card, new byte[] { 1 }, "act.xml", true)[0];
 			DocSignHelper.SaveDocSignRow(row, new DoneSignInfo(key, DocSignState.Director), 1, "operator", false, false, true, true);
-			string state = null;
 
-			using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
-				PossibleActionsPreparer.FillTabAction(_Ctx, doc, RTFDocRoute.Out, null, false, true, (caption, text) => state = caption);
-
-			Assert.Contains(DocResource.TitleForBuhSign, state);
+			Assert.Contains(DocResource.TitleForBuhSign, Tab(_Ctx, card, true));
 		}
 
 		/// <summary>
@@ -105,13 +97,6 @@ namespace ZvitShared.Tests
 			ObjHelper.GetNakl.SetNaklSendStatus(invoice, NaklStatus.GovRejected, NaklStatus.GovRejected);
 			void Sign(RepDS.DOCSIGNRow row, int signNum) => DocSignHelper.SaveDocSignRow(row, new DoneSignInfo(key, signNum == 1 ? DocSignState.Director : DocSignState.Accountant),
 				signNum, "operator", false, signNum == 2, true, true);
-			string Tab(long card, bool state = false)
-			{
-				string text = null;
-				using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
-					PossibleActionsPreparer.FillTabAction(_Ctx, doc, RTFDocRoute.Out, null, false, true, (caption, actions) => text = state ? caption : actions);
-				return text;
-			}
 			void Register()
 			{
 				using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(act))
@@ -123,14 +108,14 @@ namespace ZvitShared.Tests
 			{
 				Sign(invoiceRow, signNum);
 				ObjHelper.GetReps.SaveDocSTT(invoice, (int)DocSendStt.Unsigned);
-				Assert.Equal(new[] { signNum == 1, signNum == 1 }, new[] { Tab(invoice).Contains(NaklResource.ActForBuhSign), Tab(invoice).Contains(NaklResource.ActSignAddAnybody) });
+				Assert.Equal(new[] { signNum == 1, signNum == 1 }, new[] { Tab(_Ctx, invoice).Contains(NaklResource.ActForBuhSign), Tab(_Ctx, invoice).Contains(NaklResource.ActSignAddAnybody) });
 			}
 			Register();
 			RepDS.DOCSIGNRow actRow = ObjHelper.GetReps.GetDocumentSigningData(act)[0];
 			Sign(actRow, 1);
 			Sign(actRow, 2);
 			Register();
-			Assert.Contains(DocResource.TitleForDirSign, Tab(act, true));
+			Assert.Contains(DocResource.TitleForDirSign, Tab(_Ctx, act, true));
 		}
 
 		/// <summary>
@@ -144,15 +129,8 @@ namespace ZvitShared.Tests
 			SignQueue(ZFormPartSubSys.PN, DocSignState.Director, DocSignState.Accountant);
 			CertSk[] keys = { AddSigningKey(_Ctx, "1234567890"), AddSigningKey(_Ctx, "0987654321", DocSignState.Accountant) };
 			DMFEnvironment.GetObject<IDFDocs>().DirectAddToInProc(new[] { invoice }, _Ctx.FirmCode, (int)RTFDocRoute.GovOnly, 0);
-			string Tab(bool state = false)
-			{
-				string text = null;
-				using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(invoice))
-					PossibleActionsPreparer.FillTabAction(_Ctx, doc, RTFDocRoute.Out, null, false, true, (caption, actions) => text = state ? caption : actions);
-				return text;
-			}
 
-			Assert.Contains(NaklResource.ActImported1, Tab(true));
+			Assert.Contains(NaklResource.ActImported1, Tab(_Ctx, invoice, true));
 			List<NaklMainTableItem> failed = null;
 			RepDS.DOCSIGNRow row = new NaklManagerShared(_Ctx).ToSignReestrNaklAction(ObjHelper.GetNakl.GetMainTableDataList(new List<long> { invoice }), false, NaklSendOption.Gov, true, false,
 				new SendProto(), ref failed, true, _Ctx.SignerChecker, 1, false, EndDocAction.Nothing).Values.Single()[0];
@@ -163,7 +141,7 @@ namespace ZvitShared.Tests
 					keys[signNum - 1].Sk, null, keys[signNum - 1].Cert, "pwd", false, ZFormPart.None, false, false, _Ctx.FirmCode, SubSystems.RepNaklFK));
 				row.SIGNFILE = signed;
 				DocSignHelper.SaveDocSignRow(row, new DoneSignInfo(keys[signNum - 1], signNum == 1 ? DocSignState.Director : DocSignState.Accountant), signNum, _Ctx.UserLogin, false, signNum == 2, true, true);
-				Assert.Equal(new[] { signNum == 1, signNum == 2 }, new[] { Tab().Contains(DocEditAction.Sign), Tab().Contains(DocEditAction.DOT + NaklResource.ActSigned3) });
+				Assert.Equal(new[] { signNum == 1, signNum == 2 }, new[] { Tab(_Ctx, invoice).Contains(DocEditAction.Sign), Tab(_Ctx, invoice).Contains(DocEditAction.DOT + NaklResource.ActSigned3) });
 			}
 		}
 

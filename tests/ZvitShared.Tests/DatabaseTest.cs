@@ -82,6 +82,15 @@ namespace ZvitShared.Tests
 		protected IMailAnswTransport Transport(Ctx ctx) => new MailAnswTransport(ctx, ObjHelper.GetIMail, SpecOpUse.NoUseMail, null, null, null, default(TTransHd), false,
 			null, null, MailXchgMode.ExchgFolder, Path.Combine(Dir, "out"), null, null, null, null, true, null);
 
+		/// <summary>The caption (<paramref name="state"/>) or the actions of the outgoing card's tab, as PossibleActionsPreparer fills them.</summary>
+		protected static string Tab(Ctx ctx, long card, bool state = false)
+		{
+			string text = null;
+			using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
+				PossibleActionsPreparer.FillTabAction(ctx, doc, RTFDocRoute.Out, null, false, true, (caption, actions) => text = state ? caption : actions);
+			return text;
+		}
+
 		/// <summary>A card of the organisation sent under the file name.</summary>
 		protected long AddSentCard(Ctx ctx, string charCode, string fileName)
 		{

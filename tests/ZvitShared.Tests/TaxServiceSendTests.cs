@@ -62,18 +62,11 @@ namespace ZvitShared.Tests
 				Db.NextId("ADDRBOOK"), seller.FirmCode, (short)MailAddrType.EMail, buyer.FirmEDRPOU);
 			var send = new SendParams(new Mailer.SendRecipientList { new Mailer.SendRecipient((long)row.CODE, buyer.FirmEDRPOU) }, MailAddrType.EMail) { RefreshView = false, HideResultSendMsgBox = true };
 			Assert.Equal(Mailer.SendResult.SendOk, new Mailer(seller).Send(send)[(long)row.CODE]);
-			string Tab(bool state)
-			{
-				string text = null;
-				using (ZDocumentImplData doc = ObjHelper.GetReps.OpenDocument(card))
-					PossibleActionsPreparer.FillTabAction(seller, doc, RTFDocRoute.Out, null, false, true, (caption, actions) => text = state ? caption : actions);
-				return text;
-			}
 
 			Assert.Equal(status, ObjHelper.GetNakl.GetNaklSendDPAStatus(card));
-			Assert.Contains(NaklResource.ActSendPartnerAgain, Tab(false));
+			Assert.Contains(NaklResource.ActSendPartnerAgain, Tab(seller, card));
 			ObjHelper.GetReps.DFSetRouteEnded(card); // out of processing
-			Assert.Contains("Документ відправлявся контрагенту", Tab(true));
+			Assert.Contains("Документ відправлявся контрагенту", Tab(seller, card, true));
 		}
 
 		/// <summary>
