@@ -18,7 +18,7 @@ namespace ZvitServer
 	{
 		private const string InfoSelect = "SELECT C.CODE, C.FORM, COALESCE(R.CHARCODE, C.CHARCODE) AS CHARCODE, R.GUID, C.FORMNAME, COALESCE(R.NUM, C.DOCNUM) AS DOCNUM, " +
 			"COALESCE(R.DOCDATE, C.DOCDATE) AS DOCDATE, C.DOCID, COALESCE(R.OUTID, C.DOC_OUTID) AS OUTID, R.SDOCTYPE, O.EDRPOU AS OWNEREDRPOU, R.ROUTE, " +
-			"COALESCE(R.PEDRPOU, C.PEDRPOU) AS PEDRPOU, COALESCE(R.PDEPT, C.PDEPT) AS PDEPT, COALESCE(R.PNAME, C.PNAME) AS PNAME, C.SENDSTT, R.ROUTEPOSITION, R.CHECKFLAG, " +
+			"COALESCE(R.PEDRPOU, C.PEDRPOU) AS PEDRPOU, COALESCE(R.PDEPT, C.PDEPT) AS PDEPT, COALESCE(R.PNAME, C.PNAME) AS PNAME, C.SENDSTT, R.ROUTEPOSITION, COALESCE(R.CHECKFLAG, (SELECT K.CHECKFLAG FROM NAKL K WHERE K.CARDCODE = C.CODE)) AS CHECKFLAG, " +
 			"C.PORTALCODE, (SELECT COUNT(*) FROM RDROUTE D WHERE D.CARDCODE = C.CODE) AS SIDES FROM CARD C LEFT JOIN RDCARD R ON R.CARDCODE = C.CODE LEFT JOIN ORG O ON O.CODE = C.IDORG";
 
 		/// <summary>Send states of an outgoing document that has not gone out yet (the manual signing states among them).</summary>
@@ -295,13 +295,14 @@ namespace ZvitServer
 		}
 
 		/// <summary>The result of checking the document's partner against the central reference book.</summary>
-		public PartnerCheckDocResult GetCentralRefBookCheckFlag(long cardCode, long formCode) => (PartnerCheckDocResult)Db.Scalar<int>("SELECT CHECKFLAG FROM RDCARD WHERE CARDCODE = @p0 ORDER BY CODE LIMIT 1", cardCode);
+		public PartnerCheckDocResult GetCentralRefBookCheckFlag(long cardCode, long formCode) => (PartnerCheckDocResult)Db.Scalar<int>(
+			"SELECT COALESCE((SELECT CHECKFLAG FROM RDCARD WHERE CARDCODE = @p0 ORDER BY CODE LIMIT 1), (SELECT CHECKFLAG FROM NAKL WHERE CARDCODE = @p0))", cardCode);
 
-		/// <summary>Stores the check result; a card without primary-document data (a tax invoice) gets that row here.</summary>
+		/// <summary>Stores the check result: a primary document's in its RDCARD row, a tax invoice's (which has none) in its NAKL row.</summary>
 		public void UpdateCentralRefBookCheckFlag(long cardCode, long formCode, PartnerCheckDocResult result)
 		{
 			if (Db.Execute("UPDATE RDCARD SET CHECKFLAG = @p1 WHERE CARDCODE = @p0", cardCode, (int)result) == 0)
-				Db.Execute("INSERT INTO RDCARD (CODE, CARDCODE, CHARCODE, CHECKFLAG) SELECT @p0, CODE, CHARCODE, @p1 FROM CARD WHERE CODE = @p0", cardCode, (int)result);
+				Db.Execute("INSERT INTO NAKL (CARDCODE, CHECKFLAG) VALUES (@p0, @p1) ON CONFLICT (CARDCODE) DO UPDATE SET CHECKFLAG = EXCLUDED.CHECKFLAG", cardCode, (int)result);
 		}
 	}
 }

@@ -31,6 +31,8 @@ namespace ZvitShared.Tests
 			Assert.Empty(passed.ErrorInfo);
 			Assert.Equal(DocStatus.Checking_Failed, failed.FStatus);
 			Assert.Equal(2, failed.ErrorInfo.Count);
+			// the partner check's stored flag leaves the invoices tax invoices: a second check runs their form's script again
+			Assert.Equal(errors.Select(e => e.cardCode + e.docFieldName + e.errorMessage), NaklDocChecker.CheckDocList(ctx, new List<long> { good, bad }).Select(e => e.cardCode + e.docFieldName + e.errorMessage));
 		}
 
 		private static long Invoice(Ctx ctx, string num, string author, string total) => ObjHelper.GetReps.ImportXMLDoc(num + ".XML", Encoding.UTF8.GetBytes(
