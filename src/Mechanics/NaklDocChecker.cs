@@ -344,7 +344,7 @@ namespace ZvitShared.Mechanics
 
             int sendStatus;
             int skipSendStatus;
-            ObjHelper.GetNakl.GetNaklSendStatuses(docData.FCardCode, null, out sendStatus, out skipSendStatus);
+            ObjHelper.GetNakl.GetNaklSendStatuses(docData.FCardCode, null, out skipSendStatus, out sendStatus);
             //Накладная не проверяется, если она была отправлена получателю или самой себе.
             if ((sendStatus >= 3 && sendStatus <= 6) || (skipSendStatus >= 9 && skipSendStatus <= 12))
                 return true;
