@@ -112,7 +112,7 @@ namespace ZvitServer
 				message = "Файл не заповнює жодного поля шаблону " + charCode;
 				return null;
 			}
-			ZDocumentImplData result = StoreCard(doc, param, tmpl, RTFDocRoute.Outgoing, (int)(param._RtfDocPart & Parts), null);
+			ZDocumentImplData result = StoreCard(doc, param, tmpl, RTFDocRoute.Outgoing, (int)(param._RtfDocPart & Parts), null, DocStatus.Imported);
 			message = ObjHelper.GetRTFs.GetDocName(result.FCardCode);
 			return result;
 		}
@@ -144,7 +144,7 @@ namespace ZvitServer
 		/// Stores the document as a card of the organisation (CARD, and its RDCARD with the template's text
 		/// packed), journals its creation and gives it back as the program opens it.
 		/// </summary>
-		private static ZDocumentImplData StoreCard(RTFDocument doc, RTFDocCrtParam param, DataRow tmpl, RTFDocRoute route, int partCode, int? sDocType)
+		private static ZDocumentImplData StoreCard(RTFDocument doc, RTFDocCrtParam param, DataRow tmpl, RTFDocRoute route, int partCode, int? sDocType, DocStatus status = DocStatus.NotSet)
 		{
 			string charCode = (tmpl["CHARCODE"] as string ?? doc.Report.CharCode ?? "").ToUpperInvariant();
 			string name = tmpl["NAME"] as string ?? doc.Name ?? charCode;
@@ -156,8 +156,8 @@ namespace ZvitServer
 			string num = doc.GetStringValue("NUM");
 			DateTime? date = doc.GetDateValue("DOCDATE");
 			Db.Execute("INSERT INTO CARD (CODE, FLAGS, INTRASH, PERDATE, PERTYPE, FORM, IDORG, MODUSER, CHARCODE, FORMNAME, DOCID, SENDSTT, DOCSTATUS, DOCDATA, CREATEDATE, MODDATE, DOCNUM, DOCDATE) " +
-				"VALUES (@p0, 0, 0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, 0, 0, @p9, @p10, @p10, @p11, @p12)",
-				card, perDate, (int)EPeriodType.None, formCode, param.IDOrg, param.CrtUserId, charCode, name, docId, Encoding.UTF8.GetBytes(doc.ToBinaryString()), DateTime.Now, num, date);
+				"VALUES (@p0, 0, 0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, 0, @p13, @p9, @p10, @p10, @p11, @p12)",
+				card, perDate, (int)EPeriodType.None, formCode, param.IDOrg, param.CrtUserId, charCode, name, docId, Encoding.UTF8.GetBytes(doc.ToBinaryString()), DateTime.Now, num, date, (int)status);
 			byte[] text = tmpl.Table.Columns.Contains("RTFDOC") && !tmpl.IsNull("RTFDOC") ? (byte[])tmpl["RTFDOC"] : TmplEncoding.GetBytes(doc.ToBinaryString());
 			string tmplGuid = tmpl.Table.Columns.Contains("GUID") ? tmpl["GUID"] as string : null;
 			Db.Execute("INSERT INTO RDCARD (CODE, CARDCODE, CHARCODE, SDOCTYPE, ROUTE, ROUTEPOSITION, GUID, PARTCODE, DATA, NUM, DOCDATE) VALUES (@p0, @p0, @p1, @p2, @p3, 0, @p4, @p5, @p6, @p7, @p8)",

@@ -5,6 +5,7 @@ using System.Text;
 using Xunit;
 using ZvitInterface;
 using ZvitShared.Helpers;
+using ZvitShared.Resource;
 
 namespace ZvitShared.Tests
 {
@@ -25,6 +26,7 @@ namespace ZvitShared.Tests
 			long card = Db.Scalar<long>("SELECT MAX(CODE) FROM CARD WHERE IDORG = @p0", ctx.FirmCode);
 			Assert.Equal("Waybill № 42", ObjHelper.GetRTFs.GetDocName(card));
 			Assert.Equal("WIN_NAKL", ObjHelper.GetRTFs.GetCharcodeByCardcode(card));
+			Assert.Contains(DocResource.TitleImported, Tab(ctx, card, true));
 			Assert.True(File.Exists(Path.Combine(Dir, "SuccessFiles", "w.xml")));
 		}
 
