@@ -79,11 +79,16 @@ namespace ZvitServer
 			return list;
 		}
 
-		/// <summary>The organisation's forms of tax invoices (stored without an RDCARD row) of the document types; of any invoice type when none are given.</summary>
+		/// <summary>
+		/// The organisation's forms of tax invoices (stored without an RDCARD row) of the document types; of any invoice type when none are given.
+		/// The automatic send asks for the tax invoices as NaklReceipt and for their adjustments as RK.
+		/// </summary>
 		private static long[] NaklForms(long firmCode, IEnumerable<SDoc> types)
 		{
+			bool Requested(SDoc t) => t != SDoc.None && (types == null || !types.Any() || types.Contains(t)
+				|| t == SDoc.Nalog_Nakl && types.Contains(SDoc.NaklReceipt) || t == SDoc.Add2 && types.Contains(SDoc.RK));
 			return Db.Select("SELECT DISTINCT FORM FROM CARD C WHERE IDORG = @p0 AND FORM IS NOT NULL AND NOT EXISTS (SELECT 1 FROM RDCARD R WHERE R.CARDCODE = C.CODE)", firmCode)
-				.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])).Where(f => f.GetSDocTypeByFormCode() != SDoc.None && (types == null || !types.Any() || types.Contains(f.GetSDocTypeByFormCode()))).ToArray();
+				.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])).Where(f => Requested(f.GetSDocTypeByFormCode())).ToArray();
 		}
 
 		/// <summary>The condition that a tax invoice goes the route: outgoing unless received.</summary>

@@ -69,6 +69,25 @@ namespace ZvitShared.Tests
 			Assert.Contains("Документ відправлявся контрагенту", Tab(seller, card, true));
 		}
 
+		/// <summary>J3: the automatic send's selection of its invoice pass ([NaklReceipt]), of the adjustments ([RK]) and, with no types, of both.</summary>
+		[Fact]
+		public void AutomaticSendSelectsInvoicesAsNaklReceiptAndAdjustmentsAsRk()
+		{
+			Ctx seller = Org("seller@test");
+			long Import(string form) => ObjHelper.GetReps.ImportXMLDoc(seller.FirmEDRPOU + form + ".XML", Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><TIN>" + seller.FirmEDRPOU + "</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>" +
+				form.Substring(3, 3) + "</C_DOC_SUB><C_DOC_VER>16</C_DOC_VER></DECLARHEAD><DECLARBODY><HFILL>13122026</HFILL><HNUM>17</HNUM><HTINSEL>" + seller.FirmEDRPOU +
+				"</HTINSEL><HTINBUY>87654321</HTINBUY></DECLARBODY></DECLAR>"), seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
+			long invoice = Import("J1201016"), adjustment = Import("J1201216");
+			// as NaklSendToDPAProcItem.CreateRstNaklParamsForRegistInDPA builds them
+			IEnumerable<long> Selected(params SDoc[] types) => ObjHelper.GetRTFs.GetDocsForAutoProc(new RTFDocRstParams { UserID = seller.IdUser, IDOrg = seller.FirmCode,
+				IncludeSignedOrRegisteredAdd2 = true, Route = RTFDocRoute.Outcoming, PartCode = RTFDocPart.Bookkeeping, DocTypeFilterList = types.ToList(), OrderByDate = true,
+				OnlyWithDates = true, DateBeg = DateTime.MinValue.AddDays(1.0), DateEnd = DateTime.MaxValue.AddDays(-1.0) }).Select(d => d.Code);
+
+			Assert.Equal(new[] { invoice }, Selected(SDoc.NaklReceipt));
+			Assert.Equal(new[] { adjustment }, Selected(SDoc.RK));
+			Assert.Equal(new[] { invoice, adjustment }, Selected());
+		}
+
 		/// <summary>
 		/// The organisation's tax invoice (its director signs it) signed and mailed to the tax service (AddTaxService) as NaklManagerShared.SendNaklToDPAAction
 		/// sends it; gives the card and its signing row.
