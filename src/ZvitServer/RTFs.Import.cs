@@ -112,7 +112,7 @@ namespace ZvitServer
 				message = "Файл не заповнює жодного поля шаблону " + charCode;
 				return null;
 			}
-			ZDocumentImplData result = StoreCard(doc, param, tmpl, RTFDocRoute.Outgoing, (int)(param._RtfDocPart & Parts), null, DocStatus.Imported);
+			ZDocumentImplData result = StoreCard(doc, param, tmpl, RTFDocRoute.Outgoing, Part(param), null, DocStatus.Imported);
 			message = ObjHelper.GetRTFs.GetDocName(result.FCardCode);
 			return result;
 		}
@@ -138,13 +138,16 @@ namespace ZvitServer
 			return t.Rows.Count > 0 ? t.Rows[0] : null;
 		}
 
+		/// <summary>The document part of the parameters; null when none is given.</summary>
+		private static int? Part(RTFDocCrtParam param) => (param._RtfDocPart & Parts) == 0 ? (int?)null : (int)(param._RtfDocPart & Parts);
+
 		private static RTFDocument TemplateDocument(DataRow tmpl) => RTFDocument.FromBinaryRTFString(TmplEncoding.GetString((byte[])tmpl["RTFDOC"]));
 
 		/// <summary>
 		/// Stores the document as a card of the organisation (CARD, and its RDCARD with the template's text
-		/// packed), journals its creation and gives it back as the program opens it.
+		/// packed, and the part given, else the template's, else none), journals its creation and gives it back as the program opens it.
 		/// </summary>
-		private static ZDocumentImplData StoreCard(RTFDocument doc, RTFDocCrtParam param, DataRow tmpl, RTFDocRoute route, int partCode, int? sDocType, DocStatus status = DocStatus.NotSet)
+		private static ZDocumentImplData StoreCard(RTFDocument doc, RTFDocCrtParam param, DataRow tmpl, RTFDocRoute route, int? partCode, int? sDocType, DocStatus status = DocStatus.NotSet)
 		{
 			string charCode = (tmpl["CHARCODE"] as string ?? doc.Report.CharCode ?? "").ToUpperInvariant();
 			string name = tmpl["NAME"] as string ?? doc.Name ?? charCode;
@@ -161,7 +164,8 @@ namespace ZvitServer
 			byte[] text = tmpl.Table.Columns.Contains("RTFDOC") && !tmpl.IsNull("RTFDOC") ? (byte[])tmpl["RTFDOC"] : TmplEncoding.GetBytes(doc.ToBinaryString());
 			string tmplGuid = tmpl.Table.Columns.Contains("GUID") ? tmpl["GUID"] as string : null;
 			Db.Execute("INSERT INTO RDCARD (CODE, CARDCODE, CHARCODE, SDOCTYPE, ROUTE, ROUTEPOSITION, GUID, PARTCODE, DATA, NUM, DOCDATE) VALUES (@p0, @p0, @p1, @p2, @p3, 0, @p4, @p5, @p6, @p7, @p8)",
-				card, charCode, sDocType ?? (tmpl.Table.Columns.Contains("SDOCTYPE") && !tmpl.IsNull("SDOCTYPE") ? tmpl["SDOCTYPE"] : null), (int)route, tmplGuid ?? param.Guid, partCode, ZipPacker.PackRawLZMA(text), num, date);
+				card, charCode, sDocType ?? (tmpl.Table.Columns.Contains("SDOCTYPE") && !tmpl.IsNull("SDOCTYPE") ? tmpl["SDOCTYPE"] : null), (int)route, tmplGuid ?? param.Guid,
+				(object)partCode ?? (tmpl.Table.Columns.Contains("PARTCODE") && !tmpl.IsNull("PARTCODE") ? tmpl["PARTCODE"] : null), ZipPacker.PackRawLZMA(text), num, date);
 			ObjHelper.GetReps.AddCardJournalOper(card, null, OperFileType.Import, DocSendStt.Created, null, null, operator_name: Db.Scalar<string>("SELECT NAME FROM USERS WHERE CODE = @p0", (int)param.CrtUserId));
 			var ds = new RTFTmplDS();
 			Db.Fill(ds.RDCARD, "SELECT * FROM RDCARD WHERE CARDCODE = @p0", card);
@@ -183,7 +187,7 @@ namespace ZvitServer
 			DataRow tmpl = FindTemplate(param.CharCode, param.Guid, param.GlobalEdrpou ?? param.OrgEDRPOU);
 			if (tmpl == null)
 				return 0;
-			long card = StoreCard(TemplateDocument(tmpl), param, tmpl, RTFDocRoute.Outgoing, (int)(param._RtfDocPart & Parts), null).FCardCode;
+			long card = StoreCard(TemplateDocument(tmpl), param, tmpl, RTFDocRoute.Outgoing, Part(param), null).FCardCode;
 			if (withBlocking)
 				Db.Execute("UPDATE CARD SET OPENEDBY = (SELECT NAME FROM USERS WHERE CODE = @p1) WHERE CODE = @p0", card, (int)param.CrtUserId);
 			return card;
@@ -210,7 +214,7 @@ namespace ZvitServer
 			SetField(doc, "DOCTITLE", docTitle);
 			SetField(doc, "CHARCODE", charCode);
 			SetField(doc, "OPERATIONS", ops.ToString());
-			return StoreCard(doc, param, tmpl, RTFDocRoute.Internal, (int)(param._RtfDocPart & Parts), null).FCardCode;
+			return StoreCard(doc, param, tmpl, RTFDocRoute.Internal, Part(param), null).FCardCode;
 		}
 
 		/// <summary>

@@ -37,7 +37,10 @@ namespace ZvitShared.Tests
 			AddTemplate("PelvitixSwkdImport", "NUM");
 			File.WriteAllText(Path.Combine(Dir, "p.xml"), "<?xml version=\"1.0\" encoding=\"utf-8\"?><DOC><NUM>17</NUM></DOC>");
 			List<string> log = RunItem(ctx, LogEnum.AutomaticImport_Pelvitix, new Dictionary<string, object> { ["ImpDirName"] = Dir });
-			Assert.Equal("PelvitixSwkdImport № 17", ObjHelper.GetRTFs.GetDocName(Db.Scalar<long>("SELECT MAX(CODE) FROM CARD WHERE IDORG = @p0", ctx.FirmCode)));
+			long card = Db.Scalar<long>("SELECT MAX(CODE) FROM CARD WHERE IDORG = @p0", ctx.FirmCode);
+			Assert.Equal("PelvitixSwkdImport № 17", ObjHelper.GetRTFs.GetDocName(card));
+			// stored without a part, it is not a contract
+			Assert.Contains(DocResource.TitleImported, Tab(ctx, card, true));
 			Assert.True(File.Exists(Path.Combine(Dir, "SuccessFiles", "p.xml")), string.Join("\n", log));
 		}
 
