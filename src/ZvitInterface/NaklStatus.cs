@@ -43,7 +43,7 @@ namespace ZvitInterface
         Recieved = 42,
         RecievedByDPA = 43,
         Refused = 44,
-        RegistredDPA = 46,
+        RegistredDPA = 12,
         RejectedByBuyer = 48,
         RejectedBySeller = 49,
         Returned = 50,

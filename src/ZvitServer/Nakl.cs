@@ -25,9 +25,11 @@ namespace ZvitServer
 
 		private static T Get<T>(long cardCode, string column) => Db.Scalar<T>("SELECT " + column + " FROM NAKL WHERE CARDCODE = @p0", cardCode);
 
-		public int GetNaklSendStt(long cardCode) => Get<int>(cardCode, "SENDSTT");
+		/// <summary>The send state of the invoice's card (CARD.SENDSTT).</summary>
+		public int GetNaklSendStt(long cardCode) => Db.Scalar<int>("SELECT COALESCE(SENDSTT, 0) FROM CARD WHERE CODE = @p0", cardCode);
 
-		public NaklStatus GetNaklSendDPAStatus(long cardCode, long? firmCode = null) => (NaklStatus)GetNaklSendStt(cardCode);
+		/// <summary>The tax service's status of the invoice (NAKL.SENDSTT).</summary>
+		public NaklStatus GetNaklSendDPAStatus(long cardCode, long? firmCode = null) => (NaklStatus)Get<int>(cardCode, "SENDSTT");
 
 		/// <summary>The statuses the tax service's side gives an invoice (NAKL.SENDSTT); any other is the partner's side's (NAKL.SENDPERSON).</summary>
 		private static readonly NaklStatus[] DpaStatuses = { NaklStatus.Sent, NaklStatus.Delivered, NaklStatus.Registered, NaklStatus.GovRejected, NaklStatus.DccTemporary,

@@ -67,6 +67,10 @@ namespace ZvitShared.Tests
 			Assert.Contains(NaklResource.ActSendPartnerAgain, Tab(seller, card));
 			ObjHelper.GetReps.DFSetRouteEnded(card); // out of processing
 			Assert.Contains("Документ відправлявся контрагенту", Tab(seller, card, true));
+			// the send's result as the automatic send to the partner (NaklManagerShared.SendNaklAction) takes it, then reads it as sent
+			new NaklManagerShared(seller).ProcessSendPartnerResult(new SendProto(), Mailer.SendResult.SendOk, null, null, card, buyer.FirmEDRPOU, null, row.FILENAME, ExchangeMsgWay.Postamt,
+				null, status, null, null, true, EPeriodType.None, DateTime.Today, null, "J1201016", null);
+			Assert.Equal((int)DocSendStt.Sent, ObjHelper.GetNakl.GetNaklSendStt(card));
 		}
 
 		/// <summary>J3: the automatic send's selection of its invoice pass ([NaklReceipt]), of the adjustments ([RK]) and, with no types, of both.</summary>
