@@ -21,7 +21,7 @@ namespace ZvitServer
 			IReps reps = ObjHelper.GetReps;
 			foreach (long card in cardCodes)
 			{
-				SDoc sDoc = (SDoc)StartupConnect.Db.Scalar<int>("SELECT COALESCE(MAX(SDOCTYPE), 0) FROM RDCARD WHERE CARDCODE = @p0", card);
+				SDoc sDoc = Reps.CardKind(card);
 				DFXchgCode code = DFXchgCode.None;
 				NNXchgMode flowMode = NNXchgMode.Default;
 				DMFEnvironment.GetObject<IDFDocParams>().GetFirstXchgCode(firmCode, sDoc, (RTFDocRoute)route, ref code, ref flowMode);

@@ -4,7 +4,10 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using DMF.Config;
+using ZvitDocFlowInterface.Rst;
 using ZvitInterface;
+using ZvitInterface.DocFlow;
 using ZvitInterface.Model;
 using ZvitInterface.RTFDoc;
 
@@ -19,7 +22,8 @@ namespace ZvitServer
 		private const string InfoSelect = "SELECT C.CODE, C.FORM, COALESCE(R.CHARCODE, C.CHARCODE) AS CHARCODE, R.GUID, C.FORMNAME, COALESCE(R.NUM, C.DOCNUM) AS DOCNUM, " +
 			"COALESCE(R.DOCDATE, C.DOCDATE) AS DOCDATE, C.DOCID, COALESCE(R.OUTID, C.DOC_OUTID) AS OUTID, R.SDOCTYPE, O.EDRPOU AS OWNEREDRPOU, R.ROUTE, " +
 			"COALESCE(R.PEDRPOU, C.PEDRPOU) AS PEDRPOU, COALESCE(R.PDEPT, C.PDEPT) AS PDEPT, COALESCE(R.PNAME, C.PNAME) AS PNAME, C.SENDSTT, R.ROUTEPOSITION, COALESCE(R.CHECKFLAG, (SELECT K.CHECKFLAG FROM NAKL K WHERE K.CARDCODE = C.CODE)) AS CHECKFLAG, " +
-			"C.PORTALCODE, (SELECT COUNT(*) FROM RDROUTE D WHERE D.CARDCODE = C.CODE) AS SIDES FROM CARD C LEFT JOIN RDCARD R ON R.CARDCODE = C.CODE LEFT JOIN ORG O ON O.CODE = C.IDORG";
+			"C.PORTALCODE, (SELECT COUNT(*) FROM RDROUTE D WHERE D.CARDCODE = C.CODE) AS SIDES, C.IDORG, " + Nakl.ReceivedOper + " AS RECEIVED, NULLIF(N.SENDSTT, 0) AS SENDDPA, " +
+			"NULLIF(N.SENDPERSON, 0) AS SENDPERSON, N.PROCTYPE FROM CARD C LEFT JOIN RDCARD R ON R.CARDCODE = C.CODE LEFT JOIN ORG O ON O.CODE = C.IDORG LEFT JOIN NAKL N ON N.CARDCODE = C.CODE";
 
 		/// <summary>Send states of an outgoing document that has not gone out yet (the manual signing states among them).</summary>
 		private static readonly int[] Unsent = new[] { DocSendStt.None, DocSendStt.Edition, DocSendStt.Signed, DocSendStt.Unsigned, DocSendStt.SignStart, DocSendStt.SignedForSend,
@@ -45,7 +49,16 @@ namespace ZvitServer
 		private static PrimaryDocInfo Info(DataRow r)
 		{
 			T V<T>(string c) => r.IsNull(c) ? default(T) : (T)Convert.ChangeType(r[c], typeof(T));
-			long code = V<long>("CODE");
+			long code = V<long>("CODE"), firmCode = V<long>("IDORG");
+			SDoc kind = Reps.CardKind(code);
+			// a tax invoice has no RDCARD row: it goes out unless received
+			var route = r.IsNull("ROUTE") ? V<bool>("RECEIVED") ? RTFDocRoute.Incoming : RTFDocRoute.Outgoing : (RTFDocRoute)V<int>("ROUTE");
+			// the card's current exchange; else the first the organisation's flow sets for its kind on its route; else none
+			DFXchgCode? xchg = DMFEnvironment.GetObject<IDFDocs>().GetCurXchgCode(firmCode, code, kind, route);
+			DFXchgCode first = DFXchgCode.None;
+			NNXchgMode mode = NNXchgMode.Default;
+			if (!xchg.HasValue)
+				DMFEnvironment.GetObject<IDFDocParams>().GetFirstXchgCode(firmCode, kind, route, ref first, ref mode);
 			return new PrimaryDocInfo
 			{
 				Code = code,
@@ -58,13 +71,17 @@ namespace ZvitServer
 				DocDate = r.IsNull("DOCDATE") ? (DateTime?)null : (DateTime)r["DOCDATE"],
 				DocId = V<string>("DOCID"),
 				OutId = V<string>("OUTID"),
-				SDoc = V<short>("SDOCTYPE"),
+				SDoc = (short)kind,
 				OWNEREDRPOU = V<string>("OWNEREDRPOU"),
-				RtfRoute = (RTFDocRoute)V<int>("ROUTE"),
+				RtfRoute = route,
 				Edrpou = V<string>("PEDRPOU"),
 				Dept = V<string>("PDEPT"),
 				DocPtnName = V<string>("PNAME"),
 				SendStt = (DocSendStt)V<int>("SENDSTT"),
+				SendDPAStatus = r.IsNull("SENDDPA") ? (NaklStatus?)null : (NaklStatus)V<int>("SENDDPA"),
+				SendPersonStatus = r.IsNull("SENDPERSON") ? (NaklStatus?)null : (NaklStatus)V<int>("SENDPERSON"),
+				ProcSpec = (NaklProcSpeciality)V<int>("PROCTYPE"),
+				XChgCode = xchg ?? first,
 				CurrentPosition = r.IsNull("ROUTEPOSITION") ? -1 : V<int>("ROUTEPOSITION"),
 				CheckPartnerResult = (PartnerCheckDocResult)V<int>("CHECKFLAG"),
 				PortalCode = V<string>("PORTALCODE"),
@@ -130,9 +147,14 @@ namespace ZvitServer
 			}
 			if (unsent)
 			{
-				where.Add("(C.SENDSTT = ANY(@p" + args.Count + ") OR EXISTS (SELECT 1 FROM NAKL N WHERE N.CARDCODE = C.CODE AND N.SENDDPADATE IS NULL AND N.DPAREGDATE IS NULL))");
+				// a job's tax invoice is unsent while its status of the job's destination is empty: the partner's for the send to the counterparties, else the tax service's
+				string own = p.LogEnumName == LogEnum.AutoSndContractor ? "SENDPERSON" : "SENDSTT";
+				where.Add(p.LogEnumName == null ? "(C.SENDSTT = ANY(@p" + args.Count + ") OR EXISTS (SELECT 1 FROM NAKL N WHERE N.CARDCODE = C.CODE AND N.SENDDPADATE IS NULL AND N.DPAREGDATE IS NULL))"
+					: "R.CARDCODE IS NOT NULL AND C.SENDSTT = ANY(@p" + args.Count + ") OR R.CARDCODE IS NULL AND NOT EXISTS (SELECT 1 FROM NAKL N WHERE N.CARDCODE = C.CODE AND COALESCE(N." + own + ", 0) <> 0)");
 				args.Add(Unsent);
-				where.Add("NOT EXISTS (SELECT 1 FROM RDREJECT J WHERE J.CARDCODE = C.CODE)");
+				// a job is kept from the documents it rejected (RDREJECT.REASON), a selection of no job from all rejected ones
+				where.Add("NOT EXISTS (SELECT 1 FROM RDREJECT J WHERE J.CARDCODE = C.CODE AND (@p" + args.Count + "::INTEGER IS NULL OR J.REASON = @p" + args.Count + "))");
+				args.Add((int?)p.LogEnumName);
 			}
 			if (extra != null)
 				where.Add(extra);
@@ -167,7 +189,7 @@ namespace ZvitServer
 		{
 			var p = new RTFDocRstParams
 			{
-				IDOrg = param.IDOrg, DateBeg = param.DateBeg, DateEnd = param.DateEnd, PartCode = param.PartCode, OnlyWithDates = param.OnlyWithDates, OrderByDate = param.OrderByDate,
+				IDOrg = param.IDOrg, DateBeg = param.DateBeg, DateEnd = param.DateEnd, PartCode = param.PartCode, OnlyWithDates = param.OnlyWithDates, OrderByDate = param.OrderByDate, LogEnumName = param.LogEnumName,
 				Route = onlyUnsent ? param.Route : incoming ? RTFDocRoute.Incoming : RTFDocRoute.Outgoing
 			};
 			var result = new PrimaryDocInfoList();
@@ -226,8 +248,8 @@ namespace ZvitServer
 		}
 
 		/// <summary>
-		/// Records that the automatic processing gave the document up (<paramref name="signNum"/>: the kind of
-		/// processing, <paramref name="reason"/>: why), so that it is not selected again, and journals it.
+		/// Records that the automatic processing gave the document up (<paramref name="signNum"/>: why,
+		/// <paramref name="reason"/>: the job that did, its LogEnum), so that the job does not select it again.
 		/// </summary>
 		public void AddRejectedDoc(long cardCode, long firmCode, int signNum, int reason, bool internalRoute, string notes = null)
 		{

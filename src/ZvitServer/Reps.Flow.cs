@@ -27,6 +27,13 @@ namespace ZvitServer
 				Db.NextId("DFINPROC"), cardCode, firmCode, (int)sDoc, (int)xchgCode, (int)mode);
 		}
 
+		/// <summary>The card's kind: its RDCARD row's; a tax invoice's (it has none) its form's.</summary>
+		internal static SDoc CardKind(long cardCode)
+		{
+			object kind = Db.Scalar("SELECT COALESCE(MAX(SDOCTYPE), 0) FROM RDCARD WHERE CARDCODE = @p0 HAVING COUNT(*) > 0", cardCode);
+			return kind != null ? (SDoc)Convert.ToInt32(kind) : Db.Scalar<long>("SELECT COALESCE(FORM, 0) FROM CARD WHERE CODE = @p0", cardCode).GetSDocTypeByFormCode();
+		}
+
 		/// <summary>Puts the incoming card in process with the first exchange the organisation's flow sets for its kind.</summary>
 		public void DFAddIncomingToInProc(SDoc sDoc, long firmCode, long cardCode)
 		{
@@ -46,7 +53,7 @@ namespace ZvitServer
 		public void DirectAddToInProc(long[] cardCodes, long firmCode, DFXchgCode xchgCode, NNXchgMode mode)
 		{
 			foreach (long card in cardCodes)
-				AddToInProc(card, firmCode, (SDoc)Db.Scalar<int>("SELECT COALESCE(MAX(SDOCTYPE), 0) FROM RDCARD WHERE CARDCODE = @p0", card), xchgCode, mode);
+				AddToInProc(card, firmCode, CardKind(card), xchgCode, mode);
 		}
 
 		/// <summary>Takes the card out of process: all its exchanges, or the current one.</summary>

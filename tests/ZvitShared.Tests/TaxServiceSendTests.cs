@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using DMF.Config;
 using Xunit;
 using ZvitData;
+using ZvitDocFlowInterface.Rst;
 using ZvitInterface;
+using ZvitInterface.DocFlow;
 using ZvitInterface.Mail;
 using ZvitInterface.RTFDoc;
 using ZvitShared.Helpers;
@@ -78,19 +81,48 @@ namespace ZvitShared.Tests
 		public void AutomaticSendSelectsInvoicesAsNaklReceiptAndAdjustmentsAsRk()
 		{
 			Ctx seller = Org("seller@test");
-			long Import(string form) => ObjHelper.GetReps.ImportXMLDoc(seller.FirmEDRPOU + form + ".XML", Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><TIN>" + seller.FirmEDRPOU + "</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>" +
-				form.Substring(3, 3) + "</C_DOC_SUB><C_DOC_VER>16</C_DOC_VER></DECLARHEAD><DECLARBODY><HFILL>13122026</HFILL><HNUM>17</HNUM><HTINSEL>" + seller.FirmEDRPOU +
-				"</HTINSEL><HTINBUY>87654321</HTINBUY></DECLARBODY></DECLAR>"), seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
-			long invoice = Import("J1201016"), adjustment = Import("J1201216");
-			// as NaklSendToDPAProcItem.CreateRstNaklParamsForRegistInDPA builds them
-			IEnumerable<long> Selected(params SDoc[] types) => ObjHelper.GetRTFs.GetDocsForAutoProc(new RTFDocRstParams { UserID = seller.IdUser, IDOrg = seller.FirmCode,
-				IncludeSignedOrRegisteredAdd2 = true, Route = RTFDocRoute.Outcoming, PartCode = RTFDocPart.Bookkeeping, DocTypeFilterList = types.ToList(), OrderByDate = true,
-				OnlyWithDates = true, DateBeg = DateTime.MinValue.AddDays(1.0), DateEnd = DateTime.MaxValue.AddDays(-1.0) }).Select(d => d.Code);
+			long invoice = Import(seller, "J1201016"), adjustment = Import(seller, "J1201216");
 
-			Assert.Equal(new[] { invoice }, Selected(SDoc.NaklReceipt));
-			Assert.Equal(new[] { adjustment }, Selected(SDoc.RK));
-			Assert.Equal(new[] { invoice, adjustment }, Selected());
+			Assert.Equal(new[] { invoice }, Selected(seller, LogEnum.AUTO_PROC_DPA, SDoc.NaklReceipt).Select(d => d.Code));
+			Assert.Equal(new[] { adjustment }, Selected(seller, LogEnum.AUTO_PROC_DPA, SDoc.RK).Select(d => d.Code));
+			Assert.Equal(new[] { invoice, adjustment }, Selected(seller, LogEnum.AUTO_PROC_DPA).Select(d => d.Code));
 		}
+
+		/// <summary>
+		/// J3/J4: each automatic send selects the invoices with their statuses and exchange, leaves out those its own destination (the tax service,
+		/// the partner) has, and is kept only from those it rejected itself.
+		/// </summary>
+		[Fact]
+		public void AutomaticSendsSelectInvoicesNotSentToTheirOwnDestination()
+		{
+			Ctx seller = Org("seller@test");
+			long invoice = Import(seller, "J1201016"), adjustment = Import(seller, "J1201216");
+			Db.Execute("INSERT INTO DFXCHG (IDORG, SDOCTYPE, ROUTE, POS, XCHGCODE) VALUES (@p0, @p1, @p2, 1, @p3)", seller.FirmCode, (int)SDoc.Nalog_Nakl, (int)RTFDocRoute.Outgoing, (int)DFXchgCode.ERPN);
+			ObjHelper.GetNakl.SetNaklSendStatus(invoice, null, NaklStatus.PartnerSended);
+			ObjHelper.GetNakl.SetNaklSendStatus(adjustment, null, NaklStatus.Registered);
+
+			PrimaryDocInfo toTaxService = Selected(seller, LogEnum.AUTO_PROC_DPA).Single(), toPartner = Selected(seller, LogEnum.AutoSndContractor).Single();
+			Assert.Equal(new object[] { invoice, (short)SDoc.Nalog_Nakl, null, NaklStatus.PartnerSended, DFXchgCode.ERPN },
+				new object[] { toTaxService.Code, toTaxService.SDoc, toTaxService.SendDPAStatus, toTaxService.SendPersonStatus, toTaxService.XChgCode });
+			Assert.Equal(new object[] { adjustment, NaklStatus.Registered, null, DFXchgCode.None },
+				new object[] { toPartner.Code, toPartner.SendDPAStatus, toPartner.SendPersonStatus, toPartner.XChgCode });
+			// put in process, the invoice takes the flow's first exchange for its kind (its form's)
+			DMFEnvironment.GetObject<IDFDocs>().DirectAddToInProc(new[] { invoice }, seller.FirmCode, (int)RTFDocRoute.Outgoing, (int)NNXchgMode.Default);
+			Assert.Equal(DFXchgCode.ERPN, DMFEnvironment.GetObject<IDFDocs>().GetCurXchgCode(seller.FirmCode, invoice, SDoc.Nalog_Nakl, RTFDocRoute.Outgoing));
+			ObjHelper.GetRTFs.AddRejectedDoc(invoice, seller.FirmCode, 2, (int)LogEnum.AUTO_PROC_DPA, true);
+			ObjHelper.GetRTFs.AddRejectedDoc(adjustment, seller.FirmCode, 2, (int)LogEnum.AUTO_PROC_DPA, true);
+			Assert.Empty(Selected(seller, LogEnum.AUTO_PROC_DPA));
+			Assert.Equal(new[] { adjustment }, Selected(seller, LogEnum.AutoSndContractor).Select(d => d.Code));
+		}
+
+		private static long Import(Ctx seller, string form) => ObjHelper.GetReps.ImportXMLDoc(seller.FirmEDRPOU + form + ".XML", Encoding.UTF8.GetBytes("<DECLAR><DECLARHEAD><TIN>" +
+			seller.FirmEDRPOU + "</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>" + form.Substring(3, 3) + "</C_DOC_SUB><C_DOC_VER>16</C_DOC_VER></DECLARHEAD><DECLARBODY><HFILL>13122026</HFILL>" +
+			"<HNUM>17</HNUM><HTINSEL>" + seller.FirmEDRPOU + "</HTINSEL><HTINBUY>87654321</HTINBUY></DECLARBODY></DECLAR>"), seller.FirmCode, true, false, null, seller.IdUser).pImpFilesCardCode;
+
+		/// <summary>The job's selection of the organisation's documents of the types, with the parameters its builder (CreateRstNaklParamsForRegistInDPA, CreateRstNaklParamsForContractor) sets.</summary>
+		private static PrimaryDocInfoList Selected(Ctx seller, LogEnum job, params SDoc[] types) => ObjHelper.GetRTFs.GetDocsForAutoProc(new RTFDocRstParams { UserID = seller.IdUser,
+			IDOrg = seller.FirmCode, LogEnumName = job, IncludeSignedOrRegisteredAdd2 = true, Route = RTFDocRoute.Outcoming, PartCode = RTFDocPart.Bookkeeping, DocTypeFilterList = types.ToList(),
+			OrderByDate = true, OnlyWithDates = true, DateBeg = DateTime.MinValue.AddDays(1.0), DateEnd = DateTime.MaxValue.AddDays(-1.0) });
 
 		/// <summary>
 		/// The organisation's tax invoice (its director signs it) signed and mailed to the tax service (AddTaxService) as NaklManagerShared.SendNaklToDPAAction

@@ -18,6 +18,7 @@ namespace ZvitShared.AutomaticProcessing.Processors
                 UserID = _Ctx.IdUser,
                 IDOrg = _Ctx.FirmCode,
                 IncludeSignedOrRegisteredAdd2 = true,
+                LogEnumName = LogEnumName,
                 Route = RTFDocRoute.Outcoming,
                 PartCode = RTFDocPart.Bookkeeping,
                 DocTypeFilterList = sDocTypes,

@@ -28,6 +28,7 @@ namespace ZvitShared.AutomaticProcessing.Processors
       {
         UserID = _Ctx.IdUser,
         IDOrg = _Ctx.FirmCode,
+        LogEnumName = LogEnumName,
         Route = RTFDocRoute.Outcoming,
         OrderByDate = true,
         OnlyWithDates = true

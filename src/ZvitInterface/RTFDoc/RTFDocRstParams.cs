@@ -19,6 +19,11 @@ namespace ZvitInterface.RTFDoc
         /// <summary>Kinds of special documents to select; null or empty: any.</summary>
         public List<SDoc> DocTypeFilterList { get; set; }
         public bool IncludeSignedOrRegisteredAdd2 { get; set; }
+        /// <summary>
+        /// The automatic-processing job that selects: only its own rejections exclude a document, and a tax invoice is unsent
+        /// while its status of the job's destination is empty; null: any rejection excludes, and the card's send state decides.
+        /// </summary>
+        public LogEnum? LogEnumName { get; set; }
         public bool OnlyWithDates { get; set; }
         public bool OrderByDate { get; set; }
         public int MaxRowsToReturn { get; set; }
