@@ -26,7 +26,7 @@ namespace ZvitServer
 		private static T Get<T>(long cardCode, string column) => Db.Scalar<T>("SELECT " + column + " FROM NAKL WHERE CARDCODE = @p0", cardCode);
 
 		/// <summary>The send state of the invoice's card (CARD.SENDSTT).</summary>
-		public int GetNaklSendStt(long cardCode) => Db.Scalar<int>("SELECT COALESCE(SENDSTT, 0) FROM CARD WHERE CODE = @p0", cardCode);
+		public int GetNaklSendStt(long cardCode) => ObjHelper.GetReps.GetDocSendStt(cardCode);
 
 		/// <summary>The tax service's status of the invoice (NAKL.SENDSTT).</summary>
 		public NaklStatus GetNaklSendDPAStatus(long cardCode, long? firmCode = null) => (NaklStatus)Get<int>(cardCode, "SENDSTT");
