@@ -152,9 +152,11 @@ namespace ZvitServer
 				where.Add(p.LogEnumName == null ? "(C.SENDSTT = ANY(@p" + args.Count + ") OR EXISTS (SELECT 1 FROM NAKL N WHERE N.CARDCODE = C.CODE AND N.SENDDPADATE IS NULL AND N.DPAREGDATE IS NULL))"
 					: "R.CARDCODE IS NOT NULL AND C.SENDSTT = ANY(@p" + args.Count + ") OR R.CARDCODE IS NULL AND NOT EXISTS (SELECT 1 FROM NAKL N WHERE N.CARDCODE = C.CODE AND COALESCE(N." + own + ", 0) <> 0)");
 				args.Add(Unsent);
-				// a job is kept from the documents it rejected (RDREJECT.REASON), a selection of no job from all rejected ones
-				where.Add("NOT EXISTS (SELECT 1 FROM RDREJECT J WHERE J.CARDCODE = C.CODE AND (@p" + args.Count + "::INTEGER IS NULL OR J.REASON = @p" + args.Count + "))");
+				// a job is kept from the documents it rejected (RDREJECT.REASON its LogEnum) and from those the invoice send to its destination rejected
+				// (NaklManagerShared: SignedForSend1 the partner's, SignedForSend2 the tax service's); a selection of no job from all rejected ones
+				where.Add("NOT EXISTS (SELECT 1 FROM RDREJECT J WHERE J.CARDCODE = C.CODE AND (@p" + args.Count + "::INTEGER IS NULL OR J.REASON IN (@p" + args.Count + ", @p" + (args.Count + 1) + ")))");
 				args.Add((int?)p.LogEnumName);
+				args.Add((int)(p.LogEnumName == LogEnum.AutoSndContractor ? DocSendStt.SignedForSend1 : DocSendStt.SignedForSend2));
 			}
 			if (extra != null)
 				where.Add(extra);
@@ -249,7 +251,8 @@ namespace ZvitServer
 
 		/// <summary>
 		/// Records that the automatic processing gave the document up (<paramref name="signNum"/>: why,
-		/// <paramref name="reason"/>: the job that did, its LogEnum), so that the job does not select it again.
+		/// <paramref name="reason"/>: the job that did, its LogEnum, or the invoice send's destination as NaklManagerShared writes it, SignedForSend1
+		/// the partner, SignedForSend2 the tax service), so that the job, or the one sending to that destination, does not select it again.
 		/// </summary>
 		public void AddRejectedDoc(long cardCode, long firmCode, int signNum, int reason, bool internalRoute, string notes = null)
 		{

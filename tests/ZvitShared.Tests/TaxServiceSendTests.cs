@@ -97,6 +97,10 @@ namespace ZvitShared.Tests
 		{
 			Ctx seller = Org("seller@test");
 			long invoice = Import(seller, "J1201016"), adjustment = Import(seller, "J1201216");
+			// the invoice send's rejection (NaklManagerShared.ToSignReestrNaklAction) keeps a document from its destination's job alone: the partner's from J4, the tax service's from J3
+			ObjHelper.GetRTFs.AddRejectedDoc(invoice, seller.FirmCode, (int)RTFDocRoute.CenterAndPartner, (int)DocSendStt.SignedForSend1, true);
+			ObjHelper.GetRTFs.AddRejectedDoc(adjustment, seller.FirmCode, (int)RTFDocRoute.CenterAndPartner, (int)DocSendStt.SignedForSend2, true);
+			Assert.Equal(new[] { invoice, adjustment }, new[] { Selected(seller, LogEnum.AUTO_PROC_DPA).Single().Code, Selected(seller, LogEnum.AutoSndContractor).Single().Code });
 			Db.Execute("INSERT INTO DFXCHG (IDORG, SDOCTYPE, ROUTE, POS, XCHGCODE) VALUES (@p0, @p1, @p2, 1, @p3)", seller.FirmCode, (int)SDoc.Nalog_Nakl, (int)RTFDocRoute.Outgoing, (int)DFXchgCode.ERPN);
 			ObjHelper.GetNakl.SetNaklSendStatus(invoice, null, NaklStatus.PartnerSended);
 			ObjHelper.GetNakl.SetNaklSendStatus(adjustment, null, NaklStatus.Registered);
