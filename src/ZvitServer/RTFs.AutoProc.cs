@@ -20,7 +20,7 @@ namespace ZvitServer
 	public partial class RTFs
 	{
 		private const string InfoSelect = "SELECT C.CODE, C.FORM, COALESCE(R.CHARCODE, C.CHARCODE) AS CHARCODE, R.GUID, C.FORMNAME, COALESCE(R.NUM, C.DOCNUM) AS DOCNUM, " +
-			"COALESCE(R.DOCDATE, C.DOCDATE) AS DOCDATE, C.DOCID, COALESCE(R.OUTID, C.DOC_OUTID) AS OUTID, R.SDOCTYPE, O.EDRPOU AS OWNEREDRPOU, R.ROUTE, " +
+			"COALESCE(R.DOCDATE, C.DOCDATE) AS DOCDATE, C.DOCID, COALESCE(R.OUTID, C.DOC_OUTID) AS OUTID, R.SDOCTYPE, R.CARDCODE AS RDCARD, O.EDRPOU AS OWNEREDRPOU, R.ROUTE, " +
 			"COALESCE(R.PEDRPOU, C.PEDRPOU) AS PEDRPOU, COALESCE(R.PDEPT, C.PDEPT) AS PDEPT, COALESCE(R.PNAME, C.PNAME) AS PNAME, C.SENDSTT, R.ROUTEPOSITION, COALESCE(R.CHECKFLAG, N.CHECKFLAG) AS CHECKFLAG, " +
 			"C.PORTALCODE, (SELECT COUNT(*) FROM RDROUTE D WHERE D.CARDCODE = C.CODE) AS SIDES, C.IDORG, " + Nakl.ReceivedOper + " AS RECEIVED, NULLIF(N.SENDSTT, 0) AS SENDDPA, " +
 			"NULLIF(N.SENDPERSON, 0) AS SENDPERSON, N.PROCTYPE FROM CARD C LEFT JOIN RDCARD R ON R.CARDCODE = C.CODE LEFT JOIN ORG O ON O.CODE = C.IDORG LEFT JOIN NAKL N ON N.CARDCODE = C.CODE";
@@ -50,7 +50,8 @@ namespace ZvitServer
 		{
 			T V<T>(string c) => r.IsNull(c) ? default(T) : (T)Convert.ChangeType(r[c], typeof(T));
 			long code = V<long>("CODE"), firmCode = V<long>("IDORG");
-			SDoc kind = Reps.CardKind(code);
+			// the card's kind: its RDCARD row's; a tax invoice's (it has none) its form's
+			SDoc kind = r.IsNull("RDCARD") ? V<long>("FORM").GetSDocTypeByFormCode() : (SDoc)V<int>("SDOCTYPE");
 			// a tax invoice has no RDCARD row: it goes out unless received
 			var route = r.IsNull("ROUTE") ? V<bool>("RECEIVED") ? RTFDocRoute.Incoming : RTFDocRoute.Outgoing : (RTFDocRoute)V<int>("ROUTE");
 			// the card's current exchange; else the first the organisation's flow sets for its kind on its route; else none
