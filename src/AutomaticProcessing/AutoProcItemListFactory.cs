@@ -85,16 +85,11 @@ namespace ZvitShared.AutomaticProcessing
 
                         IProtect protect;
 
-                        // Attributes are read in two steps: the first attribute is handled here,
-                        // only when it is "logname", and the loop below takes the rest. A first
-                        // attribute of any other name is ignored, so "logname" should stay first
-                        // or after it.
+                        // Attributes are read in one loop starting from the first attribute, so
+                        // their order in the item does not matter.
                         if (configReader.MoveToFirstAttribute())
                         {
-                            if (configReader.Name == "logname")
-                                logName = (LogEnum)Enum.Parse(typeof(LogEnum), configReader.Value);
-
-                            while (configReader.MoveToNextAttribute())
+                            do
                             {
                                 if (configReader.Name == "logname")
                                     logName = (LogEnum)Enum.Parse(typeof(LogEnum), configReader.Value);
@@ -137,7 +132,7 @@ namespace ZvitShared.AutomaticProcessing
                                         catch { }
                                     }
                                 }
-                            }
+                            } while (configReader.MoveToNextAttribute());
                             // Moves the reader back to the element so Read continues with the next
                             // node and not from inside the attribute list.
                             configReader.MoveToElement();
