@@ -253,8 +253,8 @@ namespace ZvitShared.AutomaticProcessing.Processors
                     else
                     {
                         // Falls back to the first state address whose RCVPARENT equals the part
-                        // code. If none matches, Rows[0] throws and the catch below drops the row
-                        // silently.
+                        // code. If none matches, Rows[0] throws and the catch below logs the error
+                        // and skips the row.
                         DataRow[] Rows = addrList.Select(string.Format("RCVPARENT = '{0}'", Row.PART));
                         addrCode = Convert.ToInt64(Rows[0]["CODE"]);
                     }
@@ -282,8 +282,9 @@ namespace ZvitShared.AutomaticProcessing.Processors
                             ProgressEvent(this, new ProgressEventArgs() { Cur = _DocsSent, Max = _AllDocsCount });
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    OnSaveLogEvent(this, new AutoProcessLoggerEventArgs(_Ctx.FirmCode, _Ctx.IdUser, string.Format("Помилка відправки документа {0}: {1}", Row.CARDCODE, ex.Message)));
                 }
                 finally
                 {
