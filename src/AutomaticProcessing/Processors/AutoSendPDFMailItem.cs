@@ -330,7 +330,9 @@ namespace ZvitShared.AutomaticProcessing.Processors
                         isMultiDoc = true;
                         attachsList.Clear();
                         Dictionary<string, string> dict = new Dictionary<string, string>();
-                        using (ZDocumentImplData docData = repsIface.OpenDocumentWithoutBlocking(idDoc, false))
+                        using (ZDocumentImplData docData = ZvitInterface.ObjHelper.GetRDHistory.IsCardHistory(idDoc, out IsReserv1)
+                            ? ZvitInterface.ObjHelper.GetReps.OpenDocumentFromArchive(idDoc)
+                            : repsIface.OpenDocumentWithoutBlocking(idDoc, false))
                         {                                                        
                             var archive = PDFExport.ExportWithAppendixesToPDF(idDoc, _Ctx.FirmCode, false, false, _Ctx.FillSignerInfo, docData, _Ctx, dict, _Sett.PrintSignInfo);
                             if (archive != null && archive.Any())
