@@ -130,12 +130,20 @@ namespace ZvitShared.AutomaticProcessing.Processors
             if (param.ImportException != null && param.ImportException is IOException)
             {
                 // The message takes the file name as the text between the first pair of double
-                // quotes in the IOException message; if that message has no quote, indexing throws
-                // an IndexOutOfRangeException here.
-                string error = string.Format("Помилка! Файл\r\n{0}\r\nзайнятий іншим процесом.", param.ImportException.Message.Split('"')[1]);
+                // quotes in the IOException message; if that message has no quote, the whole
+                // message is used instead.
+                string[] msgParts = param.ImportException.Message.Split('"');
+                string error = string.Format("Помилка! Файл\r\n{0}\r\nзайнятий іншим процесом.", msgParts.Length > 1 ? msgParts[1] : param.ImportException.Message);
 
                 _AutoProcItem.OnSaveLogEvent(_AutoProcItem, new AutoProcessLoggerEventArgs(_Ctx.FirmCode, _Ctx.IdUser, null, error, error));
             }
+            else if (param.ImportException != null)
+            {
+                string error = "Помилка! " + param.ImportException.Message;
+                _AutoProcItem.OnSaveLogEvent(_AutoProcItem, new AutoProcessLoggerEventArgs(_Ctx.FirmCode, _Ctx.IdUser, null, error, error));
+            }
+            // A failed import returns before ImportFromFiles sets this, and the caller waits for it.
+            StartImportEvent.Set();
 		}
 
         public ManualResetEvent StartImportEvent = new ManualResetEvent(false);
@@ -162,6 +170,7 @@ namespace ZvitShared.AutomaticProcessing.Processors
             // chunks of at most 1 MB.
             byte[] buffer = new byte[1024 * 1024];
             List< long > failedGrpIdList = new List< long >();
+            bool importDone = false;
             
 
             try
@@ -239,10 +248,9 @@ namespace ZvitShared.AutomaticProcessing.Processors
                     activeCount += val.Count;
                     items.AddRange(val);
                     // A thread is created as soon as its share of files reaches the target, so
-                    // fewer threads than threadCount may be created. Because whole groups are kept
-                    // together, a later group can reach past the last array slot when a large
-                    // earlier group takes more than its share.
-                    if (activeCount >= toAssignCount)
+                    // fewer threads than threadCount may be created. Once every array slot is
+                    // used, later groups are left over and added to the last thread.
+                    if (activeCount >= toAssignCount && threadId < threadCount)
                     {
                         impPortion[threadId] = new Thread(new ParameterizedThreadStart(ImportPortionThread));
 						PrepareImportThread(importThParams, items, impPortion, iProgress, failedGrpIdList, threadId++);
@@ -297,6 +305,7 @@ namespace ZvitShared.AutomaticProcessing.Processors
                     if (t != null)
                         t.Join();
                 }
+                importDone = true;
                 return;               
             }
             catch (Exception ex)
@@ -320,8 +329,8 @@ namespace ZvitShared.AutomaticProcessing.Processors
                             p.NameStruct = ImportFileNameStruct.Parse(p.FileName);
                         // A file whose group id is in the failed list goes to the error folder, or
                         // is deleted if no error folder is set. Files that succeeded are archived
-                        // or deleted only when no stop was requested; after a stop they stay in
-                        // the watched folder.
+                        // or deleted only when the import ran to the end and no stop was
+                        // requested; otherwise they stay in the watched folder.
                         if (failedGrpIdList.Contains( p.NameStruct.Grpid ))
                         {
                             hasErrorFile = true;
@@ -332,7 +341,7 @@ namespace ZvitShared.AutomaticProcessing.Processors
                                 _AutoProcItem.OnSaveLogEvent(_AutoProcItem, new AutoProcessLoggerEventArgs(_Ctx.FirmCode, _Ctx.IdUser, null, messageT, messageT));
                             }
                         }
-                        else if (_NeedStop == null || !_NeedStop(_AutoProcItem))
+                        else if (importDone && (_NeedStop == null || !_NeedStop(_AutoProcItem)))
                         {
                             if (settings.SaveImportedDocs)
                                 File.Move(Path.Combine(_Path, p.FileName), _AutoProcItem.GetSuccessFileFullPath(p.FileName, this.Settings));
