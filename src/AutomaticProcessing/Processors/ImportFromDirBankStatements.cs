@@ -182,18 +182,19 @@ namespace ZvitShared.AutomaticProcessing.Processors
                     catch (IOException ioError)
                     {
                         // A locked file is logged and skipped without moving it, so it stays in
-                        // the source folder for a later run. Other IO errors fall through with
-                        // Data unset.
+                        // the source folder for a later run. Other IO errors are logged and the
+                        // file is skipped the same way.
                         if (PDAppendixHelper.IsFileLocked(ioError))
                         {
                             //  лочится файл на запись после этого уже нельзя работать с этим файлом
                             SaveErrorEvent(string.Format("Файл вкладення '{0}' не вдалось прочитати, оскільки файл заблоковано іншим процесом ", Path.GetFileName(file)));
                             continue;
                         }
+                        SaveErrorEvent(string.Format("Файл вкладення '{0}' не вдалось прочитати: {1}", Path.GetFileName(file), ioError.Message));
+                        continue;
                     }
 
-                    // If reading failed for a reason other than a lock, Data may still be null
-                    // here, and this line would then throw.
+                    // Only files that were read reach this point, so Data is set here.
                     if (fileData.Data.Length == 0)
                     {
                         SaveErrorEvent(string.Format("Не вдалося імпортувати пустий файл: {0}", Path.GetFileName(file)));

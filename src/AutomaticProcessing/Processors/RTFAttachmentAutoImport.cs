@@ -96,9 +96,8 @@ namespace ZvitShared.AutomaticProcessing.Processors
                     continue;
                 }
 
-                // Only a locked-file IOException is caught, and that file is skipped and left in
-                // place rather than moved to the error folder; any other IOException propagates
-                // and ends the whole run.
+                // A file that cannot be read, because it is locked or for another IO error, is
+                // logged, skipped and left in place rather than moved to the error folder.
                 try
                 {
                     FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);
@@ -117,6 +116,8 @@ namespace ZvitShared.AutomaticProcessing.Processors
                         _AutoProcItem.OnSaveLogEvent(_AutoProcItem, new AutoProcessLoggerEventArgs(_Ctx.FirmCode, _Ctx.IdUser, null, string.Format("Помилка імпорту. Файл вкладення '{0}' не вдалось прочитати, оскільки файл заблоковано іншим процесом ", Path.GetFileName(file)), string.Format("Помилка імпорту. Файл вкладення '{0}' не вдалось прочитати, оскільки файл заблоковано іншим процесом ", Path.GetFileName(file))));
                         continue;
                     }
+                    _AutoProcItem.OnSaveLogEvent(_AutoProcItem, new AutoProcessLoggerEventArgs(_Ctx.FirmCode, _Ctx.IdUser, null, string.Format("Помилка імпорту. Файл вкладення '{0}' не вдалось прочитати: {1}", Path.GetFileName(file), ioex.Message), string.Format("Помилка імпорту. Файл вкладення '{0}' не вдалось прочитати: {1}", Path.GetFileName(file), ioex.Message)));
+                    continue;
                 }
 
                 // A zero-length file is rejected, as is one over 20,000,000 bytes below; the same
