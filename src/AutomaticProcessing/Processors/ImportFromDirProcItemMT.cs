@@ -154,6 +154,8 @@ namespace ZvitShared.AutomaticProcessing.Processors {
 			_AllDocsWeight = 0;
             _ProcessedDBFFiles = 0;
             _ProcessedDocsWeight = 0;
+            _DocLinkItems.Clear();
+            _MinCardCode = 0;
 
             object[] coff = ObjHelper.GetOrg.GetOrgFieldsByCode(_Ctx.FirmCode, new[] { "INDTAXNUM" });
 			// The run does not go on without the organisation's INDTAXNUM field; a missing or
