@@ -214,8 +214,11 @@ namespace ZvitShared.AutomaticProcessing.Processors {
                     ZvitInterface.RTFDoc.SendProto proto = checker.Check(param.Docs, param.stopImmediately, (_LogEnumName == ZvitInterface.LogEnum.AUTO_PROC_CONTR), param.CheckEDK, (_LogEnumName == ZvitInterface.LogEnum.AUTO_PROC_DPA));
                     foreach (var itemProto in proto) {
                         if (itemProto.Failed) {
-                            logs.Add(new LogDocItem(itemProto.Message, itemProto.CardCode, itemProto.Message));
-                            ZvitInterface.ObjHelper.GetRTFs.AddRejectedDoc(itemProto.CardCode, _Ctx.FirmCode, 2, (int)_LogEnumName, true);
+                            // Documents rejected inside Check are already logged and recorded there.
+                            if (!logs.Any(l => l.CardCode == itemProto.CardCode && l.Message == itemProto.Message)) {
+                                logs.Add(new LogDocItem(itemProto.Message, itemProto.CardCode, itemProto.Message));
+                                ZvitInterface.ObjHelper.GetRTFs.AddRejectedDoc(itemProto.CardCode, _Ctx.FirmCode, 2, (int)_LogEnumName, true);
+                            }
                             // faildLoadDoc counts every failed document; faildLoadCert counts only
                             // failures whose code is the first recorded for its tax ID.
                             Interlocked.Increment(ref faildLoadDoc);
