@@ -331,7 +331,7 @@ namespace ZvitShared.AutomaticProcessing.Processors
       // Despite the name, this list holds every nakl-type document from the settings, not only
       // excise ones.
       List<SDoc> exciseDocTypes = new List<SDoc>();
-      foreach (var docType in _Sett.DocTypesList)
+      foreach (var docType in _Sett.DocTypesList.Count > 0 ? _Sett.DocTypesList : DefaultDocTypes)
       {
         if (docType == SDoc.Nalog_Nakl || docType == SDoc.Nalog_NaklKVT || docType == SDoc.Add2 || docType == SDoc.Add2KVT
           || docType == SDoc.Add2Exc || docType == SDoc.Add2ExcKVT || docType == SDoc.KVTAdd2Exc || docType == SDoc.KVTAdd2ExcKVT
@@ -1057,7 +1057,7 @@ namespace ZvitShared.AutomaticProcessing.Processors
       var autoProcDocs = (RTFDoc.PrimaryDocInfoList)null;
       var autoProcParams = CreatePrimaryRstParamsForContractor();
 
-      foreach (var docType in _Sett.DocTypesList)
+      foreach (var docType in _Sett.DocTypesList.Count > 0 ? _Sett.DocTypesList : DefaultDocTypes)
       {
         // Each non-nakl type is queried separately with a single-type filter, and the results are
         // joined into one list.
@@ -1509,7 +1509,11 @@ namespace ZvitShared.AutomaticProcessing.Processors
         }
         Logger.LogTrace(AutoSendPrimaryTh, "Завершення відправки");
       }
-      catch (Exception ex) { Logger.LogException(ex); } 
+      catch (Exception ex)
+      {
+        Logger.LogException(ex);
+        (param as ProcSendThrParamBase)?.BeginSendWaitHandle.Set();
+      }
     }
 
     /// <summary>Проверка, что документ типа, который можно отправлять контрагенту</summary>
