@@ -549,7 +549,15 @@ public class ProcessIncomingDocuments : IAutoProcItem
     private void ThSendGovQry(object @params)
     {
         GovQryThParms govQryThParms = (GovQryThParms)@params;
-        govQryThParms.Result = this.PrepareAndSendGovQry(govQryThParms.NaklCodes, govQryThParms.FormCode, govQryThParms.Items, this._Settings.MergeIntoSingleDocument, govQryThParms.RepsIf, govQryThParms.NaklIf, govQryThParms.GovQryIf);
+        try
+        {
+            govQryThParms.Result = this.PrepareAndSendGovQry(govQryThParms.NaklCodes, govQryThParms.FormCode, govQryThParms.Items, this._Settings.MergeIntoSingleDocument, govQryThParms.RepsIf, govQryThParms.NaklIf, govQryThParms.GovQryIf);
+        }
+        catch (Exception ex)
+        {
+            govQryThParms.Result = false;
+            OnSaveLogEvent(this, new AutoProcessLoggerEventArgs(_Ctx.FirmCode, _Ctx.IdUser, ex.GetBaseException().Message));
+        }
     }
 
     private bool PrepareAndSendGovQry(
@@ -865,8 +873,8 @@ public class ProcessIncomingDocuments : IAutoProcItem
             IDOrg = _Ctx.FirmCode,
             IncludeSignedOrRegisteredAdd2 = true
         };
-        // Setting UseDateBeg without a DateBeg value makes .Value throw.
-        if (_Settings.UseDateBeg)
+        // Setting UseDateBeg without a DateBeg value falls back to the minimum start date.
+        if (_Settings.UseDateBeg && _Settings.DateBeg.HasValue)
             rstNaklParamsForRegistInDpa.DateBeg = _Settings.DateBeg.Value.Date;
         else
             rstNaklParamsForRegistInDpa.DateBeg = DateTime.MinValue.AddDays(1.0);
