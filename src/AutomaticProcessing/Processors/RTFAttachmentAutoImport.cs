@@ -171,10 +171,11 @@ namespace ZvitShared.AutomaticProcessing.Processors
                 }
                 if (!docCreated)
                 {
-                    // A failed create still returns its code, and that code is added as a key; a
-                    // second failure returning the same code would throw on the duplicate key.
+                    // Only a successful create is recorded, so later files are never grouped into
+                    // a failed document and repeated failure codes are not added as keys.
                     docCode = CreateRtfWithAtt(_Ctx, rdi);
-                    rtfDocInfos.Add(docCode, rdi);
+                    if (docCode > 0)
+                        rtfDocInfos.Add(docCode, rdi);
                 }
 
                 rtfApp.CardCode = docCode;
