@@ -482,9 +482,9 @@ namespace ZvitShared.AutomaticProcessing.Settings
             // carried over.
             paths.TryGetValue(LocalPathType.TXTFilesExportSendDir, out path);
             SendEmulatingExportPath = path;
-            // Unlike the export folder check, this one does not depend on throwIfError. With
-            // UseFolders on, a missing or unwritable send folder always throws.
-            if (UseFolders)
+            // Like the export folder check, this one runs only when throwIfError is set. With
+            // UseFolders on, a missing or unwritable send folder then throws.
+            if (throwIfError && UseFolders)
             {
                 if (string.IsNullOrEmpty(path))
                     throw new Exception("Не заданий серверний шлях до каталогу збереження готових до відправки документів");
