@@ -117,9 +117,9 @@ namespace ZvitShared.Const
             }
             // Reached only when VATS_01082016 has no match. Each block that follows repeats the
             // same scan on the next table, in this order: VATS_01012016, VATS_01022015,
-            // VATS_01122014, VATS_01012014, VATS_01032013, VATS_01032012, VATS_01012012, and VATS
-            // last. Changing that order changes which table answers a code listed in more than one
-            // of them.
+            // VATS_01122014, VATS_01012014, VATS_01032013, VATS_01032012, VATS_01012012, VATS,
+            // and then VATS_01032017 through VATS_01112024. Changing that order changes which
+            // table answers a code listed in more than one of them.
             if (!find)
             {
                 foreach (VATKindInfo VATKINDINFO in VATS_01012016)
@@ -233,9 +233,26 @@ namespace ZvitShared.Const
             }
             if (!find)
             {
-                // VATS is searched last. An entry listed only here, such as "J0200809" under
-                // MilkMeat with Declar, is reached only after the eight other tables have missed.
+                // VATS is searched after the eight tables above. An entry listed only here, such as
+                // "J0200809" under MilkMeat with Declar, is reached only after those eight have missed.
                 foreach (VATKindInfo VATKINDINFO in VATS)
+                {
+                    foreach (VATDocInfo DOCSINFO in VATKINDINFO.DocsInfo)
+                    {
+                        if (DOCSINFO.FormCode == FormCode)
+                        {
+                            res = VATKINDINFO.Kind;
+                            find = true;
+                            break;
+                        }
+                    }
+                }
+            }
+            foreach (VATKindInfo[] VATTABLE in new[] { VATS_01032017, VATS_01062018, VATS_01012020, VATS_01032021, VATS_01052023, VATS_01082023, VATS_01112024 })
+            {
+                if (find)
+                    break;
+                foreach (VATKindInfo VATKINDINFO in VATTABLE)
                 {
                     foreach (VATDocInfo DOCSINFO in VATKINDINFO.DocsInfo)
                     {
@@ -287,8 +304,8 @@ namespace ZvitShared.Const
                 }
             }
             // Falls back through the tables in the same order as GetVATKindByFormCode, from
-            // VATS_01012016 down to VATS. Both methods must keep this order for a kind and a
-            // document type to come from the same table.
+            // VATS_01012016 down to VATS, then VATS_01032017 through VATS_01112024. Both methods
+            // must keep this order for a kind and a document type to come from the same table.
             if (!find)
             {
                 foreach (VATKindInfo VATKINDINFO in VATS_01012016)
@@ -396,11 +413,28 @@ namespace ZvitShared.Const
                     }
                 }
             }
-            // VATS is searched last. An entry listed only here, such as "J0200809" under MilkMeat,
-            // is reached only after every dated table has missed.
+            // VATS is searched after the dated tables up to VATS_01082016. An entry listed only
+            // here, such as "J0200809" under MilkMeat, is reached only after each of those has missed.
             if (!find)
             {
                 foreach (VATKindInfo VATKINDINFO in VATS)
+                {
+                    foreach (VATDocInfo DOCSINFO in VATKINDINFO.DocsInfo)
+                    {
+                        if (DOCSINFO.FormCode == FormCode)
+                        {
+                            res = DOCSINFO.DocType;
+                            find = true;
+                            break;
+                        }
+                    }
+                }
+            }
+            foreach (VATKindInfo[] VATTABLE in new[] { VATS_01032017, VATS_01062018, VATS_01012020, VATS_01032021, VATS_01052023, VATS_01082023, VATS_01112024 })
+            {
+                if (find)
+                    break;
+                foreach (VATKindInfo VATKINDINFO in VATTABLE)
                 {
                     foreach (VATDocInfo DOCSINFO in VATKINDINFO.DocsInfo)
                     {
@@ -686,7 +720,7 @@ namespace ZvitShared.Const
                     new VATDocInfo(VATDocType.Dod6, "J0294004"),
                     new VATDocInfo(VATDocType.Dod7, "J0294601"),
 
-                    new VATDocInfo(VATDocType.Dod5, "J0294503"),
+                    new VATDocInfo(VATDocType.Dod8, "J0294503"),
 
                     new VATDocInfo(VATDocType.UtochRozSD, "J0294704"),
                     new VATDocInfo(VATDocType.UtochRoz, "J0294803"),
