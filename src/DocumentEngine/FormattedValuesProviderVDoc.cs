@@ -395,8 +395,8 @@ namespace ZvitShared.DocumentEngine
                         {
                             int tabNum = string.IsNullOrEmpty(field.Table) || (field.Table == "MAIN") ? 0 : Convert.ToInt16(field.Table.Substring(3));
                             // Table changes are reported on the edited row and top-level changes
-                            // on row 0, under the tab of the edited field.
-                            FieldChanged(field.Field, propertyInfo.TabNum, (tabNum > 0) ? RowIndex : 0);
+                            // on row 0, under the tab of the changed field.
+                            FieldChanged(field.Field, tabNum, (tabNum > 0) ? RowIndex : 0);
                         }
                     }
                 }

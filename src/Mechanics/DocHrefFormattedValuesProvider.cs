@@ -291,7 +291,7 @@ namespace ZvitShared.Mechanics
                             tb = System.Convert.ToInt16(fld.Table.Substring(3));
                         // Changes in a table are reported at this provider's row, and changes in
                         // the main part at row 0.
-                        FieldChanged(fld.Field, propertyInfo.TabNum, tb > 0 ? RowIndex : 0);
+                        FieldChanged(fld.Field, tb, tb > 0 ? RowIndex : 0);
                     }
             }
             finally
