@@ -254,8 +254,8 @@ namespace ZvitShared.EDI
                     }
                 else if (dh.ContainsKey("ID"))
                     {
-                    // A zero-length body makes ReadData return null, and that record is dropped
-                    // from the tree.
+                    // A zero-length body makes ReadData return an empty array, and that record is
+                    // kept in the tree.
                     byte[] itemData = ReadData(ms, itemStart, itemLength);
                     if (itemData != null)
                         {
@@ -400,8 +400,8 @@ namespace ZvitShared.EDI
             }
         private static byte[] ReadData(Stream ms, int start, int length)
             {
-            // Returns null for an empty body or a range past the stream's end.
-            if ((length == 0) || ((start + length) > ms.Length))
+            // Returns an empty array for an empty body, and null for a range past the stream's end.
+            if ((start + length) > ms.Length)
                 {
                 return null;
                 }
@@ -462,7 +462,7 @@ namespace ZvitShared.EDI
             var strBuff = Encoding.GetEncoding(1251).GetBytes(params1.ToString());
             ms.Write(BitConverter.GetBytes(strBuff.Length), 0, 4);
             ms.Write(strBuff, 0, strBuff.Length);
-            // A null body is written as length 0, and FromStream then drops that record.
+            // A null body is written as length 0, and FromStream then reads it as an empty body.
             if (node.Body == null)
                 {
                 ms.Write(BitConverter.GetBytes(0), 0, 4);
@@ -635,7 +635,7 @@ namespace ZvitShared.EDI
                             // With CAdES the signed file goes in the body. Without it, the raw
                             // file goes in the body and the signature goes in a nested record.
                             // That nested record has a null body when Sign is null, and so it is
-                            // lost on reading.
+                            // read back with an empty body.
                             if (item.CadesUsed) // передаем сразу с подписью прилагаемый файл
                                 {
                                 att.Body = item.Sign?.DataWithSign ?? item.Data;

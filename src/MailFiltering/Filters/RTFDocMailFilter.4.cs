@@ -122,7 +122,7 @@ namespace ZvitShared.MailFiltering.Filters
                     List<byte[]> dataVers = new List<byte[]>();
                     // Формуємо список Доп. файлов
                     foreach (EDI.EDIMessage.MsgItem attachDataItem in msgItem.NestedItems)
-                        if (attachDataItem.Type == EDI.EDIMessage.MsgItemType.DOC_ATTACHMENT_SIGN)
+                        if (attachDataItem.Type == EDI.EDIMessage.MsgItemType.DOC_ATTACHMENT_SIGN && attachDataItem.Body.Length > 0)
                             dataVers.Add(attachDataItem.Body);
 
 
