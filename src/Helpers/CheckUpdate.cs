@@ -144,8 +144,8 @@ namespace ZvitShared.Helpers
             //проверка почтовых адресов
             IZMail iZmail = DMFEnvironment.CurrEnvironment.Provider.GetObject(typeof(IZMail)) as IZMail;
             ZvitData.MailAddrBookDS.ADDRBOOKDataTable nmsTable;
-            // Unlike the other header checks in this method, this line assumes header is not null.
-            if (header.ContainsKey("SND_DEPT"))
+            // Like the other header checks in this method, this line allows a null header.
+            if (header != null && header.ContainsKey("SND_DEPT"))
             {
                 string deptIn = header.GetValue(MailHeader.HeaderKeys.SND_DEPT);
                 nmsTable = iZmail.GetAddrListByType(MailAddrType.Contragent, lx.FirmCode, certInfo.DRFO, true, deptIn);
@@ -218,7 +218,7 @@ namespace ZvitShared.Helpers
             dataType = UniCryptWrapper.Buffer_GetType(dataBuffer);
 
             // Peels one wrapping layer per pass until bare data remains or a step fails; a type
-            // not in the switch leaves the buffer unchanged and is read again.
+            // not in the switch ends the loop as a failure.
             while (lRetValue == 0 && dataType != USCBuffType.ctTypeNakedData)
             {
                 switch (dataType)
@@ -263,6 +263,9 @@ namespace ZvitShared.Helpers
                         CheckUpdatePartner(lx, header, certInfo, certBuf, IPN, codeNDS);
                         break;
                     }
+                    default:
+                        lRetValue = 12;
+                        break;
                 }
 
                 dataType = UniCryptWrapper.Buffer_GetType(dataBuffer);
