@@ -629,14 +629,16 @@ namespace ZvitShared.Helpers
             try
             {
                 _Lock.AcquireWriterLock(-1);
-                // The method returns right after the first removal. This also avoids continuing to
+                // Matching keys are collected first and removed afterwards. This avoids continuing to
                 // enumerate Keys after the dictionary has changed, which would throw.
+                List<CtxCacheKey> keysToRemove = new List<CtxCacheKey>();
                 foreach (CtxCacheKey key in _Cache.Keys)
                     if (key.IdOrg == idOrg)
                     {
-                        _Cache.Remove(key);
-                        return;
+                        keysToRemove.Add(key);
                     }
+                foreach (CtxCacheKey key in keysToRemove)
+                    _Cache.Remove(key);
             }
             finally
             {
