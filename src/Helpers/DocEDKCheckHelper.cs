@@ -236,7 +236,7 @@ namespace ZvitShared.Helpers
                                 pi.DocCheckResult = PartnerCheckDocResult.Different;
                                 pi.DiffFields = diff;
                             }
-                            else if (pi.DateFrom != null)
+                            else if (pi.DateFrom != null && pi.DocCheckResult != PartnerCheckDocResult.NoRecord)
                             {
                                 pi.DocCheckResult = PartnerCheckDocResult.SyncOK;
                             }
