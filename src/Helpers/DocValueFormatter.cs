@@ -127,7 +127,7 @@ namespace ZvitShared.Helpers
                             else
                             {
                                 double d_val;
-                                if (Double.TryParse(val, out d_val))
+                                if (Double.TryParse(val.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out d_val))
                                 {
                                     // A zero amount is shown as the null placeholder instead of
                                     // words.
@@ -374,9 +374,8 @@ namespace ZvitShared.Helpers
                         int digit = um_digit;
                         if (pXInfo.ExtendedProperties.Contains("hightprec") && Convert.ToBoolean(pXInfo.ExtendedProperties["hightprec"]))
                         {
-                            // With hightprec, six decimals are used and invariant group commas are
-                            // inserted. Those commas are removed later unless triads is set.
-                            val = d_val.ToString(String.Format("N{0}", 6), CultureInfo.InvariantCulture);
+                            // With hightprec, six decimals are used without group separators.
+                            val = d_val.ToString(String.Format("F{0}", 6), CultureInfo.InvariantCulture);
                         }
                         else
                         {
@@ -408,7 +407,7 @@ namespace ZvitShared.Helpers
                             if (idx < 0)
                             {
                                 val += ".";
-                                idx = val.Length;
+                                idx = val.Length - 1;
                             }
                             minDigit = (int)minDigitD;
                             if (minDigit == 0)
@@ -434,6 +433,9 @@ namespace ZvitShared.Helpers
                             }
                         }
 
+                        // Read before grouping, as a comma digit separator looks like the decimal
+                        // comma.
+                        bool hasFraction = val.IndexOf('.') != -1;
                         char _sep = FLOAT_SEP;
 
                         if (pXInfo.ExtendedProperties.Contains("digitseparator") && pXInfo.ExtendedProperties["digitseparator"].ToString().Length > 0)
@@ -451,6 +453,7 @@ namespace ZvitShared.Helpers
                             val = val.Replace(",", "").Replace('.', ','); //"12000,03"
                         }
 
+                        char decSep = ',';
                         if (pXInfo.ExtendedProperties.Contains("floatSprType"))
                         {
                             string sprType = pXInfo.ExtendedProperties["floatSprType"].ToString();
@@ -464,9 +467,11 @@ namespace ZvitShared.Helpers
                                     {
                                         val = val.Remove(pos, 1).Insert(pos, ".");
                                     }
+                                    decSep = '.';
                                     break;
                                 case "Reg":
                                     val = val.Replace(',', TextControl.Utils.OriginalCultureSeparator());
+                                    decSep = TextControl.Utils.OriginalCultureSeparator();
                                     break;
                             }
                         }
@@ -487,7 +492,7 @@ namespace ZvitShared.Helpers
                             Enum.IsDefined(typeof(RtfFloatFormat), pXInfo.ExtendedProperties["floatfrmt"]))
                         {
                             RtfFloatFormat flFrmt = (RtfFloatFormat)Enum.Parse(typeof(RtfFloatFormat), pXInfo.ExtendedProperties["floatfrmt"].ToString());
-                            int separator_index = val.IndexOf(",");
+                            int separator_index = hasFraction ? val.LastIndexOf(decSep) : -1;
                             // UAN keeps the whole part and KOPACK keeps only the fraction, which
                             // is empty when there is none.
                             if (flFrmt == RtfFloatFormat.UAN && separator_index != -1)
