@@ -126,7 +126,11 @@ namespace ZvitShared.Helpers
          XmlText xt1 = xd.CreateTextNode(Convert.ToBase64String(sign));
          xn1.AppendChild(xt1);
          xn.AppendChild(xn1);
-         // Returned as UTF-8 text of InnerXml, whatever encoding the input declared.
+         // Returned as UTF-8 text of InnerXml, whatever encoding the input declared; the
+         // declaration is updated to name UTF-8.
+         XmlDeclaration decl = xd.FirstChild as XmlDeclaration;
+         if (decl != null)
+            decl.Encoding = "utf-8";
          return Encoding.UTF8.GetBytes(xd.InnerXml);
       }
    }
