@@ -603,10 +603,10 @@ namespace ZvitShared.Helpers
                     if (template != null && !string.IsNullOrEmpty(template.InnerXml.Trim()))
                     {
                         string templatePath = Path.Combine(Path.GetDirectoryName(DocPath), "TEMPLATE_" + rtfTemplate.CharCode + ".txt");
-                        // The StreamWriter is opened in append mode (true), so running the export
-                        // again for the same CharCode adds to the existing file instead of
-                        // replacing it.
-                        using (StreamWriter sw = new StreamWriter(templatePath, true))
+                        // The StreamWriter is opened with append off (false), so running the export
+                        // again for the same CharCode replaces the existing file instead of
+                        // adding to it.
+                        using (StreamWriter sw = new StreamWriter(templatePath, false))
                         {
                             sw.Write(template.InnerXml);
                         }
