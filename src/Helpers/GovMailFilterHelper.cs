@@ -190,11 +190,10 @@ namespace ZvitShared.Helpers
                         data = unpacked;
                         break;
                     case USCBuffType.ctTypeEncryptedData:
-                        // Encrypted and ZPOST layers are left as they are; if the type is read the
-                        // same again, the loop does not end.
-                        break;
+                        // Encrypted and ZPOST layers are left as they are and returned at once.
+                        return data;
                     case USCBuffType.ctTypeZPostTransportable:
-                        break;
+                        return data;
                 }
 
                 retValue = UniCryptWrapper.Buffer_GetTypeEx(data, ref bufType);
