@@ -111,8 +111,11 @@ namespace ZvitShared.Helpers
                         }
 
                         successFolder = Path.Combine(successFolder, Path.GetFileName(fileName));
-                        // File.Move throws if a file with the same name already exists in
-                        // SuccessFiles; the empty catch then leaves the source file where it is.
+                        // A file with the same name already in SuccessFiles is replaced.
+                        if (File.Exists(successFolder))
+                        {
+                            File.Delete(successFolder);
+                        }
                         File.Move(fileName, successFolder);
 					}
 				}
