@@ -70,9 +70,9 @@ namespace ZvitShared.Helpers
                 sb.Append(", помилка: ");
                 sb.Append(rec.Error.ToString());
                 sb.Append(" ");
-                // When response text exists, row error names come from the rows rather than from
+                // When a row carries its own error text, it is used rather than the name from
                 // the error directory.
-                if (!string.IsNullOrEmpty(FileErrorText))
+                if (!string.IsNullOrEmpty(rec.ErrorText))
                     sb.Append(rec.ErrorText);
                 else 
                     sb.Append(err.GetErrorName(rec.Error.ToString()));
