@@ -73,7 +73,7 @@ namespace ZvitShared.Helpers
                 return ExportUnknown(kvtBody, directory, fileName);
 
             // сохраняем квитанцию
-            ExportKvt(Encoding.GetEncoding(1251).GetBytes(opInfo.Text), fileName, kvtNum, false);
+            ExportKvt(opInfo.Text == null ? kvtBody : Encoding.GetEncoding(1251).GetBytes(opInfo.Text), fileName, kvtNum, false);
             return true;
         }
 
@@ -456,9 +456,9 @@ namespace ZvitShared.Helpers
             string filePath = Path.Combine(directory, fileName);
             try
             {
-                // OpenOrCreate opens an existing file of the same name without truncating it, and
+                // Create replaces an existing file of the same name with an empty one, and
                 // FileShare.Read lets other readers open the file while it is being written.
-                outS = new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                outS = new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
 
             }
             catch (Exception ex)
