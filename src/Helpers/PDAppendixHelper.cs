@@ -109,7 +109,7 @@ namespace ZvitShared.Helpers
 
             // For archived documents the content comes only from archivedAppendixes, matched by
             // Code; FirstOrDefault returns null when no appendix matches.
-            var buf = isArchivedDoc ? archivedAppendixes.FirstOrDefault(a => a.Code == data.Code).Data : (data.Data ?? DMFEnvironment.GetObject<IAppendixRD>().GetAppendixForCode(data.Code).Data); 
+            var buf = isArchivedDoc ? archivedAppendixes.FirstOrDefault(a => a.Code == data.Code)?.Data : (data.Data ?? DMFEnvironment.GetObject<IAppendixRD>().GetAppendixForCode(data.Code)?.Data); 
             if (buf == null)
             {
                 return false;
@@ -247,6 +247,15 @@ namespace ZvitShared.Helpers
                     return "rtf";
                 }
 
+                //Сигнатура UTF-8 для XML файлу: 3C 3F 78 6D 6C (В HEX-коді), або "<?xml"
+                if (fileBytes[0] == 0x3C
+                    && fileBytes[1] == 0x3F
+                    && fileBytes[2] == 0x78
+                    && fileBytes[3] == 0x6D)
+                {
+                    return "xml";
+                }
+
                 //Перевіряємо, чи є зміст текстовим
                 if (fileBytes.Length > 0)
                 {
@@ -262,15 +271,6 @@ namespace ZvitShared.Helpers
                         }
                     }
                     catch { }
-                }
-
-                //Сигнатура UTF-8 для XML файлу: 3C 3F 78 6D 6C (В HEX-коді), або "<?xml"
-                if (fileBytes[0] == 0x3C
-                    && fileBytes[1] == 0x3F
-                    && fileBytes[2] == 0x78
-                    && fileBytes[3] == 0x6D)
-                {
-                    return "xml";
                 }
             }
 
@@ -295,6 +295,11 @@ namespace ZvitShared.Helpers
             }
 
             if (fileType == "doc" && (fileTypeByExtension == "doc" || fileTypeByExtension == "xls"))
+            {
+                return true;
+            }
+
+            if (fileType == "xml" && fileTypeByExtension == "txt")
             {
                 return true;
             }
