@@ -196,9 +196,9 @@ namespace ZvitShared.Helpers
                             // current_num equal to the queue length means every position has been
                             // passed, so the last signer's role is used. Example: a queue of 3
                             // with current_num 3 gives the role at index 2.
-                            if (current_num == signQueueList.Count)
+                            if (current_num >= signQueueList.Count && signQueueList.Count > 0)
                                 signWaitFor = signQueueList[signQueueList.Count - 1].SignState;
-                            else if (current_num != -1)
+                            else if (current_num != -1 && current_num < signQueueList.Count)
                                 signWaitFor = signQueueList[current_num].SignState;
                             // -1 means signing has not started, so the document is shown as a
                             // draft (None).
@@ -2497,6 +2497,7 @@ namespace ZvitShared.Helpers
           labelSrc.Append(DocEditAction.DOT);
           labelSrc.Append(NaklResource.ActForVOSign);
           labelSrc.Append(DocEditAction.BR);
+          return true;
         }
         else
         {
