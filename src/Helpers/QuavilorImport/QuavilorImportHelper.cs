@@ -95,8 +95,8 @@ namespace ZvitShared.Helpers.QuavilorImport
         }
 
         /// <summary>
-        /// Loads the source of each item recursively. Only a failure on this item returns false;
-        /// failures in dependents are ignored and do not stop the import.
+        /// Loads the source of each item recursively. A failure on this item or on any of its
+        /// dependents returns false and stops the import.
         /// </summary>
         private static bool ImportComplexDocument(ZQuavilorComplexImportedItem quavilorComp, bool isLocal,
             StringBuilder importProto, List<QuavilorRepository> repositories, int currentRepository)
@@ -116,7 +116,10 @@ namespace ZvitShared.Helpers.QuavilorImport
 
             foreach (ZQuavilorComplexImportedItem depItem in quavilorComp.DependentItems)
             {
-                ImportComplexDocument(depItem, isLocal, importProto, repositories, currentRepository + 1);
+                if (!ImportComplexDocument(depItem, isLocal, importProto, repositories, currentRepository + 1))
+                {
+                    return false;
+                }
             }
 
             return true;
