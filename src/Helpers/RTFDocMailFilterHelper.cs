@@ -329,7 +329,10 @@ namespace ZvitShared.Helpers
             // written back.
             if (String.IsNullOrEmpty(scanEdrpou))
             {
-                MsgBox.Show("В документі не вказаний контрагент", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                if (!hideMsgBoxes)
+                {
+                    MsgBox.Show("В документі не вказаний контрагент", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                }
                 return false;
             }
 
