@@ -547,7 +547,7 @@ namespace ZvitShared.Helpers
                     if (usedSchemaSysFields.ContainsKey(propName) && !usedSchemaSysFields[propName])
                         docBody.RemoveChild(xEl);
                     else
-                        AddAnnotation(xEl, mainFields[propName].Description);
+                        AddAnnotation(xEl, (mainFields.ContainsKey(propName) ? mainFields[propName] : taggedFields.Values.First(f => f.ContainsKey(propName))[propName]).Description);
                 }
             }
 
