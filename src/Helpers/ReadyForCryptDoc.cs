@@ -250,12 +250,12 @@ namespace ZvitShared.Helpers
             }
 
 
-            // CharCode is filled from the repository and stored back on this document. Note that
-            // the header's CharCode was already copied above, so the looked-up value reaches tHd
-            // only on a later call.
+            // CharCode is filled from the repository and stored back on this document. The
+            // looked-up value is also copied into the header.
             if (string.IsNullOrEmpty(CharCode))
             {
                 CharCode = reps.GetCHARCODEByCardCodeWithRtfs(CardCode);
+                tHd.CharCode = CharCode ?? string.Empty;
             }
 
             // Values passed in take precedence; a null argument is looked up instead. Only a
