@@ -512,7 +512,7 @@ namespace ZvitShared.Helpers
             {
                 OpSigner signer = opInfo.Signers[i];
                 // A certificate serial is listed only once, even if it signed several times.
-                if (!serialList.Contains(signer.SN))
+                if (string.IsNullOrEmpty(signer.SN) || !serialList.Contains(signer.SN))
                 {
                     serialList.Add(signer.SN);
                     DocSendStt sigAcceptStt = RTFDoc.RDUtils.GetSendSttForSignState(signer.SignState);
