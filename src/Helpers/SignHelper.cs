@@ -92,16 +92,32 @@ namespace ZvitShared.Helpers
                         // every 100 ms, so the wait dialog stays responsive. LastErrorStr is read
                         // on that same worker thread, right after signing.
                         AutoResetEvent ev = new AutoResetEvent(false);
+                        Exception workerError = null;
                         if (ThreadPool.QueueUserWorkItem((o) =>
                         {
-                            MakeSignTh(o);
-                            lastDepositoryError = UniCryptDepository.LastErrorStr;
-                            ev.Set();
+                            try
+                            {
+                                MakeSignTh(o);
+                                lastDepositoryError = UniCryptDepository.LastErrorStr;
+                            }
+                            catch (Exception ex)
+                            {
+                                workerError = ex;
+                            }
+                            finally
+                            {
+                                ev.Set();
+                            }
                         }, prms))
                         {
                             while (!ev.WaitOne(100))
                             {
                                 Application.DoEvents();
+                            }
+
+                            if (workerError != null)
+                            {
+                                throw workerError;
                             }
                         }
                         else
