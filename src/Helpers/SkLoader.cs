@@ -739,7 +739,7 @@ namespace ZvitShared.Helpers
 			/// </summary>
 			public static Dictionary<string, string> ReadAndRewriteOldMetainfo(string path)
 			{
-				var serials2passs = new Dictionary<string, string>();
+				var serials2passs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
 				// Берем пароли
 				string metaInfoFile = Path.Combine(path, NewMetaInfo);
@@ -792,7 +792,7 @@ namespace ZvitShared.Helpers
 
 			public static Dictionary<string, string> Read(string path)
 			{
-				var serials2passs = new Dictionary<string, string>();
+				var serials2passs = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
 				// Берем пароли
 				string metaInfoFile = Path.Combine(path, NewMetaInfo);
@@ -845,10 +845,25 @@ namespace ZvitShared.Helpers
 						byte[] xml;
 						if (ZipPacker.UnpackXmlLZMA(data, out xml))
 						{
-							MetaInfo mi = JsonConvert.DeserializeObject<MetaInfo>(System.Text.Encoding.UTF8.GetString(xml));
-							foreach (var key in mi.keys)
+							try
 							{
-								keys.Add(key);
+								MetaInfo mi = JsonConvert.DeserializeObject<MetaInfo>(System.Text.Encoding.UTF8.GetString(xml));
+								foreach (var key in mi.keys)
+								{
+									keys.Add(key);
+								}
+							}
+							catch
+							{
+								keys.Clear();
+								foreach (var kv in ReadAndRewriteOldMetainfo(cert.Key))
+								{
+									var parts = kv.Value.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+									if (parts.Length == 2)
+										keys.Add(new Key { keyIdentifier = kv.Key, tokenPass = parts[0], keyPass = parts[1] });
+									else
+										keys.Add(new Key { keyIdentifier = kv.Key, keyPass = kv.Value });
+								}
 							}
 						}
 					}
