@@ -250,7 +250,7 @@ namespace ZvitShared.MailFiltering.Filters
                         _RepsIntf.SavePackDocSTT(impFilesRow.pImpFilesCardCode,
                             ZvitInterface.DocSendStt.Loaded);
 
-                        mailProto.AddText("Фінансова звітність за МСФЗ у форматі iXBRL", $"Отримано документ: [{impFilesRow.pImpFilesFormCharCode}] {impFilesRow.pImpFilesDocName}");
+                        mailProto?.AddText("Фінансова звітність за МСФЗ у форматі iXBRL", $"Отримано документ: [{impFilesRow.pImpFilesFormCharCode}] {impFilesRow.pImpFilesDocName}");
 
                         foreach (ZvitShared.EDI.EDIMessage.MsgItem mi in item.NestedItems)
                         {
