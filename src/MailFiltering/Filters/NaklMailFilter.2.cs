@@ -347,7 +347,7 @@ namespace ZvitShared.MailFiltering.Filters
                                 if (ucmXML.pImpFilesCardCode > 0 && ucmXML.pImpFilesCancelled == 0)
                                 {
                                     long attFilCode = _RepsIntf.AddCardJournalOperWithSendStt(ucmXML.pImpFilesCardCode, ucmXML.pImpFilesFileName, OperFileType.ReportOrAttachment,
-                                                DocSendStt.DocAttached, String.Empty, msgItem.Body, null, 2, header.GetValue(MailHeader.HeaderKeys.HDR_NodeEDRPOU),
+                                                DocSendStt.DocAttached, String.Empty, msgItem1.Body, null, 2, header.GetValue(MailHeader.HeaderKeys.HDR_NodeEDRPOU),
                                                 operator_name: _Ctx.UserLogin, msgWay: msgWay);
                                     ObjHelper.DocCryptCert.SaveDocCryptCert(ucmXML.pImpFilesCardCode, answTransport.EncipherCert);
                                     rcvPrt.AddOperation(attFilCode);
