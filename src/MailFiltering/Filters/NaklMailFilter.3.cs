@@ -791,7 +791,7 @@ namespace ZvitShared.MailFiltering.Filters
 
                                 success = Convert.ToBoolean(xmlNode.LastChild.Value);
                                 xmlNode = xmlDoc.SelectSingleNode("//NAKL_RPL/RPL_TEXT");
-                                if (xmlNode != null)
+                                if (xmlNode != null && xmlNode.FirstChild != null)
                                 {
                                     cmnt = Encoding.GetEncoding(1251).GetBytes(xmlNode.FirstChild.Value);
                                     if (!success && !string.IsNullOrEmpty(xmlNode.FirstChild.Value))
@@ -1411,6 +1411,7 @@ namespace ZvitShared.MailFiltering.Filters
 
                                         kvtData.ExchangeMsgWay = exchangeMsgWay;
                                         kvtData.IsFinKvt = true;
+                                        naklPacketData.KvtData.Add(kvtData);
 
                                         if (kvtData.NaklStatus != NaklStatus.REJECTED)
                                         {
