@@ -14,11 +14,13 @@ namespace ZvitShared.MailFiltering.Filters
             // DOCNAME is read only for the blocked-document message; it is stripped before
             // copying.
             Dictionary<string, object> naklIdData = copyDocIdData ? (Dictionary<string, object>)_RepsIntf.GetCardFieldsData(oldNaklCode, new[] { "DOCID", "EXDOCID", "DOCNAME" }) : null;
+            bool oldDeleted = false;
             try
             {
                 try
                 {
-                    if (_RepsIntf.DeleteDocument(oldNaklCode))
+                    oldDeleted = _RepsIntf.DeleteDocument(oldNaklCode);
+                    if (oldDeleted)
                         if (copyDocIdData && naklIdData != null)
                         {
                             naklIdData.Remove("DOCNAME");
@@ -33,7 +35,7 @@ namespace ZvitShared.MailFiltering.Filters
                     throw ex.GetBaseException();
                 }
             }
-            catch (DocOperationException)
+            catch (DocOperationException) when (!oldDeleted)
             {
                 // A locked old copy means the new copy is removed, so only one version stays
                 // stored.
