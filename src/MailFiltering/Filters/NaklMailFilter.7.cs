@@ -93,6 +93,7 @@ namespace ZvitShared.MailFiltering.Filters
                 foreach (NaklMainTableItem info in docInfoList)
                 {
                     i++;
+                    int signNum = totalSignCount;
                     DocPostamtRcvInfo postamtDocInfo = null;
                     if (!disableJournal)
                     {
@@ -132,15 +133,15 @@ namespace ZvitShared.MailFiltering.Filters
                             {
                                 // A pending reply that has not yet collected the required number
                                 // of signatures is discarded, and a new reply body is built below.
-                                if (stubReply.SignNum < totalSignCount)
+                                if (stubReply.SignNum < signNum)
                                     stubReply = null;
                             }
                             else
                             {
                                 // No pending reply exists for this card, so the count is reset to
-                                // zero and the reply built below carries SignNum 0; this value
-                                // then stays zero for every later card in the same call.
-                                totalSignCount = 0;
+                                // zero and the reply built below carries SignNum 0; later cards
+                                // in the same call start again from the configured count.
+                                signNum = 0;
                             }
                         }
                     }
@@ -224,7 +225,7 @@ namespace ZvitShared.MailFiltering.Filters
                                     : OperFileType.RTFRefuse,
                                 SendStt = DocSendStt.NotSigned,
                                 FileName = postamtDocInfo.DocId,
-                                SignNum = totalSignCount,
+                                SignNum = signNum,
                                 Body = dataFromForm
                             };
                         }
@@ -414,10 +415,10 @@ namespace ZvitShared.MailFiltering.Filters
                         {
                             if (ctx.CollectReadyForCryptBlocks)
                             {
-                                // The block was added with MailAddrType.ECS but is looked up here
-                                // as Postamt; if no block is found, the exception is caught by the
+                                // The block was added with MailAddrType.ECS and is looked up here
+                                // the same way; if no block is found, the exception is caught by the
                                 // outer handler and the method returns false.
-                                var readyObj = ctx.ReadyForCryptDocs.FindByFileName(docId, MailAddrType.Postamt);
+                                var readyObj = ctx.ReadyForCryptDocs.FindByFileName(docId, MailAddrType.ECS);
                                 if (readyObj == null)
                                     throw new Exception("Cannot find ready for crypt bock");
 
