@@ -400,7 +400,7 @@ namespace ZvitShared.MailFiltering.Filters
                                         bool bDocumentBlocked;
                                         if (ZvitShared.Client.ResourceLifeTimeManager.IsNetRealization)
                                         {
-                                            bckResource = ObjHelper.GetBlockedResource.GetDocResourceID(cardCode);
+                                            bckResource = ObjHelper.GetBlockedResource.GetDocResourceID(cardCode2);
                                             bDocumentBlocked = bckResource != Guid.Empty;
                                         }
                                         else
@@ -534,7 +534,7 @@ namespace ZvitShared.MailFiltering.Filters
                                     {
                                         // проверяем, что если в документе заполнен код ЕДРПОУ и код подразделениям, то код подразделения
                                         // из квитанции будет использован только, если он совпадает с кодом ЕДРПОУ в документе
-                                        if (pr2 == null || String.Compare(header.GetValue(MailHeader.HeaderKeys.Snd_Dept_Name), ((AbstractDocumentRow)doc).GetStringValue(pr2)) == 0)
+                                        if (pr2 == null || String.Compare(header.GetValue(MailHeader.HeaderKeys.SND_EDRPOU), ((AbstractDocumentRow)doc).GetStringValue(pr2)) == 0)
                                         {
                                             ((AbstractDocumentRow)doc).SetValue(pr1, header.GetValue(MailHeader.HeaderKeys.SND_DEPT));
                                         }
