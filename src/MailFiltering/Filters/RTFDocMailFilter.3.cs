@@ -351,9 +351,14 @@ namespace ZvitShared.MailFiltering.Filters
             foreach (var signAction in signActions)
             {
                 // New signers are assumed to be the last signActions.Count entries of the parsed
-                // chain. Example: 5 signers and 2 actions give indexes 3 and 4. This throws if a
-                // signer certificate failed to parse, because extSignCerts is then shorter.
-                certInfo = extSignCerts[newSignerIndx++];
+                // chain. Example: 5 signers and 2 actions give indexes 3 and 4. A missing signer or
+                // one without a readable certificate gives empty certificate info.
+                int signerIdx = newSignerIndx++;
+                var newSigner = signerIdx >= 0 && signerIdx < newSignOpInfo.Signers.Count ? newSignOpInfo.Signers.ElementAt(signerIdx) : null;
+                if (newSigner == null || newSigner.Cert == null || UniCryptWrapper.UCL_Cert_GetExtStructB(newSigner.Cert, ref certInfo) != 0)
+                {
+                    certInfo = default(UAExtCertInfo);
+                }
                 var doneSignInfo = new DoneSignInfo(ref certInfo, signAction.SignState);
                 newSendStt = ZvitInterface.RTFDoc.RDUtils.GetSendSttForSignState(signAction.SignState);
 
@@ -412,10 +417,11 @@ namespace ZvitShared.MailFiltering.Filters
 
             if (newSendStt.HasValue)
             {
-                if (docRoute == RTFDocRoute.Incoming)
+                var lastSignState = signActions[signActions.Count - 1].SignState;
+                if (docRoute == RTFDocRoute.Incoming && lastSignState != DocSignState.EndStoreSignFalse && lastSignState != DocSignState.StoreSignFalse)
                 {
-                    // On incoming documents the final status is the registration status, whatever
-                    // the sign result was.
+                    // On incoming documents the final status is the registration status unless
+                    // the last sign action was a refusal.
                     newSendStt = ((ss == 2) ? DocSendStt.DLW_Reregged : DocSendStt.InPrc_DLW_Reged);
                 }
 
