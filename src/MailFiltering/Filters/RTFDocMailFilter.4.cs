@@ -195,9 +195,8 @@ namespace ZvitShared.MailFiltering.Filters
                             {
                                 if (UniCryptWrapper.MergeSignedData(msgItem.Body, cadesList, false, ref tmpData) == 0)
                                 {
-                                    // Data is set to the first signature even though the merge
-                                    // result goes into tmpData.
-                                    appendix.Data = dataVers[0];
+                                    // Data is set to the merge result held in tmpData.
+                                    appendix.Data = tmpData;
                                     appendix.CadesUsed = true;
                                 }
                             }
