@@ -420,6 +420,17 @@ namespace ZvitShared.MailFiltering.Filters
 						replyData.CanChangeDocState = false;
 					}
 					replyData.SendStt = docSendStt;
+					if (importStatus != 0 && replyData.CanChangeDocState)
+					{
+						// For converted requests the reply must not move the status backwards.
+						// If the current status sits later in statSequence than the reply's
+						// status, only the journal entry is kept. A status missing from the
+						// sequence (index -1) never blocks the change.
+						int replyDataSttIndexInStat = statSequence.IndexOf(replyData.SendStt);
+						int curStatSttIndexInStat = statSequence.IndexOf(oldCardStatus);
+						if (curStatSttIndexInStat > -1 && replyDataSttIndexInStat > -1 && curStatSttIndexInStat > replyDataSttIndexInStat)
+							replyData.CanChangeDocState = false;
+					}
 					if(replyData.CanChangeDocState)
 					{
 						// The status is saved before EndProcess so that the journal entry is
@@ -431,17 +442,6 @@ namespace ZvitShared.MailFiltering.Filters
 					// отримали відповідь на перетворений запит - обробляємо її, як і відповідь з р/с
 					if (importStatus != 0)
 					{
-						if (replyData.CanChangeDocState)
-						{
-							// For converted requests the reply must not move the status backwards.
-							// If the current status sits later in statSequence than the reply's
-							// status, only the journal entry is kept. A status missing from the
-							// sequence (index -1) never blocks the change.
-							int replyDataSttIndexInStat = statSequence.IndexOf(replyData.SendStt);
-							int curStatSttIndexInStat = statSequence.IndexOf(oldCardStatus);
-							if (curStatSttIndexInStat > -1 && replyDataSttIndexInStat > -1 && curStatSttIndexInStat > replyDataSttIndexInStat)
-								replyData.CanChangeDocState = false;
-						}
 						List<ReplyData> oldReplyData = _replyData;
 						try
 						{
@@ -794,14 +794,13 @@ namespace ZvitShared.MailFiltering.Filters
 				XmlNodeList protV2AppNodes = xmlDoc.SelectNodes("//RTFDOCPACK/APPENDIXES/APPENDIX");
 				if (protV2AppNodes != null)
 				{
-					try
+					foreach (XmlNode xmlAppendixe in protV2AppNodes)
 					{
-						foreach (XmlNode xmlAppendixe in protV2AppNodes)
+						try
 						{
 							string fileName = xmlAppendixe.Attributes["FILENAME"].Value;
-							// The XPath starts with "//", so it searches the whole document rather
-							// than only this appendix.
-							XmlNode xmlFileSignatures = xmlAppendixe.SelectSingleNode("//FILESIGN");
+							// The XPath is relative, so it searches only within this appendix.
+							XmlNode xmlFileSignatures = xmlAppendixe.SelectSingleNode(".//FILESIGN");
 							rtfAppendixList.Add(new RtfAppendixe
 							{
 								FileName = fileName,
@@ -810,11 +809,11 @@ namespace ZvitShared.MailFiltering.Filters
 								{ DataWithSign = Convert.FromBase64String(xmlFileSignatures.InnerText) }
 							});
 						}
-						unpackedDoc = null;
+						catch
+						{
+						}
 					}
-					catch
-					{
-					}
+					unpackedDoc = null;
 				}
 
 				try
@@ -1073,6 +1072,7 @@ namespace ZvitShared.MailFiltering.Filters
 						String templateText = templatePartNode != null ? templatePartNode.Value : templateNode.InnerText;
 						String docId = String.Empty;
 						String outIdVal = String.Empty;
+						long replacedCardCode = -1;
 
 						if (documentData.ContainsKey("DOCNAME"))
 						{
@@ -1102,7 +1102,7 @@ namespace ZvitShared.MailFiltering.Filters
 									// The old card is deleted before the new import, so the DOCID
 									// lookup no longer finds a duplicate and the replacement gets
 									// a fresh card.
-									docReps.DeleteDocument(outCardCode);
+									replacedCardCode = outCardCode;
 								}
 								else
 								{
@@ -1185,6 +1185,9 @@ namespace ZvitShared.MailFiltering.Filters
 							// template up by id instead.
 							searchTemplateById = true;
 						}
+
+						if (replacedCardCode > 0)
+							docReps.DeleteDocument(replacedCardCode);
 
 						if (checkTemplateCompressed)
 						{
@@ -1487,9 +1490,9 @@ namespace ZvitShared.MailFiltering.Filters
 						if (item.Key == "DATERCV")
 						{
 							if (dateTimeSend > DateTime.MinValue)
-								docHasBeenImported += String.Format("{0}: {1}\r\n", item.Value, DateTime.Now.ToString("dd.MM.yyyy HH:mm"));
+								docHasBeenImported += String.Format("{0}: {1}\r\n", item.Value, dateTimeSend.ToString("dd.MM.yyyy HH:mm"));
 							else
-								docHasBeenImported += String.Format("{0}: {1}\n\n", item.Value, dateTimeSend.ToString("dd.MM.yyyy HH:mm"));
+								docHasBeenImported += String.Format("{0}: {1}\r\n", item.Value, DateTime.Now.ToString("dd.MM.yyyy HH:mm"));
 						}
 						else
 						{
