@@ -647,7 +647,7 @@ namespace ZvitShared.MailFiltering.Filters
                 DataRow[] rows = docJournal.CARDJOURNALOPER.Select("OPERTYPE=" + (int)OpType.RcvSender + " or OPERTYPE=" + (int)OpType.RsvTubox);
 
                 replyComment = ctx.QueryComment("Первинний документ"
-                                     , DocResource.ReturnCommentCaption, true, rows[0]["PEDRPOU"].ToString());
+                                     , DocResource.ReturnCommentCaption, true, rows.Length > 0 ? rows[0]["PEDRPOU"].ToString() : string.Empty);
                 
                 if (replyComment == null)
                     return;
@@ -669,6 +669,8 @@ namespace ZvitShared.MailFiltering.Filters
                 {
                     MsgBox.Show(proto[0].Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
+                if (!success)
+                    return;
 
                 //
                 // Для Скасування (СРТС) рассылока по шлюзам
