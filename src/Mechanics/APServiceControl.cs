@@ -658,6 +658,7 @@ namespace ZvitShared.Mechanics
                     }
 
                     List<ZvitShared.AutomaticProcessing.AutoProcRunner> startedRunners = new List<ZvitShared.AutomaticProcessing.AutoProcRunner>();
+                    List<ZvitShared.AutomaticProcessing.AutoProcRunner> newRunners = new List<ZvitShared.AutomaticProcessing.AutoProcRunner>();
 
                     foreach (KeyValuePair<long, OrgTasksProcessor> keyValue in _AutomaticProcessors)
                     {
@@ -685,7 +686,7 @@ namespace ZvitShared.Mechanics
                             // runners.
                             if (!runner.StartReceive(runner.Interval))
                             {
-                                foreach (ZvitShared.AutomaticProcessing.AutoProcRunner startedItem in startedRunners.Where(startedItem => startedItem.IsWorking))
+                                foreach (ZvitShared.AutomaticProcessing.AutoProcRunner startedItem in newRunners.Where(startedItem => startedItem.IsWorking))
                                 {
                                     startedItem.StopReceive();
                                 }
@@ -693,6 +694,7 @@ namespace ZvitShared.Mechanics
                                 return false;
                             }
 
+                            newRunners.Add(runner);
                             startedRunners.Add(runner);
                         }
                     }
@@ -1534,7 +1536,10 @@ namespace ZvitShared.Mechanics
 
             // The stop passes false so the saved configuration is kept, and the service can resume
             // from it after the restart.
-            Stop(new OperationInitiator { UserId = -1 }, false);
+            if (_State != AutoProcState.Stopped)
+            {
+                Stop(new OperationInitiator { UserId = -1 }, false);
+            }
             _State = AutoProcState.NeedRestart;
             if (_OperationInitiator != null)
             {
