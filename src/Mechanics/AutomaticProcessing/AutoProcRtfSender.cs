@@ -353,11 +353,14 @@ namespace ZvitShared.Mechanics.AutomaticProcessing
                     {
                         sign = reps.GetDocumentSigningData(docInfo.Code);
                         nextSign = !sign[0].IsSIGNNUMNull() && signQueue.Count > sign[0].SIGNNUM ? signQueue[sign[0].SIGNNUM] : null;
-                        nextDocSendStt = nextSign.SignState == DocSignState.Visa
-                            ? DocSendStt.SEND_FOR_VISA_HREF_AP
-                            : DocSendStt.SEND_FOR_SIGN_HREF_AP;
+                        if (nextSign != null)
+                        {
+                            nextDocSendStt = nextSign.SignState == DocSignState.Visa
+                                ? DocSendStt.SEND_FOR_VISA_HREF_AP
+                                : DocSendStt.SEND_FOR_SIGN_HREF_AP;
 
-                        return TrySendHref(sign, nextSign, ctx, docInfo.Code, nextDocSendStt);
+                            return TrySendHref(sign, nextSign, ctx, docInfo.Code, nextDocSendStt);
+                        }
                     }
 
                     // A failed signing rejects the document. State 12 drops the signing row and
