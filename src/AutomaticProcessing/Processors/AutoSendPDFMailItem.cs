@@ -286,10 +286,11 @@ namespace ZvitShared.AutomaticProcessing.Processors
                     }
 
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // When the export fails, the card is skipped without a log entry, and its temp
+                    // When the export fails, the card is skipped with a log entry, and its temp
                     // file is left behind.
+                    LogEvent(string.Format("Помилка експорту документа {0} : {1}", idDoc, ex.GetBaseException().Message));
                     continue;
                 }
 

@@ -147,9 +147,9 @@ namespace ZvitShared.Mechanics.AutomaticProcessing.Processors
 
                      ObjHelper.GetReps.SaveExportDate(cardCode);
                 }
-                catch 
+                catch (Exception ex)
                 {
-
+                     SaveEvent($"Помилка обробки документа {cardCode}: {ex.Message}");
                 }
                 finally
                 {
