@@ -141,7 +141,7 @@ internal class AutoImportFromQuavilor : IAutoProcItem
         }
 
         var protocolComplexes = new List<ZQuavilorComplexImportedItem>();
-        if (invoicesFiles.Count > 0 && !_BillRepository.RepositoryIsEmpty
+        if (protocolsFiles.Count > 0 && !_BillRepository.RepositoryIsEmpty
                                     && !_ProtocolRepository.RepositoryIsEmpty )
         {
             protocolComplexes = QuavilorImportHelper.LoadProtocolPortion(_BillRepository,_ProtocolRepository,protocolsFiles,
