@@ -79,6 +79,8 @@ namespace ZvitShared.Mechanics.AutomaticProcessing.Settings
                 SetPropValue(AutoIncomingQUAVOTRASetting.Rules, Convert.ToBase64String(arr));
 
                 _Rules = value;
+                _Rules.CollectionChanged -= Rules_CollectionChanged;
+                _Rules.CollectionChanged += Rules_CollectionChanged;
             }
         }
 
