@@ -57,17 +57,17 @@ namespace ZvitShared.Mechanics
                 case DocSendStt.cReturnedAuthorized:
                     outStatus = "R";
                     // The return reason is appended to the template before formatting. Any braces
-                    // inside rplMessage would then be read as format placeholders.
+                    // inside rplMessage are doubled so they stay literal text.
                     resultText = (hrefDoc.IsMultiside ? Resource.RTFDocRes.RTFDocReturnedMultiSided : Resource.RTFDocRes.RTFDocReturned) + "\r\n" +
-                        $"ПРИЧИНА ВІДМОВИ:\r\n{rplMessage}";
+                        $"ПРИЧИНА ВІДМОВИ:\r\n{rplMessage?.Replace("{", "{{").Replace("}", "}}")}";
                     break;
                 case DocSendStt.cHrefApproved:
                     outStatus = "HrefApproved";
-                    resultText = rplMessage ?? string.Empty;
+                    resultText = (rplMessage ?? string.Empty).Replace("{", "{{").Replace("}", "}}");
                     break;
                 case DocSendStt.cHrefDenied:
                     outStatus = "HrefNotApproved";
-                    resultText = rplMessage ?? string.Empty;
+                    resultText = (rplMessage ?? string.Empty).Replace("{", "{{").Replace("}", "}}");
                     break;
                 case DocSendStt.cReady:
                 case DocSendStt.cSigned:
@@ -610,10 +610,7 @@ namespace ZvitShared.Mechanics
                     // certificates are added as well. The document can then be decrypted by both.
                     if (hrefDoc.PEdrpou != rcvEdrpou)
                     {
-                        if ((String.IsNullOrEmpty(hrefDoc.PDept) && String.IsNullOrEmpty(rcvDept)) || hrefDoc.PDept != rcvDept)
-                        {
-                            rcpCerts.AddRange(GetPtnCerts(idUser, kvtData, rcvEdrpou, rcvDept, out onlyHref, out contacts));
-                        }
+                        rcpCerts.AddRange(GetPtnCerts(idUser, kvtData, rcvEdrpou, rcvDept, out onlyHref, out contacts));
                     }
                 }
 
@@ -771,13 +768,13 @@ namespace ZvitShared.Mechanics
                         sotaBlock.Body = hrefDoc.DocSignData;
                         // Вкладення додаються безпосередньо в APIL блок для доставки її отримувачу
                         msg.CreateEDIContainer(sotaBlock.ID, hrefDoc.Images,
-                            hrefDoc.Appendixes.Select(ha => new RtfAppendixe()
+                            hrefDoc.Appendixes?.Select(ha => new RtfAppendixe()
                             {
                                 FileName = ha.FileName,
                                 Data = ha.Value,
                                 CadesUsed = ha.IsCades,
                                 IsPDF = ha.IsDocVisual
-                            }));
+                            }) ?? Enumerable.Empty<RtfAppendixe>());
 
                         result.Add(new DocHrefReadyForCryptDoc()
                         {
@@ -937,13 +934,13 @@ namespace ZvitShared.Mechanics
                     var msg = new EDIMessage(sotaBlock);
                     sotaBlock.Body = hrefDoc.DocSignData;
                     // Вкладення додаються безпосередньо в APIL блок для доставки її отримувачу
-                    msg.CreateEDIContainer(sotaBlock.ID, hrefDoc.Images, hrefDoc.Appendixes.Select(ha => new RtfAppendixe()
+                    msg.CreateEDIContainer(sotaBlock.ID, hrefDoc.Images, hrefDoc.Appendixes?.Select(ha => new RtfAppendixe()
                     {
                         FileName = ha.FileName,
                         Data = ha.Value,
                         CadesUsed = ha.IsCades,
                         IsPDF = ha.IsDocVisual
-                    }));
+                    }) ?? Enumerable.Empty<RtfAppendixe>());
 
                     List<byte[]> rcpCerts;
                     List<SpecOpWebDocContact> contacts;
