@@ -451,7 +451,7 @@ namespace ZvitShared.DocumentEngine
         }
 
         private string _CallingTable;
-        private int _EditingRow;
+        private int _EditingRow = -1;
         private bool _CheckN8AsBarcode = false;
         /// <summary>
         /// Opens the dictionary only when the field's Dictionary is numeric and the field is not

@@ -24,7 +24,7 @@ namespace ZvitShared.Mechanics
         ZvitInterface.DocSendStt _StatusImage;
         string _CharCode;
         DocHrefFormattedValuesProvider _MainProvider;
-        int _EditingRow;
+        int _EditingRow = -1;
         bool _CheckN8AsBarcode;
         public override void AddTableRow(int table, int beforeRow)
         {
