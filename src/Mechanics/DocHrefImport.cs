@@ -1088,9 +1088,9 @@ namespace ZvitShared.Mechanics
                 doc.PDept = GetMainTextValue(docNode, "DEPT_POK");
                 doc.PName = GetMainTextValue(docNode, "N3");
 
-                doc.PEdrpou = GetMainTextValue(docNode, "FIRM_EDRPOU");
-                doc.PDept = GetMainTextValue(docNode, "FIRM_DEPT");
-                doc.PName = GetMainTextValue(docNode, "FIRM_NAME");
+                doc.Edrpou = GetMainTextValue(docNode, "FIRM_EDRPOU");
+                doc.Dept = GetMainTextValue(docNode, "FIRM_DEPT");
+                doc.Name = GetMainTextValue(docNode, "FIRM_NAME");
 
                 doc.DocName = doc.TmplName; // для электронной накладной нет поля DOCNAME;
                 doc.DocNum = GetMainTextValue(docNode, NaklFunction.GetNumFieldName(doc.FormCode));
@@ -1210,15 +1210,15 @@ namespace ZvitShared.Mechanics
             doc.DocSignData = null;
             if (docSignNode != null)
             {
-                Doc.DocSignFileName = null;
+                doc.DocSignFileName = null;
                 if (mhdr != null)
-                    Doc.DocSignFileName = mhdr.GetValue(MailHeader.HeaderKeys.R_U);
-                if (String.IsNullOrEmpty(Doc.DocSignFileName) && sdohdr != null)
-                    Doc.DocSignFileName = sdohdr.GetValueOrDefault().FILENAME;
+                    doc.DocSignFileName = mhdr.GetValue(MailHeader.HeaderKeys.R_U);
+                if (String.IsNullOrEmpty(doc.DocSignFileName) && sdohdr != null)
+                    doc.DocSignFileName = sdohdr.GetValueOrDefault().FILENAME;
 
                 // When neither header gives a name, the FILENAME element of the XML signature node
                 // is used.
-                if (String.IsNullOrEmpty(Doc.DocSignFileName))
+                if (String.IsNullOrEmpty(doc.DocSignFileName))
                     doc.DocSignFileName = GetTextValue(docSignNode, ZDocImpItem.UNIXML_FILENAME);
 
                 doc.DocSignData = GetBase64Value(docSignNode, ZDocImpItem.UNIXML_SIGNFILE);
