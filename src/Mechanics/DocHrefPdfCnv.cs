@@ -33,6 +33,7 @@ namespace ZvitShared.Mechanics
         {
             // Default pictures must be added before the formatter is built, because
             // CreateFormatter reads signImages to decide what gets printed.
+            if (signers != null && signImages == null) { signImages = new List<SignImageInfo>(); }
             AddDefaultImages(signers, signImages, docRouteTable, side);
 
             FormattedValuesProviderBase formatter = CreateFormatter(charCode, rtfDoc, statusImage, firmEdrpou, signers, signImages, fillSignersInfo);
@@ -63,6 +64,7 @@ namespace ZvitShared.Mechanics
         public Bitmap[] ExportToImage(string charCode, RTFDocument rtfDoc, DocSendStt statusImage, string firmEdrpou,
             List<DocHrefSignIfo> signers, List<SignImageInfo> signImages, bool fillSignersInfo)
         {
+            if (signers != null && signImages == null) { signImages = new List<SignImageInfo>(); }
             AddDefaultImages(signers, signImages);
 
             FormattedValuesProviderBase formatter = CreateFormatter(charCode, rtfDoc, statusImage, firmEdrpou, signers, signImages, fillSignersInfo);
@@ -250,10 +252,10 @@ namespace ZvitShared.Mechanics
                 // stable, so the order of equal items is not kept.
                 signImages.Sort((pre, next) =>
                 {
-                    var preSigner = signers.Where(s =>
-                        s.CertInfo.Value.EDRPOU == pre.Drfo || s.CertInfo.Value.DRFO == pre.Drfo).FirstOrDefault();
-                    var nextSigner = signers.Where(s =>
-                        s.CertInfo.Value.EDRPOU == next.Drfo || s.CertInfo.Value.DRFO == next.Drfo).FirstOrDefault();
+                    var preSigner = signers.Where(s => s.CertInfo != null &&
+                        (s.CertInfo.Value.EDRPOU == pre.Drfo || s.CertInfo.Value.DRFO == pre.Drfo)).FirstOrDefault();
+                    var nextSigner = signers.Where(s => s.CertInfo != null &&
+                        (s.CertInfo.Value.EDRPOU == next.Drfo || s.CertInfo.Value.DRFO == next.Drfo)).FirstOrDefault();
                     if (preSigner == null || nextSigner == null) { return 0; }
                     int diff = signers.IndexOf(preSigner) - signers.IndexOf(nextSigner);
                     return diff;
