@@ -99,21 +99,19 @@ namespace ZvitShared.Mechanics
                     userId, orgName, pDepartment, msgBlock, out answerId), out sdoUrl, out sdoLastVer);
             // When a non-answer upload returns this specific code, the block is rebuilt with an
             // answer header (type 3) and sent once more. The answer ID from that retry goes into
-            // orgAddress, so answerId stays empty and the link below falls back to fileName.
+            // answerId, so the link below is requested by that ID.
             if (!isAnswer && code == -2097151971)
                 code = specOp.SendBlockVer(userId, cnf.SDOAddr, userId1,
                     AddSignHrefTransHd(true, docInfo.FDocumentName, fileName, rtfTmpl,
-                        userId, orgName, pDepartment, msgBlock, out orgAddress), out sdoUrl, out sdoLastVer);
-            // A nonzero upload code produces no message, so the caller receives an empty
-            // SendProto, the same result as success with no text.
+                        userId, orgName, pDepartment, msgBlock, out answerId), out sdoUrl, out sdoLastVer);
+            // A nonzero upload code produces one failed item in the returned SendProto.
             if (code == 0)
             {
                 ZvitInterface.ObjHelper.GetReps.SetSdoLastVer(docInfo.FCardCode, sdoLastVer);
-                // The link is requested by answerId only when the document was already an answer
-                // and an ID was produced. Every other case, including the retried send above,
-                // publishes under fileName.
+                // The link is requested by answerId whenever an answer ID was produced, including
+                // the retried send above. Every other case publishes under fileName.
                 SendMessageProtoItem message = SendHref(rtfTmpl.CardCode, specOp, userId, 
-                    isAnswer && !string.IsNullOrEmpty(answerId) ? answerId : fileName, recipients, 
+                    !string.IsNullOrEmpty(answerId) ? answerId : fileName, recipients, 
                     setDocSendStt, pEdrpou, pDept, out url, out int resCode);
                 // SendHref leaves Message empty only when the link call succeeded but there was no
                 // URL or no contacts. That case is dropped from the result.
@@ -121,6 +119,15 @@ namespace ZvitShared.Mechanics
                 {
                     res.Add(message);
                 }
+            }
+            else
+            {
+                Logger.LogError("SendSignHref", "Помилка публікації: " + code.ToString("X8"));
+                res.Add(new SendMessageProtoItem()
+                {
+                    Failed = true,
+                    Message = "Виникла помилка при відправці посилання"
+                });
             }
             return res;
         }
