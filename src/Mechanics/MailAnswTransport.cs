@@ -141,23 +141,26 @@ namespace ZvitShared.Mechanics
 
             ManualResetEvent mre = null;
 
-            // The lock is taken on the type, so all instances share it, and through it the shared
-            // dictionary.
-            lock (typeof(MailAnswTransport))
+            do
             {
-                if (!_SyncEvents.TryGetValue(blockId, out mre))
+                // The lock is taken on the type, so all instances share it, and through it the shared
+                // dictionary.
+                lock (typeof(MailAnswTransport))
                 {
-                    _SyncEvents.Add(blockId, _ThreadSyncEvent);
-                    _ThreadSyncEvent.Reset();
+                    if (!_SyncEvents.TryGetValue(blockId, out mre))
+                    {
+                        _SyncEvents.Add(blockId, _ThreadSyncEvent);
+                        _ThreadSyncEvent.Reset();
+                    }
                 }
-            }
 
-            // The wait happens outside the lock. Waiting inside it would keep the owner from
-            // reaching MessageProcessingCompleted.
-            if (mre != null)
-            {
-                mre.WaitOne();
-            }
+                // The wait happens outside the lock. Waiting inside it would keep the owner from
+                // reaching MessageProcessingCompleted.
+                if (mre != null)
+                {
+                    mre.WaitOne();
+                }
+            } while (mre != null);
         }
 
         /// <summary>
