@@ -197,7 +197,7 @@ namespace ZvitShared.Mechanics
                 {
                     // Outside the MV subsystem, level 5 certificates of the requested type are
                     // dropped from the result.
-                    if (FormSubSys != ZvitInterface.ZFormPartSubSys.MV && Convert.ToInt32(dvr["SIGNLEVEL"]) == 5)
+                    if (FormSubSys != ZvitInterface.ZFormPartSubSys.MV && dvr["SIGNLEVEL"] != DBNull.Value && Convert.ToInt32(dvr["SIGNLEVEL"]) == 5)
                     {
                         dvr.Delete();
                     }
@@ -343,7 +343,8 @@ namespace ZvitShared.Mechanics
                         continue;
                 }
                 // certRow follows the loop, so it ends as the last visited row that has
-                // certificate data.
+                // certificate data and was not deleted.
+                ZvitData.CertDS.CERTIFRow prevCertRow = certRow;
                 certRow = dvr.Row as ZvitData.CertDS.CERTIFRow;
                 if (Convert.ToInt32(dvr["CERTTYPE"]) == cskType || cskType == 9 || cskType == 0 || cskType == -1)
                 {
@@ -355,9 +356,11 @@ namespace ZvitShared.Mechanics
                     if (bSubSys != 44 &&
                         bSubSys != 43 &&
                         zFormPart != ZvitInterface.ZFormPartSubSys.MV &&
+                        dvr["SIGNLEVEL"] != DBNull.Value &&
                         Convert.ToInt32(dvr["SIGNLEVEL"]) == 5)
                     {
                         dvr.Delete();
+                        certRow = prevCertRow;
                     }
                     else if (addrType == ZvitInterface.MailAddrType.PrivatePerson)
                     {
@@ -378,7 +381,7 @@ namespace ZvitShared.Mechanics
             }
             certDT.AcceptChanges();
             // When nothing was picked, for example a private person with no ISGOV certificate, the
-            // last row whose data was loaded is returned instead; null when no row had data.
+            // last kept row whose data was loaded is returned instead; null when there is none.
             return sertRw ?? certRow;
         }
 
