@@ -488,7 +488,7 @@ namespace ZvitShared.Mechanics
 
                 if (rt != 0)
                 {
-                    Logger.LogTrace(MailerProcessMsg, String.Format("Помилка розбору файлу {0}: {1}, тип останнього блоку {2}", mf.Name, rt, fbufType));
+                    Logger.LogTrace(MailerProcessMsg, String.Format("Помилка розбору файлу {0}: {1}, тип останнього блоку {2}", lowercaseFileName, rt, fbufType));
                 }
 
                 if (pt == ExchangeMsgWay.Unspecified)
@@ -862,7 +862,7 @@ namespace ZvitShared.Mechanics
                                     long cardCode = ObjHelper.GetReps.GetCardCodeByFileName(specOpHeader.FILENAME);
                                     ObjHelper.GetReps.SaveDocSTT(cardCode, (int)DocSendStt.DeclineOnBank);
                                     ObjHelper.GetReps.AddCardJournalOper(null, specOpHeader.FILENAME, OperFileType.Unknown, DocSendStt.DeclineOnBank,
-                                        null, System.Text.Encoding.GetEncoding("windows-1251").GetBytes(specOpHeader.RESADD), null, null, null, null, _Ctx.UserLogin);
+                                        null, System.Text.Encoding.GetEncoding("windows-1251").GetBytes(specOpHeader.RESADD ?? string.Empty), null, null, null, null, _Ctx.UserLogin);
                                 }
                             }
                         }
@@ -1153,7 +1153,7 @@ namespace ZvitShared.Mechanics
                 rcvPrt.AddText("Помилка", formatBad);
                 if (gcfg.PrgSubType != GlobalCfgPrgSubType.Rest)
                 {
-                    rcvThParams.MailIntf.SaveNotParssedFile(mf, _Ctx.FirmEDRPOU, _Ctx.FirmDept);
+                    rcvThParams?.MailIntf.SaveNotParssedFile(mf, _Ctx.FirmEDRPOU, _Ctx.FirmDept);
                 }
                 else if (msg != null)
                 {
