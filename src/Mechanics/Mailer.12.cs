@@ -224,11 +224,15 @@ namespace ZvitShared.Mechanics
                     }
                 }
 
-                // If the recipient list could not be read, the last key in the list is tried; this
-                // indexes the list and assumes it is not empty.
+                // If the recipient list could not be read, the last key in the list is tried; with
+                // no keys in the list the read error is returned.
                 if (ret != (int)CryptErrors.OK)
                 {
                     Logger.LogError("Mailer.Decrypt", "Ошибка GetCryptInfo " + ret);
+                    if (certs.Count == 0)
+                    {
+                        return ret;
+                    }
                     CertSk CrSk = certs[certs.Count - 1];
 
                     CertSk = CertSk.CreateAsCryptKey(CrSk.Cert, CrSk.Sk, CrSk.Token, CrSk.Pwd);
@@ -467,6 +471,20 @@ namespace ZvitShared.Mechanics
                                 if (dtblCRT.Count == 0)
                                 {
                                     return (int)(CryptErrors.NOPRIVATEKEY);
+                                }
+                            }
+                            else
+                            {
+                                for (Int32 i = dtblCRT.Rows.Count - 1; i >= 0; i--)
+                                {
+                                    if (!dtblCRT[i].IsSERIALNull())
+                                    {
+                                        subCertSk = _Ctx.KeysCache.Get(dtblCRT[i].SERIAL, CertAppointment.CRYPT_CERTIFICATE);
+                                        if (subCertSk != null)
+                                        {
+                                            break;
+                                        }
+                                    }
                                 }
                             }
                             #endregion
@@ -864,7 +882,7 @@ namespace ZvitShared.Mechanics
             }
 
             // The name is used bare only for index 0; later indices append "(i+1)". A name that
-            // already exists or cannot be created moves on to the next index.
+            // already exists moves on to the next index; any other create failure is raised.
             for (Int32 i = nameCount; i < Int32.MaxValue; i++)
             {
                 if (i == 0)
@@ -888,6 +906,10 @@ namespace ZvitShared.Mechanics
                             file.Close();
                             file.Dispose();
                             file = null;
+                        }
+                        if (!File.Exists(filename))
+                        {
+                            throw;
                         }
                         continue;
                     }
