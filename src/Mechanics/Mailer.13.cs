@@ -88,6 +88,7 @@ namespace ZvitShared.Mechanics
 						if (orgEncipherCert != null && orgEncipherCertSk != null)
 						{
 							byte[] encfdata;
+							byte[] itemRcvCert = rcvCert;
 							string senderHostGovFormat = mh.GetValue(MailHeader.HeaderKeys.mh_SenderHostGovFormat);
 							string recipientHostGovFormat = mh.GetValue(MailHeader.HeaderKeys.mh_RecipientHostGovFormat);
 							if (!string.IsNullOrEmpty(senderHostGovFormat) && !string.IsNullOrEmpty(recipientHostGovFormat))
@@ -129,16 +130,15 @@ namespace ZvitShared.Mechanics
 										&& rcv_gt != 9)
 									{
 										// A non-9 recipient gets its certificate by gov type. This
-										// replaces rcvCert for this receipt and for every later
-										// receipt in the loop.
-										rcvCert = imail.GetGateCertByGovType(rcv_gt, recipientStr);
+										// replaces rcvCert for this receipt only.
+										itemRcvCert = imail.GetGateCertByGovType(rcv_gt, recipientStr);
 									}
 								}
 							}
 							// If no certificate is available or encryption returns non-zero, fdata
 							// stays unencrypted and the receipt is still sent.
-							if (rcvCert != null && UniCryptWrapper.CryptEncrypt(fdata, out encfdata,
-								rcvCert, orgEncipherCert, orgEncipherCertSk, orgEncipherSkPwd) == 0)
+							if (itemRcvCert != null && UniCryptWrapper.CryptEncrypt(fdata, out encfdata,
+								itemRcvCert, orgEncipherCert, orgEncipherCertSk, orgEncipherSkPwd) == 0)
 							{
 								fdata = encfdata;
 							}
