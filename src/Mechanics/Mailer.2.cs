@@ -256,6 +256,7 @@ namespace ZvitShared.Mechanics
                             {
                                 result[sr.DocSignId] = SendResult.SendNo;
                                 sr.ErrorMessage = MailResource.ErrorNoAddrBookRecord;
+                                ExportedSignFiles.Remove(sr.DocSignId);
 
                                 continue;
                             }
@@ -324,6 +325,7 @@ namespace ZvitShared.Mechanics
                                 {
                                     Logger.LogWarning($"{className}GetRcvCertForSend", $"Couldn't find certificate for receiver {sr.AddrBookId}, {sr.EDRPOU}");
                                     result[sr.DocSignId] = SendResult.SendNoCiferCert;
+                                    ExportedSignFiles.Remove(sr.DocSignId);
                                     continue;
                                 }
                             }
@@ -568,7 +570,7 @@ namespace ZvitShared.Mechanics
                 }
 
                 // Если отправка пакетом
-                if (delayedSend && !par.DontSetStatuses)
+                if (delayedSend)
                 {
                     bool sendErr = false;
                     string errMsg = "";
@@ -582,10 +584,11 @@ namespace ZvitShared.Mechanics
 
                         // Batching relies on the earlier sort of SendRecipients: attachments for
                         // one address are grouped only while consecutive recipients share it. An
-                        // unsorted list would send more, smaller messages.
+                        // unsorted list would send more, smaller messages. While ready-for-crypt
+                        // blocks are collected, SendBlock only queues them, so nothing is mailed here.
                         foreach (SendRecipient sr in par.SendRecipients)
                         {
-                            if (sr.DelayedSending)
+                            if (sr.DelayedSending && ExportedSignFiles.ContainsKey(sr.DocSignId) && !_Ctx.CollectReadyForCryptBlocks)
                             {
                                 if (!string.IsNullOrEmpty(fileName))
                                 {
