@@ -275,6 +275,7 @@ namespace ZvitShared.Mechanics
                 string lastRcvDept = string.Empty;
                 bool? lastUsePostamt = null;
                 long lastRcvAddrBookId = 0;
+                bool saveCryptMail = _SendContext.CryptMail;
                 foreach (SendBlockRecipient param in par.SendBlockRecipients)
                 {
                     var reps = ((IReps)DMFEnvironment.CurrEnvironment.Provider.GetObject(typeof(IReps)));
@@ -282,9 +283,9 @@ namespace ZvitShared.Mechanics
                     string msg;
                     ExchangeMsgWay exchangeWay;
                     // CryptMail is switched off for recipients that opt out of encryption. It is
-                    // restored after the send so the next recipient starts from the context
-                    // setting.
-                    bool saveCryptMail = _SendContext.CryptMail;
+                    // restored here and after the loop, so a recipient skipped by continue does
+                    // not carry it over.
+                    _SendContext.CryptMail = saveCryptMail;
                     if (param.CryptEMail == false)
                         _SendContext.CryptMail = false;
                     SpecOpUse specOpUse = _SendContext.SpecOpUse;
@@ -418,8 +419,8 @@ namespace ZvitShared.Mechanics
                         if (par.AddrType == MailAddrType.ElectronMily)
                         {
                             // A counterparty not flagged for the special operator is sent by plain
-                            // mail.
-                            if (sendTo.IsUSESPECOPNull() || sendTo.USESPECOP == 0)
+                            // mail; a link-only recipient without an address row keeps the route.
+                            if (sendTo != null && (sendTo.IsUSESPECOPNull() || sendTo.USESPECOP == 0))
                                 specOpUse = SpecOpUse.NoUseMail;
                         }
                         var sendStt = param.SendStt;
@@ -518,6 +519,7 @@ namespace ZvitShared.Mechanics
                             break;
                     }
                 } //end foreach
+                _SendContext.CryptMail = saveCryptMail;
                 // Multi-party documents are sent after the single-recipient ones. Their results
                 // overwrite any entry with the same file name.
                 if (par.SendBlockMultisided != null && par.SendBlockMultisided.Count > 0)
