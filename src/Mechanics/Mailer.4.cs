@@ -548,9 +548,9 @@ namespace ZvitShared.Mechanics
                     {
                         sendData = item.Data;
                     }
-                    else if (xchgPDVCerts.Count == 1)
+                    else if (xchgPDVCerts.Count <= 1)
                     {
-                        certForSing = xchgPDVCerts[0];
+                        certForSing = xchgPDVCerts.Count == 1 ? xchgPDVCerts[0] : null;
                         sendData = MailMsgBlock.MakeBlock(_Ctx.IdUser, mailHdr, item.Data,
                         certForSing?.CERTDATA, certForCrypt.CERTDATA, sertifKey.Sk, sertifKey.Token, sertifKey.Pwd, certForSing != null);
                     }
