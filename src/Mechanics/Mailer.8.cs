@@ -58,9 +58,9 @@ namespace ZvitShared.Mechanics {
             }
           }
           if (msgFile.Method == RcvMethod.GOV) {
-            partnerMsgFiles.Add(msgFile);
-          } else {
             govMsgFiles.Add(msgFile);
+          } else {
+            partnerMsgFiles.Add(msgFile);
           }
         }
       }
@@ -432,11 +432,12 @@ namespace ZvitShared.Mechanics {
                 // „Нет ключей доступа“ на уровень №1 [Рус]
                 //    (Acess Keys (Stamp) are missing [Eng])
                 _Ctx.ShowGlobalToolTip(string.Empty, MailResource.ErrNoStampKeys);
-
+                _Ctx.EndCryptoTrans();
                 return rcvPrt;
               }
               // A null result from the key query ends the receive with an empty protocol.
               if (_Ctx.QueryAdditionalKeysWithCertHandler(MainCompIDCert, maxSignLevel) == null) {
+                _Ctx.EndCryptoTrans();
                 return rcvPrt;
               }
             }
