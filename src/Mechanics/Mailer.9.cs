@@ -245,9 +245,9 @@ namespace ZvitShared.Mechanics
 			List<CertSk> rejectedSsCertSks = new List<CertSk>();
 			string fromEMail = null;
 
-			try
+			for (int i = 0; i < msgFiles.Count; ++i)
 			{
-				for (int i = 0; i < msgFiles.Count; ++i)
+				try
 				{
 					ZMailFile msgFile = msgFiles[i];
 
@@ -275,21 +275,32 @@ namespace ZvitShared.Mechanics
 					}
 					Log("Начата обработка сообщения " + msgFile.Name + " потоком " + threadNum);
 					filters.BeginProcess(rcvPrt);
-					MemoryStream stream = new MemoryStream(sg);
-					// The source copy is deleted only when ProcessMessage returns zero or more. On
-					// a negative result it stays in the folder or mailbox and is picked up again
-					// on the next run.
-					if (ProcessMessage(orgCertSk, filters, msgFile, fromEMail, stream, rcvPrt, thPrms, true, mailXchgMode, (mailXchgMode == ZvitInterface.MailXchgMode.DisketteDir) ? mailSettings.FOLDEROUT : null, (mailXchgMode == ZvitInterface.MailXchgMode.DisketteDir) ? mailSettings.FOLDERIN : null, true, isBackground, rejectedSsCertSks, false, thPrms.RejectedCertificates, subSystems, syncEvents, threadSyncEvent, out _) >= 0)
+					try
 					{
-						if (mailXchgMode == ZvitInterface.MailXchgMode.DisketteDir)
-							DeleteFolderMessage(msgFile.Name, mailSettings.FOLDERIN);
-						else
-							mailIntf.DeleteMailMessage(msgFile, _Ctx.FirmEDRPOU, _Ctx.FirmDept);
+						MemoryStream stream = new MemoryStream(sg);
+						// The source copy is deleted only when ProcessMessage returns zero or more. On
+						// a negative result it stays in the folder or mailbox and is picked up again
+						// on the next run.
+						if (ProcessMessage(orgCertSk, filters, msgFile, fromEMail, stream, rcvPrt, thPrms, true, mailXchgMode, (mailXchgMode == ZvitInterface.MailXchgMode.DisketteDir) ? mailSettings.FOLDEROUT : null, (mailXchgMode == ZvitInterface.MailXchgMode.DisketteDir) ? mailSettings.FOLDERIN : null, true, isBackground, rejectedSsCertSks, false, thPrms.RejectedCertificates, subSystems, syncEvents, threadSyncEvent, out _) >= 0)
+						{
+							if (mailXchgMode == ZvitInterface.MailXchgMode.DisketteDir)
+								DeleteFolderMessage(msgFile.Name, mailSettings.FOLDERIN);
+							else
+								mailIntf.DeleteMailMessage(msgFile, _Ctx.FirmEDRPOU, _Ctx.FirmDept);
+						}
 					}
-					filters.EndProcess(rcvPrt);
+					finally
+					{
+						filters.EndProcess(rcvPrt);
+					}
+				}
+				catch (Exception ex)
+				{
+					DMF.Config.Logger.LogException(className + "ReceiveCorProc", ex);
+					thPrms.Error = true;
+					thPrms.ErrMessage = ex.Message;
 				}
 			}
-			catch { }
 		}
 
 	private void RcvThProc(Object data)
