@@ -179,7 +179,7 @@ namespace ZvitShared.Mechanics
 
       // failedList was filled by ToSignReestrNaklAction. When every item failed, nothing is left
       // to sign or send.
-      if (naklMainTableList.Count == failedList.Count)
+      if (naklMainTableList.Count == failedList.Distinct().Count())
         return Proto; //Ни одного документа для отправки
 
       #region Вытаскиваем юридиков на которых ложится ошибка подписания
@@ -1014,7 +1014,7 @@ namespace ZvitShared.Mechanics
                 }
 
                 if (exportFiles == null || exportFiles.Count == 0 || exportFiles[0] == null)
-                  return dict;
+                  continue;
 
                 if (string.IsNullOrEmpty(origFilenamePartner))
                   origFilenamePartner = exportFiles[0].FileName;
@@ -1045,10 +1045,10 @@ namespace ZvitShared.Mechanics
 
               // Rows are grouped by receiver key, which is the partner EDRPOU for outgoing
               // documents and the firm EDRPOU otherwise. Each group is signed as one table.
-              if (dict.TryGetValue(receverIdKey, out docSignTablePerOrg) == false)
+              if (dict.TryGetValue(receverIdKey ?? String.Empty, out docSignTablePerOrg) == false)
               {
                 docSignTablePerOrg = new DOCSIGNDataTable();
-                dict.Add(receverIdKey, docSignTablePerOrg);
+                dict.Add(receverIdKey ?? String.Empty, docSignTablePerOrg);
               }
 
               docSignTablePerOrg.ImportRow(docSignTableToSend[0]);
@@ -1277,6 +1277,7 @@ namespace ZvitShared.Mechanics
           {
             // The receipt is sent as a second block whose name is the document name with ".XML"
             // replaced by ".RPL".
+            var docSendItem = sendItem;
             String _filename = docSignRow.FILENAME.ToUpper().Replace(".XML", ".RPL");
             byte[] blockKVT = CreateEDIContainer(docSignRow.CARDCODE, packet,
               naklMainTableItem.NaklType == NaklMoveType.Incoming, false);
@@ -1301,6 +1302,7 @@ namespace ZvitShared.Mechanics
             sendItem.SendMain = naklMainTableItem.SendMain;
 
             sendIndex.Add(sendItem);
+            sendItem = docSendItem;
           }
         }
       }
