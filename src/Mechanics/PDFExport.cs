@@ -357,9 +357,10 @@ namespace ZvitShared.Mechanics
       }
       pr.ExportPath = ObjHelper.GetOrg.GetOrgFieldsByCode(_Ctx.FirmCode, new string[] {"PDFEXPPATH"})
        .FirstOrDefault()?.ToString() ?? string.Empty;
+      var countBefore = _ExportResult.Count;
       pr.PrintDocumentsToPdf(new List<ZDocumentImplData> {docData}, SubSystems.RD, default, _ExportResult, kvtPrintType);
 
-      if (_ExportResult.Count > 0)
+      if (_ExportResult.Count > countBefore)
       {
        // PrintDocumentsToPdf appends to _ExportResult, so the last item belongs to this document.
        // With no new item, nothing more is set.
@@ -788,7 +789,8 @@ namespace ZvitShared.Mechanics
       if (checkResult != PdfExportChkResult.ErrorPath)
       {
        //встановлення флагу "Поставлено в чергу на експорт"
-       repsInstance.SetPrmAutoExportPDFFlag(cardCode, PdfExportState.ExportWithKvt);
+       repsInstance.SetPrmAutoExportPDFFlag(cardCode,
+        willBePrintedTwice ? PdfExportState.ExportMultyCopy : PdfExportState.ExportWithKvt);
 
        try
        {
