@@ -533,6 +533,7 @@ namespace ZvitShared.Mechanics
                         visualDoc.SetAttribute("hide_repks", false.ToString());
 
                     NaklVerTransform docTransform = null;
+                    laternAlternate = false;
 
                     // Зміна версії накладної
                     if (((_ExpPDFParams.Pai & PrintDocAddInfo.PrintVarCopy) != 0) && NaklFunction.IsNaklForm(docImplData.FormCode))
@@ -569,7 +570,14 @@ namespace ZvitShared.Mechanics
                     {
                         _ViewVisualDoc.ViewReport(true);
                         firstBuild = false;
-                        if (concatDocs) catedDocName = _ExpPDFParams.RepsIface.GetCHARCODEByFormCode(docImplData.FormCode) + " " + docImplData.FCardData["FORMNAME"]?.ToString();
+                        if (concatDocs)
+                        {
+                            catedDocName = _ExpPDFParams.RepsIface.GetCHARCODEByFormCode(docImplData.FormCode) + " " + docImplData.FCardData["FORMNAME"]?.ToString();
+                            foreach (char c in Path.GetInvalidFileNameChars())
+                            {
+                                catedDocName = catedDocName.Replace(c, '-');
+                            }
+                        }
                     }
                     else
                     {
