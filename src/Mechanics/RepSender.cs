@@ -132,8 +132,10 @@ namespace ZvitShared.Mechanics
           {
             zDocSignRows.Add(zDoc.FDocSignData);
           }
-          // zDocSignRows[0] throws when no document had sign data. Skipping rows already named
+          // Nothing is archived when no document had sign data. Skipping rows already named
           // .PRZ keeps an archive from being built twice.
+          if (zDocSignRows.Count == 0)
+            break;
           if (Path.GetExtension(zDocSignRows[0].FILENAME) != ".PRZ")
           {
             // Only Protoc keeps its form part here. The other protocol kinds are passed as
@@ -238,9 +240,8 @@ namespace ZvitShared.Mechanics
             forSave = idParent;
           }
           ObjHelper.GetReps.SaveDocSTT(forSave, (int)curStt);
-          // Stops at the first failed result. Later results are not processed, so those documents
-          // stay unmarked.
-          break;
+          // Goes on with the next result, so later documents are still processed and marked.
+          continue;
         }
       }
       return success;
