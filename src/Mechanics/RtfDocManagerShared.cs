@@ -222,8 +222,7 @@ namespace ZvitShared.Mechanics
                     string notRecipientTitle = "Наступні документи призначені контрагентам у яких\r\nне вказано ЄДРПОУ.\r\nВідправка цих документів неможлива.";
 
                     // In background mode or the Optima sub-type, each document gets a failed
-                    // protocol entry; otherwise one form lists the ErrorText values of these
-                    // documents.
+                    // protocol entry; otherwise one form lists the names of these documents.
                     if (isBackground || ObjHelper.GetGlobalConfig.PrgSubType == GlobalCfgPrgSubType.Optima)
                     {
                         foreach (PrimaryDocInfo docInfo in docListErr)
@@ -233,7 +232,7 @@ namespace ZvitShared.Mechanics
                     }
                     else
                     {
-                        List<string> undefinedIpnList = docListErr.ConvertAll(x => x.ErrorText);
+                        List<string> undefinedIpnList = docListErr.ConvertAll(x => x.DocName);
                         _Ctx.ShowFormAbsentIPN(undefinedIpnList, notRecipientTitle);
                     }
                 }
@@ -261,22 +260,21 @@ namespace ZvitShared.Mechanics
                         PartnerInfo pi = null;
                         if (pInfoList?.Count > 0)
                         {
-                            // First throws when no PartnerInfo has this card code, which happens
+                            // pi stays null when no PartnerInfo has this card code, which happens
                             // for documents that rj marks Reject or Done.
-                            pi = pInfoList.Where(x => x.CardCode == pdi.Code).First();
+                            pi = pInfoList.Where(x => x.CardCode == pdi.Code).FirstOrDefault();
                         }
 
                         // When the partner check fails, or the partner failed the friend-or-foe
                         // check, the document is dropped only if it also has no send URL and no
                         // notify contacts were given; otherwise it stays in the list to be sent.
-                        if (!updater.CheckDocPartner(pdi.Code) || (pi != null && pi.FriendOrFoeVerifFailed)) //FR#36211#comment#200153; FR#39993#comment#195065
+                        // Reject and Done documents have no PartnerInfo and skip this check.
+                        if (pi != null && (!updater.CheckDocPartner(pdi.Code) || pi.FriendOrFoeVerifFailed)) //FR#36211#comment#200153; FR#39993#comment#195065
                         {
                             if (!updater.CheckSendDocUrl(pdi))
                             {
                                 if (notifyContacts == null || notifyContacts.Count == 0)
                                 {
-                                    // pi is dereferenced here without a null check, so this branch
-                                    // needs a PartnerInfo for the card.
                                     if (pi.FriendOrFoeVerifFailed)
                                     {
                                         string edo = ObjHelper.GetGlobalConfig.InteropMode == PrgInteropMode.FREDO_LLC ? "FREDO" : "M.E.Doc";
@@ -294,9 +292,9 @@ namespace ZvitShared.Mechanics
                             }
                         }
 
-                        // && binds tighter than ||, so the NoRelation test reads pi even when it
-                        // is null. Either condition limits the document to a link-only send.
-                        if(pi != null && pi.FriendOrFoeVerifFailed || pi.UpdateError == RefBookUpdateError.NoRelation) //FR#99728#comment#216732
+                        // Both tests need a PartnerInfo for the card. Either condition limits the
+                        // document to a link-only send.
+                        if(pi != null && (pi.FriendOrFoeVerifFailed || pi.UpdateError == RefBookUpdateError.NoRelation)) //FR#99728#comment#216732
                         {
                             pdi.OnlyHref = true;
                         }
@@ -623,9 +621,9 @@ namespace ZvitShared.Mechanics
             ZDocumentImplData zDoc = null;
             if (ri.HasInternalData)
             {
-                // archElm is disposed when the using block ends, but zDoc keeps pointing at it and
-                // is still used below, through GetInfoFromRTFDoc.
-                using (ZDocumentImplData archElm = ObjHelper.GetReps.OpenDocument(block.CardCode, false))
+                // archElm stays open because zDoc keeps pointing at it and is still used below,
+                // through GetInfoFromRTFDoc; CloseDocument closes it afterwards.
+                ZDocumentImplData archElm = ObjHelper.GetReps.OpenDocument(block.CardCode, false);
                 {
                     block.DocSendContacts = SpecOpWebDocContact.FormContactsFromDocument(archElm.GetDocumentInstance());
                     zDoc = archElm;
