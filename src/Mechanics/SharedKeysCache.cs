@@ -70,7 +70,10 @@ namespace ZvitShared.Mechanics
                     throw new InvalidOperationException("Key of the current type can't be saved in the cache as having inappropriate information");
 
                 if (temp.BinarySearch(sk) < 0)
+                {
                     temp.Add(sk);
+                    temp.Sort();
+                }
             }
 
             temp.Sort();
