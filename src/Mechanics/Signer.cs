@@ -242,9 +242,9 @@ namespace ZvitShared.Mechanics {
                         docImplData.Attributes["doc_tspocsp"] == "1") processDocOptionsBase64 = 1;
 
                     string EDRPOU = (string)docImplData.GetValue("FIRM_EDRPOU") + (string)docImplData.GetValue("FIRM_DEPT");
-                    // Documents of the firm itself skip the partner signer check. That flag then
-                    // stays off for every later reply in this call.
-                    if ((_Ctx.FirmEDRPOU + _Ctx.FirmDept).Trim() == EDRPOU.Trim()) _SignerChecker.CheckSignerForPartner = false;
+                    // Documents of the firm itself skip the partner signer check. The flag is set
+                    // again for each reply in this call.
+                    _SignerChecker.CheckSignerForPartner = (_Ctx.FirmEDRPOU + _Ctx.FirmDept).Trim() != EDRPOU.Trim();
 
                     if (!SignerChecker.CheckRTFSignerName(_SignerChecker, document, _Ctx.IdUser)) {
                         reply.HasReplyError = true;
