@@ -131,6 +131,8 @@ namespace ZvitShared.Mechanics
                     {SubSystemSettingsProperty.SubSystemId, (long)ss}
                 };
                 ssc = ObjHelper.GetManageRolesData.GetSubSystemSettings(filterDict);
+                if (ssc == null)
+                    ssc = new SubSystemSettingsCollection() { };
             }
 
             foreach (SubSystemSettings ss_var in ssc)
