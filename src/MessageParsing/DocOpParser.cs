@@ -50,7 +50,7 @@ public class DocOpParser
 		chkParams.CheckByCRL = false;
 		chkParams.CheckByOCSP = false;
 		long userId = 0;
-		ParseOpBlock(block, false, chkParams, userId, out signers, out opText);
+		ParseOpBlock(block, is1C, chkParams, userId, out signers, out opText);
 	}
 
 	public static void ParseOpBlock(byte[] block, bool is1C, SignCheckParams chkParams, long userId, out string signers, out string opText)
@@ -187,6 +187,7 @@ public class DocOpParser
 		USCBuffType typeBuf = UniCryptWrapper.Buffer_GetType(bufIn);
 		DateTime prevTimestamp;
 		bool b = true;
+		bool tsLayer = false;
 		// Each pass strips one layer (transport header, package, signature, encryption, timestamp)
 		// and moves bufIn to the inner content. The loop ends when a layer reports an error, when
 		// the type is BUF_ERROR or unknown, or when b is cleared.
@@ -275,6 +276,7 @@ public class DocOpParser
 					if (err == 0)
 					{
 						blockInfo.TimeStamps.Add(prevTimestamp);
+						tsLayer = true;
 					}
 					bufIn = bufOut;
 					break;
@@ -301,8 +303,10 @@ public class DocOpParser
 							blockInfo.SignedBlock = bufIn;
 
 						//Time stamp
-						if (UniCryptWrapper.UA1_GetTimestampInfo(bufIn, ref tsInfo) == 0) blockInfo.TimeStamps.Add(tsInfo.GetGenTime);
-						else blockInfo.TimeStamps.Add(DateTime.MinValue);
+						bool hasTs = UniCryptWrapper.UA1_GetTimestampInfo(bufIn, ref tsInfo) == 0;
+						if (tsLayer && hasTs) blockInfo.TimeStamps[blockInfo.TimeStamps.Count - 1] = tsInfo.GetGenTime;
+						else if (!tsLayer) blockInfo.TimeStamps.Add(hasTs ? tsInfo.GetGenTime : DateTime.MinValue);
+						tsLayer = false;
 					}
 					bufIn = bufOut;
 
@@ -399,7 +403,7 @@ public class DocOpParser
 
 				// Text is decoded as windows-1251 first only to find the XML declaration. A
 				// declared utf-8 document is then decoded again from the same bytes.
-				if (blockInfo.Text.Contains("<?xml version=\"1.0\" encoding=\"utf-8\"")) blockInfo.Text = Encoding.UTF8.GetString(bufIn, start, len);
+				if (blockInfo.Text.IndexOf("<?xml version=\"1.0\" encoding=\"utf-8\"", StringComparison.OrdinalIgnoreCase) >= 0) blockInfo.Text = Encoding.UTF8.GetString(bufIn, start, len);
 			}
 			else
 			{
