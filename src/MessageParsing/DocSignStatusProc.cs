@@ -90,6 +90,7 @@ namespace ZvitShared.MessageParsing
                     case USCBuffType.ucEDI:
                         {
                             EDIMessage msg = new EDIMessage(buf);
+                            procRes = (int)CryptErrors.ErrUnpack;
                             if (msg.MessageRoot != null && msg.MessageRoot.NestedItems.Count > 0)
                             {
                                 foreach (EDIMessage.MsgItem item in msg.MessageRoot.NestedItems)
@@ -98,6 +99,7 @@ namespace ZvitShared.MessageParsing
                                         item.Type == EDIMessage.MsgItemType.GOV_XML)
                                     {
                                         buf = item.Body;
+                                        procRes = (int)CryptErrors.OK;
                                         break;
                                     }
                                 }
@@ -387,7 +389,7 @@ namespace ZvitShared.MessageParsing
                 procRes = CheckCertValidByOCSP(certBuf, updChkParams, curDate, userId, result);
 
             // Перевірка Public Key Certificate по ServiceCRL
-            if (chkParams.CheckByCRL)
+            if (chkParams.CheckByCRL && procRes == (int)CryptErrors.OK)
                 procRes = CheckCertValidByCRL(certBuf, updChkParams, curDate, userId, result);
 
             return procRes;
