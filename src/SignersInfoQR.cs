@@ -223,6 +223,8 @@ namespace ZvitShared
             // white background of the code.
             qrPic.MakeTransparent();
             graphics.DrawImage(qrPic, 0, 0, qrSize, qrSize);
+            qrPic.Dispose();
+            graphics.Dispose();
         }
 
         /// <summary>
@@ -419,6 +421,7 @@ namespace ZvitShared
 
                 // додамо малявку до нашого бітмапчика для тексту
                 graphics.DrawImage(qrPic, 0, 0, qrSize, qrSize);
+                qrPic.Dispose();
                 if (lstSignQRImage == null)
                     lstSignQRImage = new List<Image>();
 
