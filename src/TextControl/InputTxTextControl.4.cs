@@ -108,9 +108,8 @@ namespace ZvitShared.TextControl
                             bool bDicBtnEnable = CanOperateWithDictionary();
                             string fieldName = string.Empty;
                             string tableName = string.Empty;
-                            // The event is raised only for mapped fields; dynamic table fields
-                            // change selection silently. The add and delete flags are both passed
-                            // the same value.
+                            // Mapped fields supply their field and table names. The add and delete
+                            // flags are both passed the same value.
                             if (_TxtFieldMapping.ContainsKey(_ActiveTxtField.Name))
                             {
                                 TxFieldMapInfo info = _TxtFieldMapping[_ActiveTxtField.Name];
@@ -119,11 +118,11 @@ namespace ZvitShared.TextControl
                                     fieldName = info.FieldName;
                                     tableName = info.TableName;
                                 }
-
-                                SelectedTxtEdEventArgs inf = new SelectedTxtEdEventArgs(bAddDelBtnEnable, bAddDelBtnEnable, bDicBtnEnable,
-                                    fieldName, tableName, this.GetDocumentTarget(_ActiveTxtField));
-                                _SelectedTxtEdChanged(this, inf);
                             }
+
+                            SelectedTxtEdEventArgs inf = new SelectedTxtEdEventArgs(bAddDelBtnEnable, bAddDelBtnEnable, bDicBtnEnable,
+                                fieldName, tableName, this.GetDocumentTarget(_ActiveTxtField));
+                            _SelectedTxtEdChanged(this, inf);
                         }
                     }
                     finally
@@ -607,8 +606,8 @@ namespace ZvitShared.TextControl
             }
             else if (pXInfo.Type == TypeProperty.Date || pXInfo.Type == TypeProperty.DateTime || pXInfo.Type == TypeProperty.Time)
             {
-                // Only DateTime uses the datetime mask; Date and Time share the date mask.
-                string emptyVal = pXInfo.Type == TypeProperty.DateTime ? DATETIME_MASK_INPUT : DATE_MASK_INPUT;
+                // DateTime uses the datetime mask, Time the time mask and Date the date mask.
+                string emptyVal = pXInfo.Type == TypeProperty.DateTime ? DATETIME_MASK_INPUT : pXInfo.Type == TypeProperty.Time ? TIME_MASK_INPUT : DATE_MASK_INPUT;
                 // форматирование значения даты (привязать к маске)
                 if (!string.IsNullOrEmpty(txVal))
                 {
@@ -623,7 +622,11 @@ namespace ZvitShared.TextControl
                     {
                         if (pXInfo.Type == TypeProperty.DateTime)
                         {
-                            // For DateTime only the time part is put into the field.
+                            // For DateTime both the date and the time part are put into the field.
+                            txVal = date.ToString("dd.MM.yyyy HH:mm:ss");
+                        }
+                        else if (pXInfo.Type == TypeProperty.Time)
+                        {
                             txVal = date.ToString("HH:mm:ss");
                         }
                         else

@@ -440,9 +440,9 @@ internal partial class InputTxTextControl : ChangesProcessingLockControl, ITXCon
                 // Selection.Start is 0-based, hence the -1.
                 int start = _Adapter.Selection.Start - (_ActiveTxtField.Start - 1);
 
-                // Any type other than DateTime gets the date mask. That includes Time, which
-                // ProcessCmdKey also routes here.
-                string areaTemplate = ((PropertyInfo)pxInfo).Type == TypeProperty.DateTime ? DATETIME_MASK_INPUT : DATE_MASK_INPUT;
+                // DateTime gets the datetime mask, Time, which ProcessCmdKey also routes here, the
+                // time mask, and any other type the date mask.
+                string areaTemplate = ((PropertyInfo)pxInfo).Type == TypeProperty.DateTime ? DATETIME_MASK_INPUT : ((PropertyInfo)pxInfo).Type == TypeProperty.Time ? TIME_MASK_INPUT : DATE_MASK_INPUT;
 
                 _ActiveTxtField.Text = ApplyTemplate(areaTemplate,
                                                              oldValue,

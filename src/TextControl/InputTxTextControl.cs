@@ -41,7 +41,8 @@ namespace ZvitShared.TextControl
         internal const uint WM_SETREDRAW = 0x0B;
         internal const char FLOAT_SEP = '\'';
         internal const string DATE_MASK_INPUT = "__.__.____";
-        internal const string DATETIME_MASK_INPUT = "__:__:__";      
+        internal const string DATETIME_MASK_INPUT = "__.__.____ __:__:__";
+        internal const string TIME_MASK_INPUT = "__:__:__";
         internal const string IMAGEFIELD = "IMAGEFIELD";
         internal const string POSNAME = "POSNAME";
         internal const string SIGNERINFO = "SIGNERINFO";
