@@ -82,7 +82,7 @@ namespace ZvitShared.TextControl
               if (Utils.HasTableCellSingleDBData(cell, txField))
                 cell.CellFormat.BackColor = needEditBackcolor;
               else
-                _Adapter.Selection.TextBackColor = needEditBackcolor;
+                tFrame.Selection.TextBackColor = needEditBackcolor;
             }
             else
               tFrame.Selection.TextBackColor = needEditBackcolor;
