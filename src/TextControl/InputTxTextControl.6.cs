@@ -366,9 +366,9 @@ internal partial class InputTxTextControl : ChangesProcessingLockControl, ITXCon
         {
             if (c == (char)8)
             {
-                // Backspace looks left of the caret. If a selection was just cleared, start still
-                // counts it, so length is subtracted to step back over it.
-                int i = start - length - 1;
+                // Backspace looks left of the caret. If a selection was just cleared, nothing more
+                // is erased and the caret stays at the selection start.
+                int i = length > 0 ? -1 : start - 1;
                 while (i >= 0 && template[i] != '_')
                 {
                     i--;
@@ -572,7 +572,7 @@ internal partial class InputTxTextControl : ChangesProcessingLockControl, ITXCon
 
         // These bounds are checked before Cells.GetItem is called, which keeps the row and column
         // inside the table.
-        if (rowNum > table.Rows.Count || colNum > table.Columns.Count - _EditorInfo.DynRowsFooter)
+        if (rowNum > table.Rows.Count - _EditorInfo.DynRowsFooter || colNum > table.Columns.Count)
         {
             return false;
         }
@@ -1053,7 +1053,7 @@ internal partial class InputTxTextControl : ChangesProcessingLockControl, ITXCon
 
         if (found.MapInfoSingle > 0)
         {
-            return _TxtFieldMapping[_TxtFieldSortedListByPos[found.MapInfoSingle + 1]];
+            return found.MapInfoSingle + 1 < _TxtFieldSortedListByPos.Count ? _TxtFieldMapping[_TxtFieldSortedListByPos[found.MapInfoSingle + 1]] : null;
         }
         else if (found.MapInfoR > 0)
         {
