@@ -483,7 +483,13 @@ namespace ZvitShared.TextControl
                     {
                         if (item.RefPropInfo.IsAutoIncType.Value) 
                         {
-                            item.TxtTextField.Text = item.RefRow.GetStringValue(item.RefPropInfo);
+                            TextField txField = item.TxtTextField;
+                            if (txField == null)
+                                txField = item.TxtFrameID != (int)TextFrameID.Page
+                                    ? _Adapter.TextFrames.GetItem(item.TxtFrameID).TextFields.GetItem(item.TxtTextFieldID)
+                                    : _Adapter.TextFields.GetItem(item.TxtTextFieldID);
+                            if (txField != null)
+                                txField.Text = item.RefRow.GetStringValue(item.RefPropInfo);
                         }
                     }
                 }
@@ -551,13 +557,13 @@ namespace ZvitShared.TextControl
                 if (dTable.GetRowCount() > 1)
                 {
                     // The cell editor first moves to the same column in the block above. If that
-                    // lies before the table's start row, it moves to the row below. The counters
-                    // are then decremented because that row shifts up once this block is removed.
+                    // lies before the table's start row, it moves to the block below. The counters
+                    // are then decremented because that block shifts up once this block is removed.
                     int selectRowNum = (_EditorInfo.CurrEditedRowNum - detrows);
                     bool needRestoreSelectRowNum = false;
                     if (selectRowNum < _EditorInfo.StartRow)
                     {
-                        selectRowNum = (_EditorInfo.CurrEditedRowNum + 1);
+                        selectRowNum = (_EditorInfo.CurrEditedRowNum + detrows);
                         needRestoreSelectRowNum = true;
                     }
                     if (!PlaceTableCellEditors(tx_table.Cells.GetItem(selectRowNum, _EditorInfo.CurrEditedColNum), tx_table))
@@ -565,7 +571,7 @@ namespace ZvitShared.TextControl
 
                     if (needRestoreSelectRowNum)
                     {
-                        _EditorInfo.CurrEditedRowNum--;
+                        _EditorInfo.CurrEditedRowNum -= detrows;
                         _EditorInfo.DocTableRow--;
                     }
 
@@ -616,9 +622,25 @@ namespace ZvitShared.TextControl
                 else
                 {
                     IDocumentRow r = dTable.GetRow(0);
+                    _ChangedTxtFieldByScript.Clear();
                     foreach (var item in dTable.Properties)
                     {
                         r.SetValue(item, null);
+                        AddChangedDataPage(docTableName, 0, item.Name);
+                    }
+                    foreach (var item in _ChangedTxtFieldByScript)
+                    {
+                        PropertyXInfo info = item.Value.RefPropInfo as PropertyXInfo;
+                        item.Key.Text = _Formatter.GetFormattedValue(info, item.Value.RefRow.GetStringValue(info));
+                    }
+                    if (_ActiveTxtField.ID < 0)
+                    {
+                        PropertyXInfo tabProp = doc.Class.GetPropertyByName(docTableName) as PropertyXInfo;
+                        for (int i = startRow; i < startRow + detrows; i++)
+                        {
+                            tx_table.Rows.GetItem(i).AllowPageBreak = true;
+                            FillRowText(tx_table, i, i, r, tabProp, -1);
+                        }
                     }
                     _ChangedTxtFieldByScript.Clear();
                 }
