@@ -132,8 +132,7 @@ namespace ZvitShared.TextControl
             if (!this._TxtFieldMapping.ContainsKey(_ActiveTxtField.Name))
             {
                 // For unmapped fields the property is resolved through the template cell that the
-                // caret maps to. If the name is not in that cell, p is null and the return line
-                // throws.
+                // caret maps to. If the name is not in that cell, p is null and false is returned.
                 p = this._TablesInfo[_EditorInfo.CurrEditedTableID].GetShiftedInfo(_EditorInfo.SrcRowNum, _EditorInfo.SrcColNum).GetPXInfoByName(_ActiveTxtField.Name);
             }
             else
@@ -144,6 +143,10 @@ namespace ZvitShared.TextControl
                     return false;
                 }
                 p = info.RefPropInfo as PropertyXInfo;
+            }
+            if (p == null)
+            {
+                return false;
             }
             // A dictionary is available when both the dictionary name and its field name are set,
             // or when the property is of the Pasport type whatever those two hold.
@@ -233,8 +236,12 @@ namespace ZvitShared.TextControl
                 targetsList.Add(target);
             }
 
-            // The loop stops one item early because it reads i + 1. With a single target the loop
-            // does not run and null is returned.
+            // The loop stops one item early because it reads i + 1. A single target is handled
+            // before the loop, since the loop does not run for it.
+            if (targetsList.Count == 1 && Math.Max(targetsList[0].Start - 1, 0) <= TextFieldStart)
+            {
+                return targetsList[0];
+            }
             for (int i = 0; i < targetsList.Count - 1; i++)
             {
                 int TargetStart;
@@ -323,14 +330,17 @@ namespace ZvitShared.TextControl
 
 
         /// <summary>
-        /// This overload does not restore WM_SETREDRAW and does not refresh. If it ends the
-        /// outermost suspend, redraw stays off.
+        /// This overload restores WM_SETREDRAW but does not refresh.
         /// </summary>
         protected void ResumeLayoutInternal(bool performLayout)
         {
             --_LayoutLock;
             if (_LayoutLock == 0)
             {
+                if (this._Adapter.TextControl != null)
+                {
+                    WinApi.SendMessage(this._Adapter.TextControl.Handle, WM_SETREDRAW, new IntPtr(1), new IntPtr(0));
+                }
                 _Adapter.ResumeLayout(performLayout);
             }
             if (_LayoutLock < 0)
