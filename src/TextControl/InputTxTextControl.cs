@@ -630,12 +630,15 @@ namespace ZvitShared.TextControl
                 _BtDelRow.Hide();
 
 
-                tpMgr.GetUltraToolTip(this._BtAddRow).ToolTipText = RTFDocRes.ToolTipAddRow;
-                tpMgr.GetUltraToolTip(this._BtDelRow).ToolTipText = RTFDocRes.ToolTipDelRow;
-                _BtAddRow.MouseEnter += new EventHandler(Bt_MouseEnter);
-                _BtAddRow.MouseLeave += new EventHandler(Bt_MouseLeave);
-                _BtDelRow.MouseEnter += new EventHandler(Bt_MouseEnter);
-                _BtDelRow.MouseLeave += new EventHandler(Bt_MouseLeave);
+                if (tpMgr != null)
+                {
+                    tpMgr.GetUltraToolTip(this._BtAddRow).ToolTipText = RTFDocRes.ToolTipAddRow;
+                    tpMgr.GetUltraToolTip(this._BtDelRow).ToolTipText = RTFDocRes.ToolTipDelRow;
+                    _BtAddRow.MouseEnter += new EventHandler(Bt_MouseEnter);
+                    _BtAddRow.MouseLeave += new EventHandler(Bt_MouseLeave);
+                    _BtDelRow.MouseEnter += new EventHandler(Bt_MouseEnter);
+                    _BtDelRow.MouseLeave += new EventHandler(Bt_MouseLeave);
+                }
             }
 
             _Adapter.HypertextLinkClicked +=new HypertextLinkEventHandler(InputTxTextControl_HypertextLinkClicked);
