@@ -572,7 +572,7 @@ namespace ZvitShared.TextControl
             var rtfTemplateDocData = _DocData.FTmpl as ZRTFTemplateImplData;
             // The char code comes from the template, with the first RDTEMPLATE row as the
             // fallback. An empty string marks "nothing to place".
-            _CharCode = rtfTemplateDocData.CharCode;
+            _CharCode = rtfTemplateDocData?.CharCode;
 
             if (_CharCode == null)
             {
