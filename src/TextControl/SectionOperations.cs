@@ -69,6 +69,7 @@ namespace ZvitShared.TextControl
             switch (operKind)
             {
                 case SectionOperKind.InitTables:
+                    _TablesSummariesContent.Clear();
                     foreach(PropertyXInfo property in _Doc.Properties)
                     {
                         // Only table-type properties that carry a table id can be matched to a
@@ -97,7 +98,7 @@ namespace ZvitShared.TextControl
                                                 // The first row with a |...| item becomes the header
                                                 // row; every later row with items moves the footer
                                                 // row down, so the footer is the last such row.
-                                                if (headerRow == 0)
+                                                if (headerRow == 0 || headerRow == nRow)
                                                 {
                                                     headerRow = nRow;
                                                     if(content.HeaderItems == null)
@@ -144,9 +145,9 @@ namespace ZvitShared.TextControl
                                         sect.HeaderRow = headerRow;
                                         sect.FooterRowsCount = table.Rows.Count - footerRow + 1;
                                     }
-                                    // Dictionary.Add throws if the same table id is met twice,
-                                    // whether it comes from two properties or a second InitTables
-                                    // run on this instance.
+                                    // Dictionary.Add throws if the same table id comes from two
+                                    // properties; the dictionary is cleared at the start of each
+                                    // InitTables run.
                                     _TablesSummariesContent.Add(tableId, content);
                                 }
                             }
@@ -237,8 +238,10 @@ namespace ZvitShared.TextControl
         {
             foreach (DocumentSection section in _Sections)
             {
-                // Sections added by SetTable only get DocTableInfo once a matching property is
-                // found; if none is found it stays null and this line throws.
+                // A section has no DocTableInfo until SetTable finds its matching property; such
+                // sections are skipped.
+                if (section.DocTableInfo == null)
+                    continue;
                 HybridDictionary dic = section.DocTableInfo.ExtendedProperties;
                 dic[VRT_TAB_NAME] = section.VrtTabName ?? string.Empty;
                 dic[HEADER_TABLE_ROW] = section.HeaderRow.ToString();
