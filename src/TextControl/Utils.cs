@@ -550,7 +550,7 @@ namespace ZvitShared.TextControl
                     return false;
 
                 if (cell.Length > txFld.Length)
-                    return true;
+                    return false;
 
                 singleData = true;
             }
