@@ -193,14 +193,17 @@ namespace ZvitInterface.Utl
     /// </summary>
     public void Update()
     {
-      // Every exception is swallowed, so a failed update leaves partners in whatever state they
-      // reached; callers must read IsFailed rather than expect an exception.
+      // Every exception is swallowed, so a failed update marks every unfinished partner as failed;
+      // callers must read IsFailed rather than expect an exception.
       try
       {
         _Update();
       }
       catch
       {
+        foreach (PartnerInfo pi in PartnersInfo)
+          if (!pi.ProcessFinished)
+            pi.IsFailed = true;
       }
     }
 
@@ -1089,10 +1092,10 @@ namespace ZvitInterface.Utl
                     { {pInfo.PartnerId, newPartnerInfo.EDRPOU} }, "NUM", typeof(string));
                 partnerEngine.UpdatePartnerColumn(new Dictionary<long, object>
                   { {pInfo.PartnerId, (int)PartnerQryStatus.Ok} }, "QRYSTT", typeof (int));
-                if (string.IsNullOrEmpty(newPartnerInfo.IPN) || (!string.IsNullOrEmpty(row.INN) && string.CompareOrdinal(newPartnerInfo.IPN.TrimStart('0'), row.INN.TrimStart('0'))!=0))
+                if (!string.IsNullOrEmpty(row.INN) && (string.IsNullOrEmpty(pInfo.IPN) || string.CompareOrdinal(pInfo.IPN.TrimStart('0'), row.INN.TrimStart('0'))!=0))
                   partnerEngine.UpdatePartnerColumn(new Dictionary<long, object>
                     { {pInfo.PartnerId, newPartnerInfo.IPN} }, "INDTAXNUM", typeof (string));
-                if (string.IsNullOrEmpty(newPartnerInfo[PartnerField.Name]) || string.CompareOrdinal(newPartnerInfo[PartnerField.Name], row.Name)!=0)
+                if (!string.IsNullOrEmpty(row.Name) && (string.IsNullOrEmpty(pInfo[PartnerField.Name]) || string.CompareOrdinal(pInfo[PartnerField.Name], row.Name)!=0))
                   partnerEngine.UpdatePartnerColumn(new Dictionary<long, object>
                     { {pInfo.PartnerId, newPartnerInfo[PartnerField.Name]} }, "SHORTNAME", typeof(string));
               }
