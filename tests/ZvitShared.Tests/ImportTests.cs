@@ -53,6 +53,22 @@ namespace ZvitShared.Tests
 			Assert.Contains(log, l => l.StartsWith("Імпортовано документ:"));
 		}
 
+		/// <summary>J9: a DBF whose memo file another program holds open is not imported; both files stay in the folder for a later run.</summary>
+		[Fact]
+		public void DbfWithLockedMemoFileStaysInTheFolder()
+		{
+			Ctx ctx = AddOrg("Seller");
+			Db.Execute("UPDATE ORG SET INDTAXNUM = '1234567890' WHERE CODE = @p0", ctx.FirmCode);
+			string dir = ExportDbf(ctx, ImportInvoices(ctx, ctx.FirmEDRPOU, "35")[0].ImpItems[0].pImpFilesCardCode);
+
+			List<string> log;
+			using (new FileStream(Directory.GetFiles(dir, "*.DBT").Single(), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+				log = RunItem(ctx, LogEnum.IMPORT_FROM_DIR, new Dictionary<string, object> { ["ImportDirName"] = dir });
+
+			Assert.Equal(new[] { ".DBF", ".DBT" }, Directory.GetFiles(dir).Select(f => Path.GetExtension(f)).OrderBy(e => e));
+			Assert.Contains(log, l => l.EndsWith("зайнятий іншим процесом."));
+		}
+
 		/// <summary>J9: the summary counts the DBF's invoice as imported, not its refused other document.</summary>
 		[Fact]
 		public void RefusedRecordOfDbfIsNotCountedImported()
