@@ -7,6 +7,7 @@ using ZvitInterface;
 using ZvitInterface.Mail;
 using ZvitInterface.RTFDoc;
 using ZvitInterface.UniCrypt;
+using ZvitShared.AutomaticProcessing.Settings;
 using ZvitShared.Helpers;
 using ZvitShared.Mechanics;
 using ZvitShared.Services;
@@ -92,6 +93,28 @@ namespace ZvitShared.Tests
 
 			Assert.Contains("Загальна кількість ПН/РК/АН/РК(АН), які підлягають відправці контрагенту - 1", log);
 			Assert.Equal(1, Db.Scalar<int>("SELECT COUNT(*) FROM DOCSIGN WHERE CARDCODE = @p0", card));
+		}
+
+		/// <summary>J4: with no document types set, the send takes the types of the document type reference, here the tax invoice.</summary>
+		[Fact]
+		public void InvoiceIsSelectedByTheDefaultTypesWhenNoneIsSet()
+		{
+			Ctx seller = AddOrg("Seller");
+			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
+			ImportInvoices(seller, seller.FirmEDRPOU, "8");
+			Db.Execute("INSERT INTO HBSDOC (CODE, NAME) VALUES (@p0, 'Tax invoice')", (short)SDoc.Nalog_Nakl);
+			try
+			{
+				AutoProcHelper.GetHBSDOCType(true);
+				List<string> log = RunItem(seller, LogEnum.AutoSndContractor, new Dictionary<string, object>());
+
+				Assert.Contains("Загальна кількість ПН/РК/АН/РК(АН), які підлягають відправці контрагенту - 1", log);
+			}
+			finally
+			{
+				Db.Execute("DELETE FROM HBSDOC WHERE CODE = @p0", (short)SDoc.Nalog_Nakl);
+				AutoProcHelper.GetHBSDOCType(true);
+			}
 		}
 	}
 }
