@@ -47,6 +47,20 @@ namespace ZvitShared.Tests
 		}
 
 		[Fact]
+		public void PdfShowsAmountsInTheirFieldFormats()
+		{
+			RTFDocument tmpl = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"1060\"><ATTRIBUTES><ATTR NAME=\"um_digit\" VALUE=\"2\"/></ATTRIBUTES>" +
+				"<CLASS><PROP NAME=\"SUMA\" TYPE=\"Double\" EXT=\"hightprec=true;triads=true\"/><PROP NAME=\"UAH\" TYPE=\"Double\" EXT=\"floatSprType=.;floatfrmt=UAN\"/></CLASS>" +
+				"<RTF><![CDATA[{\\rtf1 Sum {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [SUMA]}}\\par Whole {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [UAH]}}\\par}]]></RTF></RTFDOCUMENT>");
+			const string xml = "<DECLAR><ROW LINE=\"0\" TAB=\"0\" NAME=\"SUMA\"><VALUE>12345.5</VALUE></ROW><ROW LINE=\"0\" TAB=\"0\" NAME=\"UAH\"><VALUE>12.5</VALUE></ROW></DECLAR>";
+
+			string content = PdfText(new SimpleVisualDocument(xml, "1060", "", tmpl.RTFReport.RTFShema, tmpl));
+
+			Assert.Contains("(Sum 12'345,50)", content);
+			Assert.Contains("(Whole 12)", content);
+		}
+
+		[Fact]
 		public void ExampleDocumentsPdfHoldsItsTableRows()
 		{
 			string sample = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "Sample");
