@@ -69,14 +69,16 @@ namespace ZvitShared.Tests
 			var doc = new EDIMessage.MsgItem(EDIMessage.MsgItemType.MEDOC_XML, Encoding.UTF8.GetBytes("<DECLAR/>"));
 			msg.AddItem(doc);
 			msg.CreateEDIContainer(doc.ID, new[] { new SignImageInfo { Data = new byte[] { 1, 2 }, Name = "Director", Side = 1 } },
-				new[] { new RtfAppendixe { FileName = "act.txt", Data = Encoding.UTF8.GetBytes("Act 17"), CadesUsed = true, CardCode = 9 } });
+				new[] { new RtfAppendixe { FileName = "act.txt", Data = Encoding.UTF8.GetBytes("Act 17"), CadesUsed = true, CardCode = 9 },
+					new RtfAppendixe { FileName = "empty.txt", Data = new byte[0], CardCode = 9 } });
 
 			EDIMessage.MsgItem read = Assert.Single(new EDIMessage(msg.ToBlock()).MessageRoot.NestedItems);
 
 			Assert.Equal("<DECLAR/>", Encoding.UTF8.GetString(read.Body));
 			Assert.Equal("Director", read.NestedItems.Single(i => i.Type == EDIMessage.MsgItemType.DOC_SIGN_IMAGE).HeaderItems["SIGNERNAME"]);
-			EDIMessage.MsgItem att = read.NestedItems.Single(i => i.Type == EDIMessage.MsgItemType.DOC_ATTACHMENT);
+			EDIMessage.MsgItem att = read.NestedItems.Single(i => i.Type == EDIMessage.MsgItemType.DOC_ATTACHMENT && i.HeaderItems["FILENAME"] == "act.txt");
 			Assert.Equal(new[] { "act.txt", "Act 17" }, new[] { att.HeaderItems["FILENAME"], Encoding.UTF8.GetString(att.Body) });
+			Assert.Empty(read.NestedItems.Single(i => i.Type == EDIMessage.MsgItemType.DOC_ATTACHMENT && i.HeaderItems["FILENAME"] == "empty.txt").Body);
 		}
 
 		[Fact]
