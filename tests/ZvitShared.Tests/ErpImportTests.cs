@@ -22,12 +22,17 @@ namespace ZvitShared.Tests
 				"<RTFDOCUMENT NAME=\"Waybill\" CHARCODE=\"WIN_NAKL\"><CLASS><PROP NAME=\"NUM\" TYPE=\"String\" INDEX=\"1\"/></CLASS></RTFDOCUMENT>"));
 			string file = Path.Combine(Dir, "w.xml");
 			File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><WIN_NAKL><NUM>42</NUM></WIN_NAKL>");
+			// a file of that name from an earlier import is already in SuccessFiles
+			Directory.CreateDirectory(Path.Combine(Dir, "SuccessFiles"));
+			File.WriteAllText(Path.Combine(Dir, "SuccessFiles", "w.xml"), "earlier");
 			Assert.True(HelperImport.ImportXmlFromWinner(ctx, file, out string message), message);
 			long card = Db.Scalar<long>("SELECT MAX(CODE) FROM CARD WHERE IDORG = @p0", ctx.FirmCode);
 			Assert.Equal("Waybill № 42", ObjHelper.GetRTFs.GetDocName(card));
 			Assert.Equal("WIN_NAKL", ObjHelper.GetRTFs.GetCharcodeByCardcode(card));
 			Assert.Contains(DocResource.TitleImported, Tab(ctx, card, true));
 			Assert.True(File.Exists(Path.Combine(Dir, "SuccessFiles", "w.xml")));
+			Assert.Contains("<NUM>42</NUM>", File.ReadAllText(Path.Combine(Dir, "SuccessFiles", "w.xml")));
+			Assert.False(File.Exists(file));
 		}
 
 		[Fact]
