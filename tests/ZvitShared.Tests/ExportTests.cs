@@ -38,6 +38,9 @@ namespace ZvitShared.Tests
 				"<ROWS><ROWNUM_FILE_ISH>2</ROWNUM_FILE_ISH><ERROR_CODE>17</ERROR_CODE></ROWS></DECLARBODY></DECLAR>").ToString();
 
 			Assert.Equal("Помилка: 3 Bad file\r\n\r\nЗапис №: 2, помилка: 17 Bad account\r\n", text);
+			// with a response text the rows are still named from the directory
+			Assert.Equal("Rejected\r\n\r\nЗапис №: 2, помилка: 17 Bad account\r\n", MFU426KvtParser.Parse("<DECLAR><DECLARBODY><RESPONSE_TEXT>Rejected</RESPONSE_TEXT>" +
+				"<PROC_FILE_ERROR_CODE>3</PROC_FILE_ERROR_CODE><ROWS><ROWNUM_FILE_ISH>2</ROWNUM_FILE_ISH><ERROR_CODE>17</ERROR_CODE></ROWS></DECLARBODY></DECLAR>").ToString());
 		}
 
 		[Fact]
