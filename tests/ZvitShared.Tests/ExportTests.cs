@@ -54,6 +54,21 @@ namespace ZvitShared.Tests
 		}
 
 		[Fact]
+		public void ReceiptReplacesALongerFileOfTheSameName()
+		{
+			byte[] kvt = Encoding.UTF8.GetBytes("<DECLAR><DECLARBODY><C_DOC_FNAME>KI012345678.xml</C_DOC_FNAME></DECLARBODY></DECLAR>");
+			NBUKvtExport export = NBUKvtExport.Create(AddOrg("Bank client"));
+			string file = Path.Combine(Dir, "KI012345.678");
+			Assert.True(export.Export993(kvt, Dir));
+			byte[] first = File.ReadAllBytes(file);
+			File.WriteAllBytes(file, first.Concat(Encoding.ASCII.GetBytes("stale tail")).ToArray());
+
+			Assert.True(export.Export993(kvt, Dir));
+
+			Assert.Equal(first, File.ReadAllBytes(file));
+		}
+
+		[Fact]
 		public void ExportedXmlGoesToTodaysKindFolderWithoutOverwriting()
 		{
 			var info = new PrimaryDocInfoMin { ExpKind = PrimaryDocKind.PN };
