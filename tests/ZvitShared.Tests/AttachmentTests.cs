@@ -16,11 +16,14 @@ namespace ZvitShared.Tests
 			long card = Db.NextId("CARD");
 			string file = Path.Combine(Dir, "act.txt");
 			File.WriteAllText(file, "Act No 17 for 1000.00");
+			string xml = Path.Combine(Dir, "act.xml");
+			File.WriteAllText(xml, "<?xml version=\"1.0\"?><ACT NUM=\"17\"/>");
 
-			Assert.True(PDAppendixHelper.AddAppendixFiles(new[] { file }, card, 1, out string mess, false), mess);
+			Assert.True(PDAppendixHelper.AddAppendixFiles(new[] { file, xml }, card, 1, out string mess, false), mess);
 			PDAppendixHelper.ExportAppendixes(outDir, card, out mess);
 
 			Assert.Equal("Act No 17 for 1000.00", File.ReadAllText(Path.Combine(outDir, "act.txt")));
+			Assert.Equal("<?xml version=\"1.0\"?><ACT NUM=\"17\"/>", File.ReadAllText(Path.Combine(outDir, "act.xml")));
 		}
 	}
 }
