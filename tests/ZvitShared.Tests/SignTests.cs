@@ -33,6 +33,12 @@ namespace ZvitShared.Tests
 			DocOpParser.ParseOpBlock(signed, false, out string signers, out OpInfo info);
 			Assert.Contains("Petrenko Ivan", signers);
 			Assert.Equal("Act No 17 for 1000.00", info.Text);
+			// an XML document declaring its encoding in upper case is read as UTF-8
+			string xml = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><ACT>Акт № 17</ACT>";
+			Assert.Equal(0, SignHelper.MakeSignWithTSP(new CtxDetached(), Encoding.UTF8.GetBytes(xml), out byte[] signedXml, sk, null, cert, "pwd", false,
+				ZFormPart.DOCSS, true, false, 0, SubSystems.NotSet, useCadesSign: true));
+			DocOpParser.ParseOpBlock(signedXml, false, out _, out OpInfo xmlInfo);
+			Assert.Equal(xml, xmlInfo.Text);
 			Assert.True(DocSignStatusProc.CheckTotalDoc(signed, null, new SignCheckParams(), 0, out _, out _));
 
 			signed[IndexOf(signed, data) + 4] ^= 1;
