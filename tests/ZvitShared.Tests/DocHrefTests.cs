@@ -62,5 +62,20 @@ namespace ZvitShared.Tests
 			partner.Import(doc, mh, hd, null, null, null);
 			Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(partner.VisualDoc, 0, 4));
 		}
+
+		/// <summary>An upload the special operator does not take is reported failed, not as a send without text.</summary>
+		[Fact]
+		public void UploadTheSpecialOperatorDoesNotTakeIsReportedFailed()
+		{
+			UseSpecOpServer();
+			Ctx ctx = Org();
+			CertSk key = AddSigningKey(ctx, ctx.FirmEDRPOU, DocSignState.Stamp);
+			long card = Card(Db, ctx.FirmCode, "ACT", RTFDocRoute.Outgoing, "10");
+			DMFEnvironment.CurrEnvironment.Remove("sdo_server");
+
+			SendProto proto = DocHrefSender.SendSignHref(ctx.FirmCode, key, card, new List<SpecOpWebDocContact> { new SpecOpWebDocContact { EMail = "buyer@test" } }, DocSendStt.SentHref, out _, out _);
+
+			Assert.Contains(proto, p => p.Failed);
+		}
 	}
 }
