@@ -77,5 +77,15 @@ namespace ZvitShared.Tests
 
 			Assert.Contains(proto, p => p.Failed);
 		}
+
+		/// <summary>A card whose receipt part holds the signed file keeps its file name.</summary>
+		[Fact]
+		public void SignedFileOfTheReceiptPartIsRead()
+		{
+			var imp = new DocHrefImport();
+			imp.ImportFromXml(System.Text.Encoding.UTF8.GetBytes("<ZVIT><ORG><CARD><FIELDS><CHARCODE>ACT</CHARCODE></FIELDS><DOCUMENT/>" +
+				"<DOCKVT><DOCSIGN><FILENAME>ACT7.XML</FILENAME><SIGNFILE>AQI=</SIGNFILE></DOCSIGN></DOCKVT></CARD></ORG></ZVIT>"), null, null);
+			Assert.Equal("ACT7.XML", imp.Doc.DocSignFileName);
+		}
 	}
 }
