@@ -151,5 +151,34 @@ namespace ZvitShared.Tests
 			Assert.Equal("15.01.2027", saved.SelectSingleNode("//ROW[@NAME='DOCDATE']/VALUE").InnerText);
 			Assert.Equal(new[] { "Design x1", "Assembly line77" }, saved.SelectNodes("//ROW[@TAB='1'][@NAME='WORK']/VALUE").Cast<System.Xml.XmlNode>().Select(n => n.InnerText));
 		}
+
+		/// <summary>A date-time field and a time field typed into keep their stored date and time.</summary>
+		[Fact]
+		public void ExampleDateTimeAndTimeFieldsKeepTheirValues()
+		{
+			CurrentConfig.LoadConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DocEditor.ifaces.config"));
+			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+			try
+			{
+				File.WriteAllText(Path.Combine(dir, "Template.xml"), "<RTFDOCUMENT NAME=\"T\" CHARCODE=\"T\"><CLASS><PROP NAME=\"STAMP\" TYPE=\"DateTime\" INDEX=\"1\"/>" +
+					"<PROP NAME=\"HOUR\" TYPE=\"Time\" INDEX=\"2\"/></CLASS><RTF><![CDATA[{\\rtf1 Stamp: {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [STAMP]}}\\par " +
+					"Hour: {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [HOUR]}}\\par}]]></RTF></RTFDOCUMENT>");
+				File.WriteAllText(Path.Combine(dir, "Document.xml"), "<DOCUMENT><ROW LINE=\"0\" TAB=\"0\" NAME=\"STAMP\"><VALUE>15.01.2027 12:30:00</VALUE></ROW>" +
+					"<ROW LINE=\"0\" TAB=\"0\" NAME=\"HOUR\"><VALUE>08:45:00</VALUE></ROW></DOCUMENT>");
+				System.Xml.XmlDocument saved = EditExample(dir, (editor, type) =>
+				{
+					Click(editor, editor.Text.IndexOf("Stamp: ") + 8);
+					type("5");
+					Click(editor, editor.Text.IndexOf("Hour: ") + 7);
+					type("8");
+				});
+				Assert.Equal("15.01.2027 12:30:00", saved.SelectSingleNode("//ROW[@NAME='STAMP']/VALUE").InnerText);
+				Assert.Equal("08:45:00", saved.SelectSingleNode("//ROW[@NAME='HOUR']/VALUE").InnerText);
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
+		}
 	}
 }
