@@ -69,6 +69,24 @@ namespace ZvitShared.Tests
 			Assert.Equal("Assembly2", doc.GetTableField("TAB1", 1, "WORK"));
 		}
 
+		[Fact]
+		public void DeletingTheOnlyTableRowClearsIt()
+		{
+			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
+			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"T\"><CLASS><PROP NAME=\"TAB1\" TYPE=\"DocumentTableType\" INDEX=\"1\" EXT=\"tableid=11\">" +
+				"<PROP NAME=\"WORK\" TYPE=\"String\" INDEX=\"1\"/></PROP></CLASS><RTF><![CDATA[{\\rtf1 \\trowd\\cellx3000 [WORK]\\cell\\row\\pard\\par}]]></RTF></RTFDOCUMENT>");
+			doc.SetTableField("TAB1", 0, "WORK", "Design");
+			var adapter = new TypedAdapter(new CtxDetached(), new ZDocumentImplData(doc) { FTmpl = new ZRTFTemplateImplData { CharCode = "T", AllNullFormatedValue = "", TmplDS = new RTFTmplDS() } });
+			adapter.Controller.BuildReport();
+
+			adapter.ClickAfter("Design");
+			adapter.Controller.DeleteDocTableRow();
+
+			Assert.True(adapter.Controller.StoreData());
+			Assert.DoesNotContain("Design", adapter.Text);
+			Assert.True(string.IsNullOrEmpty(doc.GetTableField("TAB1", 0, "WORK")));
+		}
+
 		internal static object Send(Control control, string method, object e) =>
 			typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(control, new object[] { e });
 
