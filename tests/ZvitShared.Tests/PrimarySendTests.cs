@@ -54,6 +54,21 @@ namespace ZvitShared.Tests
 					.Cast<System.Data.DataRow>().SelectMany(r => new[] { r[0] + "|" + r[1] + "|" + r[2], r[3] + "|" + r[4] + "|" + r[5] }).Distinct());
 		}
 
+		/// <summary>A card whose end action is Done has no partner check of its own and goes with the others.</summary>
+		[Fact]
+		public void DoneCardIsSentWithTheOthers()
+		{
+			long card = PartnerCard(out Ctx seller, out Ctx buyer, out _), second = Card(Db, seller.FirmCode, "ACT", RTFDocRoute.Outgoing, "20");
+			AddTemplate("ACT", "SUM");
+			Db.Execute("UPDATE CARD SET PEDRPOU = @p1 WHERE CODE = @p0; UPDATE RDCARD SET PEDRPOU = @p1 WHERE CODE = @p0", second, buyer.FirmEDRPOU);
+			foreach (long c in new[] { card, second })
+				Db.Execute("UPDATE RDCARD SET DATA = @p1 WHERE CODE = @p0", c, ZipPacker.PackRawLZMA(Db.Scalar("SELECT DOCDATA FROM CARD WHERE CODE = @p0", c) as byte[]));
+
+			SendProto proto = new RtfDocManagerShared(seller).SendDocumentList(new List<long> { card, second }, true, true, rj: new Dictionary<long, EndDocAction> { [second] = EndDocAction.Done });
+
+			Assert.DoesNotContain(proto, p => p.Failed);
+		}
+
 		/// <summary>The seller's primary document (its director signs, the buyer in its address book) to the buyer, both at the special operator.</summary>
 		private long PartnerCard(out Ctx seller, out Ctx buyer, out CertSk buyerKey)
 		{
