@@ -60,8 +60,10 @@ namespace ZvitShared.Tests
 			Assert.Equal("org@test", from);
 		}
 
-		[Fact]
-		public void PartnersCertificateIsLoadedFromTheSpecialOperator()
+		[Theory]
+		[InlineData(2)]
+		[InlineData(null)]
+		public void PartnersCertificateIsLoadedFromTheSpecialOperator(int? sdoSignLevel)
 		{
 			UseSpecOpServer();
 			Ctx ctx = Org(), partner = Org(), sdo = Org();
@@ -69,7 +71,7 @@ namespace ZvitShared.Tests
 			CertSk key = AddSigningKey(ctx, ctx.FirmEDRPOU, DocSignState.Stamp), sdoKey = Key(sdo.FirmEDRPOU), partnerKey = Key(partner.FirmEDRPOU);
 			Db.Execute("INSERT INTO SIGNSETTINGS (CODE, IDORG, SUBSYS, ROUTE, POS, SIGNSTATE) VALUES (@p0, @p1, @p2, 0, 0, @p3)", Db.NextId("SIGNSETTINGS"), ctx.FirmCode, (int)ZFormPartSubSys.NAKL, (int)DocSignState.Stamp);
 			ctx.QueryAdditionalKeysWithCertHandler = (certs, state) => certs.Count > 0 ? key : null;
-			Db.Execute("INSERT INTO CERTIF (CODE, SERIAL, EDRPOU, CERTDATA, FORCRYPT, CERTTYPE, SIGNLEVEL) VALUES (@p0, @p1, @p2, @p3, 1, 0, 2)", Db.NextId("CERTIF"), sdoKey.Serial, sdo.FirmEDRPOU, sdoKey.Cert);
+			Db.Execute("INSERT INTO CERTIF (CODE, SERIAL, EDRPOU, CERTDATA, FORCRYPT, CERTTYPE, SIGNLEVEL) VALUES (@p0, @p1, @p2, @p3, 1, 0, @p4)", Db.NextId("CERTIF"), sdoKey.Serial, sdo.FirmEDRPOU, sdoKey.Cert, sdoSignLevel);
 			DMFEnvironment.CurrEnvironment["SDOCertInn"] = sdo.FirmEDRPOU;
 			try
 			{
