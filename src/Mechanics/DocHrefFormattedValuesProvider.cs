@@ -24,7 +24,7 @@ namespace ZvitShared.Mechanics
         ZvitInterface.DocSendStt _StatusImage;
         string _CharCode;
         DocHrefFormattedValuesProvider _MainProvider;
-        int _EditingRow;
+        int _EditingRow = -1;
         bool _CheckN8AsBarcode;
         public override void AddTableRow(int table, int beforeRow)
         {
@@ -291,7 +291,7 @@ namespace ZvitShared.Mechanics
                             tb = System.Convert.ToInt16(fld.Table.Substring(3));
                         // Changes in a table are reported at this provider's row, and changes in
                         // the main part at row 0.
-                        FieldChanged(fld.Field, propertyInfo.TabNum, tb > 0 ? RowIndex : 0);
+                        FieldChanged(fld.Field, tb, tb > 0 ? RowIndex : 0);
                     }
             }
             finally

@@ -41,7 +41,8 @@ namespace ZvitShared.TextControl
         internal const uint WM_SETREDRAW = 0x0B;
         internal const char FLOAT_SEP = '\'';
         internal const string DATE_MASK_INPUT = "__.__.____";
-        internal const string DATETIME_MASK_INPUT = "__:__:__";      
+        internal const string DATETIME_MASK_INPUT = "__.__.____ __:__:__";
+        internal const string TIME_MASK_INPUT = "__:__:__";
         internal const string IMAGEFIELD = "IMAGEFIELD";
         internal const string POSNAME = "POSNAME";
         internal const string SIGNERINFO = "SIGNERINFO";
@@ -629,12 +630,15 @@ namespace ZvitShared.TextControl
                 _BtDelRow.Hide();
 
 
-                tpMgr.GetUltraToolTip(this._BtAddRow).ToolTipText = RTFDocRes.ToolTipAddRow;
-                tpMgr.GetUltraToolTip(this._BtDelRow).ToolTipText = RTFDocRes.ToolTipDelRow;
-                _BtAddRow.MouseEnter += new EventHandler(Bt_MouseEnter);
-                _BtAddRow.MouseLeave += new EventHandler(Bt_MouseLeave);
-                _BtDelRow.MouseEnter += new EventHandler(Bt_MouseEnter);
-                _BtDelRow.MouseLeave += new EventHandler(Bt_MouseLeave);
+                if (tpMgr != null)
+                {
+                    tpMgr.GetUltraToolTip(this._BtAddRow).ToolTipText = RTFDocRes.ToolTipAddRow;
+                    tpMgr.GetUltraToolTip(this._BtDelRow).ToolTipText = RTFDocRes.ToolTipDelRow;
+                    _BtAddRow.MouseEnter += new EventHandler(Bt_MouseEnter);
+                    _BtAddRow.MouseLeave += new EventHandler(Bt_MouseLeave);
+                    _BtDelRow.MouseEnter += new EventHandler(Bt_MouseEnter);
+                    _BtDelRow.MouseLeave += new EventHandler(Bt_MouseLeave);
+                }
             }
 
             _Adapter.HypertextLinkClicked +=new HypertextLinkEventHandler(InputTxTextControl_HypertextLinkClicked);

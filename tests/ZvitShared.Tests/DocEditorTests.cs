@@ -69,6 +69,24 @@ namespace ZvitShared.Tests
 			Assert.Equal("Assembly2", doc.GetTableField("TAB1", 1, "WORK"));
 		}
 
+		[Fact]
+		public void DeletingTheOnlyTableRowClearsIt()
+		{
+			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
+			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"T\"><CLASS><PROP NAME=\"TAB1\" TYPE=\"DocumentTableType\" INDEX=\"1\" EXT=\"tableid=11\">" +
+				"<PROP NAME=\"WORK\" TYPE=\"String\" INDEX=\"1\"/></PROP></CLASS><RTF><![CDATA[{\\rtf1 \\trowd\\cellx3000 [WORK]\\cell\\row\\pard\\par}]]></RTF></RTFDOCUMENT>");
+			doc.SetTableField("TAB1", 0, "WORK", "Design");
+			var adapter = new TypedAdapter(new CtxDetached(), new ZDocumentImplData(doc) { FTmpl = new ZRTFTemplateImplData { CharCode = "T", AllNullFormatedValue = "", TmplDS = new RTFTmplDS() } });
+			adapter.Controller.BuildReport();
+
+			adapter.ClickAfter("Design");
+			adapter.Controller.DeleteDocTableRow();
+
+			Assert.True(adapter.Controller.StoreData());
+			Assert.DoesNotContain("Design", adapter.Text);
+			Assert.True(string.IsNullOrEmpty(doc.GetTableField("TAB1", 0, "WORK")));
+		}
+
 		internal static object Send(Control control, string method, object e) =>
 			typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(control, new object[] { e });
 
@@ -150,6 +168,35 @@ namespace ZvitShared.Tests
 			});
 			Assert.Equal("15.01.2027", saved.SelectSingleNode("//ROW[@NAME='DOCDATE']/VALUE").InnerText);
 			Assert.Equal(new[] { "Design x1", "Assembly line77" }, saved.SelectNodes("//ROW[@TAB='1'][@NAME='WORK']/VALUE").Cast<System.Xml.XmlNode>().Select(n => n.InnerText));
+		}
+
+		/// <summary>A date-time field and a time field typed into keep their stored date and time.</summary>
+		[Fact]
+		public void ExampleDateTimeAndTimeFieldsKeepTheirValues()
+		{
+			CurrentConfig.LoadConfig(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DocEditor.ifaces.config"));
+			string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+			try
+			{
+				File.WriteAllText(Path.Combine(dir, "Template.xml"), "<RTFDOCUMENT NAME=\"T\" CHARCODE=\"T\"><CLASS><PROP NAME=\"STAMP\" TYPE=\"DateTime\" INDEX=\"1\"/>" +
+					"<PROP NAME=\"HOUR\" TYPE=\"Time\" INDEX=\"2\"/></CLASS><RTF><![CDATA[{\\rtf1 Stamp: {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [STAMP]}}\\par " +
+					"Hour: {\\field{\\*\\fldinst TXFIELD }{\\fldrslt [HOUR]}}\\par}]]></RTF></RTFDOCUMENT>");
+				File.WriteAllText(Path.Combine(dir, "Document.xml"), "<DOCUMENT><ROW LINE=\"0\" TAB=\"0\" NAME=\"STAMP\"><VALUE>15.01.2027 12:30:00</VALUE></ROW>" +
+					"<ROW LINE=\"0\" TAB=\"0\" NAME=\"HOUR\"><VALUE>08:45:00</VALUE></ROW></DOCUMENT>");
+				System.Xml.XmlDocument saved = EditExample(dir, (editor, type) =>
+				{
+					Click(editor, editor.Text.IndexOf("Stamp: ") + 8);
+					type("5");
+					Click(editor, editor.Text.IndexOf("Hour: ") + 7);
+					type("8");
+				});
+				Assert.Equal("15.01.2027 12:30:00", saved.SelectSingleNode("//ROW[@NAME='STAMP']/VALUE").InnerText);
+				Assert.Equal("08:45:00", saved.SelectSingleNode("//ROW[@NAME='HOUR']/VALUE").InnerText);
+			}
+			finally
+			{
+				Directory.Delete(dir, true);
+			}
 		}
 	}
 }

@@ -38,6 +38,9 @@ namespace ZvitShared.Tests
 				"<ROWS><ROWNUM_FILE_ISH>2</ROWNUM_FILE_ISH><ERROR_CODE>17</ERROR_CODE></ROWS></DECLARBODY></DECLAR>").ToString();
 
 			Assert.Equal("Помилка: 3 Bad file\r\n\r\nЗапис №: 2, помилка: 17 Bad account\r\n", text);
+			// with a response text the rows are still named from the directory
+			Assert.Equal("Rejected\r\n\r\nЗапис №: 2, помилка: 17 Bad account\r\n", MFU426KvtParser.Parse("<DECLAR><DECLARBODY><RESPONSE_TEXT>Rejected</RESPONSE_TEXT>" +
+				"<PROC_FILE_ERROR_CODE>3</PROC_FILE_ERROR_CODE><ROWS><ROWNUM_FILE_ISH>2</ROWNUM_FILE_ISH><ERROR_CODE>17</ERROR_CODE></ROWS></DECLARBODY></DECLAR>").ToString());
 		}
 
 		[Fact]
@@ -48,6 +51,21 @@ namespace ZvitShared.Tests
 			Assert.True(NBUKvtExport.Create(AddOrg("Bank client")).Export426(kvt, Dir, null));
 
 			Assert.Equal(kvt, File.ReadAllBytes(Path.Combine(Dir, "MFU426_17.xml")));
+		}
+
+		[Fact]
+		public void ReceiptReplacesALongerFileOfTheSameName()
+		{
+			byte[] kvt = Encoding.UTF8.GetBytes("<DECLAR><DECLARBODY><C_DOC_FNAME>KI012345678.xml</C_DOC_FNAME></DECLARBODY></DECLAR>");
+			NBUKvtExport export = NBUKvtExport.Create(AddOrg("Bank client"));
+			string file = Path.Combine(Dir, "KI012345.678");
+			Assert.True(export.Export993(kvt, Dir));
+			byte[] first = File.ReadAllBytes(file);
+			File.WriteAllBytes(file, first.Concat(Encoding.ASCII.GetBytes("stale tail")).ToArray());
+
+			Assert.True(export.Export993(kvt, Dir));
+
+			Assert.Equal(first, File.ReadAllBytes(file));
 		}
 
 		[Fact]
@@ -69,14 +87,16 @@ namespace ZvitShared.Tests
 			var doc = new EDIMessage.MsgItem(EDIMessage.MsgItemType.MEDOC_XML, Encoding.UTF8.GetBytes("<DECLAR/>"));
 			msg.AddItem(doc);
 			msg.CreateEDIContainer(doc.ID, new[] { new SignImageInfo { Data = new byte[] { 1, 2 }, Name = "Director", Side = 1 } },
-				new[] { new RtfAppendixe { FileName = "act.txt", Data = Encoding.UTF8.GetBytes("Act 17"), CadesUsed = true, CardCode = 9 } });
+				new[] { new RtfAppendixe { FileName = "act.txt", Data = Encoding.UTF8.GetBytes("Act 17"), CadesUsed = true, CardCode = 9 },
+					new RtfAppendixe { FileName = "empty.txt", Data = new byte[0], CardCode = 9 } });
 
 			EDIMessage.MsgItem read = Assert.Single(new EDIMessage(msg.ToBlock()).MessageRoot.NestedItems);
 
 			Assert.Equal("<DECLAR/>", Encoding.UTF8.GetString(read.Body));
 			Assert.Equal("Director", read.NestedItems.Single(i => i.Type == EDIMessage.MsgItemType.DOC_SIGN_IMAGE).HeaderItems["SIGNERNAME"]);
-			EDIMessage.MsgItem att = read.NestedItems.Single(i => i.Type == EDIMessage.MsgItemType.DOC_ATTACHMENT);
+			EDIMessage.MsgItem att = read.NestedItems.Single(i => i.Type == EDIMessage.MsgItemType.DOC_ATTACHMENT && i.HeaderItems["FILENAME"] == "act.txt");
 			Assert.Equal(new[] { "act.txt", "Act 17" }, new[] { att.HeaderItems["FILENAME"], Encoding.UTF8.GetString(att.Body) });
+			Assert.Empty(read.NestedItems.Single(i => i.Type == EDIMessage.MsgItemType.DOC_ATTACHMENT && i.HeaderItems["FILENAME"] == "empty.txt").Body);
 		}
 
 		[Fact]

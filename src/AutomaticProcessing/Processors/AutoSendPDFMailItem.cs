@@ -286,10 +286,11 @@ namespace ZvitShared.AutomaticProcessing.Processors
                     }
 
                 }
-                catch
+                catch (Exception ex)
                 {
-                    // When the export fails, the card is skipped without a log entry, and its temp
+                    // When the export fails, the card is skipped with a log entry, and its temp
                     // file is left behind.
+                    LogEvent(string.Format("Помилка експорту документа {0} : {1}", idDoc, ex.GetBaseException().Message));
                     continue;
                 }
 
@@ -330,7 +331,9 @@ namespace ZvitShared.AutomaticProcessing.Processors
                         isMultiDoc = true;
                         attachsList.Clear();
                         Dictionary<string, string> dict = new Dictionary<string, string>();
-                        using (ZDocumentImplData docData = repsIface.OpenDocumentWithoutBlocking(idDoc, false))
+                        using (ZDocumentImplData docData = ZvitInterface.ObjHelper.GetRDHistory.IsCardHistory(idDoc, out IsReserv1)
+                            ? ZvitInterface.ObjHelper.GetReps.OpenDocumentFromArchive(idDoc)
+                            : repsIface.OpenDocumentWithoutBlocking(idDoc, false))
                         {                                                        
                             var archive = PDFExport.ExportWithAppendixesToPDF(idDoc, _Ctx.FirmCode, false, false, _Ctx.FillSignerInfo, docData, _Ctx, dict, _Sett.PrintSignInfo);
                             if (archive != null && archive.Any())

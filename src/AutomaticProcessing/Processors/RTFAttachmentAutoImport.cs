@@ -96,9 +96,8 @@ namespace ZvitShared.AutomaticProcessing.Processors
                     continue;
                 }
 
-                // Only a locked-file IOException is caught, and that file is skipped and left in
-                // place rather than moved to the error folder; any other IOException propagates
-                // and ends the whole run.
+                // A file that cannot be read, because it is locked or for another IO error, is
+                // logged, skipped and left in place rather than moved to the error folder.
                 try
                 {
                     FileStream fs = new FileStream(file, FileMode.Open, FileAccess.Read);
@@ -117,6 +116,8 @@ namespace ZvitShared.AutomaticProcessing.Processors
                         _AutoProcItem.OnSaveLogEvent(_AutoProcItem, new AutoProcessLoggerEventArgs(_Ctx.FirmCode, _Ctx.IdUser, null, string.Format("Помилка імпорту. Файл вкладення '{0}' не вдалось прочитати, оскільки файл заблоковано іншим процесом ", Path.GetFileName(file)), string.Format("Помилка імпорту. Файл вкладення '{0}' не вдалось прочитати, оскільки файл заблоковано іншим процесом ", Path.GetFileName(file))));
                         continue;
                     }
+                    _AutoProcItem.OnSaveLogEvent(_AutoProcItem, new AutoProcessLoggerEventArgs(_Ctx.FirmCode, _Ctx.IdUser, null, string.Format("Помилка імпорту. Файл вкладення '{0}' не вдалось прочитати: {1}", Path.GetFileName(file), ioex.Message), string.Format("Помилка імпорту. Файл вкладення '{0}' не вдалось прочитати: {1}", Path.GetFileName(file), ioex.Message)));
+                    continue;
                 }
 
                 // A zero-length file is rejected, as is one over 20,000,000 bytes below; the same
@@ -170,10 +171,11 @@ namespace ZvitShared.AutomaticProcessing.Processors
                 }
                 if (!docCreated)
                 {
-                    // A failed create still returns its code, and that code is added as a key; a
-                    // second failure returning the same code would throw on the duplicate key.
+                    // Only a successful create is recorded, so later files are never grouped into
+                    // a failed document and repeated failure codes are not added as keys.
                     docCode = CreateRtfWithAtt(_Ctx, rdi);
-                    rtfDocInfos.Add(docCode, rdi);
+                    if (docCode > 0)
+                        rtfDocInfos.Add(docCode, rdi);
                 }
 
                 rtfApp.CardCode = docCode;

@@ -122,7 +122,7 @@ namespace ZvitShared.MailFiltering.Filters
                     List<byte[]> dataVers = new List<byte[]>();
                     // Формуємо список Доп. файлов
                     foreach (EDI.EDIMessage.MsgItem attachDataItem in msgItem.NestedItems)
-                        if (attachDataItem.Type == EDI.EDIMessage.MsgItemType.DOC_ATTACHMENT_SIGN)
+                        if (attachDataItem.Type == EDI.EDIMessage.MsgItemType.DOC_ATTACHMENT_SIGN && attachDataItem.Body.Length > 0)
                             dataVers.Add(attachDataItem.Body);
 
 
@@ -195,9 +195,8 @@ namespace ZvitShared.MailFiltering.Filters
                             {
                                 if (UniCryptWrapper.MergeSignedData(msgItem.Body, cadesList, false, ref tmpData) == 0)
                                 {
-                                    // Data is set to the first signature even though the merge
-                                    // result goes into tmpData.
-                                    appendix.Data = dataVers[0];
+                                    // Data is set to the merge result held in tmpData.
+                                    appendix.Data = tmpData;
                                     appendix.CadesUsed = true;
                                 }
                             }
