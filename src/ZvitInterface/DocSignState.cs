@@ -119,7 +119,7 @@ namespace ZvitInterface
         Confirmation = 128,
         DRFO = 129,
         Deputy = 130,
-        // one kind each: the sender takes its director's certificate to encrypt with, else its stamp's (Mailer.5.cs)
+        // one kind each: the sender takes its director's certificate to encrypt with, else its stamp's (Mailer.HeaderForSend.cs)
         DirectCert = Director,
         PropertyCert = Stamp
     }
