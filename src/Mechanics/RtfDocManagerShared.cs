@@ -269,7 +269,7 @@ namespace ZvitShared.Mechanics
                         // check, the document is dropped only if it also has no send URL and no
                         // notify contacts were given; otherwise it stays in the list to be sent.
                         // Reject and Done documents have no PartnerInfo and skip this check.
-                        if (pi != null && (!updater.CheckDocPartner(pdi.Code) || pi.FriendOrFoeVerifFailed)) //FR#36211#comment#200153; FR#39993#comment#195065
+                        if (pi != null && (!updater.CheckDocPartner(pdi.Code) || pi.FriendOrFoeVerifFailed))
                         {
                             if (!updater.CheckSendDocUrl(pdi))
                             {
@@ -278,7 +278,6 @@ namespace ZvitShared.Mechanics
                                     if (pi.FriendOrFoeVerifFailed)
                                     {
                                         string edo = ObjHelper.GetGlobalConfig.InteropMode == PrgInteropMode.FREDO_LLC ? "FREDO" : "M.E.Doc";
-										//FR#71431#comment#205004; #29705#comment#207924; FR#75420#comment#212766; FR#75579#comment#212676; FR#75579#comment#212573
                                         ret.Add(new SendMessageProtoItem(pdi.Code) { Message = "'" + pi[PartnerField.AddressName] + "' не використовує ЕДО " + edo + ". Для відправки документа скористайтесь посиланням на документ.", Failed = true });
                                     }
                                     else
@@ -294,7 +293,7 @@ namespace ZvitShared.Mechanics
 
                         // Both tests need a PartnerInfo for the card. Either condition limits the
                         // document to a link-only send.
-                        if(pi != null && (pi.FriendOrFoeVerifFailed || pi.UpdateError == RefBookUpdateError.NoRelation)) //FR#99728#comment#216732
+                        if(pi != null && (pi.FriendOrFoeVerifFailed || pi.UpdateError == RefBookUpdateError.NoRelation))
                         {
                             pdi.OnlyHref = true;
                         }
@@ -856,7 +855,7 @@ namespace ZvitShared.Mechanics
 
                     if (docSendContacts?.Count > 0)
                     {
-                        foreach (SpecOpWebDocContact contact in docSendContacts) //FR#69422#comment#203532; FR#39993#comment#195302
+                        foreach (SpecOpWebDocContact contact in docSendContacts)
                         {
                             if (!string.IsNullOrEmpty(contact.EmailGuid)) // для зашифрованных емейлов
                             {
@@ -886,11 +885,11 @@ namespace ZvitShared.Mechanics
                         // includes failures added earlier, such as a missing certificate.
                         if (proto.Count > 0 && proto.Where(x => x.CardCode == smpItem.CardCode).Count() > 0)
                         {
-                            foreach (SendMessageProtoItem item in proto) //FR#36211#comment#200227
+                            foreach (SendMessageProtoItem item in proto)
                             {
                                 if (item.CardCode == smpItem.CardCode)
                                 {
-                                    item.Failed = false;//FR#36211#comment#200162
+                                    item.Failed = false;
                                     item.Message += contactsStr.ToString();
                                     item.OnlyHref = 1;
                                     item.Url = docUrl;
@@ -898,14 +897,14 @@ namespace ZvitShared.Mechanics
                                 }
                             }
                         }
-                        else//якщо в МДТ не зарегістровано нідочого але через слалку відправили то треба вивести повідомлення //FR#36211#comment#200384
+                        else//якщо в МДТ не зарегістровано нідочого але через слалку відправили то треба вивести повідомлення
                         {
                             SendMessageProtoItem item = new SendMessageProtoItem(cardCode, true)
                             {
                                 MsgWay = msgWay,
                                 WarnMessage = warnMessage
                             };
-                            item.Failed = false;//FR#36211#comment#200162
+                            item.Failed = false;
                             item.Message += contactsStr.ToString();
                             item.OnlyHref = 1;
                             item.Url = docUrl;
@@ -919,7 +918,7 @@ namespace ZvitShared.Mechanics
                     }
                     else
                     {
-                        if (!string.IsNullOrEmpty(docUrl) && !string.IsNullOrEmpty(contactsEncrStr.ToString())) //FR#69422#comment#203396
+                        if (!string.IsNullOrEmpty(docUrl) && !string.IsNullOrEmpty(contactsEncrStr.ToString()))
                         {
                             smpItem.Url = docUrl;
                             smpItem.SendHrefTo = contactsEncrStr.ToString();
@@ -1039,7 +1038,6 @@ namespace ZvitShared.Mechanics
                             attachItem.HeaderItems = new Dictionary<string, string>();
                             attachItem.HeaderItems.Add("FILENAME", appendix.FileName);
                             attachItem.HeaderItems.Add("CADES", appendix.CadesUsed ? "1" : "0");
-                            //FR#54943
                             if (appendix.Batch > 0)
                             {
                                 attachItem.HeaderItems["BATCH"] = appendix.Batch.ToString();
@@ -1058,7 +1056,6 @@ namespace ZvitShared.Mechanics
                         {
                             MsgItem attachItem = new MsgItem(MsgItemType.DOC_IMAGE);
 
-                            //FR#47143#comment#179849
                             attachItem.HeaderItems = new Dictionary<string, string>();
                             attachItem.HeaderItems["FILENAME"] = appendix.FileName;
                             attachItem.Body = appendix.Sign.DataWithSign;

@@ -114,7 +114,7 @@ namespace ZvitShared.Tests
 			}
 		}
 
-		/// <summary>Issue 40: the example's field entered again shows the held record's name and keeps it; F3 opens on that record, Escape closes the picker.</summary>
+		/// <summary>the example's field entered again shows the held record's name and keeps it; F3 opens on that record, Escape closes the picker.</summary>
 		[Fact]
 		public void ExampleFieldKeepsItsRecordWhenEnteredAgain()
 		{
@@ -139,7 +139,7 @@ namespace ZvitShared.Tests
 			Assert.Contains("dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\"", saved.OuterXml);
 		}
 
-		/// <summary>Issue 45: Enter in the picker picks the current record, as a double click does.</summary>
+		/// <summary>Enter in the picker picks the current record, as a double click does.</summary>
 		[Fact]
 		public void ExamplePickerTakesTheRecordOnEnter()
 		{
@@ -153,7 +153,7 @@ namespace ZvitShared.Tests
 			Assert.Contains("dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\"", saved.OuterXml);
 		}
 
-		/// <summary>Issues 40, 45: the partner field's dicfilter lists only the partners whose DEPT holds the department typed or picked (its NUM);
+		/// <summary>the partner field's dicfilter lists only the partners whose DEPT holds the department typed or picked (its NUM);
 		/// DOCNUM, which the partners have no column for, does not narrow them; the partner picked, who has no NUM, is held by its CODE.</summary>
 		[Fact]
 		public void ExamplePickerListsTheRecordsOfTheDocumentsFilter()

@@ -217,7 +217,7 @@ namespace ZvitShared.MailFiltering.Filters
                                 }
                                 _NaklIntf.UpdateNaklregInRnnTab2(kd.CardCode, true);
 
-                                // #7523  Установка даты автоматической разблокировки
+                                // Установка даты автоматической разблокировки
                                 DateTime rcpDate;
                                 // The lookup of kd.TrHeadFields is not null-guarded here. Unlike
                                 // the earlier SND_DATE check, this line relies on TrHeadFields
