@@ -341,18 +341,18 @@ namespace ZvitShared.Mechanics
                             }
                         }
 
-                        ZvitShared.AutomaticProcessing.AutoProcRunner asd = kvp.Value.Runner;
+                        ZvitShared.AutomaticProcessing.AutoProcRunner runner = kvp.Value.Runner;
                             
                             // An item whose settings are still in their initial state was never
                             // configured, so start is refused and the message names the
                             // organisation and the processor.
-                            foreach (IAutoProcItem item in asd.AutoItemProcList.RunAutoProcList)
+                            foreach (IAutoProcItem item in runner.AutoItemProcList.RunAutoProcList)
                             {
                                 if (item.Settings.IsInInitialState)
                                 {
 
                                     var objOrg = DMFEnvironment.GetObject<IOrg>();
-                                    string firm = string.Format("{0} {1}", asd.Ctx.FirmEDRPOU, asd.Ctx.FirmName);
+                                    string firm = string.Format("{0} {1}", runner.Ctx.FirmEDRPOU, runner.Ctx.FirmName);
                                     // Assumes every configured LogEnum code has a row in the event
                                     // type table; a missing row makes [0] throw
                                     // IndexOutOfRangeException.

@@ -236,7 +236,7 @@ namespace ZvitShared.Mechanics
             bool multisided, long cardCode, string subject, DocSendStt? sendStt, string rcv_edrpou, string rcv_dept)
         {
             DMF.Config.DMFEnvironment.GetObject<ISpecOp>();
-            byte[] d1;
+            byte[] outData;
             string resMessage;
             IReps reps = DMF.Config.DMFEnvironment.GetObject<IReps>();
             IGlobalConfig gCfg = ObjHelper.GetGlobalConfig;
@@ -305,12 +305,12 @@ namespace ZvitShared.Mechanics
                     // A nonzero result from MakeBlock aborts the whole send with an exception.
                     if (SpecOpLikeHandler.MakeBlock(_Ctx.IdUser, _Ctx.DemoMode, _Ctx.ProcPtaxMessages, hd,
                                       ((CertInfo)_OrgEncipherCertSk).Cert, _OrgEncipherCertSk.Sk, _OrgEncipherCertSk.Token,
-                                      _OrgEncipherCertSk.Pwd, data, null, out d1) != 0)
+                                      _OrgEncipherCertSk.Pwd, data, null, out outData) != 0)
                         throw new Exception("MakeBlock fail");
                 }
             }
             else
-                d1 = data;
+                outData = data;
 
             // The folder recipient is the operator e-mail whenever an operator route applies, and
             // the caller's address otherwise.
@@ -324,7 +324,7 @@ namespace ZvitShared.Mechanics
                 else
                     rId = email;
 
-                Mailer.WriteMessageToFolder(fileName, rId, d1, _XchgFolderOut, null);
+                Mailer.WriteMessageToFolder(fileName, rId, outData, _XchgFolderOut, null);
             }
             else
             {
@@ -339,7 +339,7 @@ namespace ZvitShared.Mechanics
                                                            ((CertInfo)_OrgEncipherCertSk).Cert, _OrgEncipherCertSk.Sk,
                                                            _OrgEncipherCertSk.Token, _OrgEncipherCertSk.Pwd,
                                                            _OpIntf),
-                        d1,
+                        outData,
                         out resMessage, out sV);
                     }
                     catch (Exception ex)
@@ -414,7 +414,7 @@ namespace ZvitShared.Mechanics
                             SendThParams tp = new SendThParams(interval.HasValue ? interval.Value : 0);
                             System.Threading.Thread t = new System.Threading.Thread(new Mailer(_Ctx).SendThProc);
                             tp.MailIntf = _MailIntf;
-                            tp.Data = d1;
+                            tp.Data = outData;
                             if (!String.IsNullOrEmpty(_SoHeader.FILENAME) && _SoUse != SpecOpUse.NoUseMail)
                                 tp.EMail = _SoEmail;
                             else

@@ -955,16 +955,16 @@ namespace ZvitShared.TextControl
         private string parseOutPhoneNumber(string dicStr, string FieldName)
         {
             int position = 0;
-            int tmp1 = 0;
+            int endPos = 0;
            string quote = "\"";
             string field2find = FieldName + quote + " value=" + quote;
             position = dicStr.IndexOf(field2find);
             if(position<0)
                 return string.Empty;
             position += field2find.Length;
-            tmp1 = dicStr.IndexOf(quote, position);
+            endPos = dicStr.IndexOf(quote, position);
 
-            return dicStr.Substring(position, tmp1 - position);
+            return dicStr.Substring(position, endPos - position);
 
         }
 

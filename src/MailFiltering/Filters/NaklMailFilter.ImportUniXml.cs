@@ -31,7 +31,7 @@ namespace ZvitShared.MailFiltering.Filters
 		/// </summary>
 		private void GetBuyerAndSellerIPN(byte[] docBody, out string IPN, out string buyerIPN)
 		{
-			int UNK = 0;
+			int foundCount = 0;
 			IPN = buyerIPN = string.Empty;
 			using (MemoryStream stream = new MemoryStream(docBody))
 			using (XmlTextReader reader = new XmlTextReader(stream))
@@ -55,16 +55,16 @@ namespace ZvitShared.MailFiltering.Filters
 									if (rDeclarBody.Name.Equals("HKSEL"))
 									{
 										IPN = rDeclarBody.ReadString();
-										UNK++;
+										foundCount++;
 									}
 									else if (rDeclarBody.Name.Equals("HKBUY"))
 									{
 										buyerIPN = rDeclarBody.ReadString();
-										UNK++;
+										foundCount++;
 									}
 									// The counter counts elements that were read, not distinct
 									// ones. A repeated HKSEL also counts toward 2.
-									if (UNK == 2)
+									if (foundCount == 2)
 									{
 										found = true;
 										break;

@@ -528,15 +528,15 @@ namespace ZvitShared.MailFiltering.Filters
 
                                     ((AbstractDocumentRow)doc).SetValue("ROUTE", (int)route);
                                     ((AbstractDocumentRow)doc).SetValue("OUTID", strDocCharcodeResponse);
-                                    var pr1 = ((AbstractDocumentRow)doc).GetPropertyInfoByName("FIRM_DEPT");
-                                    var pr2 = ((AbstractDocumentRow)doc).GetPropertyInfoByName("FIRM_EDRPOU");
-                                    if (pr1 != null)
+                                    var deptProp = ((AbstractDocumentRow)doc).GetPropertyInfoByName("FIRM_DEPT");
+                                    var edrpouProp = ((AbstractDocumentRow)doc).GetPropertyInfoByName("FIRM_EDRPOU");
+                                    if (deptProp != null)
                                     {
                                         // проверяем, что если в документе заполнен код ЕДРПОУ и код подразделениям, то код подразделения
                                         // из квитанции будет использован только, если он совпадает с кодом ЕДРПОУ в документе
-                                        if (pr2 == null || String.Compare(header.GetValue(MailHeader.HeaderKeys.SND_EDRPOU), ((AbstractDocumentRow)doc).GetStringValue(pr2)) == 0)
+                                        if (edrpouProp == null || String.Compare(header.GetValue(MailHeader.HeaderKeys.SND_EDRPOU), ((AbstractDocumentRow)doc).GetStringValue(edrpouProp)) == 0)
                                         {
-                                            ((AbstractDocumentRow)doc).SetValue(pr1, header.GetValue(MailHeader.HeaderKeys.SND_DEPT));
+                                            ((AbstractDocumentRow)doc).SetValue(deptProp, header.GetValue(MailHeader.HeaderKeys.SND_DEPT));
                                         }
                                     }
 
@@ -976,7 +976,7 @@ namespace ZvitShared.MailFiltering.Filters
                                 case DocSendStt.SignedOnHref:
                                 case DocSendStt.HrefApproved:
                                 case DocSendStt.HrefNotApproved:
-                                    ImportHSerfSigns(header, _Ctx.FirmCode, item, cardCode, mailProto, _Ctx.UserLogin, exchangeMsgWay);
+                                    ImportHrefSigns(header, _Ctx.FirmCode, item, cardCode, mailProto, _Ctx.UserLogin, exchangeMsgWay);
                                     return null;
                             }
 

@@ -178,7 +178,7 @@ namespace ZvitShared.MailFiltering.Filters
             }
         }
 
-        void ImportHSerfSigns(MailHeader header, long idOrg, EDIMessage.MsgItem root, long cardCode, IMailReceivePrt mailProto, string userName, ExchangeMsgWay exchangeMsgWay)
+        void ImportHrefSigns(MailHeader header, long idOrg, EDIMessage.MsgItem root, long cardCode, IMailReceivePrt mailProto, string userName, ExchangeMsgWay exchangeMsgWay)
         {
             UAExtCertInfo certInfo = default(UAExtCertInfo), certInfoM = default(UAExtCertInfo), issuerCertInfo = default(UAExtCertInfo);
             IReps reps = ObjHelper.GetReps;
