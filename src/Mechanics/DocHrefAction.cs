@@ -576,13 +576,12 @@ namespace ZvitShared.Mechanics
             if (!actionType.HasValue) return null;
 
             DocHrefAction result;
-            switch(actionType.Value)
+            switch((DocHrefActionType)actionType.Value)
             {
-                // These numbers must match DocHrefActionType, as FromXml uses the enum directly.
-                case 1: result = new DocHrefActionApprove(); break;
-                case 3: result = new DocHrefActionReply(); break;
-                case 2: result = new DocHrefActionSign(); break;
-                case 4: result = new DocHrefActionSend(); break;
+                case DocHrefActionType.Approve: result = new DocHrefActionApprove(); break;
+                case DocHrefActionType.Reply: result = new DocHrefActionReply(); break;
+                case DocHrefActionType.Sign: result = new DocHrefActionSign(); break;
+                case DocHrefActionType.Send: result = new DocHrefActionSend(); break;
                 default:
                     return null;
             }

@@ -921,18 +921,18 @@ namespace ZvitShared.TextControl
       switch (message.Msg)
       {
         // Scroll messages repaint the row buttons so they are not left as stale images.
-        case 276:
-        case 277:
+        case WM_HSCROLL:
+        case WM_VSCROLL:
         // события прокрутки
-        case 522:   // Точка на колесе мыши прокручена вверх или вниз
+        case WM_MOUSEWHEEL:   // Точка на колесе мыши прокручена вверх или вниз
           if (_BtAddRow.Visible)
           {
             _BtAddRow.Refresh();
             _BtDelRow.Refresh();
           }
           break;
-        case 0x0201: // Нажата левая кнопка мыши
-        case 0x0203: // Дважды нажата левая кн0пка мыши
+        case WM_LBUTTONDOWN: // Нажата левая кнопка мыши
+        case WM_LBUTTONDBLCLK: // Дважды нажата левая кн0пка мыши
           Cursor currCursor = Cursor.Current;
           // In read-only mode, or while a column is being resized, the click goes straight to the
           // control and the selection is cleared.

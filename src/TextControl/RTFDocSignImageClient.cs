@@ -243,8 +243,8 @@ namespace ZvitShared.TextControl
                 // slot takes a non-stamp row, outgoing if its number is in NumsSender.
                 foreach (var signerRow in signFromTable)
                 {
-                    bool ofSender = NumsSender.Contains(positionKeyVal.Key) || positionKeyVal.Key == 3;
-                    bool ofStamp = positionKeyVal.Key == 3 || positionKeyVal.Key == 6;
+                    bool ofSender = NumsSender.Contains(positionKeyVal.Key) || positionKeyVal.Key == NumStampOutgoing;
+                    bool ofStamp = positionKeyVal.Key == NumStampOutgoing || positionKeyVal.Key == NumStampIncoming;
 
                     if (signerRow.IsStamp == ofStamp && ofSender == signerRow.IsOutgoing)
                     {

@@ -625,12 +625,12 @@ namespace ZvitShared.MailFiltering.Filters
             if (idx >= 0)
             {
                 int len = text.Length - idx - reasonText.Length;
-                return text.Substring(idx + reasonText.Length, len > 1000 ? 1000 : len);
+                return text.Substring(idx + reasonText.Length, len > FinKvtParseHelper.MAX_REASON_LENGTH ? FinKvtParseHelper.MAX_REASON_LENGTH : len);
             }
             else
             {
                 int len = text.Length;
-                return text.Substring(0, len > 1000 ? 1000 : len);
+                return text.Substring(0, len > FinKvtParseHelper.MAX_REASON_LENGTH ? FinKvtParseHelper.MAX_REASON_LENGTH : len);
             }
         }
 
