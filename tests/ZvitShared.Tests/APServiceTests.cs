@@ -15,7 +15,7 @@ using ZvitShared.Helpers;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J1, J9, J13: the automatic-processing control, run in this process, imports the files put in the
+	/// The automatic-processing control, run in this process, imports the files put in the
 	/// folders of an organisation's folder import and ERP import; published over remoting, it tells its client
 	/// which keys the configured items need.
 	/// </summary>
@@ -107,7 +107,7 @@ namespace ZvitShared.Tests
 		}
 
 		/// <summary>
-		/// J1/J9: a client of the published control uploads a file into the server's import folder, the folder import takes it in,
+		/// A client of the published control uploads a file into the server's import folder, the folder import takes it in,
 		/// and StopCurrent stops the organisation's processing.
 		/// </summary>
 		[Fact]

@@ -19,7 +19,7 @@ using ZvitDocFlowInterface.Rst;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J39: a user's access to subsystems comes from the roles the user has in the organisation.
+	/// A user's access to subsystems comes from the roles the user has in the organisation.
 	/// </summary>
 	public class AccessTests : DatabaseTest
 	{

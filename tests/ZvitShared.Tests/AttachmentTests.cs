@@ -5,7 +5,7 @@ using ZvitShared.Helpers;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J42: files appended to a document are stored with it and exported from it.
+	/// Files appended to a document are stored with it and exported from it.
 	/// </summary>
 	public class AttachmentTests : DatabaseTest
 	{

@@ -5,7 +5,7 @@ using ZvitShared.Helpers;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J10: a bank statement of a partner, made as the folder import does once the partner's licence is confirmed (the check refuses here).
+	/// A bank statement of a partner, made as the folder import does once the partner's licence is confirmed (the check refuses here).
 	/// </summary>
 	public class BankStatementTests : DatabaseTest
 	{

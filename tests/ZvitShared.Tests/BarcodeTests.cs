@@ -16,7 +16,7 @@ using ZXing;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J40: the editor places a document's barcode field as an image (RTFDocSignImageClient).
+	/// The editor places a document's barcode field as an image (RTFDocSignImageClient).
 	/// </summary>
 	public class BarcodeTests
 	{

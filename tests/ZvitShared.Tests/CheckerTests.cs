@@ -9,7 +9,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J30: tax invoices checked before signing by the check rules of their form's script.
+	/// Tax invoices checked before signing by the check rules of their form's script.
 	/// </summary>
 	public class CheckerTests : DatabaseTest
 	{

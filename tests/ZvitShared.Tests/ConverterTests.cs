@@ -18,7 +18,7 @@ using ZXing;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J41: an e-document converted to PDF; received XML loaded as a visual document; signer QR images.
+	/// An e-document converted to PDF; received XML loaded as a visual document; signer QR images.
 	/// </summary>
 	public class ConverterTests : DatabaseTest
 	{

@@ -12,7 +12,7 @@ using ZvitShared.Helpers;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J1 and a document's life in the database: the import job stores tax invoices through IReps,
+	/// A document's life in the database: the import job stores tax invoices through IReps,
 	/// whose send status and journal are then changed and read back.
 	/// </summary>
 	public class DatabaseTests : DatabaseTest
@@ -25,7 +25,7 @@ namespace ZvitShared.Tests
 			_Ctx = AddOrg("Seller", _Edrpou);
 		}
 
-		/// <summary>S1 -d: the connect offers the databases of the configured server, the configured one first, and connects to the one
+		/// <summary>The -d option: the connect offers the databases of the configured server, the configured one first, and connects to the one
 		/// named; a name the server does not hold fails.</summary>
 		[Fact]
 		public void ConnectTakesTheNamedDatabase()
@@ -38,7 +38,7 @@ namespace ZvitShared.Tests
 			Assert.ThrowsAny<Exception>(() => connect.Connect(new ConnectionInfo { Name = "no_such_database_" + _Edrpou }));
 		}
 
-		/// <summary>S1 -d: the databases are offered when the configured one is absent (a program of its own, its db_connection naming none).</summary>
+		/// <summary>The -d option: the databases are offered when the configured one is absent (a program of its own, its db_connection naming none).</summary>
 		[Fact]
 		public void DatabasesAreOfferedWithTheConfiguredOneAbsent()
 		{

@@ -15,7 +15,7 @@ using ZvitShared.TextControl;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J40, J41: a field bound to a reference book (the editor example's DEPT, book 1) offers the book's records through the
+	/// A field bound to a reference book (the editor example's DEPT, book 1) offers the book's records through the
 	/// program's dictionary, and the record the user picks is the field's value.
 	/// </summary>
 	public class DictionaryTests : DatabaseTest
@@ -114,7 +114,7 @@ namespace ZvitShared.Tests
 			}
 		}
 
-		/// <summary>the example's field entered again shows the held record's name and keeps it; F3 opens on that record, Escape closes the picker.</summary>
+		/// <summary>The example's field entered again shows the held record's name and keeps it; F3 opens on that record, Escape closes the picker.</summary>
 		[Fact]
 		public void ExampleFieldKeepsItsRecordWhenEnteredAgain()
 		{
@@ -153,7 +153,7 @@ namespace ZvitShared.Tests
 			Assert.Contains("dictionary-value name=\"" + _Stores + "\" value=\"" + _Stores.Substring(7) + "\"", saved.OuterXml);
 		}
 
-		/// <summary>the partner field's dicfilter lists only the partners whose DEPT holds the department typed or picked (its NUM);
+		/// <summary>The partner field's dicfilter lists only the partners whose DEPT holds the department typed or picked (its NUM);
 		/// DOCNUM, which the partners have no column for, does not narrow them; the partner picked, who has no NUM, is held by its CODE.</summary>
 		[Fact]
 		public void ExamplePickerListsTheRecordsOfTheDocumentsFilter()

@@ -129,7 +129,7 @@ namespace ZvitShared.Tests
 			}
 		}
 
-		/// <summary>typing into cells of two rows of the example's document and clicking between them keeps every value.</summary>
+		/// <summary>Typing into cells of two rows of the example's document and clicking between them keeps every value.</summary>
 		[Fact]
 		public void ExampleCellsKeepTheirValuesWhenClickedBetween()
 		{
@@ -146,7 +146,7 @@ namespace ZvitShared.Tests
 			Assert.Equal(new[] { "DesignX", "2", "Assembly line", "7" }, saved.SelectNodes("//ROW[@TAB='1']/VALUE").Cast<System.Xml.XmlNode>().Select(n => n.InnerText));
 		}
 
-		/// <summary>the date field clicked first takes its mask, and a text cell clicked, or reached by an arrow key, after a number cell takes every
+		/// <summary>The date field clicked first takes its mask, and a text cell clicked, or reached by an arrow key, after a number cell takes every
 		/// typed character.</summary>
 		[Fact]
 		public void ExampleFieldsTypeUnderTheirOwnMasks()

@@ -18,8 +18,8 @@ using ZvitShared.Mechanics.AutomaticProcessing.Settings;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// Searches and tags over the primary documents: J6 (signed documents mailed as PDF) and J12
-	/// (incoming documents compared with their base).
+	/// Searches and tags over the primary documents: signed documents mailed as PDF and
+	/// incoming documents compared with their base.
 	/// </summary>
 	public class DocFlowTests : DatabaseTest
 	{

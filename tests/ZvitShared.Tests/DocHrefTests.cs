@@ -16,7 +16,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J35: the sides of a document sent by link get their certificates; a partner not in the register gets
+	/// The sides of a document sent by link get their certificates; a partner not in the register gets
 	/// the one the certificate authority issued, fetched through the special operator.
 	/// </summary>
 	public class DocHrefTests : DatabaseTest

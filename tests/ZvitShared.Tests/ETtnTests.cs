@@ -12,7 +12,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J37: an e-TTN the central database lists for the organisation is received once into a card of the object.
+	/// An e-TTN the central database lists for the organisation is received once into a card of the object.
 	/// </summary>
 	public class ETtnTests : DatabaseTest
 	{

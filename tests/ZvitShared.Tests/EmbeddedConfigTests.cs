@@ -13,7 +13,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J17 and S1: the embedded lists of incoming mail filters and automatic-processing items.
+	/// The embedded lists of incoming mail filters and automatic-processing items.
 	/// </summary>
 	public class EmbeddedConfigTests
 	{

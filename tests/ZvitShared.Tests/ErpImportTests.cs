@@ -10,7 +10,7 @@ using ZvitShared.Resource;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J14-J16: ERP files become primary documents of the organisation on their templates.
+	/// ERP files become primary documents of the organisation on their templates.
 	/// </summary>
 	public class ErpImportTests : DatabaseTest
 	{
@@ -63,7 +63,7 @@ namespace ZvitShared.Tests
 			Assert.Equal(new[] { "QUAVILORMATERIAL", "QUAVILORPARTNER" }, Db.Select("SELECT CHARCODE FROM CARD WHERE IDORG = @p0 ORDER BY 1", ctx.FirmCode).Rows.Cast<System.Data.DataRow>().Select(r => (string)r[0]));
 		}
 
-		/// <summary>J16: a price protocol's card takes the protocol's own number, not that of the bill it refers to.</summary>
+		/// <summary>A price protocol's card takes the protocol's own number, not that of the bill it refers to.</summary>
 		[Fact]
 		public void QuavilorPriceProtocolKeepsItsOwnNumber()
 		{

@@ -16,11 +16,11 @@ using ZvitShared.Services;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J20, J21, J35: two organisations exchanging documents and the answers on them, each received through the other's filter chain.
+	/// Two organisations exchanging documents and the answers on them, each received through the other's filter chain.
 	/// </summary>
 	public class ExchangeTests : DatabaseTest
 	{
-		/// <summary>J20: the buyer answers a counterparty's invoice, sent through the exchange folders or the special operator, with its delivery receipt,
+		/// <summary>The buyer answers a counterparty's invoice, sent through the exchange folders or the special operator, with its delivery receipt,
 		/// which the seller's receive records on the invoice; an invoice naming a wrong buyer's tax number is answered with its rejection (SendRPL) as well.</summary>
 		[Theory]
 		[InlineData(true, false)]
@@ -50,7 +50,7 @@ namespace ZvitShared.Tests
 			Assert.Equal(!goodTin, journal.Contains((int)DocSendStt.DocCancelledByRecip));
 		}
 
-		/// <summary>J4/J21: the automatic send to counterparties signs a primary document with a sign row and sends it through the service host's
+		/// <summary>The automatic send to counterparties signs a primary document with a sign row and sends it through the service host's
 		/// SrvSendPrimaryDocument (embedded, as in a local-only program); the partner's receive makes it a card with its values and signature, and the seller's
 		/// receive records the partner's receipt on its card.</summary>
 		[Fact]
@@ -85,7 +85,7 @@ namespace ZvitShared.Tests
 			Assert.Contains((int)DocSendStt.DocShipped, Db.Select("SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0", card).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
 		}
 
-		/// <summary>J32/J21: the buyer's receipt on an act sent by hand (RtfDocManagerShared.SendDocumentList) names the sender's code, department,
+		/// <summary>The buyer's receipt on an act sent by hand (RtfDocManagerShared.SendDocumentList) names the sender's code, department,
 		/// address and send date; the seller's card journals it.</summary>
 		[Fact]
 		public void BuyersReceiptNamesTheSender()
@@ -109,7 +109,7 @@ namespace ZvitShared.Tests
 				Encoding.GetEncoding(1251).GetString(Db.Scalar<byte[]>("SELECT DATAFILE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", card, (int)DocSendStt.DocShipped)));
 		}
 
-		/// <summary>J19: the buyer's receive of a delivery handed to it again (its service receipt sent again) leaves nothing in the seller's incoming.</summary>
+		/// <summary>The buyer's receive of a delivery handed to it again (its service receipt sent again) leaves nothing in the seller's incoming.</summary>
 		[Fact]
 		public void RepeatedServiceReceiptReachesNobody()
 		{
@@ -132,7 +132,7 @@ namespace ZvitShared.Tests
 			Assert.Empty(mail.GetMailMessages(RcvMethod.FromPartners, seller.FirmEDRPOU, null));
 		}
 
-		/// <summary>J35: a primary document as the server hands it out for exchange is read by the link import with its fields and values.</summary>
+		/// <summary>A primary document as the server hands it out for exchange is read by the link import with its fields and values.</summary>
 		[Fact]
 		public void ExchangedDocumentIsImportedByLink()
 		{

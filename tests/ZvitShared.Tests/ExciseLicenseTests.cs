@@ -14,7 +14,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J22: the tax service's message banning an excise licence request records the registration time and number.
+	/// The tax service's message banning an excise licence request records the registration time and number.
 	/// </summary>
 	public class ExciseLicenseTests : DatabaseTest
 	{

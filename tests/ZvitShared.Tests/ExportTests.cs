@@ -13,7 +13,7 @@ using ZvitShared.Helpers;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J42: exports and tools (bank receipts, XML export, template schema, document containers).
+	/// Exports and tools (bank receipts, XML export, template schema, document containers).
 	/// </summary>
 	public class ExportTests : DatabaseTest
 	{

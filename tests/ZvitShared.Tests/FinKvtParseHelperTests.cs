@@ -7,7 +7,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J31: the tax service's receipts on tax invoices.
+	/// The tax service's receipts on tax invoices.
 	/// </summary>
 	public class FinKvtParseHelperTests
 	{

@@ -18,8 +18,8 @@ using ZvitShared.Services;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// The servers' stand-ins under the program's own exchange code: J19, the special operator's transport,
-	/// J18/J17's mail and the tax service's postamt between two organisations, and J33's OCSP check.
+	/// The servers' stand-ins under the program's own exchange code: the special operator's transport,
+	/// the mail and the tax service's postamt between two organisations, and the OCSP check.
 	/// </summary>
 	public class HostsTests : DatabaseTest
 	{

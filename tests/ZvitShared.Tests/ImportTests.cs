@@ -15,7 +15,7 @@ using ZvitShared.Resource;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J9: files imported from a folder become primary documents on their form's template.
+	/// Files imported from a folder become primary documents on their form's template.
 	/// </summary>
 	public class ImportTests : DatabaseTest
 	{
@@ -53,7 +53,7 @@ namespace ZvitShared.Tests
 			Assert.Contains(log, l => l.StartsWith("Імпортовано документ:"));
 		}
 
-		/// <summary>J9: a DBF whose memo file another program holds open is not imported; both files stay in the folder for a later run.</summary>
+		/// <summary>A DBF whose memo file another program holds open is not imported; both files stay in the folder for a later run.</summary>
 		[Fact]
 		public void DbfWithLockedMemoFileStaysInTheFolder()
 		{
@@ -69,7 +69,7 @@ namespace ZvitShared.Tests
 			Assert.Contains(log, l => l.EndsWith("зайнятий іншим процесом."));
 		}
 
-		/// <summary>J9: the summary counts the DBF's invoice as imported, not its refused other document.</summary>
+		/// <summary>The summary counts the DBF's invoice as imported, not its refused other document.</summary>
 		[Fact]
 		public void RefusedRecordOfDbfIsNotCountedImported()
 		{
@@ -87,7 +87,7 @@ namespace ZvitShared.Tests
 				Assert.False(progress.Find(id)?.ProgressCur2 > 0);
 		}
 
-		/// <summary>J9: refused documents are journaled with their reasons: a DBF's invoice imported already, a file of another firm.</summary>
+		/// <summary>Refused documents are journaled with their reasons: a DBF's invoice imported already, a file of another firm.</summary>
 		[Fact]
 		public void RefusalsAreJournaledWithTheirReasons()
 		{
@@ -157,7 +157,7 @@ namespace ZvitShared.Tests
 			Assert.Equal("7 2024-03-15 12345678", string.Join(" ", Db.Select("SELECT NUM, DOCDATE, PEDRPOU FROM RDCARD WHERE CARDCODE = @p0", card).Rows[0].ItemArray.Select(v => v is DateTime d ? d.ToString("yyyy-MM-dd") : v)));
 		}
 
-		/// <summary>J9: an SCH_ package of tax forms gives a card and a journal entry naming it for each form.</summary>
+		/// <summary>An SCH_ package of tax forms gives a card and a journal entry naming it for each form.</summary>
 		[Fact]
 		public void PackageOfTaxFormsJournalsEachDocument()
 		{
@@ -173,7 +173,7 @@ namespace ZvitShared.Tests
 				Assert.Contains(log, l => l.StartsWith(string.Format(DocRst.ImportMess1, "SCH_PACK2.xml")) && l.Contains(string.Format(DocRst.ImportMess2_2, form)));
 		}
 
-		/// <summary>J9: a form of another firm in an SCH_ package becomes no card; its journal entry gives the refusal once. A package without forms is refused with its reason.</summary>
+		/// <summary>A form of another firm in an SCH_ package becomes no card; its journal entry gives the refusal once. A package without forms is refused with its reason.</summary>
 		[Fact]
 		public void PackagedFormOfAnotherFirmIsJournaledRefused()
 		{

@@ -19,7 +19,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J17/J20: a counterparty's tax invoice sent by its Mailer (through the exchange folders, the special operator, mail or a web gateway)
+	/// A counterparty's tax invoice sent by its Mailer (through the exchange folders, the special operator, mail or a web gateway)
 	/// is received through the buyer's filter chain as an incoming card, by ReceiveCorrespondence, Mailer.Receive and the automatic processing.
 	/// </summary>
 	public class IncomingInvoiceTests : DatabaseTest
@@ -53,7 +53,7 @@ namespace ZvitShared.Tests
 			return sellerKey;
 		}
 
-		/// <summary>J20: the buyer's reply (SendRPL) on the invoice received by mail and imported reaches the seller, whose invoice journals it
+		/// <summary>The buyer's reply (SendRPL) on the invoice received by mail and imported reaches the seller, whose invoice journals it
 		/// after the delivery receipt as received.</summary>
 		[Fact]
 		public void BuyersReplyReachesTheSeller()
@@ -67,7 +67,7 @@ namespace ZvitShared.Tests
 				Db.Scalar<int>("SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND UPPER(FILENAME) = UPPER(@p1) ORDER BY CODE DESC LIMIT 1", invoice, name));
 		}
 
-		/// <summary>J20: the buyer answers an invoice received by mail with its delivery receipt to the address of the seller's header;
+		/// <summary>The buyer answers an invoice received by mail with its delivery receipt to the address of the seller's header;
 		/// the seller's invoice journals it as shipped.</summary>
 		[Fact]
 		public void MailedInvoiceIsAnsweredWithADeliveryReceipt()
@@ -91,7 +91,7 @@ namespace ZvitShared.Tests
 			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyer.KeysCache.Get(DocSignState.Stamp) }, true);
 		}
 
-		/// <summary>J20: the seller's revocation of the invoice the buyer received by mail, mailed as well, is answered to the address of its header;
+		/// <summary>The seller's revocation of the invoice the buyer received by mail, mailed as well, is answered to the address of its header;
 		/// the seller's invoice journals the answer.</summary>
 		[Fact]
 		public void MailedRevocationIsAnsweredToTheSeller()
@@ -104,7 +104,7 @@ namespace ZvitShared.Tests
 			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)DocSendStt.RevokeSuccessful));
 		}
 
-		/// <summary>J20: the seller's revocation, mailed as MailedRevocationIsAnsweredToTheSeller mails it, of the invoice the buyer has refused (SendRPL)
+		/// <summary>The seller's revocation, mailed as MailedRevocationIsAnsweredToTheSeller mails it, of the invoice the buyer has refused (SendRPL)
 		/// is refused: the seller's invoice journals the failed revocation.</summary>
 		[Fact]
 		public void RefusedInvoiceIsNotRevoked()
@@ -119,7 +119,7 @@ namespace ZvitShared.Tests
 				Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)s)));
 		}
 
-		/// <summary>J20: a universal-XML invoice mailed by a unit of the organisation (its tax number) becomes a card with the invoice row of the
+		/// <summary>A universal-XML invoice mailed by a unit of the organisation (its tax number) becomes a card with the invoice row of the
 		/// received invoices; its confirmation is mailed back to the address of the sender's header.</summary>
 		[Fact]
 		public void UniversalXmlInvoiceIsConfirmedToTheSender()
@@ -150,7 +150,7 @@ namespace ZvitShared.Tests
 			Assert.EndsWith(".NAKLKVT", ObjHelper.GetIMail.ReceiveEMail(seller.FirmCode, null, RcvMethod.Popi3, seller.IdUser).Single().Name);
 		}
 
-		/// <summary>J18/J20: the tax service's receipt on the seller's invoice that the partner mails to it is journaled with its envelope;
+		/// <summary>The tax service's receipt on the seller's invoice that the partner mails to it is journaled with its envelope;
 		/// ReSendAllKvt mails it again to the partner.</summary>
 		[Fact]
 		public void JournaledReceiptIsResentToThePartner()

@@ -17,7 +17,7 @@ using ZvitInterface.Mail;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J2: received primary documents are exported to the configured folder and approved.
+	/// Received primary documents are exported to the configured folder and approved.
 	/// </summary>
 	public class IncomingTests : DatabaseTest
 	{
@@ -91,7 +91,7 @@ namespace ZvitShared.Tests
 			Assert.Equal((int)DocSendStt.Approved, Db.Scalar<int>("SELECT SENDSTT FROM CARD WHERE CODE = @p0", card));
 		}
 
-		/// <summary>J2/J20: a received invoice whose delivery receipt came from the tax service is exported as one that went through it.</summary>
+		/// <summary>A received invoice whose delivery receipt came from the tax service is exported as one that went through it.</summary>
 		[Fact]
 		public void InvoiceDeliveredToTaxServiceIsExported()
 		{

@@ -9,7 +9,7 @@ using ZvitShared.AutomaticProcessing.Processors;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J4: documents locked by one sending pass are skipped by another until the lock is released.
+	/// Documents locked by one sending pass are skipped by another until the lock is released.
 	/// </summary>
 	public class LocksTests : DatabaseTest
 	{

@@ -18,11 +18,11 @@ using ZvitShared.MessageParsing;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J21, J23, J24, J26, J28: incoming mail filters.
+	/// Incoming mail filters.
 	/// </summary>
 	public class MailFilterTests : DatabaseTest
 	{
-		/// <summary>J24: the bank's package of the tax service's final receipt on a report marks the report accepted.</summary>
+		/// <summary>The bank's package of the tax service's final receipt on a report marks the report accepted.</summary>
 		[Fact]
 		public void BankPackageReceiptMarksReportAccepted()
 		{
@@ -49,7 +49,7 @@ namespace ZvitShared.Tests
 			Assert.Equal(DocSendStt.GOOD_RECV_FLAG, ObjHelper.GetReps.GetDocSTT(card));
 		}
 
-		/// <summary>J26: the counterparty's acceptance receipt on a sent IFRS report marks the report processed.</summary>
+		/// <summary>The counterparty's acceptance receipt on a sent IFRS report marks the report processed.</summary>
 		[Fact]
 		public void IfrsAcceptanceReceiptMarksReportProcessed()
 		{
@@ -66,7 +66,7 @@ namespace ZvitShared.Tests
 			Assert.Equal(DocSendStt.DocumentIsProcessed, ObjHelper.GetReps.GetDocSTT(card));
 		}
 
-		/// <summary>J21: the counterparty's receipt that it answered a sent primary document moves the document to that state.</summary>
+		/// <summary>The counterparty's receipt that it answered a sent primary document moves the document to that state.</summary>
 		[Fact]
 		public void RtfReceiptMarksDocumentAnswered()
 		{
@@ -84,7 +84,7 @@ namespace ZvitShared.Tests
 			Assert.Equal(DocSendStt.dssReplyOrgSended, ObjHelper.GetReps.GetDocSTT(card));
 		}
 
-		/// <summary>J23: the bank's notice that an account was opened is imported and answered with the director's signed first receipt.</summary>
+		/// <summary>The bank's notice that an account was opened is imported and answered with the director's signed first receipt.</summary>
 		[Fact]
 		public void AccountNoticeIsAnsweredWithSignedReceipt()
 		{
@@ -123,7 +123,7 @@ namespace ZvitShared.Tests
 			}
 		}
 
-		/// <summary>J28: an EDI message passes the program's filter chain and is taken by the EDI filter at its end.</summary>
+		/// <summary>An EDI message passes the program's filter chain and is taken by the EDI filter at its end.</summary>
 		[Fact]
 		public void EdiMessageIsTakenAtTheEndOfTheChain()
 		{
@@ -138,7 +138,7 @@ namespace ZvitShared.Tests
 				new EDIMessage(new EDIMessage.MsgItem(EDIMessage.MsgItemType.Unknown, body))));
 		}
 
-		/// <summary>J27: the tax service's receipt on no document of the organisation passes the chain and is kept as the organisation's received receipt.</summary>
+		/// <summary>The tax service's receipt on no document of the organisation passes the chain and is kept as the organisation's received receipt.</summary>
 		[Fact]
 		public void AbandonedReceiptIsKeptAsReceivedReceipt()
 		{

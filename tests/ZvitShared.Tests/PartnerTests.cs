@@ -8,7 +8,7 @@ using ZvitShared.Helpers;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J20/J21's check of a message's sender: the organisation that signed it joins the receiver's partners once.
+	/// The receive's check of a message's sender: the organisation that signed it joins the receiver's partners once.
 	/// </summary>
 	public class PartnerTests : DatabaseTest
 	{

@@ -12,7 +12,7 @@ using ZvitShared.Helpers;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J11: the organisation's documents of the configured forms are exported to a folder as PDF with their barcode.
+	/// The organisation's documents of the configured forms are exported to a folder as PDF with their barcode.
 	/// </summary>
 	public class PdfExportTests : DatabaseTest
 	{

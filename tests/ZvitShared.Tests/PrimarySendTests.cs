@@ -15,7 +15,7 @@ using ZvitShared.Services;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J4/S2: the automatic send to counterparties sends a signed primary document through the service host's
+	/// The automatic send to counterparties sends a signed primary document through the service host's
 	/// SrvSendPrimaryDocument (embedded, as in a local-only program) to the partner's special-operator queue.
 	/// </summary>
 	public class PrimarySendTests : DatabaseTest
@@ -35,7 +35,7 @@ namespace ZvitShared.Tests
 				Db.Select("(SELECT OPERTYPE FROM CARDJOURNALOPER WHERE CARDCODE = @p0 ORDER BY CODE) UNION ALL SELECT SENDSTT FROM CARD WHERE CODE = @p0", card).Rows.Cast<System.Data.DataRow>().Select(r => Convert.ToInt32(r[0])));
 		}
 
-		/// <summary>J32/J21: two acts sent by hand become the partner's cards with their numbers, dates and the seller as the partner.</summary>
+		/// <summary>Two acts sent by hand become the partner's cards with their numbers, dates and the seller as the partner.</summary>
 		[Fact]
 		public void SentDocumentListBecomesThePartnersCards()
 		{
@@ -95,7 +95,7 @@ namespace ZvitShared.Tests
 			Assert.Equal(new[] { seller.FirmEDRPOU, buyer.FirmEDRPOU, Db.Scalar<string>("SELECT FILENAME FROM DOCSIGN WHERE CARDCODE = @p0", card) }, new[] { hd.EDRPOU, hd.RCV_EDRPOU, hd.FILENAME });
 		}
 
-		/// <summary>J4: an outgoing tax invoice (stored without a primary document's row) is selected by its form's type and goes to the
+		/// <summary>An outgoing tax invoice (stored without a primary document's row) is selected by its form's type and goes to the
 		/// partner's send as far as its signing, whose licence check the stand-in refuses.</summary>
 		[Fact]
 		public void OutgoingInvoiceIsSelectedForThePartner()
@@ -110,7 +110,7 @@ namespace ZvitShared.Tests
 			Assert.Equal(1, Db.Scalar<int>("SELECT COUNT(*) FROM DOCSIGN WHERE CARDCODE = @p0", card));
 		}
 
-		/// <summary>J4: with no document types set, the send takes the types of the document type reference, here the tax invoice.</summary>
+		/// <summary>With no document types set, the send takes the types of the document type reference, here the tax invoice.</summary>
 		[Fact]
 		public void InvoiceIsSelectedByTheDefaultTypesWhenNoneIsSet()
 		{

@@ -14,7 +14,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J34: stored documents exported and printed to PDF.
+	/// Stored documents exported and printed to PDF.
 	/// </summary>
 	public class PrintTests : DatabaseTest
 	{

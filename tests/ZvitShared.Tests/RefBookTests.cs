@@ -16,7 +16,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J36: a document's partner is resolved through the central reference book (a card in its folder) and joins
+	/// A document's partner is resolved through the central reference book (a card in its folder) and joins
 	/// the organisation's partners with the book's data and date.
 	/// </summary>
 	public class RefBookTests : DatabaseTest
@@ -45,7 +45,7 @@ namespace ZvitShared.Tests
 		}
 
 		/// <summary>
-		/// J17/J21: the book's answer on a partner as the special operator gives it (a transport header in front), mailed to the
+		/// The book's answer on a partner as the special operator gives it (a transport header in front), mailed to the
 		/// organisation as a partner-registry response, is received and updates the stored partner.
 		/// </summary>
 		[Fact]

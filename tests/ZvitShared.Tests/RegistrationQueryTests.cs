@@ -14,8 +14,8 @@ using ZvitShared.Helpers;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// Queries to the tax service: J5 (comparison with the register of invoices by date), J7 (registration-limit
-	/// queries and the export of the answered ones).
+	/// Queries to the tax service: comparison with the register of invoices by date, registration-limit
+	/// queries and the export of the answered ones.
 	/// </summary>
 	public class RegistrationQueryTests : DatabaseTest
 	{

@@ -14,7 +14,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J8: sending reports takes the organisation's unsent reports of the period, not its tax invoices, and sends them to the tax service.
+	/// Sending reports takes the organisation's unsent reports of the period, not its tax invoices, and sends them to the tax service.
 	/// </summary>
 	public class ReportsTests : DatabaseTest
 	{

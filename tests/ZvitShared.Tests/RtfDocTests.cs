@@ -14,7 +14,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J32: primary RTF documents signed with the director's key, as their organisation's sign settings ask.
+	/// Primary RTF documents signed with the director's key, as their organisation's sign settings ask.
 	/// </summary>
 	public class RtfDocTests : DatabaseTest
 	{
@@ -35,7 +35,7 @@ namespace ZvitShared.Tests
 			}
 		}
 
-		/// <summary>J21: the partner's delivery receipt on a sent document (.RTFKVT, mailed as it is) is taken by the sender's receive and moves the document's state.</summary>
+		/// <summary>The partner's delivery receipt on a sent document (.RTFKVT, mailed as it is) is taken by the sender's receive and moves the document's state.</summary>
 		[Fact]
 		public void PartnersReceiptIsTakenBySender()
 		{

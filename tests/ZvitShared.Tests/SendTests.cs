@@ -13,7 +13,7 @@ using ZvitShared.Services;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J18, sending a stored document by mail; J19, the direct send's fall back to mail.
+	/// Sending a stored document by mail; the direct send's fall back to mail.
 	/// </summary>
 	public class SendTests : DatabaseTest
 	{

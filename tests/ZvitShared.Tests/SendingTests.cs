@@ -11,7 +11,7 @@ using ZvitShared.Helpers;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J38: the taxpayer card package; print-status replies.
+	/// The taxpayer card package; print-status replies.
 	/// </summary>
 	public class SendingTests : DatabaseTest
 	{

@@ -12,7 +12,7 @@ using ZvitShared.MessageParsing;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J33: a document signed with a key the certificate authority issued, verified, and a tampered copy refused.
+	/// A document signed with a key the certificate authority issued, verified, and a tampered copy refused.
 	/// </summary>
 	public class SignTests : DatabaseTest
 	{
@@ -67,7 +67,7 @@ namespace ZvitShared.Tests
 			Assert.Equal("Підписи на документі вірні", UnwrapUtils.ChekSignBuf(ctx, signed, DateTime.Now));
 		}
 
-		/// <summary>J33/S1: a process started as the programs start (Init without a folder of roots) trusts the authority's root from the machine's store.</summary>
+		/// <summary>A process started as the programs start (Init without a folder of roots) trusts the authority's root from the machine's store.</summary>
 		[Fact]
 		public void ProgramStartedWithoutRootFolderVerifiesTheAuthoritysSigner()
 		{

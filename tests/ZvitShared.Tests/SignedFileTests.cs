@@ -15,7 +15,7 @@ using ZvitShared.Mechanics;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J25: a package of signed files received by mail or through the special operator is registered and answered with a receipt, which the
+	/// A package of signed files received by mail or through the special operator is registered and answered with a receipt, which the
 	/// sender's receive takes and records on its package of the GUID.
 	/// </summary>
 	public class SignedFileTests : DatabaseTest

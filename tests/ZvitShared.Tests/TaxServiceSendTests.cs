@@ -17,7 +17,7 @@ using ZvitShared.Resource;
 namespace ZvitShared.Tests
 {
 	/// <summary>
-	/// J29/J3: a signed tax invoice sent to the tax service for registration; J20/J39, its statuses after the tax service's answer and the send to the partner.
+	/// A signed tax invoice sent to the tax service for registration; its statuses after the tax service's answer and the send to the partner.
 	/// </summary>
 	public class TaxServiceSendTests : DatabaseTest
 	{
@@ -34,7 +34,7 @@ namespace ZvitShared.Tests
 		}
 
 		/// <summary>
-		/// J20/J39: the invoice sent to the tax service, registered (or rejected) by the tax service's final receipt, then mailed to the partner keeps
+		/// The invoice sent to the tax service, registered (or rejected) by the tax service's final receipt, then mailed to the partner keeps
 		/// the tax service's status beside the partner's: in processing it offers sending to the partner again; out of it its history says it was sent to the partner.
 		/// </summary>
 		[Theory]
@@ -76,7 +76,7 @@ namespace ZvitShared.Tests
 			Assert.Equal((int)DocSendStt.Sent, ObjHelper.GetNakl.GetNaklSendStt(card));
 		}
 
-		/// <summary>J3: the automatic send's selection of its invoice pass ([NaklReceipt]), of the adjustments ([RK]) and, with no types, of both.</summary>
+		/// <summary>The automatic send's selection of its invoice pass ([NaklReceipt]), of the adjustments ([RK]) and, with no types, of both.</summary>
 		[Fact]
 		public void AutomaticSendSelectsInvoicesAsNaklReceiptAndAdjustmentsAsRk()
 		{
@@ -89,7 +89,7 @@ namespace ZvitShared.Tests
 		}
 
 		/// <summary>
-		/// J3/J4: each automatic send selects the invoices with their statuses and exchange, leaves out those its own destination (the tax service,
+		/// Each automatic send selects the invoices with their statuses and exchange, leaves out those its own destination (the tax service,
 		/// the partner) has, and is kept only from those it rejected itself.
 		/// </summary>
 		[Fact]
@@ -97,7 +97,7 @@ namespace ZvitShared.Tests
 		{
 			Ctx seller = Org("seller@test");
 			long invoice = Import(seller, "J1201016"), adjustment = Import(seller, "J1201216");
-			// the invoice send's rejection (NaklManagerShared.ToSignReestrNaklAction) keeps a document from its destination's job alone: the partner's from J4, the tax service's from J3
+			// the invoice send's rejection (NaklManagerShared.ToSignReestrNaklAction) keeps a document from its destination's job alone: the partner's from the send to partners, the tax service's from the send to the tax service
 			ObjHelper.GetRTFs.AddRejectedDoc(invoice, seller.FirmCode, (int)RTFDocRoute.CenterAndPartner, (int)DocSendStt.SignedForSend1, true);
 			ObjHelper.GetRTFs.AddRejectedDoc(adjustment, seller.FirmCode, (int)RTFDocRoute.CenterAndPartner, (int)DocSendStt.SignedForSend2, true);
 			Assert.Equal(new[] { invoice, adjustment }, new[] { Selected(seller, LogEnum.AUTO_PROC_DPA).Single().Code, Selected(seller, LogEnum.AutoSndContractor).Single().Code });
