@@ -55,9 +55,18 @@ namespace ZvitShared.Const
             // for MilkMeat, or when that kind lacks the document type, as for Main with Msg or
             // Dod9.
             int res = 0;
-            // Codes are taken from VATS_01082016, whose entries are Main, Reduced, Agricultural
-            // and Individual.
-            foreach (VATKindInfo VATKINDINFO in VATS_01082016)
+            // Codes are taken from the table in force on the period date: the last one whose
+            // start date is not after it, and VATS before 2012.
+            DateTime[] starts = { new DateTime(2012, 1, 1), new DateTime(2012, 3, 1), new DateTime(2013, 3, 1), new DateTime(2014, 1, 1),
+                new DateTime(2014, 12, 1), new DateTime(2015, 2, 1), new DateTime(2016, 1, 1), new DateTime(2016, 8, 1), new DateTime(2017, 3, 1),
+                new DateTime(2018, 6, 1), new DateTime(2020, 1, 1), new DateTime(2021, 3, 1), new DateTime(2023, 5, 1), new DateTime(2023, 8, 1),
+                new DateTime(2024, 11, 1) };
+            VATKindInfo[][] tables = { VATS_01012012, VATS_01032012, VATS_01032013, VATS_01012014, VATS_01122014, VATS_01022015, VATS_01012016,
+                VATS_01082016, VATS_01032017, VATS_01062018, VATS_01012020, VATS_01032021, VATS_01052023, VATS_01082023, VATS_01112024 };
+            VATKindInfo[] vats = VATS;
+            for (int i = 0; i < starts.Length && perDate >= starts[i]; i++)
+                vats = tables[i];
+            foreach (VATKindInfo VATKINDINFO in vats)
             {
                 if (VATKINDINFO.Kind == kind)
                 {

@@ -35,6 +35,15 @@ namespace ZvitShared.Tests
 			Assert.Equal(errors.Select(e => e.cardCode + e.docFieldName + e.errorMessage), NaklDocChecker.CheckDocList(ctx, new List<long> { good, bad }).Select(e => e.cardCode + e.docFieldName + e.errorMessage));
 		}
 
+		/// <summary>A VAT declaration's form code is that of the forms in force on the period's date.</summary>
+		[Fact]
+		public void DeclarationFormCodeIsThatOfThePeriod()
+		{
+			Assert.Equal(new[] { WellKnownFormCodes.J0200113, WellKnownFormCodes.J0200118, WellKnownFormCodes.J0200121 },
+				new[] { new System.DateTime(2013, 6, 1), new System.DateTime(2016, 9, 1), new System.DateTime(2020, 3, 1) }
+					.Select(d => (WellKnownFormCodes)Const.VATKindInfo.GetFormCodeVATDocByPerDateAndDocType(d, Const.VATKind.Main, Const.VATDocType.Declar)));
+		}
+
 		private static long Invoice(Ctx ctx, string num, string author, string total) => ObjHelper.GetReps.ImportXMLDoc(num + ".XML", Encoding.UTF8.GetBytes(
 			"<?xml version=\"1.0\" encoding=\"utf-8\"?><DECLAR><DECLARHEAD><TIN>" + ctx.FirmEDRPOU + "</TIN><C_DOC>J12</C_DOC><C_DOC_SUB>010</C_DOC_SUB><C_DOC_VER>11</C_DOC_VER>" +
 			"</DECLARHEAD><DECLARBODY><HFILL>13122026</HFILL><HNUM>" + num + "</HNUM><HNAMEBUY>Buyer</HNAMEBUY><HTINBUY>87654321</HTINBUY><R01G11>100.00</R01G11>" +
