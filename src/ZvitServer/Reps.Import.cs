@@ -57,7 +57,8 @@ namespace ZvitServer
 					return Failed(item, DocImpCancelled.Dublicate, string.Format(DocRst.ImportErrDuplicate, docId));
 				}
 			}
-			bool incoming = moveType == DocMoveType.Incoming || moveType == DocMoveType.Income || moveType == DocMoveType.Input || moveType == DocMoveType.InOutgoing;
+			bool incoming = moveType == DocMoveType.Incoming || moveType == DocMoveType.Income || moveType == DocMoveType.Input || moveType == DocMoveType.InOutgoing
+				|| moveType == DocMoveType.Notify;
 			var tmpl = Db.Fill(new RTFTmplDS.RDTEMPLATEDataTable(), "SELECT * FROM RDTEMPLATE WHERE CHARCODE = @p0 ORDER BY CODE DESC LIMIT 1", charCode);
 			if (tmpl.Count == 0 || tmpl[0].IsNull("RTFDOC"))
 			{

@@ -119,13 +119,12 @@ namespace ZvitShared.Tests
 				Db.Scalar<long>("SELECT COUNT(*) FROM CARDJOURNALOPER WHERE CARDCODE = @p0 AND OPERTYPE = @p1", invoice, (int)s)));
 		}
 
-		/// <summary>A universal-XML invoice mailed by a unit of the organisation (its tax number) becomes a card with the invoice row of the
-		/// received invoices; its confirmation is mailed back to the address of the sender's header.</summary>
+		/// <summary>A universal-XML invoice mailed by a counterparty becomes a card with the invoice row of the received invoices; its
+		/// confirmation, naming the seller as its recipient, is mailed back to the address of the sender's header.</summary>
 		[Fact]
 		public void UniversalXmlInvoiceIsConfirmedToTheSender()
 		{
-			Ctx seller = Org("seller@test"), buyer = AddOrg("Unit", seller.FirmEDRPOU);
-			Db.Execute("INSERT INTO MAILSERVERS (CODE, IDORG, EMAIL) VALUES (@p0, @p1, 'buyer@test')", Db.NextId("MAILSERVERS"), buyer.FirmCode);
+			Ctx seller = Org("seller@test"), buyer = Org("buyer@test");
 			Db.Execute("UPDATE MAILSERVERS SET POP3_SERVER = 'pop', SMTP_SERVER = 'smtp' WHERE IDORG = @p0", seller.FirmCode);
 			AddSigner(seller, "1111111111", ZFormPartSubSys.PN);
 			CertSk key = seller.KeysCache.Get(DocSignState.Director), buyerKey = AddSigningKey(buyer, buyer.FirmEDRPOU, DocSignState.Stamp);
@@ -147,7 +146,12 @@ namespace ZvitShared.Tests
 			new Mailer(buyer).ReceiveCorrespondence(new List<CertSk> { buyerKey }, true);
 			Assert.Equal(1, Db.Scalar<long>("SELECT COUNT(*) FROM NAKL WHERE CARDCODE = (SELECT MAX(CODE) FROM CARD WHERE IDORG = @p0)", buyer.FirmCode));
 			// the confirmation (a receipt file of its own name) in the seller's mailbox
-			Assert.EndsWith(".NAKLKVT", ObjHelper.GetIMail.ReceiveEMail(seller.FirmCode, null, RcvMethod.Popi3, seller.IdUser).Single().Name);
+			ZMailFile file = ObjHelper.GetIMail.ReceiveEMail(seller.FirmCode, null, RcvMethod.Popi3, seller.IdUser).Single();
+			Assert.EndsWith(".NAKLKVT", file.Name);
+			string from = null;
+			var confirmation = new MailHeader(false, false, 1);
+			Assert.True(confirmation.ParseBlock(DMFEnvironment.GetObject<IZMail>().GetMailMessage(file, seller.FirmEDRPOU, seller.FirmDept, ref from), out _));
+			Assert.Equal(seller.FirmEDRPOU, confirmation.GetValue(MailHeader.HeaderKeys.RecverEDRPOU));
 		}
 
 		/// <summary>The tax service's receipt on the seller's invoice that the partner mails to it is journaled with its envelope;

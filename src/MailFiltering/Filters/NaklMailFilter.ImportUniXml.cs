@@ -98,9 +98,9 @@ namespace ZvitShared.MailFiltering.Filters
 
 			if (!ZDocImpItem.CheckUniXMLFormat(docData)) return false;
 
-			// Only messages whose sender EDRPOU header equals this firm's EDRPOU are imported. Any
-			// other message is taken as handled (true) and nothing is imported.
-			if (header.GetValue(MailHeader.HeaderKeys.SenderEdrpou) != _Ctx.FirmEDRPOU)
+			// A message whose sender EDRPOU header equals this firm's EDRPOU is this firm's own
+			// invoice: it is taken as handled (true) and nothing is imported.
+			if (header.GetValue(MailHeader.HeaderKeys.SenderEdrpou) == _Ctx.FirmEDRPOU)
 			{
 				return true;
 			}
@@ -167,7 +167,7 @@ namespace ZvitShared.MailFiltering.Filters
 				if (imp2.pImpFilesCardCode > 0)
 				{
 					ZvitInterface.ObjHelper.DocCryptCert.SaveDocCryptCert(imp2.pImpFilesCardCode, answTransport.EncipherCert);
-					_NaklIntf.UpdateNaklRegStatusForSingleDocument(imp2.pImpFilesCardCode, NaklMoveType.FirmDept, imp2.pImpFilesIdForm, NaklFunction.IsCoveringForm(imp2.pImpFilesIdForm));
+					_NaklIntf.UpdateNaklRegStatusForSingleDocument(imp2.pImpFilesCardCode, NaklMoveType.FirmEdrpou, imp2.pImpFilesIdForm, NaklFunction.IsCoveringForm(imp2.pImpFilesIdForm));
 				}
 			}
 
@@ -185,7 +185,7 @@ namespace ZvitShared.MailFiltering.Filters
 			pz.HdrKvtDocType = ZvitInterface.Mail.MailHeader.KvtDocType.docSendingConfirmation;
 			pz.Add(MailHeader.HeaderKeys.szFileName, header.GetValue(MailHeader.HeaderKeys.szFileName));
 			pz.Add(MailHeader.HeaderKeys.SenderEdrpou, _Ctx.FirmEDRPOU);
-			pz.Add(MailHeader.HeaderKeys.RecverEDRPOU, _Ctx.FirmEDRPOU);
+			pz.Add(MailHeader.HeaderKeys.RecverEDRPOU, header.GetValue(MailHeader.HeaderKeys.SenderEdrpou));
 			pz.Add(MailHeader.HeaderKeys.szSender, _Ctx.FirmName);
 			pz.Add(MailHeader.HeaderKeys.szSenderEDRPOU, header.GetValue(MailHeader.HeaderKeys.szRecverEDRPOU));
 			pz.Add(MailHeader.HeaderKeys.szSenderIPN, szBuyerEDRPOU);
