@@ -422,10 +422,10 @@ namespace ZvitShared.Helpers
             if (GetDocRoute(docDataToSend) == RTFDocRoute.Senders)
             {
                 List<DocRouteSide> sides = DocRouteSide.FormListFromVisualDocument(doc);
-                if (sides.Count > 0)
+                if (sides.Count > 1)
                 {
-                    // Takes the second side as receiver; the list must have at least two entries
-                    // whenever it is not empty.
+                    // Takes the second side as receiver; a list of one side names no receiver,
+                    // which is then read from the receiver fields below.
                     edrpou = sides[1].SideEDRPOU;
                     dept   = sides[1].SideDept;
                     name   = sides[1].SideName;
