@@ -1389,7 +1389,7 @@ namespace ZvitShared.MailFiltering.Filters
 
 						#region зберігаємо зображення
 
-						XmlNodeList imagesNodes = xmlDoc.SelectNodes("//DOCUMENT/IMAGES");
+						XmlNodeList imagesNodes = xmlDoc.SelectNodes("//DOCUMENT/IMAGES/IMAGE");
 						if (imagesNodes != null && imagesNodes.Count > 0)
 						{
 							foreach (XmlNode imageNode in imagesNodes)
