@@ -569,12 +569,12 @@ namespace ZvitShared.Services
             // Layers are peeled from the outside in: signature, encryption, timestamp, transport
             // header. After each step the buffer type is checked again, and the loop ends at an
             // undefined type or at an unknown one.
+            byte[] cert = default;
             for (bt = UniCryptWrapper.Buffer_GetType(pBlock); bt != USCBuffType.UAKI_BT_INT_UNDEF; bt = UniCryptWrapper.Buffer_GetType(pBlock))
             {
                 bool bNeedBreak = false;
                 int rc = 0;
                 byte[] outBlk = default;
-                byte[] cert = default;
                 switch (bt)
                 {
                     case USCBuffType.UAKI_BT_SIGNED:
