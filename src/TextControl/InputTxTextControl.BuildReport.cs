@@ -68,13 +68,19 @@ namespace ZvitShared.TextControl
 				_ImageSetter.SetDpi(PrDpi);
 				this._TxtFieldMapping.Clear();
 				this._DocFieldsMapping.Clear();
-				// In export mode these three collections are not cleared, because they may be the
-				// same instances stored in _Cache. Clearing them would empty the cached results.
+				// In export mode these three collections may be the same instances stored in _Cache,
+				// so a new set is started instead of clearing them, which would empty the cached results.
 				if (!Export)
 				{
 					this._DynBuildTableMapping.Clear();
 					this._DynDocTableIds.Clear();
 					this._TablesInfo.Clear();
+				}
+				else
+				{
+					this._DynBuildTableMapping = new Dictionary<string, DynTableBuildParams>();
+					this._DynDocTableIds = new Dictionary<int, string>();
+					this._TablesInfo = new Dictionary<int, TmplSrcCache>();
 				}
 
 				this._DynCellTemplateInfoListMapping.Clear();
@@ -142,14 +148,13 @@ namespace ZvitShared.TextControl
 							continue;
 						}
 
-						this._DynDocTableIds[table.ID] = pFindedTableInfo.Name;
-
 						int startPos;
 						int detRowCount;
 						//Находим заполняемый шаблон
 						InitStartAndCountRowTablePosition(table, pFindedTableInfo, out startPos, out detRowCount);
 						if (startPos != -1 && detRowCount != -1)
 						{
+							this._DynDocTableIds[table.ID] = pFindedTableInfo.Name;
 							this._DynBuildTableMapping.Add(pFindedTableInfo.Name, new DynTableBuildParams
 							{
 								StartRowPos = startPos,
