@@ -155,30 +155,21 @@ namespace ZvitShared.Mechanics
           retCode = SkipTimestamp(clearBlkBuff, out decipheredBlkBuff);
           clearBlkBuff = decipheredBlkBuff;
           break;
-        // These types are left as they are. The type read at the bottom then returns the same
-        // type, so such a buffer keeps the loop running until Buffer_GetTypeEx fails.
+        // These types are left as they are and end the loop: the type read at the bottom would
+        // return the same type again, so the buffer is parsed as it stands.
         case USCBuffType.bbtStampedDataEx:
-          break;
         case USCBuffType.bbtStampedDataEx1:
-          break;
         case USCBuffType.bbtBinaryPackage:
-          break;
         case USCBuffType.bbtContainerV2:
-          break;
         case USCBuffType.bbtACSBlockV1:
-          break;
         case USCBuffType.bbtPFXData:
-          break;
         case USCBuffType.bbtPFXDataEx:
-          break;
         case USCBuffType.bbtPFXDataEx1:
-          break;
         case USCBuffType.bbtAttrCertInfo:
-          break;
         case USCBuffType.bbtPFXDataUA:
-          break;
         case USCBuffType.bbtSignedPFXDataUA:
-          break;
+          bbType = USCBuffType.bbtUnknown;
+          continue;
         }
 
         // After a failure the type is not read again, and the loop ends on the retCode test.
