@@ -377,8 +377,9 @@ namespace ZvitShared.TextControl
                                 formats.Add(new TextFormatItem() { Fmt = format, SelStart = start, SelLen = resVal.Length });
                             }
                             start += resVal.Length;
-                            if (cellTexts.Count > 1) start++;
                         }
+                        // An empty part still gets its separator in the Join below.
+                        if (cellTexts.Count > 1) start++;
 
                         int k = i + 1;
                         if (k < cellInfo.SymbSections.Count && cellInfo.SymbSections[k][0] != '[')
