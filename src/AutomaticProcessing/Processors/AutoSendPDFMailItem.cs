@@ -196,11 +196,12 @@ namespace ZvitShared.AutomaticProcessing.Processors
                     long idDoc = Convert.ToInt64(drDoc["CODE"]);
                     try
                     {
-                        // Archived cards are counted but not marked, because the PDF status is
-                        // read and written only for cards in the working set.
+                        // Archived cards are counted unless already sent, and are not marked as
+                        // waiting.
                         if (ZvitInterface.ObjHelper.GetRDHistory.IsCardHistory(idDoc, out IsReserv))
                         {
-                            processedCount++;
+                            if (repsIface.GetPdfExpstt(idDoc) != Convert.ToInt64(PdfSendStt.PdfMailSent))
+                                processedCount++;
                         }
                         else
                         {
@@ -250,7 +251,7 @@ namespace ZvitShared.AutomaticProcessing.Processors
         /// </summary>
         public void ExportPdfMail() 
         {
-            bool IsReserv, IsReserv1;
+            bool IsReserv1;
             // This reuses the result set from the last Run, so Run must have filled sParams before
             // this is called.
             foreach (DataRow drDoc in sParams.PrimaryDocRstDS.DS.DOCRST.Rows)
@@ -264,6 +265,9 @@ namespace ZvitShared.AutomaticProcessing.Processors
                 {
                     if (ZvitInterface.ObjHelper.GetRDHistory.IsCardHistory(idDoc, out IsReserv1))
                     {
+                        // An archived card already sent gets no second email either.
+                        if (repsIface.GetPdfExpstt(idDoc) == Convert.ToInt64(PdfSendStt.PdfMailSent))
+                            continue;
                         using (ZDocumentImplData docData = ZvitInterface.ObjHelper.GetReps.OpenDocumentFromArchive(idDoc))
                         {
                             File.WriteAllBytes(tempFilePath, PDFExport.ExportToPdfWithSignsAndStamps(_Ctx, docData, _Sett.PrintSignInfo, true));
@@ -398,12 +402,8 @@ namespace ZvitShared.AutomaticProcessing.Processors
                     LogEvent(string.Format("Помилка відправки документа {0} : {1}", fileName, ex.GetBaseException().Message));
                     continue;
                 }
-                // Only working-set cards are marked as sent. Archived cards keep no such status
-                // and are sent again on every export.
-                if (!ZvitInterface.ObjHelper.GetRDHistory.IsCardHistory(idDoc, out IsReserv))
-                {
-                    repsIface.SetPdfExpStt(idDoc, Convert.ToInt64(PdfSendStt.PdfMailSent));
-                }
+                // Archived cards are marked as sent as well, so no later export sends them again.
+                repsIface.SetPdfExpStt(idDoc, Convert.ToInt64(PdfSendStt.PdfMailSent));
                 LogEvent(string.Format("Документ відправлено: {0}", fileName));
 
                 // The journal record is written after the status change, and only when the send
