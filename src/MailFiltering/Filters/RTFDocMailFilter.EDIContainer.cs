@@ -204,6 +204,7 @@ namespace ZvitShared.MailFiltering.Filters
                             errMessage = new StringBuilder();
                         }
                         errMessage.AppendLine("Помилка прийому документа: невідома помилка");
+                        isImportError = true;
                     }
                     else
                     {
