@@ -23,16 +23,22 @@ namespace ZvitShared.Tests
 	/// </summary>
 	public class DocFlowTests : DatabaseTest
 	{
-		[Fact]
-		public void SignedDocumentIsMailedAsPdf()
+		/// <summary>A signed document, archived or not, is mailed as PDF once: the next run does not mail it again.</summary>
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void SignedDocumentIsMailedAsPdf(bool archived)
 		{
 			Ctx ctx = Org("firm@test"), accountant = Org("accountant@test");
 			long card = Card(Db, ctx.FirmCode, "ACT", RTFDocRoute.Outgoing, "10");
 			AddSigner(ctx, "1234567890", ZFormPartSubSys.All);
 			new RtfDocManagerShared(ctx).SignDocumentList(new List<long> { card }, out _);
+			if (archived)
+				Db.Execute("INSERT INTO CARDHISTORY (CARDCODE, ARCHDATE) VALUES (@p0, @p1)", card, DateTime.Now);
 
-			List<string> log = RunItem(ctx, LogEnum.SendDocsPdfMail, new Dictionary<string, object> { ["DocTypes"] = "1", ["RstStartDate"] = DateTime.Today.AddDays(-1),
-				["SendImmideatly"] = "True", ["RecieverEmail"] = "accountant@test" });
+			for (int run = 0; run < 2; run++)
+				RunItem(ctx, LogEnum.SendDocsPdfMail, new Dictionary<string, object> { ["DocTypes"] = "1", ["RstStartDate"] = DateTime.Today.AddDays(-1),
+					["SendImmideatly"] = "True", ["RecieverEmail"] = "accountant@test" });
 
 			ZMailFile mail = DMFEnvironment.GetObject<IZMail>().ReceiveEMail(accountant.FirmCode, null, RcvMethod.Mail, accountant.IdUser).Single();
 			Assert.EndsWith(".PDF", mail.Name);
