@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Collections.Generic;
+using DMF.Document;
 using Xunit;
 using ZvitInterface;
 using ZvitInterface.RTFDoc;
@@ -33,6 +34,25 @@ namespace ZvitShared.Tests
 				Assert.Equal(DocSendStt.DMSignManual, ObjHelper.GetReps.GetDocSTT(c));
 				Assert.Equal(0, UniCryptWrapper.CadesCheckSign(ObjHelper.GetReps.GetDocumentSigningBlob(c), true, out _, out _, out _, out _, out _));
 			}
+		}
+
+		/// <summary>A document on the senders' route whose route table holds only the sender takes its receiver from the receiver's fields.</summary>
+		[Fact]
+		public void ReceiverOfASendersRouteOfOneSideIsReadFromItsFields()
+		{
+			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"T\"><CLASS><PROP NAME=\"SIDE_EDRPOU_K\" TYPE=\"String\" INDEX=\"1\"/>" +
+				"<PROP NAME=\"" + DocRouteSide.RouteTableName + "\" TYPE=\"DocumentTableType\" INDEX=\"2\"><PROP NAME=\"DOCROUTE_EDRPOU\" TYPE=\"String\" INDEX=\"1\"/>" +
+				"<PROP NAME=\"DOCROUTE_POSITION\" TYPE=\"String\" INDEX=\"2\"/></PROP></CLASS></RTFDOCUMENT>");
+			doc.SetValue("SIDE_EDRPOU_K", "87654321");
+			doc.SetTableField(DocRouteSide.RouteTableName, 0, "DOCROUTE_EDRPOU", "12345678");
+			var tmpl = new ZvitData.RTFTmplDS();
+			var card = (ZvitData.RTFTmplDS.RDCARDRow)tmpl.RDCARD.NewRow();
+			card.CODE = 1;
+			card.ROUTE = (short)RTFDocRoute.Senders;
+			tmpl.RDCARD.Rows.Add(card);
+
+			Assert.True(RTFDocMailFilterHelper.GetRcvPartnerRek(new ZDocumentImplData(doc) { FTmpl = new ZRTFTemplateImplData { TmplDS = tmpl } }, out string edrpou, out _, out _));
+			Assert.Equal("87654321", edrpou);
 		}
 
 		/// <summary>The partner's delivery receipt on a sent document (.RTFKVT, mailed as it is) is taken by the sender's receive and moves the document's state.</summary>
