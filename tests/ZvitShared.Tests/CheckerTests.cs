@@ -39,9 +39,9 @@ namespace ZvitShared.Tests
 		[Fact]
 		public void DeclarationFormCodeIsThatOfThePeriod()
 		{
-			Assert.Equal(new[] { WellKnownFormCodes.J0200113, WellKnownFormCodes.J0200118, WellKnownFormCodes.J0200121 },
+			Assert.Equal(new[] { (int)WellKnownFormCodes.J0200113, (int)WellKnownFormCodes.J0200118, (int)WellKnownFormCodes.J0200121 },
 				new[] { new System.DateTime(2013, 6, 1), new System.DateTime(2016, 9, 1), new System.DateTime(2020, 3, 1) }
-					.Select(d => (WellKnownFormCodes)Const.VATKindInfo.GetFormCodeVATDocByPerDateAndDocType(d, Const.VATKind.Main, Const.VATDocType.Declar)));
+					.Select(d => Const.VATKindInfo.GetFormCodeVATDocByPerDateAndDocType(d, Const.VATKind.Main, Const.VATDocType.Declar)));
 		}
 
 		private static long Invoice(Ctx ctx, string num, string author, string total) => ObjHelper.GetReps.ImportXMLDoc(num + ".XML", Encoding.UTF8.GetBytes(
