@@ -87,6 +87,64 @@ namespace ZvitShared.Tests
 			Assert.True(string.IsNullOrEmpty(doc.GetTableField("TAB1", 0, "WORK")));
 		}
 
+		/// <summary>An export build after a normal build of the same editor fills the document's table instead of failing on the table it already knows.</summary>
+		[Fact]
+		public void ExportBuildAfterANormalBuildFillsTheTable()
+		{
+			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
+			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"T\"><CLASS><PROP NAME=\"TAB1\" TYPE=\"DocumentTableType\" INDEX=\"1\" EXT=\"tableid=11\">" +
+				"<PROP NAME=\"WORK\" TYPE=\"String\" INDEX=\"1\"/></PROP></CLASS><RTF><![CDATA[{\\rtf1 \\trowd\\cellx3000 [WORK]\\cell\\row\\pard\\par}]]></RTF></RTFDOCUMENT>");
+			doc.SetTableField("TAB1", 0, "WORK", "Design");
+			var adapter = new TypedAdapter(new CtxDetached(), new ZDocumentImplData(doc) { FTmpl = new ZRTFTemplateImplData { CharCode = "T", AllNullFormatedValue = "", TmplDS = new RTFTmplDS() } });
+			adapter.Controller.BuildReport();
+
+			doc.SetTableField("TAB1", 1, "WORK", "Assembly");
+			adapter.Controller.Export = true;
+			adapter.Controller.BuildReport();
+			Assert.Contains("Design", adapter.Text);
+			Assert.Contains("Assembly", adapter.Text);
+		}
+
+		/// <summary>A document table whose cell names its column with spaces inside the brackets holds no field to fill, and the document still builds.</summary>
+		[Fact]
+		public void TableWithoutFieldsToFillStillBuilds()
+		{
+			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
+			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"T\"><CLASS><PROP NAME=\"TAB1\" TYPE=\"DocumentTableType\" INDEX=\"1\" EXT=\"tableid=11\">" +
+				"<PROP NAME=\"WORK\" TYPE=\"String\" INDEX=\"1\"/></PROP></CLASS><RTF><![CDATA[{\\rtf1 \\trowd\\cellx3000 [ WORK ]\\cell\\row\\pard After\\par}]]></RTF></RTFDOCUMENT>");
+			doc.SetTableField("TAB1", 0, "WORK", "Design");
+			var adapter = new TypedAdapter(new CtxDetached(), new ZDocumentImplData(doc) { FTmpl = new ZRTFTemplateImplData { CharCode = "T", AllNullFormatedValue = "", TmplDS = new RTFTmplDS() } });
+			adapter.Controller.BuildReport();
+			Assert.Contains("[ WORK ]", adapter.Text);
+			Assert.Contains("After", adapter.Text);
+		}
+
+		/// <summary>In an exported cell of three fields whose middle one is empty, the bold the document sets for the last field falls on that field's text.</summary>
+		[Fact]
+		public void CellFormatAfterAnEmptyFieldCoversItsValue()
+		{
+			CurrentConfig.LoadConfig(AppConfig.IFacesConfigFile);
+			RTFDocument doc = RTFDocument.FromBinaryRTFString("<RTFDOCUMENT NAME=\"T\"><CLASS><PROP NAME=\"TAB1\" TYPE=\"DocumentTableType\" INDEX=\"1\" EXT=\"tableid=11\">" +
+				"<PROP NAME=\"NUM\" TYPE=\"String\" INDEX=\"1\"/><PROP NAME=\"CODE\" TYPE=\"String\" INDEX=\"2\"/><PROP NAME=\"SUM\" TYPE=\"Double\" INDEX=\"3\"/>" +
+				"<PROP NAME=\"WORK\" TYPE=\"String\" INDEX=\"4\"/></PROP></CLASS>" +
+				"<RTF><![CDATA[{\\rtf1 \\trowd\\cellx1000\\cellx6000 [NUM]\\cell [CODE] [SUM] [WORK]\\cell\\row\\pard\\par}]]></RTF></RTFDOCUMENT>");
+			doc.SetTableField("TAB1", 0, "NUM", "1");
+			doc.SetTableField("TAB1", 0, "CODE", "A1");
+			doc.SetTableField("TAB1", 0, "WORK", "Design");
+			((DMF.Document.Data.AbstractDocumentRow)doc.GetTable("TAB1").GetRow(0)).SetFormat("WORK", new DMF.Document.Data.DocumnetRowCellFormat { FontBold = true });
+			var adapter = new TypedAdapter(new CtxDetached(), new ZDocumentImplData(doc) { FTmpl = new ZRTFTemplateImplData { CharCode = "T", AllNullFormatedValue = "", NullFormatedValue = "", TmplDS = new RTFTmplDS() } });
+			// an export build, whose cells are not coloured for editing afterwards
+			adapter.Controller.Export = true;
+			adapter.Controller.BuildReport();
+
+			string bold = new string(Enumerable.Range(0, adapter.Text.Length).Where(p =>
+			{
+				adapter.Select(p, 1);
+				return adapter.Selection.Bold;
+			}).Select(p => adapter.Text[p]).Where(c => c != '\u200B').ToArray());
+			Assert.Equal("Design", bold);
+		}
+
 		internal static object Send(Control control, string method, object e) =>
 			typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(control, new object[] { e });
 
