@@ -293,7 +293,7 @@ namespace ZvitShared.TextControl
 
                 int i = -1;
                 // A leading literal section is emitted before the first property. The extra
-                // increment after each later part accounts for the zero-width-space separator
+                // increment for each later part accounts for the zero-width-space separator
                 // inserted by the Join below.
                 if (cellInfo.SymbSections[0][0] != '[')
                 {
@@ -355,6 +355,9 @@ namespace ZvitShared.TextControl
                     else
                     {
                         cellTexts.Add(resVal);
+                        // The Join below puts a separator before every part but the first, an
+                        // empty one too, so it is counted before this part's format.
+                        if (cellTexts.Count > 1) start++;
                         if (!string.IsNullOrEmpty(resVal))
                         {
                             DocumnetRowCellFormat format = null;
@@ -378,8 +381,6 @@ namespace ZvitShared.TextControl
                             }
                             start += resVal.Length;
                         }
-                        // An empty part still gets its separator in the Join below.
-                        if (cellTexts.Count > 1) start++;
 
                         int k = i + 1;
                         if (k < cellInfo.SymbSections.Count && cellInfo.SymbSections[k][0] != '[')
