@@ -218,12 +218,18 @@ namespace ZvitServer
 		}
 
 		/// <summary>
-		/// Stores a received document (its text in <paramref name="document"/>, else the template's) with the
-		/// sender's template text; the route is incoming until the caller sets it.
+		/// Stores a received document, the sender's template text with the values of the ROW elements of
+		/// <paramref name="document"/> (its DATA under a DOCUMENT root); the route is incoming until the caller sets it.
 		/// </summary>
 		public ZDocumentImplData ImportRTFDocument(RTFDocCrtParam param, string template, string document, string docName, int partCode, short sDocType, short pctType, bool templateNew, string grpId)
 		{
-			RTFDocument doc = RTFDocument.FromBinaryRTFString(string.IsNullOrEmpty(document) ? template : document);
+			RTFDocument doc = RTFDocument.FromBinaryRTFString(template);
+			if (!string.IsNullOrEmpty(document))
+			{
+				var rows = new XmlDocument();
+				rows.LoadXml(document);
+				doc.ReadXml(rows.DocumentElement);
+			}
 			var tmpl = new DataTable();
 			tmpl.Columns.Add("CHARCODE", typeof(string));
 			tmpl.Columns.Add("NAME", typeof(string));
