@@ -155,8 +155,9 @@ namespace ZvitShared.Mechanics
           retCode = SkipTimestamp(clearBlkBuff, out decipheredBlkBuff);
           clearBlkBuff = decipheredBlkBuff;
           break;
-        // These types are left as they are and end the loop: the type read at the bottom would
-        // return the same type again, so the buffer is parsed as it stands.
+        // These types, and any other the switch does not unwrap, are left as they are and end
+        // the loop: the type read at the bottom would return the same type again, so the buffer
+        // is parsed as it stands.
         case USCBuffType.bbtStampedDataEx:
         case USCBuffType.bbtStampedDataEx1:
         case USCBuffType.bbtBinaryPackage:
@@ -168,6 +169,7 @@ namespace ZvitShared.Mechanics
         case USCBuffType.bbtAttrCertInfo:
         case USCBuffType.bbtPFXDataUA:
         case USCBuffType.bbtSignedPFXDataUA:
+        default:
           bbType = USCBuffType.bbtUnknown;
           continue;
         }
