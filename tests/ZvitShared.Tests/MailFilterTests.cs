@@ -84,6 +84,29 @@ namespace ZvitShared.Tests
 			Assert.Equal(DocSendStt.dssReplyOrgSended, ObjHelper.GetReps.GetDocSTT(card));
 		}
 
+		/// <summary>A received document keeps the sender's signature picture given in its IMAGES, with the signer's name.</summary>
+		[Fact]
+		public void ReceivedDocumentKeepsSignatureImage()
+		{
+			Ctx ctx = AddOrg("Buyer");
+			var header = new MailHeader();
+			header.SetValue(MailHeader.HeaderKeys.FileName, "ACT_17.XML");
+			header.SetValue(MailHeader.HeaderKeys.SenderOrgEDRPOU, "12345678");
+			header.SetValue(MailHeader.HeaderKeys.MsgDateTime, "20261213101500");
+			byte[] body = Encoding.UTF8.GetBytes("<DOCUMENT><HEADER><CHARCODE>ACT</CHARCODE><DOCNAME>Act</DOCNAME><PARTCODE>0</PARTCODE></HEADER>" +
+				"<DATA><ROW TAB=\"0\" NAME=\"FIRM_EDRPOU\"><VALUE>12345678</VALUE></ROW></DATA>" +
+				"<TEMPLATE><![CDATA[<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"ACT\"><CLASS><PROP NAME=\"FIRM_EDRPOU\" TYPE=\"String\" INDEX=\"1\"/>" +
+				"<PROP NAME=\"OUTID\" TYPE=\"String\" INDEX=\"2\"/><PROP NAME=\"ROUTE\" TYPE=\"String\" INDEX=\"3\"/></CLASS></RTFDOCUMENT>]]></TEMPLATE>" +
+				"<IMAGES><IMAGE SIGNSTATE=\"0\" DRFO=\"1234567890\" SIGNERNAME=\"Director\" SIGNERPOSNAME=\"Head\">AQID</IMAGE></IMAGES></DOCUMENT>");
+			IMailProcessor filter = new RTFDocMailFilter();
+			filter.Init(ctx);
+			filter.BeginProcess(null);
+			Directory.CreateDirectory(Path.Combine(Dir, "out"));
+
+			Assert.Equal(0, filter.ProcessMessage(null, "ACT_17.XML", default(ExchangeMsgWay), header, body, body, new MailRcvPrt(), Transport(ctx), null));
+			Assert.Equal("Director", Db.Scalar<string>("SELECT I.SIGNERNAME FROM CARDSIGNIMG I JOIN CARD C ON C.CODE = I.CARDCODE WHERE C.IDORG = @p0", ctx.FirmCode));
+		}
+
 		/// <summary>The bank's notice that an account was opened is imported and answered with the director's signed first receipt.</summary>
 		[Fact]
 		public void AccountNoticeIsAnsweredWithSignedReceipt()
