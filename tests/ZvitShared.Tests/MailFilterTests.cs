@@ -93,9 +93,9 @@ namespace ZvitShared.Tests
 			header.SetValue(MailHeader.HeaderKeys.FileName, "ACT_17.XML");
 			header.SetValue(MailHeader.HeaderKeys.SenderOrgEDRPOU, "12345678");
 			header.SetValue(MailHeader.HeaderKeys.MsgDateTime, "20261213101500");
-			byte[] body = Encoding.UTF8.GetBytes("<DOCUMENT><HEADER><CHARCODE>ACT</CHARCODE><DOCNAME>Act</DOCNAME><PARTCODE>0</PARTCODE></HEADER>" +
+			byte[] body = Encoding.UTF8.GetBytes("<DOCUMENT><HEADER><CHARCODE>SIGNACT</CHARCODE><DOCNAME>Act</DOCNAME><PARTCODE>0</PARTCODE></HEADER>" +
 				"<DATA><ROW TAB=\"0\" NAME=\"FIRM_EDRPOU\"><VALUE>12345678</VALUE></ROW></DATA>" +
-				"<TEMPLATE><![CDATA[<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"ACT\"><CLASS><PROP NAME=\"FIRM_EDRPOU\" TYPE=\"String\" INDEX=\"1\"/>" +
+				"<TEMPLATE><![CDATA[<RTFDOCUMENT NAME=\"Act\" CHARCODE=\"SIGNACT\"><CLASS><PROP NAME=\"FIRM_EDRPOU\" TYPE=\"String\" INDEX=\"1\"/>" +
 				"<PROP NAME=\"OUTID\" TYPE=\"String\" INDEX=\"2\"/><PROP NAME=\"ROUTE\" TYPE=\"String\" INDEX=\"3\"/></CLASS></RTFDOCUMENT>]]></TEMPLATE>" +
 				"<IMAGES><IMAGE SIGNSTATE=\"0\" DRFO=\"1234567890\" SIGNERNAME=\"Director\" SIGNERPOSNAME=\"Head\">AQID</IMAGE></IMAGES></DOCUMENT>");
 			IMailProcessor filter = new RTFDocMailFilter();
